@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+
+using System.Collections;
+using System.Linq;
+
+
+using Jallevex.BusinessObject;
+
+using Jallevex.Core;
+
+using System.Data;
+
+using Jallevex.Common;
+
+
+namespace Jallevex.ExtendPort.Data.VoucherData
+{
+   /// <summary>
+   /// Voucher source rows for prepayments (jzPrePay), one row per bill.
+   /// </summary>
+   internal class PrePayBillVoucher : VoucherBase
+   {
+       /// <summary>
+       /// A flat ID list selects the bills; if it is empty or null, current-month bills are used.
+       /// </summary>
+       public PrePayBillVoucher(ObjectContext _objContext, int _OrgID, EntityObject _eoTemplate, ArrayList _arrBills)
+           : base(_objContext, _OrgID, _eoTemplate, _arrBills)
+       {
+       }
+
+       /// <summary>
+       /// The per-entity variant; GetFilter reads the list stored under this.EntityID.
+       /// </summary>
+       public PrePayBillVoucher(ObjectContext _objContext, int _OrgID, EntityObject _eoTemplate, Dictionary<int, List<int>> _lsBills)
+           : base(_objContext, _OrgID, _eoTemplate, _lsBills)
+       {
+       }
+       /// <summary>
+       /// The ID list takes precedence over the dictionary, and the dictionary over the
+       /// current-month range. Every part begins with " and" so it can follow the organization
+       /// condition.
+       /// </summary>
+       protected string GetFilter()
+       {
+           string strFilter = "";
+           if (arrBills != null && arrBills.Count > 0)
+           {
+               strFilter = string.Format(" and a.ID in ({0})", string.Join(",", arrBills.ToArray()));
+           }
+           else if (lsBills != null && lsBills.Count > 0)
+           {
+               // A missing EntityID key throws KeyNotFoundException, and an empty list produces
+               // "in ()".
+               strFilter = string.Format(" and a.ID in ({0})", string.Join(",", lsBills[this.EntityID].ToArray()));
+               
+           }
+           else
+           {
+
+               string filterDate = " and a.Date >='{0}' and a.Date<'{1}'";
+               // Covers the first of this month up to but not including the first of next month.
+               // AddMonths carries December into January.
+               strFilter = string.Format(filterDate, new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).ToString("yyyy-MM-dd"), new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(1).ToString("yyyy-MM-dd"));
+           }
+           // The audit requirement is added after the bill filter, so it also narrows explicitly
+           // chosen IDs.
+           if (this.IsNeedCheck)
+           {
+               strFilter += " and a.CheckID>0";
+           }
+           return strFilter;
+
+       }
+       /// <summary>
+       /// Aliases must match the joins in GetSql, and column names must appear in its select list.
+       /// Invoice type is not mapped because this query returns none.
+       /// </summary>
+       protected override void SetRelatedEntityHeader()
+       {
+           this.EntityHeader = new Dictionary<int, string>();
+
+           EntityHeader.Add((int)EntityRelationship.EntityTypes.Organization, "o");
+           EntityHeader.Add((int)EntityRelationship.EntityTypes.Department, "d");
+           EntityHeader.Add((int)EntityRelationship.EntityTypes.RelatedOrg, "r");
+           EntityHeader.Add((int)EntityRelationship.EntityTypes.Employee, "e");
+           EntityHeader.Add((int)EntityRelationship.EntityTypes.SettleType, "s");
+           EntityHeader.Add((int)EntityRelationship.EntityTypes.ProjectCostType, "it");
+           this.EntityCol = new Dictionary<int, string>();
+           EntityCol.Add((int)EntityRelationship.EntityTypes.Organization, "OrganizationID");
+           EntityCol.Add((int)EntityRelationship.EntityTypes.Department, "DepartmentID");
+           EntityCol.Add((int)EntityRelationship.EntityTypes.RelatedOrg, "RelatedOrgID");
+           EntityCol.Add((int)EntityRelationship.EntityTypes.Employee, "EmployeeID");
+           EntityCol.Add((int)EntityRelationship.EntityTypes.SettleType, "SettleTypeID");
+           EntityCol.Add((int)EntityRelationship.EntityTypes.ProjectCostType, "ProjectCostTypeID");
+           this.EntityTable = new Dictionary<int, string>();
+           EntityTable.Add((int)Jallevex.Common.EntityRelationship.EntityTypes.Organization, "jzOrganization");
+           EntityTable.Add((int)Jallevex.Common.EntityRelationship.EntityTypes.Department, "jzDepartment");
+           EntityTable.Add((int)Jallevex.Common.EntityRelationship.EntityTypes.RelatedOrg, "jzRelatedOrg");
+           EntityTable.Add((int)Jallevex.Common.EntityRelationship.EntityTypes.Employee, "jzEmployee");
+           EntityTable.Add((int)Jallevex.Common.EntityRelationship.EntityTypes.SettleType, "jzSettleType");
+           EntityTable.Add((int)Jallevex.Common.EntityRelationship.EntityTypes.ProjectCostType, "jzProjectCostType");
+       }
+       /// <summary>
+       /// Unmatched placeholders stay in the text, and null names become empty strings. Date must
+       /// be present, because Convert.ToDateTime throws on DBNull.
+       /// </summary>
+       protected override string GetAbstract(EntityObject eoEntry, DataRow dr)
+       {
+           return eoEntry.GetProperty("VoucherAbstract").ToString().Replace("[单号]", BaseFunc.isNull(dr["BillNo"], "").ToString()).Replace("[期间]", Convert.ToDateTime(dr["Date"]).ToString("yyyy年MM月"))
+                                                                                          .Replace("[组织机构]", BaseFunc.isNull(dr["OrgName"], "").ToString())
+                               .Replace("[部门]", BaseFunc.isNull(dr["DeptName"], "").ToString()).Replace("[往来单位]", BaseFunc.isNull(dr["RelatedOrgName"], "").ToString())
+                                 .Replace("[日期]", Convert.ToDateTime(dr["Date"]).ToString("yyyy年MM月dd日"))
+                                  .Replace("[结算方式]", BaseFunc.isNull(dr["SettleTypeName"], "").ToString())
+                                   .Replace("[成本类型]", BaseFunc.isNull(dr["CostTypeName"], "").ToString());
+       }
+
+       /// <summary>
+       /// Prepayments carry no tax split: NoTaxAmount equals Amount and TaxAmount is always 0. For
+       /// example, a prepayment of 500 gives 500 and 0. Placeholder {0} is the organization, {1}
+       /// the filter, and {2} and {3} the account and item columns.
+       /// </summary>
+       protected override string GetSql()
+       {
+           return string.Format(@"
+select a.BillNO,year(a.Date)*100+MOnth(a.Date) as YearPeriod,a.Date as Date,ck.CheckDate,o.Name as OrgName,e.Name as EmpName,r.Name as RelatedOrgName
+,d.Name as DeptName,s.Name as SettleTypeName,a.SettleTypeID,a.ProjectCostTypeID as ProjectCostTypeID
+,it.Name as CostTypeName
+, a.OrganizationID as OrganizationID,a.RelatedOrgID,e.DepartmentID,a.EmployeeID as EmployeeID
+,a.Description ,a.Amount as Amount,a.Amount as NoTaxAmount,0 as TaxAmount
+,a.ID as BillID
+
+{2} {3}
+from jzPrePay a 
+left join jzDepartment d on a.DepartmentID=d.ID
+left join jzOrganization o on a.OrganizationID=o.ID
+left join jzSettleType s on a.SettleTypeID=s.ID
+left join jzEmployee e on a.EmployeeID=e.ID
+left join jzRelatedOrg r on a.RelatedOrgID=r.ID 
+left join jzCheck ck on ck.ID=a.CheckID
+left join jzProjectCostType it on a.ProjectCostTypeID=it.ID
+ 
+where 1=1 and a.IsTrans=0  and a.OrganizationID={0} {1}
+
+
+
+
+",    OrgID, GetFilter(), GetAccountSelect(),  GetItemSelect());
+       }
+    }
+}
