@@ -13,9 +13,7 @@ using Jallevex.DAL;
 using Jallevex.BusinessObject;
 using System.Security.Cryptography;
 using Jallevex.Common.Base;
-using Oracle.ManagedDataAccess;
 using System.Collections;
-using Jallevex.Framework;
 using System.Text.RegularExpressions;
 
 namespace Jallevex.ExtendPort.Data

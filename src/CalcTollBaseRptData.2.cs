@@ -5,13 +5,8 @@ using System.Data.SqlClient;
 
 using Jallevex.Runtime.BusiLogic;
 using Jallevex.Core;
-using Jallevex.ExportFinance;
 
 
-using Jallevex.ExportFinance.BusinessObject;
-using Jallevex.ExportFinance.BusinessObject.SystemBaseData;
-using Jallevex.ExportFinance.Data;
-using Jallevex.ExportFinance.BusinessObject.Revenue;
 
 
 

@@ -1,24 +1,9 @@
 using System;
 using System.Text;
 using Jallevex.DAL;  
-using Jallevex.Core.JallevexException; 
 using Jallevex.BusinessObject;
-using Jallevex.BusinessObject.BaseSystem;
-using Jallevex.Core.Transactions; 
-using Jallevex.Common.Data;
 using System.Data.SqlClient;  
-using Oracle.ManagedDataAccess.Client;
-using Jallevex.BusinessObject.Database;
 using Jallevex.Common;
-using Jallevex.BusinessObject.Summary;
-using Jallevex.BusinessObject.Querying;
-using Jallevex.BusinessObject.UserDefinedPropertySystem; 
-using Jallevex.BusinessObject.Query;
-using Jallevex.BusinessObject.WorkflowSystem;
-using Jallevex.BusinessObject.FlowChartSystem;
-using Jallevex.BusinessObject.ZxBankData;
-using Jallevex.ExportFinance.Data;
-using Jallevex.Common.WorkFlow;
 using Jallevex.Runtime.BusiLogic;
  
 namespace Jallevex.ExtendPort.Data

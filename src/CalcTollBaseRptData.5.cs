@@ -7,7 +7,7 @@ using Jallevex.DAL;
 namespace Jallevex.ExtendPort.Data
 {
     [ForbidTransaction]
-    public class CalcTollBaseRptData : RuntimeBusiLogic
+    public partial class CalcTollBaseRptData : RuntimeBusiLogic
     {
         /// <summary>
         /// Builds one T-SQL batch that recomputes the receivables report for a single organisation

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Web.UI.WebControls;
 using Jallevex.Common;
-using Jallevex.Common.Data;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;

@@ -1,12 +1,8 @@
 using System.Collections.Generic;
 using Jallevex.Core;
-using Jallevex.Framework;
 using Jallevex.Runtime.BusiLogic;
 using Jallevex.BusinessObject;
 using System;
-using Jallevex.Database;
-using Jallevex.Common.ExceptionHelper;
-using Oracle.ManagedDataAccess.Client;
 using Jallevex.Common;
 
 namespace Jallevex.ExtendPort.Data

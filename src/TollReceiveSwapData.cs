@@ -3,8 +3,6 @@ using System.Linq;
 using Jallevex.Core;
 using Jallevex.Runtime.BusiLogic;
 using System.Data;
-using Jallevex.DataRows;
-using Jallevex.BaseSystem.Data;
 using Jallevex.DAL;
 
 namespace Jallevex.ExtendPort.Data

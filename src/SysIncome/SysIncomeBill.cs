@@ -2,7 +2,6 @@ using System;
 using Jallevex.Core;
 using Jallevex.Runtime;
 using Jallevex.Runtime.BusiLogic;
-using Jallevex.Framework;
 
 namespace Jallevex.ExtendPort.Data.SysIncome
 {

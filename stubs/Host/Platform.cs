@@ -1,0 +1,93 @@
+// Stand-in for the host platform's own calls into the plug-in: it creates the plug-in's class by
+// its full name, gives a business-logic class its Context, calls it the way the platform does,
+// and saves the context afterwards as the platform commits its work.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Jallevex.Common;
+using Jallevex.Core;
+using Jallevex.Host;
+using Jallevex.Runtime.BusiLogic;
+using Newtonsoft.Json;
+
+namespace JallevexHost
+{
+    public class Platform
+    {
+        public const string PluginAssembly = "Jallevex.ExtendPort.Data.dll";
+
+        public ObjectContext Context { get; private set; }
+
+        public Platform()
+        {
+            Context = new ObjectContext { ConnectionString = "host" };
+        }
+
+        /// <summary>Creates the plug-in's class by its full name and gives a business-logic class the context.</summary>
+        public object Create(string className)
+        {
+            Assembly plugin = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, PluginAssembly));
+            Type type = plugin.GetType(className, true);
+            object instance = Activator.CreateInstance(type, true);
+            if (instance is RuntimeBusiLogic rbl) rbl.Context = Context;
+            return instance;
+        }
+
+        public EntityObject Bill(int entityID, int billID)
+        {
+            EntityObject eo = EntityObjectFactory.GetInstance(Context, entityID).FindObject(billID);
+            if (eo == null) throw new ArgumentException("no row " + billID + " in entity " + entityID);
+            return eo;
+        }
+
+        /// <summary>The scheduled run: PlayFunction with the account sets.</summary>
+        public object Timer(string className, List<int> actsets)
+        {
+            ((ITimerService)Create(className)).PlayFunction(actsets);
+            return null;
+        }
+
+        /// <summary>A bill's external command; the platform saves the bill's work when the command allows it (empty text).</summary>
+        public string Cmd(string className, int entityID, int billID, int cmdType, string webUrl)
+        {
+            var cmd = (IExternalCmd)Create(className);
+            EntityObject eo = Bill(entityID, billID);
+            string result = cmd.CallExternalCmd(eo, eo, cmdType, webUrl);
+            if (string.IsNullOrEmpty(result)) Context.SaveChanges(); else Context.RejectChanges();
+            return result;
+        }
+
+        /// <summary>A public method that the platform's client calls, with its arguments given as JSON.</summary>
+        public object Call(string className, string method, string[] jsonArgs)
+        {
+            object instance = Create(className);
+            MethodInfo mi = instance.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
+                .First(m => m.Name == method && m.GetParameters().Length == jsonArgs.Length);
+            object[] args = mi.GetParameters().Select((p, i) => JsonConvert.DeserializeObject(jsonArgs[i], p.ParameterType)).ToArray();
+            object result = mi.Invoke(mi.IsStatic ? null : instance, args);
+            Context.SaveChanges();
+            return result;
+        }
+
+        /// <summary>The platform's save, approve, un-approve and delete checks on a bill; the bill is saved when the check passes.</summary>
+        public string Validate(string className, string action, int entityID, int billID)
+        {
+            var rbl = (RuntimeBusiLogic)Create(className);
+            EntityObject eo = Bill(entityID, billID);
+            string message = "";
+            bool ok;
+            switch (action)
+            {
+                case "save": ok = rbl.SaveValidate(eo, ref message); break;
+                case "approve": ok = rbl.RunCheckValidate(eo, true, ref message); break;
+                case "unapprove": ok = rbl.RunCheckValidate(eo, false, ref message); break;
+                case "delete": ok = rbl.RunDeleteValidate(eo, ref message); break;
+                default: throw new ArgumentException("unknown check " + action);
+            }
+            if (ok) Context.SaveChanges(); else Context.RejectChanges();
+            return (ok ? "passed" : "refused") + (string.IsNullOrEmpty(message) ? "" : ": " + message);
+        }
+    }
+}

@@ -1,0 +1,61 @@
+// The start: JallevexHost.exe DATA.json KIND CLASS [ARGS...] loads the data into the host store,
+// calls the plug-in's class the way the platform does, and prints what the call returned, the
+// statements and the changed rows.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Jallevex.Host;
+using Newtonsoft.Json;
+
+namespace JallevexHost
+{
+    public static class Program
+    {
+        const string Usage = "usage: JallevexHost DATA.json timer CLASS ACTSET...\n" +
+                             "       JallevexHost DATA.json cmd CLASS ENTITYID BILLID CMDTYPE [WEBURL]\n" +
+                             "       JallevexHost DATA.json call CLASS METHOD [JSON-ARGS...]\n" +
+                             "       JallevexHost DATA.json validate CLASS save|approve|unapprove|delete ENTITYID BILLID";
+
+        public static int Main(string[] args)
+        {
+            if (args.Length < 3) { Console.Error.WriteLine(Usage); return 2; }
+            HostData.Load(args[0]);
+            try
+            {
+                object result = Run(new Platform(), args[1], args[2], args.Skip(3).ToArray());
+                Console.WriteLine("result: " + (result is string || result == null ? result ?? "(none)" : JsonConvert.SerializeObject(result)));
+                return 0;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("failed: " + (ex is System.Reflection.TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex).Message);
+                return 1;
+            }
+            finally
+            {
+                Report(Console.Out);
+            }
+        }
+
+        public static object Run(Platform platform, string kind, string className, string[] rest)
+        {
+            switch (kind)
+            {
+                case "timer": return platform.Timer(className, rest.Select(int.Parse).ToList());
+                case "cmd": return platform.Cmd(className, int.Parse(rest[0]), int.Parse(rest[1]), int.Parse(rest[2]), rest.Length > 3 ? rest[3] : "");
+                case "call": return platform.Call(className, rest[0], rest.Skip(1).ToArray());
+                case "validate": return platform.Validate(className, rest[0], int.Parse(rest[1]), int.Parse(rest[2]));
+            }
+            throw new ArgumentException(Usage);
+        }
+
+        public static void Report(TextWriter output)
+        {
+            output.WriteLine("statements: " + HostData.Statements.Count);
+            foreach (var st in HostData.Statements) output.WriteLine("  " + st);
+            output.WriteLine("changed rows: " + HostData.Changes.Count);
+            foreach (var c in HostData.Changes) output.WriteLine("  " + c);
+        }
+    }
+}

@@ -1,0 +1,133 @@
+// Stand-in for the host platform's data: one process-wide store that the ORM, the SQL, the
+// system profiles and the account-set list of the stand-in answer from. A run loads it from a
+// JSON file; a test builds it in code.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Jallevex.Host
+{
+    public class EntityTable
+    {
+        public string Table = "";
+        public List<Dictionary<string, object>> Rows = new List<Dictionary<string, object>>();
+        /// <summary>Property name to the entity ID that the property's value points at.</summary>
+        public Dictionary<string, int> Relations = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Child entity ID to the child's column that holds this row's ID.</summary>
+        public Dictionary<int, string> Children = new Dictionary<int, string>();
+
+        public int NextID()
+        {
+            return Rows.Select(r => r.TryGetValue("ID", out object v) && v != null ? Convert.ToInt32(v) : 0).DefaultIfEmpty(0).Max() + 1;
+        }
+    }
+
+    public class QueryAnswer
+    {
+        public string Match = "";
+        public List<Dictionary<string, object>> Rows = new List<Dictionary<string, object>>();
+    }
+
+    public class Statement
+    {
+        public string Text;
+        public Dictionary<string, object> Parameters = new Dictionary<string, object>();
+        public override string ToString()
+        {
+            return Parameters.Count == 0 ? Text : Text + "  -- " + string.Join(", ", Parameters.Select(p => p.Key + "=" + p.Value));
+        }
+    }
+
+    public static class HostData
+    {
+        public static Dictionary<int, EntityTable> Entities = new Dictionary<int, EntityTable>();
+        public static Dictionary<string, string> Profiles = new Dictionary<string, string>();
+        public static List<QueryAnswer> Queries = new List<QueryAnswer>();
+        public static List<Dictionary<string, object>> Actsets = new List<Dictionary<string, object>>();
+        public static List<Statement> Statements = new List<Statement>();
+        /// <summary>Rows written by SaveChanges, as "entity/ID action", in order.</summary>
+        public static List<string> Changes = new List<string>();
+
+        public static void Clear()
+        {
+            Entities.Clear(); Profiles.Clear(); Queries.Clear(); Actsets.Clear(); Statements.Clear(); Changes.Clear();
+        }
+
+        public static void Load(string path)
+        {
+            LoadJson(File.ReadAllText(path));
+        }
+
+        public static void LoadJson(string json)
+        {
+            Clear();
+            JObject root;
+            using (var reader = new JsonTextReader(new StringReader(json)) { FloatParseHandling = FloatParseHandling.Decimal })
+                root = JObject.Load(reader);
+            foreach (var p in (root["entities"] as JObject ?? new JObject()).Properties())
+            {
+                var e = new EntityTable { Table = (string)p.Value["table"] ?? "" };
+                foreach (JObject r in (p.Value["rows"] as JArray ?? new JArray())) e.Rows.Add(ToRow(r));
+                foreach (var rel in (p.Value["relations"] as JObject ?? new JObject()).Properties()) e.Relations[rel.Name] = (int)rel.Value;
+                foreach (var ch in (p.Value["children"] as JObject ?? new JObject()).Properties()) e.Children[int.Parse(ch.Name)] = (string)ch.Value;
+                Entities[int.Parse(p.Name)] = e;
+            }
+            foreach (var p in (root["profiles"] as JObject ?? new JObject()).Properties()) Profiles[p.Name] = (string)p.Value;
+            foreach (JObject q in (root["queries"] as JArray ?? new JArray()))
+                Queries.Add(new QueryAnswer { Match = (string)q["match"] ?? "", Rows = (q["rows"] as JArray ?? new JArray()).Cast<JObject>().Select(ToRow).ToList() });
+            foreach (JObject a in (root["actsets"] as JArray ?? new JArray())) Actsets.Add(ToRow(a));
+        }
+
+        public static Dictionary<string, object> ToRow(JObject o)
+        {
+            var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            foreach (var p in o.Properties()) row[p.Name] = ToValue(p.Value);
+            return row;
+        }
+
+        static object ToValue(JToken t)
+        {
+            switch (t.Type)
+            {
+                case JTokenType.Null: case JTokenType.Undefined: return null;
+                case JTokenType.Integer: long l = (long)t; return l >= int.MinValue && l <= int.MaxValue ? (object)(int)l : l;
+                case JTokenType.Float: return (decimal)t;
+                case JTokenType.Boolean: return (bool)t;
+                case JTokenType.Date: return (DateTime)t;
+                default: return (string)t;
+            }
+        }
+
+        public static EntityTable Entity(int entityID)
+        {
+            if (!Entities.TryGetValue(entityID, out EntityTable e))
+                Entities[entityID] = e = new EntityTable();
+            return e;
+        }
+
+        static string Fold(string s)
+        {
+            return Regex.Replace(s ?? "", @"\s+", " ").Trim().ToLowerInvariant();
+        }
+
+        /// <summary>Keeps the statement and answers it from the first query entry whose match occurs in its text.</summary>
+        public static QueryAnswer Answer(string text, IDictionary<string, object> parameters = null)
+        {
+            var st = new Statement { Text = text };
+            if (parameters != null) foreach (var p in parameters) st.Parameters[p.Key] = p.Value;
+            Statements.Add(st);
+            string folded = Fold(text);
+            return Queries.FirstOrDefault(q => folded.Contains(Fold(q.Match)));
+        }
+
+        public static string Profile(int id, int? org)
+        {
+            if (org.HasValue && Profiles.TryGetValue(id + "/" + org.Value, out string v)) return v;
+            return Profiles.TryGetValue(id.ToString(), out v) ? v : null;
+        }
+    }
+}

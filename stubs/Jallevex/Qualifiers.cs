@@ -1,0 +1,62 @@
+// Stand-in for the host ORM's qualifiers (Jallevex.Core.Qualifiers): conditions tested in memory
+// on the rows of the host store.
+using System.Collections.Generic;
+using System.Linq;
+using Jallevex.Host;
+
+namespace Jallevex.Core.Qualifiers
+{
+    public abstract class Qualifier
+    {
+        public abstract bool Test(IDictionary<string, object> row);
+    }
+
+    public abstract class Predicate
+    {
+        protected Predicate(string op, object value) { Operator = op; Value = value; }
+        public string Operator { get; private set; }
+        public object Value { get; private set; }
+    }
+
+    public class EqualsPredicate : Predicate
+    {
+        public EqualsPredicate(object value) : base("=", value) { }
+    }
+
+    public class NotEqualPredicate : Predicate
+    {
+        public NotEqualPredicate(object value) : base("<>", value) { }
+    }
+
+    public class ColumnQualifier : Qualifier
+    {
+        readonly string column;
+        readonly Predicate predicate;
+
+        public ColumnQualifier(string column, Predicate predicate)
+        {
+            this.column = column;
+            this.predicate = predicate;
+        }
+
+        public override bool Test(IDictionary<string, object> row)
+        {
+            row.TryGetValue(column, out object value);
+            return Filter.Apply(predicate.Operator, value, predicate.Value);
+        }
+    }
+
+    public class AndQualifier : Qualifier
+    {
+        readonly Qualifier[] parts;
+        public AndQualifier(params Qualifier[] parts) { this.parts = parts; }
+        public override bool Test(IDictionary<string, object> row) { return parts.All(p => p.Test(row)); }
+    }
+
+    public class OrQualifier : Qualifier
+    {
+        readonly Qualifier[] parts;
+        public OrQualifier(params Qualifier[] parts) { this.parts = parts; }
+        public override bool Test(IDictionary<string, object> row) { return parts.Any(p => p.Test(row)); }
+    }
+}
