@@ -1193,7 +1193,7 @@ namespace Jallevex.ExtendPort.Data
                         // inserted view name.
                         s = s.Substring(0, m.Index + newlen) + s.Substring(m.Index + newlen, m.Length).ToLower().Replace(dataEntity.TableName.ToLower(), "V_" + dataEntity.TableName + " as " + dataEntity.TableName + " ") + s.Substring(m.Index + newlen + m.Length);
                         //前面添加任意字符表示如果后面接了inner、left 关联条件，需要取第二个空格
-                        newlen = dataEntity.TableName.Length + 7;
+                        newlen += dataEntity.TableName.Length + 7;
                     }
                     else
                     {

@@ -215,7 +215,9 @@ namespace Jallevex.Core
         public EntityObjectList Find(string filter, params object[] args)
         {
             var list = new EntityObjectList();
-            list.AddRange(All().Where(eo => Filter.Matches(filter, args, eo.Current())));
+            var columns = new HashSet<string>(HostData.Entity(EntityMap.EntityID).Rows.SelectMany(r => r.Keys), StringComparer.OrdinalIgnoreCase);
+            var test = new Filter(filter, args);
+            list.AddRange(All().Where(eo => string.IsNullOrWhiteSpace(filter) || test.Test(eo.Current(), columns)));
             return list;
         }
 

@@ -17,21 +17,17 @@ namespace Jallevex.Host
         readonly List<Token> tokens = new List<Token>();
         int pos;
         IDictionary<string, object> row;
+        ICollection<string> columns;
 
         public Filter(string text, object[] args)
         {
             Tokenize(text ?? "", args ?? new object[0]);
         }
 
-        public static bool Matches(string text, object[] args, IDictionary<string, object> row)
+        /// <summary>Tests the row; a column that the row lacks is null when the entity has it (columns), else an error.</summary>
+        public bool Test(IDictionary<string, object> r, ICollection<string> entityColumns)
         {
-            if (string.IsNullOrWhiteSpace(text)) return true;
-            return new Filter(text, args).Test(row);
-        }
-
-        public bool Test(IDictionary<string, object> r)
-        {
-            row = r; pos = 0;
+            row = r; columns = entityColumns; pos = 0;
             bool result = Or();
             if (Peek.Kind != Kind.End) throw new Exception("Incorrect syntax near '" + Peek.Text + "'");
             return result;
@@ -216,7 +212,7 @@ namespace Jallevex.Host
             if (string.Equals(t.Text, "TRUE", StringComparison.OrdinalIgnoreCase)) return true;
             if (string.Equals(t.Text, "FALSE", StringComparison.OrdinalIgnoreCase)) return false;
             string name = t.Text.Contains(".") ? t.Text.Substring(t.Text.LastIndexOf('.') + 1) : t.Text;
-            if (!row.TryGetValue(name, out object value)) throw new Exception("Invalid column name '" + t.Text + "'.");
+            if (!row.TryGetValue(name, out object value) && !columns.Contains(name)) throw new Exception("Invalid column name '" + t.Text + "'.");
             return value is DBNull ? null : value;
         }
 

@@ -36,9 +36,11 @@ namespace Jallevex.Host
     {
         public string Text;
         public Dictionary<string, object> Parameters = new Dictionary<string, object>();
+        /// <summary>The text on one line, with its parameters.</summary>
         public override string ToString()
         {
-            return Parameters.Count == 0 ? Text : Text + "  -- " + string.Join(", ", Parameters.Select(p => p.Key + "=" + p.Value));
+            string text = Regex.Replace(Text ?? "", @"\s+", " ").Trim();
+            return Parameters.Count == 0 ? text : text + "  -- " + string.Join(", ", Parameters.Select(p => p.Key + "=" + p.Value));
         }
     }
 
