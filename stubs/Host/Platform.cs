@@ -22,7 +22,8 @@ namespace JallevexHost
 
         public Platform()
         {
-            Context = new ObjectContext { ConnectionString = "host" };
+            // The platform's own context, as user 1; its connection string is kept encrypted with the user after char 11.
+            Context = new ObjectContext { ConnectionString = new Jallevex.Common.Base.EncryptTripleDes().Encrypt("host\u000B1") };
         }
 
         /// <summary>Creates the plug-in's class by its full name and gives a business-logic class the context.</summary>

@@ -1,8 +1,9 @@
 // The start: JallevexHost.exe DATA.json KIND CLASS [ARGS...] loads the data into the host store,
-// calls the plug-in's class the way the platform does, and prints what the call returned, the
+// starts the SQL Server stand-in on 127.0.0.1 (port: setting SqlServerPort), calls the plug-in's class the way the platform does, and prints what the call returned, the
 // statements and the changed rows.
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using Jallevex.Host;
@@ -21,6 +22,7 @@ namespace JallevexHost
         {
             if (args.Length < 3) { Console.Error.WriteLine(Usage); return 2; }
             HostData.Load(args[0]);
+            using (new SqlServerStandIn.TdsServer(int.Parse(ConfigurationManager.AppSettings["SqlServerPort"])))
             try
             {
                 object result = Run(new Platform(), args[1], args[2], args.Skip(3).ToArray());

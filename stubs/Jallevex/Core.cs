@@ -23,6 +23,16 @@ namespace Jallevex.Core
         public ObjectContext(SqlDataStore store) { }
 
         public string ConnectionString { get; set; }
+        /// <summary>The user the context runs as: the part after char 11 of its encrypted connection string.</summary>
+        public int UserID
+        {
+            get
+            {
+                string[] parts = new Jallevex.Common.Base.EncryptTripleDes().Decrypt(ConnectionString).Split('\u000B');
+                return parts.Length > 1 ? int.Parse(parts[1]) : 0;
+            }
+        }
+
         /// <summary>Set by a save check to let the platform skip its own checks on the save.</summary>
         public bool SaveNoCheck { get; set; }
 

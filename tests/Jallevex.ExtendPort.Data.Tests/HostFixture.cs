@@ -20,9 +20,18 @@ namespace Jallevex.ExtendPort.Data.Tests
             return new Platform();
         }
 
-        public static string Statements()
+        static SqlServerStandIn.TdsServer sqlServer;
+
+        /// <summary>
+        /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
+        /// plug-in caches the account-set list for the process, so every test gives the same one.
+        /// </summary>
+        public static string Actset()
         {
-            return string.Join("\n", HostData.Statements.Select(s => s.Text));
+            if (sqlServer == null) sqlServer = new SqlServerStandIn.TdsServer(0);
+            var des = new Jallevex.Common.Base.EncryptTripleDes();
+            return string.Format("[ {{ 'ID': 1, 'ActsetDBName': 'demo', 'LoginType': 1, 'DBServerName': '{0}', 'LoginUserName': '{1}', 'LoginPwd': '{2}' }} ]",
+                des.Encrypt("127.0.0.1," + sqlServer.Port), des.Encrypt("sa"), des.Encrypt("StandIn#1"));
         }
     }
 }
