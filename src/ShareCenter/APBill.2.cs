@@ -6,44 +6,22 @@ using Jallevex.Common.Log;
 using Jallevex.Core;
 using Jallevex.Core.Qualifiers;
 using Newtonsoft.Json;
-using ShareCenter.EasService;
-using ShareCenter;
-using Jallevex.EASDataExport;
-using Jallevex.ExportFinance;
 using Jallevex.Framework;
-using eassys.data.tools;
 
 
 
 using System.Collections.Generic;
-using Jallevex.Core.Mapping;
 using Jallevex.Common;
-using BaseSystem.BaseInfo;
 using Jallevex.Core.Qualifiers;
 using Jallevex.BusinessObject;
 using Jallevex.Framework;
 using Jallevex.Core;
-using Jallevex.Runtime.Utility;
 using System.Web;
-using BaseSystem.Data.EntityObjects;
-using Jallevex.Database.Client;
-using Jallevex.Database;
-using BaseSystem.UserConfig.BusiLogic;
-using Jallevex.ServiceAgency.Factory;
-using Jallevex.ServiceAgency.Client;
 using Jallevex.ExtendPort.Data;
-using Jallevex.Core.Evaluator;
 using Jallevex.Runtime.BusiLogic;
 using Jallevex.Common.Enum;
 using Jallevex.Common.Log;
-using BaseSystem.VisitControl.BusiLogic;
-using Jallevex.EASDataExport.ExportCaller;
-using ShareCenter.Web;
-using NPOI.HSSF.UserModel;
-using NPOI.SS.UserModel;
-using NPOI.XSSF.UserModel;
 using Jallevex.ExtendPort.Data.ShareCenter;
-using Jallevex.ExtendPort.Data.parkService;
 
 namespace Jallevex.ExtendPort.Data.ShareCenter
 {

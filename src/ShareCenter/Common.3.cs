@@ -9,7 +9,6 @@ using Newtonsoft.Json.Linq;
 using Jallevex.Core;
 using Jallevex.Common;
 using System.Web.Configuration;
-using Oracle.ManagedDataAccess.Client;
 using Jallevex.BusinessObject;
 using Jallevex.Runtime.BusiLogic;
 using Jallevex.BaseSystem.BaseInfo;

@@ -4,30 +4,12 @@ using System.Linq;
 using System.Text;
 using Jallevex.Core;
 using System.Data;
-using Jallevex.Core.Data;
-using Jallevex.Core.DbUtility;
-using Jallevex.Common.Toolkit.UI;
-using Jallevex.Locale;
-using Jallevex.Core.ExportFormat;
-using Jallevex.Core.Metadata;
-using Jallevex.EASDataExport.BaseInfo;
-using Jallevex.Database;
-using Jallevex.BaseSystem.Data;
-using Jallevex.ExtendPort.Data.BuildingEntities;
 using Newtonsoft.Json.Linq;
-using Jallevex.Common.Data;
 using Jallevex.BusinessObject;
 using Jallevex.Runtime.BusiLogic;
-using Jallevex.BaseSystem.Data.Organization;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
-using Jallevex.EASDataExport.Cashjnls;
 using Jallevex.Common;
-using Jallevex.Core.Linq;
-using Jallevex.Common.Extensions;
-using Jallevex.EASDataExport.Customers;
-using Jallevex.EASDataExport.Others;
-using Jallevex.ExtendPort.Data.CustomerServices;
 
 namespace Jallevex.ExtendPort.Data.ShareCenter
 {

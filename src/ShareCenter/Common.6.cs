@@ -1,20 +1,5 @@
 using System.Text;
 
-using Jallevex.BusinessObject.BaseData;
-using Jallevex.BusinessObject.CheckOut;
-using Jallevex.BusinessObject.Charge;
-using Jallevex.BusinessObject.ChargeCollection;
-using Jallevex.BusinessObject.ChargeSetting;
-using Jallevex.BusinessObject.ChargeVeri;
-using Jallevex.BusinessObject.FixAssets;
-using Jallevex.BusinessObject.FormSetting;
-using Jallevex.BusinessObject.ProjectFund;
-using Jallevex.BusinessObject.Report;
-using Jallevex.BusinessObject.SelfDefine;
-using Jallevex.BusinessObject.SysManage;
-using Jallevex.BusinessObject.ZS;
-using Jallevex.BusinessObject.AutoVoucher;
-using Jallevex.BusinessObject.BudgetManage;
 
 using Jallevex.Core;
 using Jallevex.DAL;
@@ -23,7 +8,6 @@ using Jallevex.RemoteObject;
 using Jallevex.Runtime;
 using Jallevex.Framework;
 
-using Jallevex.Common.Configuration;
 
 namespace Jallevex.ExtendPort.Data.ShareCenter
 {

@@ -10,7 +10,6 @@ using System.Web;
 using System.Web.SessionState;
 using Jallevex.BusinessObject;
 using Jallevex.RemoteObject;
-using Jallevex.EASWebService;
 
 namespace Jallevex.ExtendPort.Data.ShareCenter
 {

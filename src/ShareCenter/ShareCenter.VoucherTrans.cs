@@ -3,23 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using Jallevex.Core;
-using Jallevex.Core.Data;
 using Jallevex.Common;
-using Jallevex.Common.Data;
-using Jallevex.Common.Data.Lib;
 using Jallevex.Runtime.BusiLogic;
 using Jallevex.BusinessObject;
-using Jallevex.WorkflowSMS;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System.Transactions;
-using CalbeVio.Core.ExportExcel;
-using CalbeVio.Data.ETL;
-using Jallevex.ExportExcel;
 
-using NPOI.XSSF.UserModel;
-using NPOI.HSSF.UserModel;
-using jose;
 using System.Data.SqlClient;
 
 namespace Jallevex.ExtendPort.Data.ShareCenter {

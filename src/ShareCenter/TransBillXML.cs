@@ -4,7 +4,6 @@ using Jallevex.Core;
 using Jallevex.Framework;
 using System.Data.SqlClient;
 using Jallevex.DAL;
-using Jallevex.EASDataExport;
 using Newtonsoft.Json;
 
 namespace Jallevex.ExtendPort.Data.ShareCenter

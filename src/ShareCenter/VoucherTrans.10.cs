@@ -5,8 +5,6 @@ using System.Linq;
 using Jallevex.Core;
 using Jallevex.RemoteObject;
 using Jallevex.Runtime.BusiLogic;
-using Jallevex.Server.BaseSystem;
-using Jallevex.WorkflowSMS;
 using Jallevex.BaseSystem.BaseInfo;
 using Jallevex.DAL;
 using Jallevex.Common;

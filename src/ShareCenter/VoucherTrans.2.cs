@@ -13,6 +13,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
     using System.Collections.Concurrent;
     using Newtonsoft.Json;
     using Jallevex.DAL;
+    using BaseFunc = Jallevex.ExtendPort.Data.BaseFunc;
 
     /// <summary>
     /// 凭证转换

@@ -10,10 +10,7 @@ using Jallevex.Core;
 using Jallevex.Common;
 using Jallevex.Framework;
 using Jallevex.Common.Enum;
-using Jallevex.Core.Enum;
-using Jallevex.Core.Common;
 using Jallevex.Runtime.BusiLogic;
-using Jallevex.ExportFinance.Data.share;
  
 
 namespace Jallevex.ExtendPort.Data.ShareCenter

@@ -6,21 +6,11 @@ using System.Linq;
 using Jallevex.ExtendPort.Data.ShareCenter;
 using Jallevex.MetaData;
 using Jallevex.Runtime.BusiLogic;
-using Jallevex.Core.Workflow.LogicUnit;
-using Jallevex.Core.Runtime;
-using Jallevex.Database;
-using Jallevex.ExportFinance.Data;
 using Jallevex.ExtendPort.Data;
-using Jallevex.BaseSystem.Data;
 using Jallevex.Common;
-using Jallevex.Common.Exception;
 using Jallevex.Common.Enum;
 using Jallevex.Core;
-using Jallevex.Utility.Tools;
-using Jallevex.Core.Workflow.LogicUnit.Script;
 using Jallevex.Framework;
-using ITS.Framework.Utilities.Interface.Attribute;
-using ITS.Framework.Utilities;
 
 namespace Jallevex.ExtendPort.Data.ShareCenter
 {

@@ -10,7 +10,6 @@ using Jallevex.Common.Enum;
 using Jallevex.DAL;
 using System.Xml.Linq;
 using Newtonsoft.Json;
-using Jallevex.WorkflowSMS;
 
 namespace Jallevex.ExtendPort.Data.ShareCenter
 {

@@ -4,15 +4,10 @@ using System.Linq;
 using Jallevex.Common;
 using Jallevex.Core;
 using Jallevex.BusinessObject;
-using Jallevex.Database;
 using Jallevex.DAL;
 using Jallevex.Runtime.BusiLogic;
 using Jallevex.Runtime;
-using Jallevex.ExportFinance.Data;
-using Jallevex.DAL.DataAccess;
 using Newtonsoft.Json;
-using Jallevex.Runtime.Utility;
-using Jallevex.ExtendPort.Data.ShareCenter.NewSale;
 
 namespace Jallevex.ExtendPort.Data.ShareCenter
 {

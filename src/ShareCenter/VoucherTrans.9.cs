@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Jallevex.Runtime.BusiLogic;
 using Jallevex.DAL;
-using Jallevex.ARDataSource.Business;
 using Jallevex.Runtime;
-using Jallevex.AccountReport;
 using Jallevex.Common;
 using Jallevex.Core;
 

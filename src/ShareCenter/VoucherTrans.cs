@@ -5,10 +5,8 @@ using System.Text;
 using Newtonsoft.Json;
 using System.Data;
 using Jallevex.Core;
-using Jallevex.Common.Data;
 using Jallevex.Common.Enum;
 using System.Collections;
-using Jallevex.AAF.BaseInfo;
 
 namespace Jallevex.ExtendPort.Data.ShareCenter
 {

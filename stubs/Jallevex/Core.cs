@@ -12,6 +12,20 @@ namespace Jallevex.Core
 {
     public class SqlDataStore
     {
+        public DbStore DbStore { get; private set; } = new DbStore();
+    }
+
+    /// <summary>The platform's database transaction; the stand-in executes no SQL, so there is nothing to commit or undo.</summary>
+    public class DbStore
+    {
+        public void BeginTransaction() { }
+        public void Commit() { }
+        public void Rollback() { }
+    }
+
+    public enum SortDirection
+    {
+        ASC
     }
 
     public class ObjectContext
@@ -19,8 +33,21 @@ namespace Jallevex.Core
         readonly Dictionary<IDictionary<string, object>, EntityObject> loaded = new Dictionary<IDictionary<string, object>, EntityObject>();
         readonly List<EntityObject> pending = new List<EntityObject>();
 
-        public ObjectContext() { }
-        public ObjectContext(SqlDataStore store) { }
+        public ObjectContext() { DataStore = new SqlDataStore(); }
+        public ObjectContext(SqlDataStore store) { DataStore = store; }
+
+        public SqlDataStore DataStore { get; private set; }
+        /// <summary>Set to read without the platform's global cache; the stand-in has none.</summary>
+        public bool ForbidGlobalCache { get; set; }
+
+        /// <summary>The account set's database: its connection string stands for it.</summary>
+        public string DatabaseGUID { get { return ConnectionString; } }
+
+        /// <summary>A new context on the same database and user, with changes of its own.</summary>
+        public ObjectContext Clone()
+        {
+            return new ObjectContext(DataStore) { ConnectionString = ConnectionString };
+        }
 
         public string ConnectionString { get; set; }
         /// <summary>The user the context runs as: the part after char 11 of its encrypted connection string.</summary>
@@ -86,8 +113,14 @@ namespace Jallevex.Core
 
         public DataSet GetDataSetFromDataStore(NativeQueryCommand command)
         {
+            return GetDataSetFromDataStore(new List<NativeQueryCommand> { command });
+        }
+
+        /// <summary>One table for each command, in order.</summary>
+        public DataSet GetDataSetFromDataStore(List<NativeQueryCommand> commands)
+        {
             var ds = new DataSet();
-            ds.Tables.Add(SqlNativeQuery.Answer(command));
+            foreach (NativeQueryCommand command in commands) ds.Tables.Add(SqlNativeQuery.Answer(command));
             return ds;
         }
     }
@@ -113,6 +146,12 @@ namespace Jallevex.Core
         {
             return new DateTime(1900, 1, 1);
         }
+
+        /// <summary>The database server's time: this machine's.</summary>
+        public static DateTime GetServerTime(ObjectContext context)
+        {
+            return DateTime.Now;
+        }
     }
 
     public static class JallevexOperationLog
@@ -126,7 +165,7 @@ namespace Jallevex.Core
     /// <summary>Entity IDs of the platform's business objects.</summary>
     public enum BizObjectEntity
     {
-        CustomerType = 2279001
+        CustomerType = 290
     }
 
     public class EntityObject
@@ -172,6 +211,42 @@ namespace Jallevex.Core
             return EntityObjectFactory.GetInstance(Context, related).FindObject(Convert.ToInt32(id));
         }
 
+        /// <summary>The row named by this row's ParentID, in the same entity.</summary>
+        public EntityObject ParentObject
+        {
+            get
+            {
+                object parent = GetProperty("ParentID");
+                return parent == null ? null : EntityObjectFactory.GetInstance(Context, EntityMap.EntityID).FindObject(parent);
+            }
+        }
+
+        /// <summary>The row of the parent entity whose child this row is (the entity whose children name this one).</summary>
+        public EntityObject ParentEntityObject
+        {
+            get
+            {
+                foreach (var e in HostData.Entities)
+                    if (e.Value.Children.TryGetValue(EntityMap.EntityID, out string column) && GetProperty(column) != null)
+                        return EntityObjectFactory.GetInstance(Context, e.Key).FindObject(GetProperty(column));
+                return null;
+            }
+        }
+
+        /// <summary>Marks the row deleted; it goes at SaveChanges.</summary>
+        public void Delete()
+        {
+            Deleted = true;
+            Context.Track(this);
+        }
+
+        /// <summary>Marks every child row of every child entity deleted.</summary>
+        public void DeleteChildEntityObjects()
+        {
+            foreach (int child in HostData.Entity(EntityMap.EntityID).Children.Keys)
+                foreach (EntityObject eo in GetChildEntityObjects(child)) eo.Delete();
+        }
+
         /// <summary>The rows of the child entity whose linking column holds this row's ID.</summary>
         public EntityObjectList GetChildEntityObjects(int childEntityID)
         {
@@ -196,6 +271,25 @@ namespace Jallevex.Core
 
     public class EntityObjectList : List<EntityObject>
     {
+        /// <summary>The rows of the list that the filter takes.</summary>
+        public EntityObjectList Find(string filter, params object[] args)
+        {
+            var list = new EntityObjectList();
+            var test = new Filter(filter, args);
+            var columns = new HashSet<string>(this.SelectMany(eo => eo.Current().Keys), StringComparer.OrdinalIgnoreCase);
+            list.AddRange(this.Where(eo => test.Test(eo.Current(), columns)));
+            return list;
+        }
+
+        public EntityObject FindFirst(string filter, params object[] args)
+        {
+            return Find(filter, args).FirstOrDefault();
+        }
+
+        public void Sort(string column, SortDirection direction)
+        {
+            Sort((a, b) => Filter.Compare(a.GetProperty(column) ?? "", b.GetProperty(column) ?? ""));
+        }
     }
 
     public class EntityObjectFactory
@@ -208,10 +302,15 @@ namespace Jallevex.Core
             EntityMap = new EntityMap(entityID);
         }
 
-        public static EntityObjectFactory GetInstance(ObjectContext context, int entityID)
+        public static EntityObjectFactory GetInstance(ObjectContext context, long entityID)
         {
-            return new EntityObjectFactory(context, entityID);
+            return new EntityObjectFactory(context, (int)entityID);
         }
+
+        /// <summary>How related rows are fetched; the stand-in reads them from memory whatever it is.</summary>
+        public Jallevex.Common.Enum.BatchFetchMode BatchFetchMode { get; set; }
+        /// <summary>Set to read with an update lock; the stand-in runs one caller at a time.</summary>
+        public bool IsUpdLock { get; set; }
 
         public EntityMap EntityMap { get; private set; }
         /// <summary>Set to read without the user's data-access filter; the stand-in has none.</summary>
@@ -250,9 +349,11 @@ namespace Jallevex.Core
             return Find(filter, args).FirstOrDefault();
         }
 
-        public EntityObject FindObject(int id)
+        public EntityObject FindObject(object id)
         {
-            return All().FirstOrDefault(eo => eo.PrimaryKeyValue == id);
+            if (id == null || id is DBNull) return null;
+            int key = Convert.ToInt32(id);
+            return All().FirstOrDefault(eo => eo.PrimaryKeyValue == key);
         }
 
         /// <summary>A new row: each column the entity's rows have starts at its type's default, as the table's defaults give it.</summary>
@@ -284,12 +385,14 @@ namespace Jallevex.Core
     {
         DataTable GetDataTable(string connectionString, NativeQueryCommand command);
         int ExecuteNonQuery(string connectionString, NativeQueryCommand command);
+        object ExecuteScalar(string connectionString, NativeQueryCommand command);
     }
 
     public abstract class NativeQuery : INativeQuery
     {
         public abstract DataTable GetDataTable(string connectionString, NativeQueryCommand command);
         public abstract int ExecuteNonQuery(string connectionString, NativeQueryCommand command);
+        public abstract object ExecuteScalar(string connectionString, NativeQueryCommand command);
     }
 
     public class SqlNativeQuery : NativeQuery
@@ -320,6 +423,13 @@ namespace Jallevex.Core
         public override DataTable GetDataTable(string connectionString, NativeQueryCommand command)
         {
             return Answer(command);
+        }
+
+        /// <summary>The first value of the first row the matching query entry gives; null when there is none.</summary>
+        public override object ExecuteScalar(string connectionString, NativeQueryCommand command)
+        {
+            DataTable dt = Answer(command);
+            return dt.Rows.Count == 0 || dt.Columns.Count == 0 ? null : dt.Rows[0][0];
         }
 
         /// <summary>Returns the count of rows the matching query entry gives; no entry gives 0.</summary>

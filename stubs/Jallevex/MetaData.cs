@@ -12,6 +12,20 @@ namespace Jallevex.MetaData
         internal DataEntity(ObjectContext context, Dictionary<string, object> row) : base(context, MetaEntityID, row, false) { }
 
         public string TableName { get { return (string)GetProperty("TableName"); } }
+        /// <summary>The ID of the entity this row describes.</summary>
+        public int EntityID { get { return PrimaryKeyValue; } }
+    }
+
+    /// <summary>Reads the entity metadata rows (entity 10).</summary>
+    public class DataEntityFactory
+    {
+        readonly ObjectContext context;
+        public DataEntityFactory(ObjectContext context) { this.context = context; }
+
+        public DataEntity FindObject(object entityID)
+        {
+            return (DataEntity)EntityObjectFactory.GetInstance(context, DataEntity.MetaEntityID).FindObject(entityID);
+        }
     }
 
     public class MetaData_EntityBase

@@ -10,6 +10,9 @@ namespace Jallevex.Runtime.BusiLogic
     {
         public ObjectContext Context { get; set; }
 
+        /// <summary>Runs SQL on the context's database.</summary>
+        public NativeQueryProxy NativeQueryProxy { get { return Context == null ? null : new NativeQueryProxy(Context); } }
+
         /// <summary>The platform's closed-period check for a bill date; the stand-in keeps no closed periods, so the date stands.</summary>
         public static void CloseAccountCheck(ObjectContext context, int orgID, ref DateTime date, int moduleType, string systemName)
         {
@@ -43,6 +46,30 @@ namespace Jallevex.Runtime.BusiLogic
         public bool RunDeleteValidate(EntityObject eo, ref string strMessage)
         {
             return DeleteValidate(eo, ref strMessage);
+        }
+    }
+
+    /// <summary>Runs SQL on a context's database, as the host's SQL does.</summary>
+    public class NativeQueryProxy
+    {
+        readonly ObjectContext context;
+        public NativeQueryProxy(ObjectContext context) { this.context = context; }
+
+        public int ExecuteNonQuery(NativeQueryCommand command)
+        {
+            return new SqlNativeQuery().ExecuteNonQuery(context.ConnectionString, command);
+        }
+    }
+
+    /// <summary>The platform's own helpers.</summary>
+    public static class BaseFunc
+    {
+        /// <summary>A context on the account set's database as the administrator (user 1); null when there is no such account set.</summary>
+        public static ObjectContext ObjContext(string actsetID)
+        {
+            string connection = new Jallevex.BaseSystem.BaseInfo.PropsStr.PropsStr().GetActSetPropsStr("", Convert.ToInt32(actsetID));
+            if (connection == "") return null;
+            return new ObjectContext(new SqlDataStore()) { ConnectionString = new Jallevex.Common.Base.EncryptTripleDes().Encrypt(connection + "\u000B1") };
         }
     }
 

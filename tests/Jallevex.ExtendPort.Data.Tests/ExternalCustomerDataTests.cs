@@ -12,7 +12,7 @@ namespace Jallevex.ExtendPort.Data.Tests
                 { 'ID': 2, 'TaxType': 1, 'TaxPayerTypeID': 1, 'TaxNumber': '', 'CustomerTypeID': 4, 'Mobile': '138', 'LicenseNum': 'L-01', 'Faren': 'Han', 'HeadAddress': '1 Road', 'PostCode': '' },
                 { 'ID': 3, 'TaxType': 1, 'TaxPayerTypeID': 2, 'TaxNumber': ' ', 'CustomerTypeID': 3, 'Mobile': '', 'PersonID': '' },
                 { 'ID': 4, 'TaxType': 1, 'TaxPayerTypeID': 1, 'TaxNumber': '', 'CustomerTypeID': 4, 'Mobile': '138', 'LicenseNum': 'L-01', 'Faren': 'Han', 'HeadAddress': '1 Road', 'PostCode': '518000' } ] },
-            '2279001': { 'rows': [ { 'ID': 3 }, { 'ID': 4 } ] } } }";
+            '290': { 'rows': [ { 'ID': 3 }, { 'ID': 4 } ] } } }";
 
         [Fact]
         public void ReportsTheFirstEmptyRequiredFieldOfTheCustomerType()
