@@ -1,5 +1,6 @@
 // The start: JallevexHost.exe DATA.json KIND CLASS [ARGS...] loads the data into the host store,
-// starts the SQL Server stand-in on 127.0.0.1 (port: setting SqlServerPort), calls the plug-in's class the way the platform does, and prints what the call returned, the
+// starts the SQL Server stand-in and the outside servers' stand-ins on 127.0.0.1 (ports: settings
+// SqlServerPort and ServicesPort), calls the plug-in's class the way the platform does, and prints what the call returned, the
 // statements and the changed rows.
 using System;
 using System.Collections.Generic;
@@ -23,6 +24,7 @@ namespace JallevexHost
             if (args.Length < 3) { Console.Error.WriteLine(Usage); return 2; }
             HostData.Load(args[0]);
             using (new SqlServerStandIn.TdsServer(int.Parse(ConfigurationManager.AppSettings["SqlServerPort"])))
+            using (ServiceStandIns.ServiceHost services = OutsideSystems.Start(int.Parse(ConfigurationManager.AppSettings["ServicesPort"])))
             try
             {
                 object result = Run(new Platform(), args[1], args[2], args.Skip(3).ToArray());
@@ -36,7 +38,7 @@ namespace JallevexHost
             }
             finally
             {
-                Report(Console.Out);
+                Report(Console.Out, services);
             }
         }
 
@@ -52,12 +54,21 @@ namespace JallevexHost
             throw new ArgumentException(Usage);
         }
 
-        public static void Report(TextWriter output)
+        public static void Report(TextWriter output, ServiceStandIns.ServiceHost services)
         {
             output.WriteLine("statements: " + HostData.Statements.Count);
             foreach (var st in HostData.Statements) output.WriteLine("  " + st);
             output.WriteLine("changed rows: " + HostData.Changes.Count);
             foreach (var c in HostData.Changes) output.WriteLine("  " + c);
+            lock (services.Requests)
+            {
+                output.WriteLine("requests to the outside systems: " + services.Requests.Count);
+                foreach (var r in services.Requests)
+                {
+                    string reply = System.Text.RegularExpressions.Regex.Replace(r.Reply ?? "", @"\s+", " ");
+                    output.WriteLine("  " + r.System + " " + r.Path + " -> " + r.Status + " " + (reply.Length > 300 ? reply.Substring(0, 300) + "..." : reply));
+                }
+            }
         }
     }
 }

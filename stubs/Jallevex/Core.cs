@@ -88,7 +88,6 @@ namespace Jallevex.Core
                 }
                 if (eo.IsNew)
                 {
-                    if (!eo.Row.ContainsKey("ID") || eo.Row["ID"] == null || Convert.ToInt32(eo.Row["ID"]) == 0) eo.Row["ID"] = table.NextID();
                     table.Rows.Add(eo.Row);
                     loaded[eo.Row] = eo;
                 }
@@ -356,14 +355,15 @@ namespace Jallevex.Core
             return All().FirstOrDefault(eo => eo.PrimaryKeyValue == key);
         }
 
-        /// <summary>A new row: each column the entity's rows have starts at its type's default, as the table's defaults give it.</summary>
+        /// <summary>A new row with the next ID: each other column the entity's rows have starts at its type's default, as the table's defaults give it.</summary>
         public EntityObject CreateObject()
         {
             var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             foreach (var cell in HostData.Entity(EntityMap.EntityID).Rows.SelectMany(r => r))
                 if (!row.ContainsKey(cell.Key) || row[cell.Key] == null)
                     row[cell.Key] = cell.Value == null || cell.Value is string || cell.Value is DateTime ? null : Activator.CreateInstance(cell.Value.GetType());
-            row.Remove("ID");
+            // The ID is given at once, as the platform does, so that rows created together can point at each other before the save.
+            row["ID"] = HostData.Entity(EntityMap.EntityID).NextID();
             var eo = new EntityObject(context, EntityMap.EntityID, row, true);
             context.Track(eo);
             return eo;
@@ -401,7 +401,11 @@ namespace Jallevex.Core
         internal static DataTable Answer(NativeQueryCommand command)
         {
             QueryAnswer answer = HostData.Answer(command.CommandText);
-            return ToTable(answer == null ? new List<Dictionary<string, object>>() : answer.Rows);
+            DataTable dt = ToTable(answer == null ? new List<Dictionary<string, object>>() : answer.Rows);
+            if (answer != null)
+                foreach (string column in answer.Columns)
+                    if (!dt.Columns.Contains(column)) dt.Columns.Add(column, typeof(string));
+            return dt;
         }
 
         public static DataTable ToTable(List<Dictionary<string, object>> rows)

@@ -20,9 +20,13 @@ namespace Jallevex.Host
         /// <summary>Child entity ID to the child's column that holds this row's ID.</summary>
         public Dictionary<int, string> Children = new Dictionary<int, string>();
 
+        int lastReserved;
+
+        /// <summary>The next free ID, counting the IDs already given to rows not saved yet.</summary>
         public int NextID()
         {
-            return Rows.Select(r => r.TryGetValue("ID", out object v) && v != null ? Convert.ToInt32(v) : 0).DefaultIfEmpty(0).Max() + 1;
+            lastReserved = Math.Max(lastReserved, Rows.Select(r => r.TryGetValue("ID", out object v) && v != null ? Convert.ToInt32(v) : 0).DefaultIfEmpty(0).Max()) + 1;
+            return lastReserved;
         }
     }
 
@@ -30,6 +34,8 @@ namespace Jallevex.Host
     {
         public string Match = "";
         public List<Dictionary<string, object>> Rows = new List<Dictionary<string, object>>();
+        /// <summary>The result's columns when it has no rows to give them.</summary>
+        public List<string> Columns = new List<string>();
     }
 
     public class Statement
@@ -80,7 +86,12 @@ namespace Jallevex.Host
             }
             foreach (var p in (root["profiles"] as JObject ?? new JObject()).Properties()) Profiles[p.Name] = (string)p.Value;
             foreach (JObject q in (root["queries"] as JArray ?? new JArray()))
-                Queries.Add(new QueryAnswer { Match = (string)q["match"] ?? "", Rows = (q["rows"] as JArray ?? new JArray()).Cast<JObject>().Select(ToRow).ToList() });
+                Queries.Add(new QueryAnswer
+                {
+                    Match = (string)q["match"] ?? "",
+                    Rows = (q["rows"] as JArray ?? new JArray()).Cast<JObject>().Select(ToRow).ToList(),
+                    Columns = (q["columns"] as JArray ?? new JArray()).Select(c => (string)c).ToList()
+                });
             foreach (JObject a in (root["actsets"] as JArray ?? new JArray())) Actsets.Add(ToRow(a));
         }
 

@@ -1,0 +1,29 @@
+// The start's part for the outside servers: one listener on 127.0.0.1 with the stand-in of each
+// outside system the plug-in calls, set up with what the plug-in's config files say of them.
+using System;
+using System.IO;
+using System.Xml;
+using ServiceStandIns;
+
+namespace JallevexHost
+{
+    public static class OutsideSystems
+    {
+        /// <summary>Starts the listener on 127.0.0.1:port with every outside system's stand-in on its route.</summary>
+        public static ServiceHost Start(int port)
+        {
+            var host = new ServiceHost(port);
+            host.Add("eas", new EasShareCenterService(EasSetting("AESKey"), EasSetting("UserName"), EasSetting("Password")));
+            return host;
+        }
+
+        /// <summary>A parameter of easwebserviceconfig.xml, the EAS share centre's settings.</summary>
+        public static string EasSetting(string key)
+        {
+            var doc = new XmlDocument();
+            doc.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "easwebserviceconfig.xml"));
+            var node = doc.SelectSingleNode("integrate/webservice/parameters/add[@key='" + key + "']");
+            return node == null ? null : node.Attributes["value"].Value;
+        }
+    }
+}
