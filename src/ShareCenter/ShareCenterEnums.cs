@@ -111,12 +111,12 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
     /// <summary>Child entity of a voucher export set that maps system users to EAS users.</summary>
     public enum easShareTransExporeUserOtherIDEnum
     {
-        sysuser = 2279301
+        sysuser = 2274365
     }
 
     /// <summary>Child entity of a voucher export set that lists its organisations.</summary>
     public enum EasTransImportEntityIDEnum
     {
-        org = 2279302
+        org = 2274552
     }
 }

@@ -64,12 +64,18 @@ namespace JallevexHost
         public object Call(string className, string method, string[] jsonArgs)
         {
             object instance = Create(className);
-            MethodInfo mi = instance.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
-                .First(m => m.Name == method && m.GetParameters().Length == jsonArgs.Length);
-            object[] args = mi.GetParameters().Select((p, i) => JsonConvert.DeserializeObject(jsonArgs[i], p.ParameterType)).ToArray();
-            object result = mi.Invoke(mi.IsStatic ? null : instance, args);
-            Context.SaveChanges();
-            return result;
+            // Of the overloads with as many parameters, the first whose parameter types the arguments read as.
+            foreach (MethodInfo mi in instance.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
+                .Where(m => m.Name == method && m.GetParameters().Length == jsonArgs.Length))
+            {
+                object[] args;
+                try { args = mi.GetParameters().Select((p, i) => JsonConvert.DeserializeObject(jsonArgs[i], p.ParameterType)).ToArray(); }
+                catch (JsonException) { continue; }
+                object result = mi.Invoke(mi.IsStatic ? null : instance, args);
+                Context.SaveChanges();
+                return result;
+            }
+            throw new MissingMethodException(className, method);
         }
 
         /// <summary>The platform's save, approve, un-approve and delete checks on a bill; the bill is saved when the check passes.</summary>

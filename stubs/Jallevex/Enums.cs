@@ -19,9 +19,9 @@ namespace Jallevex.Common.Enum
     public enum PATEntityConstant
     {
         OrganizationFO = 392,
-        VolumnConfig = 2279401,
-        VolumnConfigFO = 2279402,
-        VoucherUserConfig = 2279403,
+        VolumnConfig = 2274362,
+        VolumnConfigFO = 2274552,
+        VoucherUserConfig = 2274365,
         GeneralTollClaimFO = 2279404,
         MeterTollClaimFO = 2279405,
         TempTollClaimFO = 2279406
