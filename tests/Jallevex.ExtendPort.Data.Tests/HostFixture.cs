@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Reflection;
 using Jallevex.Host;
 using JallevexHost;
 using Xunit;
@@ -13,6 +15,17 @@ namespace Jallevex.ExtendPort.Data.Tests
 
     public static class Host
     {
+        /// <summary>
+        /// The platform runs the plug-in with an application base that ends in a separator, which
+        /// the plug-in's config paths (ApplicationBase + file name) rely on; the test runner's
+        /// domain has none, so it gets one here.
+        /// </summary>
+        static Host()
+        {
+            var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AppDomain.CurrentDomain);
+            setup.ApplicationBase = setup.ApplicationBase.TrimEnd('/', '\\') + System.IO.Path.DirectorySeparatorChar;
+        }
+
         /// <summary>Loads the data into the host store and returns the platform the start uses.</summary>
         public static Platform Load(string json)
         {
@@ -20,7 +33,45 @@ namespace Jallevex.ExtendPort.Data.Tests
             return new Platform();
         }
 
+        /// <summary>Every statement sent so far, each on one line.</summary>
+        public static string Statements()
+        {
+            return string.Join("\n", HostData.Statements.Select(s => s.ToString()));
+        }
+
         static SqlServerStandIn.TdsServer sqlServer;
+        static ServiceStandIns.EasShareCenterService eas;
+
+        /// <summary>
+        /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
+        /// EAS share centre starts again without the vouchers and bills of earlier tests.
+        /// </summary>
+        public static Platform LoadSample()
+        {
+            HostData.Load(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample.json"));
+            Eas.Vouchers.Clear();
+            Eas.Bills.Clear();
+            Eas.Calls.Clear();
+            return new Platform();
+        }
+
+        /// <summary>
+        /// The EAS share centre stand-in, started once for the test process on the port that
+        /// easwebserviceconfig.xml points the plug-in at, as the start does.
+        /// </summary>
+        public static ServiceStandIns.EasShareCenterService Eas
+        {
+            get
+            {
+                if (eas == null)
+                {
+                    var services = new ServiceStandIns.ServiceHost(new Uri(OutsideSystems.EasSetting("Url")).Port);
+                    eas = new ServiceStandIns.EasShareCenterService(OutsideSystems.EasSetting("AESKey"), OutsideSystems.EasSetting("UserName"), OutsideSystems.EasSetting("Password"));
+                    services.Add("eas", eas);
+                }
+                return eas;
+            }
+        }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
