@@ -54,6 +54,7 @@ namespace JallevexHost
         public string Cmd(string className, int entityID, int billID, int cmdType, string webUrl)
         {
             var cmd = (IExternalCmd)Create(className);
+            // The platform hands the bill twice: as saved, and as its client holds it; here both are the stored row.
             EntityObject eo = Bill(entityID, billID);
             string result = cmd.CallExternalCmd(eo, eo, cmdType, webUrl);
             if (string.IsNullOrEmpty(result)) Context.SaveChanges(); else Context.RejectChanges();

@@ -110,11 +110,6 @@ namespace Jallevex.Core
             return SqlNativeQuery.Answer(command);
         }
 
-        public DataSet GetDataSetFromDataStore(NativeQueryCommand command)
-        {
-            return GetDataSetFromDataStore(new List<NativeQueryCommand> { command });
-        }
-
         /// <summary>One table for each command, in order.</summary>
         public DataSet GetDataSetFromDataStore(List<NativeQueryCommand> commands)
         {
