@@ -87,5 +87,21 @@ namespace Jallevex.ExtendPort.Data.Tests
             platform.Call(Rbl, "TransVoucher", new[] { "1" });
             Assert.DoesNotContain("TollConfirmRuleID end)", HostData.Statements[0].ToString());
         }
+
+        [Fact]
+        public void AnEntrySummaryFillsTheTemplateOfItsBillTypeFromTheBill()
+        {
+            var platform = Host.LoadSample();
+            HostData.Entities[2274363].Rows[0]["DebitAbstractID"] = 1;
+            HostData.Entities[2274363].Relations["DebitAbstractID"] = 2279700;
+            HostData.Entity(2279700).Rows.Add(HostData.ToRow(JObject.Parse("{ 'ID': 1 }")));
+            HostData.Entity(2279700).Children[2279426] = "EASAbstractRuleID";
+            HostData.Entity(2279426).Rows.Add(HostData.ToRow(JObject.Parse("{ 'ID': 1, 'EASAbstractRuleID': 1, 'BillType': 601, 'Model': '[客户] [期间] [收费项目] [单号]' }")));
+
+            platform.Call(Rbl, "TransVoucher", new[] { "1" });
+
+            var debits = ((JArray)JObject.Parse(Host.Eas.Calls.Single(c => c.Method == "setVoucher").Data)["分录"]).Where(x => (string)x["借贷方向"] == "1");
+            Assert.Equal(new[] { "Li Lei 202405 Property fee YS0011", "Han Mei 202405 Property fee YS0012" }, debits.Select(x => (string)x["分录摘要信息"]).ToArray());
+        }
     }
 }
