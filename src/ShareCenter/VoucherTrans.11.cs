@@ -254,11 +254,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                     }
                 }
             }
-            if (lsSql.Count > 0)
-            {
-                return GetData(Context, BaseFunc.GetViewSql(Context, string.Join(" UNION ALL ", lsSql)));
-            }
-            return null;
+            return GetUnionData(lsSql);
         }
 
         /// <summary>
@@ -287,11 +283,13 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                     }
                 }
             }
-            if (lsSql.Count > 0)
-            {
-                return GetData(Context, BaseFunc.GetViewSql(Context, string.Join(" UNION ALL ", lsSql)));
-            }
-            return null;
+            return GetUnionData(lsSql);
+        }
+
+        /// <summary>The rows of the statements joined by UNION ALL, read through the year-split views; null when there is no statement.</summary>
+        private DataTable GetUnionData(List<string> lsSql)
+        {
+            return lsSql.Count > 0 ? GetData(Context, BaseFunc.GetViewSql(Context, string.Join(" UNION ALL ", lsSql))) : null;
         }
     }
 }

@@ -157,17 +157,11 @@ select PatchUpID,PreJnlID,TollItemID, Sum(Amount) as Amount,Sum(TaxAmount) as Ta
                     }
                 }
             }
-            if (lsSql.Count > 0)
-            {
-                // The fragments are combined with UNION ALL, so every builder must return the same
-                // number of columns in the same order with compatible types. Adding a column to
-                // one of them means adding it to all of them.
-                return GetData(Context, BaseFunc.GetViewSql(Context, string.Join(" UNION ALL ", lsSql)));
-            }
-
-            // Null, not an empty table, is returned when no handled bill type was supplied, so
-            // callers must check for it.
-            return null;
+            // The fragments are combined with UNION ALL, so every builder must return the same
+            // number of columns in the same order with compatible types. Adding a column to
+            // one of them means adding it to all of them. Null, not an empty table, is returned
+            // when no handled bill type was supplied, so callers must check for it.
+            return GetUnionData(lsSql);
         }
         #endregion
 
