@@ -28,7 +28,7 @@ namespace JallevexHost
             try
             {
                 object result = Run(new Platform(), args[1], args[2], args.Skip(3).ToArray());
-                Console.WriteLine("result: " + (result is string || result == null ? result ?? "(none)" : JsonConvert.SerializeObject(result)));
+                Console.WriteLine("result: " + (result == null ? "(none)" : result is string text ? (text == "" ? "\"\"" : text) : JsonConvert.SerializeObject(result)));
                 return 0;
             }
             catch (Exception ex)
