@@ -271,7 +271,7 @@ namespace Jallevex.Core
             var list = new EntityObjectList();
             var test = new Filter(filter, args);
             var columns = new HashSet<string>(this.SelectMany(eo => eo.Current().Keys), StringComparer.OrdinalIgnoreCase);
-            list.AddRange(this.Where(eo => test.Test(eo.Current(), columns)));
+            list.AddRange(this.Where(eo => string.IsNullOrWhiteSpace(filter) || test.Test(eo.Current(), columns)));
             return list;
         }
 
@@ -317,11 +317,7 @@ namespace Jallevex.Core
 
         public EntityObjectList Find(string filter, params object[] args)
         {
-            var list = new EntityObjectList();
-            var columns = new HashSet<string>(HostData.Entity(EntityMap.EntityID).Rows.SelectMany(r => r.Keys), StringComparer.OrdinalIgnoreCase);
-            var test = new Filter(filter, args);
-            list.AddRange(All().Where(eo => string.IsNullOrWhiteSpace(filter) || test.Test(eo.Current(), columns)));
-            return list;
+            return FindAllObjects().Find(filter, args);
         }
 
         public EntityObjectList Find(FetchSpecification spec)
