@@ -9,7 +9,7 @@ using System.Collections;
 using Jallevex.Runtime.BusiLogic;
 using Jallevex.Common;
 using Newtonsoft.Json;
-using EasPortWebReference;
+using EasPortWebReference = Jallevex.ExtendPort.Data.ShareCenter;
 using Jallevex.Common.Log;
 
 namespace Jallevex.ExtendPort.Data.ShareCenter

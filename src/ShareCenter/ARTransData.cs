@@ -291,7 +291,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                     strTaxRate = System.Math.Round(Convert.ToDecimal(eoSource.GetProperty("TaxRate").ToString()) / 100, 2).ToString();
                 }
             }
-            BaseFunc.BaseFunc.WriteLog("税率：" + Convert.ToString(strTaxRate));
+            BaseFunc.WriteLog("税率：" + Convert.ToString(strTaxRate));
             return strTaxRate.ToString();
         }
 

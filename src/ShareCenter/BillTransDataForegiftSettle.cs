@@ -10,9 +10,7 @@ using Jallevex.Core;
 using Jallevex.Runtime;
 using Jallevex.Runtime.BusiLogic;
 using Jallevex.Core.Qualifiers;
-using Jallevex.Runtime.Log;
 using Jallevex.Common.Enum;
-using Jallevex.EASDataExport;
 namespace Jallevex.ExtendPort.Data.ShareCenter
 {
     /// <summary>

@@ -4,15 +4,11 @@ using System.Linq;
 using System.Text;
 using Jallevex.Runtime.BusiLogic;
 using Jallevex.Core;
-using WebSrvProJzJgys;
-using Jallevex.Database;
 using System.Data;
 using System.Reflection;
 using System.Web;
 using System.Collections;
 using Jallevex.Common;
-using Jallevex.Common.Exceptions;
-using Jallevex.Common.Commons;
 using System.Xml.Serialization;
 
 namespace Jallevex.ExtendPort.Data.ShareCenter

@@ -10,10 +10,6 @@ using Jallevex.Core.IO;
 using Jallevex.Core.Qualifiers;
 using Jallevex.Common.Enum;
 using Jallevex.Common;
-using Jallevex.Common.Util;
-using Jallevex.Common.Enums;
-using Jallevex.Common.Model;
-using Jallevex.Common.Exceptions;
 using Jallevex.Runtime.BusiLogic;
 using Jallevex.Framework;
 

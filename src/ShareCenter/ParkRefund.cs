@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using Jallevex.Common.Log;
 using Newtonsoft.Json;
 using Jallevex.Common;
-using Jallevex.Runtime.Utility;
-using BaseSystem.Data.EntityObjects;
 
 namespace Jallevex.ExtendPort.Data.ShareCenter
 {

@@ -10,12 +10,6 @@ using Jallevex.Core.Qualifiers;
 using Jallevex.Framework;
 using Jallevex.Common.Log;
 using Newtonsoft.Json;
-using BaseSystem.RemoteCaller;
-using BaseSystem.UserConfig.BusiLogic;
-using Jallevex.Core.Mapping;
-using BaseSystem.VisitControl.BusiLogic;
-using Jallevex.Runtime.Utility;
-using BaseSystem.Data.EntityObjects;
 using Jallevex.ExtendPort.Data.parkService;
 
 namespace Jallevex.ExtendPort.Data.ShareCenter

@@ -1,22 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Jallevex.Database;
 using Jallevex.Core.Qualifiers;
 using Jallevex.Core;
 using System.Collections;
 using Jallevex.Runtime.BusiLogic;
-using Jallevex.Core.Queries;
 using System.Data;
-using Jallevex.Database.DBSchema;
-using Jallevex.Framework.Actions.Args;
 using Jallevex.Common;
 using Jallevex.Framework;
 using Jallevex.BusinessObject;
 using System.Threading;
-using Jallevex.Framework.Query;
-using Jallevex.BaseSystem.Data.Organization.DsOrg;
-using Jallevex.BaseSystem.BaseInfo.Data.DataStore;
 using Newtonsoft.Json;
 using System.Linq;
 

@@ -36,5 +36,12 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
         public string DefUser;
         /// <summary>The pending fee type of the set, when the set has the column.</summary>
         public string PendingFeeType;
+
+        /// <summary>Log types of the share-centre log (jzzsShareCenterLog.Type) beside the literal ones: 1 vouchers, 2 receipts, 3 payments, 4 payables.</summary>
+        public enum ShareLogTypeEnum
+        {
+            /// <summary>Fixed-asset cards sent on line.</summary>
+            SLTOnLine = 5
+        }
     }
 }

@@ -7,6 +7,28 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
     }
 
     /// <summary>State of a transfer-stack row.</summary>
+    /// <summary>Share-centre log type of the receivables sent to the workflow (beside ShareCenterConfig.ShareLogTypeEnum).</summary>
+    public enum OffPort
+    {
+        WorkFlow = 6
+    }
+
+    public static class BusiConstant
+    {
+        /// <summary>The image channels that ImageData.getImageServiceChannelType gives.</summary>
+        public static class ImageServiceChannelType
+        {
+            public const int NewImage = 2;
+        }
+
+        /// <summary>A bill's TransStatus after a send, as the other transfers set it (0 sent, 9 failed).</summary>
+        public enum TransStatus
+        {
+            Success = 0,
+            Failure = 9
+        }
+    }
+
     public enum StackStatus
     {
         NotGenerateOrder = 0

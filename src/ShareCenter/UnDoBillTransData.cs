@@ -11,23 +11,12 @@ using System.Xml.Serialization;
 using Jallevex;
 using Jallevex.DAL;
 using Jallevex.Core;
-using Jallevex.Core.MetaData;
 using Jallevex.Core.IO;
-using Jallevex.EasAdapter.Data;
 using Jallevex.Core.Qualifiers;
 using Jallevex.Common.Enum;
 using Jallevex.Common;
-using Jallevex.Common.Util;
-using Jallevex.Common.Enums;
-using Jallevex.Common.Util.Extensions;
-using Jallevex.Common.Model;
-using Jallevex.Common.Exceptions;
 using Jallevex.Runtime.BusiLogic;
 using Jallevex.Framework;
-using Jallevex.Cosmos.Exceptions;
-using Jallevex.WorkflowSMS;
-using Jallevex.SocialAccount;
-using Jallevex.BassrcAdapter;
 
 
 namespace Jallevex.ExtendPort.Data.ShareCenter

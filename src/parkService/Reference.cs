@@ -181,3 +181,7 @@ namespace Jallevex.ExtendPort.Data.parkService {
 }
 
 #pragma warning restore 1591
+namespace Jallevex.ExtendPort.Data.parkService {
+    
+    public delegate void parkCardRefundCompletedEventHandler(object sender, parkCardRefundCompletedEventArgs e);
+}

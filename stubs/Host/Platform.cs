@@ -2,6 +2,7 @@
 // its full name, gives a business-logic class its Context, calls it the way the platform does,
 // and saves the context afterwards as the platform commits its work.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -72,6 +73,10 @@ namespace JallevexHost
                 object[] args;
                 try { args = mi.GetParameters().Select((p, i) => JsonConvert.DeserializeObject(jsonArgs[i], p.ParameterType)).ToArray(); }
                 catch (JsonException) { continue; }
+                // The client sends a list of bill IDs as ints; JSON reads its numbers as longs.
+                foreach (ArrayList list in args.OfType<ArrayList>())
+                    for (int i = 0; i < list.Count; i++)
+                        if (list[i] is long l && l >= int.MinValue && l <= int.MaxValue) list[i] = (int)l;
                 object result = mi.Invoke(mi.IsStatic ? null : instance, args);
                 Context.SaveChanges();
                 return result;

@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using Jallevex.Common.Base;
 using Jallevex.Core;
+using Jallevex.DAL;
 using Jallevex.Host;
 
 namespace Jallevex.Common.Log
@@ -20,6 +21,12 @@ namespace Jallevex.Common.Log
             string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs");
             Directory.CreateDirectory(dir);
             File.AppendAllText(Path.Combine(dir, name + ".log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + text + Environment.NewLine);
+        }
+
+        /// <summary>Appends the text to the platform's general log (logs/Log.log).</summary>
+        public static void Write(string text)
+        {
+            Write("Log", text);
         }
 
         public static void Write(string name, string title, string text)
@@ -35,6 +42,15 @@ namespace Jallevex.Common
     public interface ITimerService
     {
         void PlayFunction(List<int> actsetList);
+    }
+}
+
+namespace Jallevex.Common.Constant
+{
+    /// <summary>Log types of the platform's interface log.</summary>
+    public static class LogLevelConstant
+    {
+        public const int dataflow = 7;
     }
 }
 

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Jallevex.Core.Qualifiers;
+using Jallevex.DAL;
 using Jallevex.Host;
 
 namespace Jallevex.Core
@@ -25,7 +26,8 @@ namespace Jallevex.Core
 
     public enum SortDirection
     {
-        ASC
+        ASC,
+        Ascending
     }
 
     public class ObjectContext
@@ -66,9 +68,21 @@ namespace Jallevex.Core
         internal EntityObject Wrap(int entityID, Dictionary<string, object> row)
         {
             if (!loaded.TryGetValue(row, out EntityObject eo))
-                loaded[row] = eo = entityID == Jallevex.MetaData.DataEntity.MetaEntityID
-                    ? new Jallevex.MetaData.DataEntity(this, row) : new EntityObject(this, entityID, row, false);
+                loaded[row] = eo = Typed(entityID, row);
             return eo;
+        }
+
+        /// <summary>The platform's typed object for the rows of its metadata and attachment entities.</summary>
+        EntityObject Typed(int entityID, Dictionary<string, object> row)
+        {
+            switch (entityID)
+            {
+                case Jallevex.MetaData.DataEntity.MetaEntityID: return new Jallevex.MetaData.DataEntity(this, row);
+                case Jallevex.MetaData.DataEntityCol.MetaEntityID: return new Jallevex.MetaData.DataEntityCol(this, row);
+                case Jallevex.BaseSystem.Data.AccessoriesEntry.EntryEntityID: return new Jallevex.BaseSystem.Data.AccessoriesEntry(this, row);
+                case Jallevex.BaseSystem.Data.AccessoriesContent.ContentEntityID: return new Jallevex.BaseSystem.Data.AccessoriesContent(this, row);
+                default: return new EntityObject(this, entityID, row, false);
+            }
         }
 
         internal void Track(EntityObject eo)
@@ -125,12 +139,29 @@ namespace Jallevex.Core
         public int EntityID { get; private set; }
         public string TableName { get { return HostData.Entity(EntityID).Table; } }
 
+        /// <summary>The entity's metadata row (entity 10); an empty one when the store describes none.</summary>
+        public Jallevex.MetaData.DataEntity DataEntity
+        {
+            get
+            {
+                var context = new ObjectContext();
+                return new Jallevex.MetaData.DataEntityFactory(context).FindObject(EntityID)
+                    ?? new Jallevex.MetaData.DataEntity(context, new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { { "ID", EntityID } });
+            }
+        }
+
         /// <summary>The column's metadata, or null when no row of the entity has the column.</summary>
         public object GetDataEntityCol(string name)
         {
             string column = HostData.Entity(EntityID).Rows.SelectMany(r => r.Keys).FirstOrDefault(k => string.Equals(k, name, StringComparison.OrdinalIgnoreCase));
             return column == null ? null : new Jallevex.MetaData.MetaData_EntityBase { Name = column };
         }
+    }
+
+    /// <summary>The platform's error for a failure it reports to the user.</summary>
+    public class JallevexException : Exception
+    {
+        public JallevexException(string message) : base(message) { }
     }
 
     public static class Toolkit
@@ -320,10 +351,24 @@ namespace Jallevex.Core
             return FindAllObjects().Find(filter, args);
         }
 
+        public EntityObjectList Find(Qualifier qualifier)
+        {
+            return Find(new FetchSpecification(EntityMap) { Qualifier = qualifier });
+        }
+
+        /// <summary>The rows the qualifier takes, in the order of the sort properties, at most FetchLimit of them when it is set.</summary>
         public EntityObjectList Find(FetchSpecification spec)
         {
             var list = new EntityObjectList();
             list.AddRange(All().Where(eo => spec.Qualifier == null || spec.Qualifier.Test(eo.Current())));
+            for (int i = spec.SortProperties.Count - 1; i >= 0; i--)
+            {
+                string column = spec.SortProperties[i];
+                var sorted = list.OrderBy(eo => eo.GetProperty(column) ?? "", Comparer<object>.Create(Filter.Compare)).ToList();
+                list.Clear();
+                list.AddRange(sorted);
+            }
+            if (spec.FetchLimit > 0 && list.Count > spec.FetchLimit) list.RemoveRange(spec.FetchLimit, list.Count - spec.FetchLimit);
             return list;
         }
 
@@ -365,12 +410,25 @@ namespace Jallevex.Core
     {
         public FetchSpecification(EntityMap map) { }
         public Qualifier Qualifier { get; set; }
+        /// <summary>At most this many rows; 0 for all.</summary>
+        public int FetchLimit { get; set; }
+        internal readonly List<string> SortProperties = new List<string>();
+
+        public void AddSortProperty(string column, SortDirection direction)
+        {
+            SortProperties.Add(column);
+        }
     }
 
     public class NativeQueryCommand
     {
         public string CommandText { get; set; }
     }
+}
+
+namespace Jallevex.DAL
+{
+    using Jallevex.Core;
 
     public interface INativeQuery
     {
@@ -431,6 +489,21 @@ namespace Jallevex.Core
         public override int ExecuteNonQuery(string connectionString, NativeQueryCommand command)
         {
             return Answer(command).Rows.Count;
+        }
+    }
+}
+
+namespace Jallevex.Core.IO
+{
+    using Jallevex.Core;
+    using Jallevex.DAL;
+
+    public static class Common
+    {
+        /// <summary>Runs a query on the context's database: the store's matching query entry.</summary>
+        public static DataTable GetData(ObjectContext context, string sql)
+        {
+            return new SqlNativeQuery().GetDataTable(context.ConnectionString, new NativeQueryCommand { CommandText = sql });
         }
     }
 }

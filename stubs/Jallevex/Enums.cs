@@ -13,7 +13,13 @@ namespace Jallevex.Common.Enum
         DisableBatchFetch,
         OneToMany,
         Tree,
-        nFetchChildEntities
+        nFetchChildEntities,
+        DataList,
+        Normal,
+        None,
+        Eager,
+        OneToN,
+        NToOne
     }
 
     public enum PATEntityConstant
@@ -104,6 +110,18 @@ namespace Jallevex.Framework.ShareCenter
         RefundFeeType = 42,
         confFeeType = 43,
         confpbFeeType = 44
+    }
+
+    /// <summary>Base-data items of a share-centre receivable (the codes ARCommon asks the transfer set for).</summary>
+    public enum PortBaseData
+    {
+        CustomerNumberSCT = 6,
+        CustomerNameSCT = 7,
+        CurrencySCT = 8,
+        InnerExternalSCT = 18,
+        SettleAccountSCT = 19,
+        BankNameSCT = 20,
+        RecItemSCT = 21
     }
 
     /// <summary>Transfer state of a share-centre receipt.</summary>

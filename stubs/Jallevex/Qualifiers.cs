@@ -1,5 +1,6 @@
 // Stand-in for the host ORM's qualifiers (Jallevex.Core.Qualifiers): conditions tested in memory
 // on the rows of the host store.
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Jallevex.Host;
@@ -39,10 +40,39 @@ namespace Jallevex.Core.Qualifiers
             this.predicate = predicate;
         }
 
+        public ColumnQualifier(string column, CompareRelation relation, object value)
+            : this(column, new EqualsPredicate(value))
+        {
+        }
+
         public override bool Test(IDictionary<string, object> row)
         {
             row.TryGetValue(column, out object value);
             return Filter.Apply(predicate.Operator, value, predicate.Value);
+        }
+    }
+
+    public enum CompareRelation
+    {
+        Equal
+    }
+
+    /// <summary>The column's value is one of the values.</summary>
+    public class InValuesQualifier : Qualifier
+    {
+        readonly string column;
+        readonly IEnumerable values;
+
+        public InValuesQualifier(string column, IEnumerable values)
+        {
+            this.column = column;
+            this.values = values;
+        }
+
+        public override bool Test(IDictionary<string, object> row)
+        {
+            row.TryGetValue(column, out object value);
+            return values.Cast<object>().Any(v => Filter.Apply("=", value, v));
         }
     }
 

@@ -2,13 +2,23 @@
 // Jallevex.DAL): the base class the platform gives a Context and calls on save, approve and
 // delete, and the external-command hook it calls on bills.
 using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
 using Jallevex.Core;
+using Jallevex.DAL;
 
 namespace Jallevex.Runtime.BusiLogic
 {
     public class RuntimeBusiLogic
     {
         public ObjectContext Context { get; set; }
+
+        /// <summary>Creates the class of the named assembly in this process, as the platform does, with this object's Context.</summary>
+        public object CreateInstance(string dllName, string typeName)
+        {
+            return RemoteObjects.Create(dllName, typeName, Context);
+        }
 
         /// <summary>Runs SQL on the context's database.</summary>
         public NativeQueryProxy NativeQueryProxy { get { return Context == null ? null : new NativeQueryProxy(Context); } }
@@ -73,6 +83,30 @@ namespace Jallevex.Runtime.BusiLogic
         }
     }
 
+    /// <summary>The platform's calls into its own and its plug-ins' assemblies, all in one process.</summary>
+    public static class RemoteObjects
+    {
+        /// <summary>The class from an assembly already loaded (the host's stand-in holds the host's classes), else from the named file in the base directory.</summary>
+        public static object Create(string dllName, string typeName, ObjectContext context)
+        {
+            Type type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(typeName)).FirstOrDefault(t => t != null)
+                ?? Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dllName)).GetType(typeName, true);
+            object target = Activator.CreateInstance(type);
+            PropertyInfo property = type.GetProperty("Context");
+            if (property != null && property.CanWrite) property.SetValue(target, context);
+            return target;
+        }
+
+        /// <summary>Calls the object's public method of that name taking that many arguments.</summary>
+        public static object Invoke(this object target, string method, params object[] args)
+        {
+            args = args ?? new object[0];
+            MethodInfo m = target.GetType().GetMethods().First(x => x.Name == method && x.GetParameters().Length == args.Length);
+            try { return m.Invoke(target, args); }
+            catch (TargetInvocationException ex) { throw ex.InnerException; }
+        }
+    }
+
     /// <summary>Called by the platform on a bill's commands; an empty string allows it, any other text is the error.</summary>
     public interface IExternalCmd
     {
@@ -86,5 +120,19 @@ namespace Jallevex.DAL
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class ForbidTransactionAttribute : Attribute
     {
+    }
+}
+
+namespace Jallevex.BaseSystem.BaseInfo
+{
+    using Jallevex.Core;
+
+    public static class BaseFunc
+    {
+        /// <summary>Whether the entity's table is split by year, with the year and modulus of its parts; the stand-in's tables are whole.</summary>
+        public static bool IsSplitTable(ObjectContext context, int entityID, ref int year, ref int mod)
+        {
+            return false;
+        }
     }
 }

@@ -1,0 +1,24 @@
+// The plug-in's settings: the addresses of its web-reference proxies. Each default points at the
+// stand-in on 127.0.0.1; a host's config file (applicationSettings) may set another.
+using System.Configuration;
+
+namespace Jallevex.ExtendPort.Data.Properties
+{
+    internal sealed class Settings : ApplicationSettingsBase
+    {
+        static readonly Settings defaultInstance = (Settings)Synchronized(new Settings());
+
+        public static Settings Default
+        {
+            get { return defaultInstance; }
+        }
+
+        [ApplicationScopedSetting]
+        [SpecialSetting(SpecialSetting.WebServiceUrl)]
+        [DefaultSettingValue("http://127.0.0.1:18080/park/JallevexWebController")]
+        public string Jallevex_ExtendPort_Data_parkService_JallevexWebControllerService
+        {
+            get { return (string)this["Jallevex_ExtendPort_Data_parkService_JallevexWebControllerService"]; }
+        }
+    }
+}

@@ -1,0 +1,287 @@
+// Stand-in for the image system the share centre scans and views bill images in: its old SOAP
+// interface ImageServicesInterface (document/literal, namespace http://tempuri.org/) and its new
+// JSON interface (POST {base}/scan, /view, /delete, /scanStatus, /forbidUpload, replying
+// {"code","message","body"}; DELETE {base}/attach/{attachid}). It keeps the images by image
+// number, the attachments by attachid, and every call.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace ServiceStandIns
+{
+    /// <summary>The images held under one image number.</summary>
+    public class ImageRecord
+    {
+        public string ImageNo { get; set; }
+        /// <summary>SCAN after a scan, STORED after a hand-over of attachments, then RESCAN or SUPPLEMENT.</summary>
+        public string Status { get; set; }
+        /// <summary>Set by forbidUpload: no more scans or status changes.</summary>
+        public bool Forbidden { get; set; }
+        /// <summary>Download addresses of the attachments handed over by EAMCheckDataAndStorage.</summary>
+        public List<string> Files { get; } = new List<string>();
+    }
+
+    /// <summary>One call: the operation, the image number it named, the request as received and the reply.</summary>
+    public class ImageCall
+    {
+        public string Operation { get; set; }
+        public string ImageNo { get; set; }
+        public string Request { get; set; }
+        /// <summary>Y or N for the JSON routes; the returned value (or the fault text) for SOAP.</summary>
+        public string Code { get; set; }
+        public string Reply { get; set; }
+    }
+
+    public class ImageService : IOutsideSystem
+    {
+        public const string Ns = "http://tempuri.org/";
+
+        static readonly string[] ScanStatuses = { "RESCAN", "SUPPLEMENT" };
+
+        readonly object gate = new object();
+
+        public string Name { get { return "image"; } }
+
+        public Dictionary<string, ImageRecord> Images { get; } = new Dictionary<string, ImageRecord>();
+        /// <summary>Attachments by attachid (file name as value): what DELETE {base}/attach/{attachid} removes.</summary>
+        public Dictionary<string, string> Attachments { get; } = new Dictionary<string, string>();
+        public List<ImageCall> Calls { get; } = new List<ImageCall>();
+
+        public void Answer(ServiceRequest request)
+        {
+            // Addresses handed out (view, scan page) are on the base address the request came to.
+            string host = request.Headers == null ? null : request.Headers["Host"];
+            string baseUrl = "http://" + (string.IsNullOrEmpty(host) ? "127.0.0.1" : host) + "/" + Name;
+            SoapCall call = SoapCall.Parse(request.Body);
+            lock (gate)
+            {
+                if (call != null)
+                    AnswerSoap(request, call, baseUrl);
+                else
+                    AnswerJson(request, baseUrl);
+            }
+        }
+
+        #region old interface (SOAP)
+
+        void AnswerSoap(ServiceRequest request, SoapCall call, string baseUrl)
+        {
+            ImageCall record = new ImageCall { Operation = call.Method, Request = request.Body };
+            Calls.Add(record);
+            if (call.Namespace != Ns)
+            {
+                SoapFault(request, record, "Client", "Unknown namespace '" + call.Namespace + "'");
+                return;
+            }
+            string value;
+            switch (call.Method)
+            {
+                case "GetScanHomeUrl":
+                    {
+                        string user = call.Part("user"), system = call.Part("systemName");
+                        if (string.IsNullOrEmpty(user)) { SoapFault(request, record, "Client", "user is required"); return; }
+                        value = baseUrl + "/scanhome?user=" + Uri.EscapeDataString(user)
+                            + "&system=" + Uri.EscapeDataString(system ?? "")
+                            + "&pos=" + Uri.EscapeDataString(call.Part("imagePos") ?? "")
+                            + "&lang=" + Uri.EscapeDataString(call.Part("language") ?? "")
+                            + "&showAnnotation=" + Flag(call, "allowShowAnnotation")
+                            + "&hideMask=" + Flag(call, "allowHideMask")
+                            + "&editAnnotationMask=" + Flag(call, "allowEditAnnotationMask");
+                        break;
+                    }
+                case "GetViewUrl":
+                    // An image number holding nothing has no viewer: "".
+                    record.ImageNo = call.Part("imageNo") ?? "";
+                    value = Images.ContainsKey(record.ImageNo) ? ViewUrl(baseUrl, record.ImageNo) : "";
+                    break;
+                case "DestroyBillImage":
+                    record.ImageNo = call.Part("imageNo") ?? "";
+                    value = Images.Remove(record.ImageNo) ? "1" : "0";
+                    break;
+                case "EAMCheckDataAndStorage":
+                    {
+                        JObject o;
+                        try { o = JObject.Parse(call.Part("data") ?? ""); }
+                        catch (JsonException ex) { SoapFault(request, record, "Client", "data is not JSON: " + ex.Message); return; }
+                        record.ImageNo = Text(o, "ImageNo");
+                        if (record.ImageNo == "") { SoapFault(request, record, "Client", "ImageNo is required"); return; }
+                        ImageRecord image = Image(record.ImageNo, "STORED");
+                        JArray files = o["Files"] as JArray ?? new JArray();
+                        foreach (JObject file in files.OfType<JObject>())
+                        {
+                            string url = Text(file, "Url");
+                            if (url != "" && !image.Files.Contains(url)) image.Files.Add(url);
+                        }
+                        // The number of attachments now held under the image number.
+                        value = image.Files.Count.ToString();
+                        break;
+                    }
+                default:
+                    SoapFault(request, record, "Client", "No such operation '" + call.Method + "'");
+                    return;
+            }
+            record.Code = value;
+            record.Reply = value;
+            request.Reply = "<?xml version=\"1.0\" encoding=\"utf-8\"?>"
+                + "<soap:Envelope xmlns:soap=\"" + SoapCall.EnvelopeNs + "\"><soap:Body>"
+                + "<" + call.Method + "Response xmlns=\"" + Ns + "\"><" + call.Method + "Result>" + SecurityElement.Escape(value)
+                + "</" + call.Method + "Result></" + call.Method + "Response></soap:Body></soap:Envelope>";
+        }
+
+        static void SoapFault(ServiceRequest request, ImageCall record, string code, string text)
+        {
+            record.Code = text;
+            record.Reply = text;
+            request.Status = 500;
+            request.Reply = Soap.Fault(code, text);
+        }
+
+        static string Flag(SoapCall call, string name)
+        {
+            bool value;
+            return bool.TryParse(call.Part(name), out value) && value ? "true" : "false";
+        }
+
+        #endregion
+
+        #region new interface (JSON)
+
+        void AnswerJson(ServiceRequest request, string baseUrl)
+        {
+            string path = request.Path.TrimEnd('/');
+            string operation = path.Substring(path.LastIndexOf('/') + 1);
+            request.ReplyContentType = "application/json; charset=utf-8";
+
+            if (request.HttpMethod == "DELETE" && path.Contains("/attach/"))
+            {
+                ImageCall deleting = new ImageCall { Operation = "deleteAttach", ImageNo = operation, Request = request.Path };
+                Calls.Add(deleting);
+                Reply(request, deleting, Attachments.Remove(operation)
+                    ? Result("Y", "附件" + operation + "已删除", operation)
+                    : Result("N", "附件" + operation + "不存在", null));
+                return;
+            }
+
+            string[] operations = { "scan", "view", "delete", "scanStatus", "forbidUpload" };
+            if (!operations.Contains(operation))
+            {
+                request.Status = 404;
+                request.ReplyContentType = "text/plain; charset=utf-8";
+                request.Reply = "no image operation at " + request.Path;
+                return;
+            }
+            ImageCall record = new ImageCall { Operation = operation, Request = request.Body };
+            Calls.Add(record);
+            if (request.HttpMethod != "POST")
+            {
+                Reply(request, record, Result("N", operation + "只接受POST请求", null));
+                return;
+            }
+            JObject o;
+            try { o = JObject.Parse(request.Body ?? ""); }
+            catch (JsonException ex) { Reply(request, record, Result("N", "请求不是合法的JSON：" + ex.Message, null)); return; }
+            record.ImageNo = Text(o, "barcode");
+            if (record.ImageNo == "") { Reply(request, record, Result("N", "缺少影像编号barcode", null)); return; }
+
+            string no = record.ImageNo;
+            ImageRecord image;
+            Images.TryGetValue(no, out image);
+            JObject result;
+            switch (operation)
+            {
+                case "scan":
+                    // A number closed to uploads answers Y with body false: the scan may not go ahead.
+                    if (image != null && image.Forbidden)
+                        result = Result("Y", "影像编号" + no + "已禁止上传", false);
+                    else
+                    {
+                        Image(no, "SCAN");
+                        result = Result("Y", "影像编号" + no + "可以扫描", true);
+                    }
+                    break;
+                case "view":
+                    result = image == null ? Unknown(no) : Result("Y", "ok", ViewUrl(baseUrl, no));
+                    break;
+                case "delete":
+                    if (image == null)
+                        result = Unknown(no);
+                    else
+                    {
+                        Images.Remove(no);
+                        result = Result("Y", "影像编号" + no + "已废弃", no);
+                    }
+                    break;
+                case "scanStatus":
+                    {
+                        string status = Text(o, "status").ToUpperInvariant();
+                        if (!ScanStatuses.Contains(status))
+                            result = Result("N", "不支持的扫描状态：" + Text(o, "status"), null);
+                        else if (image == null)
+                            result = Unknown(no);
+                        else if (image.Forbidden)
+                            result = Result("N", "影像编号" + no + "已禁止上传", null);
+                        else
+                        {
+                            image.Status = status;
+                            result = Result("Y", "影像编号" + no + "扫描状态为" + status, status);
+                        }
+                        break;
+                    }
+                default: // forbidUpload
+                    if (image == null)
+                        result = Unknown(no);
+                    else
+                    {
+                        image.Forbidden = true;
+                        result = Result("Y", "影像编号" + no + "已禁止上传", no);
+                    }
+                    break;
+            }
+            Reply(request, record, result);
+        }
+
+        static void Reply(ServiceRequest request, ImageCall record, JObject result)
+        {
+            record.Code = (string)result["code"];
+            record.Reply = result.ToString(Formatting.None);
+            request.Reply = record.Reply;
+        }
+
+        static JObject Result(string code, string message, object body)
+        {
+            return new JObject { ["code"] = code, ["message"] = message, ["body"] = body == null ? JValue.CreateNull() : JToken.FromObject(body) };
+        }
+
+        static JObject Unknown(string imageNo)
+        {
+            return Result("N", "影像编号" + imageNo + "不存在", null);
+        }
+
+        #endregion
+
+        ImageRecord Image(string imageNo, string status)
+        {
+            ImageRecord image;
+            if (!Images.TryGetValue(imageNo, out image))
+            {
+                image = new ImageRecord { ImageNo = imageNo, Status = status };
+                Images.Add(imageNo, image);
+            }
+            return image;
+        }
+
+        static string ViewUrl(string baseUrl, string imageNo)
+        {
+            return baseUrl + "/view/" + Uri.EscapeDataString(imageNo);
+        }
+
+        static string Text(JObject o, string name)
+        {
+            JToken t = o[name];
+            return t == null || t.Type == JTokenType.Null ? "" : ((string)t ?? "").Trim();
+        }
+    }
+}
