@@ -40,38 +40,54 @@ namespace Jallevex.ExtendPort.Data.Tests
         }
 
         static SqlServerStandIn.TdsServer sqlServer;
+        static ServiceStandIns.ServiceHost services;
         static ServiceStandIns.EasShareCenterService eas;
+        static ServiceStandIns.ImageService image;
+        static ServiceStandIns.ParkingService park;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
-        /// EAS share centre starts again without the vouchers and bills of earlier tests.
+        /// outside systems start again without what earlier tests sent them.
         /// </summary>
         public static Platform LoadSample()
         {
-            HostData.Load(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample.json"));
-            Eas.Vouchers.Clear();
-            Eas.Bills.Clear();
-            Eas.Calls.Clear();
+            return LoadData("sample.json");
+        }
+
+        /// <summary>Loads a data file of stubs/Host/data and returns the platform, with the outside systems emptied.</summary>
+        public static Platform LoadData(string fileName)
+        {
+            HostData.Load(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, fileName));
+            Start();
+            eas.Vouchers.Clear();
+            eas.Bills.Clear();
+            eas.Calls.Clear();
+            eas.Suppliers.Clear();
+            image.Images.Clear();
+            image.Attachments.Clear();
+            image.Calls.Clear();
+            park.Refunds.Clear();
+            lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
 
         /// <summary>
-        /// The EAS share centre stand-in, started once for the test process on the port that
+        /// The outside systems' stand-ins, started once for the test process on the port that
         /// easwebserviceconfig.xml points the plug-in at, as the start does.
         /// </summary>
-        public static ServiceStandIns.EasShareCenterService Eas
+        static void Start()
         {
-            get
-            {
-                if (eas == null)
-                {
-                    var services = new ServiceStandIns.ServiceHost(new Uri(OutsideSystems.EasSetting("Url")).Port);
-                    eas = new ServiceStandIns.EasShareCenterService(OutsideSystems.EasSetting("AESKey"), OutsideSystems.EasSetting("UserName"), OutsideSystems.EasSetting("Password"));
-                    services.Add("eas", eas);
-                }
-                return eas;
-            }
+            if (services != null) return;
+            services = new ServiceStandIns.ServiceHost(new Uri(OutsideSystems.EasSetting("Url")).Port);
+            eas = new ServiceStandIns.EasShareCenterService(OutsideSystems.EasSetting("AESKey"), OutsideSystems.EasSetting("UserName"), OutsideSystems.EasSetting("Password"));
+            services.Add("eas", eas);
+            services.Add("image", image = new ServiceStandIns.ImageService());
+            services.Add("park", park = new ServiceStandIns.ParkingService());
         }
+
+        public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
+        public static ServiceStandIns.ImageService Image { get { Start(); return image; } }
+        public static ServiceStandIns.ParkingService Park { get { Start(); return park; } }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
