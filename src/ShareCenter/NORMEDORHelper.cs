@@ -152,7 +152,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                                 // Removes the stored link record for the deleted image; if none
                                 // matches, the queue row's new IsTrans state is only saved by a
                                 // later SaveChanges.
-                                var transInfo = EntityObjectFactory.GetInstance(this.Context, 2275314).FindFirst("YXAttachID", attachId);
+                                var transInfo = EntityObjectFactory.GetInstance(this.Context, 2275314).FindFirst("YXAttachID={0}", attachId);
                                 if (transInfo != null)
                                 {
                                     transInfo.Delete();

@@ -14,7 +14,8 @@ namespace JallevexHost
         {
             var host = new ServiceHost(port);
             host.Add("eas", new EasShareCenterService(EasSetting("AESKey"), EasSetting("UserName"), EasSetting("Password")));
-            host.Add("image", new ImageService());
+            host.Add("image", new ImageService(EasSetting("ak"), EasSetting("sk")));
+            host.Add("einvoice", new InvoicePdfService());
             host.Add("park", new ParkingService());
             return host;
         }

@@ -28,6 +28,7 @@ namespace JallevexHost
             try
             {
                 object result = Run(new Platform(), args[1], args[2], args.Skip(3).ToArray());
+                Settle(services);
                 Console.WriteLine("result: " + (result == null ? "(none)" : result is string text ? (text == "" ? "\"\"" : text) : JsonConvert.SerializeObject(result)));
                 return 0;
             }
@@ -52,6 +53,22 @@ namespace JallevexHost
                 case "validate": return platform.Validate(className, rest[0], int.Parse(rest[1]), int.Parse(rest[2]));
             }
             throw new ArgumentException(Usage);
+        }
+
+        /// <summary>
+        /// The platform keeps running after a call returns, so work the call left on its own threads
+        /// goes on; the start waits until that has gone quiet (no statement, changed row or request
+        /// for a second) before it reports and stops the stand-ins.
+        /// </summary>
+        static void Settle(ServiceStandIns.ServiceHost services)
+        {
+            int seen;
+            do
+            {
+                lock (services.Requests) seen = HostData.Statements.Count + HostData.Changes.Count + services.Requests.Count;
+                System.Threading.Thread.Sleep(1000);
+            }
+            while (seen != HostData.Statements.Count + HostData.Changes.Count + services.Requests.Count);
         }
 
         public static void Report(TextWriter output, ServiceStandIns.ServiceHost services)

@@ -1,12 +1,16 @@
 // Stand-in for the image system the share centre scans and views bill images in: its old SOAP
 // interface ImageServicesInterface (document/literal, namespace http://tempuri.org/) and its new
 // JSON interface (POST {base}/scan, /view, /delete, /scanStatus, /forbidUpload, replying
-// {"code","message","body"}; DELETE {base}/attach/{attachid}). It keeps the images by image
-// number, the attachments by attachid, and every call.
+// {"code","message","body"}; DELETE {base}/attach/{attachid}), and its archive uploads (a signed
+// multipart POST {base}/attach of one PDF, and POST .../uploadAttachBatchSort of download
+// addresses). It keeps the images by image number, the attachments by attachid, and every call.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -42,6 +46,15 @@ namespace ServiceStandIns
         static readonly string[] ScanStatuses = { "RESCAN", "SUPPLEMENT" };
 
         readonly object gate = new object();
+        readonly string accessKey, secretKey;
+        int lastAttach;
+
+        /// <summary>With a key pair, an archive upload must be signed with it (headers timestamp and authorization).</summary>
+        public ImageService(string accessKey = null, string secretKey = null)
+        {
+            this.accessKey = accessKey;
+            this.secretKey = secretKey;
+        }
 
         public string Name { get { return "image"; } }
 
@@ -160,8 +173,16 @@ namespace ServiceStandIns
                 ImageCall deleting = new ImageCall { Operation = "deleteAttach", ImageNo = operation, Request = request.Path };
                 Calls.Add(deleting);
                 Reply(request, deleting, Attachments.Remove(operation)
-                    ? Result("Y", "附件" + operation + "已删除", operation)
+                    ? Result("Y", "附件" + operation + "已删除", new JObject { ["attachid"] = operation })
                     : Result("N", "附件" + operation + "不存在", null));
+                return;
+            }
+
+            if (request.HttpMethod == "POST" && (operation == "attach" || operation == "uploadAttachBatchSort"))
+            {
+                ImageCall uploading = new ImageCall { Operation = operation, Request = request.Body };
+                Calls.Add(uploading);
+                Reply(request, uploading, operation == "attach" ? Attach(request, baseUrl) : AttachBatch(request, baseUrl));
                 return;
             }
 
@@ -241,6 +262,59 @@ namespace ServiceStandIns
                     break;
             }
             Reply(request, record, result);
+        }
+
+        /// <summary>One PDF in the part multipartFile, filed under the part barcode; the reply's body names the new attachment.</summary>
+        JObject Attach(ServiceRequest request, string baseUrl)
+        {
+            string refused = Unsigned(request);
+            if (refused != null) return Result("N", refused, null);
+            Match boundary = Regex.Match(request.ContentType ?? "", "boundary=(.+)$");
+            if (!boundary.Success) return Result("N", "请求不是multipart/form-data", null);
+            var parts = new Dictionary<string, string>();
+            foreach (string part in request.Body.Split(new[] { "--" + boundary.Groups[1].Value.Trim() }, StringSplitOptions.None))
+            {
+                Match head = Regex.Match(part, "name=\"([^\"]+)\"[^\r\n]*\r\n(?:[^\r\n]+\r\n)*\r\n");
+                if (head.Success) parts[head.Groups[1].Value] = part.Substring(head.Index + head.Length).TrimEnd('\r', '\n');
+            }
+            string barcode, file;
+            if (!parts.TryGetValue("barcode", out barcode) || barcode.Trim() == "") return Result("N", "缺少档案编号barcode", null);
+            if (!parts.TryGetValue("multipartFile", out file) || !file.StartsWith("%PDF")) return Result("N", "档案" + barcode + "的附件不是PDF", null);
+            return Result("Y", "ok", NewAttachment(barcode.Trim(), baseUrl));
+        }
+
+        /// <summary>Download addresses filed under a barcode (UploadRequest); the body lists one attachment for each.</summary>
+        JObject AttachBatch(ServiceRequest request, string baseUrl)
+        {
+            string refused = Unsigned(request);
+            if (refused != null) return Result("N", refused, null);
+            JObject o;
+            try { o = JObject.Parse(request.Body ?? ""); }
+            catch (JsonException ex) { return Result("N", "请求不是合法的JSON：" + ex.Message, null); }
+            string barcode = Text(o, "barcode");
+            string download = o["attchments"] is JObject a ? Text(a, "downloadUrl") : "";
+            if (barcode == "" || download == "") return Result("N", "缺少档案编号或下载地址", null);
+            return Result("Y", "ok", download.Split(',').Select(u => NewAttachment(barcode, baseUrl)).ToList());
+        }
+
+        JObject NewAttachment(string barcode, string baseUrl)
+        {
+            string id = "A" + (++lastAttach);
+            Attachments[id] = barcode + ".pdf";
+            Image(barcode, "STORED").Files.Add(id);
+            return new JObject { ["attachid"] = id, ["url"] = baseUrl + "/attach/" + id };
+        }
+
+        /// <summary>Null when the request carries the key pair's signature of its timestamp (or no key pair is set), else why not.</summary>
+        string Unsigned(ServiceRequest request)
+        {
+            if (accessKey == null) return null;
+            string timestamp = request.Headers["timestamp"], authorization = request.Headers["authorization"];
+            using (var hmac = new HMACSHA1(Encoding.UTF8.GetBytes(secretKey)))
+            {
+                string expected = accessKey + ":" + Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes("\ntimestamp:" + timestamp)));
+                return timestamp != null && authorization == expected ? null : "签名无效";
+            }
         }
 
         static void Reply(ServiceRequest request, ImageCall record, JObject result)

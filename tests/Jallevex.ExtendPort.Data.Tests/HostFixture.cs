@@ -81,7 +81,8 @@ namespace Jallevex.ExtendPort.Data.Tests
             services = new ServiceStandIns.ServiceHost(new Uri(OutsideSystems.EasSetting("Url")).Port);
             eas = new ServiceStandIns.EasShareCenterService(OutsideSystems.EasSetting("AESKey"), OutsideSystems.EasSetting("UserName"), OutsideSystems.EasSetting("Password"));
             services.Add("eas", eas);
-            services.Add("image", image = new ServiceStandIns.ImageService());
+            services.Add("image", image = new ServiceStandIns.ImageService(OutsideSystems.EasSetting("ak"), OutsideSystems.EasSetting("sk")));
+            services.Add("einvoice", new ServiceStandIns.InvoicePdfService());
             services.Add("park", park = new ServiceStandIns.ParkingService());
         }
 
