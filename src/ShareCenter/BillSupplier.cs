@@ -659,11 +659,11 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
             {
                 try
                 {
-                    // Paths are lowercased and the \bin part is removed, so the file is looked for
-                    // in the site root, not in bin.
-                    string fileName =
-                        System.IO.Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory).FullName.ToString().ToLower().Replace(@"\bin", "") +
-                        @"\NCCUFConfig.xml";
+                    // The \bin part (any case) is removed, so the file is looked for in the site
+                    // root, not in bin.
+                    string fileName = System.IO.Path.Combine(
+                        System.Text.RegularExpressions.Regex.Replace(System.IO.Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory).FullName, @"\\bin", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase),
+                        "NCCUFConfig.xml");
                     Jallevex.Common.Log.LogHelper.Write("配置文件：" + fileName);
 
                     if (System.IO.File.Exists(fileName))

@@ -16,6 +16,7 @@ namespace JallevexHost
             host.Add("eas", new EasShareCenterService(EasSetting("AESKey"), EasSetting("UserName"), EasSetting("Password")));
             host.Add("image", new ImageService());
             host.Add("park", new ParkingService());
+            host.Add("ncc", NccService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NCCUFConfig.xml")));
             return host;
         }
 

@@ -246,13 +246,15 @@ namespace ServiceStandIns
             return Result("ok", Text(o, "供应商编码"));
         }
 
-        /// <summary>Suppliers of the same name (any case), or of the same 机构代码.</summary>
+        /// <summary>Suppliers of the same name (any case), or of the same 机构代码; none found is not ok.</summary>
         string GetSupplier(JObject o)
         {
             string name = Text(o, "供应商名称"), code = Text(o, "机构代码");
             JArray found = new JArray(Suppliers.Where(s =>
                 string.Equals(Text(s, "供应商名称"), name, StringComparison.OrdinalIgnoreCase)
                 || (code != "" && string.Equals(Text(s, "机构代码"), code, StringComparison.OrdinalIgnoreCase))));
+            if (found.Count == 0)
+                return new JObject { ["status"] = "未找到供应商" + name, ["code"] = "1", ["data"] = found }.ToString(Formatting.None);
             return new JObject { ["status"] = "ok", ["code"] = "0", ["data"] = found }.ToString(Formatting.None);
         }
 

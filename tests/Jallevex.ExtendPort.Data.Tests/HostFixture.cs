@@ -44,6 +44,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.EasShareCenterService eas;
         static ServiceStandIns.ImageService image;
         static ServiceStandIns.ParkingService park;
+        static ServiceStandIns.NccService ncc;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
@@ -67,6 +68,8 @@ namespace Jallevex.ExtendPort.Data.Tests
             image.Attachments.Clear();
             image.Calls.Clear();
             park.Refunds.Clear();
+            ncc.Documents.Clear();
+            ncc.Providers.Clear();
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -83,11 +86,13 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("eas", eas);
             services.Add("image", image = new ServiceStandIns.ImageService());
             services.Add("park", park = new ServiceStandIns.ParkingService());
+            services.Add("ncc", ncc = ServiceStandIns.NccService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NCCUFConfig.xml")));
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
         public static ServiceStandIns.ImageService Image { get { Start(); return image; } }
         public static ServiceStandIns.ParkingService Park { get { Start(); return park; } }
+        public static ServiceStandIns.NccService Ncc { get { Start(); return ncc; } }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
