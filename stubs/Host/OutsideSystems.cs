@@ -17,6 +17,7 @@ namespace JallevexHost
             host.Add("image", new ImageService(EasSetting("ak"), EasSetting("sk")));
             host.Add("einvoice", new InvoicePdfService());
             host.Add("park", new ParkingService());
+            host.Add("ncc", NccService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NCCUFConfig.xml")));
             return host;
         }
 
