@@ -41,7 +41,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
     public static class Const
     {
         public const int _jzOrganization = 392;
-        public const int _jzPrePay = 2279001;
+        public const int _jzPrePay = 2270147;
         public const int _jzSuppler = 2279002;
         public const int _jzRelatedOrg = 2279003;
         public const int _jzSupplierType = 2279004;
