@@ -205,12 +205,20 @@ namespace ServiceStandIns
         }
 
         /// <summary>Receipts, payments, payment requests, payables and asset cards: numbered per method,
-        /// a bill sent again under the same 原单编码 keeps its number (payments and payables refuse it).</summary>
+        /// a bill sent again under the same 原单编码 keeps its number (payments and payables refuse it).
+        /// A receipt needs a numeric amount and charge, not both 0.</summary>
         string SetBill(string method, JObject o)
         {
             string source = Text(o, "原单编码"), org = Text(o, "单位编码");
             string missing = Missing(o, "原单编码", "单位编码");
             if (missing != "") return Result("缺少必填字段：" + missing.TrimEnd('、'), "");
+            if (method == "setCollectTheBill")
+            {
+                decimal amount, charge;
+                if (!Amount(o, "收款金额", out amount) || !Amount(o, "手续费", out charge))
+                    return Result("原单编码" + source + "的收款金额或手续费不是数字", "");
+                if (amount == 0 && charge == 0) return Result("原单编码" + source + "的收款单金额和手续费均为0", "");
+            }
             EasRecord held = Bills.FirstOrDefault(b => b.Method == method && b.SourceNo == source);
             if (held != null)
             {
