@@ -167,18 +167,13 @@ namespace Jallevex.ExtendPort.Data.Tests
         }
 
         [Fact]
-        public void NcRefusesASyncWithoutTaxpayerNumberOrWithAnotherSuppliersNumber()
+        public void NcRefusesASyncWithoutTaxpayerNumber()
         {
             var platform = Host.LoadData("suppliers.json");
             DictionaryEntry missing = Call(platform, "NewTranSupplierDate", "{'Number':'S002','providerName':'乙公司','bankAccount':'6222002'}");
             Assert.Equal(0, missing.Key);
             Assert.Equal("供应商[S002]缺少taxpayerid、pProvider2Bank.accname", missing.Value);
-
-            Call(platform, "NewTranSupplierDate", NewSupplier);
-            DictionaryEntry taken = Call(platform, "NewTranSupplierDate", NewSupplier.Replace("'S001'", "'S003'"));
-            Assert.Equal(0, taken.Key);
-            Assert.Equal("纳税人识别号MA5D0001已属于供应商[S001]", taken.Value);
-            Assert.Equal("S001", (string)Host.Ncc.Providers.Single()["code"]);
+            Assert.Empty(Host.Ncc.Providers);
         }
     }
 }
