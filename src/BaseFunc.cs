@@ -619,6 +619,12 @@ namespace Jallevex.ExtendPort.Data
 
         #region 获取当前期间的年月相关信息
 
+        /// <summary>The systems whose periods an organisation keeps (jzPeriodAction.SystemName), as GetCurPeriodBeginDate takes them.</summary>
+        public enum OrgCompetency
+        {
+            SCM
+        }
+
         /// <summary>
         /// 获取单位当前启用期间的初始日期，如果未取到则默认返回系统当前时间的初始日期
         /// </summary>

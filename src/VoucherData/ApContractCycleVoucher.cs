@@ -1,7 +1,6 @@
 using System.Collections;
 using Jallevex.BusinessObject;
 using Jallevex.Core;
-using Jallevex.Core.ORMapping;
 using Jallevex.Common;
 using System.Collections.Generic;
 

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Data;
-using Jallevex.Database;
 using System.Collections;
 
 namespace Jallevex.ExtendPort.Data.VoucherData

@@ -5,22 +5,11 @@ using System.Text;
 using Jallevex.Core;
 using Jallevex.DAL;
 using Jallevex.BusinessObject;
-using Jallevex.Common.Exceptions;
-using Jallevex.Common.Resources;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections;
-using Jallevex.Common.Data;
 using System.Data.Common;
-using Jallevex.Common.WF;
-using Jallevex.Runtime.BusiLogic.EntityBase;
 using Jallevex.BaseSystem.BaseInfo;
-using Jallevex.BaseSystem.Data.Accounting;
-using Jallevex.BaseSystem.Data.Asset;
-using Jallevex.BaseSystem.Data.Budget;
-using Jallevex.BaseSystem.Data.Financial;
-using Jallevex.BaseSystem.Data.BaseData;
-using Jallevex.BaseSystem.Data.Baseinfo;
 
 namespace Jallevex.ExtendPort.Data.VoucherData
 {

@@ -5,7 +5,6 @@ using System.Text;
 using System.Data;
 using Jallevex.Core;
 using Jallevex.Common;
-using Jallevex.BaseSystem.BillData;
 using System.Collections;
 
 namespace Jallevex.ExtendPort.Data.VoucherData

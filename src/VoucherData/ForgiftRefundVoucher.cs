@@ -5,7 +5,6 @@ using Jallevex.Common.Voucher;
 using Jallevex.Core;
 using Jallevex.MetaData;
 using Jallevex.Framework;
-using Jallevex.DataAccess;
 
 namespace Jallevex.ExtendPort.Data.VoucherData
 {

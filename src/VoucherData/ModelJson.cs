@@ -754,4 +754,76 @@ namespace Jallevex.ExtendPort.Data.VoucherData
 
         public string Value { get; set; }
     }
+
+    /// <summary>
+    /// Per-locale text rows of the account book and the account table: the same shape as
+    /// Multilanguagetext16.
+    /// </summary>
+    public class Multilanguagetext1 : Multilanguagetext16
+    {
+    }
+
+    public class Multilanguagetext6 : Multilanguagetext16
+    {
+    }
+
+    /// <summary>
+    /// Expanded records of a saved voucher (the member beside each "_Id" key): a base-data record
+    /// of the same shape as Accounttable (Id, msterID, Number, MultiLanguageText, Name).
+    /// </summary>
+    public class VOUCHERGROUPID : Accounttable
+    {
+    }
+
+    public class Fcreatorid : Accounttable
+    {
+    }
+
+    public class Fsystemid : Accounttable
+    {
+    }
+
+    public class FBASECURRENCYID : Accounttable
+    {
+    }
+
+    public class ACCBOOKORGID : Accounttable
+    {
+    }
+
+    public class Fmodifierid : Accounttable
+    {
+    }
+
+    public class Currency : Accounttable
+    {
+    }
+
+    public class Defualtratetype : Accounttable
+    {
+    }
+
+    public class Acctsystemid : Accounttable
+    {
+    }
+
+    public class Defaultvouchertype : Accounttable
+    {
+    }
+
+    public class Accountorgid : Accounttable
+    {
+    }
+
+    public class EXCHANGERATETYPE : Accounttable
+    {
+    }
+
+    public class FLEX14 : Accounttable
+    {
+    }
+
+    public class FLEX15 : Accounttable
+    {
+    }
 }

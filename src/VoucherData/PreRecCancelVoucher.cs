@@ -3,10 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using Jallevex.ExtendPort.BusinessObject;
-using Jallevex.EASDataExport;
 using Jallevex.Core;
-using Jallevex.Core.Extendfunction;
 namespace Jallevex.ExtendPort.Data.VoucherData
 {
     class PreRecCancelVoucher:VoucherBase

@@ -4,7 +4,6 @@ using System.Data;
 using System.Collections;
 using Jallevex.BusinessObject;
 using Jallevex.Core;
-using Jallevex.Core.ORMapping;
 using Jallevex.Common;
 using System.Collections.Generic;
 using System.Globalization;

@@ -8,7 +8,6 @@ using Jallevex.Core;
 using System.Data;
 using Jallevex.MetaData;
 using Jallevex.Framework;
-using Jallevex.DataAccess;
 
 namespace Jallevex.ExtendPort.Data.VoucherData
 {

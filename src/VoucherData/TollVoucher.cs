@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Jallevex.Framework;
-using Jallevex.Database;
 using Jallevex.Core;
 using Jallevex.BusinessObject;
 using System.Data;

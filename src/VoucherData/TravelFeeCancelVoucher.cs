@@ -9,7 +9,6 @@ using System.Text;
 using System.Web;
 using Jallevex.Core;
 using Jallevex.Framework;
-using Jallevex.Database;
 
 namespace Jallevex.ExtendPort.Data.VoucherData
 {

@@ -6,7 +6,6 @@ using Jallevex.Common.Enum;
 using Jallevex.BaseSystem.Data;
 using System.Collections;
 using Jallevex.Common.Voucher;
-using Jallevex.Common.Services.WorkflowServices;
 using Jallevex.Common;
 using Jallevex.MetaData;
 using BizType = Jallevex.Common.Enum.VoucherBizType;

@@ -9,8 +9,6 @@ using Jallevex.Core;
 using Jallevex.MetaData;
 using Jallevex.Framework;
 using Jallevex.Core.Qualifiers;
-using Jallevex.DataBase;
-using Jallevex.Reflection;
 using Jallevex.Common.Enum;
 using Jallevex.Common.Voucher;
 
@@ -135,6 +133,8 @@ namespace Jallevex.ExtendPort.Data.VoucherData
         /// 是否是反冲生成凭证 
         /// </summary>
         protected bool IsCancel;
+        /// <summary>The voucher builders' error log (logs/VoucherLog.log).</summary>
+        protected VoucherLog log = new VoucherLog();
         #endregion
 
         #region 构造函数

@@ -9,10 +9,7 @@ using Jallevex.Common.Enum;
 using Jallevex.Common.Voucher;
 using Jallevex.BaseSystem.BaseInfo;
 using Jallevex.BaseSystem.Data;
-using Jallevex.BusinessObject.WorkflowServices.BusinessObjects;
-using Jallevex.Common.Services.WorkflowServices;
 using Jallevex.Common;
-using Jallevex.EASDataExport.Data;
 using Jallevex.MetaData;
 namespace Jallevex.ExtendPort.Data.VoucherData
 {

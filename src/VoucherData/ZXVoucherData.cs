@@ -1,4 +1,3 @@
-using Jallevex.ExtendPort.BusinessObject;
 using System.Collections.Generic;
 
 namespace Jallevex.ExtendPort.Data.VoucherData

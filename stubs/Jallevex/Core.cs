@@ -27,7 +27,9 @@ namespace Jallevex.Core
     public enum SortDirection
     {
         ASC,
-        Ascending
+        Ascending,
+        Asc,
+        Desc
     }
 
     public class ObjectContext
@@ -124,11 +126,16 @@ namespace Jallevex.Core
             return SqlNativeQuery.Answer(command);
         }
 
-        /// <summary>One table for each command, in order.</summary>
+        /// <summary>One table for each command, in order, named by its DataTableName.</summary>
         public DataSet GetDataSetFromDataStore(List<NativeQueryCommand> commands)
         {
             var ds = new DataSet();
-            foreach (NativeQueryCommand command in commands) ds.Tables.Add(SqlNativeQuery.Answer(command));
+            foreach (NativeQueryCommand command in commands)
+            {
+                DataTable dt = SqlNativeQuery.Answer(command);
+                if (!string.IsNullOrEmpty(command.DataTableName)) dt.TableName = command.DataTableName;
+                ds.Tables.Add(dt);
+            }
             return ds;
         }
     }
@@ -162,6 +169,18 @@ namespace Jallevex.Core
     public class JallevexException : Exception
     {
         public JallevexException(string message) : base(message) { }
+    }
+
+    /// <summary>Reads the entity metadata rows (entity 10).</summary>
+    public class DataEntityFactoryBase
+    {
+        readonly ObjectContext context;
+        public DataEntityFactoryBase(ObjectContext context) { this.context = context; }
+
+        public Jallevex.MetaData.DataEntity FindObject(object entityID)
+        {
+            return (Jallevex.MetaData.DataEntity)EntityObjectFactory.GetInstance(context, Jallevex.MetaData.DataEntity.MetaEntityID).FindObject(entityID);
+        }
     }
 
     public static class Toolkit
@@ -294,7 +313,17 @@ namespace Jallevex.Core
         }
     }
 
-    public class EntityObjectList : List<EntityObject>
+    public class ObjectListBase : List<EntityObject>
+    {
+        /// <summary>Orders the list by the column, nulls first.</summary>
+        public void Sort(string column, SortDirection direction)
+        {
+            bool descending = direction == SortDirection.Desc;
+            Sort((a, b) => (descending ? -1 : 1) * Filter.Compare(a.GetProperty(column) ?? "", b.GetProperty(column) ?? ""));
+        }
+    }
+
+    public class EntityObjectList : ObjectListBase
     {
         /// <summary>The rows of the list that the filter takes.</summary>
         public EntityObjectList Find(string filter, params object[] args)
@@ -309,11 +338,6 @@ namespace Jallevex.Core
         public EntityObject FindFirst(string filter, params object[] args)
         {
             return Find(filter, args).FirstOrDefault();
-        }
-
-        public void Sort(string column, SortDirection direction)
-        {
-            Sort((a, b) => Filter.Compare(a.GetProperty(column) ?? "", b.GetProperty(column) ?? ""));
         }
     }
 
@@ -423,6 +447,8 @@ namespace Jallevex.Core
     public class NativeQueryCommand
     {
         public string CommandText { get; set; }
+        /// <summary>The name of the command's table in a data set of several commands.</summary>
+        public string DataTableName { get; set; }
     }
 }
 

@@ -19,7 +19,10 @@ namespace Jallevex.Common.Enum
         None,
         Eager,
         OneToN,
-        NToOne
+        NToOne,
+        Include,
+        ItemDetailSchemeLoad,
+        OneToManyCascadeOneToMany
     }
 
     public enum PATEntityConstant

@@ -55,14 +55,20 @@ namespace Jallevex.MetaData
     }
 
     /// <summary>Reads the entity metadata rows (entity 10).</summary>
-    public class DataEntityFactory
+    public class DataEntityFactory : DataEntityFactoryBase
+    {
+        public DataEntityFactory(ObjectContext context) : base(context) { }
+    }
+
+    /// <summary>Reads the column metadata rows (entity 2279431).</summary>
+    public class DataEntityColFactory
     {
         readonly ObjectContext context;
-        public DataEntityFactory(ObjectContext context) { this.context = context; }
+        public DataEntityColFactory(ObjectContext context) { this.context = context; }
 
-        public DataEntity FindObject(object entityID)
+        public DataEntityCol FindObject(object id)
         {
-            return (DataEntity)EntityObjectFactory.GetInstance(context, DataEntity.MetaEntityID).FindObject(entityID);
+            return (DataEntityCol)EntityObjectFactory.GetInstance(context, DataEntityCol.MetaEntityID).FindObject(id);
         }
     }
 

@@ -76,6 +76,37 @@ namespace Jallevex.Core.Qualifiers
         }
     }
 
+    /// <summary>A column of the rows of another entity.</summary>
+    public class QueryField
+    {
+        public QueryField(string column) { Column = column; }
+        public string Column { get; private set; }
+    }
+
+    /// <summary>The column's value is one of the field's values in the rows of the entity that the sub-qualifier takes.</summary>
+    public class InQualifier : Qualifier
+    {
+        readonly string column;
+        readonly EntityMap map;
+        readonly QueryField field;
+        readonly Qualifier sub;
+
+        public InQualifier(string column, EntityMap map, QueryField field, Qualifier sub)
+        {
+            this.column = column;
+            this.map = map;
+            this.field = field;
+            this.sub = sub;
+        }
+
+        public override bool Test(IDictionary<string, object> row)
+        {
+            row.TryGetValue(column, out object value);
+            return HostData.Entity(map.EntityID).Rows.Where(r => sub == null || sub.Test(r))
+                .Any(r => r.TryGetValue(field.Column, out object v) && Filter.Apply("=", value, v));
+        }
+    }
+
     public class AndQualifier : Qualifier
     {
         readonly Qualifier[] parts;

@@ -58,7 +58,7 @@ namespace Jallevex.ExtendPort.Data.Tests
 
             new JallevexHost.Platform().Timer("Jallevex.ExtendPort.Data.ShareCenter.NORMEDORDataTimer", new List<int> { 1 });
 
-            Assert.Equal(null, Queued(3)["RequestResult"]);
+            Assert.Null(Queued(3)["RequestResult"]);
             Assert.Equal(true, Queued(3)["IsTrans"]);
             Assert.DoesNotContain(HostData.Entities[2275314].Rows, r => (string)r["YXAttachID"] == "A100");
         }
