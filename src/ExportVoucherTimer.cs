@@ -8,10 +8,6 @@ using Jallevex.Common;
 using Newtonsoft.Json;
 using System.Data;
 using Newtonsoft.Json.Linq;
-using Jallevex.BaseSystem.BusinessObject;
-using Jallevex.ExportFinance.RemoteObject.YY;
-using Jallevex.BaseSystem.Data.Audit;
-using Jallevex.WorkFlow.RemoteObject.WorkflowSMS;
 using System.Collections;
 
 

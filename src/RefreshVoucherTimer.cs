@@ -6,7 +6,6 @@ using Jallevex.Core;
 using System.Collections;
 using Jallevex.BusinessObject;
 using Jallevex.Framework;
-using Jallevex.Database;
 
 namespace Jallevex.ExtendPort.Data
 {

@@ -20,5 +20,13 @@ namespace Jallevex.ExtendPort.Data.Properties
         {
             get { return (string)this["Jallevex_ExtendPort_Data_parkService_JallevexWebControllerService"]; }
         }
+
+        [ApplicationScopedSetting]
+        [SpecialSetting(SpecialSetting.WebServiceUrl)]
+        [DefaultSettingValue("http://127.0.0.1:18080/yy/JallevexYYVoucher.asmx")]
+        public string Jallevex_ExtendPort_Data_YYVoucher_JallevexYYVoucher
+        {
+            get { return (string)this["Jallevex_ExtendPort_Data_YYVoucher_JallevexYYVoucher"]; }
+        }
     }
 }

@@ -6,7 +6,6 @@ using System.Text;
 using Jallevex.Core;
 using Jallevex.Common.Voucher;
 using Jallevex.RemoteObject;
-using Jallevex.Base.Config;
 using System.Data;
 using Jallevex.Runtime.BusiLogic;
 using Newtonsoft.Json;
@@ -698,7 +697,7 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                                             // For split tables the same ids are also marked in the
                                             // _PrevYear table and in the table suffixed with the
                                             // returned year.
-                                            if ( BaseFunc.IsSplitTable(Context,ids.Key,out iYearID,out iYear))
+                                            if ( BaseFunc.IsSplitTable(Context,ids.Key,ref iYearID,ref iYear))
                                             {
                                                 strSql.AppendLine(string.Format("update {0} set IsTrans=1 where ID in ({1})", BaseFunc.GetTableName(Context, ids.Key)+"_PrevYear", sIds));
                                                 strSql.AppendLine(string.Format("update {0} set IsTrans=1 where ID in ({1})", BaseFunc.GetTableName(Context, ids.Key) + "_" + iYear.ToString(), sIds));
@@ -730,7 +729,7 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                                         strSql.AppendLine(string.Format("update {0} set IsTrans=1 where id in ({1});",BaseFunc.GetTableName(Context,ids.Key), sIds));
                                         int iYearID = 0;
                                         int iYear = 0;
-                                        if (BaseFunc.IsSplitTable(Context, ids.Key, out iYearID, out iYear))
+                                        if (BaseFunc.IsSplitTable(Context, ids.Key, ref iYearID, ref iYear))
                                         {
                                             strSql.AppendLine(string.Format("update {0} set IsTrans=1 where ID in ({1})", BaseFunc.GetTableName(Context, ids.Key) + "_PrevYear", sIds));
                                             strSql.AppendLine(string.Format("update {0} set IsTrans=1 where ID in ({1})", BaseFunc.GetTableName(Context, ids.Key) + "_" + iYear.ToString(), sIds));

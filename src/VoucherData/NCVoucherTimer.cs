@@ -5,7 +5,6 @@ using System.IO;
 using System.Text;
 using Jallevex.Core;
 using Jallevex.Common;
-using Jallevex.DataAccess;
 using Jallevex.MetaData;
 using Jallevex.Framework;
 using System.Xml;

@@ -8,7 +8,6 @@ using System.Timers;
 using Jallevex.Common;
 using Jallevex.Common.Log;
 using Jallevex.Core;
-using Jallevex.Database;
 
 namespace Jallevex.ExtendPort.Data.VoucherData
 {

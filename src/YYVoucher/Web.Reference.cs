@@ -186,3 +186,9 @@ namespace Jallevex.ExtendPort.Data.YYVoucher {
         }
     }
 }
+namespace Jallevex.ExtendPort.Data.YYVoucher {
+    
+    public delegate void GetVoucherNumberCompletedEventHandler(object sender, GetVoucherNumberCompletedEventArgs e);
+    
+    public delegate void VoucherExistsCompletedEventHandler(object sender, VoucherExistsCompletedEventArgs e);
+}

@@ -54,6 +54,13 @@ namespace Jallevex.Core
         }
 
         public string ConnectionString { get; set; }
+
+        /// <summary>The class of the named assembly, created in this process with this context, as the platform's remote call reaches it.</summary>
+        public RemoteObjectProxy GetRemoteObjectProxy(string dllName, string typeName)
+        {
+            return new RemoteObjectProxy(Jallevex.Runtime.BusiLogic.RemoteObjects.Create(dllName, typeName, this));
+        }
+
         /// <summary>The user the context runs as: the part after char 11 of its encrypted connection string.</summary>
         public int UserID
         {
@@ -165,10 +172,47 @@ namespace Jallevex.Core
         }
     }
 
+    /// <summary>A row's tree in its entity: the rows below it through ParentID.</summary>
+    public class ObjectHiberarchy
+    {
+        readonly EntityObject eo;
+        public ObjectHiberarchy(EntityObject eo) { this.eo = eo; }
+
+        /// <summary>The row and every row below it, each before its children.</summary>
+        public EntityObjectList GetAllLevelChildrenWithSelf()
+        {
+            var list = new EntityObjectList { eo };
+            EntityObjectFactory factory = EntityObjectFactory.GetInstance(eo.Context, eo.EntityMap.EntityID);
+            for (int i = 0; i < list.Count; i++)
+                list.AddRange(factory.FindAllObjects().Where(c => Equals(c.GetProperty("ParentID"), list[i].PrimaryKeyValue) && !list.Contains(c)));
+            return list;
+        }
+    }
+
+    /// <summary>A class reached through the platform's remote call: its public methods are called by name.</summary>
+    public class RemoteObjectProxy
+    {
+        readonly object target;
+        public RemoteObjectProxy(object target) { this.target = target; }
+
+        public object Invoke(string method, params object[] args)
+        {
+            return Jallevex.Runtime.BusiLogic.RemoteObjects.Invoke(target, method, args);
+        }
+    }
+
     /// <summary>The platform's error for a failure it reports to the user.</summary>
     public class JallevexException : Exception
     {
         public JallevexException(string message) : base(message) { }
+    }
+
+    public interface INativeQuery
+    {
+        DataTable GetDataTable(string connectionString, NativeQueryCommand command);
+        DataTable GetDataTable(string connectionString, NativeQueryCommand command, bool inTransaction);
+        int ExecuteNonQuery(string connectionString, NativeQueryCommand command);
+        object ExecuteScalar(string connectionString, NativeQueryCommand command);
     }
 
     /// <summary>Reads the entity metadata rows (entity 10).</summary>
@@ -209,7 +253,8 @@ namespace Jallevex.Core
     /// <summary>Entity IDs of the platform's business objects.</summary>
     public enum BizObjectEntity
     {
-        CustomerType = 290
+        CustomerType = 290,
+        RecPayBillExport = 2279636
     }
 
     public class EntityObject
@@ -264,6 +309,9 @@ namespace Jallevex.Core
                 return parent == null ? null : EntityObjectFactory.GetInstance(Context, EntityMap.EntityID).FindObject(parent);
             }
         }
+
+        /// <summary>The row's place in its tree (ParentID).</summary>
+        public ObjectHiberarchy ObjectHiberarchy { get { return new ObjectHiberarchy(this); } }
 
         /// <summary>The row of the parent entity whose child this row is (the entity whose children name this one).</summary>
         public EntityObject ParentEntityObject
@@ -456,16 +504,15 @@ namespace Jallevex.DAL
 {
     using Jallevex.Core;
 
-    public interface INativeQuery
-    {
-        DataTable GetDataTable(string connectionString, NativeQueryCommand command);
-        int ExecuteNonQuery(string connectionString, NativeQueryCommand command);
-        object ExecuteScalar(string connectionString, NativeQueryCommand command);
-    }
-
     public abstract class NativeQuery : INativeQuery
     {
         public abstract DataTable GetDataTable(string connectionString, NativeQueryCommand command);
+
+        /// <summary>The same query, whether or not the platform runs it inside its transaction.</summary>
+        public DataTable GetDataTable(string connectionString, NativeQueryCommand command, bool inTransaction)
+        {
+            return GetDataTable(connectionString, command);
+        }
         public abstract int ExecuteNonQuery(string connectionString, NativeQueryCommand command);
         public abstract object ExecuteScalar(string connectionString, NativeQueryCommand command);
     }

@@ -20,6 +20,12 @@ namespace Jallevex.Runtime.BusiLogic
             return RemoteObjects.Create(dllName, typeName, Context);
         }
 
+        /// <summary>The value, or the default when it is null or DBNull.</summary>
+        public object IsNull(object value, object defaultValue)
+        {
+            return value == null || value is DBNull ? defaultValue : value;
+        }
+
         /// <summary>Runs SQL on the context's database.</summary>
         public NativeQueryProxy NativeQueryProxy { get { return Context == null ? null : new NativeQueryProxy(Context); } }
 

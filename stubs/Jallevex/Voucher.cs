@@ -20,6 +20,10 @@ namespace Jallevex.Common.Voucher
         public string Creater { get; set; }
         public string Checker { get; set; }
         public string Poster { get; set; }
+        /// <summary>The number the ledger gave the voucher; empty until it took it.</summary>
+        public string VoucherKey { get; set; }
+        /// <summary>The ledger's own ID of the voucher, where it gives one.</summary>
+        public string ExVchID { get; set; }
         /// <summary>The voucher's reference, by which the bills it came from are found again.</summary>
         public string RefNo { get; set; }
         public string HeaderAbstract { get; set; }
@@ -42,7 +46,7 @@ namespace Jallevex.Common.Voucher
         public string Abstract { get; set; }
         public string Account { get; set; }
         public string AccountCode { get; set; }
-        /// <summary>1 debit, 0 credit.</summary>
+        /// <summary>The side, as the template entry gives it (DC).</summary>
         public int DC { get; set; }
         /// <summary>The amount in the book currency.</summary>
         public decimal Amount { get; set; }
@@ -61,6 +65,13 @@ namespace Jallevex.Common.Voucher
         public List<VoucherHelpItem> HelpItems { get; set; } = new List<VoucherHelpItem>();
         /// <summary>The bill lines by the key the builder groups them on.</summary>
         public Hashtable HtHelpitem { get; set; } = new Hashtable();
+    }
+
+    /// <summary>An export plug-in: sends the vouchers a template builds for an organisation, and withdraws sent ones.</summary>
+    public interface IAutoVoucherExport
+    {
+        Dictionary<string, object> TransVoucher(int TemplateID, int OrgID);
+        Dictionary<string, object> CancelVoucher(List<int> lsVoucher);
     }
 
     /// <summary>A bill line under an entry.</summary>
@@ -104,6 +115,12 @@ namespace Jallevex.Common
     public enum VoucherExportType
     {
         PortRecive = 2279620
+    }
+
+    /// <summary>The same export types, by the system they export to.</summary>
+    public enum VoucherExportTypeEnum
+    {
+        NC = 2279637
     }
 
     /// <summary>Entity IDs of the platform's related base data.</summary>
