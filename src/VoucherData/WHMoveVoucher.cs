@@ -211,8 +211,8 @@ left join (select OrganizationID,Max(OrgCode) as OrgCode,Max(AccountNumber) as A
             this.EntityCol.Add(0x22A596, "ProjectCostTypeID");
             this.EntityTable = new Dictionary<int, string>();
             this.EntityTable.Add(0x188, "jzOrganization");
-            this.EntityTable.Add(0x3e4, "jzEmployee");
-            this.EntityTable.Add(0xdf, "jzDepartment");
+            this.EntityTable.Add(0x3e4, "jzDepartment");
+            this.EntityTable.Add(0xdf, "jzEmployee");
             this.EntityTable.Add(0x3dc, "jzRelatedOrg");
             this.EntityTable.Add(0x282, "jzMaterial");
             this.EntityTable.Add(0x285, "jzMaterialGroup");

@@ -42,7 +42,7 @@ namespace Jallevex.Common.Voucher
         public string Abstract { get; set; }
         public string Account { get; set; }
         public string AccountCode { get; set; }
-        /// <summary>1 debit, 0 credit.</summary>
+        /// <summary>0 debit, 1 credit.</summary>
         public int DC { get; set; }
         /// <summary>The amount in the book currency.</summary>
         public decimal Amount { get; set; }
