@@ -46,7 +46,7 @@ namespace Jallevex.Common.Voucher
         public string Abstract { get; set; }
         public string Account { get; set; }
         public string AccountCode { get; set; }
-        /// <summary>The side, as the template entry gives it (DC).</summary>
+        /// <summary>0 debit, 1 credit.</summary>
         public int DC { get; set; }
         /// <summary>The amount in the book currency.</summary>
         public decimal Amount { get; set; }
