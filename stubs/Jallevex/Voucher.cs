@@ -42,7 +42,7 @@ namespace Jallevex.Common.Voucher
         public string Abstract { get; set; }
         public string Account { get; set; }
         public string AccountCode { get; set; }
-        /// <summary>1 debit, 0 credit.</summary>
+        /// <summary>0 debit, 1 credit.</summary>
         public int DC { get; set; }
         /// <summary>The amount in the book currency.</summary>
         public decimal Amount { get; set; }
@@ -134,7 +134,7 @@ namespace Jallevex.BusinessObject
         SettleType = 2279623
     }
 
-    /// <summary>Entity IDs by table; those the plug-in also writes as literals take its values (392, 228, 207, 240, 244, 601/602/604).</summary>
+    /// <summary>Entity IDs by table; those the plug-in also writes as literals take its values (392, 228, 207, 240, 244, 409, 451, 238, 601/602/604), and a template's item-rule details are the item details 2274480 that the builders read.</summary>
     public static class EntityDef
     {
         public const int jzOrganization = 392;
@@ -145,32 +145,32 @@ namespace Jallevex.BusinessObject
         public const int jzBillingGeneralToll = 601;
         public const int jzBillingMeterToll = 602;
         public const int jzBillingTempToll = 604;
-        public const int jzTollItem = 2279424;
-        public const int jzForegiftItem = 2279425;
+        public const int jzTollItem = 409;
+        public const int jzForegiftItem = 451;
         public const int jzUnChargedGeneralToll = 2279625;
         public const int jzUnChargedMeterToll = 2279626;
         public const int jzUnChargedTempToll = 2279627;
         public const int jzBailRec = 2279628;
         public const int jzBailTransfer = 2279629;
-        public const int jzOwnerProperty = 2279630;
+        public const int jzOwnerProperty = 238;
         public const int jzVoucherTemplateJzVoucherRuleBodyMap = 2279631;
-        public const int jzVoucherTemplateConditionItemJzVoucherItemMap = 2279632;
+        public const int jzVoucherTemplateConditionItemJzVoucherItemMap = 2274480;
     }
 }
 
 namespace Jallevex.MetaData
 {
-    /// <summary>Entity IDs of bills the voucher builders filter on.</summary>
+    /// <summary>Entity IDs of bills the voucher builders filter on: those their queries give as EntityID (2271133, 965).</summary>
     public static class BillEntityEnum
     {
-        public const int TollAmountAdjust = 2279633;
-        public const int ForgiftRefundBill = 2279634;
+        public const int TollAmountAdjust = 2271133;
+        public const int ForgiftRefundBill = 965;
     }
 
-    /// <summary>Entity IDs of the voucher setup entities.</summary>
+    /// <summary>Entity IDs of the voucher setup entities; a template's organisation codes are the entity 2274564 the builders read.</summary>
     public static class DataEntityEnum
     {
         public const int VoucherTemplate = 2274488;
-        public const int VoucherCompanyCode = 2279635;
+        public const int VoucherCompanyCode = 2274564;
     }
 }
