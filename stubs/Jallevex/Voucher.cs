@@ -42,7 +42,7 @@ namespace Jallevex.Common.Voucher
         public string Abstract { get; set; }
         public string Account { get; set; }
         public string AccountCode { get; set; }
-        /// <summary>1 debit, 0 credit.</summary>
+        /// <summary>0 debit, 1 credit, as the plug-in balances and exports its entries.</summary>
         public int DC { get; set; }
         /// <summary>The amount in the book currency.</summary>
         public decimal Amount { get; set; }
@@ -106,18 +106,22 @@ namespace Jallevex.Common
         PortRecive = 2279620
     }
 
-    /// <summary>Entity IDs of the platform's related base data.</summary>
+    /// <summary>
+    /// Entity IDs of the platform's related base data: the IDs the plug-in's other voucher
+    /// handlers write as literals for the same tables (jzRelatedOrg 988, jzProjectCostType 2270614,
+    /// jzDepartment 996, jzEmployee 223, jzSettleType 422, jzInvoiceType 2270090).
+    /// </summary>
     public static class EntityRelationship
     {
         public enum EntityTypes
         {
             Organization = 392,
-            RelatedOrg = 2279003,
-            ProjectCostType = 2279007,
-            Department = 2279621,
-            Employee = 2279622,
-            SettleType = 2279623,
-            InvoiceType = 2279624
+            RelatedOrg = 988,
+            ProjectCostType = 2270614,
+            Department = 996,
+            Employee = 223,
+            SettleType = 422,
+            InvoiceType = 2270090
         }
     }
 }
@@ -128,10 +132,10 @@ namespace Jallevex.BusinessObject
     public enum BusiEntity
     {
         Organization = 392,
-        RelatedOrg = 2279003,
-        Department = 2279621,
-        Employee = 2279622,
-        SettleType = 2279623
+        RelatedOrg = 988,
+        Department = 996,
+        Employee = 223,
+        SettleType = 422
     }
 
     /// <summary>Entity IDs by table; those the plug-in also writes as literals take its values (392, 228, 207, 240, 244, 601/602/604).</summary>
