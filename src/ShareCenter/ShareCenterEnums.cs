@@ -36,19 +36,21 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
 
     /// <summary>
     /// Entity IDs of the platform's base data that the transfer settings map to EAS codes
-    /// (the key of a base-data entry in ShareCenterConfig.htbasedata).
+    /// (the key of a base-data entry in ShareCenterConfig.htbasedata): the literal IDs the code
+    /// uses for the same tables (ARCommon's 988 jzRelatedOrg, 2273688, 703, 2270128 jzSettleAccount,
+    /// 946 jzCurrency; 2270614 jzProjectCostType), else numbers no literal uses.
     /// </summary>
     public static class Const
     {
         public const int _jzOrganization = 392;
         public const int _jzPrePay = 2270147;
         public const int _jzSuppler = 2279002;
-        public const int _jzRelatedOrg = 2279003;
-        public const int _jzSupplierType = 2279004;
+        public const int _jzRelatedOrg = 988;
+        public const int _jzSupplierType = 2273688;
         public const int _jzBank = 703;
-        public const int _jzSettleAccount = 2279005;
-        public const int _jzCurrency = 2279006;
-        public const int _jzProjectCostType = 2279007;
+        public const int _jzSettleAccount = 2270128;
+        public const int _jzCurrency = 946;
+        public const int _jzProjectCostType = 2270614;
         public const int _jzCollPayPara = 2279008;
         public const int _jzTollItemUnTransFer = 2279009;
         public const int _jzYssgjcssz = 2279010;
