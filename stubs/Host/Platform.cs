@@ -77,11 +77,22 @@ namespace JallevexHost
                 foreach (ArrayList list in args.OfType<ArrayList>())
                     for (int i = 0; i < list.Count; i++)
                         if (list[i] is long l && l >= int.MinValue && l <= int.MaxValue) list[i] = (int)l;
+                // The client sends a table of tables; JSON reads the inner ones as objects, and numbers as longs.
+                foreach (Hashtable table in args.OfType<Hashtable>()) ToTables(table);
                 object result = mi.Invoke(mi.IsStatic ? null : instance, args);
                 Context.SaveChanges();
                 return result;
             }
             throw new MissingMethodException(className, method);
+        }
+
+        static void ToTables(Hashtable table)
+        {
+            foreach (object key in table.Keys.Cast<object>().ToList())
+            {
+                if (table[key] is Newtonsoft.Json.Linq.JObject inner) { Hashtable t = inner.ToObject<Hashtable>(); ToTables(t); table[key] = t; }
+                else if (table[key] is long l && l >= int.MinValue && l <= int.MaxValue) table[key] = (int)l;
+            }
         }
 
         /// <summary>The platform's save, approve, un-approve and delete checks on a bill; the bill is saved when the check passes.</summary>
