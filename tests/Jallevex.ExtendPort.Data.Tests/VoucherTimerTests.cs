@@ -189,7 +189,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             Assert.Equal(2, files.Count);
 
             platform = Load();
-            Rows(2279635).Add(new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { ["ID"] = 1, ["VoucherTemplateID"] = 1, ["OrganizationID"] = 3 });
+            Rows(2274564).Add(new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { ["ID"] = 1, ["VoucherTemplateID"] = 1, ["OrganizationID"] = 3 });
             files = NCFiles(() => platform.Timer(NC, new List<int> { 1 }));
             Assert.Equal(new[] { 0, 1 }, new[] { BillQueries(2), BillQueries(3) });
             Assert.Single(files);
