@@ -990,9 +990,9 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                     easVo.accountNumber = entry.Account;
                     easVo.currencyNumber = entry.Currency;
                     easVo.localRate = 1.0;
-                    // In this branch DC 1 maps to entryDC 1 and anything else to 0. Debit and
+                    // In this branch DC 0 (debit) maps to entryDC 1 and anything else to 0. Debit and
                     // credit below are chosen from entryDC, not from entry.DC.
-                    easVo.entryDC = entry.DC == 1 ? 1 : 0;
+                    easVo.entryDC = entry.DC == 0 ? 1 : 0;
                     easVo.originalAmount = Math.Round(Convert.ToDouble(entry.Amount), 2, MidpointRounding.AwayFromZero);
                     easVo.description = vbill.RefNo;
                     easVo.qty = 0.0;

@@ -18,6 +18,8 @@ namespace JallevexHost
             host.Add("einvoice", new InvoicePdfService());
             host.Add("park", new ParkingService());
             host.Add("ncc", NccService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NCCUFConfig.xml")));
+            host.Add("easgl", new EasLedgerService());
+            host.Add("esb", new EsbVoucherService());
             return host;
         }
 

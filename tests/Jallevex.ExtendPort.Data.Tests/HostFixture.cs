@@ -45,6 +45,8 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.ImageService image;
         static ServiceStandIns.ParkingService park;
         static ServiceStandIns.NccService ncc;
+        static ServiceStandIns.EasLedgerService easGl;
+        static ServiceStandIns.EsbVoucherService esb;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
@@ -70,6 +72,8 @@ namespace Jallevex.ExtendPort.Data.Tests
             park.Refunds.Clear();
             ncc.Documents.Clear();
             ncc.Providers.Clear();
+            easGl.Sessions.Clear(); easGl.Vouchers.Clear(); easGl.Calls.Clear();
+            esb.Vouchers.Clear(); esb.Calls.Clear();
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -88,12 +92,16 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("einvoice", new ServiceStandIns.InvoicePdfService());
             services.Add("park", park = new ServiceStandIns.ParkingService());
             services.Add("ncc", ncc = ServiceStandIns.NccService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NCCUFConfig.xml")));
+            services.Add("easgl", easGl = new ServiceStandIns.EasLedgerService());
+            services.Add("esb", esb = new ServiceStandIns.EsbVoucherService());
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
         public static ServiceStandIns.ImageService Image { get { Start(); return image; } }
         public static ServiceStandIns.ParkingService Park { get { Start(); return park; } }
         public static ServiceStandIns.NccService Ncc { get { Start(); return ncc; } }
+        public static ServiceStandIns.EasLedgerService EasGl { get { Start(); return easGl; } }
+        public static ServiceStandIns.EsbVoucherService Esb { get { Start(); return esb; } }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
