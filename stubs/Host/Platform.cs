@@ -95,6 +95,17 @@ namespace JallevexHost
             }
         }
 
+        /// <summary>A voucher export plug-in as the platform's voucher export runs it: the vouchers of a template for an organisation, or the withdrawal of sent vouchers.</summary>
+        public Dictionary<string, object> Export(string className, string[] args)
+        {
+            var export = (Jallevex.Common.Voucher.IAutoVoucherExport)Create(className);
+            Dictionary<string, object> result = args[0] == "cancel"
+                ? export.CancelVoucher(args.Skip(1).Select(int.Parse).ToList())
+                : export.TransVoucher(int.Parse(args[0]), int.Parse(args[1]));
+            Context.SaveChanges();
+            return result;
+        }
+
         /// <summary>The platform's save, approve, un-approve and delete checks on a bill; the bill is saved when the check passes.</summary>
         public string Validate(string className, string action, int entityID, int billID)
         {

@@ -17,7 +17,8 @@ namespace JallevexHost
         const string Usage = "usage: JallevexHost DATA.json timer CLASS ACTSET...\n" +
                              "       JallevexHost DATA.json cmd CLASS ENTITYID BILLID CMDTYPE [WEBURL]\n" +
                              "       JallevexHost DATA.json call CLASS METHOD [JSON-ARGS...]\n" +
-                             "       JallevexHost DATA.json validate CLASS save|approve|unapprove|delete ENTITYID BILLID";
+                             "       JallevexHost DATA.json validate CLASS save|approve|unapprove|delete ENTITYID BILLID\n" +
+                             "       JallevexHost DATA.json export CLASS TEMPLATEID ORGID | cancel VOUCHERID...";
 
         public static int Main(string[] args)
         {
@@ -51,6 +52,7 @@ namespace JallevexHost
                 case "cmd": return platform.Cmd(className, int.Parse(rest[0]), int.Parse(rest[1]), int.Parse(rest[2]), rest.Length > 3 ? rest[3] : "");
                 case "call": return platform.Call(className, rest[0], rest.Skip(1).ToArray());
                 case "validate": return platform.Validate(className, rest[0], int.Parse(rest[1]), int.Parse(rest[2]));
+                case "export": return platform.Export(className, rest);
             }
             throw new ArgumentException(Usage);
         }

@@ -155,7 +155,7 @@ namespace Jallevex.BusinessObject
         SettleType = 422
     }
 
-    /// <summary>Entity IDs by table; those the plug-in also writes as literals take its values (392, 228, 207, 240, 244, 409, 451, 238, 601/602/604), and a template's item-rule details are the item details 2274480 that the builders read.</summary>
+    /// <summary>Entity IDs by table; those the plug-in also writes as literals take its values (392, 228, 207, 240, 244, 409, 451, 238, 468 deposits, 965 their refunds, 601/602/604), and a template's item-rule details are the item details 2274480 that the builders read.</summary>
     public static class EntityDef
     {
         public const int jzOrganization = 392;
@@ -171,8 +171,8 @@ namespace Jallevex.BusinessObject
         public const int jzUnChargedGeneralToll = 2279625;
         public const int jzUnChargedMeterToll = 2279626;
         public const int jzUnChargedTempToll = 2279627;
-        public const int jzBailRec = 2279628;
-        public const int jzBailTransfer = 2279629;
+        public const int jzBailRec = 468;
+        public const int jzBailTransfer = 965;
         public const int jzOwnerProperty = 238;
         public const int jzVoucherTemplateJzVoucherRuleBodyMap = 2279631;
         public const int jzVoucherTemplateConditionItemJzVoucherItemMap = 2274480;

@@ -23,8 +23,11 @@ namespace Jallevex.ExtendPort.Data.Tests
             return Host.LoadData("vouchers-export.json");
         }
 
+        /// <summary>TransVoucher and CancelVoucher as the platform's voucher export runs them (IAutoVoucherExport); the other methods as its client calls them.</summary>
         static Dictionary<string, object> Call(JallevexHost.Platform platform, string rbl, string method, params string[] args)
         {
+            if (method == "TransVoucher") return platform.Export(rbl, args);
+            if (method == "CancelVoucher") return platform.Export(rbl, new[] { "cancel" }.Concat(Newtonsoft.Json.Linq.JArray.Parse(args[0]).Select(t => t.ToString())).ToArray());
             return (Dictionary<string, object>)platform.Call(rbl, method, args);
         }
 
