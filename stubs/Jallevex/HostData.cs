@@ -36,6 +36,8 @@ namespace Jallevex.Host
         public List<Dictionary<string, object>> Rows = new List<Dictionary<string, object>>();
         /// <summary>The result's columns when it has no rows to give them.</summary>
         public List<string> Columns = new List<string>();
+        /// <summary>Parameter values the statement must carry for this answer (names without their @ or :).</summary>
+        public Dictionary<string, object> Parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
     }
 
     public class Statement
@@ -90,7 +92,8 @@ namespace Jallevex.Host
                 {
                     Match = (string)q["match"] ?? "",
                     Rows = (q["rows"] as JArray ?? new JArray()).Cast<JObject>().Select(ToRow).ToList(),
-                    Columns = (q["columns"] as JArray ?? new JArray()).Select(c => (string)c).ToList()
+                    Columns = (q["columns"] as JArray ?? new JArray()).Select(c => (string)c).ToList(),
+                    Parameters = q["parameters"] is JObject ps ? ToRow(ps) : new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
                 });
             foreach (JObject a in (root["actsets"] as JArray ?? new JArray())) Actsets.Add(ToRow(a));
         }
@@ -127,14 +130,20 @@ namespace Jallevex.Host
             return Regex.Replace(s ?? "", @"\s+", " ").Trim().ToLowerInvariant();
         }
 
-        /// <summary>Keeps the statement and answers it from the first query entry whose match occurs in its text.</summary>
+        /// <summary>
+        /// Keeps the statement and answers it from the first query entry whose match occurs in its text
+        /// and whose parameters, if it names any, the statement carries with the same values.
+        /// </summary>
         public static QueryAnswer Answer(string text, IDictionary<string, object> parameters = null)
         {
             var st = new Statement { Text = text };
             if (parameters != null) foreach (var p in parameters) st.Parameters[p.Key] = p.Value;
             Statements.Add(st);
             string folded = Fold(text);
-            return Queries.FirstOrDefault(q => folded.Contains(Fold(q.Match)));
+            var given = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var p in st.Parameters) given[p.Key.TrimStart('@', ':')] = Convert.ToString(p.Value, System.Globalization.CultureInfo.InvariantCulture);
+            return Queries.FirstOrDefault(q => folded.Contains(Fold(q.Match))
+                && q.Parameters.All(p => given.TryGetValue(p.Key, out string v) && v == Convert.ToString(p.Value, System.Globalization.CultureInfo.InvariantCulture)));
         }
 
         public static string Profile(int id, int? org)
