@@ -20,6 +20,7 @@ namespace JallevexHost
             host.Add("ncc", NccService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NCCUFConfig.xml")));
             host.Add("easgl", new EasLedgerService());
             host.Add("esb", new EsbVoucherService());
+            host.Add("yy", new YYVoucherService());
             return host;
         }
 

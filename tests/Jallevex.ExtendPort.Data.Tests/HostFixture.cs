@@ -47,6 +47,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.NccService ncc;
         static ServiceStandIns.EasLedgerService easGl;
         static ServiceStandIns.EsbVoucherService esb;
+        static ServiceStandIns.YYVoucherService yy;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
@@ -74,6 +75,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             ncc.Providers.Clear();
             easGl.Sessions.Clear(); easGl.Vouchers.Clear(); easGl.Calls.Clear();
             esb.Vouchers.Clear(); esb.Calls.Clear();
+            yy.Numbers.Clear(); yy.Calls.Clear();
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -94,6 +96,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("ncc", ncc = ServiceStandIns.NccService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NCCUFConfig.xml")));
             services.Add("easgl", easGl = new ServiceStandIns.EasLedgerService());
             services.Add("esb", esb = new ServiceStandIns.EsbVoucherService());
+            services.Add("yy", yy = new ServiceStandIns.YYVoucherService());
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
@@ -102,6 +105,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         public static ServiceStandIns.NccService Ncc { get { Start(); return ncc; } }
         public static ServiceStandIns.EasLedgerService EasGl { get { Start(); return easGl; } }
         public static ServiceStandIns.EsbVoucherService Esb { get { Start(); return esb; } }
+        public static ServiceStandIns.YYVoucherService YY { get { Start(); return yy; } }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
