@@ -5,11 +5,8 @@ using System.Linq;
 using Jallevex.Core;
 using System.Data;
 using Jallevex.DAL;
-using Jallevex.ExtendPort.BusinessObject.ShareCenter;
-using Jallevex.ExtendPort.BusinessObject;
 using Jallevex.ExportFinance.Data;
 using Jallevex.ExtendPort.Data.ShareCenter;
-using Jallevex.BaseSystem.BaseInfo.BusinessObject;
 using Jallevex.BaseSystem.Data;
 namespace Jallevex.ExtendPort.Data.NC
 {

@@ -6,7 +6,6 @@ using Jallevex.BusinessObject;
 using Jallevex.Framework;
 using System.Collections;
 using Newtonsoft.Json.Linq;
-using Jallevex.Database;
 using System.Web;
 
 namespace Jallevex.ExtendPort.Data.NC

@@ -9,10 +9,6 @@ using Jallevex.DAL;
 using Jallevex.RemoteObject;
 using Jallevex.ExportFinance.Data.Entity;
 using System.Collections.Generic;
-using NPOI.HSSF.Util;
-using NPOI.SS.UserModel;
-using NPOI.HPSF;
-using NPOI.HSSF.UserModel;
 using Newtonsoft.Json;
 
 

@@ -15,6 +15,7 @@ using Jallevex.ExtendPort.Data.NCService;
 using Newtonsoft.Json;
 using Jallevex.ExtendPort.Data.ShareCenter;
 using Jallevex.BaseSystem.Data;
+using Jallevex.DAL;
 namespace Jallevex.ExtendPort.Data.NC
 {
     public class NCVoucherData : Jallevex.Runtime.BusiLogic.RuntimeBusiLogic

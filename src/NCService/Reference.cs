@@ -138,3 +138,7 @@ namespace Jallevex.ExtendPort.Data.NCService {
 }
 
 #pragma warning restore 1591
+namespace Jallevex.ExtendPort.Data.NCService {
+    
+    public delegate void disGHVoucherDataCompletedEventHandler(object sender, disGHVoucherDataCompletedEventArgs e);
+}

@@ -28,5 +28,13 @@ namespace Jallevex.ExtendPort.Data.Properties
         {
             get { return (string)this["Jallevex_ExtendPort_Data_YYVoucher_JallevexYYVoucher"]; }
         }
+
+        [ApplicationScopedSetting]
+        [SpecialSetting(SpecialSetting.WebServiceUrl)]
+        [DefaultSettingValue("http://127.0.0.1:18080/nc/services/INCVoucherService")]
+        public string Jallevex_ExtendPort_Data_NCService_INCVoucherService
+        {
+            get { return (string)this["Jallevex_ExtendPort_Data_NCService_INCVoucherService"]; }
+        }
     }
 }

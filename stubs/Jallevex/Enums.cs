@@ -22,7 +22,10 @@ namespace Jallevex.Common.Enum
         NToOne,
         Include,
         ItemDetailSchemeLoad,
-        OneToManyCascadeOneToMany
+        OneToManyCascadeOneToMany,
+        Property,
+        NormalFetch,
+        IndividualFetch
     }
 
     public enum PATEntityConstant
