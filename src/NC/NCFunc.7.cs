@@ -13,15 +13,15 @@ namespace Jallevex.ExtendPort.Data.NC
     public static partial class NCFunc
     {
         /// <summary>
-        /// The header of a voucher built from bill rows, as GetVoucher of a bill object: the key is
-        /// the first row's BillNo and BillID ("SK001_7"), year and period come from its Year and
-        /// Period, and the preparer is the one mapped to its SysUserID ("User{SysUserID}"), else
-        /// the shared "User".
+        /// The header of a voucher built from bill rows, as GetVoucher of a bill object: the key
+        /// comes from the first row (GetVoucherID), year and period from its Year and Period, and
+        /// the preparer is the one mapped to its SysUserID ("User{SysUserID}"), else the shared
+        /// "User".
         /// </summary>
         private static NCVoucher GetVoucher(Hashtable htset, DataRow row)
         {
             NCVoucher vc = new NCVoucher();
-            vc.Pk_voucher = row["BillNo"] + "_" + row["BillID"];
+            vc.Pk_voucher = GetVoucherID(row);
             vc.Pk_vouchertype = "01";
             vc.Year = row["Year"].ToString();
             vc.Period = row["Period"].ToString();
@@ -44,6 +44,21 @@ namespace Jallevex.ExtendPort.Data.NC
             vc.Title.Billtype = "vouchergl"; //凭证类型
             vc.Title.Businessunitcode = vc.Title.Account;
             return vc;
+        }
+
+        /// <summary>
+        /// The voucher key of a bill row, as of a bill object: its bill number; an offset line of a
+        /// prepayment (747, 748, 750), whose rows carry the prepayment's number, adds its own ID
+        /// ("YC001_7"), as detail rows do.
+        /// </summary>
+        private static string GetVoucherID(DataRow row)
+        {
+            int billType = Convert.ToInt32(row["BillType"]);
+            if (billType == Entities.Jallevex_PreJnlGeneralTollItem || billType == Entities.Jallevex_PreJnlMeterTollItem || billType == Entities.Jallevex_PreJnlTempTollItem)
+            {
+                return row["BillNo"] + "_" + row["BillID"];
+            }
+            return row["BillNo"].ToString();
         }
 
         /// <summary>

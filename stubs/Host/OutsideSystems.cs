@@ -18,6 +18,7 @@ namespace JallevexHost
             host.Add("einvoice", new InvoicePdfService());
             host.Add("park", new ParkingService());
             host.Add("ncc", NccService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NCCUFConfig.xml")));
+            host.Add("nc", new NcVoucherService());
             return host;
         }
 

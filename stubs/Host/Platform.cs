@@ -62,16 +62,22 @@ namespace JallevexHost
             return result;
         }
 
-        /// <summary>A public method that the platform's client calls, with its arguments given as JSON.</summary>
+        /// <summary>
+        /// A public method that the platform's client calls, with its arguments given as JSON; a
+        /// static class's method is called without an instance, and a parameter of type
+        /// ObjectContext takes the platform's context instead of an argument.
+        /// </summary>
         public object Call(string className, string method, string[] jsonArgs)
         {
-            object instance = Create(className);
+            Type type = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, PluginAssembly)).GetType(className, true);
+            object instance = type.IsAbstract && type.IsSealed ? null : Create(className);
             // Of the overloads with as many parameters, the first whose parameter types the arguments read as.
-            foreach (MethodInfo mi in instance.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
-                .Where(m => m.Name == method && m.GetParameters().Length == jsonArgs.Length))
+            foreach (MethodInfo mi in type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
+                .Where(m => m.Name == method && m.GetParameters().Count(p => p.ParameterType != typeof(ObjectContext)) == jsonArgs.Length))
             {
                 object[] args;
-                try { args = mi.GetParameters().Select((p, i) => JsonConvert.DeserializeObject(jsonArgs[i], p.ParameterType)).ToArray(); }
+                int next = 0;
+                try { args = mi.GetParameters().Select(p => p.ParameterType == typeof(ObjectContext) ? Context : JsonConvert.DeserializeObject(jsonArgs[next++], p.ParameterType)).ToArray(); }
                 catch (JsonException) { continue; }
                 // The client sends a list of bill IDs as ints; JSON reads its numbers as longs.
                 foreach (ArrayList list in args.OfType<ArrayList>())

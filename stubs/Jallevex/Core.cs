@@ -229,10 +229,10 @@ namespace Jallevex.Core
 
     public static class Toolkit
     {
-        /// <summary>The platform's empty date.</summary>
+        /// <summary>The platform's empty date, 1799-01-02 (the plug-in takes a year of 1799 or earlier for "no date").</summary>
         public static DateTime GetDateTimeDefaultValue()
         {
-            return new DateTime(1900, 1, 1);
+            return new DateTime(1799, 1, 2);
         }
 
         /// <summary>The database server's time: this machine's.</summary>

@@ -45,6 +45,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.ImageService image;
         static ServiceStandIns.ParkingService park;
         static ServiceStandIns.NccService ncc;
+        static ServiceStandIns.NcVoucherService nc;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
@@ -70,6 +71,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             park.Refunds.Clear();
             ncc.Documents.Clear();
             ncc.Providers.Clear();
+            nc.Vouchers.Clear();
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -88,12 +90,14 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("einvoice", new ServiceStandIns.InvoicePdfService());
             services.Add("park", park = new ServiceStandIns.ParkingService());
             services.Add("ncc", ncc = ServiceStandIns.NccService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NCCUFConfig.xml")));
+            services.Add("nc", nc = new ServiceStandIns.NcVoucherService());
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
         public static ServiceStandIns.ImageService Image { get { Start(); return image; } }
         public static ServiceStandIns.ParkingService Park { get { Start(); return park; } }
         public static ServiceStandIns.NccService Ncc { get { Start(); return ncc; } }
+        public static ServiceStandIns.NcVoucherService Nc { get { Start(); return nc; } }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
