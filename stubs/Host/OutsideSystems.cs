@@ -21,6 +21,7 @@ namespace JallevexHost
             host.Add("easgl", new EasLedgerService());
             host.Add("esb", new EsbVoucherService());
             host.Add("yy", new YYVoucherService());
+            host.Add("nc", new NcVoucherService());
             return host;
         }
 

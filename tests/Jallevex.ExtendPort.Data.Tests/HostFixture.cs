@@ -48,6 +48,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.EasLedgerService easGl;
         static ServiceStandIns.EsbVoucherService esb;
         static ServiceStandIns.YYVoucherService yy;
+        static ServiceStandIns.NcVoucherService nc;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
@@ -76,6 +77,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             easGl.Sessions.Clear(); easGl.Vouchers.Clear(); easGl.Calls.Clear();
             esb.Vouchers.Clear(); esb.Calls.Clear();
             yy.Numbers.Clear(); yy.Calls.Clear();
+            nc.Vouchers.Clear();
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -97,6 +99,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("easgl", easGl = new ServiceStandIns.EasLedgerService());
             services.Add("esb", esb = new ServiceStandIns.EsbVoucherService());
             services.Add("yy", yy = new ServiceStandIns.YYVoucherService());
+            services.Add("nc", nc = new ServiceStandIns.NcVoucherService());
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
@@ -106,6 +109,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         public static ServiceStandIns.EasLedgerService EasGl { get { Start(); return easGl; } }
         public static ServiceStandIns.EsbVoucherService Esb { get { Start(); return esb; } }
         public static ServiceStandIns.YYVoucherService YY { get { Start(); return yy; } }
+        public static ServiceStandIns.NcVoucherService Nc { get { Start(); return nc; } }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
