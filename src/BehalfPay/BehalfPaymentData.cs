@@ -9,7 +9,6 @@ using Jallevex.ExtendPort.Data.ShareCenter;
 using Jallevex.Common;
 using Jallevex.Framework;
 using Jallevex.BaseSystem.Data;
-using Jallevex.BaseSystem.BaseInfo.ServiceInterface;
 namespace Jallevex.ExtendPort.Data.BehalfPay
 {
     public class BehalfPaymentData : RuntimeBusiLogic
@@ -126,12 +125,12 @@ namespace Jallevex.ExtendPort.Data.BehalfPay
         protected bool CheckAmount(EntityObject eo, int OrgID, ref string strMesssage)
         {
             //获取配置配置,代收的款项项目
-            List<int> itemids = Common.GetCollectionPaymentTollItems(Context, OrgID);
+            List<int> itemids = ShareCenter.Common.GetCollectionPaymentTollItems(Context, OrgID);
             // With no configured fee items nothing is limited and the check passes.
             if (itemids.Count > 0)
             {
                 //获取对应账套期初后第一张审核的预付单据
-                DateTime begindate = Common.GetCollectionPaymentDate(Context, OrgID);
+                DateTime begindate = ShareCenter.Common.GetCollectionPaymentDate(Context, OrgID);
                 // The first approved proxy-payment document of the organization moves the start
                 // date to the day after its date, so only receipts after it count toward the
                 // balance.

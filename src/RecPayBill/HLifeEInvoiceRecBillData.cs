@@ -11,10 +11,8 @@ using Jallevex.Common;
 using Jallevex.Framework;
 using Jallevex.BusinessObject;
 using Jallevex.DAL;
-using Jallevex.EASDataExport;
 using Jallevex.Runtime.BusiLogic;
 using System.Xml.Linq;
-using Jallevex.WorkflowSMS;
 using System.IO;
 using Newtonsoft.Json;
 

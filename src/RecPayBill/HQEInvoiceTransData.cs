@@ -3,9 +3,6 @@
   using System.Linq;
   using System.Data;
   using Jallevex.Core;
-  using Jallevex.BaseSystem.BaseInfo.Data.Base;
-  using Jallevex.BaseSystem.Data.BaseInfo;
-  using Jallevex.WorkflowSMS;
 
   namespace Jallevex.ExtendPort.Data.RecPayBill
   {

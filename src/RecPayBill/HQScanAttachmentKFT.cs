@@ -2,7 +2,6 @@ using Jallevex.BusinessObject;
 
 using Jallevex.Common.Log;
 
-using Jallevex.Common.Utility;
 
 using Jallevex.Core;
 

@@ -5,12 +5,9 @@ using Jallevex.Runtime.BusiLogic;
 using System;
 using System.Collections.Generic;
 using System.Collections;
-using Jallevex.BaseSystem.Data.DAL;
 using Newtonsoft.Json;
 using Jallevex.DAL;
-using Jallevex.Common.Dynamic;
 using System.Data.SqlClient;
-using Jallevex.Client.Dispose;
 using System.Collections.Concurrent;
 
 namespace Jallevex.ExtendPort.Data.RecPayBill

@@ -7,14 +7,11 @@ using System.Collections.Generic;
 using System.Collections;
 using System.Linq;
 using System.Text;
-using Jallevex.BaseSystem.Data.DAL;
 using Newtonsoft.Json;
 using System.Data;
 using Jallevex.DAL;
 using System.Reflection;
-using Jallevex.Common.Dynamic;
 using System.Data.SqlClient;
-using Jallevex.Client.Dispose;
 using System.Collections.Concurrent;
 
 namespace Jallevex.ExtendPort.Data.RecPayBill

@@ -1,22 +1,14 @@
 using Jallevex.BaseSystem.BaseInfo;
-using Jallevex.BaseSystem.BaseInfo.Data;
 using Jallevex.BusinessObject;
 using Jallevex.Common;
 using Jallevex.Common.Log;
 using Jallevex.Core;
-using Jallevex.Core.Event;
 using Jallevex.Core.Qualifiers;
 using Jallevex.DAL;
 using Jallevex.ExportFinance.Data;
-using Jallevex.ExtendPort.Data.PortInQueue;
 using Jallevex.Framework;
 using Jallevex.Runtime.BusiLogic;
-using Jallevex.WorkflowSMS;
 using Newtonsoft.Json;
-using NPOI.HPSF;
-using NPOI.HSSF.UserModel;
-using NPOI.SS.UserModel;
-using NPOI.Util;
 using Oracle.ManagedDataAccess.Client;
 using System;
 using System.Collections;
@@ -74,7 +66,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                   
                     //根据类型生成XML报文
                     xml = GetTransXml(billType.Type, bill, dal);
-                    Log.LogHelper.Write("ncclog","发送报文信息:"+xml);
+                    LogHelper.Write("ncclog","发送报文信息:"+xml);
                     url = dic["Weburl"];
                     bool isTrans = false;
                     bool isFail = false;
@@ -86,7 +78,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                         res = PostData(url, xml);
                         if(!string.IsNullOrEmpty(res))
                         {
-                            Log.LogHelper.Write("ncclog", "返回报文信息:" + res);
+                            LogHelper.Write("ncclog", "返回报文信息:" + res);
                             var nodes = XDocument.Parse(res).Descendants("sendresult").Elements();
                             var resultcode = nodes?.Where(r => r.Name == "resultcode")?.FirstOrDefault()?.Value;
                             var filename = nodes?.Where(r => r.Name == "filename")?.FirstOrDefault()?.Value;
@@ -109,7 +101,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                     {
                         isFail = true;
                         msg = ex.Message;
-                        Log.LogHelper.Write("ncclog", "异常信息:" + ex.Message+ex.StackTrace);
+                        LogHelper.Write("ncclog", "异常信息:" + ex.Message+ex.StackTrace);
 
                     }
                     finally

@@ -55,6 +55,28 @@ namespace Jallevex.Core
 
         public string ConnectionString { get; set; }
 
+        /// <summary>
+        /// The rows this context has read or created, one table for each entity of the store that
+        /// has a table name, named by it (an entity the context has not read gives an empty table).
+        /// </summary>
+        public DataSet DataSet
+        {
+            get
+            {
+                var ds = new DataSet();
+                foreach (var entity in HostData.Entities.Where(e => e.Value.Table != "" && !ds.Tables.Contains(e.Value.Table)))
+                {
+                    var rows = loaded.Values.Concat(pending).Distinct().Where(eo => eo.EntityMap.EntityID == entity.Key && !eo.Deleted).Select(eo => eo.Current()).ToList();
+                    DataTable table = SqlNativeQuery.ToTable(rows);
+                    foreach (string column in entity.Value.Rows.SelectMany(r => r.Keys).Distinct(StringComparer.OrdinalIgnoreCase))
+                        if (!table.Columns.Contains(column)) table.Columns.Add(column);
+                    table.TableName = entity.Value.Table;
+                    ds.Tables.Add(table);
+                }
+                return ds;
+            }
+        }
+
         /// <summary>The class of the named assembly, created in this process with this context, as the platform's remote call reaches it.</summary>
         public RemoteObjectProxy GetRemoteObjectProxy(string dllName, string typeName)
         {
@@ -88,7 +110,7 @@ namespace Jallevex.Core
             {
                 case Jallevex.MetaData.DataEntity.MetaEntityID: return new Jallevex.MetaData.DataEntity(this, row);
                 case Jallevex.MetaData.DataEntityCol.MetaEntityID: return new Jallevex.MetaData.DataEntityCol(this, row);
-                case Jallevex.BaseSystem.Data.AccessoriesEntry.EntryEntityID: return new Jallevex.BaseSystem.Data.AccessoriesEntry(this, row);
+                case Jallevex.BusinessObject.AccessoriesEntry.EntryEntityID: return new Jallevex.BusinessObject.AccessoriesEntry(this, row);
                 case Jallevex.BaseSystem.Data.AccessoriesContent.ContentEntityID: return new Jallevex.BaseSystem.Data.AccessoriesContent(this, row);
                 default: return new EntityObject(this, entityID, row, false);
             }
@@ -106,15 +128,15 @@ namespace Jallevex.Core
                 EntityTable table = HostData.Entity(eo.EntityMap.EntityID);
                 if (eo.Deleted)
                 {
-                    if (!eo.IsNew) { table.Rows.Remove(eo.Row); HostData.Changes.Add(eo.EntityMap.EntityID + "/" + eo.PrimaryKeyValue + " deleted"); }
+                    if (!eo.IsNew) { table.Rows.Remove(eo.Values); HostData.Changes.Add(eo.EntityMap.EntityID + "/" + eo.PrimaryKeyValue + " deleted"); }
                     continue;
                 }
                 if (eo.IsNew)
                 {
-                    table.Rows.Add(eo.Row);
-                    loaded[eo.Row] = eo;
+                    table.Rows.Add(eo.Values);
+                    loaded[eo.Values] = eo;
                 }
-                foreach (var change in eo.Changes) eo.Row[change.Key] = change.Value;
+                foreach (var change in eo.Changes) eo.Values[change.Key] = change.Value;
                 HostData.Changes.Add(eo.EntityMap.EntityID + "/" + eo.PrimaryKeyValue + (eo.IsNew ? " added: " : " changed: ") + string.Join(", ", eo.Changes.Select(c => c.Key + "=" + c.Value)));
                 eo.Changes.Clear();
                 eo.IsNew = false;
@@ -259,7 +281,7 @@ namespace Jallevex.Core
 
     public class EntityObject
     {
-        internal readonly Dictionary<string, object> Row;
+        internal readonly Dictionary<string, object> Values;
         internal readonly Dictionary<string, object> Changes = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         internal bool IsNew;
         internal bool Deleted;
@@ -268,12 +290,23 @@ namespace Jallevex.Core
         {
             Context = context;
             EntityMap = new EntityMap(entityID);
-            Row = row;
+            Values = row;
             IsNew = isNew;
         }
 
         public ObjectContext Context { get; private set; }
         public EntityMap EntityMap { get; private set; }
+
+        /// <summary>The row as a DataRow of its entity's table, with its current values (its table holds this row).</summary>
+        public DataRow Row
+        {
+            get
+            {
+                DataTable table = SqlNativeQuery.ToTable(new List<Dictionary<string, object>> { Current() });
+                table.TableName = EntityMap.TableName;
+                return table.Rows[0];
+            }
+        }
 
         public int PrimaryKeyValue
         {
@@ -283,7 +316,7 @@ namespace Jallevex.Core
         public object GetProperty(string name)
         {
             if (Changes.TryGetValue(name, out object v)) return v;
-            return Row.TryGetValue(name, out v) ? v : null;
+            return Values.TryGetValue(name, out v) ? v : null;
         }
 
         public void SetProperty(string name, object value)
@@ -355,7 +388,7 @@ namespace Jallevex.Core
 
         internal Dictionary<string, object> Current()
         {
-            var row = new Dictionary<string, object>(Row, StringComparer.OrdinalIgnoreCase);
+            var row = new Dictionary<string, object>(Values, StringComparer.OrdinalIgnoreCase);
             foreach (var c in Changes) row[c.Key] = c.Value;
             return row;
         }
@@ -412,6 +445,8 @@ namespace Jallevex.Core
         public EntityMap EntityMap { get; private set; }
         /// <summary>Set to read without the user's data-access filter; the stand-in has none.</summary>
         public bool IsGetNoDataAccess { get; set; }
+        /// <summary>Set to read through the entity's view; the stand-in reads the entity's rows either way.</summary>
+        public bool IsGetView { get; set; }
 
         IEnumerable<EntityObject> All()
         {

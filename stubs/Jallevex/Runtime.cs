@@ -14,6 +14,9 @@ namespace Jallevex.Runtime.BusiLogic
     {
         public ObjectContext Context { get; set; }
 
+        /// <summary>The class's own log: logs/&lt;class name&gt;.log under the base directory.</summary>
+        protected BusiLogicLog log { get { return new BusiLogicLog(GetType().Name); } }
+
         /// <summary>Creates the class of the named assembly in this process, as the platform does, with this object's Context.</summary>
         public object CreateInstance(string dllName, string typeName)
         {

@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Jallevex.Common.Log;
+using Jallevex.Core;
+using Jallevex.Runtime.BusiLogic;
+
+namespace Jallevex.ExtendPort.Data.RecPayBill
+{
+    /// <summary>
+    /// The electronic-invoice work orders (bill types named "电子发票", which RecPayBillTimer leaves
+    /// to this path): approved bills of each such scheme are made into work orders by
+    /// HQEInvoiceTransData and each work order is sent to the finance platform as the HQ transfer
+    /// sends one (TransHQRecBillData.RetryTransData), which logs the send, marks the bill
+    /// transferred and sets the work order's state.
+    /// </summary>
+    public class HQEInvoiceRecBillData : RuntimeBusiLogic
+    {
+        /// <summary>At most this many bills of a scheme are sent in one run.</summary>
+        public const int BatchSize = 100;
+
+        /// <summary>
+        /// For every scheme of an electronic-invoice bill type whose export type is enabled: the
+        /// approved bills of its entity not yet transferred, dated from the export type's
+        /// TransBeginDate (else today) to today, in its organisations when it names any, at most
+        /// BatchSize of them in ID order, are made into work orders and sent one by one.
+        /// </summary>
+        public void AutoTransInvoiceData(ObjectContext objContext)
+        {
+            if (this.Context == null)
+            {
+                this.Context = objContext;
+            }
+            HQEInvoiceTransData trans = new HQEInvoiceTransData { Context = this.Context };
+            TransHQRecBillData sender = new TransHQRecBillData { Context = this.Context };
+            foreach (EntityObject scheme in EntityObjectFactory.GetInstance(this.Context, EntityID.RecPayBillScheme).FindAllObjects())
+            {
+                EntityObject billType = scheme.GetRelatedObject("RecPayBillTypeID");
+                EntityObject port = scheme.GetRelatedObject("RecPayBillExportTypeID");
+                if (billType == null || !Convert.ToString(billType.GetProperty("Name")).Contains("电子发票")
+                    || port == null || !Convert.ToBoolean(port.GetProperty("IsEnable")))
+                {
+                    continue;
+                }
+                string msg = "";
+                Dictionary<string, string> config = trans.InitPortConfig(port.PrimaryKeyValue, ref msg);
+                DateTime begin = config.ContainsKey("TransBeginDate") ? DateTime.Parse(config["TransBeginDate"]) : DateTime.Now.Date;
+
+                List<int> bills = GetInvoiceBills(scheme, begin, DateTime.Now.Date.AddDays(1));
+                if (bills.Count == 0)
+                {
+                    continue;
+                }
+                foreach (RecPayBill order in trans.GetInvoiceTransData(scheme.PrimaryKeyValue, 0, bills))
+                {
+                    string result = sender.RetryTransData(this.Context, order);
+                    LogHelper.Write("InvoiceLog", "工单方案:[" + scheme.GetProperty("Name") + "]，单号为"
+                        + (order.HeaderData.ContainsKey("billno") ? order.HeaderData["billno"].Value : "") + "的发票数据推送结果为：" + result);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The IDs of the scheme entity's approved bills not yet transferred whose date (its Date
+        /// column, else ReceivedDate) lies in [begin, end), in the scheme's organisations when it
+        /// names any, at most BatchSize of them, in ID order.
+        /// </summary>
+        public List<int> GetInvoiceBills(EntityObject scheme, DateTime begin, DateTime end)
+        {
+            EntityObjectFactory factory = EntityObjectFactory.GetInstance(this.Context, Convert.ToInt32(scheme.GetProperty("EntityID")));
+            string dateColumn = factory.EntityMap.GetDataEntityCol("Date") != null ? "Date" : "ReceivedDate";
+            EntityObjectList bills = factory.Find("CheckID>{0} and isTrans={1} and " + dateColumn + ">={2} and " + dateColumn + "<{3}", 0, 0, begin, end);
+            List<int> orgs = EntityObjectFactory.GetInstance(this.Context, EntityID.RecPayBillSchemeOrg).Find(" RecPayBillSchemeID={0} ", scheme.PrimaryKeyValue)
+                .Select(org => Convert.ToInt32(org.GetProperty("OrganizationID"))).ToList();
+            return bills.Where(eo => orgs.Count == 0 || orgs.Contains(Convert.ToInt32(eo.GetProperty("OrganizationID"))))
+                .Select(eo => eo.PrimaryKeyValue).OrderBy(id => id).Take(BatchSize).ToList();
+        }
+    }
+}
