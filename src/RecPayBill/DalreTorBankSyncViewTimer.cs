@@ -81,7 +81,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                         string artID = rows["PK_BANKDOC"] == null ? "" : rows["PK_BANKDOC"].ToString();
                         // Rows whose PK_BANKDOC already exists as a local Number are skipped,
                         // which keeps reruns from creating duplicates.
-                        if (eolist.FindFirst("Number", artID) == null)
+                        if (eolist.FindFirst("Number={0}", artID) == null)
                         {
                             try
                             {
@@ -92,7 +92,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                                 eo.SetProperty("timestamp", BaseFunc.GetTimeStamp());
                                 eo.SetProperty("BankID", 0);
 
-                                eo.SetProperty("UpDate", rows["bankdoc_creationtime"] == null ? DateTime.Now.ToString() : rows["bankdoc_creationtime"].ToString());
+                                eo.SetProperty("UpdDate", rows["bankdoc_creationtime"] == null ? DateTime.Now.ToString() : rows["bankdoc_creationtime"].ToString());
                                 eo.SetProperty("PK_BankDoc", rows["docid"] == null ? "" : rows["docid"].ToString());
                                 eo.SetProperty("PK_BankType", rows["banktype_code"] == null ? "" : rows["banktype_code"].ToString());
                                 countIndex = countIndex + 1;
@@ -218,9 +218,9 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                 try
                 {
                     // The config file is NCCUFConfig.xml in the parent of the base directory, with
-                    // "\bin" removed from the lower-cased path. If the file is missing, the config
-                    // stays null without any error.
-                    string file = Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory).FullName.ToString().ToLower().Replace("\\bin", "") + "\\NCCUFConfig.xml";
+                    // "\bin" (any case) removed. If the file is missing, the config stays null
+                    // without any error.
+                    string file = Path.Combine(System.Text.RegularExpressions.Regex.Replace(Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory).FullName, @"\\bin", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase), "NCCUFConfig.xml");
                     LogHelper.Write("配置文件：" + file);
                     if (File.Exists(file))
                     {

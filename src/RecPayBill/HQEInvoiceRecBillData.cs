@@ -46,7 +46,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                 Dictionary<string, string> config = trans.InitPortConfig(port.PrimaryKeyValue, ref msg);
                 DateTime begin = config.ContainsKey("TransBeginDate") ? DateTime.Parse(config["TransBeginDate"]) : DateTime.Now.Date;
 
-                List<int> bills = GetInvoiceBills(scheme, begin, DateTime.Now.Date.AddDays(1));
+                List<int> bills = ApprovedBills.Find(this.Context, scheme, begin, DateTime.Now.Date.AddDays(1), BatchSize);
                 if (bills.Count == 0)
                 {
                     continue;
@@ -58,22 +58,6 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                         + (order.HeaderData.ContainsKey("billno") ? order.HeaderData["billno"].Value : "") + "的发票数据推送结果为：" + result);
                 }
             }
-        }
-
-        /// <summary>
-        /// The IDs of the scheme entity's approved bills not yet transferred whose date (its Date
-        /// column, else ReceivedDate) lies in [begin, end), in the scheme's organisations when it
-        /// names any, at most BatchSize of them, in ID order.
-        /// </summary>
-        public List<int> GetInvoiceBills(EntityObject scheme, DateTime begin, DateTime end)
-        {
-            EntityObjectFactory factory = EntityObjectFactory.GetInstance(this.Context, Convert.ToInt32(scheme.GetProperty("EntityID")));
-            string dateColumn = factory.EntityMap.GetDataEntityCol("Date") != null ? "Date" : "ReceivedDate";
-            EntityObjectList bills = factory.Find("CheckID>{0} and isTrans={1} and " + dateColumn + ">={2} and " + dateColumn + "<{3}", 0, 0, begin, end);
-            List<int> orgs = EntityObjectFactory.GetInstance(this.Context, EntityID.RecPayBillSchemeOrg).Find(" RecPayBillSchemeID={0} ", scheme.PrimaryKeyValue)
-                .Select(org => Convert.ToInt32(org.GetProperty("OrganizationID"))).ToList();
-            return bills.Where(eo => orgs.Count == 0 || orgs.Contains(Convert.ToInt32(eo.GetProperty("OrganizationID"))))
-                .Select(eo => eo.PrimaryKeyValue).OrderBy(id => id).Take(BatchSize).ToList();
         }
     }
 }

@@ -284,9 +284,8 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
 
 
             var data = "annexId=" + annexId;
-            // Call writes the body only when postData is non-empty, and with method GET that body
-            // write fails; the exception is caught inside Call and reported as false.
-            var success = web.Call(url, data, "GET");
+            // Call sends annexId as the request body, which only a POST carries.
+            var success = web.Call(url, data, "POST");
             var resContent = web.getResContent();
 
             if (!success)
@@ -622,10 +621,10 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
             {
                 try
                 {
-                    // Lower-cases the parent of the base directory and removes "\bin", so
+                    // Removes "\bin" (any case) from the parent of the base directory, so
                     // ScanConfig.xml is looked for beside the application root; paths containing
                     // "\bin" elsewhere are altered too.
-                    string path = Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory).FullName.ToString().ToLower().Replace("\\bin", "").ToString() + "\\ScanConfig.xml";
+                    string path = Path.Combine(System.Text.RegularExpressions.Regex.Replace(Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory).FullName, @"\\bin", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase), "ScanConfig.xml");
                     LogHelper.Write("配置文件：" + path);
                     if (File.Exists(path))
                     {

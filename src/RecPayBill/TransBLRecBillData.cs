@@ -318,7 +318,76 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
         /// <param name="bill"></param>
         public string RetryTransData(ObjectContext Context, RecPayBill bill)
         {
-            return "";
+            try
+            {
+                if (this.Context == null)
+                {
+                    this.Context = Context;
+                }
+                EntityObject eoType = EntityObjectFactory.GetInstance(Context, 2275326).FindFirst(" ID={0} ", new object[] { bill.RecPayBillTypeID });
+                if (eoType == null)
+                {
+                    return "未找到对应收付款工单类型";
+                }
+                RecPayTransData dal = new RecPayTransData { Context = this.Context };
+                var objType = EntityObjectFactory.GetInstance(Context, 2275332).FindFirst(" RecPayBillTypeID={0} and EntityID={1} ", new object[] { bill.RecPayBillTypeID, bill.EntityID });
+                string msg = "";
+                Dictionary<string, string> dic = dal.InitPortConfig(objType == null ? 0 : Convert.ToInt32(objType.GetProperty("RecPayBillExportTypeID")), ref msg);
+                string xml = GetTransXml(eoType.GetProperty("Type").ToString(), bill, dal);
+                LogHelper.Write("ncclog", "发送报文信息:" + xml);
+                bool isTrans = false;
+                bool isFail = false;
+                string res = "";
+                try
+                {
+                    res = PostData(dic["Weburl"], xml);
+                    LogHelper.Write("ncclog", "返回报文信息:" + res);
+                    var nodes = XDocument.Parse(res).Descendants("sendresult").Elements();
+                    isTrans = (nodes.FirstOrDefault(r => r.Name == "resultcode")?.Value ?? "").Trim() == "1";
+                    msg = nodes.FirstOrDefault(r => r.Name == "resultdescription")?.Value ?? "";
+                }
+                catch (Exception ex)
+                {
+                    isFail = true;
+                    msg = ex.Message;
+                    LogHelper.Write("ncclog", "异常信息:" + ex.Message + ex.StackTrace);
+                }
+                finally
+                {
+                    // As a batch send: the send log, the bill marked transferred when taken or on
+                    // an error, and the work order's state (2 taken, 3 refused, 1 error).
+                    EntityObject objData = EntityObjectFactory.GetInstance(Context, 2275352).CreateObject();
+                    objData.SetProperty("OrganizationID", bill.HeaderData.ContainsKey("organizationid") ? bill.HeaderData["organizationid"].Value.ToString() : "");
+                    objData.SetProperty("BillNo", bill.HeaderData.ContainsKey("billno") ? bill.HeaderData["billno"].Value.ToString() : "");
+                    objData.SetProperty("SendDateTime", DateTime.Now);
+                    objData.SetProperty("EntityID", bill.EntityID);
+                    objData.SetProperty("RecPayBillTypeID", bill.RecPayBillTypeID);
+                    objData.SetProperty("SendConetent", xml);
+                    objData.SetProperty("ResCentent", res.Length > 1000 ? res.Substring(0, 999) : res);
+                    msg = msg.Length > 1000 ? msg.Substring(0, 999) : msg;
+                    objData.SetProperty("FailMsg", msg);
+                    this.Context.SaveChanges();
+
+                    int id = bill.HeaderData.ContainsKey("id") ? Convert.ToInt32(bill.HeaderData["id"].Value.ToString()) : 0;
+                    EntityObject source = EntityObjectFactory.GetInstance(Context, bill.EntityID).FindFirst(" ID={0} ", new object[] { id });
+                    if (source != null && (isTrans || isFail))
+                    {
+                        source.SetProperty("isTrans", 1);
+                    }
+                    EntityObject order = EntityObjectFactory.GetInstance(Context, 2275327).FindFirst(" ID={0} ", new object[] { bill.ID });
+                    if (order != null)
+                    {
+                        order.SetProperty("State", isFail ? 1 : isTrans ? 2 : 3);
+                        order.SetProperty("TransStatus", msg);
+                    }
+                    this.Context.SaveChanges();
+                }
+                return msg;
+            }
+            catch (Exception ex)
+            {
+                return ex.Message;
+            }
         }
 
         /// <summary>
@@ -448,8 +517,30 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
 
 
         public void AutoTransVoucherData(ObjectContext objContext)
-        { 
-                          
+        {
+            if (this.Context == null)
+            {
+                this.Context = objContext;
+            }
+            // The schemes of the export types that name this class: for each, the approved bills
+            // not yet transferred since the export type's TransBeginDate (else today), at most
+            // 100, in its organisations when it names any.
+            RecPayTransData dal = new RecPayTransData { Context = this.Context };
+            foreach (EntityObject port in EntityObjectFactory.GetInstance(this.Context, 2275340).Find(" ServerClassName={0} ", new object[] { GetType().FullName }))
+            {
+                string msg = "";
+                Dictionary<string, string> dic = dal.InitPortConfig(port.PrimaryKeyValue, ref msg);
+                DateTime begin = dic.ContainsKey("TransBeginDate") ? DateTime.Parse(dic["TransBeginDate"]) : DateTime.Now.Date;
+                foreach (EntityObject scheme in EntityObjectFactory.GetInstance(this.Context, 2275332).Find(" RecPayBillExportTypeID={0} ", new object[] { port.PrimaryKeyValue }))
+                {
+                    List<int> ids = ApprovedBills.Find(this.Context, scheme, begin, DateTime.Now.Date.AddDays(1), 100);
+                    if (ids.Count > 0)
+                    {
+                        string result = TransRecPayTransData(scheme.PrimaryKeyValue, 0, ids);
+                        BaseFunc.WriteLog("实体EntityID:" + scheme.GetProperty("EntityID") + "的单据发送结果为：" + result);
+                    }
+                }
+            }
         }
 
 

@@ -22,7 +22,25 @@ namespace JallevexHost
             host.Add("esb", new EsbVoucherService());
             host.Add("yy", new YYVoucherService());
             host.Add("nc", new NcVoucherService());
+            host.Add("nfs", new FinancePlatformService());
+            host.Add("ncbill", new NcBillService(NcUser, NcPassword));
+            host.Add("arap", new ArApExchangeService());
+            host.Add("hlife", HLifeService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HLifeAccount.xml")));
+            host.Add("scan", ScanAttachmentService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ScanConfig.xml")));
+            host.Add("eseal", ESeal());
             return host;
+        }
+
+        /// <summary>The user and password NC's runAction service takes (the work-order export type's Username and Password).</summary>
+        public const string NcUser = "jzuser";
+        public const string NcPassword = "Nc#2024";
+
+        /// <summary>The e-seal service for the app of the approval's e-seal setting, with the seal account of the sample company.</summary>
+        public static ESealService ESeal()
+        {
+            var eseal = new ESealService("JZAPP01");
+            eseal.Accounts["91440300MA5D8X2K1Q"] = new System.Collections.Generic.List<string> { "公章", "财务专用章" };
+            return eseal;
         }
 
         /// <summary>A parameter of easwebserviceconfig.xml, the EAS share centre's settings.</summary>

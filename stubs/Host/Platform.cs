@@ -64,8 +64,10 @@ namespace JallevexHost
 
         /// <summary>
         /// A public method that the platform's client calls, with its arguments given as JSON; a
-        /// static class's method is called without an instance, and a parameter of type
-        /// ObjectContext takes the platform's context instead of an argument.
+        /// static class's method is called without an instance, a parameter of type
+        /// ObjectContext takes the platform's context instead of an argument, a parameter of type
+        /// EntityObject takes [ENTITYID, BILLID] (that stored row), and an out parameter takes no
+        /// argument: the result then holds the return value and each out parameter by name.
         /// </summary>
         public object Call(string className, string method, string[] jsonArgs)
         {
@@ -73,11 +75,11 @@ namespace JallevexHost
             object instance = type.IsAbstract && type.IsSealed ? null : Create(className);
             // Of the overloads with as many parameters, the first whose parameter types the arguments read as.
             foreach (MethodInfo mi in type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
-                .Where(m => m.Name == method && m.GetParameters().Count(p => p.ParameterType != typeof(ObjectContext)) == jsonArgs.Length))
+                .Where(m => m.Name == method && m.GetParameters().Count(p => p.ParameterType != typeof(ObjectContext) && !p.IsOut) == jsonArgs.Length))
             {
                 object[] args;
                 int next = 0;
-                try { args = mi.GetParameters().Select(p => p.ParameterType == typeof(ObjectContext) ? Context : JsonConvert.DeserializeObject(jsonArgs[next++], p.ParameterType)).ToArray(); }
+                try { args = mi.GetParameters().Select(p => p.ParameterType == typeof(ObjectContext) ? Context : p.IsOut ? null : Argument(jsonArgs[next++], p.ParameterType)).ToArray(); }
                 catch (JsonException) { continue; }
                 // The client sends a list of bill IDs as ints; JSON reads its numbers as longs.
                 foreach (ArrayList list in args.OfType<ArrayList>())
@@ -87,9 +89,21 @@ namespace JallevexHost
                 foreach (Hashtable table in args.OfType<Hashtable>()) ToTables(table);
                 object result = mi.Invoke(mi.IsStatic ? null : instance, args);
                 Context.SaveChanges();
-                return result;
+                if (!mi.GetParameters().Any(p => p.IsOut)) return result;
+                var withOut = new Dictionary<string, object> { { "result", result } };
+                foreach (ParameterInfo p in mi.GetParameters().Where(p => p.IsOut)) withOut[p.Name] = args[p.Position];
+                return withOut;
             }
             throw new MissingMethodException(className, method);
+        }
+
+        /// <summary>A JSON argument read as the parameter's type; an EntityObject is [ENTITYID, BILLID], the stored row.</summary>
+        object Argument(string json, Type type)
+        {
+            if (type != typeof(EntityObject)) return JsonConvert.DeserializeObject(json, type);
+            int[] key = JsonConvert.DeserializeObject<int[]>(json);
+            if (key == null || key.Length != 2) throw new JsonSerializationException("an EntityObject is given as [ENTITYID, BILLID]");
+            return Bill(key[0], key[1]);
         }
 
         static void ToTables(Hashtable table)

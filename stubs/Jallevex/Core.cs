@@ -321,6 +321,10 @@ namespace Jallevex.Core
 
         public void SetProperty(string name, object value)
         {
+            // A bit column takes 1/0 as SQL Server's bit does, and holds true/false.
+            if (value != null && !(value is bool) && !(value is string) && value is IConvertible
+                && HostData.Entity(EntityMap.EntityID).Rows.Any(r => r.TryGetValue(name, out object v) && v is bool))
+                value = Convert.ToBoolean(value);
             Changes[name] = value is DBNull ? null : value;
             Context.Track(this);
         }

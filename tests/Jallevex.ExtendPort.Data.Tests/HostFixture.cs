@@ -49,6 +49,12 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.EsbVoucherService esb;
         static ServiceStandIns.YYVoucherService yy;
         static ServiceStandIns.NcVoucherService nc;
+        static ServiceStandIns.FinancePlatformService nfs;
+        static ServiceStandIns.NcBillService ncBill;
+        static ServiceStandIns.ArApExchangeService arap;
+        static ServiceStandIns.HLifeService hlife;
+        static ServiceStandIns.ScanAttachmentService scan;
+        static ServiceStandIns.ESealService eseal;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
@@ -78,6 +84,12 @@ namespace Jallevex.ExtendPort.Data.Tests
             esb.Vouchers.Clear(); esb.Calls.Clear();
             yy.Numbers.Clear(); yy.Calls.Clear();
             nc.Vouchers.Clear();
+            nfs.Receipts.Clear(); nfs.Payments.Clear();
+            ncBill.Bills.Clear();
+            arap.Bills.Clear();
+            hlife.Receipts.Clear(); hlife.Refunds.Clear();
+            scan.Annexes.Clear();
+            eseal.Sealed.Clear();
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -100,6 +112,12 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("esb", esb = new ServiceStandIns.EsbVoucherService());
             services.Add("yy", yy = new ServiceStandIns.YYVoucherService());
             services.Add("nc", nc = new ServiceStandIns.NcVoucherService());
+            services.Add("nfs", nfs = new ServiceStandIns.FinancePlatformService());
+            services.Add("ncbill", ncBill = new ServiceStandIns.NcBillService(OutsideSystems.NcUser, OutsideSystems.NcPassword));
+            services.Add("arap", arap = new ServiceStandIns.ArApExchangeService());
+            services.Add("hlife", hlife = ServiceStandIns.HLifeService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HLifeAccount.xml")));
+            services.Add("scan", scan = ServiceStandIns.ScanAttachmentService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ScanConfig.xml")));
+            services.Add("eseal", eseal = OutsideSystems.ESeal());
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
@@ -110,6 +128,12 @@ namespace Jallevex.ExtendPort.Data.Tests
         public static ServiceStandIns.EsbVoucherService Esb { get { Start(); return esb; } }
         public static ServiceStandIns.YYVoucherService YY { get { Start(); return yy; } }
         public static ServiceStandIns.NcVoucherService Nc { get { Start(); return nc; } }
+        public static ServiceStandIns.FinancePlatformService Nfs { get { Start(); return nfs; } }
+        public static ServiceStandIns.NcBillService NcBill { get { Start(); return ncBill; } }
+        public static ServiceStandIns.ArApExchangeService ArAp { get { Start(); return arap; } }
+        public static ServiceStandIns.HLifeService HLife { get { Start(); return hlife; } }
+        public static ServiceStandIns.ScanAttachmentService Scan { get { Start(); return scan; } }
+        public static ServiceStandIns.ESealService ESeal { get { Start(); return eseal; } }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
