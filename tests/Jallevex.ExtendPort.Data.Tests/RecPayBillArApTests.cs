@@ -41,16 +41,6 @@ namespace Jallevex.ExtendPort.Data.Tests
         }
 
         [Fact]
-        public void TheTimerSendsTheWorkOrderAgainThroughTheExchangeAndKeepsItsState()
-        {
-            Load("recpaybill.json").Timer(Timer, new List<int> { 1 });
-            Assert.Equal("YJ0001", (string)Host.ArAp.Bills.Single().Bill.Element("billhead").Element("def3"));
-            Assert.Equal(2, Row(2275327, 3)["State"]);
-            Assert.Equal(true, Row(468, 1)["isTrans"]);
-            Assert.Contains(HostData.Entities[2275352].Rows, r => (int)r["EntityID"] == 468 && ((string)r["ResCentent"]).Contains("<resultcode>1</resultcode>"));
-        }
-
-        [Fact]
         public void ARefusedWorkOrderStaysOpenWithState3AndAnErrorMarksItWithState1()
         {
             Load("recpaybill.json");

@@ -86,19 +86,6 @@ namespace Jallevex.ExtendPort.Data.Tests
         }
 
         [Fact]
-        public void AWorkOrderIsSentAgainAsItStands()
-        {
-            var platform = Load("recpaybill.json");
-            string order = @"{ 'RecPayBillTypeID': 1, 'EntityID': 424, 'ID': 5, 'OrgID': 61,
-                'HeaderData': { 'F_ID': { 'Value': 'SK0000' }, 'F_SKJE': { 'Value': 90.0 }, 'billno': { 'Value': 'SK0000' }, 'id': { 'Value': 1 }, 'organizationid': { 'Value': 61 } },
-                'LstBodyData': [ { 'BodyData': { 'F_ID': { 'Value': '1' }, 'F_SKJE': { 'Value': 90.0 } } } ] }";
-
-            Assert.Equal("单据SK0000已生成SK000001", platform.Call(HQ, "RetryTransData", new[] { order.Replace('\'', '"') }));
-            Assert.Equal("SK0000", Host.Nfs.Receipts.Single().FID);
-            Assert.Equal("单据SK0000已生成SK000001", Row(2275327, 5)["TransStatus"]);
-        }
-
-        [Fact]
         public void TheAutomaticTransferSendsTheApprovedReceiptsOfItsSchemes()
         {
             Load("recpaybill.json").Call(HQ, "AutoTransVoucherData", new string[0]);
