@@ -10,10 +10,8 @@ using Jallevex.Common;
 using Jallevex.Common.Log;
 using Jallevex.Core;
 using Jallevex.Core.Qualifiers;
-using Jallevex.Database;
 using Jallevex.MetaData;
 using Jallevex.Runtime.BusiLogic;
-using Jallevex.ExtendPort.Data.AccountCheckWebService;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -234,14 +232,14 @@ namespace Jallevex.ExtendPort.Data.AccountCheck
                                             // and then scaled, so 12345 becomes -123.45 for a
                                             // refund and 123.45 otherwise, rounded half away from
                                             // zero.
-                                            htData["amount"] = Math.Round(item.amount * -1 / 100, 2, MidpointRounding.AwayFromZero);
-                                            htData["poundage"] = Math.Round(item.serviceChargeOrShare * -1 / 100, 2, MidpointRounding.AwayFromZero);
+                                            htData["amount"] = Math.Round(item.amount * -1 / 100m, 2, MidpointRounding.AwayFromZero);
+                                            htData["poundage"] = Math.Round(item.serviceChargeOrShare * -1 / 100m, 2, MidpointRounding.AwayFromZero);
                                         }
                                         else
                                         {
                                             htData["isRefund"] = 0;
-                                            htData["amount"] = Math.Round(item.amount / 100, 2, MidpointRounding.AwayFromZero);
-                                            htData["poundage"] = Math.Round(item.serviceChargeOrShare / 100, 2, MidpointRounding.AwayFromZero);
+                                            htData["amount"] = Math.Round(item.amount / 100m, 2, MidpointRounding.AwayFromZero);
+                                            htData["poundage"] = Math.Round(item.serviceChargeOrShare / 100m, 2, MidpointRounding.AwayFromZero);
                                         }
                                         htData["channelNo"] = item.ChannelNo;
                                         htData["transdate"] = item.getkftTradeTime;
@@ -727,18 +725,18 @@ where a.CustomerNumber = '{0}' and a.TransTime >= '{1}' and a.TransTime < '{2}'
                                         {
                                             // KFT amounts are in cents, so 12345 is stored as
                                             // 123.45 and a refund as -123.45.
-                                            eo.SetProperty("OrderAmount", Math.Round(item.amount / 100 * dMulti
+                                            eo.SetProperty("OrderAmount", Math.Round(item.amount / 100.0 * dMulti
                                                 , 2, MidpointRounding.AwayFromZero));
-                                            eo.SetProperty("TransAmount", Math.Round(item.serviceChargeOrShare / 100 * dMulti, 2, MidpointRounding.AwayFromZero));
+                                            eo.SetProperty("TransAmount", Math.Round(item.serviceChargeOrShare / 100.0 * dMulti, 2, MidpointRounding.AwayFromZero));
                                             eo.SetProperty("Poundage", 0);//平台不使用交易金额和平台手续费,自动计算
                                             eo.SetProperty("IsTCBill", true);
                                         }
                                         else
                                         {
                                             eo.SetProperty("OrderAmount", 0);//此时计费金额为0
-                                            eo.SetProperty("TransAmount", Math.Round(item.amount / 100 * dMulti
+                                            eo.SetProperty("TransAmount", Math.Round(item.amount / 100.0 * dMulti
                                                 , 2, MidpointRounding.AwayFromZero));
-                                            eo.SetProperty("Poundage", Math.Round(item.serviceChargeOrShare / 100 * dMulti
+                                            eo.SetProperty("Poundage", Math.Round(item.serviceChargeOrShare / 100.0 * dMulti
                                                 , 2, MidpointRounding.AwayFromZero));
                                             eo.SetProperty("IsTCBill", false);
                                         }
@@ -1368,7 +1366,7 @@ where a.CustomerNumber = '{0}' and a.TransTime >= '{1}' and a.TransTime < '{2}'
                                         // Cents converted to currency and negated for refunds;
                                         // OrderAmount stays 0 because this download does not split
                                         // out platform rows.
-                                        eoAccocc.SetProperty("TransAmount", Math.Round(item.amount / 100 * dMulti
+                                        eoAccocc.SetProperty("TransAmount", Math.Round(item.amount / 100.0 * dMulti
                                             , 2, MidpointRounding.AwayFromZero));
                                         eoAccocc.SetProperty("Poundage", 0);
                                         eoAccocc.SetProperty("IsTCBill", false);

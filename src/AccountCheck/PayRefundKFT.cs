@@ -5,14 +5,10 @@ using System.Data.SqlClient;
 using System.Data.Common;
 using Jallevex.Core;
 using Jallevex.Core.Qualifiers;
-using Jallevex.Core.Metadata;
 using Jallevex.Common;
-using Jallevex.Common.Pay;
-using Jallevex.Common.IO;
 using Jallevex.Runtime.BusiLogic;
 
 using System.Web;
-using Jallevex.Core.Converter.Json;
 using Newtonsoft.Json;
 
 namespace Jallevex.ExtendPort.Data.AccountCheck{

@@ -19,7 +19,6 @@ using System.Security.Cryptography.X509Certificates;
 using Jallevex.Runtime.BusiLogic;
 using Jallevex.DAL;
 using Jallevex.Common.Log;
-using Jallevex.FrameMgr;
 using System.Xml;
 using System.Xml.Serialization;
 using Jallevex.MetaData;

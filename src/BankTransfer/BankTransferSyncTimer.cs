@@ -94,14 +94,14 @@ namespace Jallevex.ExtendPort.Data.BankTransfer
                                 // OrganizationID must also be non-empty.
                                 if (account.GetProperty("OrganizationID").ToString() != "" && Convert.ToBoolean(account.GetProperty("IsBankAccount")))
                                 {
-                                    res = (string)proxy.Invoke("DownLoadTransferListForHuaqiang", account.GetProperty("BankAccount").ToString(), dtend.AddDays(-1).ToString("yyyy-MM-dd"), dtend.ToString("yyyy-MM-dd"), account.GetProperty("Number").ToString(), account.GetProperty("OrganizationID").ToString(), false);
+                                    res = (string)proxy.Invoke("DownLoadTransferListForBrinotix", account.GetProperty("BankAccount").ToString(), dtend.AddDays(-1).ToString("yyyy-MM-dd"), dtend.ToString("yyyy-MM-dd"), account.GetProperty("Number").ToString(), account.GetProperty("OrganizationID").ToString(), false);
                                 }
                                 break;
                             case 6:
                                 string dtstart = dtend.AddDays(-1).ToString("yyyy-MM-dd");
                                 string endate = dtend.ToString("yyyy-MM-dd");
                                 BaseFunc.WriteLog("dtstart:"+dtstart+",dtend:"+endate+",BankAccount:"+ account.GetProperty("BankAccount").ToString());
-                                res = (string)proxy.Invoke("DownLoadTransferListForQiYun",account.GetProperty("Number").ToString(), account.GetProperty("BankAccount").ToString(),dtstart,endate);
+                                res = (string)proxy.Invoke("DownLoadTransferListForRaltaTo",account.GetProperty("Number").ToString(), account.GetProperty("BankAccount").ToString(),dtstart,endate);
                                 break;
                             // Source 3 downloads nothing. The empty res string is still logged.
                             case 3:

@@ -1,8 +1,6 @@
 using System;
-using NPOI.XSSF.UserModel;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
-using Jallevex.Core.Extend;
 using Jallevex.Core;
 
 namespace Jallevex.ExtendPort.Data.GDRCPay

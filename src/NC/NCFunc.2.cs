@@ -7,7 +7,6 @@ using System.Data;
 using Jallevex.DAL;
 using Jallevex.ExportFinance.Data;
 using Jallevex.ExtendPort.Data.ShareCenter;
-using Jallevex.BaseSystem.Data;
 namespace Jallevex.ExtendPort.Data.NC
 {
     /// <summary>

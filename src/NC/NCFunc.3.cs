@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Jallevex.Core;
 using Jallevex.DAL;
 using Jallevex.Common;
-using Jallevex.BaseSystem.Data;
 using System.Collections;
 using Jallevex.BaseSystem.BaseInfo;
 using Jallevex.Runtime.BusiLogic;

@@ -4,7 +4,6 @@ using System.Collections;
 using Jallevex.Runtime.BusiLogic;
 using Jallevex.Core;
 using Jallevex.Core.Qualifiers;
-using Jallevex.BaseSystem.Data;
 using Jallevex.DAL;
 using Jallevex.RemoteObject;
 using Jallevex.ExportFinance.Data.Entity;

@@ -14,7 +14,6 @@ using System.Reflection;
 using Jallevex.ExtendPort.Data.NCService;
 using Newtonsoft.Json;
 using Jallevex.ExtendPort.Data.ShareCenter;
-using Jallevex.BaseSystem.Data;
 using Jallevex.DAL;
 namespace Jallevex.ExtendPort.Data.NC
 {

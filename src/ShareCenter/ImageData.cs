@@ -8,7 +8,6 @@ using Jallevex.Core;
 using Jallevex.MetaData;
 using Jallevex.BusinessObject;
 using Jallevex.Common.Log;
-using Jallevex.BaseSystem.Data;
 
 #region 影像接口
 using Jallevex.ExtendPort.Data.ShareCenter;

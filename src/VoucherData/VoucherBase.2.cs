@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Jallevex.Core;
 using Jallevex.Common.Enum;
-using Jallevex.BaseSystem.Data;
 using System.Collections;
 using Jallevex.Common.Voucher;
 using Jallevex.Common;

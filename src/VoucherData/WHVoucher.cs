@@ -8,7 +8,6 @@ using System.Data;
 using Jallevex.Common.Enum;
 using Jallevex.Common.Voucher;
 using Jallevex.BaseSystem.BaseInfo;
-using Jallevex.BaseSystem.Data;
 using Jallevex.Common;
 using Jallevex.MetaData;
 namespace Jallevex.ExtendPort.Data.VoucherData

@@ -129,3 +129,7 @@ namespace Jallevex.ExtendPort.Data.hqBisAccDtlQryWebService {
 }
 
 #pragma warning restore 1591
+namespace Jallevex.ExtendPort.Data.hqBisAccDtlQryWebService {
+    
+    public delegate void queryBisAccDtlCompletedEventHandler(object sender, queryBisAccDtlCompletedEventArgs e);
+}

@@ -82,14 +82,15 @@ namespace Jallevex.Core
         }
 
         /// <summary>The platform's typed object for the rows of its metadata and attachment entities.</summary>
-        EntityObject Typed(int entityID, Dictionary<string, object> row)
+        internal EntityObject Typed(int entityID, Dictionary<string, object> row)
         {
             switch (entityID)
             {
                 case Jallevex.MetaData.DataEntity.MetaEntityID: return new Jallevex.MetaData.DataEntity(this, row);
                 case Jallevex.MetaData.DataEntityCol.MetaEntityID: return new Jallevex.MetaData.DataEntityCol(this, row);
-                case Jallevex.BaseSystem.Data.AccessoriesEntry.EntryEntityID: return new Jallevex.BaseSystem.Data.AccessoriesEntry(this, row);
-                case Jallevex.BaseSystem.Data.AccessoriesContent.ContentEntityID: return new Jallevex.BaseSystem.Data.AccessoriesContent(this, row);
+                case Jallevex.BusinessObject.AccessoriesEntry.EntryEntityID: return new Jallevex.BusinessObject.AccessoriesEntry(this, row);
+                case Jallevex.BusinessObject.AccessoriesContent.ContentEntityID: return new Jallevex.BusinessObject.AccessoriesContent(this, row);
+                case Jallevex.BusinessObject.Accessories.AccessoriesEntityID: return new Jallevex.BusinessObject.Accessories(this, row);
                 default: return new EntityObject(this, entityID, row, false);
             }
         }
@@ -162,6 +163,12 @@ namespace Jallevex.Core
                 return new Jallevex.MetaData.DataEntityFactory(context).FindObject(EntityID)
                     ?? new Jallevex.MetaData.DataEntity(context, new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { { "ID", EntityID } });
             }
+        }
+
+        /// <summary>The names of the columns the entity's rows have, whatever their case.</summary>
+        public ICollection<string> Columns
+        {
+            get { return new HashSet<string>(HostData.Entity(EntityID).Rows.SelectMany(r => r.Keys), StringComparer.OrdinalIgnoreCase); }
         }
 
         /// <summary>The column's metadata, or null when no row of the entity has the column.</summary>
@@ -237,6 +244,12 @@ namespace Jallevex.Core
 
         /// <summary>The database server's time: this machine's.</summary>
         public static DateTime GetServerTime(ObjectContext context)
+        {
+            return DateTime.Now;
+        }
+
+        /// <summary>The database server's time: this machine's.</summary>
+        public static DateTime ServerCurrentTime()
         {
             return DateTime.Now;
         }
@@ -412,6 +425,8 @@ namespace Jallevex.Core
         public EntityMap EntityMap { get; private set; }
         /// <summary>Set to read without the user's data-access filter; the stand-in has none.</summary>
         public bool IsGetNoDataAccess { get; set; }
+        /// <summary>Set to read the entity through its view; the stand-in reads the same rows.</summary>
+        public bool IsGetView { get; set; }
 
         IEnumerable<EntityObject> All()
         {
@@ -456,6 +471,11 @@ namespace Jallevex.Core
             return Find(filter, args).FirstOrDefault();
         }
 
+        public EntityObject FindFirst(Qualifier qualifier)
+        {
+            return Find(qualifier).FirstOrDefault();
+        }
+
         public EntityObject FindObject(object id)
         {
             if (id == null || id is DBNull) return null;
@@ -472,7 +492,8 @@ namespace Jallevex.Core
                     row[cell.Key] = cell.Value == null || cell.Value is string || cell.Value is DateTime ? null : Activator.CreateInstance(cell.Value.GetType());
             // The ID is given at once, as the platform does, so that rows created together can point at each other before the save.
             row["ID"] = HostData.Entity(EntityMap.EntityID).NextID();
-            var eo = new EntityObject(context, EntityMap.EntityID, row, true);
+            EntityObject eo = context.Typed(EntityMap.EntityID, row);
+            eo.IsNew = true;
             context.Track(eo);
             return eo;
         }
@@ -480,7 +501,9 @@ namespace Jallevex.Core
 
     public class FetchSpecification
     {
-        public FetchSpecification(EntityMap map) { }
+        public FetchSpecification(EntityMap map) { EntityMap = map; }
+        /// <summary>The entity the specification was made for.</summary>
+        internal EntityMap EntityMap { get; private set; }
         public Qualifier Qualifier { get; set; }
         /// <summary>At most this many rows; 0 for all.</summary>
         public int FetchLimit { get; set; }

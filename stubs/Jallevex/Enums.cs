@@ -25,7 +25,12 @@ namespace Jallevex.Common.Enum
         OneToManyCascadeOneToMany,
         Property,
         NormalFetch,
-        IndividualFetch
+        IndividualFetch,
+        ChildViewParent,
+        OnFirstRetrieve,
+        Query,
+        Association,
+        JustContains
     }
 
     public enum PATEntityConstant

@@ -54,7 +54,8 @@ namespace Jallevex.Core.Qualifiers
 
     public enum CompareRelation
     {
-        Equal
+        Equal,
+        EQ
     }
 
     /// <summary>The column's value is one of the values.</summary>
