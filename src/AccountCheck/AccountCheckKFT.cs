@@ -316,12 +316,12 @@ namespace Jallevex.ExtendPort.Data.AccountCheck
                 {
                     strDes = String.Format("{0}-{1}", dtBeg.ToString("yyyy-MM-dd HH:mm:ss"), dtEnd.ToString("yyyy-MM-dd HH:mm:ss"));
                 }
-                foreach (KeyValuePair<string, List<EntityObject>> kv in htOrgs)
+                foreach (DictionaryEntry kv in htOrgs)
                 {
                     string logg = "";
                     logg = String.Format("商户号[{0}]{1}获取对账信息", kv.Key, strDes);
 
-                    if (CheckAccountByMerchant(kv.Key, dtBeg, dtEnd, out htRst, out errMsg))
+                    if (CheckAccountByMerchant((string)kv.Key, dtBeg, dtEnd, out htRst, out errMsg))
                     {
                         strMsg.AppendLine(String.Format("{0}成功{1}", logg, errMsg.Length > 0 ? ":" + errMsg : ""));
                         if (htRst != null && htRst.Count > 0)
@@ -405,7 +405,7 @@ namespace Jallevex.ExtendPort.Data.AccountCheck
             Hashtable htOrgs = BaseFunc.GetAllKFTOrgCustomerNumber(this.Context);
             if (htOrgs != null && htOrgs.Count > 0)
             {
-                foreach (KeyValuePair<string, List<EntityObject>> kv in htOrgs)
+                foreach (DictionaryEntry kv in htOrgs)
                 {
                     DateTime startdt = dtBeg.Date;
 
@@ -413,7 +413,7 @@ namespace Jallevex.ExtendPort.Data.AccountCheck
                     // calling the per-day download for each merchant.
                     while (startdt.CompareTo(dtEnd) <= 0)
                     {
-                        Hashtable dtRst = CheckListAndSave(kv.Key, startdt);
+                        Hashtable dtRst = CheckListAndSave((string)kv.Key, startdt);
                         startdt = startdt.AddDays(1);
                         strMsg.AppendLine(String.Format("商户号[{0}]{1}获取对账:{2}", kv.Key, startdt.ToString("yyyy-MM-dd"), dtRst["msg"].ToString()));
                         nums++;

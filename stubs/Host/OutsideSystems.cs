@@ -22,8 +22,18 @@ namespace JallevexHost
             host.Add("esb", new EsbVoucherService());
             host.Add("yy", new YYVoucherService());
             host.Add("nc", new NcVoucherService());
+            host.Add("bank", new BankStatementService());
+            host.Add("kft", new PayPlatformService());
+            host.Add("mall", new MallService());
+            host.Add("gdrc", new GdrcGatewayService());
+            host.Add("settle", new SettlementFileService());
+            host.Add("paybill", new PayBillService());
+            Ftp = FtpService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BankFileFtpConfig.xml"), host);
             return host;
         }
+
+        /// <summary>The statement FTP server (BankFileFtpConfig.xml), which records its file commands among the host's requests.</summary>
+        public static FtpService Ftp { get; private set; }
 
         /// <summary>A parameter of easwebserviceconfig.xml, the EAS share centre's settings.</summary>
         public static string EasSetting(string key)

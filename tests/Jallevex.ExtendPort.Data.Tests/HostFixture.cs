@@ -49,6 +49,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.EsbVoucherService esb;
         static ServiceStandIns.YYVoucherService yy;
         static ServiceStandIns.NcVoucherService nc;
+        static ServiceStandIns.FtpService ftp;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
@@ -78,6 +79,14 @@ namespace Jallevex.ExtendPort.Data.Tests
             esb.Vouchers.Clear(); esb.Calls.Clear();
             yy.Numbers.Clear(); yy.Calls.Clear();
             nc.Vouchers.Clear();
+            // The bank, payment, mall, gateway and settlement stand-ins start again from their own books, the FTP server from its files.
+            services.Add("bank", Bank = new ServiceStandIns.BankStatementService());
+            services.Add("kft", Kft = new ServiceStandIns.PayPlatformService());
+            services.Add("mall", Mall = new ServiceStandIns.MallService());
+            services.Add("gdrc", Gdrc = new ServiceStandIns.GdrcGatewayService());
+            services.Add("settle", Settle = new ServiceStandIns.SettlementFileService());
+            services.Add("paybill", PayBill = new ServiceStandIns.PayBillService());
+            ftp.Reset();
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -100,6 +109,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("esb", esb = new ServiceStandIns.EsbVoucherService());
             services.Add("yy", yy = new ServiceStandIns.YYVoucherService());
             services.Add("nc", nc = new ServiceStandIns.NcVoucherService());
+            ftp = ServiceStandIns.FtpService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BankFileFtpConfig.xml"), services);
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
@@ -110,6 +120,15 @@ namespace Jallevex.ExtendPort.Data.Tests
         public static ServiceStandIns.EsbVoucherService Esb { get { Start(); return esb; } }
         public static ServiceStandIns.YYVoucherService YY { get { Start(); return yy; } }
         public static ServiceStandIns.NcVoucherService Nc { get { Start(); return nc; } }
+        public static ServiceStandIns.BankStatementService Bank { get; private set; }
+        public static ServiceStandIns.PayPlatformService Kft { get; private set; }
+        public static ServiceStandIns.MallService Mall { get; private set; }
+        public static ServiceStandIns.GdrcGatewayService Gdrc { get; private set; }
+        public static ServiceStandIns.SettlementFileService Settle { get; private set; }
+        public static ServiceStandIns.PayBillService PayBill { get; private set; }
+        public static ServiceStandIns.FtpService Ftp { get { Start(); return ftp; } }
+        /// <summary>Every request the outside systems got since the data was loaded.</summary>
+        public static System.Collections.Generic.List<ServiceStandIns.ServiceRequest> Requests { get { Start(); lock (services.Requests) return services.Requests.ToList(); } }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
