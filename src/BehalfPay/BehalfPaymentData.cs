@@ -8,7 +8,6 @@ using Jallevex.Runtime.BusiLogic;
 using Jallevex.ExtendPort.Data.ShareCenter;
 using Jallevex.Common;
 using Jallevex.Framework;
-using Jallevex.BaseSystem.Data;
 namespace Jallevex.ExtendPort.Data.BehalfPay
 {
     public class BehalfPaymentData : RuntimeBusiLogic

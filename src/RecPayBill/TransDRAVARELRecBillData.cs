@@ -1,4 +1,3 @@
-using Jallevex.BaseSystem.Data;
 using Jallevex.BusinessObject;
 using Jallevex.Common.Log;
 using Jallevex.Core;

@@ -28,6 +28,13 @@ namespace JallevexHost
             host.Add("hlife", HLifeService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HLifeAccount.xml")));
             host.Add("scan", ScanAttachmentService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ScanConfig.xml")));
             host.Add("eseal", ESeal());
+            host.Add("bank", new BankStatementService());
+            host.Add("kft", new PayPlatformService());
+            host.Add("mall", new MallService());
+            host.Add("gdrc", new GdrcGatewayService());
+            host.Add("settle", new SettlementFileService());
+            host.Add("paybill", new PayBillService());
+            Ftp = FtpService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BankFileFtpConfig.xml"), host);
             return host;
         }
 
@@ -42,6 +49,9 @@ namespace JallevexHost
             eseal.Accounts["91440300MA5D8X2K1Q"] = new System.Collections.Generic.List<string> { "公章", "财务专用章" };
             return eseal;
         }
+
+        /// <summary>The statement FTP server (BankFileFtpConfig.xml), which records its file commands among the host's requests.</summary>
+        public static FtpService Ftp { get; private set; }
 
         /// <summary>A parameter of easwebserviceconfig.xml, the EAS share centre's settings.</summary>
         public static string EasSetting(string key)

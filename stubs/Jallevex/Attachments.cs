@@ -1,7 +1,8 @@
-// Stand-in for the host platform's attachments (Jallevex.BusinessObject.AccessoriesEntry and
-// Jallevex.BaseSystem.Data.AccessoriesContent) and its compression helper (Jallevex.Common.ZIP):
-// an attachment entry is a row of entity 593, its content the rows of the child entity 597
-// (BinaryData as bytes, or as Base64 in a data file; isNotCompress), compressed with GZip.
+// Stand-in for the host platform's attachments (Jallevex.BusinessObject: AccessoriesEntry,
+// AccessoriesContent and their factories) and its compression helper (Jallevex.Common.ZIP): an
+// attachment entry is a row of entity 593, its content the rows of the child entity 597 that name
+// it in AccessoriesEntryID (BinaryData as bytes, or as Base64 in a data file; isNotCompress),
+// compressed with GZip.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,18 +19,24 @@ namespace Jallevex.BusinessObject
         internal AccessoriesEntry(ObjectContext context, Dictionary<string, object> row) : base(context, EntryEntityID, row, false) { }
 
         public int ID { get { return PrimaryKeyValue; } }
-        public string FileName { get { return (string)GetProperty("FileName"); } }
+        public string FileName { get { return (string)GetProperty("FileName"); } set { SetProperty("FileName", value); } }
+        /// <summary>The attachment the entry belongs to (AccessoriesID).</summary>
+        public Accessories AccessoriesObject { set { SetProperty("AccessoriesID", value.PrimaryKeyValue); } }
+        public int RecordNum { set { SetProperty("RecordNum", value); } }
+        public string FileType { set { SetProperty("FileType", value); } }
+        public int SysUserID { set { SetProperty("SysUserID", value); } }
+        public DateTime UpdateTime { set { SetProperty("UpdateTime", value); } }
+        public string OriginalPath { set { SetProperty("OriginalPath", value); } }
+        /// <summary>The size in kilobytes.</summary>
+        public int FileSize { set { SetProperty("FileSize", value); } }
 
         /// <summary>The entry's content rows, as the store's children of entity 593 name them.</summary>
-        public List<Jallevex.BaseSystem.Data.AccessoriesContent> AccessoriesContent
+        public List<AccessoriesContent> AccessoriesContent
         {
-            get { return GetChildEntityObjects(Jallevex.BaseSystem.Data.AccessoriesContent.ContentEntityID).Cast<Jallevex.BaseSystem.Data.AccessoriesContent>().ToList(); }
+            get { return GetChildEntityObjects(BusinessObject.AccessoriesContent.ContentEntityID).Cast<AccessoriesContent>().ToList(); }
         }
     }
-}
 
-namespace Jallevex.BaseSystem.Data
-{
     public class AccessoriesContent : EntityObject
     {
         internal const int ContentEntityID = 597;
@@ -44,7 +51,10 @@ namespace Jallevex.BaseSystem.Data
                 object data = GetProperty("BinaryData");
                 return data as byte[] ?? Convert.FromBase64String((string)data ?? "");
             }
+            set { SetProperty("BinaryData", value); }
         }
+        /// <summary>The entry the content belongs to (AccessoriesEntryID).</summary>
+        public AccessoriesEntry AccessoriesEntryObject { set { SetProperty("AccessoriesEntryID", value.PrimaryKeyValue); } }
         public bool isNotCompress { get { return Convert.ToBoolean(GetProperty("isNotCompress") ?? false); } }
     }
 }

@@ -26,7 +26,12 @@ namespace Jallevex.Common.Enum
         Property,
         NormalFetch,
         IndividualFetch,
-        BatchFetchMultiForeignKey
+        BatchFetchMultiForeignKey,
+        ChildViewParent,
+        OnFirstRetrieve,
+        Query,
+        Association,
+        JustContains
     }
 
     public enum PATEntityConstant

@@ -35,21 +35,6 @@ namespace Jallevex.SMSWECHAT
     }
 }
 
-namespace Jallevex.BusinessObject
-{
-    /// <summary>Reads the attachment entries (entity 593).</summary>
-    public class AccessoriesEntryFactory
-    {
-        readonly ObjectContext context;
-        public AccessoriesEntryFactory(ObjectContext context) { this.context = context; }
-
-        public AccessoriesEntry FindObject(object id)
-        {
-            return (AccessoriesEntry)EntityObjectFactory.GetInstance(context, AccessoriesEntry.EntryEntityID).FindObject(id);
-        }
-    }
-}
-
 namespace Jallevex.Workflow.Runtime
 {
     /// <summary>The platform's workflow runtime (Jallevex.WorkflowRuntime.dll), reached through the remote call.</summary>

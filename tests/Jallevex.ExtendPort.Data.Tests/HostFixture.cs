@@ -55,6 +55,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.HLifeService hlife;
         static ServiceStandIns.ScanAttachmentService scan;
         static ServiceStandIns.ESealService eseal;
+        static ServiceStandIns.FtpService ftp;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
@@ -90,6 +91,14 @@ namespace Jallevex.ExtendPort.Data.Tests
             hlife.Receipts.Clear(); hlife.Refunds.Clear();
             scan.Annexes.Clear();
             eseal.Sealed.Clear();
+            // The bank, payment, mall, gateway and settlement stand-ins start again from their own books, the FTP server from its files.
+            services.Add("bank", Bank = new ServiceStandIns.BankStatementService());
+            services.Add("kft", Kft = new ServiceStandIns.PayPlatformService());
+            services.Add("mall", Mall = new ServiceStandIns.MallService());
+            services.Add("gdrc", Gdrc = new ServiceStandIns.GdrcGatewayService());
+            services.Add("settle", Settle = new ServiceStandIns.SettlementFileService());
+            services.Add("paybill", PayBill = new ServiceStandIns.PayBillService());
+            ftp.Reset();
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -118,6 +127,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("hlife", hlife = ServiceStandIns.HLifeService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HLifeAccount.xml")));
             services.Add("scan", scan = ServiceStandIns.ScanAttachmentService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ScanConfig.xml")));
             services.Add("eseal", eseal = OutsideSystems.ESeal());
+            ftp = ServiceStandIns.FtpService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BankFileFtpConfig.xml"), services);
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
@@ -134,6 +144,15 @@ namespace Jallevex.ExtendPort.Data.Tests
         public static ServiceStandIns.HLifeService HLife { get { Start(); return hlife; } }
         public static ServiceStandIns.ScanAttachmentService Scan { get { Start(); return scan; } }
         public static ServiceStandIns.ESealService ESeal { get { Start(); return eseal; } }
+        public static ServiceStandIns.BankStatementService Bank { get; private set; }
+        public static ServiceStandIns.PayPlatformService Kft { get; private set; }
+        public static ServiceStandIns.MallService Mall { get; private set; }
+        public static ServiceStandIns.GdrcGatewayService Gdrc { get; private set; }
+        public static ServiceStandIns.SettlementFileService Settle { get; private set; }
+        public static ServiceStandIns.PayBillService PayBill { get; private set; }
+        public static ServiceStandIns.FtpService Ftp { get { Start(); return ftp; } }
+        /// <summary>Every request the outside systems got since the data was loaded.</summary>
+        public static System.Collections.Generic.List<ServiceStandIns.ServiceRequest> Requests { get { Start(); lock (services.Requests) return services.Requests.ToList(); } }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
