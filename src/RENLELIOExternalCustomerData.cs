@@ -8,11 +8,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
-using Jallevex.BillConfiguration;
 using Jallevex.Common.Log;
 using Jallevex.Core;
-using Jallevex.Core.BusinessObjectPropertyProvider;
-using Jallevex.ExtendPort.Data.RecPayBill;
 using Jallevex.Runtime.BusiLogic;
 using Newtonsoft.Json;
 namespace Jallevex.ExtendPort.Data

@@ -3,105 +3,35 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Jallevex.Core;
-using Jallevex.Core.Collections;
 using Jallevex.Core.Qualifiers;
 using Jallevex.Runtime.BusiLogic;
-using Jallevex.Runtime.BusiLogic.Data;
 using System.Collections;
 using Jallevex.BusinessObject;
-using Jallevex.Organization.Data;
-using Jallevex.FileServer.Client;
-using Jallevex.FileSystem;
 
-using NPOI.HSSF.Util; // 以下四个NPOI类是操作excel的必备类  
-using Jallevex.FileSystem.Data;
 using System.Net.NetworkInformation;
-using NPOI.HSSF.UserModel;
-using NPOI.XSSF.Model;
-using NPOI.SS.Formula;
-using NPOI.SS.UserModel;
-using Jallevex.Database.Common;
-using NPOI.SS.Util;
 using Newtonsoft.Json.Linq;
-using NPOI.XWPF.UserModel;
 using Newtonsoft.Json;
-using System.Web.Helpers;
-using System.Windows.Forms;
-using Jose;
 using Newtonsoft.Json.Converters;
-using Sort = NPOI.HSSF.Record.SortRecord;
 using System.Runtime.Remoting.Activation;
 using System.Data.SqlClient;
 using System.Security.Cryptography;
 
 
-using System.Net.Http;
-using Jallevex.EnterpriseModel.Client;
-using Jallevex.EnterpriseModel.BusinessObject;
 using Jallevex.ExportFinance.Data;
-using static Jallevex.Common.Base;
-using Jallevex.EASDataExport.Interface;
-using System.Net.Http.Headers;
-using Jallevex.EASDataExport;
-using Jallevex.BaseSystem.BaseInfo.BusinessObject;
-using static Jallevex.Common.cConfig;
-using Jallevex.NOVA.Client;
-using Jallevex.NOVA.BusinessObject;
 using System.Net.Cache;
 using System.Reflection;
-using System.Data.Entity.Infrastructure.MappingViews;
 using System.Collections.Concurrent;
 using static Jallevex.Core.EntityObject;
 using System.Linq.Expressions;
-using Jallevex.BaseSystem.BaseInfo.Data;
-using Jallevex.ExtendPort.BusinessObject;
-using Jallevex.ExportFinance.BusinessObject.RechargeFlowAPI;
 using System.Web.Services.Description;
-using static Jallevex.BaseSystem.Common.ConstSet.ConstSetEnum;
 using System.Web.UI.WebControls;
-using Jallevex.ExportFinance.BusinessObject.Enum;
-using Jallevex.ExportFinance.BusinessObject.RechargeFlowAPI.request;
-using Jallevex.Database;
-using Jallevex.ExportFinance.BusinessObject.OriginalBillLineReview;
-using RestSharp;
-using Jallevex.RCDDirect.BusinessObject.XinLong.request;
-using Jallevex.RCDDirect.BusinessObject.HangZhouBuildCustomer;
-using Jallevex.RCDDirect.BusinessObject.XiaMenHuaRong.request;
-using Jallevex.RCDDirect.BusinessObject.XiaMenHuaRong.response;
-using Jallevex.RCDDirect.BusinessObject.XiaMenHuaRong;
 using static Jallevex.ExtendPort.Data.CommonFun;
-using Jallevex.ExportFinance.BusinessObject.Weminjingxuan.request;
-using Jallevex.ExportFinance.Data.OriginalBillAPI;
-using ICSharpCode.SharpZipLib.Checksum;
-using static Jallevex.Database.DBConnectorPlanD;
-using Jallevex.Database.EDMDatabase;
-using Jallevex.Database.Common.MapAttribute;
-using Jallevex.Runtime.BusiLogic.Operate.Data;
-using Jallevex.BaseSystem.BusinessObject;
-using Jallevex.ExtendPort.BusinessObject.dadan;
-using Jallevex.ExportFinance.BusinessObject.CenterBilling.request;
-using static Jallevex.ExportFinance.Data.CenterBillingModule;
-using Jallevex.ExportFinance.BusinessObject.QingDaoDingZhi.request;
-using Jallevex.ExportFinance.BusinessObject.WeiShiSunteng.request;
-using Jallevex.ExportFinance.BusinessObject.ZhongBaoSetting;
-using Jallevex.ExportFinance.BusinessObject.ZhongBao.request;
-using Jallevex.ExportFinance.BusinessObject.GuangDongKuangShanTeShu;
-using Jallevex.ExportFinance.BusinessObject.HengDa.request;
-using Jallevex.ExportFinance.BusinessObject.HuaRunDaQingHouseData;
 
-using Jallevex.ExportFinance.BusinessObject.CenterBilling.response;
-using Jallevex.ExportFinance.BusinessObject.CenterBilling;
 using System.ComponentModel.DataAnnotations;
 
-using Org.BouncyCastle.Ocsp;
-using static Jallevex.ExportFinance.BusinessObject.RechargeFlowAPI.request.RechargePushActRequest;
-using sap.com.xi.AP.Common.GDT;
 
-using Jallevex.ExportFinance.BusinessObject.ZhuoChuang;
 
-using Jallevex.ExportFinance.BusinessObject.NanNingYuZhong;
 
-using Jallevex.RCDDirect.BusinessObject.YanFaZhongXing.request;
 
 namespace Jallevex.ExtendPort.Data.DrariZa
 {
@@ -420,6 +350,7 @@ namespace Jallevex.ExtendPort.Data.DrariZa
                     switch (CmdType)
                     {
                         case (int)ExternalCmdType.ADD:
+                            {
 
                             // A customer already mapped is not created again; only its main record
                             // is refreshed through updateCustomer, and its result is returned.
@@ -466,6 +397,7 @@ namespace Jallevex.ExtendPort.Data.DrariZa
                             UpdateMainCustomer(eo, urlInfor[0], urlInfor[1], custId, false);
 
                             return "";
+                            }
 
                         case (int)ExternalCmdType.DELETE:
                             // Delete never calls updateCustHouseInfo; it only marks the main

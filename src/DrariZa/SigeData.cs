@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Jallevex.BusinessObject;
 using Jallevex.Common;
-using Jallevex.Configuration;
 using Jallevex.Core;
 using Jallevex.Core.Qualifiers;
 

@@ -7,8 +7,6 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Xml;
-using Jallevex.BusinessObject.Contract;
-using Jallevex.BusinessObject.Document;
 using Jallevex.Common;
 using Jallevex.Core;
 using Jallevex.Core.Qualifiers;

@@ -1,7 +1,5 @@
 using Jallevex.BaseSystem.BaseInfo;
-using Jallevex.BaseSystem.BaseInfo.Class;
 using Jallevex.Core;
-using Jallevex.Core.Metadata;
 using Jallevex.Runtime.BusiLogic;
 using Newtonsoft.Json;
 using System;

@@ -1,7 +1,6 @@
 using Jallevex.BusinessObject;
 using Jallevex.Core;
 using Jallevex.Core.Qualifiers;
-using Jallevex.JSON;
 using Jallevex.Runtime.BusiLogic;
 using MasterDataModel;
 using Newtonsoft.Json;

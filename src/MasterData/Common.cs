@@ -2,7 +2,6 @@ using Jallevex.BusinessObject;
 using Jallevex.Common;
 using Jallevex.Core;
 using Jallevex.Core.Qualifiers;
-using Jallevex.JSON;
 using Jallevex.Runtime.BusiLogic;
 using System;
 using System.Collections.Generic;

@@ -7,10 +7,7 @@ using Jallevex;
 using Jallevex.Core;
 using Jallevex.Common;
 using Jallevex.Common.Log;
-using Jallevex.Common.StringTools;
-using Jallevex.Common.Utilities;
 using Jallevex.Framework;
-using Jose;
 using Jallevex.Runtime.BusiLogic;
 
 namespace Jallevex.ExtendPort.Data.MasterData

@@ -7,7 +7,6 @@ using Jallevex.Common;
 using Jallevex.Common.Log;
 using Jallevex.BaseSystem.Data;
 using Newtonsoft.Json;
-using Common;
 using System.Web;
 
 namespace Jallevex.ExtendPort.Data.MasterData

@@ -405,7 +405,7 @@ namespace Jallevex.ExtendPort.Data.NC
                 }
                 vs.Entrys = dvs.Values.ToList();
                 for (int i = 0; i < vs.Entrys.Count; i++) vs.Entrys[i].Detailindex = i + 1;
-                vs.LstBillID.Add(eo.PrimaryKeyValue);
+                vs.LstBillID.Add((int)eo.PrimaryKeyValue);
             }
             return lstVs;
         }

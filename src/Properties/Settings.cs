@@ -36,5 +36,13 @@ namespace Jallevex.ExtendPort.Data.Properties
         {
             get { return (string)this["Jallevex_ExtendPort_Data_NCService_INCVoucherService"]; }
         }
+
+        [ApplicationScopedSetting]
+        [SpecialSetting(SpecialSetting.WebServiceUrl)]
+        [DefaultSettingValue("http://127.0.0.1:18080/bpm/InAndOutDataService")]
+        public string Jallevex_ExtendPort_Data_BPMWebService_InAndOutDataServiceService
+        {
+            get { return (string)this["Jallevex_ExtendPort_Data_BPMWebService_InAndOutDataServiceService"]; }
+        }
     }
 }

@@ -6,7 +6,6 @@ using System.Text;
 using Jallevex.Common;
 using Jallevex.Common.Enum;
 using Jallevex.Core;
-using NPOI;
 using System.Collections;
 using Jallevex.ExtendPort.Data.BPMWebService;
 using System.IO;

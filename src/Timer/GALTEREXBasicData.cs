@@ -16,8 +16,6 @@ namespace Jallevex.ExtendPort.Data.Timer
     using Newtonsoft.Json.Linq;
     using System.Net;
     using System.IO;
-    using Jallevex.ExtendPort.Data.Model;
-    using Jallevex.DB.API;
     using System.Web.Services.Protocols;
     using System.Security.Cryptography.X509Certificates;
     using System.Net.Security;

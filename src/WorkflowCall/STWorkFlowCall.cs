@@ -8,7 +8,6 @@ using Jallevex.Common;
 using Jallevex.Core;
 using Jallevex.Core.Qualifiers;
 using Jallevex.MetaData;
-using Jallevex.Runtime.Base;
 using Jallevex.Runtime.BusiLogic;
 using Newtonsoft.Json;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Jallevex.Core;
 using Jallevex.MetaData;
 using Jallevex.Common;
-using Jallevex.Runtime.Base;
 using Jallevex.Framework;
 
 namespace Jallevex.ExtendPort.Data.WorkflowCall

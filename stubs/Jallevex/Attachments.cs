@@ -16,7 +16,7 @@ namespace Jallevex.BaseSystem.Data
 
         internal AccessoriesEntry(ObjectContext context, Dictionary<string, object> row) : base(context, EntryEntityID, row, false) { }
 
-        public int ID { get { return PrimaryKeyValue; } }
+        public int ID { get { return (int)PrimaryKeyValue; } }
         public string FileName { get { return (string)GetProperty("FileName"); } }
 
         /// <summary>The entry's content rows, as the store's children of entity 593 name them.</summary>

@@ -9,12 +9,22 @@ using Jallevex.Core.Qualifiers;
 using Jallevex.DAL;
 using Jallevex.Host;
 
-namespace Jallevex.Core
+namespace Jallevex.DAL
 {
     public class SqlDataStore
     {
-        public DbStore DbStore { get; private set; } = new DbStore();
+        public Jallevex.Core.DbStore DbStore { get; private set; } = new Jallevex.Core.DbStore();
+
+        /// <summary>Runs a query on the database the connection string names: the store's matching query entry.</summary>
+        public DataTable GetDataTable(string connectionString, Jallevex.Core.NativeQueryCommand command)
+        {
+            return SqlNativeQuery.Answer(command);
+        }
     }
+}
+
+namespace Jallevex.Core
+{
 
     /// <summary>The platform's database transaction; the stand-in executes no SQL, so there is nothing to commit or undo.</summary>
     public class DbStore
@@ -29,7 +39,10 @@ namespace Jallevex.Core
         ASC,
         Ascending,
         Asc,
-        Desc
+        Desc,
+        DESC,
+        Descending,
+        DESCENDING
     }
 
     public class ObjectContext
@@ -122,6 +135,14 @@ namespace Jallevex.Core
             pending.Clear();
         }
 
+        /// <summary>Forgets the objects the context holds and their unsaved changes; later reads load the rows again.</summary>
+        public void Clear()
+        {
+            foreach (EntityObject eo in pending) { eo.Changes.Clear(); eo.Deleted = false; }
+            pending.Clear();
+            loaded.Clear();
+        }
+
         public void RejectChanges()
         {
             foreach (EntityObject eo in pending) { eo.Changes.Clear(); eo.Deleted = false; }
@@ -162,6 +183,12 @@ namespace Jallevex.Core
                 return new Jallevex.MetaData.DataEntityFactory(context).FindObject(EntityID)
                     ?? new Jallevex.MetaData.DataEntity(context, new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { { "ID", EntityID } });
             }
+        }
+
+        /// <summary>The names of the columns the entity's rows have.</summary>
+        public List<string> Columns
+        {
+            get { return HostData.Entity(EntityID).Rows.SelectMany(r => r.Keys).Distinct(StringComparer.OrdinalIgnoreCase).ToList(); }
         }
 
         /// <summary>The column's metadata, or null when no row of the entity has the column.</summary>
@@ -254,7 +281,9 @@ namespace Jallevex.Core
     public enum BizObjectEntity
     {
         CustomerType = 290,
-        RecPayBillExport = 2279636
+        RecPayBillExport = 2279636,
+        RecPayBillExportType = 2275340,
+        RecPayBillExportTypeParm = 2275351
     }
 
     public class EntityObject
@@ -275,7 +304,7 @@ namespace Jallevex.Core
         public ObjectContext Context { get; private set; }
         public EntityMap EntityMap { get; private set; }
 
-        public int PrimaryKeyValue
+        public int? PrimaryKeyValue
         {
             get { object id = GetProperty("ID"); return id == null ? 0 : Convert.ToInt32(id); }
         }
@@ -288,8 +317,30 @@ namespace Jallevex.Core
 
         public void SetProperty(string name, object value)
         {
-            Changes[name] = value is DBNull ? null : value;
+            Changes[name] = value is DBNull ? null : ToColumnType(name, value);
             Context.Track(this);
+        }
+
+        /// <summary>
+        /// A text value in the type the entity's rows hold in the column, as the database stores it
+        /// ("12" in an int column, a date's text in a date column, "1"/"0" in a bit column); other
+        /// values, and text that does not convert or whose column no row shows, stay as they are.
+        /// </summary>
+        object ToColumnType(string name, object value)
+        {
+            if (!(value is string)) return value;
+            Type type = HostData.Entity(EntityMap.EntityID).Rows
+                .Select(r => r.FirstOrDefault(c => string.Equals(c.Key, name, StringComparison.OrdinalIgnoreCase)).Value)
+                .FirstOrDefault(v => v != null)?.GetType();
+            if (type == null || type == value.GetType() || !typeof(IConvertible).IsAssignableFrom(type)) return value;
+            try
+            {
+                if (type == typeof(bool) && value is string text && decimal.TryParse(text, out decimal number)) return number != 0;
+                return Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture);
+            }
+            catch (FormatException) { return value; }
+            catch (InvalidCastException) { return value; }
+            catch (OverflowException) { return value; }
         }
 
         /// <summary>Follows the entity's relations: the row of the related entity that the property's value names.</summary>
@@ -366,7 +417,7 @@ namespace Jallevex.Core
         /// <summary>Orders the list by the column, nulls first.</summary>
         public void Sort(string column, SortDirection direction)
         {
-            bool descending = direction == SortDirection.Desc;
+            bool descending = FetchSpecification.IsDescending(direction);
             Sort((a, b) => (descending ? -1 : 1) * Filter.Compare(a.GetProperty(column) ?? "", b.GetProperty(column) ?? ""));
         }
     }
@@ -436,7 +487,8 @@ namespace Jallevex.Core
             for (int i = spec.SortProperties.Count - 1; i >= 0; i--)
             {
                 string column = spec.SortProperties[i];
-                var sorted = list.OrderBy(eo => eo.GetProperty(column) ?? "", Comparer<object>.Create(Filter.Compare)).ToList();
+                int sign = spec.Descending[i] ? -1 : 1;
+                var sorted = list.OrderBy(eo => eo.GetProperty(column) ?? "", Comparer<object>.Create((a, b) => sign * Filter.Compare(a, b))).ToList();
                 list.Clear();
                 list.AddRange(sorted);
             }
@@ -480,15 +532,31 @@ namespace Jallevex.Core
 
     public class FetchSpecification
     {
-        public FetchSpecification(EntityMap map) { }
+        public FetchSpecification() { }
+        public FetchSpecification(EntityMap map) { EntityMap = map; }
+        /// <summary>The entity the specification reads; the factory that finds with it decides.</summary>
+        public EntityMap EntityMap { get; set; }
         public Qualifier Qualifier { get; set; }
         /// <summary>At most this many rows; 0 for all.</summary>
         public int FetchLimit { get; set; }
         internal readonly List<string> SortProperties = new List<string>();
+        internal readonly List<bool> Descending = new List<bool>();
 
         public void AddSortProperty(string column, SortDirection direction)
         {
             SortProperties.Add(column);
+            Descending.Add(IsDescending(direction));
+        }
+
+        /// <summary>Ascending unless told otherwise.</summary>
+        public void AddSortProperty(string column)
+        {
+            AddSortProperty(column, SortDirection.ASC);
+        }
+
+        internal static bool IsDescending(SortDirection direction)
+        {
+            return direction == SortDirection.Desc || direction == SortDirection.DESC || direction == SortDirection.Descending || direction == SortDirection.DESCENDING;
         }
     }
 

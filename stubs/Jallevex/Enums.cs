@@ -25,7 +25,8 @@ namespace Jallevex.Common.Enum
         OneToManyCascadeOneToMany,
         Property,
         NormalFetch,
-        IndividualFetch
+        IndividualFetch,
+        Merge
     }
 
     public enum PATEntityConstant

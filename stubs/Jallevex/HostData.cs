@@ -61,10 +61,18 @@ namespace Jallevex.Host
         public static List<Statement> Statements = new List<Statement>();
         /// <summary>Rows written by SaveChanges, as "entity/ID action", in order.</summary>
         public static List<string> Changes = new List<string>();
+        /// <summary>What the data file says an outside system holds (its "outside" section, by the system's route), for the start to give its stand-in.</summary>
+        public static Dictionary<string, JToken> Outside = new Dictionary<string, JToken>(StringComparer.OrdinalIgnoreCase);
 
         public static void Clear()
         {
-            Entities.Clear(); Profiles.Clear(); Queries.Clear(); Actsets.Clear(); Statements.Clear(); Changes.Clear();
+            Entities.Clear(); Profiles.Clear(); Queries.Clear(); Actsets.Clear(); Statements.Clear(); Changes.Clear(); Outside.Clear();
+        }
+
+        /// <summary>The outside system's part of the data file, or null when it has none.</summary>
+        public static JToken OutsideData(string route)
+        {
+            return Outside.TryGetValue(route, out JToken data) ? data : null;
         }
 
         public static void Load(string path)
@@ -96,6 +104,7 @@ namespace Jallevex.Host
                     Parameters = q["parameters"] is JObject ps ? ToRow(ps) : new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
                 });
             foreach (JObject a in (root["actsets"] as JArray ?? new JArray())) Actsets.Add(ToRow(a));
+            foreach (var p in (root["outside"] as JObject ?? new JObject()).Properties()) Outside[p.Name] = p.Value;
         }
 
         public static Dictionary<string, object> ToRow(JObject o)
@@ -114,6 +123,8 @@ namespace Jallevex.Host
                 case JTokenType.Float: return (decimal)t;
                 case JTokenType.Boolean: return (bool)t;
                 case JTokenType.Date: return (DateTime)t;
+                // A binary column (file content) is written "base64:..." and read as bytes.
+                case JTokenType.String when ((string)t).StartsWith("base64:"): return Convert.FromBase64String(((string)t).Substring(7));
                 default: return (string)t;
             }
         }

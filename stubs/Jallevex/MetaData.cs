@@ -15,7 +15,7 @@ namespace Jallevex.MetaData
 
         public string TableName { get { return (string)GetProperty("TableName"); } }
         /// <summary>The ID of the entity this row describes.</summary>
-        public int EntityID { get { return PrimaryKeyValue; } }
+        public int EntityID { get { return (int)PrimaryKeyValue; } }
 
         public object GetDataEntityCol(string name)
         {

@@ -80,6 +80,12 @@ namespace Jallevex.Runtime.BusiLogic
     /// <summary>The platform's own helpers.</summary>
     public static class BaseFunc
     {
+        /// <summary>Runs a query on the context's database: the store's matching query entry.</summary>
+        public static System.Data.DataTable GetData(ObjectContext context, string sql)
+        {
+            return new SqlNativeQuery().GetDataTable(context.ConnectionString, new NativeQueryCommand { CommandText = sql });
+        }
+
         /// <summary>A context on the account set's database as the administrator (user 1); null when there is no such account set.</summary>
         public static ObjectContext ObjContext(string actsetID)
         {
