@@ -22,6 +22,8 @@ namespace JallevexHost
             host.Add("esb", new EsbVoucherService());
             host.Add("yy", new YYVoucherService());
             host.Add("nc", new NcVoucherService());
+            host.Add("servicedesk", new ServiceDeskService());
+            host.Add("yzy", YzyWorkflowService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "YZYCallConfig.xml")));
             return host;
         }
 

@@ -49,6 +49,8 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.EsbVoucherService esb;
         static ServiceStandIns.YYVoucherService yy;
         static ServiceStandIns.NcVoucherService nc;
+        static ServiceStandIns.ServiceDeskService serviceDesk;
+        static ServiceStandIns.YzyWorkflowService yzy;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
@@ -78,6 +80,8 @@ namespace Jallevex.ExtendPort.Data.Tests
             esb.Vouchers.Clear(); esb.Calls.Clear();
             yy.Numbers.Clear(); yy.Calls.Clear();
             nc.Vouchers.Clear();
+            serviceDesk.Tickets.Clear(); serviceDesk.Calls.Clear();
+            yzy.Tickets.Clear(); yzy.Calls.Clear();
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -100,6 +104,8 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("esb", esb = new ServiceStandIns.EsbVoucherService());
             services.Add("yy", yy = new ServiceStandIns.YYVoucherService());
             services.Add("nc", nc = new ServiceStandIns.NcVoucherService());
+            services.Add("servicedesk", serviceDesk = new ServiceStandIns.ServiceDeskService());
+            services.Add("yzy", yzy = ServiceStandIns.YzyWorkflowService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "YZYCallConfig.xml")));
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
@@ -110,6 +116,8 @@ namespace Jallevex.ExtendPort.Data.Tests
         public static ServiceStandIns.EsbVoucherService Esb { get { Start(); return esb; } }
         public static ServiceStandIns.YYVoucherService YY { get { Start(); return yy; } }
         public static ServiceStandIns.NcVoucherService Nc { get { Start(); return nc; } }
+        public static ServiceStandIns.ServiceDeskService ServiceDesk { get { Start(); return serviceDesk; } }
+        public static ServiceStandIns.YzyWorkflowService Yzy { get { Start(); return yzy; } }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
