@@ -24,6 +24,7 @@ namespace JallevexHost
             host.Add("nc", new NcVoucherService());
             host.Add("servicedesk", new ServiceDeskService());
             host.Add("yzy", YzyWorkflowService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "YZYCallConfig.xml")));
+            host.Add("mdm", MasterDataEsbService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MasterDataConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("mdm")));
             return host;
         }
 

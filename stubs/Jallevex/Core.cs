@@ -107,6 +107,12 @@ namespace Jallevex.Core
             }
         }
 
+        /// <summary>The entity's rows created in this context and not saved yet.</summary>
+        internal List<EntityObject> NewObjects(int entityID)
+        {
+            return pending.Where(eo => eo.IsNew && !eo.Deleted && eo.EntityMap.EntityID == entityID).ToList();
+        }
+
         internal void Track(EntityObject eo)
         {
             if (!pending.Contains(eo)) pending.Add(eo);
@@ -390,12 +396,15 @@ namespace Jallevex.Core
                 foreach (EntityObject eo in GetChildEntityObjects(child)) eo.Delete();
         }
 
-        /// <summary>The rows of the child entity whose linking column holds this row's ID.</summary>
+        /// <summary>The rows of the child entity whose linking column holds this row's ID, saved or created in the context.</summary>
         public EntityObjectList GetChildEntityObjects(int childEntityID)
         {
             if (!HostData.Entity(EntityMap.EntityID).Children.TryGetValue(childEntityID, out string column))
                 return new EntityObjectList();
-            return EntityObjectFactory.GetInstance(Context, childEntityID).Find(column + "={0}", PrimaryKeyValue);
+            EntityObjectList list = EntityObjectFactory.GetInstance(Context, childEntityID).Find(column + "={0}", PrimaryKeyValue);
+            // Child rows created in the context and not saved yet belong to the row as well.
+            list.AddRange(Context.NewObjects(childEntityID).Where(eo => !list.Contains(eo) && Filter.Compare(eo.GetProperty(column) ?? "", PrimaryKeyValue) == 0));
+            return list;
         }
 
         /// <summary>The bill's number, as the platform shows the object.</summary>
@@ -522,6 +531,11 @@ namespace Jallevex.Core
             foreach (var cell in HostData.Entity(EntityMap.EntityID).Rows.SelectMany(r => r))
                 if (!row.ContainsKey(cell.Key) || row[cell.Key] == null)
                     row[cell.Key] = cell.Value == null || cell.Value is string || cell.Value is DateTime ? null : Activator.CreateInstance(cell.Value.GetType());
+            // A column whose metadata row (entity 2279431) gives a DefaultValue starts with it, as the table's default does.
+            foreach (var col in HostData.Entity(Jallevex.MetaData.DataEntityCol.MetaEntityID).Rows)
+                if (col.TryGetValue("DataEntityID", out object owner) && owner != null && Convert.ToInt32(owner) == EntityMap.EntityID
+                    && col.TryGetValue("DefaultValue", out object dflt) && dflt != null && col.TryGetValue("FieldName", out object field) && field != null)
+                    row[(string)field] = dflt;
             // The ID is given at once, as the platform does, so that rows created together can point at each other before the save.
             row["ID"] = HostData.Entity(EntityMap.EntityID).NextID();
             var eo = new EntityObject(context, EntityMap.EntityID, row, true);

@@ -51,6 +51,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.NcVoucherService nc;
         static ServiceStandIns.ServiceDeskService serviceDesk;
         static ServiceStandIns.YzyWorkflowService yzy;
+        static ServiceStandIns.MasterDataEsbService mdm;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
@@ -82,6 +83,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             nc.Vouchers.Clear();
             serviceDesk.Tickets.Clear(); serviceDesk.Calls.Clear();
             yzy.Tickets.Clear(); yzy.Calls.Clear();
+            mdm.Load(HostData.OutsideData("mdm"));
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -106,6 +108,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("nc", nc = new ServiceStandIns.NcVoucherService());
             services.Add("servicedesk", serviceDesk = new ServiceStandIns.ServiceDeskService());
             services.Add("yzy", yzy = ServiceStandIns.YzyWorkflowService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "YZYCallConfig.xml")));
+            services.Add("mdm", mdm = ServiceStandIns.MasterDataEsbService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MasterDataConfig.xml")));
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
@@ -118,6 +121,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         public static ServiceStandIns.NcVoucherService Nc { get { Start(); return nc; } }
         public static ServiceStandIns.ServiceDeskService ServiceDesk { get { Start(); return serviceDesk; } }
         public static ServiceStandIns.YzyWorkflowService Yzy { get { Start(); return yzy; } }
+        public static ServiceStandIns.MasterDataEsbService Mdm { get { Start(); return mdm; } }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
