@@ -25,6 +25,7 @@ namespace JallevexHost
             host.Add("servicedesk", new ServiceDeskService());
             host.Add("yzy", YzyWorkflowService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "YZYCallConfig.xml")));
             host.Add("mdm", MasterDataEsbService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MasterDataConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("mdm")));
+            host.Add("galterex", GalterexService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GALTEREXBasicConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("galterex")));
             return host;
         }
 

@@ -23,6 +23,8 @@ namespace JallevexHost
 
         public Platform()
         {
+            // The platform runs as a web application, whose outgoing connections per server ASP.NET raises well above .NET's default of 2.
+            System.Net.ServicePointManager.DefaultConnectionLimit = Math.Max(System.Net.ServicePointManager.DefaultConnectionLimit, 48);
             // The platform's own context, as user 1; its connection string is kept encrypted with the user after char 11.
             Context = new ObjectContext { ConnectionString = new Jallevex.Common.Base.EncryptTripleDes().Encrypt("host\u000B1") };
         }

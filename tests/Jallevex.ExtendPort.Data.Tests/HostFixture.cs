@@ -52,6 +52,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.ServiceDeskService serviceDesk;
         static ServiceStandIns.YzyWorkflowService yzy;
         static ServiceStandIns.MasterDataEsbService mdm;
+        static ServiceStandIns.GalterexService galterex;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
@@ -84,6 +85,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             serviceDesk.Tickets.Clear(); serviceDesk.Calls.Clear();
             yzy.Tickets.Clear(); yzy.Calls.Clear();
             mdm.Load(HostData.OutsideData("mdm"));
+            galterex.Load(HostData.OutsideData("galterex"));
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -109,6 +111,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("servicedesk", serviceDesk = new ServiceStandIns.ServiceDeskService());
             services.Add("yzy", yzy = ServiceStandIns.YzyWorkflowService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "YZYCallConfig.xml")));
             services.Add("mdm", mdm = ServiceStandIns.MasterDataEsbService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MasterDataConfig.xml")));
+            services.Add("galterex", galterex = ServiceStandIns.GalterexService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GALTEREXBasicConfig.xml")));
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
@@ -122,6 +125,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         public static ServiceStandIns.ServiceDeskService ServiceDesk { get { Start(); return serviceDesk; } }
         public static ServiceStandIns.YzyWorkflowService Yzy { get { Start(); return yzy; } }
         public static ServiceStandIns.MasterDataEsbService Mdm { get { Start(); return mdm; } }
+        public static ServiceStandIns.GalterexService Galterex { get { Start(); return galterex; } }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
