@@ -26,6 +26,7 @@ namespace JallevexHost
             host.Add("yzy", YzyWorkflowService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "YZYCallConfig.xml")));
             host.Add("mdm", MasterDataEsbService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MasterDataConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("mdm")));
             host.Add("galterex", GalterexService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GALTEREXBasicConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("galterex")));
+            host.Add("bpm", new BpmService());
             return host;
         }
 

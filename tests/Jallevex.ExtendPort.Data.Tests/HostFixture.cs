@@ -53,6 +53,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.YzyWorkflowService yzy;
         static ServiceStandIns.MasterDataEsbService mdm;
         static ServiceStandIns.GalterexService galterex;
+        static ServiceStandIns.BpmService bpm;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
@@ -86,6 +87,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             yzy.Tickets.Clear(); yzy.Calls.Clear();
             mdm.Load(HostData.OutsideData("mdm"));
             galterex.Load(HostData.OutsideData("galterex"));
+            bpm.Taken.Clear(); bpm.Calls.Clear();
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -112,6 +114,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("yzy", yzy = ServiceStandIns.YzyWorkflowService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "YZYCallConfig.xml")));
             services.Add("mdm", mdm = ServiceStandIns.MasterDataEsbService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MasterDataConfig.xml")));
             services.Add("galterex", galterex = ServiceStandIns.GalterexService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GALTEREXBasicConfig.xml")));
+            services.Add("bpm", bpm = new ServiceStandIns.BpmService());
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
@@ -126,6 +129,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         public static ServiceStandIns.YzyWorkflowService Yzy { get { Start(); return yzy; } }
         public static ServiceStandIns.MasterDataEsbService Mdm { get { Start(); return mdm; } }
         public static ServiceStandIns.GalterexService Galterex { get { Start(); return galterex; } }
+        public static ServiceStandIns.BpmService Bpm { get { Start(); return bpm; } }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
