@@ -27,6 +27,8 @@ namespace JallevexHost
             host.Add("mdm", MasterDataEsbService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MasterDataConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("mdm")));
             host.Add("galterex", GalterexService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GALTEREXBasicConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("galterex")));
             host.Add("bpm", new BpmService());
+            host.Add("sige", SigeMasterDataService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DravarelConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("sige")));
+            host.Add("nccust", new NcCustomerService());
             return host;
         }
 

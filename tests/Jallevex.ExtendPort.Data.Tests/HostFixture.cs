@@ -54,6 +54,8 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.MasterDataEsbService mdm;
         static ServiceStandIns.GalterexService galterex;
         static ServiceStandIns.BpmService bpm;
+        static ServiceStandIns.SigeMasterDataService sige;
+        static ServiceStandIns.NcCustomerService ncCustomer;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
@@ -88,6 +90,8 @@ namespace Jallevex.ExtendPort.Data.Tests
             mdm.Load(HostData.OutsideData("mdm"));
             galterex.Load(HostData.OutsideData("galterex"));
             bpm.Taken.Clear(); bpm.Calls.Clear();
+            sige.Load(HostData.OutsideData("sige"));
+            ncCustomer.Customers.Clear(); ncCustomer.Calls.Clear();
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -115,6 +119,8 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("mdm", mdm = ServiceStandIns.MasterDataEsbService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MasterDataConfig.xml")));
             services.Add("galterex", galterex = ServiceStandIns.GalterexService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GALTEREXBasicConfig.xml")));
             services.Add("bpm", bpm = new ServiceStandIns.BpmService());
+            services.Add("sige", sige = ServiceStandIns.SigeMasterDataService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DravarelConfig.xml")));
+            services.Add("nccust", ncCustomer = new ServiceStandIns.NcCustomerService());
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
@@ -130,6 +136,8 @@ namespace Jallevex.ExtendPort.Data.Tests
         public static ServiceStandIns.MasterDataEsbService Mdm { get { Start(); return mdm; } }
         public static ServiceStandIns.GalterexService Galterex { get { Start(); return galterex; } }
         public static ServiceStandIns.BpmService Bpm { get { Start(); return bpm; } }
+        public static ServiceStandIns.SigeMasterDataService Sige { get { Start(); return sige; } }
+        public static ServiceStandIns.NcCustomerService NcCustomer { get { Start(); return ncCustomer; } }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
