@@ -29,6 +29,7 @@ namespace JallevexHost
             host.Add("bpm", new BpmService());
             host.Add("sige", SigeMasterDataService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DravarelConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("sige")));
             host.Add("nccust", new NcCustomerService());
+            host.Add("oa", OaService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TransLeaseContractConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("oa")));
             return host;
         }
 

@@ -56,6 +56,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.BpmService bpm;
         static ServiceStandIns.SigeMasterDataService sige;
         static ServiceStandIns.NcCustomerService ncCustomer;
+        static ServiceStandIns.OaService oa;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
@@ -92,6 +93,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             bpm.Taken.Clear(); bpm.Calls.Clear();
             sige.Load(HostData.OutsideData("sige"));
             ncCustomer.Customers.Clear(); ncCustomer.Calls.Clear();
+            oa.Load(HostData.OutsideData("oa"));
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -121,6 +123,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("bpm", bpm = new ServiceStandIns.BpmService());
             services.Add("sige", sige = ServiceStandIns.SigeMasterDataService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DravarelConfig.xml")));
             services.Add("nccust", ncCustomer = new ServiceStandIns.NcCustomerService());
+            services.Add("oa", oa = ServiceStandIns.OaService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TransLeaseContractConfig.xml")));
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
@@ -138,6 +141,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         public static ServiceStandIns.BpmService Bpm { get { Start(); return bpm; } }
         public static ServiceStandIns.SigeMasterDataService Sige { get { Start(); return sige; } }
         public static ServiceStandIns.NcCustomerService NcCustomer { get { Start(); return ncCustomer; } }
+        public static ServiceStandIns.OaService Oa { get { Start(); return oa; } }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
