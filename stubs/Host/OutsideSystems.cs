@@ -30,6 +30,7 @@ namespace JallevexHost
             host.Add("sige", SigeMasterDataService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DravarelConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("sige")));
             host.Add("nccust", new NcCustomerService());
             host.Add("oa", OaService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TransLeaseContractConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("oa")));
+            host.Add("teltetor", ScanStandardService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TELTETORConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("teltetor")));
             return host;
         }
 

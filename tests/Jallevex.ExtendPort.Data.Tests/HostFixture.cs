@@ -57,6 +57,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.SigeMasterDataService sige;
         static ServiceStandIns.NcCustomerService ncCustomer;
         static ServiceStandIns.OaService oa;
+        static ServiceStandIns.ScanStandardService scanStandard;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
@@ -94,6 +95,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             sige.Load(HostData.OutsideData("sige"));
             ncCustomer.Customers.Clear(); ncCustomer.Calls.Clear();
             oa.Load(HostData.OutsideData("oa"));
+            scanStandard.Load(HostData.OutsideData("teltetor"));
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -124,6 +126,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("sige", sige = ServiceStandIns.SigeMasterDataService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DravarelConfig.xml")));
             services.Add("nccust", ncCustomer = new ServiceStandIns.NcCustomerService());
             services.Add("oa", oa = ServiceStandIns.OaService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TransLeaseContractConfig.xml")));
+            services.Add("teltetor", scanStandard = ServiceStandIns.ScanStandardService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TELTETORConfig.xml")));
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
@@ -142,6 +145,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         public static ServiceStandIns.SigeMasterDataService Sige { get { Start(); return sige; } }
         public static ServiceStandIns.NcCustomerService NcCustomer { get { Start(); return ncCustomer; } }
         public static ServiceStandIns.OaService Oa { get { Start(); return oa; } }
+        public static ServiceStandIns.ScanStandardService ScanStandard { get { Start(); return scanStandard; } }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
