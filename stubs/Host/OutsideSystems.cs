@@ -1,5 +1,6 @@
 // The start's part for the outside servers: one listener on 127.0.0.1 with the stand-in of each
-// outside system the plug-in calls, set up with what the plug-in's config files say of them.
+// outside system the plug-in calls, set up with what the plug-in's config files say of them (and,
+// for a system that serves records, with what the data file's "outside" section says it holds).
 using System;
 using System.IO;
 using System.Xml;

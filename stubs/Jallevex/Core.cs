@@ -25,7 +25,6 @@ namespace Jallevex.DAL
 
 namespace Jallevex.Core
 {
-
     /// <summary>The platform's database transaction; the stand-in executes no SQL, so there is nothing to commit or undo.</summary>
     public class DbStore
     {

@@ -1,9 +1,10 @@
 // Stand-in for the host platform's parts that the master-data, base-data and notice jobs of the
 // plug-in name: the business-object enumerations (Jallevex.BusinessObject.Enumerations), the ORM's
 // global cache (Jallevex.Core.GlobalCache; the stand-in keeps no cache), the account-set register
-// (Jallevex.BaseSystem.Data.ActSet, read from the platform's SQL Server) and the property-management
+// (Jallevex.BaseSystem.Data.ActSet, read from the platform's SQL Server), the property-management
 // module's WeChat notice (Jallevex.PropertyManageMent.Data.MobileApplication.NoteCheckData), which
-// keeps each call in the statements and answers from the store's query entries.
+// keeps each call in the statements and answers from the store's query entries, and the commands of
+// a base-data record's external command (Jallevex.Runtime.BusiLogic.ExternalCmdType).
 using System;
 using System.Collections;
 using System.Collections.Generic;
