@@ -21,7 +21,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
             List<int> orgs = EntityObjectFactory.GetInstance(context, EntityID.RecPayBillSchemeOrg).Find(" RecPayBillSchemeID={0} ", scheme.PrimaryKeyValue)
                 .Select(org => Convert.ToInt32(org.GetProperty("OrganizationID"))).ToList();
             return bills.Where(eo => orgs.Count == 0 || orgs.Contains(Convert.ToInt32(eo.GetProperty("OrganizationID"))))
-                .Select(eo => eo.PrimaryKeyValue).OrderBy(id => id).Take(max).ToList();
+                .Select(eo => (int)eo.PrimaryKeyValue).OrderBy(id => id).Take(max).ToList();
         }
     }
 }

@@ -43,7 +43,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                     continue;
                 }
                 string msg = "";
-                Dictionary<string, string> config = trans.InitPortConfig(port.PrimaryKeyValue, ref msg);
+                Dictionary<string, string> config = trans.InitPortConfig((int)port.PrimaryKeyValue, ref msg);
                 DateTime begin = config.ContainsKey("TransBeginDate") ? DateTime.Parse(config["TransBeginDate"]) : DateTime.Now.Date;
 
                 List<int> bills = ApprovedBills.Find(this.Context, scheme, begin, DateTime.Now.Date.AddDays(1), BatchSize);
@@ -51,7 +51,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                 {
                     continue;
                 }
-                foreach (RecPayBill order in trans.GetInvoiceTransData(scheme.PrimaryKeyValue, 0, bills))
+                foreach (RecPayBill order in trans.GetInvoiceTransData((int)scheme.PrimaryKeyValue, 0, bills))
                 {
                     string result = sender.RetryTransData(this.Context, order);
                     LogHelper.Write("InvoiceLog", "工单方案:[" + scheme.GetProperty("Name") + "]，单号为"

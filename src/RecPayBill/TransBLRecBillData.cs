@@ -529,14 +529,14 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
             foreach (EntityObject port in EntityObjectFactory.GetInstance(this.Context, 2275340).Find(" ServerClassName={0} ", new object[] { GetType().FullName }))
             {
                 string msg = "";
-                Dictionary<string, string> dic = dal.InitPortConfig(port.PrimaryKeyValue, ref msg);
+                Dictionary<string, string> dic = dal.InitPortConfig((int)port.PrimaryKeyValue, ref msg);
                 DateTime begin = dic.ContainsKey("TransBeginDate") ? DateTime.Parse(dic["TransBeginDate"]) : DateTime.Now.Date;
                 foreach (EntityObject scheme in EntityObjectFactory.GetInstance(this.Context, 2275332).Find(" RecPayBillExportTypeID={0} ", new object[] { port.PrimaryKeyValue }))
                 {
                     List<int> ids = ApprovedBills.Find(this.Context, scheme, begin, DateTime.Now.Date.AddDays(1), 100);
                     if (ids.Count > 0)
                     {
-                        string result = TransRecPayTransData(scheme.PrimaryKeyValue, 0, ids);
+                        string result = TransRecPayTransData((int)scheme.PrimaryKeyValue, 0, ids);
                         BaseFunc.WriteLog("实体EntityID:" + scheme.GetProperty("EntityID") + "的单据发送结果为：" + result);
                     }
                 }

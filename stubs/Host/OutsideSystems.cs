@@ -1,5 +1,6 @@
 // The start's part for the outside servers: one listener on 127.0.0.1 with the stand-in of each
-// outside system the plug-in calls, set up with what the plug-in's config files say of them.
+// outside system the plug-in calls, set up with what the plug-in's config files say of them (and,
+// for a system that serves records, with what the data file's "outside" section says it holds).
 using System;
 using System.IO;
 using System.Xml;
@@ -35,6 +36,15 @@ namespace JallevexHost
             host.Add("settle", new SettlementFileService());
             host.Add("paybill", new PayBillService());
             Ftp = FtpService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BankFileFtpConfig.xml"), host);
+            host.Add("servicedesk", new ServiceDeskService());
+            host.Add("yzy", YzyWorkflowService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "YZYCallConfig.xml")));
+            host.Add("mdm", MasterDataEsbService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MasterDataConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("mdm")));
+            host.Add("galterex", GalterexService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GALTEREXBasicConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("galterex")));
+            host.Add("bpm", new BpmService());
+            host.Add("sige", SigeMasterDataService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DravarelConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("sige")));
+            host.Add("nccust", new NcCustomerService());
+            host.Add("oa", OaService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TransLeaseContractConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("oa")));
+            host.Add("teltetor", ScanStandardService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TELTETORConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("teltetor")));
             return host;
         }
 

@@ -18,7 +18,7 @@ namespace Jallevex.BusinessObject
 
         internal AccessoriesEntry(ObjectContext context, Dictionary<string, object> row) : base(context, EntryEntityID, row, false) { }
 
-        public int ID { get { return PrimaryKeyValue; } }
+        public int ID { get { return (int)PrimaryKeyValue; } }
         public string FileName { get { return (string)GetProperty("FileName"); } set { SetProperty("FileName", value); } }
         /// <summary>The attachment the entry belongs to (AccessoriesID).</summary>
         public Accessories AccessoriesObject { set { SetProperty("AccessoriesID", value.PrimaryKeyValue); } }

@@ -37,7 +37,7 @@ namespace Jallevex.BusinessObject
         public static int GetStandardCurrencyID(ObjectContext context)
         {
             EntityObject eo = EntityObjectFactory.GetInstance(context, CurrencyEntityID).FindFirst("IsStandard={0}", true);
-            return eo == null ? 0 : eo.PrimaryKeyValue;
+            return eo == null ? 0 : (int)eo.PrimaryKeyValue;
         }
     }
 

@@ -9,13 +9,22 @@ using Jallevex.Core.Qualifiers;
 using Jallevex.DAL;
 using Jallevex.Host;
 
-namespace Jallevex.Core
+namespace Jallevex.DAL
 {
     public class SqlDataStore
     {
-        public DbStore DbStore { get; private set; } = new DbStore();
-    }
+        public Jallevex.Core.DbStore DbStore { get; private set; } = new Jallevex.Core.DbStore();
 
+        /// <summary>Runs a query on the database the connection string names: the store's matching query entry.</summary>
+        public DataTable GetDataTable(string connectionString, Jallevex.Core.NativeQueryCommand command)
+        {
+            return SqlNativeQuery.Answer(command);
+        }
+    }
+}
+
+namespace Jallevex.Core
+{
     /// <summary>The platform's database transaction; the stand-in executes no SQL, so there is nothing to commit or undo.</summary>
     public class DbStore
     {
@@ -29,7 +38,10 @@ namespace Jallevex.Core
         ASC,
         Ascending,
         Asc,
-        Desc
+        Desc,
+        DESC,
+        Descending,
+        DESCENDING
     }
 
     public class ObjectContext
@@ -117,6 +129,12 @@ namespace Jallevex.Core
             }
         }
 
+        /// <summary>The entity's rows created in this context and not saved yet.</summary>
+        internal List<EntityObject> NewObjects(int entityID)
+        {
+            return pending.Where(eo => eo.IsNew && !eo.Deleted && eo.EntityMap.EntityID == entityID).ToList();
+        }
+
         internal void Track(EntityObject eo)
         {
             if (!pending.Contains(eo)) pending.Add(eo);
@@ -143,6 +161,14 @@ namespace Jallevex.Core
                 eo.IsNew = false;
             }
             pending.Clear();
+        }
+
+        /// <summary>Forgets the objects the context holds and their unsaved changes; later reads load the rows again.</summary>
+        public void Clear()
+        {
+            foreach (EntityObject eo in pending) { eo.Changes.Clear(); eo.Deleted = false; }
+            pending.Clear();
+            loaded.Clear();
         }
 
         public void RejectChanges()
@@ -289,7 +315,9 @@ namespace Jallevex.Core
     public enum BizObjectEntity
     {
         CustomerType = 290,
-        RecPayBillExport = 2279636
+        RecPayBillExport = 2279636,
+        RecPayBillExportType = 2275340,
+        RecPayBillExportTypeParm = 2275351
     }
 
     public class EntityObject
@@ -321,7 +349,7 @@ namespace Jallevex.Core
             }
         }
 
-        public int PrimaryKeyValue
+        public int? PrimaryKeyValue
         {
             get { object id = GetProperty("ID"); return id == null ? 0 : Convert.ToInt32(id); }
         }
@@ -338,8 +366,30 @@ namespace Jallevex.Core
             if (value != null && !(value is bool) && !(value is string) && value is IConvertible
                 && HostData.Entity(EntityMap.EntityID).Rows.Any(r => r.TryGetValue(name, out object v) && v is bool))
                 value = Convert.ToBoolean(value);
-            Changes[name] = value is DBNull ? null : value;
+            Changes[name] = value is DBNull ? null : ToColumnType(name, value);
             Context.Track(this);
+        }
+
+        /// <summary>
+        /// A text value in the type the entity's rows hold in the column, as the database stores it
+        /// ("12" in an int column, a date's text in a date column, "1"/"0" in a bit column); other
+        /// values, and text that does not convert or whose column no row shows, stay as they are.
+        /// </summary>
+        object ToColumnType(string name, object value)
+        {
+            if (!(value is string)) return value;
+            Type type = HostData.Entity(EntityMap.EntityID).Rows
+                .Select(r => r.FirstOrDefault(c => string.Equals(c.Key, name, StringComparison.OrdinalIgnoreCase)).Value)
+                .FirstOrDefault(v => v != null)?.GetType();
+            if (type == null || type == value.GetType() || !typeof(IConvertible).IsAssignableFrom(type)) return value;
+            try
+            {
+                if (type == typeof(bool) && value is string text && decimal.TryParse(text, out decimal number)) return number != 0;
+                return Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture);
+            }
+            catch (FormatException) { return value; }
+            catch (InvalidCastException) { return value; }
+            catch (OverflowException) { return value; }
         }
 
         /// <summary>Follows the entity's relations: the row of the related entity that the property's value names.</summary>
@@ -389,12 +439,15 @@ namespace Jallevex.Core
                 foreach (EntityObject eo in GetChildEntityObjects(child)) eo.Delete();
         }
 
-        /// <summary>The rows of the child entity whose linking column holds this row's ID.</summary>
+        /// <summary>The rows of the child entity whose linking column holds this row's ID, saved or created in the context.</summary>
         public EntityObjectList GetChildEntityObjects(int childEntityID)
         {
             if (!HostData.Entity(EntityMap.EntityID).Children.TryGetValue(childEntityID, out string column))
                 return new EntityObjectList();
-            return EntityObjectFactory.GetInstance(Context, childEntityID).Find(column + "={0}", PrimaryKeyValue);
+            EntityObjectList list = EntityObjectFactory.GetInstance(Context, childEntityID).Find(column + "={0}", PrimaryKeyValue);
+            // Child rows created in the context and not saved yet belong to the row as well.
+            list.AddRange(Context.NewObjects(childEntityID).Where(eo => !list.Contains(eo) && Filter.Compare(eo.GetProperty(column) ?? "", PrimaryKeyValue) == 0));
+            return list;
         }
 
         /// <summary>The bill's number, as the platform shows the object.</summary>
@@ -416,7 +469,7 @@ namespace Jallevex.Core
         /// <summary>Orders the list by the column, nulls first.</summary>
         public void Sort(string column, SortDirection direction)
         {
-            bool descending = direction == SortDirection.Desc;
+            bool descending = FetchSpecification.IsDescending(direction);
             Sort((a, b) => (descending ? -1 : 1) * Filter.Compare(a.GetProperty(column) ?? "", b.GetProperty(column) ?? ""));
         }
     }
@@ -488,7 +541,8 @@ namespace Jallevex.Core
             for (int i = spec.SortProperties.Count - 1; i >= 0; i--)
             {
                 string column = spec.SortProperties[i];
-                var sorted = list.OrderBy(eo => eo.GetProperty(column) ?? "", Comparer<object>.Create(Filter.Compare)).ToList();
+                int sign = spec.Descending[i] ? -1 : 1;
+                var sorted = list.OrderBy(eo => eo.GetProperty(column) ?? "", Comparer<object>.Create((a, b) => sign * Filter.Compare(a, b))).ToList();
                 list.Clear();
                 list.AddRange(sorted);
             }
@@ -527,6 +581,11 @@ namespace Jallevex.Core
             foreach (var cell in HostData.Entity(EntityMap.EntityID).Rows.SelectMany(r => r))
                 if (!row.ContainsKey(cell.Key) || row[cell.Key] == null)
                     row[cell.Key] = cell.Value == null || !cell.Value.GetType().IsValueType || cell.Value is DateTime ? null : Activator.CreateInstance(cell.Value.GetType());
+            // A column whose metadata row (entity 2279431) gives a DefaultValue starts with it, as the table's default does.
+            foreach (var col in HostData.Entity(Jallevex.MetaData.DataEntityCol.MetaEntityID).Rows)
+                if (col.TryGetValue("DataEntityID", out object owner) && owner != null && Convert.ToInt32(owner) == EntityMap.EntityID
+                    && col.TryGetValue("DefaultValue", out object dflt) && dflt != null && col.TryGetValue("FieldName", out object field) && field != null)
+                    row[(string)field] = dflt;
             // The ID is given at once, as the platform does, so that rows created together can point at each other before the save.
             row["ID"] = HostData.Entity(EntityMap.EntityID).NextID();
             EntityObject eo = context.Typed(EntityMap.EntityID, row);
@@ -538,17 +597,31 @@ namespace Jallevex.Core
 
     public class FetchSpecification
     {
+        public FetchSpecification() { }
         public FetchSpecification(EntityMap map) { EntityMap = map; }
-        /// <summary>The entity the specification was made for.</summary>
-        internal EntityMap EntityMap { get; private set; }
+        /// <summary>The entity the specification reads; the factory that finds with it decides.</summary>
+        public EntityMap EntityMap { get; set; }
         public Qualifier Qualifier { get; set; }
         /// <summary>At most this many rows; 0 for all.</summary>
         public int FetchLimit { get; set; }
         internal readonly List<string> SortProperties = new List<string>();
+        internal readonly List<bool> Descending = new List<bool>();
 
         public void AddSortProperty(string column, SortDirection direction)
         {
             SortProperties.Add(column);
+            Descending.Add(IsDescending(direction));
+        }
+
+        /// <summary>Ascending unless told otherwise.</summary>
+        public void AddSortProperty(string column)
+        {
+            AddSortProperty(column, SortDirection.ASC);
+        }
+
+        internal static bool IsDescending(SortDirection direction)
+        {
+            return direction == SortDirection.Desc || direction == SortDirection.DESC || direction == SortDirection.Descending || direction == SortDirection.DESCENDING;
         }
     }
 

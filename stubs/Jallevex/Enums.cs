@@ -31,7 +31,8 @@ namespace Jallevex.Common.Enum
         OnFirstRetrieve,
         Query,
         Association,
-        JustContains
+        JustContains,
+        Merge
     }
 
     public enum PATEntityConstant

@@ -97,7 +97,7 @@ namespace Jallevex.ExtendPort.Data.Tests
 
             Assert.Contains("下载银行账单成功,共2条", result);
             Assert.Equal(new object[] { "BK20240531001", "BK20240531002" }, NewLines().Select(r => r["TransNO"]).ToArray());
-            Assert.All(NewLines(), r => Assert.Equal("5", r["SettleTypeID"]));
+            Assert.All(NewLines(), r => Assert.Equal("5", r["SettleTypeID"].ToString()));
             var fields = HostData.Entities[2279507].Rows;
             Assert.Equal(2, fields.Count);
             Assert.Equal(NewLines()[0]["ID"].ToString(), fields[0]["BankTransferListID"]);

@@ -83,8 +83,8 @@ namespace Jallevex.ExtendPort.Data.Tests
             HostData.Profiles["783"] = source;
             Rows(2279507).Add(new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { ["ID"] = 1, ["BankTransferListID"] = "1", ["AutoCheck"] = autoCheck });
             platform.Call(Compare, "TransferToJnl", new[] { "[1]" });
-            Assert.Equal(settleType, Row(2279502, 1)["SettleTypeID"]);
-            Assert.Equal(settleType, Rows(424).Single(r => (int)r["ID"] != 31)["SettleTypeID"]);
+            Assert.Equal(settleType, Row(2279502, 1)["SettleTypeID"].ToString());
+            Assert.Equal(settleType, Rows(424).Single(r => (int)r["ID"] != 31)["SettleTypeID"].ToString());
         }
 
         [Fact]

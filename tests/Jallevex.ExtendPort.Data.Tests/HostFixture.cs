@@ -56,6 +56,15 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.ScanAttachmentService scan;
         static ServiceStandIns.ESealService eseal;
         static ServiceStandIns.FtpService ftp;
+        static ServiceStandIns.ServiceDeskService serviceDesk;
+        static ServiceStandIns.YzyWorkflowService yzy;
+        static ServiceStandIns.MasterDataEsbService mdm;
+        static ServiceStandIns.GalterexService galterex;
+        static ServiceStandIns.BpmService bpm;
+        static ServiceStandIns.SigeMasterDataService sige;
+        static ServiceStandIns.NcCustomerService ncCustomer;
+        static ServiceStandIns.OaService oa;
+        static ServiceStandIns.ScanStandardService scanStandard;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
@@ -99,6 +108,15 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("settle", Settle = new ServiceStandIns.SettlementFileService());
             services.Add("paybill", PayBill = new ServiceStandIns.PayBillService());
             ftp.Reset();
+            serviceDesk.Tickets.Clear(); serviceDesk.Calls.Clear();
+            yzy.Tickets.Clear(); yzy.Calls.Clear();
+            mdm.Load(HostData.OutsideData("mdm"));
+            galterex.Load(HostData.OutsideData("galterex"));
+            bpm.Taken.Clear(); bpm.Calls.Clear();
+            sige.Load(HostData.OutsideData("sige"));
+            ncCustomer.Customers.Clear(); ncCustomer.Calls.Clear();
+            oa.Load(HostData.OutsideData("oa"));
+            scanStandard.Load(HostData.OutsideData("teltetor"));
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -128,6 +146,15 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("scan", scan = ServiceStandIns.ScanAttachmentService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ScanConfig.xml")));
             services.Add("eseal", eseal = OutsideSystems.ESeal());
             ftp = ServiceStandIns.FtpService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BankFileFtpConfig.xml"), services);
+            services.Add("servicedesk", serviceDesk = new ServiceStandIns.ServiceDeskService());
+            services.Add("yzy", yzy = ServiceStandIns.YzyWorkflowService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "YZYCallConfig.xml")));
+            services.Add("mdm", mdm = ServiceStandIns.MasterDataEsbService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MasterDataConfig.xml")));
+            services.Add("galterex", galterex = ServiceStandIns.GalterexService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GALTEREXBasicConfig.xml")));
+            services.Add("bpm", bpm = new ServiceStandIns.BpmService());
+            services.Add("sige", sige = ServiceStandIns.SigeMasterDataService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DravarelConfig.xml")));
+            services.Add("nccust", ncCustomer = new ServiceStandIns.NcCustomerService());
+            services.Add("oa", oa = ServiceStandIns.OaService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TransLeaseContractConfig.xml")));
+            services.Add("teltetor", scanStandard = ServiceStandIns.ScanStandardService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TELTETORConfig.xml")));
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
@@ -153,6 +180,15 @@ namespace Jallevex.ExtendPort.Data.Tests
         public static ServiceStandIns.FtpService Ftp { get { Start(); return ftp; } }
         /// <summary>Every request the outside systems got since the data was loaded.</summary>
         public static System.Collections.Generic.List<ServiceStandIns.ServiceRequest> Requests { get { Start(); lock (services.Requests) return services.Requests.ToList(); } }
+        public static ServiceStandIns.ServiceDeskService ServiceDesk { get { Start(); return serviceDesk; } }
+        public static ServiceStandIns.YzyWorkflowService Yzy { get { Start(); return yzy; } }
+        public static ServiceStandIns.MasterDataEsbService Mdm { get { Start(); return mdm; } }
+        public static ServiceStandIns.GalterexService Galterex { get { Start(); return galterex; } }
+        public static ServiceStandIns.BpmService Bpm { get { Start(); return bpm; } }
+        public static ServiceStandIns.SigeMasterDataService Sige { get { Start(); return sige; } }
+        public static ServiceStandIns.NcCustomerService NcCustomer { get { Start(); return ncCustomer; } }
+        public static ServiceStandIns.OaService Oa { get { Start(); return oa; } }
+        public static ServiceStandIns.ScanStandardService ScanStandard { get { Start(); return scanStandard; } }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
