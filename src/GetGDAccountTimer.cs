@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using Jallevex.RemoteObject;
 using Jallevex.Framework;
-using Jallevex.Database;
 using Jallevex.Core;
 using Jallevex.Common;
-using Jallevex.Common.ExceptionHelper;
 using Jallevex.Runtime.BusiLogic;
 using System.Web;
-using Jallevex.Common.HttpHelper;
 using System.Net;
 
 namespace Jallevex.ExtendPort.Data

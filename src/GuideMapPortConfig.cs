@@ -14,34 +14,16 @@ using System.Data.SqlClient;
 
 using Jallevex.Framework;
 using Jallevex.Common.Log;
-using Jallevex.Runtime.RemoteObject;
 using Jallevex.MetaData;
 using Jallevex.Core;
 using Jallevex.BusinessObject;
-using Jallevex.Database;
-using Jallevex.Security;
-using Jallevex.Common.Validation;
-using Jallevex.Common.Common;
-using Jallevex.Runtime.Log;
-using Jallevex.Common.Config;
-using Jallevex.Common.Cache;
-using Jallevex.Common.ExceptionManagement;
-using Jallevex.AppPath;
-using Jallevex.Query.MetaData;
-using Jallevex.Query.Common;
 
 using Jallevex.Runtime.BusiLogic;
-using Jallevex.EASDataExport;
-using Jallevex.Common.Security;
-using Jallevex.BusinessPlugin;
 using System.Transactions;
-using Jallevex.WorkflowSMS;
 
-using Jallevex.WorkflowMessage;
 using System.Runtime.Serialization.Formatters.Binary;
 
 using Jallevex.ExportFinance.Data;
-using Jallevex.ExtendPort.Data.Common;
 
 
 namespace Jallevex.ExtendPort.Data

@@ -10,7 +10,6 @@ using Jallevex.DAL;
 using Jallevex.Core;
 using Jallevex.Common;
 using Jallevex.Common.GDEAS;
-using Jallevex.BizFormula;
 
 namespace Jallevex.ExtendPort.Data.GDEAS
 {

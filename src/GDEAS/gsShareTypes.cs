@@ -8,7 +8,6 @@ using System.Xml;
 using System.Net;
 using Jallevex.Core;
 using Jallevex.Common;
-using Jallevex.Common.Comm;
 using Jallevex.Common.GDEAS;
 using Jallevex.DAL;
 using Jallevex.Runtime.BusiLogic;

@@ -2,9 +2,7 @@ using System.Collections.Generic;
 using Jallevex.BaseSystem.BaseInfo;
 using Jallevex.Runtime.BusiLogic;
 using Jallevex.Core;
-using Jallevex.BaseSystem.BaseInfo.Class;
 using Jallevex.BaseSystem;
-using Jallevex.Core.Metadata;
 using Oracle.ManagedDataAccess.Client;
 
 namespace Jallevex.ExtendPort.Data.InvoiceZT

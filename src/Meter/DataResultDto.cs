@@ -41,9 +41,12 @@ namespace Jallevex.ExtendPort.Data.Meter
         {
             this.@params = new TollParamsItem();
         }
+        public string error { get; set; }//错误码
+        public string cid { get; set; }//采集器Id
         public string status { get; set; }
         public string error_msg { get; set; }
         public string opr_id { get; set; }
+        public string address { get; set; }//仪表号
         public string resolve_time { get; set; }
         public TollParamsItem @params { get; set; }
     }

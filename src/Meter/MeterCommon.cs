@@ -1249,17 +1249,4 @@ namespace Jallevex.ExtendPort.Data.Meter
             return settleAccount;
         }
     }
-
-    /// <summary>
-    /// 充值/开户/清零等返回收费项目数据集
-    /// </summary>
-    public class TollDataItem
-    {
-        public string error { get; set; }//错误码
-        public string cid { get; set; }//采集器Id
-        public string status { get; set; }//状态
-        public string error_msg { get; set; }//错误信息
-        public string opr_id { get; set; }//操作标识码
-        public string address { get; set; }//仪表号
-    }
 }

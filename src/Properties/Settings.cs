@@ -36,5 +36,21 @@ namespace Jallevex.ExtendPort.Data.Properties
         {
             get { return (string)this["Jallevex_ExtendPort_Data_NCService_INCVoucherService"]; }
         }
+
+        [ApplicationScopedSetting]
+        [SpecialSetting(SpecialSetting.WebServiceUrl)]
+        [DefaultSettingValue("http://127.0.0.1:18080/account/services/pullSoapAccountService")]
+        public string Jallevex_ExtendPort_Data_gdLoginPort_pullSoapAccountService
+        {
+            get { return (string)this["Jallevex_ExtendPort_Data_gdLoginPort_pullSoapAccountService"]; }
+        }
+
+        [ApplicationScopedSetting]
+        [SpecialSetting(SpecialSetting.WebServiceUrl)]
+        [DefaultSettingValue("http://127.0.0.1:18080/salary/PSIGW/C_JK_WY_GP1")]
+        public string Jallevex_ExtendPort_Data_zsSalaryPort_C_JK_WY_GP1
+        {
+            get { return (string)this["Jallevex_ExtendPort_Data_zsSalaryPort_C_JK_WY_GP1"]; }
+        }
     }
 }

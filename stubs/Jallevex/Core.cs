@@ -14,6 +14,12 @@ namespace Jallevex.Core
     public class SqlDataStore
     {
         public DbStore DbStore { get; private set; } = new DbStore();
+
+        /// <summary>Runs a query on the database of the connection: the store's matching query entry.</summary>
+        public DataTable GetDataTable(string connectionString, NativeQueryCommand command)
+        {
+            return SqlNativeQuery.Answer(command);
+        }
     }
 
     /// <summary>The platform's database transaction; the stand-in executes no SQL, so there is nothing to commit or undo.</summary>
@@ -125,6 +131,13 @@ namespace Jallevex.Core
         public void RejectChanges()
         {
             foreach (EntityObject eo in pending) { eo.Changes.Clear(); eo.Deleted = false; }
+            pending.Clear();
+        }
+
+        /// <summary>Forgets the objects the context has loaded and their unsaved changes; later reads load the rows afresh.</summary>
+        public void Clear()
+        {
+            loaded.Clear();
             pending.Clear();
         }
 
@@ -248,6 +261,12 @@ namespace Jallevex.Core
         public static void LoadOperationLogConfig(NativeQuery query, ObjectContext context)
         {
         }
+
+        /// <summary>Adds an entry to the platform's operation log: kept in the statements ("OperationLog KIND user USER CLIENT (IP): TEXT").</summary>
+        public static void AddOperationLog(Jallevex.Common.Enum.OperationLog kind, ObjectContext context, int userID, string clientName, string clientIP, string text)
+        {
+            HostData.Answer("OperationLog " + kind + " user " + userID + " " + clientName + " (" + clientIP + "): " + text);
+        }
     }
 
     /// <summary>Entity IDs of the platform's business objects.</summary>
@@ -298,6 +317,12 @@ namespace Jallevex.Core
             object id = GetProperty(name);
             if (id == null || !HostData.Entity(EntityMap.EntityID).Relations.TryGetValue(name, out int related)) return null;
             return EntityObjectFactory.GetInstance(Context, related).FindObject(Convert.ToInt32(id));
+        }
+
+        /// <summary>Points the property at the related row: the property takes the related row's key column.</summary>
+        public void SetRelatedObject(EntityObject related, string name, string key)
+        {
+            SetProperty(name, related.GetProperty(key));
         }
 
         /// <summary>The row named by this row's ParentID, in the same entity.</summary>
@@ -482,6 +507,8 @@ namespace Jallevex.Core
     {
         public FetchSpecification(EntityMap map) { }
         public Qualifier Qualifier { get; set; }
+        /// <summary>Set to read without the user's data-access filter; the stand-in has none.</summary>
+        public bool IsGetNoDataAccess { get; set; }
         /// <summary>At most this many rows; 0 for all.</summary>
         public int FetchLimit { get; set; }
         internal readonly List<string> SortProperties = new List<string>();

@@ -62,6 +62,8 @@ namespace Jallevex.Host
         /// <summary>Rows written by SaveChanges, as "entity/ID action", in order.</summary>
         public static List<string> Changes = new List<string>();
 
+        static HostData() { HostAssemblies.Register(); }
+
         public static void Clear()
         {
             Entities.Clear(); Profiles.Clear(); Queries.Clear(); Actsets.Clear(); Statements.Clear(); Changes.Clear();

@@ -36,7 +36,12 @@ namespace Jallevex.Core
         TenancyTollDetail = 2279703,
         TenancyPayDetail = 2279704,
         TenancyFfReverseDetail = 2279705,
-        RefundWay = 2279706
+        RefundWay = 2279706,
+        Customer = 228,
+        House = 244,
+        HouseInhibit = 796,
+        PowerNoteLog = 2274828,
+        PowerNoteRoom = 2279953
     }
 }
 
