@@ -105,7 +105,7 @@ namespace Jallevex.ExtendPort.Data
                     sErr.AppendLine(string.Format("计算{0}的{1}年{2}月收款数据错误:{3}", OrgID, Year, Period, err.Message));
                 }
             }
-            return "";
+            return sErr.ToString();
         }
     }
 }

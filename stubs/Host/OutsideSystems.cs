@@ -22,7 +22,20 @@ namespace JallevexHost
             host.Add("esb", new EsbVoucherService());
             host.Add("yy", new YYVoucherService());
             host.Add("nc", new NcVoucherService());
+            host.Add("britelin", BriteLinService.FromConfig(Config("gdBriteLinConfig.xml")));
+            host.Add("tyc", TycPowerService.FromConfig(Config("TYCPowerConfig.xml")));
+            host.Add("gdeas", GdShareEasService.FromConfig(Config("gdShareWebServiceConfig.xml")));
+            host.Add("zt", ZtInvoiceService.FromConfig(Config("ZTInvoiceConfig.xml")));
+            host.Add("sso", GdSignInService.FromConfig(Config("LoginConfig.xml")));
+            host.Add("account", GdAccountService.FromConfig(Config("LoginConfig.xml")));
+            host.Add("salary", new SalaryService());
             return host;
+        }
+
+        /// <summary>The plug-in's config file of that name beside the binaries.</summary>
+        public static string Config(string file)
+        {
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
         }
 
         /// <summary>A parameter of easwebserviceconfig.xml, the EAS share centre's settings.</summary>

@@ -4,6 +4,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -85,6 +86,8 @@ namespace JallevexHost
                         if (list[i] is long l && l >= int.MinValue && l <= int.MaxValue) list[i] = (int)l;
                 // The client sends a table of tables; JSON reads the inner ones as objects, and numbers as longs.
                 foreach (Hashtable table in args.OfType<Hashtable>()) ToTables(table);
+                // The client sends a data set of typed columns; JSON reads whole numbers as longs.
+                foreach (DataSet set in args.OfType<DataSet>()) ToInts(set);
                 object result = mi.Invoke(mi.IsStatic ? null : instance, args);
                 Context.SaveChanges();
                 return result;
@@ -99,6 +102,28 @@ namespace JallevexHost
                 if (table[key] is Newtonsoft.Json.Linq.JObject inner) { Hashtable t = inner.ToObject<Hashtable>(); ToTables(t); table[key] = t; }
                 else if (table[key] is long l && l >= int.MinValue && l <= int.MaxValue) table[key] = (int)l;
             }
+        }
+
+        static void ToInts(DataSet set)
+        {
+            foreach (DataTable table in set.Tables)
+                foreach (DataColumn column in table.Columns.Cast<DataColumn>().Where(c => c.DataType == typeof(long)).ToList())
+                {
+                    if (table.Rows.Cast<DataRow>().Any(r => !(r[column] is DBNull) && ((long)r[column] < int.MinValue || (long)r[column] > int.MaxValue))) continue;
+                    DataColumn ints = new DataColumn(column.ColumnName + "\u0001", typeof(int));
+                    table.Columns.Add(ints);
+                    foreach (DataRow r in table.Rows) r[ints] = r[column] is DBNull ? (object)DBNull.Value : (int)(long)r[column];
+                    int ordinal = column.Ordinal;
+                    table.Columns.Remove(column);
+                    ints.ColumnName = column.ColumnName;
+                    ints.SetOrdinal(ordinal);
+                }
+        }
+
+        /// <summary>The platform's sign-in check by a plug-in (ILoginCheck): 0 lets the user in.</summary>
+        public int Login(string className, string userName, string password)
+        {
+            return ((ILoginCheck)Create(className)).CheckUser(userName, password);
         }
 
         /// <summary>A voucher export plug-in as the platform's voucher export runs it: the vouchers of a template for an organisation, or the withdrawal of sent vouchers.</summary>

@@ -18,7 +18,8 @@ namespace JallevexHost
                              "       JallevexHost DATA.json cmd CLASS ENTITYID BILLID CMDTYPE [WEBURL]\n" +
                              "       JallevexHost DATA.json call CLASS METHOD [JSON-ARGS...]\n" +
                              "       JallevexHost DATA.json validate CLASS save|approve|unapprove|delete ENTITYID BILLID\n" +
-                             "       JallevexHost DATA.json export CLASS TEMPLATEID ORGID | cancel VOUCHERID...";
+                             "       JallevexHost DATA.json export CLASS TEMPLATEID ORGID | cancel VOUCHERID...\n" +
+                             "       JallevexHost DATA.json login CLASS USERNAME PASSWORD";
 
         public static int Main(string[] args)
         {
@@ -53,6 +54,7 @@ namespace JallevexHost
                 case "call": return platform.Call(className, rest[0], rest.Skip(1).ToArray());
                 case "validate": return platform.Validate(className, rest[0], int.Parse(rest[1]), int.Parse(rest[2]));
                 case "export": return platform.Export(className, rest);
+                case "login": return platform.Login(className, rest[0], rest[1]);
             }
             throw new ArgumentException(Usage);
         }

@@ -50,8 +50,18 @@ namespace Jallevex.Core
         /// <summary>Set to read without the platform's global cache; the stand-in has none.</summary>
         public bool ForbidGlobalCache { get; set; }
 
-        /// <summary>The account set's database: its connection string stands for it.</summary>
-        public string DatabaseGUID { get { return ConnectionString; } }
+        /// <summary>The account set's database, as the GUID its connection gives (the same for every user of it).</summary>
+        public string DatabaseGUID
+        {
+            get
+            {
+                string database = ConnectionString ?? "";
+                try { database = new Jallevex.Common.Base.EncryptTripleDes().Decrypt(database).Split('\u000B')[0]; }
+                catch (Exception) { }
+                using (var md5 = System.Security.Cryptography.MD5.Create())
+                    return new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(database))).ToString();
+            }
+        }
 
         /// <summary>A new context on the same database and user, with changes of its own.</summary>
         public ObjectContext Clone()
@@ -546,10 +556,11 @@ namespace Jallevex.DAL
 
     public class SqlNativeQuery : NativeQuery
     {
-        /// <summary>Keeps the statement and builds its result from the first matching query entry of the host store.</summary>
+        /// <summary>Keeps the statement and builds its result from the first matching query entry of the host store; an entry with an error refuses it.</summary>
         internal static DataTable Answer(NativeQueryCommand command)
         {
             QueryAnswer answer = HostData.Answer(command.CommandText);
+            if (answer != null && answer.Error != null) throw new Exception(answer.Error);
             DataTable dt = ToTable(answer == null ? new List<Dictionary<string, object>>() : answer.Rows);
             if (answer != null)
                 foreach (string column in answer.Columns)

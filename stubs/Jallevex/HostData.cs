@@ -38,6 +38,8 @@ namespace Jallevex.Host
         public List<string> Columns = new List<string>();
         /// <summary>Parameter values the statement must carry for this answer (names without their @ or :).</summary>
         public Dictionary<string, object> Parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>When set, the database refuses the statement with this text.</summary>
+        public string Error;
     }
 
     public class Statement
@@ -95,7 +97,8 @@ namespace Jallevex.Host
                     Match = (string)q["match"] ?? "",
                     Rows = (q["rows"] as JArray ?? new JArray()).Cast<JObject>().Select(ToRow).ToList(),
                     Columns = (q["columns"] as JArray ?? new JArray()).Select(c => (string)c).ToList(),
-                    Parameters = q["parameters"] is JObject ps ? ToRow(ps) : new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
+                    Parameters = q["parameters"] is JObject ps ? ToRow(ps) : new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase),
+                    Error = (string)q["error"]
                 });
             foreach (JObject a in (root["actsets"] as JArray ?? new JArray())) Actsets.Add(ToRow(a));
         }

@@ -1,7 +1,7 @@
 // Stand-in for the host's SMS sender (assembly Jallevex.WorkflowSMS, class
 // Jallevex.Workflow.SMS.SMSSentor), which the plug-in creates by assembly and type name for an
 // account set's database: each message is kept in the statements ("SMSSentor.SendSms PHONE USER:
-// TEXT"); a store answer to that statement with an Error column makes the send fail with that
+// TEXT"); a store query entry for that statement with an error makes the send fail with that
 // text. The host's assemblies are this one assembly here, so a load of a host assembly by name
 // (Jallevex.WorkflowSMS, ...) that finds no file of that name gets this assembly.
 using System;
@@ -30,8 +30,7 @@ namespace Jallevex.Workflow.SMS
         public void SendSms(int smsType, string phone, string content, int userID)
         {
             QueryAnswer answer = HostData.Answer("SMSSentor.SendSms " + phone + " " + userID + ": " + content);
-            if (answer != null && answer.Rows.Count > 0 && answer.Rows[0].TryGetValue("Error", out object error) && error != null)
-                throw new InvalidOperationException(Convert.ToString(error));
+            if (answer != null && answer.Error != null) throw new InvalidOperationException(answer.Error);
         }
     }
 }

@@ -25,6 +25,15 @@ namespace Jallevex.ExtendPort.Data.Tests
         }
 
         [Fact]
+        public void AFailedFillIsReportedAndTheNextStepStillRuns()
+        {
+            var host = Host.Load("{ 'profiles': { '637/1': '0' }, 'queries': [ { 'match': 'delete from jzTollRpt2024', 'error': 'lock timeout' } ] }");
+
+            Assert.Equal("计算1的2024年5月费用数据错误:lock timeout", ((string)host.Call(Rbl, "CalcTollBaseRpt", new[] { "1", "2024", "5" })).Trim());
+            Assert.Equal(4, HostData.Statements.Count);
+        }
+
+        [Fact]
         public void AShareCentreOrganisationAlsoGetsTheOffBookTables()
         {
             var host = Host.Load("{ 'profiles': { '637/1': '1' } }");

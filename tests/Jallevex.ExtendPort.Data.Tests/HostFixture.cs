@@ -49,6 +49,13 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.EsbVoucherService esb;
         static ServiceStandIns.YYVoucherService yy;
         static ServiceStandIns.NcVoucherService nc;
+        static ServiceStandIns.BriteLinService briteLin;
+        static ServiceStandIns.TycPowerService tyc;
+        static ServiceStandIns.GdShareEasService gdEas;
+        static ServiceStandIns.ZtInvoiceService zt;
+        static ServiceStandIns.GdSignInService signIn;
+        static ServiceStandIns.GdAccountService accounts;
+        static ServiceStandIns.SalaryService salary;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
@@ -78,6 +85,12 @@ namespace Jallevex.ExtendPort.Data.Tests
             esb.Vouchers.Clear(); esb.Calls.Clear();
             yy.Numbers.Clear(); yy.Calls.Clear();
             nc.Vouchers.Clear();
+            briteLin.Reset();
+            gdEas.Bills.Clear();
+            zt.Invoices.Clear(); zt.Notices.Clear();
+            signIn.Reset();
+            accounts.Reset();
+            salary.Entries.Clear();
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -100,6 +113,13 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("esb", esb = new ServiceStandIns.EsbVoucherService());
             services.Add("yy", yy = new ServiceStandIns.YYVoucherService());
             services.Add("nc", nc = new ServiceStandIns.NcVoucherService());
+            services.Add("britelin", briteLin = ServiceStandIns.BriteLinService.FromConfig(OutsideSystems.Config("gdBriteLinConfig.xml")));
+            services.Add("tyc", tyc = ServiceStandIns.TycPowerService.FromConfig(OutsideSystems.Config("TYCPowerConfig.xml")));
+            services.Add("gdeas", gdEas = ServiceStandIns.GdShareEasService.FromConfig(OutsideSystems.Config("gdShareWebServiceConfig.xml")));
+            services.Add("zt", zt = ServiceStandIns.ZtInvoiceService.FromConfig(OutsideSystems.Config("ZTInvoiceConfig.xml")));
+            services.Add("sso", signIn = ServiceStandIns.GdSignInService.FromConfig(OutsideSystems.Config("LoginConfig.xml")));
+            services.Add("account", accounts = ServiceStandIns.GdAccountService.FromConfig(OutsideSystems.Config("LoginConfig.xml")));
+            services.Add("salary", salary = new ServiceStandIns.SalaryService());
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
@@ -110,6 +130,13 @@ namespace Jallevex.ExtendPort.Data.Tests
         public static ServiceStandIns.EsbVoucherService Esb { get { Start(); return esb; } }
         public static ServiceStandIns.YYVoucherService YY { get { Start(); return yy; } }
         public static ServiceStandIns.NcVoucherService Nc { get { Start(); return nc; } }
+        public static ServiceStandIns.BriteLinService BriteLin { get { Start(); return briteLin; } }
+        public static ServiceStandIns.TycPowerService Tyc { get { Start(); return tyc; } }
+        public static ServiceStandIns.GdShareEasService GdEas { get { Start(); return gdEas; } }
+        public static ServiceStandIns.ZtInvoiceService Zt { get { Start(); return zt; } }
+        public static ServiceStandIns.GdSignInService SignIn { get { Start(); return signIn; } }
+        public static ServiceStandIns.GdAccountService Accounts { get { Start(); return accounts; } }
+        public static ServiceStandIns.SalaryService Salary { get { Start(); return salary; } }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
