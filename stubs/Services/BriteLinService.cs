@@ -6,8 +6,9 @@
 // amount in czje, the trace number in strTrace) and answer the supply state (GetGdState). Replies
 // are {errCode, errMsg, result}. It holds the rooms' meters by room tag, and a top-up raises the
 // room's account (and, for electricity, the kWh left at the unit price); it refuses an unknown
-// system number or token ("无效的TOKEN"), an unknown room, an amount that is not above zero and a
-// trace number it already took.
+// system number or token ("无效的TOKEN"), an unknown room, an amount that is not above zero, a
+// trace number it already took and an electricity top-up of a room whose supply is cut off (拉闸,
+// as after a month's settlement, until it is switched on again).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -125,6 +126,11 @@ namespace ServiceStandIns
             if (!string.IsNullOrEmpty(trace) && Recharges.Any(r => (string)r["strTrace"] == trace))
             {
                 Reply(request, 200, 6, "交易流水号[" + trace + "]已充值", null);
+                return;
+            }
+            if (elec && !room.SwitchedOn)
+            {
+                Reply(request, 200, 6, "房间[" + tag + "]已拉闸，须先合闸才可充值", null);
                 return;
             }
             if (elec)
