@@ -8,7 +8,6 @@ using Jallevex.DAL;
 using System.Data;
 using Jallevex.Common.Log;
 using Jallevex.RemoteObject;
-using Jallevex.RemoteObject.DTO;
 namespace Jallevex.ExtendPort.Data.Meter
 {
     /// <summary>

@@ -39,6 +39,14 @@ namespace Jallevex.ExtendPort.Data.Properties
 
         [ApplicationScopedSetting]
         [SpecialSetting(SpecialSetting.WebServiceUrl)]
+        [DefaultSettingValue("http://127.0.0.1:18080/bank/services/hqBisAccDtlQryWebService.hqBisAccDtlQryWebServiceHttpSoap11Endpoint/")]
+        public string Jallevex_ExtendPort_Data_hqBisAccDtlQryWebService_hqBisAccDtlQryWebService
+        {
+            get { return (string)this["Jallevex_ExtendPort_Data_hqBisAccDtlQryWebService_hqBisAccDtlQryWebService"]; }
+        }
+
+        [ApplicationScopedSetting]
+        [SpecialSetting(SpecialSetting.WebServiceUrl)]
         [DefaultSettingValue("http://127.0.0.1:18080/account/services/pullSoapAccountService")]
         public string Jallevex_ExtendPort_Data_gdLoginPort_pullSoapAccountService
         {

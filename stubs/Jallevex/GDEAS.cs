@@ -1,6 +1,7 @@
 // Stand-in for the host's GD share-EAS module (Jallevex.Common.GDEAS) that the plug-in's GDEAS
-// bill transfers use: the upload scheme's settings, the kinds of bill pushed to the share EAS and
-// numbered, and the module's timestamp conversions (milliseconds since 1970-01-01 UTC).
+// bill transfers use: the upload scheme's settings and the kinds of bill pushed to the share EAS
+// and numbered (its timestamp conversions, CommonFunc, are in BankTransfer.cs); and the base-data
+// module's split-table check (Jallevex.BaseSystem.Data.BaseFunc).
 using System;
 using Jallevex.Core;
 
@@ -35,29 +36,6 @@ namespace Jallevex.Common.GDEAS
             RecBill = 4,
             YS = 5,
             付款申请单同步 = 6
-        }
-    }
-
-    public static class CommonFunc
-    {
-        static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-
-        /// <summary>Now, in milliseconds since 1970-01-01 UTC.</summary>
-        public static long GetTimeStamp()
-        {
-            return GetTimeStamp(DateTime.Now);
-        }
-
-        /// <summary>The local time in milliseconds since 1970-01-01 UTC.</summary>
-        public static long GetTimeStamp(DateTime time)
-        {
-            return (long)(time.ToUniversalTime() - Epoch).TotalMilliseconds;
-        }
-
-        /// <summary>Milliseconds since 1970-01-01 UTC, as local time.</summary>
-        public static DateTime ConvertTimeStampToDateTime(long timeStamp)
-        {
-            return Epoch.AddMilliseconds(timeStamp).ToLocalTime();
         }
     }
 }
