@@ -502,6 +502,7 @@ namespace Jallevex.ExtendPort.Data.Meter
         {
             try
             {
+                GetMeterConfig();
                 //查询主列表数据
                 Dictionary<string, object> parameters = new Dictionary<string, object>();
                 parameters.Add("auth", configDic["auth_code"]);//认证码

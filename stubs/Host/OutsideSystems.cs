@@ -29,6 +29,7 @@ namespace JallevexHost
             host.Add("sso", GdSignInService.FromConfig(Config("LoginConfig.xml")));
             host.Add("account", GdAccountService.FromConfig(Config("LoginConfig.xml")));
             host.Add("salary", new SalaryService());
+            host.Add("tqmeter", new TqMeterService());
             return host;
         }
 

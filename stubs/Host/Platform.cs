@@ -65,8 +65,9 @@ namespace JallevexHost
 
         /// <summary>
         /// A public method that the platform's client calls, with its arguments given as JSON; a
-        /// static class's method is called without an instance, and a parameter of type
-        /// ObjectContext takes the platform's context instead of an argument.
+        /// static class's method is called without an instance, a parameter of type
+        /// ObjectContext takes the platform's context instead of an argument, and one of type
+        /// EntityObject takes the row an argument "ENTITYID/ID" names.
         /// </summary>
         public object Call(string className, string method, string[] jsonArgs)
         {
@@ -78,7 +79,7 @@ namespace JallevexHost
             {
                 object[] args;
                 int next = 0;
-                try { args = mi.GetParameters().Select(p => p.ParameterType == typeof(ObjectContext) ? Context : JsonConvert.DeserializeObject(jsonArgs[next++], p.ParameterType)).ToArray(); }
+                try { args = mi.GetParameters().Select(p => p.ParameterType == typeof(ObjectContext) ? Context : p.ParameterType == typeof(EntityObject) ? Row(jsonArgs[next++]) : JsonConvert.DeserializeObject(jsonArgs[next++], p.ParameterType)).ToArray(); }
                 catch (JsonException) { continue; }
                 // The client sends a list of bill IDs as ints; JSON reads its numbers as longs.
                 foreach (ArrayList list in args.OfType<ArrayList>())
@@ -93,6 +94,14 @@ namespace JallevexHost
                 return result;
             }
             throw new MissingMethodException(className, method);
+        }
+
+        /// <summary>The row that a client's "ENTITYID/ID" names, for a parameter that takes an object.</summary>
+        EntityObject Row(string json)
+        {
+            string[] parts = (JsonConvert.DeserializeObject<string>(json) ?? "").Split('/');
+            if (parts.Length != 2) throw new JsonSerializationException("an object is given as \"ENTITYID/ID\"");
+            return Bill(int.Parse(parts[0]), int.Parse(parts[1]));
         }
 
         static void ToTables(Hashtable table)

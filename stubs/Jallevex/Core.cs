@@ -486,7 +486,8 @@ namespace Jallevex.Core
             for (int i = spec.SortProperties.Count - 1; i >= 0; i--)
             {
                 string column = spec.SortProperties[i];
-                var sorted = list.OrderBy(eo => eo.GetProperty(column) ?? "", Comparer<object>.Create(Filter.Compare)).ToList();
+                int sign = spec.Descending.Contains(i) ? -1 : 1;
+                var sorted = list.OrderBy(eo => eo.GetProperty(column) ?? "", Comparer<object>.Create((a, b) => sign * Filter.Compare(a, b))).ToList();
                 list.Clear();
                 list.AddRange(sorted);
             }
@@ -518,13 +519,14 @@ namespace Jallevex.Core
             return All().FirstOrDefault(eo => eo.PrimaryKeyValue == key);
         }
 
-        /// <summary>A new row with the next ID: each other column the entity's rows have starts at its type's default, as the table's defaults give it.</summary>
+        /// <summary>A new row with the next ID: each other column the entity's rows have starts at its type's default, or at the default the entity's defaults give it, as the table's defaults give it.</summary>
         public EntityObject CreateObject()
         {
             var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             foreach (var cell in HostData.Entity(EntityMap.EntityID).Rows.SelectMany(r => r))
                 if (!row.ContainsKey(cell.Key) || row[cell.Key] == null)
                     row[cell.Key] = cell.Value == null || cell.Value is string || cell.Value is DateTime ? null : Activator.CreateInstance(cell.Value.GetType());
+            foreach (var d in HostData.Entity(EntityMap.EntityID).Defaults) row[d.Key] = d.Value;
             // The ID is given at once, as the platform does, so that rows created together can point at each other before the save.
             row["ID"] = HostData.Entity(EntityMap.EntityID).NextID();
             EntityObject eo = context.Typed(EntityMap.EntityID, row);
@@ -545,9 +547,12 @@ namespace Jallevex.Core
         /// <summary>At most this many rows; 0 for all.</summary>
         public int FetchLimit { get; set; }
         internal readonly List<string> SortProperties = new List<string>();
+        /// <summary>The places in SortProperties of the columns sorted in descending order.</summary>
+        internal readonly HashSet<int> Descending = new HashSet<int>();
 
         public void AddSortProperty(string column, SortDirection direction)
         {
+            if (direction == SortDirection.Desc) Descending.Add(SortProperties.Count);
             SortProperties.Add(column);
         }
     }

@@ -19,6 +19,8 @@ namespace Jallevex.Host
         public Dictionary<string, int> Relations = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Child entity ID to the child's column that holds this row's ID.</summary>
         public Dictionary<int, string> Children = new Dictionary<int, string>();
+        /// <summary>Column to the value a new row starts with, where the table gives one (a text column's '' for example).</summary>
+        public Dictionary<string, object> Defaults = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
         int lastReserved;
 
@@ -88,6 +90,7 @@ namespace Jallevex.Host
                 foreach (JObject r in (p.Value["rows"] as JArray ?? new JArray())) e.Rows.Add(ToRow(r));
                 foreach (var rel in (p.Value["relations"] as JObject ?? new JObject()).Properties()) e.Relations[rel.Name] = (int)rel.Value;
                 foreach (var ch in (p.Value["children"] as JObject ?? new JObject()).Properties()) e.Children[int.Parse(ch.Name)] = (string)ch.Value;
+                if (p.Value["defaults"] is JObject defaults) e.Defaults = ToRow(defaults);
                 Entities[int.Parse(p.Name)] = e;
             }
             foreach (var p in (root["profiles"] as JObject ?? new JObject()).Properties()) Profiles[p.Name] = (string)p.Value;

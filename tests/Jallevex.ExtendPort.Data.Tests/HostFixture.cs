@@ -56,6 +56,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.GdSignInService signIn;
         static ServiceStandIns.GdAccountService accounts;
         static ServiceStandIns.SalaryService salary;
+        static ServiceStandIns.TqMeterService tqMeter;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
@@ -91,6 +92,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             signIn.Reset();
             accounts.Reset();
             salary.Entries.Clear();
+            tqMeter.Reset();
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -120,6 +122,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("sso", signIn = ServiceStandIns.GdSignInService.FromConfig(OutsideSystems.Config("LoginConfig.xml")));
             services.Add("account", accounts = ServiceStandIns.GdAccountService.FromConfig(OutsideSystems.Config("LoginConfig.xml")));
             services.Add("salary", salary = new ServiceStandIns.SalaryService());
+            services.Add("tqmeter", tqMeter = new ServiceStandIns.TqMeterService());
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
@@ -137,6 +140,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         public static ServiceStandIns.GdSignInService SignIn { get { Start(); return signIn; } }
         public static ServiceStandIns.GdAccountService Accounts { get { Start(); return accounts; } }
         public static ServiceStandIns.SalaryService Salary { get { Start(); return salary; } }
+        public static ServiceStandIns.TqMeterService TqMeter { get { Start(); return tqMeter; } }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
