@@ -33,6 +33,16 @@ namespace ServiceStandIns
             AppKey = appKey;
         }
 
+        /// <summary>Back to no bills, numbering from 1 again.</summary>
+        public void Reset()
+        {
+            lock (gate)
+            {
+                Bills.Clear();
+                counters.Clear();
+            }
+        }
+
         public static GdShareEasService FromConfig(string file)
         {
             return new GdShareEasService(IntegrateSettings.Read(file)["APPKey"]);

@@ -44,18 +44,21 @@ namespace ServiceStandIns
         public Dictionary<string, TqMeter> Meters { get; } = new Dictionary<string, TqMeter>();
         /// <summary>The commands carried out, as sent, with the path they came by.</summary>
         public List<JObject> Commands { get; } = new List<JObject>();
+        /// <summary>The reading queries, as their query strings came.</summary>
+        public List<string> HistoryQueries { get; } = new List<string>();
 
         public TqMeterService()
         {
             Reset();
         }
 
-        /// <summary>Back to the two meters and no commands.</summary>
+        /// <summary>Back to the two meters and no commands or queries.</summary>
         public void Reset()
         {
             lock (gate)
             {
                 Commands.Clear();
+                HistoryQueries.Clear();
                 Meters.Clear();
                 Meters["C100/W001"] = new TqMeter { Kind = "water", Balance = 87.5m, Use = 12.5m };
                 Meters["C100/E001"] = new TqMeter { Kind = "ele", Balance = 35.2m, Use = 240m };
@@ -77,6 +80,7 @@ namespace ServiceStandIns
 
         void History(ServiceRequest request)
         {
+            HistoryQueries.Add(request.Query);
             NameValueCollection query = System.Web.HttpUtility.ParseQueryString(request.Query ?? "");
             if (query["auth"] != AuthCode) { request.Reply = JsonConvert.SerializeObject(new { status = 0, total = "0", msg = "auth error" }); return; }
             DateTime start, end;

@@ -87,7 +87,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             yy.Numbers.Clear(); yy.Calls.Clear();
             nc.Vouchers.Clear();
             briteLin.Reset();
-            gdEas.Bills.Clear();
+            gdEas.Reset();
             zt.Invoices.Clear(); zt.Notices.Clear();
             signIn.Reset();
             accounts.Reset();
