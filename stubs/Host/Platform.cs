@@ -22,6 +22,15 @@ namespace JallevexHost
 
         public ObjectContext Context { get; private set; }
 
+        /// <summary>
+        /// The platform is a server process, which lets its code hold many connections to one
+        /// host at a time (as ASP.NET's process model does), not the two of a desktop program.
+        /// </summary>
+        static Platform()
+        {
+            System.Net.ServicePointManager.DefaultConnectionLimit = 48;
+        }
+
         public Platform()
         {
             // The platform's own context, as user 1; its connection string is kept encrypted with the user after char 11.

@@ -142,6 +142,18 @@ namespace Jallevex.ExtendPort.Data.Tests
         public static ServiceStandIns.SalaryService Salary { get { Start(); return salary; } }
         public static ServiceStandIns.TqMeterService TqMeter { get { Start(); return tqMeter; } }
 
+        static readonly System.Collections.Generic.Dictionary<int, SqlServerStandIn.TdsServer> databases = new System.Collections.Generic.Dictionary<int, SqlServerStandIn.TdsServer>();
+
+        /// <summary>
+        /// A SQL Server stand-in on the fixed port that a config file of the plug-in names (the voucher
+        /// database, the call centre's view), started once for the test process and shared by the tests
+        /// that need it, as the start runs one on its setting's port.
+        /// </summary>
+        public static void SqlServerAt(int port)
+        {
+            if (!databases.ContainsKey(port)) databases[port] = new SqlServerStandIn.TdsServer(port);
+        }
+
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
         /// plug-in caches the account-set list for the process, so every test gives the same one.

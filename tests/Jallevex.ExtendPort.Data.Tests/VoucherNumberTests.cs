@@ -23,15 +23,13 @@ namespace Jallevex.ExtendPort.Data.Tests
         const string Timer = "Jallevex.ExtendPort.Data.RefreshVoucherTimer";
         const string GuidA = "6f1c2a9e-3b7d-4c25-9a61-0d4e8b7f2c13", GuidB = "c0a8e4d2-5f3b-4e71-8d29-7b6a1e9f4d50";
 
-        static SqlServerStandIn.TdsServer voucherDb;
-
         /// <summary>Loads the data; the voucher database of VoucherConfig.xml ("127.0.0.1,PORT") is started once for the process.</summary>
         static Platform Load()
         {
             var platform = Host.LoadData("voucher-numbers.json");
             BaseFunc.vouconfig = null;
             BaseFunc.LoadDBConfig();
-            if (voucherDb == null) voucherDb = new SqlServerStandIn.TdsServer(int.Parse(BaseFunc.vouconfig.IP.Split(',')[1]));
+            Host.SqlServerAt(int.Parse(BaseFunc.vouconfig.IP.Split(',')[1]));
             return platform;
         }
 
