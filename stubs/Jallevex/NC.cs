@@ -1,9 +1,10 @@
 // Stand-in for the host platform's entity-ID constants that the plug-in's NC voucher export names:
-// the bill entities (Jallevex.Core.Entities), the tenancy and deposit entities (EnumEntity) and the
-// export module's entities (Jallevex.ExportFinance.Data.Entity.EntityEnum). Values come from the
-// literal entity IDs the plug-in uses for the same entity elsewhere (601 general toll, 424 cash
-// receipt, 607 cash receipt general toll line, 963 deposit line, 2274221 account item detail, ...);
-// the others are numbers no literal of the plug-in uses.
+// the bill entities (Jallevex.Core.Entities), the tenancy and deposit entities (EnumEntity; also the
+// houses, customers, residents and BriteLin note entities that QuariTro names) and the export
+// module's entities (Jallevex.ExportFinance.Data.Entity.EntityEnum). Values come from the literal
+// entity IDs the plug-in uses for the same entity elsewhere (601 general toll, 424 cash receipt, 607
+// cash receipt general toll line, 963 deposit line, 2274221 account item detail, 796 house residents,
+// 2274828 note log, ...); the others are numbers no literal of the plug-in uses.
 namespace Jallevex.Core
 {
     /// <summary>Entity IDs of the platform's receipt, payment and toll bills.</summary>

@@ -54,6 +54,34 @@ namespace Jallevex.ExtendPort.Data.Tests
         }
 
         [Fact]
+        public void GetDataInfoReadsAPageOfTheTimeAndStoresIt()
+        {
+            var platform = Load();
+            var page = (Data.Meter.DataResultDto)platform.Call(Meter, "GetDataInfo", new[] { "1", "\"2024-05-20 00:00:00\"", "\"2024-05-20 23:59:59\"" });
+
+            // Three readings that day; from offset 1 the water balance and the electricity reading.
+            Assert.Equal(new object[] { 1, "3", 2 }, new object[] { page.status, page.total, page.data.Count });
+            Assert.Equal(87.5m, Rows(2279950).Single(r => (int)r["HouseMeterID"] == 1)["Balance"]);
+            Assert.Equal("2024-05-20 00:00:00", Rows(2279950).Single(r => (int)r["HouseMeterID"] == 2)["GetTime"]);
+        }
+
+        [Fact]
+        public void RechargeSendsOneSignedCommandAndReturnsThePlatformsAnswer()
+        {
+            var platform = Load();
+            var result = (Data.Meter.TollResultDto)platform.Call(Meter, "Recharge", new[] { "2", "\"C100\"", "\"E001\"", "15", "\"OP-2\"" });
+
+            Assert.Equal("SUCCESS", result.status);
+            Assert.Contains("\"opr_id\":\"OP-2\",\"status\":\"SUCCESS\"", result.response_content);
+            JObject command = Host.TqMeter.Commands.Single();
+            Assert.Equal(new object[] { "/api/ele_security/recharge", 15m, true }, new object[] { (string)command["path"], (decimal)command["params"]["money"], (bool)command["must_online"] });
+            Assert.Equal(50.2m, Host.TqMeter.Meters["C100/E001"].Balance);
+            // The operation ID is the platform's key: the same one is refused.
+            platform.Call(Meter, "Recharge", new[] { "2", "\"C100\"", "\"E001\"", "15", "\"OP-2\"" });
+            Assert.Equal(50.2m, Host.TqMeter.Meters["C100/E001"].Balance);
+        }
+
+        [Fact]
         public void ATopUpChargesTheMeterAndRecordsTheTollReceiptAndPayment()
         {
             var platform = Load();
