@@ -45,6 +45,14 @@ namespace JallevexHost
             host.Add("nccust", new NcCustomerService());
             host.Add("oa", OaService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TransLeaseContractConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("oa")));
             host.Add("teltetor", ScanStandardService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TELTETORConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("teltetor")));
+            host.Add("britelin", BriteLinService.FromConfig(Config("gdBriteLinConfig.xml")));
+            host.Add("tyc", TycPowerService.FromConfig(Config("TYCPowerConfig.xml")));
+            host.Add("gdeas", GdShareEasService.FromConfig(Config("gdShareWebServiceConfig.xml")));
+            host.Add("zt", ZtInvoiceService.FromConfig(Config("ZTInvoiceConfig.xml")));
+            host.Add("sso", GdSignInService.FromConfig(Config("LoginConfig.xml")));
+            host.Add("account", GdAccountService.FromConfig(Config("LoginConfig.xml")));
+            host.Add("salary", new SalaryService());
+            host.Add("tqmeter", new TqMeterService());
             return host;
         }
 
@@ -62,6 +70,13 @@ namespace JallevexHost
 
         /// <summary>The statement FTP server (BankFileFtpConfig.xml), which records its file commands among the host's requests.</summary>
         public static FtpService Ftp { get; private set; }
+
+
+        /// <summary>The plug-in's config file of that name beside the binaries.</summary>
+        public static string Config(string file)
+        {
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
+        }
 
         /// <summary>A parameter of easwebserviceconfig.xml, the EAS share centre's settings.</summary>
         public static string EasSetting(string key)

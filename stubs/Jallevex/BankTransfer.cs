@@ -39,6 +39,14 @@ namespace Jallevex.BusinessObject
             EntityObject eo = EntityObjectFactory.GetInstance(context, CurrencyEntityID).FindFirst("IsStandard={0}", true);
             return eo == null ? 0 : (int)eo.PrimaryKeyValue;
         }
+
+        /// <summary>The currency's rate to the standard currency in the month: 1 for the standard currency, else the currency's ExchangeRate (1 when it gives none).</summary>
+        public static decimal GetCurrencyExchangeRate(ObjectContext context, int currencyID, int year, int period, bool latest)
+        {
+            EntityObject eo = EntityObjectFactory.GetInstance(context, CurrencyEntityID).FindObject(currencyID);
+            if (eo == null || Convert.ToBoolean(eo.GetProperty("IsStandard") ?? false) || eo.GetProperty("ExchangeRate") == null) return 1m;
+            return Convert.ToDecimal(eo.GetProperty("ExchangeRate"));
+        }
     }
 
     /// <summary>
@@ -244,6 +252,18 @@ namespace Jallevex.Common.GDEAS
     /// <summary>The finance module's conversions of the platforms' timestamps.</summary>
     public static class CommonFunc
     {
+        /// <summary>Now, in milliseconds since 1970-01-01 UTC.</summary>
+        public static long GetTimeStamp()
+        {
+            return GetTimeStamp(DateTime.Now);
+        }
+
+        /// <summary>The local time in milliseconds since 1970-01-01 UTC.</summary>
+        public static long GetTimeStamp(DateTime time)
+        {
+            return (long)(time.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+        }
+
         /// <summary>Milliseconds since 1970-01-01 UTC, as local time.</summary>
         public static DateTime ConvertTimeStampToDateTime(long timeStamp)
         {

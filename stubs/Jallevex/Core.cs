@@ -56,8 +56,18 @@ namespace Jallevex.Core
         /// <summary>Set to read without the platform's global cache; the stand-in has none.</summary>
         public bool ForbidGlobalCache { get; set; }
 
-        /// <summary>The account set's database: its connection string stands for it.</summary>
-        public string DatabaseGUID { get { return ConnectionString; } }
+        /// <summary>The account set's database, as the GUID its connection gives (the same for every user of it).</summary>
+        public string DatabaseGUID
+        {
+            get
+            {
+                string database = ConnectionString ?? "";
+                try { database = new Jallevex.Common.Base.EncryptTripleDes().Decrypt(database).Split('\u000B')[0]; }
+                catch (Exception) { }
+                using (var md5 = System.Security.Cryptography.MD5.Create())
+                    return new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(database))).ToString();
+            }
+        }
 
         /// <summary>A new context on the same database and user, with changes of its own.</summary>
         public ObjectContext Clone()
@@ -309,6 +319,12 @@ namespace Jallevex.Core
         public static void LoadOperationLogConfig(NativeQuery query, ObjectContext context)
         {
         }
+
+        /// <summary>Adds an entry to the platform's operation log: kept in the statements ("OperationLog KIND user USER CLIENT (IP): TEXT").</summary>
+        public static void AddOperationLog(Jallevex.Common.Enum.OperationLog kind, ObjectContext context, int userID, string clientName, string clientIP, string text)
+        {
+            HostData.Answer("OperationLog " + kind + " user " + userID + " " + clientName + " (" + clientIP + "): " + text);
+        }
     }
 
     /// <summary>Entity IDs of the platform's business objects.</summary>
@@ -398,6 +414,12 @@ namespace Jallevex.Core
             object id = GetProperty(name);
             if (id == null || !HostData.Entity(EntityMap.EntityID).Relations.TryGetValue(name, out int related)) return null;
             return EntityObjectFactory.GetInstance(Context, related).FindObject(Convert.ToInt32(id));
+        }
+
+        /// <summary>Points the property at the related row: the property takes the related row's key column.</summary>
+        public void SetRelatedObject(EntityObject related, string name, string key)
+        {
+            SetProperty(name, related.GetProperty(key));
         }
 
         /// <summary>The row named by this row's ParentID, in the same entity.</summary>
@@ -574,7 +596,7 @@ namespace Jallevex.Core
             return All().FirstOrDefault(eo => eo.PrimaryKeyValue == key);
         }
 
-        /// <summary>A new row with the next ID: each other column the entity's rows have starts at its type's default, as the table's defaults give it.</summary>
+        /// <summary>A new row with the next ID: each other column the entity's rows have starts at its type's default, or at the default the entity's defaults give it, as the table's defaults give it.</summary>
         public EntityObject CreateObject()
         {
             var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -586,6 +608,8 @@ namespace Jallevex.Core
                 if (col.TryGetValue("DataEntityID", out object owner) && owner != null && Convert.ToInt32(owner) == EntityMap.EntityID
                     && col.TryGetValue("DefaultValue", out object dflt) && dflt != null && col.TryGetValue("FieldName", out object field) && field != null)
                     row[(string)field] = dflt;
+            // An entity's defaults (the data file's "defaults") give a column the value its table starts it with.
+            foreach (var d in HostData.Entity(EntityMap.EntityID).Defaults) row[d.Key] = d.Value;
             // The ID is given at once, as the platform does, so that rows created together can point at each other before the save.
             row["ID"] = HostData.Entity(EntityMap.EntityID).NextID();
             EntityObject eo = context.Typed(EntityMap.EntityID, row);
@@ -602,6 +626,8 @@ namespace Jallevex.Core
         /// <summary>The entity the specification reads; the factory that finds with it decides.</summary>
         public EntityMap EntityMap { get; set; }
         public Qualifier Qualifier { get; set; }
+        /// <summary>Set to read without the user's data-access filter; the stand-in has none.</summary>
+        public bool IsGetNoDataAccess { get; set; }
         /// <summary>At most this many rows; 0 for all.</summary>
         public int FetchLimit { get; set; }
         internal readonly List<string> SortProperties = new List<string>();
@@ -652,10 +678,11 @@ namespace Jallevex.DAL
 
     public class SqlNativeQuery : NativeQuery
     {
-        /// <summary>Keeps the statement and builds its result from the first matching query entry of the host store.</summary>
+        /// <summary>Keeps the statement and builds its result from the first matching query entry of the host store; an entry with an error refuses it.</summary>
         internal static DataTable Answer(NativeQueryCommand command)
         {
             QueryAnswer answer = HostData.Answer(command.CommandText);
+            if (answer != null && answer.Error != null) throw new Exception(answer.Error);
             DataTable dt = ToTable(answer == null ? new List<Dictionary<string, object>>() : answer.Rows);
             if (answer != null)
                 foreach (string column in answer.Columns)

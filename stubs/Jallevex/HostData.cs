@@ -19,6 +19,8 @@ namespace Jallevex.Host
         public Dictionary<string, int> Relations = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Child entity ID to the child's column that holds this row's ID.</summary>
         public Dictionary<int, string> Children = new Dictionary<int, string>();
+        /// <summary>Column to the value a new row starts with, where the table gives one (a text column's '' for example).</summary>
+        public Dictionary<string, object> Defaults = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
         int lastReserved;
 
@@ -38,6 +40,8 @@ namespace Jallevex.Host
         public List<string> Columns = new List<string>();
         /// <summary>Parameter values the statement must carry for this answer (names without their @ or :).</summary>
         public Dictionary<string, object> Parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>When set, the database refuses the statement with this text.</summary>
+        public string Error;
     }
 
     public class Statement
@@ -63,6 +67,8 @@ namespace Jallevex.Host
         public static List<string> Changes = new List<string>();
         /// <summary>What the data file says an outside system holds (its "outside" section, by the system's route), for the start to give its stand-in.</summary>
         public static Dictionary<string, JToken> Outside = new Dictionary<string, JToken>(StringComparer.OrdinalIgnoreCase);
+
+        static HostData() { HostAssemblies.Register(); }
 
         public static void Clear()
         {
@@ -92,6 +98,7 @@ namespace Jallevex.Host
                 foreach (JObject r in (p.Value["rows"] as JArray ?? new JArray())) e.Rows.Add(ToRow(r));
                 foreach (var rel in (p.Value["relations"] as JObject ?? new JObject()).Properties()) e.Relations[rel.Name] = (int)rel.Value;
                 foreach (var ch in (p.Value["children"] as JObject ?? new JObject()).Properties()) e.Children[int.Parse(ch.Name)] = (string)ch.Value;
+                if (p.Value["defaults"] is JObject defaults) e.Defaults = ToRow(defaults);
                 Entities[int.Parse(p.Name)] = e;
             }
             foreach (var p in (root["profiles"] as JObject ?? new JObject()).Properties()) Profiles[p.Name] = (string)p.Value;
@@ -101,7 +108,8 @@ namespace Jallevex.Host
                     Match = (string)q["match"] ?? "",
                     Rows = (q["rows"] as JArray ?? new JArray()).Cast<JObject>().Select(ToRow).ToList(),
                     Columns = (q["columns"] as JArray ?? new JArray()).Select(c => (string)c).ToList(),
-                    Parameters = q["parameters"] is JObject ps ? ToRow(ps) : new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
+                    Parameters = q["parameters"] is JObject ps ? ToRow(ps) : new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase),
+                    Error = (string)q["error"]
                 });
             foreach (JObject a in (root["actsets"] as JArray ?? new JArray())) Actsets.Add(ToRow(a));
             foreach (var p in (root["outside"] as JObject ?? new JObject()).Properties()) Outside[p.Name] = p.Value;

@@ -65,6 +65,14 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.NcCustomerService ncCustomer;
         static ServiceStandIns.OaService oa;
         static ServiceStandIns.ScanStandardService scanStandard;
+        static ServiceStandIns.BriteLinService briteLin;
+        static ServiceStandIns.TycPowerService tyc;
+        static ServiceStandIns.GdShareEasService gdEas;
+        static ServiceStandIns.ZtInvoiceService zt;
+        static ServiceStandIns.GdSignInService signIn;
+        static ServiceStandIns.GdAccountService accounts;
+        static ServiceStandIns.SalaryService salary;
+        static ServiceStandIns.TqMeterService tqMeter;
 
         /// <summary>
         /// Loads the start's sample data (stubs/Host/data/sample.json) and returns the platform; the
@@ -117,6 +125,13 @@ namespace Jallevex.ExtendPort.Data.Tests
             ncCustomer.Customers.Clear(); ncCustomer.Calls.Clear();
             oa.Load(HostData.OutsideData("oa"));
             scanStandard.Load(HostData.OutsideData("teltetor"));
+            briteLin.Reset();
+            gdEas.Reset();
+            zt.Invoices.Clear(); zt.Notices.Clear();
+            signIn.Reset();
+            accounts.Reset();
+            salary.Entries.Clear();
+            tqMeter.Reset();
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -155,6 +170,14 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("nccust", ncCustomer = new ServiceStandIns.NcCustomerService());
             services.Add("oa", oa = ServiceStandIns.OaService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TransLeaseContractConfig.xml")));
             services.Add("teltetor", scanStandard = ServiceStandIns.ScanStandardService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TELTETORConfig.xml")));
+            services.Add("britelin", briteLin = ServiceStandIns.BriteLinService.FromConfig(OutsideSystems.Config("gdBriteLinConfig.xml")));
+            services.Add("tyc", tyc = ServiceStandIns.TycPowerService.FromConfig(OutsideSystems.Config("TYCPowerConfig.xml")));
+            services.Add("gdeas", gdEas = ServiceStandIns.GdShareEasService.FromConfig(OutsideSystems.Config("gdShareWebServiceConfig.xml")));
+            services.Add("zt", zt = ServiceStandIns.ZtInvoiceService.FromConfig(OutsideSystems.Config("ZTInvoiceConfig.xml")));
+            services.Add("sso", signIn = ServiceStandIns.GdSignInService.FromConfig(OutsideSystems.Config("LoginConfig.xml")));
+            services.Add("account", accounts = ServiceStandIns.GdAccountService.FromConfig(OutsideSystems.Config("LoginConfig.xml")));
+            services.Add("salary", salary = new ServiceStandIns.SalaryService());
+            services.Add("tqmeter", tqMeter = new ServiceStandIns.TqMeterService());
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
@@ -189,6 +212,26 @@ namespace Jallevex.ExtendPort.Data.Tests
         public static ServiceStandIns.NcCustomerService NcCustomer { get { Start(); return ncCustomer; } }
         public static ServiceStandIns.OaService Oa { get { Start(); return oa; } }
         public static ServiceStandIns.ScanStandardService ScanStandard { get { Start(); return scanStandard; } }
+        public static ServiceStandIns.BriteLinService BriteLin { get { Start(); return briteLin; } }
+        public static ServiceStandIns.TycPowerService Tyc { get { Start(); return tyc; } }
+        public static ServiceStandIns.GdShareEasService GdEas { get { Start(); return gdEas; } }
+        public static ServiceStandIns.ZtInvoiceService Zt { get { Start(); return zt; } }
+        public static ServiceStandIns.GdSignInService SignIn { get { Start(); return signIn; } }
+        public static ServiceStandIns.GdAccountService Accounts { get { Start(); return accounts; } }
+        public static ServiceStandIns.SalaryService Salary { get { Start(); return salary; } }
+        public static ServiceStandIns.TqMeterService TqMeter { get { Start(); return tqMeter; } }
+
+        static readonly System.Collections.Generic.Dictionary<int, SqlServerStandIn.TdsServer> databases = new System.Collections.Generic.Dictionary<int, SqlServerStandIn.TdsServer>();
+
+        /// <summary>
+        /// A SQL Server stand-in on the fixed port that a config file of the plug-in names (the voucher
+        /// database, the call centre's view), started once for the test process and shared by the tests
+        /// that need it, as the start runs one on its setting's port.
+        /// </summary>
+        public static void SqlServerAt(int port)
+        {
+            if (!databases.ContainsKey(port)) databases[port] = new SqlServerStandIn.TdsServer(port);
+        }
 
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the

@@ -15,8 +15,6 @@ namespace Jallevex.ExtendPort.Data.Tests
     [Collection("host")]
     public class ScanStdSyncDataTests
     {
-        // ScanStdSyncData signs with Meter.MeterCommon.getMD5 and stays out of the build until the meter area comes in.
-        const string Waiting = "ScanStdSyncData is out of the build until Meter/MeterCommon.cs comes in";
         const string Scan = "Jallevex.ExtendPort.Data.TELTETOR.ScanStdSyncData";
 
         static List<Dictionary<string, object>> Rows(int entity) { return HostData.Entities[entity].Rows; }
@@ -26,7 +24,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             return ((KeyValuePair<bool, string>)Host.LoadData("scanstd.json").Call(Scan, "SyncScanStd", new string[0])).Value;
         }
 
-        [Fact(Skip = Waiting)]
+        [Fact]
         public void ChangedStandardsBecomeChecklistsOfTheirProjectsUnderTheirSpaceAndWorkItem()
         {
             Assert.Equal("同步成功", Sync());
@@ -48,7 +46,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             Assert.DoesNotContain(Rows(2275950), r => Equals(r["Number"], "CT-000"));
         }
 
-        [Fact(Skip = Waiting)]
+        [Fact]
         public void WithoutDetailsTheFirstPullAsksForEverything()
         {
             Host.LoadData("scanstd.json");
@@ -59,7 +57,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             Assert.Contains(Rows(2275950), r => Equals(r["Number"], "CT-000"));
         }
 
-        [Fact(Skip = Waiting)]
+        [Fact]
         public void AProjectEntityWithoutTheFMinuoOrgidColumnStopsTheSync()
         {
             Host.LoadData("scanstd.json");
