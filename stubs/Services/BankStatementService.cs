@@ -16,7 +16,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Security;
-using System.Security.Cryptography;
 using System.Text;
 using System.Web;
 using System.Xml;
@@ -97,7 +96,7 @@ namespace ServiceStandIns
             foreach (var p in o.Properties())
                 if (p.Name != "sign" && ((string)p.Value ?? "").Trim() != "") signed[p.Name] = (string)p.Value;
             signed["secret"] = secret;
-            string expected = Md5(string.Join("&", signed.Select(kv => kv.Key + "=" + kv.Value))).ToUpperInvariant();
+            string expected = Digest.Md5(string.Join("&", signed.Select(kv => kv.Key + "=" + kv.Value))).ToUpperInvariant();
             if ((string)o["sign"] != expected) { request.Reply = Refuse(1003, "sign error"); return; }
             if (!Known(account)) { request.Reply = Refuse(1004, "account " + account + " not found"); return; }
             DateTime from = Day((string)o["startDate"]), to = Day((string)o["endDate"]);
@@ -212,12 +211,6 @@ namespace ServiceStandIns
         static string Esc(string s)
         {
             return SecurityElement.Escape(s ?? "");
-        }
-
-        static string Md5(string text)
-        {
-            using (var md5 = MD5.Create())
-                return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
         }
     }
 }

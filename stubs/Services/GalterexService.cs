@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Web;
 using System.Xml;
@@ -86,11 +85,8 @@ namespace ServiceStandIns
             var signed = new List<string>(parameters) { "appKey" + key, "timestamp" + timestamp };
             signed.Sort();
             signed.Add("appSecret" + appSecret);
-            using (var md5 = MD5.Create())
-            {
-                string expected = string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(string.Join("", signed).Replace("=", ""))).Select(b => b.ToString("X2")));
-                return sign == expected ? null : "签名错误";
-            }
+            string expected = Digest.Md5(string.Join("", signed).Replace("=", "")).ToUpperInvariant();
+            return sign == expected ? null : "签名错误";
         }
 
         static string Reply(string code, string msg, JArray data)

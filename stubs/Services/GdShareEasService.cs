@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -55,7 +54,7 @@ namespace ServiceStandIns
             try { message = JObject.Parse(request.Body ?? ""); }
             catch (JsonException) { Reply(request, "1000", "请求不是JSON", null); return; }
             string timestamp = (string)message["header"]?["timestamp"];
-            if (string.IsNullOrEmpty(timestamp) || (string)message["header"]?["token"] != Md5(AppKey + timestamp))
+            if (string.IsNullOrEmpty(timestamp) || (string)message["header"]?["token"] != Digest.Md5(AppKey + timestamp).ToUpperInvariant())
             {
                 Reply(request, "1001", "token校验失败", null);
                 return;
@@ -109,12 +108,6 @@ namespace ServiceStandIns
                     break;
             }
             return null;
-        }
-
-        static string Md5(string text)
-        {
-            using (MD5 md5 = MD5.Create())
-                return BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "");
         }
 
         static void Reply(ServiceRequest request, string errcode, string errmsg, string id)

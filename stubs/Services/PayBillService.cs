@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 
@@ -59,7 +58,7 @@ namespace ServiceStandIns
             if (f("service") != "pay.bill.merchant") { request.Reply = Fail("unknown service " + f("service")); return; }
             if (!Merchants.TryGetValue(mch, out string key)) { request.Reply = Fail("unknown mch_id " + mch); return; }
             string src = "bill_date=" + date + "&bill_type=" + f("bill_type") + "&mch_id=" + mch + "&nonce_str=" + f("nonce_str") + "&service=" + f("service") + "&key=" + key;
-            if (f("sign") != Md5(src).ToUpperInvariant()) { request.Reply = Fail("签名错误"); return; }
+            if (f("sign") != Digest.Md5(src, Encoding.Default).ToUpperInvariant()) { request.Reply = Fail("签名错误"); return; }
             DateTime day;
             if (!DateTime.TryParseExact(date, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out day)) { request.Reply = Fail("bill_date is not yyyyMMdd"); return; }
             List<PayBillTrade> trades;
@@ -81,12 +80,6 @@ namespace ServiceStandIns
         static string Fail(string message)
         {
             return "{\"result\":\"FAIL\",\"message\":\"" + message.Replace("\"", "'") + "\"}";
-        }
-
-        static string Md5(string text)
-        {
-            using (var md5 = MD5.Create())
-                return string.Concat(md5.ComputeHash(Encoding.Default.GetBytes(text)).Select(b => b.ToString("x2")));
         }
     }
 }

@@ -9,7 +9,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Web;
 using System.Xml;
@@ -71,9 +70,7 @@ namespace ServiceStandIns
 
         string Token(string user, string sign)
         {
-            string expected;
-            using (var md5 = MD5.Create())
-                expected = string.Concat(md5.ComputeHash(Encoding.ASCII.GetBytes(signPrefix + DateTime.Today.ToString("yyyyMMdd"))).Select(b => b.ToString("x2")));
+            string expected = Digest.Md5(signPrefix + DateTime.Today.ToString("yyyyMMdd"), Encoding.ASCII);
             if (user != userName || sign != expected) return Refusal("用户名或签名错误");
             string token = "jwt-" + Guid.NewGuid().ToString("N");
             tokens.Add(token);

@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json.Linq;
 
@@ -70,7 +69,7 @@ namespace ServiceStandIns
             string merchant = (string)o["merchantNo"], date = (string)o["tranDate"];
             lock (Calls) Calls.Add(merchant + " " + date);
             if (merchant == null || !Merchants.TryGetValue(merchant, out string key)) { request.Reply = "ERROR: unknown merchant " + merchant; return; }
-            if ((string)o["sign"] != Md5("merchantNo=" + merchant + "&tranDate=" + date + "&merKey=" + key)) { request.Reply = "ERROR: sign error"; return; }
+            if ((string)o["sign"] != Digest.Md5("merchantNo=" + merchant + "&tranDate=" + date + "&merKey=" + key).ToUpperInvariant()) { request.Reply = "ERROR: sign error"; return; }
             DateTime day;
             if (!DateTime.TryParseExact(date, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out day)) { request.Reply = "ERROR: tranDate is not yyyyMMdd"; return; }
             List<Settlement> list;
@@ -93,12 +92,6 @@ namespace ServiceStandIns
         {
             value = value ?? "";
             return value.Length >= width ? value.Substring(0, width) : value.PadRight(width);
-        }
-
-        static string Md5(string text)
-        {
-            using (var md5 = MD5.Create())
-                return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("X2")));
         }
     }
 }

@@ -12,7 +12,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using Newtonsoft.Json;
@@ -82,7 +81,7 @@ namespace ServiceStandIns
                 string data = (string)envelope["data"] ?? "";
                 Calls.Add(method + " " + data);
                 if ((string)envelope["appKey"] != appKey) { request.Reply = Reply("1", "appKey错误"); return; }
-                if ((string)envelope["sign"] != Md5(appKey + envelope["timestamp"] + envelope["nonce"] + data + appSecret)) { request.Reply = Reply("1", "签名错误"); return; }
+                if ((string)envelope["sign"] != Digest.Md5(appKey + envelope["timestamp"] + envelope["nonce"] + data + appSecret).ToUpperInvariant()) { request.Reply = Reply("1", "签名错误"); return; }
                 JObject record;
                 try { record = JObject.Parse(data); }
                 catch (JsonException) { request.Reply = Reply("1", "data不是JSON"); return; }
@@ -157,12 +156,6 @@ namespace ServiceStandIns
             if (string.IsNullOrEmpty((string)customer["custName"])) return Reply("1", "custName不能为空");
             MainCustomers[id] = customer;
             return Reply("0", (string)customer["custState"] == "2" ? "已标记删除" : "更新成功", "custId", id);
-        }
-
-        static string Md5(string text)
-        {
-            using (var md5 = MD5.Create())
-                return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("X2")));
         }
 
         static string Reply(string code, string message, string idName = null, string id = null)

@@ -18,7 +18,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Globalization;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -185,12 +184,7 @@ namespace ServiceStandIns
             StringBuilder text = new StringBuilder();
             foreach (string key in fields.Keys.OrderBy(k => k, StringComparer.Ordinal)) text.Append(fields[key]);
             text.Append(Nonce);
-            using (MD5 md5 = MD5.Create())
-            {
-                StringBuilder sb = new StringBuilder();
-                foreach (byte b in md5.ComputeHash(Encoding.ASCII.GetBytes(text.ToString()))) sb.Append(b.ToString("x2"));
-                return sb.ToString();
-            }
+            return Digest.Md5(text.ToString(), Encoding.ASCII);
         }
 
         static void Reply(ServiceRequest request, string status, string error, string content)

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -51,7 +50,7 @@ namespace ServiceStandIns
             try { body = JObject.Parse(request.Body ?? ""); }
             catch (JsonException) { Reply(request, "9001", "请求不是JSON"); return; }
             string data = (string)body["data"];
-            if ((string)body["appId"] != AppID || data == null || (string)body["sign"] != Md5(AppID + data + AppSecret))
+            if ((string)body["appId"] != AppID || data == null || (string)body["sign"] != Digest.Md5(AppID + data + AppSecret))
             {
                 Reply(request, "9002", "应用或签名无效");
                 return;
@@ -105,16 +104,6 @@ namespace ServiceStandIns
             if (jshj <= 0) return "[" + serial + "]价税合计须大于0";
             if (total != jshj) return "[" + serial + "]项目合计" + total.ToString(CultureInfo.InvariantCulture) + "与价税合计" + jshj.ToString(CultureInfo.InvariantCulture) + "不符";
             return null;
-        }
-
-        static string Md5(string text)
-        {
-            using (MD5 md5 = MD5.Create())
-            {
-                StringBuilder sb = new StringBuilder();
-                foreach (byte b in md5.ComputeHash(Encoding.UTF8.GetBytes(text))) sb.Append(b.ToString("x2"));
-                return sb.ToString();
-            }
         }
 
         static void Reply(ServiceRequest request, string code, string msg)
