@@ -3,7 +3,6 @@
 // for a system that serves records, with what the data file's "outside" section says it holds).
 using System;
 using System.IO;
-using System.Xml;
 using ServiceStandIns;
 
 namespace JallevexHost
@@ -81,10 +80,8 @@ namespace JallevexHost
         /// <summary>A parameter of easwebserviceconfig.xml, the EAS share centre's settings.</summary>
         public static string EasSetting(string key)
         {
-            var doc = new XmlDocument();
-            doc.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "easwebserviceconfig.xml"));
-            var node = doc.SelectSingleNode("integrate/webservice/parameters/add[@key='" + key + "']");
-            return node == null ? null : node.Attributes["value"].Value;
+            IntegrateSettings.Read(Config("easwebserviceconfig.xml")).TryGetValue(key, out string value);
+            return value;
         }
     }
 }
