@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using Newtonsoft.Json;
@@ -85,7 +84,7 @@ namespace Jallevex.ExtendPort.Data.InvoiceZT
             try
             {
                 string data = JsonConvert.SerializeObject(new { autoAudit = isAutoAudit ? "1" : "0", invoices = invoices, users = users });
-                string body = JsonConvert.SerializeObject(new { appId = Setting("AppID"), sign = Sign(Setting("AppID") + data + Setting("AppSecret")), data = data });
+                string body = JsonConvert.SerializeObject(new { appId = Setting("AppID"), sign = ShareCenter.easEncryptHelper.MD5Encode(Setting("AppID") + data + Setting("AppSecret")), data = data });
                 ZTLogHelper.Write("ZTInvoiceLog", "blueInvoice:" + data);
                 string reply = Post(Setting("Url").TrimEnd('/') + "/invoice/blue", body);
                 ZTLogHelper.Write("ZTInvoiceLog", "reply:" + reply);
@@ -99,17 +98,6 @@ namespace Jallevex.ExtendPort.Data.InvoiceZT
             {
                 errMsg = ex.Message;
                 return false;
-            }
-        }
-
-        /// <summary>Lower-case hex MD5 of the UTF-8 text: the platform checks the request with the app's secret this way.</summary>
-        static string Sign(string text)
-        {
-            using (MD5 md5 = MD5.Create())
-            {
-                StringBuilder sb = new StringBuilder();
-                foreach (byte b in md5.ComputeHash(Encoding.UTF8.GetBytes(text))) sb.Append(b.ToString("x2"));
-                return sb.ToString();
             }
         }
 
