@@ -681,7 +681,13 @@ namespace Jallevex.DAL
         /// <summary>Keeps the statement and builds its result from the first matching query entry of the host store; an entry with an error refuses it.</summary>
         internal static DataTable Answer(NativeQueryCommand command)
         {
-            QueryAnswer answer = HostData.Answer(command.CommandText);
+            return Answer(command.CommandText, null);
+        }
+
+        /// <summary>Keeps the statement with its parameters and builds its result from the first matching query entry of the host store; an entry's error refuses it.</summary>
+        public static DataTable Answer(string text, IDictionary<string, object> parameters)
+        {
+            QueryAnswer answer = HostData.Answer(text, parameters);
             if (answer != null && answer.Error != null) throw new Exception(answer.Error);
             DataTable dt = ToTable(answer == null ? new List<Dictionary<string, object>>() : answer.Rows);
             if (answer != null)

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using Jallevex.Host;
 
 namespace Oracle.ManagedDataAccess.Client
 {
@@ -37,15 +36,10 @@ namespace Oracle.ManagedDataAccess.Client
         public OracleConnection Connection { get; set; }
         public OracleParameterCollection Parameters { get; } = new OracleParameterCollection();
 
-        /// <summary>Keeps the statement and builds its result from the first matching query entry of the host store.</summary>
+        /// <summary>Keeps the statement with its parameters and answers it as the host's SQL does.</summary>
         internal DataTable Answer()
         {
-            QueryAnswer answer = HostData.Answer(CommandText, Parameters.ToDictionary(p => ":" + p.ParameterName.TrimStart(':'), p => p.Value));
-            DataTable dt = Jallevex.DAL.SqlNativeQuery.ToTable(answer == null ? new List<Dictionary<string, object>>() : answer.Rows);
-            if (answer != null)
-                foreach (string column in answer.Columns)
-                    if (!dt.Columns.Contains(column)) dt.Columns.Add(column, typeof(string));
-            return dt;
+            return Jallevex.DAL.SqlNativeQuery.Answer(CommandText, Parameters.ToDictionary(p => ":" + p.ParameterName.TrimStart(':'), p => p.Value));
         }
     }
 
