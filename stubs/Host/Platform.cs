@@ -96,8 +96,7 @@ namespace JallevexHost
                 catch (JsonException) { continue; }
                 // The client sends a list of bill IDs as ints; JSON reads its numbers as longs.
                 foreach (ArrayList list in args.OfType<ArrayList>())
-                    for (int i = 0; i < list.Count; i++)
-                        if (list[i] is long l && l >= int.MinValue && l <= int.MaxValue) list[i] = (int)l;
+                    for (int i = 0; i < list.Count; i++) list[i] = Narrow(list[i]);
                 // The client sends a table of tables; JSON reads the inner ones as objects, and numbers as longs.
                 foreach (Hashtable table in args.OfType<Hashtable>()) ToTables(table);
                 // The client sends a data set of typed columns; JSON reads whole numbers as longs.
@@ -121,12 +120,18 @@ namespace JallevexHost
             return Bill(key[0], key[1]);
         }
 
+        /// <summary>A whole number that JSON read as a long, as the int the client sends when it fits.</summary>
+        static object Narrow(object value)
+        {
+            return value is long l && l >= int.MinValue && l <= int.MaxValue ? (int)l : value;
+        }
+
         static void ToTables(Hashtable table)
         {
             foreach (object key in table.Keys.Cast<object>().ToList())
             {
                 if (table[key] is Newtonsoft.Json.Linq.JObject inner) { Hashtable t = inner.ToObject<Hashtable>(); ToTables(t); table[key] = t; }
-                else if (table[key] is long l && l >= int.MinValue && l <= int.MaxValue) table[key] = (int)l;
+                else table[key] = Narrow(table[key]);
             }
         }
 
