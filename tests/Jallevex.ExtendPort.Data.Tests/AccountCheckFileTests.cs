@@ -27,8 +27,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static JallevexHost.Platform Load()
         {
             var platform = Host.LoadData("accountcheck.json");
-            HostData.Actsets.Clear();
-            HostData.Actsets.AddRange(JArray.Parse(Host.Actset().Replace('\'', '"')).Cast<JObject>().Select(HostData.ToRow));
+            Host.UseActset();
             FtpHelper._config = null;
             return platform;
         }

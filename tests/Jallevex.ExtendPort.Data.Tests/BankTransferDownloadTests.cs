@@ -190,8 +190,7 @@ namespace Jallevex.ExtendPort.Data.Tests
 
         static void UseTestActset()
         {
-            HostData.Actsets.Clear();
-            HostData.Actsets.AddRange(JArray.Parse(Host.Actset().Replace('\'', '"')).Cast<JObject>().Select(HostData.ToRow));
+            Host.UseActset();
         }
     }
 }

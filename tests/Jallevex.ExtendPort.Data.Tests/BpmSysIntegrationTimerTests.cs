@@ -26,8 +26,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static Platform Load()
         {
             var platform = Host.LoadData("bpm.json");
-            HostData.Actsets.Clear();
-            HostData.Actsets.AddRange(JArray.Parse(Host.Actset().Replace('\'', '"')).Cast<JObject>().Select(HostData.ToRow));
+            Host.UseActset();
             return platform;
         }
 

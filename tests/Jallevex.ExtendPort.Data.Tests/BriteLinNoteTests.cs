@@ -20,8 +20,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static JallevexHost.Platform Load()
         {
             var platform = Host.LoadData("britelin.json");
-            HostData.Actsets.Clear();
-            HostData.Actsets.AddRange(JArray.Parse(Host.Actset().Replace('\'', '"')).Cast<JObject>().Select(HostData.ToRow));
+            Host.UseActset();
             return platform;
         }
 

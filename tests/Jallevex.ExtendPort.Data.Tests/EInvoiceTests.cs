@@ -17,8 +17,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static void Run()
         {
             Host.LoadData("einvoice.json");
-            HostData.Actsets.Clear();
-            HostData.Actsets.AddRange(JArray.Parse(Host.Actset().Replace('\'', '"')).Cast<JObject>().Select(HostData.ToRow));
+            Host.UseActset();
         }
 
         [Fact]

@@ -233,6 +233,13 @@ namespace Jallevex.ExtendPort.Data.Tests
             if (!databases.ContainsKey(port)) databases[port] = new SqlServerStandIn.TdsServer(port);
         }
 
+        /// <summary>Gives the loaded data the account set of Actset, for a timer's context (BaseFunc.ObjContext).</summary>
+        public static void UseActset()
+        {
+            HostData.Actsets.Clear();
+            HostData.Actsets.AddRange(Newtonsoft.Json.Linq.JArray.Parse(Actset().Replace('\'', '"')).Cast<Newtonsoft.Json.Linq.JObject>().Select(HostData.ToRow));
+        }
+
         /// <summary>
         /// The account set 1 on the SQL Server stand-in, which this test process starts once: the
         /// plug-in caches the account-set list for the process, so every test gives the same one.

@@ -34,8 +34,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         public void TheTimerWorksTheQueueAndKeepsWhatTheImageSystemRefuses()
         {
             Host.LoadData("images.json");
-            HostData.Actsets.Clear();
-            HostData.Actsets.AddRange(JArray.Parse(Host.Actset().Replace('\'', '"')).Cast<JObject>().Select(HostData.ToRow));
+            Host.UseActset();
             HostData.Queries.Add(new QueryAnswer { Match = "from jzUserRole", Rows = { new Dictionary<string, object> { { "SysUserID", 1 } } } });
 
             new JallevexHost.Platform().Timer("Jallevex.ExtendPort.Data.ShareCenter.NORMEDORDataTimer", new List<int> { 1 });
@@ -51,8 +50,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         public void AQueuedDeletionRemovesTheArchivedPdfsLink()
         {
             Host.LoadData("images.json");
-            HostData.Actsets.Clear();
-            HostData.Actsets.AddRange(JArray.Parse(Host.Actset().Replace('\'', '"')).Cast<JObject>().Select(HostData.ToRow));
+            Host.UseActset();
             HostData.Queries.Add(new QueryAnswer { Match = "from jzUserRole", Rows = { new Dictionary<string, object> { { "SysUserID", 1 } } } });
             Host.Image.Attachments["A100"] = "JLX-044031900111-00000001.pdf";
 

@@ -75,8 +75,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         public void TheTimerPullsTheAccountsAndLogsTheOutcome()
         {
             Host.LoadData("login.json");
-            HostData.Actsets.Clear();
-            HostData.Actsets.AddRange(JArray.Parse(Host.Actset().Replace('\'', '"')).Cast<JObject>().Select(HostData.ToRow));
+            Host.UseActset();
             new JallevexHost.Platform().Timer("Jallevex.ExtendPort.Data.GetGDAccountTimer", new List<int> { 1 });
 
             Assert.NotNull(User("GD0001"));

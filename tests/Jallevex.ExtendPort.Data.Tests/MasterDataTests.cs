@@ -129,8 +129,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         public void TheTimerPullsEveryKindInOrderSoRoomsFindTheBuildingsPulledBeforeThem()
         {
             Host.LoadData("masterdata.json");
-            HostData.Actsets.Clear();
-            HostData.Actsets.AddRange(JArray.Parse(Host.Actset().Replace('\'', '"')).Cast<JObject>().Select(HostData.ToRow));
+            Host.UseActset();
             new Platform().Timer(Ns + "SyncData", new List<int> { 1 });
 
             Assert.Equal(new[] { "/query/zzjgrs_dy", "/query/xmxx_dy", "/query/mdm_jzw_dy", "/query/mdm_fjwz_dy", "/query/mdm_khxx_dy" }, Host.Mdm.Calls.Select(c => c.Split(' ')[0]));

@@ -18,8 +18,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static JallevexHost.Platform Load()
         {
             var platform = Host.LoadData("meter.json");
-            HostData.Actsets.Clear();
-            HostData.Actsets.AddRange(JArray.Parse(Host.Actset().Replace('\'', '"')).Cast<JObject>().Select(HostData.ToRow));
+            Host.UseActset();
             return platform;
         }
 

@@ -172,8 +172,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         public void TheTimerConvertsTheOpenPeriodOfEachDetailOrganisationOnce()
         {
             var platform = Host.LoadData("nc.json");
-            HostData.Actsets.Clear();
-            HostData.Actsets.AddRange(JArray.Parse(Host.Actset().Replace('\'', '"')).Cast<JObject>().Select(HostData.ToRow));
+            Host.UseActset();
             // A second scheme on organisation 2, which the first scheme's tree already holds.
             HostData.Entities[2272994].Rows.Add(new Dictionary<string, object>(Scheme, System.StringComparer.OrdinalIgnoreCase) { ["ID"] = 2, ["OrganizationID"] = 2 });
 
@@ -191,8 +190,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         public void AKindThatFailsDoesNotStopTheOthers()
         {
             var platform = Host.LoadData("nc.json");
-            HostData.Actsets.Clear();
-            HostData.Actsets.AddRange(JArray.Parse(Host.Actset().Replace('\'', '"')).Cast<JObject>().Select(HostData.ToRow));
+            Host.UseActset();
             Rows(601)[0]["Amount"] = "n/a";
 
             platform.Timer(Timer, new List<int> { 1 });

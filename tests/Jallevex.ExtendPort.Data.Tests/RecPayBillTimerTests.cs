@@ -18,8 +18,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         public static JallevexHost.Platform Load(string file)
         {
             var platform = Host.LoadData(file);
-            HostData.Actsets.Clear();
-            HostData.Actsets.AddRange(JArray.Parse(Host.Actset().Replace('\'', '"')).Cast<JObject>().Select(HostData.ToRow));
+            Host.UseActset();
             return platform;
         }
 

@@ -174,8 +174,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static JallevexHost.Platform LoadWithAccountSet()
         {
             var platform = Load();
-            HostData.Actsets.Clear();
-            HostData.Actsets.AddRange(JArray.Parse(Host.Actset().Replace('\'', '"')).Cast<JObject>().Select(HostData.ToRow));
+            Host.UseActset();
             return platform;
         }
 

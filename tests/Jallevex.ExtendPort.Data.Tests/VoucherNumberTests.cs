@@ -37,8 +37,7 @@ namespace Jallevex.ExtendPort.Data.Tests
 
         static void RunTimer()
         {
-            HostData.Actsets.Clear();
-            HostData.Actsets.AddRange(JArray.Parse(Host.Actset().Replace('\'', '"')).Cast<JObject>().Select(HostData.ToRow));
+            Host.UseActset();
             new Platform().Timer(Timer, new List<int> { 1 });
         }
 

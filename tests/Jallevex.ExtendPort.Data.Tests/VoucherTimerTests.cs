@@ -28,8 +28,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static JallevexHost.Platform Load()
         {
             var platform = Host.LoadData("voucher-timers.json");
-            HostData.Actsets.Clear();
-            HostData.Actsets.AddRange(JArray.Parse(Host.Actset().Replace('\'', '"')).Cast<JObject>().Select(HostData.ToRow));
+            Host.UseActset();
             return platform;
         }
 

@@ -24,8 +24,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         static Platform Load()
         {
             var platform = Host.LoadData("workflow.json");
-            HostData.Actsets.Clear();
-            HostData.Actsets.AddRange(JArray.Parse(Host.Actset().Replace('\'', '"')).Cast<JObject>().Select(HostData.ToRow));
+            Host.UseActset();
             return platform;
         }
 
