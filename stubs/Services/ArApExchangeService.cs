@@ -81,7 +81,8 @@ namespace ServiceStandIns
             return Reply(billType, id, held.Pk, "单据" + id + "导入成功，" + items.Count + "行，金额" + total);
         }
 
-        static string Reply(string billType, string id, string pk, string description)
+        /// <summary>The exchange's answer to one document: taken (key in content) when pk is given, else refused with the description.</summary>
+        internal static string Reply(string billType, string id, string pk, string description)
         {
             return "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ufinterface billtype=\"" + SecurityElement.Escape(billType)
                 + "\" filename=\"\" isexchange=\"Y\" roottag=\"sendresult\" successful=\"" + (pk != null ? "Y" : "N") + "\">"

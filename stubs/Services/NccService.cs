@@ -93,40 +93,31 @@ namespace ServiceStandIns
         {
             XElement root;
             try { root = XDocument.Parse(body ?? "").Root; }
-            catch (XmlException ex) { return ExchangeReply("", "", null, "报文不是合法的XML：" + ex.Message); }
+            catch (XmlException ex) { return ArApExchangeService.Reply("", "", null, "报文不是合法的XML：" + ex.Message); }
             string billType = (string)root.Attribute("billtype") ?? "";
             string queryAccount = QueryValue(query, "account");
-            if (root.Name.LocalName != "ufinterface") return ExchangeReply(billType, "", null, "根节点应为ufinterface");
+            if (root.Name.LocalName != "ufinterface") return ArApExchangeService.Reply(billType, "", null, "根节点应为ufinterface");
             string account = (string)root.Attribute("account") != Account ? (string)root.Attribute("account") : queryAccount;
-            if (account != Account) return ExchangeReply(billType, "", null, "账套[" + account + "]不存在");
-            if (!Required.ContainsKey(billType)) return ExchangeReply(billType, "", null, "不支持的单据类型[" + billType + "]");
+            if (account != Account) return ArApExchangeService.Reply(billType, "", null, "账套[" + account + "]不存在");
+            if (!Required.ContainsKey(billType)) return ArApExchangeService.Reply(billType, "", null, "不支持的单据类型[" + billType + "]");
             XElement bill = root.Element("bill");
             XElement head = bill == null ? null : bill.Element("billhead");
             string id = bill == null ? "" : (string)bill.Attribute("id") ?? "";
-            if (head == null) return ExchangeReply(billType, id, null, "单据" + id + "没有表头billhead");
+            if (head == null) return ArApExchangeService.Reply(billType, id, null, "单据" + id + "没有表头billhead");
             string missing = string.Join("、", Required[billType].Where(f => Value(head, f) == ""));
-            if (missing != "") return ExchangeReply(billType, id, null, "单据" + id + "的字段" + missing + "不能为空");
+            if (missing != "") return ArApExchangeService.Reply(billType, id, null, "单据" + id + "的字段" + missing + "不能为空");
 
             string code = Value(head, "code");
             NccDocument held = Documents.FirstOrDefault(d => d.BillType == billType && d.Code == code);
             if (held != null && (string)root.Attribute("replace") != "Y")
-                return ExchangeReply(billType, id, null, "单据" + id + "：编码[" + code + "]已存在，不允许覆盖");
+                return ArApExchangeService.Reply(billType, id, null, "单据" + id + "：编码[" + code + "]已存在，不允许覆盖");
             if (held == null)
             {
                 held = new NccDocument { BillType = billType, Code = code, Pk = "1001NC" + (++lastPk).ToString("D14") };
                 Documents.Add(held);
             }
             held.Head = new XElement(head);
-            return ExchangeReply(billType, id, held.Pk, "单据" + id + "[" + code + " " + Value(head, "name") + "]导入成功");
-        }
-
-        static string ExchangeReply(string billType, string id, string pk, string description)
-        {
-            return "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ufinterface billtype=\"" + SecurityElement.Escape(billType)
-                + "\" filename=\"\" isexchange=\"Y\" roottag=\"sendresult\" successful=\"" + (pk != null ? "Y" : "N") + "\">"
-                + "<sendresult><bdocid>" + SecurityElement.Escape(id) + "</bdocid><resultcode>" + (pk != null ? "1" : "-1") + "</resultcode>"
-                + "<resultdescription>" + SecurityElement.Escape(description) + "</resultdescription>"
-                + "<content>" + SecurityElement.Escape(pk ?? "") + "</content></sendresult></ufinterface>";
+            return ArApExchangeService.Reply(billType, id, held.Pk, "单据" + id + "[" + code + " " + Value(head, "name") + "]导入成功");
         }
 
         string Sync(string body)
