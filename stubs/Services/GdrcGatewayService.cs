@@ -145,21 +145,10 @@ namespace ServiceStandIns
             catch (FormatException) { return false; }
         }
 
-        /// <summary>AES-128/ECB/PKCS7 with the key's UTF-8 bytes: text to Base64 (encrypt) or Base64 to text.</summary>
+        /// <summary>AES-128/ECB/PKCS7 with the key's UTF-8 bytes, as the EAS share centre's encrypted calls use it: text to Base64 (encrypt) or Base64 to text.</summary>
         public static string Crypt(string text, string key, bool encrypt)
         {
-            using (Aes aes = Aes.Create())
-            {
-                aes.Key = Encoding.UTF8.GetBytes(key);
-                aes.Mode = CipherMode.ECB;
-                aes.Padding = PaddingMode.PKCS7;
-                byte[] input = encrypt ? Encoding.UTF8.GetBytes(text) : Convert.FromBase64String(text);
-                using (ICryptoTransform t = encrypt ? aes.CreateEncryptor() : aes.CreateDecryptor())
-                {
-                    byte[] output = t.TransformFinalBlock(input, 0, input.Length);
-                    return encrypt ? Convert.ToBase64String(output) : Encoding.UTF8.GetString(output);
-                }
-            }
+            return encrypt ? EasShareCenterService.AesEncrypt(text, key) : EasShareCenterService.AesDecrypt(text, key);
         }
     }
 }
