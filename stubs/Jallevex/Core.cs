@@ -90,7 +90,7 @@ namespace Jallevex.Core
                 {
                     var rows = loaded.Values.Concat(pending).Distinct().Where(eo => eo.EntityMap.EntityID == entity.Key && !eo.Deleted).Select(eo => eo.Current()).ToList();
                     DataTable table = SqlNativeQuery.ToTable(rows);
-                    foreach (string column in entity.Value.Rows.SelectMany(r => r.Keys).Distinct(StringComparer.OrdinalIgnoreCase))
+                    foreach (string column in entity.Value.Columns)
                         if (!table.Columns.Contains(column)) table.Columns.Add(column);
                     table.TableName = entity.Value.Table;
                     ds.Tables.Add(table);
@@ -226,13 +226,13 @@ namespace Jallevex.Core
         /// <summary>The names of the columns the entity's rows have, whatever their case.</summary>
         public ICollection<string> Columns
         {
-            get { return new HashSet<string>(HostData.Entity(EntityID).Rows.SelectMany(r => r.Keys), StringComparer.OrdinalIgnoreCase); }
+            get { return new HashSet<string>(HostData.Entity(EntityID).Columns, StringComparer.OrdinalIgnoreCase); }
         }
 
         /// <summary>The column's metadata, or null when no row of the entity has the column.</summary>
         public object GetDataEntityCol(string name)
         {
-            string column = HostData.Entity(EntityID).Rows.SelectMany(r => r.Keys).FirstOrDefault(k => string.Equals(k, name, StringComparison.OrdinalIgnoreCase));
+            string column = HostData.Entity(EntityID).Columns.FirstOrDefault(k => string.Equals(k, name, StringComparison.OrdinalIgnoreCase));
             return column == null ? null : new Jallevex.MetaData.MetaData_EntityBase { Name = column };
         }
     }

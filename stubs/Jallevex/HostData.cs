@@ -22,6 +22,12 @@ namespace Jallevex.Host
         /// <summary>Column to the value a new row starts with, where the table gives one (a text column's '' for example).</summary>
         public Dictionary<string, object> Defaults = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>The column names the rows have, each once whatever its case (as first written).</summary>
+        public IEnumerable<string> Columns
+        {
+            get { return Rows.SelectMany(r => r.Keys).Distinct(StringComparer.OrdinalIgnoreCase); }
+        }
+
         int lastReserved;
 
         /// <summary>The next free ID, counting the IDs already given to rows not saved yet.</summary>
