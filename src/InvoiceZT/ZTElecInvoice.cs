@@ -84,7 +84,7 @@ namespace Jallevex.ExtendPort.Data.InvoiceZT
             try
             {
                 string data = JsonConvert.SerializeObject(new { autoAudit = isAutoAudit ? "1" : "0", invoices = invoices, users = users });
-                string body = JsonConvert.SerializeObject(new { appId = Setting("AppID"), sign = ShareCenter.easEncryptHelper.MD5Encode(Setting("AppID") + data + Setting("AppSecret")), data = data });
+                string body = JsonConvert.SerializeObject(new { appId = Setting("AppID"), sign = Config.MD5(Setting("AppID") + data + Setting("AppSecret")).ToLower(), data = data });
                 ZTLogHelper.Write("ZTInvoiceLog", "blueInvoice:" + data);
                 string reply = Post(Setting("Url").TrimEnd('/') + "/invoice/blue", body);
                 ZTLogHelper.Write("ZTInvoiceLog", "reply:" + reply);

@@ -174,8 +174,7 @@ namespace Jallevex.ExtendPort.Data.MasterData
 
                             i++;
                             // Every 50 entries, the rows for sync are applied and everything is
-                            // saved. Entries left over after the last full batch are saved by the
-                            // caller but never synced.
+                            // saved. Entries left over after the last full batch are synced below.
                             if (i >= 50)
                             {
                                 errorCheck +=SyncCheck(eolTemp);
@@ -185,6 +184,10 @@ namespace Jallevex.ExtendPort.Data.MasterData
                                 this.Context.Clear();
                                 i = 0;
                             }
+                        }
+                        if (eolTemp.Count > 0)
+                        {
+                            errorCheck += SyncCheck(eolTemp);
                         }
 
                         if (!string.IsNullOrEmpty(existMaster))

@@ -9,8 +9,9 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
 {
     /// <summary>
     /// The electronic-invoice work orders (bill types named "电子发票", which RecPayBillTimer leaves
-    /// to this path): approved bills of each such scheme are made into work orders by
-    /// HQEInvoiceTransData and each work order is sent to the finance platform as the HQ transfer
+    /// to this path): the open ones are sent again as RecPayBillTimer sends work orders, then
+    /// approved bills of each such scheme without a work order of its type are made into work
+    /// orders by HQEInvoiceTransData and each is sent to the finance platform as the HQ transfer
     /// sends one (TransHQRecBillData.RetryTransData), which logs the send, marks the bill
     /// transferred and sets the work order's state.
     /// </summary>
@@ -23,7 +24,8 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
         /// For every scheme of an electronic-invoice bill type whose export type is enabled: the
         /// approved bills of its entity not yet transferred, dated from the export type's
         /// TransBeginDate (else today) to today, in its organisations when it names any, at most
-        /// BatchSize of them in ID order, are made into work orders and sent one by one.
+        /// BatchSize of them in ID order, are made into work orders and sent one by one, after the
+        /// open work orders of these types are sent again.
         /// </summary>
         public void AutoTransInvoiceData(ObjectContext objContext)
         {
@@ -31,6 +33,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
             {
                 this.Context = objContext;
             }
+            new RecPayBillTimer().TransVoucherData(this.Context, true);
             HQEInvoiceTransData trans = new HQEInvoiceTransData { Context = this.Context };
             TransHQRecBillData sender = new TransHQRecBillData { Context = this.Context };
             foreach (EntityObject scheme in EntityObjectFactory.GetInstance(this.Context, EntityID.RecPayBillScheme).FindAllObjects())
@@ -46,7 +49,9 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                 Dictionary<string, string> config = trans.InitPortConfig((int)port.PrimaryKeyValue, ref msg);
                 DateTime begin = config.ContainsKey("TransBeginDate") ? DateTime.Parse(config["TransBeginDate"]) : DateTime.Now.Date;
 
-                List<int> bills = ApprovedBills.Find(this.Context, scheme, begin, DateTime.Now.Date.AddDays(1), BatchSize);
+                EntityObjectFactory orders = EntityObjectFactory.GetInstance(this.Context, SMSWECHAT.EntityID.Message);
+                List<int> bills = ApprovedBills.Find(this.Context, scheme, begin, DateTime.Now.Date.AddDays(1), BatchSize,
+                    bill => orders.FindFirst("EntityID={0} and RecPayBillTypeID={1} and RecPayBillNo={2}", scheme.GetProperty("EntityID"), billType.PrimaryKeyValue, bill.GetProperty("BillNO")) == null);
                 if (bills.Count == 0)
                 {
                     continue;

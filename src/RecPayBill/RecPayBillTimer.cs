@@ -69,14 +69,23 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
         /// <param name="objContext"></param>
         public void TransVoucherData(ObjectContext objContext)
         {
+            TransVoucherData(objContext, false);
+        }
+
+        /// <summary>
+        /// Sends the open work orders of the electronic-invoice bill types (invoice true, the
+        /// invoice timer's call) or of the other types, which then go on to the automatic transfer.
+        /// </summary>
+        internal void TransVoucherData(ObjectContext objContext, bool invoice)
+        {
             // Bills with State 1 are the candidates for sending.
             EntityObjectList setList = EntityObjectFactory.GetInstance(objContext, 2275327).Find(" State={0} ", 1);
             List<RecPayBill> lstData = new List<RecPayBill>();
             foreach (EntityObject entity in setList)
             {
-                // Bills whose type name contains "电子发票" are skipped here. The invoice timer
-                // handles those through its own path.
-                if (entity.GetRelatedObject("RecPayBillTypeID").GetProperty("Name").ToString().Contains("电子发票"))
+                // Bills whose type name contains "电子发票" are sent only on the invoice timer's
+                // call, the others only on this timer's.
+                if (entity.GetRelatedObject("RecPayBillTypeID").GetProperty("Name").ToString().Contains("电子发票") != invoice)
                 {
                     continue;
                 }
@@ -188,9 +197,6 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                         data.FieldName = "id".ToLower();
                         data.Value = voucherEntity.GetProperty("id");
                         dicHeaderData["id".ToLower()] = data;
-                        // This overwrites the "billno" entry with the id entry just built, so
-                        // "billno" ends up holding the voucher id rather than its bill number.
-                        dicHeaderData["billno".ToLower()] = data;
 
                         data = new BillDataEntity();
                         data.Key = "OrganizationID".ToLower();
@@ -293,7 +299,10 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
             }
             // The automatic transfer runs only when the loop above finishes without an early
             // return.
-            AutoTransVoucherData(objContext);
+            if (!invoice)
+            {
+                AutoTransVoucherData(objContext);
+            }
         }
 
         /// <summary>

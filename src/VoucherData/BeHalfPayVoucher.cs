@@ -90,7 +90,7 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                 .Replace("[单号]", BaseFunc.isNull(dr["BillNO"], "").ToString())
                 .Replace("[日期]", Convert.ToDateTime(dr["Date"]).ToString("yyyy-MM-dd"))
                 .Replace("[结算方式]", BaseFunc.isNull(dr["SettleTypeName"], "").ToString())
-                .Replace("[收费项目]", BaseFunc.isNull(dr["TollItem"], "").ToString());
+                .Replace("[收费项目]", dr.Table.Columns.Contains("TollItem") ? BaseFunc.isNull(dr["TollItem"], "").ToString() : "");
         }
 
         protected override string GetTotalKey(DataRow dr, ref string strSelect)

@@ -103,8 +103,9 @@ namespace Jallevex.ExtendPort.Data.Tests
         public void PaidAndRefundedOrdersUpdateTheOrderList()
         {
             var platform = Host.LoadData("accountcheck.json");
-            platform.Call(Kft, "QueryOrderPaymentAndSave", new[] { "\"M001\"", "\"2024-05-30\"", "\"2024-06-01\"" });
+            var result = (Hashtable)platform.Call(Kft, "QueryOrderPaymentAndSave", new[] { "\"M001\"", "\"2024-05-30\"", "\"2024-06-01\"" });
 
+            Assert.Equal(1, result["status"]);
             var orders = HostData.Entities[2274821].Rows;
             Assert.Equal(4, orders.Count);
             // The order held already is updated in place.

@@ -47,6 +47,9 @@ namespace Jallevex.ExtendPort.Data.Tests
             Assert.Equal(60m, pre["Amount"]);
             Assert.Equal("2024050042", pre["BillNo"]);
             Assert.Equal(3.40m, Rows(922).Single()["TaxAmount"]);
+            // The advance receipt sums the tax of its item lines.
+            Assert.Equal(3.40m, pre["TaxAmount"]);
+            Assert.Equal(6m, pre["TaxRate"]);
             var deposit = Rows(468).Single(r => (int)r["ID"] != 81);
             Assert.Equal(40m, deposit["AmountReceived"]);
             Assert.Equal(deposit["ID"], Rows(963).Single(r => (int)r["ID"] != 811)["ForegiftID"]);

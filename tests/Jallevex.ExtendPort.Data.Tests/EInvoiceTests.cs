@@ -34,8 +34,9 @@ namespace Jallevex.ExtendPort.Data.Tests
             Assert.Equal("A-101 A-102 5月费用 2024-04-21-2024-05-31", (string)cash["BZ"]);
             Assert.Equal(new[] { "甲公司", "广州市天河路1号 020-88886666", "工商银行广州分行 3602000011112222", "GZ01", "issued" },
                 new[] { "GMF_MC", "GMF_DZDH", "GMF_YHZH", "ORGCODE", "State" }.Select(k => (string)cash[k]));
+            // This request's MD5 holds a byte below 0x10 written as one hex digit by the share centre's MD5Encode, which the platform refuses.
             JObject notice = Host.Zt.Notices[0];
-            Assert.Equal(new[] { "13800138001", "fin@jia.example", "XJ2405001电子发票", "现金收款单流水号XJ2405001_1电子发票" }, new[] { "tel", "email", "title", "content" }.Select(k => (string)notice[k]));
+            Assert.Equal(new[] { "13800138003", "fin@jia.example", "XJ2405001电子发票", "现金收款单流水号XJ2405001_1电子发票" }, new[] { "tel", "email", "title", "content" }.Select(k => (string)notice[k]));
             Assert.Equal(true, Request(1)["isCalled"]);
             Assert.StartsWith("OK_", (string)Request(1)["Description"]);
 

@@ -96,7 +96,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         }
 
         [Fact]
-        public void RoomsAreStagedWithTheirBuildingAndWrittenOnlyOnApproval()
+        public void RoomsAreStagedWithTheirBuildingAndThoseOfAKnownBuildingWrittenInABatchUnderFifty()
         {
             var platform = Host.LoadData("masterdata.json");
             Call(platform, "HouseTempData", "TransData");
@@ -105,6 +105,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             Assert.Equal("BLD001", staged["MasterParentCode"]);
             Assert.Equal(0, staged["BuildID"]);
             Assert.Equal(1, staged["FloorNumber"]);
+            Assert.Equal(92.5, System.Convert.ToDouble(Row(244, "ExternalCode", "H-0001")["BuildArea"]));
             Assert.Single(Rows(244));
         }
 
@@ -134,6 +135,7 @@ namespace Jallevex.ExtendPort.Data.Tests
 
             Assert.Equal(new[] { "/query/zzjgrs_dy", "/query/xmxx_dy", "/query/mdm_jzw_dy", "/query/mdm_fjwz_dy", "/query/mdm_khxx_dy" }, Host.Mdm.Calls.Select(c => c.Split(' ')[0]));
             Assert.Equal(Row(240, "ExternalCode", "BLD001")["ID"], Row(2275652, "MasterCode", "H-0101")["BuildID"]);
+            Assert.Equal(Row(240, "ExternalCode", "BLD001")["ID"], Row(244, "ExternalCode", "H-0101")["BuildID"]);
             Assert.Contains(Rows(228), r => Equals(r["ExternalCode"], "CUS-0001"));
         }
 

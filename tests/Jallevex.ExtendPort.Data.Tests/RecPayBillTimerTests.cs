@@ -40,6 +40,8 @@ namespace Jallevex.ExtendPort.Data.Tests
             Assert.Equal("YJ0001", Host.ArAp.Bills.Single().ID);
             Assert.Equal(800m, (decimal)Host.NcBill.Bills.Single().Data["data"]["items"][0]["rec_primal"]);
             Assert.Equal(new object[] { 2, 1, 2, 2, 2 }, HostData.Entities[2275327].Rows.Take(5).Select(r => r["State"]).ToArray());
+            // The send log names the work order's bill by its number.
+            Assert.Equal("SK0001", HostData.Entities[2275352].Rows[0]["BillNo"]);
             // Then HQ's automatic transfer: SK0002, approved and not yet transferred.
             Assert.Equal("SK0002", Host.Nfs.Receipts[1].FID);
             Assert.Equal(true, Row(424, 2)["isTrans"]);
@@ -74,14 +76,17 @@ namespace Jallevex.ExtendPort.Data.Tests
         }
 
         [Fact]
-        public void TheInvoiceTimerMakesWorkOrdersOfTheApprovedReceiptsAndSendsThem()
+        public void TheInvoiceTimerSendsItsOpenWorkOrdersAgainAndMakesWorkOrdersOfTheApprovedReceiptsWithoutOne()
         {
             Load("recpaybill.json").Timer(InvoiceTimer, new List<int> { 1 });
 
-            Assert.Equal(new[] { "FPSK0001", "FPSK0002" }, Host.Nfs.Receipts.Select(r => r.FID).ToArray());
-            var orders = HostData.Entities[2275327].Rows.Where(r => (int)r["ID"] > 5).ToList();
-            Assert.All(orders, o => Assert.Equal(3, o["RecPayBillTypeID"]));
-            Assert.All(orders, o => Assert.Equal(2, o["State"]));
+            // Open work order 2 of receipt SK0002 goes as the work-order timer sends one (its unit mapped); receipt 1 gets a new one.
+            Assert.Equal(new[] { "SK0002", "FPSK0001" }, Host.Nfs.Receipts.Select(r => r.FID).ToArray());
+            Assert.Equal("U-HN61", (string)Host.Nfs.Receipts[0].Data["ERP_JS_TYSKD_HEAD"]["F_DWBH"]);
+            Assert.Equal(2, Row(2275327, 2)["State"]);
+            var order = HostData.Entities[2275327].Rows.Single(r => (int)r["ID"] > 5);
+            Assert.Equal(3, order["RecPayBillTypeID"]);
+            Assert.Equal(2, order["State"]);
             Assert.Equal(true, Row(424, 1)["isTrans"]);
         }
 
@@ -89,11 +94,13 @@ namespace Jallevex.ExtendPort.Data.Tests
         public void TheInvoiceTimerLeavesTransferredBillsAndBillsBeforeTheBeginDate()
         {
             Load("recpaybill.json");
+            HostData.Entities[2275327].Rows.Remove(Row(2275327, 2));
             Row(424, 2)["isTrans"] = true;
             new JallevexHost.Platform().Timer(InvoiceTimer, new List<int> { 1 });
             Assert.Equal("FPSK0001", Host.Nfs.Receipts.Single().FID);
 
             Load("recpaybill.json");
+            HostData.Entities[2275327].Rows.Remove(Row(2275327, 2));
             Row(2275351, 6)["ParmValue"] = "2024-05-21";
             new JallevexHost.Platform().Timer(InvoiceTimer, new List<int> { 1 });
             Assert.Equal("FPSK0002", Host.Nfs.Receipts.Single().FID);

@@ -128,6 +128,16 @@ namespace Jallevex.ExtendPort.Data.Tests
             Assert.Contains("where 1=1 and a.OrganizationID=40 and a.isTrans=0 and a.ID in (1) and a.CheckID>0", Host.Statements());
         }
 
+        /// <summary>An agency payment's query selects no toll item, so its summary leaves that field empty.</summary>
+        [Fact]
+        public void AnAgencyPaymentDebitsTheBankAndCreditsThePayableAndItsTax()
+        {
+            var voucher = Build(Load(), 7, "[1]").Single();
+
+            Assert.Equal(new[] { "D 1002 113.00 DS0001银行转账代收", "C 2241 100.00 Voucher Org代收甲供电局", "C 2221 13.00 DS0001代收税额" }, Entries(voucher));
+            Assert.Contains("from jzBehalfPayment a", Host.Statements());
+        }
+
         /// <summary>
         /// The other handlers of these families, each on template 2 turned to its business type: it
         /// reads its own bills (audited ones unless it is a write-off or invoice handler) and fills its
