@@ -29,6 +29,13 @@ namespace JallevexHost
         static Platform()
         {
             System.Net.ServicePointManager.DefaultConnectionLimit = 48;
+            // The platform's web application resolves a framework assembly whatever the case of the
+            // name a plug-in gives it; Mono's compiler takes the name as written (the mall's WSDL
+            // proxy references System.XML.dll), so the private bin path holds it under that name.
+            string bin = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin");
+            Directory.CreateDirectory(bin);
+            File.Copy(typeof(System.Xml.XmlDocument).Assembly.Location, Path.Combine(bin, "System.XML.dll"), true);
+            AppDomain.CurrentDomain.AppendPrivatePath(bin);
         }
 
         public Platform()

@@ -133,29 +133,16 @@ namespace Jallevex.ExtendPort.Data.Tests
         [Fact]
         public void TheMallsRecordsOfADayReplaceItsMallList()
         {
-            // Windows finds the compiler's reference System.XML.dll whatever its case; Mono's compiler looks for it as named, in the working folder too.
-            string folder = Path.Combine(Path.GetTempPath(), "mallproxy");
-            Directory.CreateDirectory(folder);
-            File.Copy(typeof(System.Xml.XmlDocument).Assembly.Location, Path.Combine(folder, "System.XML.dll"), true);
-            string before = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = folder;
-            try
-            {
-                var platform = Host.LoadData("accountcheck.json");
-                var result = (Hashtable)platform.Call(Kft, "MallListAndSave", new[] { "\"M001\"", "\"2024-05-30\"" });
+            var platform = Host.LoadData("accountcheck.json");
+            var result = (Hashtable)platform.Call(Kft, "MallListAndSave", new[] { "\"M001\"", "\"2024-05-30\"" });
 
-                Assert.Equal("记录2条,支付单2笔,本次更新2笔", result["msg"]);
-                var mall = HostData.Entities[2275893].Rows;
-                Assert.Equal(new object[] { "PO0001", "MO0009" }, mall.Select(r => r["OrderNo"]).ToArray());
-                Assert.Equal(45.5m, mall[1]["TransAmount"]);
-                Assert.Equal(6, mall[1]["CustomerID"]);
-                Assert.Contains("delete from jzMallCheckList where CustomerNumber='M001' and TransTime>='2024-05-30' and TransTime<'2024-05-31'", Host.Statements());
-                Assert.Equal("2024-05-30 00:00:00", (string)JObject.Parse(Host.Mall.Calls.Single())["BeginDate"]);
-            }
-            finally
-            {
-                Environment.CurrentDirectory = before;
-            }
+            Assert.Equal("记录2条,支付单2笔,本次更新2笔", result["msg"]);
+            var mall = HostData.Entities[2275893].Rows;
+            Assert.Equal(new object[] { "PO0001", "MO0009" }, mall.Select(r => r["OrderNo"]).ToArray());
+            Assert.Equal(45.5m, mall[1]["TransAmount"]);
+            Assert.Equal(6, mall[1]["CustomerID"]);
+            Assert.Contains("delete from jzMallCheckList where CustomerNumber='M001' and TransTime>='2024-05-30' and TransTime<'2024-05-31'", Host.Statements());
+            Assert.Equal("2024-05-30 00:00:00", (string)JObject.Parse(Host.Mall.Calls.Single())["BeginDate"]);
         }
 
         [Fact]
