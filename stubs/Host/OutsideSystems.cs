@@ -13,12 +13,12 @@ namespace JallevexHost
         public static ServiceHost Start(int port)
         {
             var host = new ServiceHost(port);
-            host.Add("eas", new EasShareCenterService(EasSetting("AESKey"), EasSetting("UserName"), EasSetting("Password")));
+            host.Add("eas", new EasShareCenterService(EasSetting("AESKey"), EasSetting("UserName"), EasSetting("Password")).Load(Jallevex.Host.HostData.OutsideData("eas")));
             host.Add("image", new ImageService(EasSetting("ak"), EasSetting("sk")));
             host.Add("einvoice", new InvoicePdfService());
             host.Add("park", new ParkingService());
             host.Add("ncc", NccService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NCCUFConfig.xml")));
-            host.Add("easgl", new EasLedgerService());
+            host.Add("easgl", new EasLedgerService().Load(Jallevex.Host.HostData.OutsideData("easgl")));
             host.Add("esb", new EsbVoucherService());
             host.Add("yy", new YYVoucherService());
             host.Add("nc", new NcVoucherService());

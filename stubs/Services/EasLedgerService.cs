@@ -2,7 +2,8 @@
 // (Jallevex.ExportFinance.Data): the login service EASLogin (urn:eas:login, login gives a session)
 // and the voucher facade WSGLWebServiceFacade (urn:eas:gl: importVoucher, deleteVoucher,
 // checkVoucher, each with the session in the CustomSoapHeader SOAP header), document/literal SOAP
-// 1.1 under /ormrpc/services/. It keeps its user accounts, the sessions it gave, the vouchers it
+// 1.1 under /ormrpc/services/. Its user accounts and the vouchers it holds at the start come from
+// the data file's "outside" section "easgl" (Load); it keeps the sessions it gave, the vouchers it
 // imported (numbering them by company, period and voucher word) and every call.
 using System;
 using System.Collections.Generic;
@@ -12,6 +13,7 @@ using System.Security;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
+using Newtonsoft.Json.Linq;
 
 namespace ServiceStandIns
 {
@@ -52,10 +54,31 @@ namespace ServiceStandIns
         public string Name { get { return "easgl"; } }
 
         /// <summary>The ledger's users by name, with their passwords.</summary>
-        public Dictionary<string, string> Users { get; } = new Dictionary<string, string> { { "glimport", "GlImport#1" } };
+        public Dictionary<string, string> Users { get; } = new Dictionary<string, string>();
         public List<string> Sessions { get; } = new List<string>();
         public List<LedgerVoucher> Vouchers { get; } = new List<LedgerVoucher>();
         public List<LedgerCall> Calls { get; } = new List<LedgerCall>();
+
+        /// <summary>Holds the records of the data file's part for it (null: none): "users" (userName,
+        /// password) and "vouchers" as LedgerVoucher (number, company, year, period, voucherType,
+        /// reference, debit, credit); no sessions or calls, and numbering starts again.</summary>
+        public EasLedgerService Load(JToken data)
+        {
+            lock (gate)
+            {
+                Users.Clear(); Sessions.Clear(); Vouchers.Clear(); Calls.Clear(); counters.Clear();
+                lastSession = 0;
+                foreach (JObject user in (data?["users"] as JArray ?? new JArray()).OfType<JObject>())
+                    Users[(string)user["userName"]] = (string)user["password"];
+                foreach (JObject voucher in (data?["vouchers"] as JArray ?? new JArray()).OfType<JObject>())
+                {
+                    LedgerVoucher held = voucher.ToObject<LedgerVoucher>();
+                    held.Rows = held.Rows ?? new List<XElement>();
+                    Vouchers.Add(held);
+                }
+            }
+            return this;
+        }
 
         public void Answer(ServiceRequest request)
         {
@@ -204,11 +227,8 @@ namespace ServiceStandIns
             LedgerVoucher held = Vouchers.FirstOrDefault(v => v.Company == company && reference != "" && v.Reference == reference);
             if (held != null) return Refuse(company, periodText, sent, "3100", "参考信息" + reference + "的凭证已引入，凭证号" + held.Number);
 
-            string key = company + "|" + periodText + "|" + word;
-            int next;
-            counters.TryGetValue(key, out next);
-            counters[key] = ++next;
-            string number = word + "-" + next.ToString("0000");
+            string number = EasShareCenterService.Assign(counters, company + "|" + periodText + "|" + word, word + "-", "0000",
+                n => Vouchers.Any(v => v.Company == company && v.Year == year && v.Period == period && v.Number == n));
             Vouchers.Add(new LedgerVoucher
             {
                 Number = number, Company = company, Year = year, Period = period, VoucherType = word, Reference = reference,

@@ -1,7 +1,8 @@
 // Stand-in for the Kingdee EAS share centre web service WSCostSharingFacadeSrvProxyService
 // (namespace http://webservice.app.ws.cmhk.eas.kingdee.com): SOAP 1.1 RPC/encoded, one JSON string
 // in (<data>) and one out (<METHODReturn>), either plain or AES-encrypted with username/password in
-// the SOAP header. It keeps the vouchers, bills, suppliers and banks it was given and every call.
+// the SOAP header. The vouchers, bills, suppliers and banks it holds at the start come from the data
+// file's "outside" section "eas" (Load); it keeps those it is sent, and every call.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -63,24 +64,40 @@ namespace ServiceStandIns
         public string UserName { get; private set; }
         public string Password { get; private set; }
 
-        public List<EasBank> Banks { get; set; }
+        public List<EasBank> Banks { get; } = new List<EasBank>();
         public List<EasRecord> Vouchers { get; } = new List<EasRecord>();
         public List<EasRecord> Bills { get; } = new List<EasRecord>();
         public List<JObject> Suppliers { get; } = new List<JObject>();
         public List<EasCall> Calls { get; } = new List<EasCall>();
 
         /// <summary>aesKey, userName and password are what the encrypted calls must carry (the client's
-        /// easwebserviceconfig.xml AESKey/UserName/Password). banks null seeds two banks.</summary>
-        public EasShareCenterService(string aesKey, string userName, string password, IEnumerable<EasBank> banks = null)
+        /// easwebserviceconfig.xml AESKey/UserName/Password).</summary>
+        public EasShareCenterService(string aesKey, string userName, string password)
         {
             AesKey = aesKey;
             UserName = userName;
             Password = password;
-            Banks = banks != null ? banks.ToList() : new List<EasBank>
+        }
+
+        /// <summary>Holds the records of the data file's part for it (null: none): "vouchers" and "bills" as
+        /// EasRecord (method, number, orgCode, period, sourceNo, data), "suppliers" as sent by setSupplier,
+        /// "banks" as exportBeBank answers them; no calls, and numbering starts again.</summary>
+        public EasShareCenterService Load(JToken data)
+        {
+            lock (gate)
             {
-                new EasBank { InternalCode = "BK0001", Name = "中国工商银行深圳分行营业部", Number = "102584000002", Province = "广东省", City = "深圳市", LastModifyTime = "2019-03-01 10:00:00" },
-                new EasBank { InternalCode = "BK0002", Name = "招商银行深圳分行", Number = "308584000013", Province = "广东省", City = "深圳市", LastModifyTime = "2020-06-15 09:30:00" },
-            };
+                Vouchers.Clear(); Bills.Clear(); Suppliers.Clear(); Banks.Clear(); Calls.Clear(); counters.Clear();
+                Vouchers.AddRange(Records<EasRecord>(data, "vouchers"));
+                Bills.AddRange(Records<EasRecord>(data, "bills"));
+                Suppliers.AddRange(Records<JObject>(data, "suppliers"));
+                Banks.AddRange(Records<EasBank>(data, "banks"));
+            }
+            return this;
+        }
+
+        static IEnumerable<T> Records<T>(JToken data, string kind)
+        {
+            return (data?[kind] as JArray ?? new JArray()).Select(r => r.DeepClone().ToObject<T>());
         }
 
         public void Answer(ServiceRequest request)
@@ -164,7 +181,7 @@ namespace ServiceStandIns
                 return Result("异常码：2001 借贷不平衡：借方合计" + debit.ToString(CultureInfo.InvariantCulture)
                     + "，贷方合计" + credit.ToString(CultureInfo.InvariantCulture), "");
 
-            string number = word + "-" + Next(org + "|" + period + "|" + word).ToString("0000");
+            string number = Assign(org + "|" + period + "|" + word, word + "-", "0000", n => Vouchers.Any(v => v.OrgCode == org && v.Period == period && v.Number == n));
             Vouchers.Add(new EasRecord { Method = "setVoucher", Number = number, OrgCode = org, Period = period, SourceNo = refInfo, Data = o });
             return Result("ok", number);
         }
@@ -227,7 +244,7 @@ namespace ServiceStandIns
                 held.Data = o;
                 return Result("ok", held.Number);
             }
-            string number = BillPrefixes[method] + "-" + Next(method).ToString("000000");
+            string number = Assign(method, BillPrefixes[method] + "-", "000000", n => Bills.Any(b => b.Number == n));
             Bills.Add(new EasRecord { Method = method, Number = number, OrgCode = org, SourceNo = source, Data = o });
             return Result("ok", number);
         }
@@ -249,7 +266,7 @@ namespace ServiceStandIns
             if (name == "") return Result("缺少必填字段：供应商名称", "");
             JObject held = Suppliers.FirstOrDefault(s => Text(s, "供应商名称") == name && Text(s, "机构代码") == code);
             if (held != null) return Result("ok", Text(held, "供应商编码"));
-            if (Text(o, "供应商编码") == "") o["供应商编码"] = "GYS" + Next("supplier").ToString("00000");
+            if (Text(o, "供应商编码") == "") o["供应商编码"] = Assign("supplier", "GYS", "00000", n => Suppliers.Any(s => Text(s, "供应商编码") == n));
             Suppliers.Add(o);
             return Result("ok", Text(o, "供应商编码"));
         }
@@ -266,12 +283,24 @@ namespace ServiceStandIns
             return new JObject { ["status"] = "ok", ["code"] = "0", ["data"] = found }.ToString(Formatting.None);
         }
 
-        int Next(string key)
+        string Assign(string key, string prefix, string format, Func<string, bool> held)
         {
-            int n;
-            counters.TryGetValue(key, out n);
-            counters[key] = ++n;
-            return n;
+            return Assign(counters, key, prefix, format, held);
+        }
+
+        /// <summary>The next number counted under key that no record held has yet (the EAS ledger numbers so too).</summary>
+        public static string Assign(Dictionary<string, int> counters, string key, string prefix, string format, Func<string, bool> held)
+        {
+            string number;
+            do
+            {
+                int n;
+                counters.TryGetValue(key, out n);
+                counters[key] = ++n;
+                number = prefix + n.ToString(format);
+            }
+            while (held(number));
+            return number;
         }
 
         static string Result(string status, string data)

@@ -37,7 +37,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             var platform = Host.LoadData("suppliers.json");
             DictionaryEntry result = Call(platform, "queryAddSupplier", Supplier, "true");
 
-            JObject sent = Host.Eas.Suppliers.Single();
+            JObject sent = Host.Eas.Suppliers.Last();
             Assert.Equal("", result.Key);
             Assert.Equal((string)sent["供应商编码"], result.Value);
             Assert.Equal(new[] { "getSupplier", "setSupplier" }, Host.Eas.Calls.Select(c => c.Method).ToArray());
@@ -50,7 +50,6 @@ namespace Jallevex.ExtendPort.Data.Tests
         public void AKnownSupplierIsFoundAndNotAddedAgain()
         {
             var platform = Host.LoadData("suppliers.json");
-            HoldAtEas("GYS07", "乙公司", "MA5D0009");
             HoldAtEas("GYS08", "甲公司", "MA5D0001");
 
             var found = (Hashtable)platform.Call(Cls, "querySupplier", new[] { "\"甲公司\"", "\"ma5d0001\"" });
@@ -65,14 +64,14 @@ namespace Jallevex.ExtendPort.Data.Tests
         public void ANameOrCodeMatchAloneIsLeftToThePeopleOfTheShareCentre()
         {
             var platform = Host.LoadData("suppliers.json");
-            HoldAtEas("GYS07", "甲公司", "MA5D0009");
-            HoldAtEas("GYS08", "丙公司", "MA5D0003");
+            HoldAtEas("GYS17", "甲公司", "MA5D0009");
+            HoldAtEas("GYS18", "丙公司", "MA5D0003");
 
             Assert.Equal("找到匹配的供应商名称，但组织机构代码[MA5D0009]不同,请联系共享中心核实数据.", platform.Call(Cls, "queryAddSupplier", new[] { J(Supplier) }));
             var byCode = (Hashtable)platform.Call(Cls, "querySupplier", new[] { "\"丁公司\"", "\"MA5D0003\"" });
             Assert.Equal(2, byCode["Status"]);
             Assert.Equal("未找到匹配组织机构代码的供应商信息(返回供应商[丙公司]),请联系共享中心核实数据.", byCode["Msg"]);
-            Assert.Equal(2, Host.Eas.Suppliers.Count);
+            Assert.DoesNotContain(Host.Eas.Calls, c => c.Method == "setSupplier");
         }
 
         [Fact]
@@ -93,7 +92,7 @@ namespace Jallevex.ExtendPort.Data.Tests
 
             object[] args = { new Hashtable { ["SupplierName"] = "甲公司", ["MechanismCode"] = "MA5D0001" }, "" };
             Assert.Equal("", add.Invoke(bill, args));
-            Assert.Equal((string)Host.Eas.Suppliers.Single()["供应商编码"], args[1]);
+            Assert.Equal((string)Host.Eas.Suppliers.Last()["供应商编码"], args[1]);
 
             args = new object[] { new Hashtable { ["MechanismCode"] = "MA5D0002" }, "" };
             Assert.Equal("缺少必填字段：供应商名称", add.Invoke(bill, args));

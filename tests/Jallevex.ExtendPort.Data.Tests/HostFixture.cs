@@ -88,17 +88,14 @@ namespace Jallevex.ExtendPort.Data.Tests
         {
             HostData.Load(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, fileName));
             Start();
-            eas.Vouchers.Clear();
-            eas.Bills.Clear();
-            eas.Calls.Clear();
-            eas.Suppliers.Clear();
+            eas.Load(HostData.OutsideData("eas"));
             image.Images.Clear();
             image.Attachments.Clear();
             image.Calls.Clear();
             park.Refunds.Clear();
             ncc.Documents.Clear();
             ncc.Providers.Clear();
-            easGl.Sessions.Clear(); easGl.Vouchers.Clear(); easGl.Calls.Clear();
+            easGl.Load(HostData.OutsideData("easgl"));
             esb.Vouchers.Clear(); esb.Calls.Clear();
             yy.Numbers.Clear(); yy.Calls.Clear();
             nc.Vouchers.Clear();
@@ -181,6 +178,13 @@ namespace Jallevex.ExtendPort.Data.Tests
         }
 
         public static ServiceStandIns.EasShareCenterService Eas { get { Start(); return eas; } }
+
+        /// <summary>The bills the EAS share centre holds that the data file did not give it: those the run sent.</summary>
+        public static System.Collections.Generic.List<ServiceStandIns.EasRecord> EasBillsSent()
+        {
+            var given = (HostData.OutsideData("eas")?["bills"] ?? new Newtonsoft.Json.Linq.JArray()).Select(b => (string)b["sourceNo"]).ToList();
+            return Eas.Bills.Where(b => !given.Contains(b.SourceNo)).ToList();
+        }
         public static ServiceStandIns.ImageService Image { get { Start(); return image; } }
         public static ServiceStandIns.ParkingService Park { get { Start(); return park; } }
         public static ServiceStandIns.NccService Ncc { get { Start(); return ncc; } }

@@ -59,7 +59,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             Assert.Equal(new[] { "UPAY-544-TK0001", "JALLEVEX544_TK0002" }, calls.Select(c => (string)c["影像编码"]).ToArray());
 
             var records = Added(2274454);
-            Assert.Equal(Host.Eas.Bills.Select(b => b.Number), records.Select(r => (string)r["SCBillNo"]));
+            Assert.Equal(Host.EasBillsSent().Select(b => b.Number), records.Select(r => (string)r["SCBillNo"]));
             Assert.All(records, r => Assert.Equal(0, r["TransStatus"]));
             Assert.Equal(new object[] { 100.0m, 50.0m }, HostData.Entities[2274455].Rows.Select(r => r["Amount"]).ToArray());
             Assert.Contains("update jzRefundment set isTrans=1 where id=1 update jzRefundment set isTrans=1 where id=2", Host.Statements());
@@ -95,7 +95,7 @@ namespace Jallevex.ExtendPort.Data.Tests
 
             platform.Call(Pay, "TransPaybill", new[] { "30", "544", "[1]" });
             var record = Added(2274454).Single();
-            Assert.Equal(new object[] { "P21_TK0001", 0, Host.Eas.Bills.Single().Number }, new[] { record["SourceNo"], record["TransStatus"], record["SCBillNo"] });
+            Assert.Equal(new object[] { "P21_TK0001", 0, Host.EasBillsSent().Single().Number }, new[] { record["SourceNo"], record["TransStatus"], record["SCBillNo"] });
         }
 
         [Fact]
@@ -114,11 +114,11 @@ namespace Jallevex.ExtendPort.Data.Tests
 
             Assert.Equal(new DictionaryEntry(true, "付款工单传送成功:[P21_TK0001]"), platform.Call(Pay, "TransPaybill", new[] { "30", "544", "1" }));
             Assert.Equal(true, Row(544, 1)["isTrans"]);
-            Assert.Single(Host.Eas.Bills);
+            Assert.Single(Host.EasBillsSent());
 
             var error = Assert.Throws<TargetInvocationException>(() => platform.Call(Pay, "TransPaybill", new[] { "30", "544", "1" }));
-            Assert.Equal("单据曾经成功传送，不能重复传送，共享单号：" + Host.Eas.Bills.Single().Number, error.InnerException.Message);
-            Assert.Single(Host.Eas.Bills);
+            Assert.Equal("单据曾经成功传送，不能重复传送，共享单号：" + Host.EasBillsSent().Single().Number, error.InnerException.Message);
+            Assert.Single(Host.EasBillsSent());
         }
 
         [Fact]
@@ -143,7 +143,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             Assert.Equal(new[] { "P30", "UPAY-2270147-YF0011" }, new[] { (string)sent["单位编码"], (string)sent["影像编码"] });
             Assert.Equal("HT2024-07", (string)sent["付款明细"][0]["合同编码"]);
             var record = Added(2274493).Single();
-            Assert.Equal(new object[] { "Y30_YF0011", Host.Eas.Bills.Single().Number, 0 }, new[] { record["SourceNo"], record["SCBillNo"], record["TransStatus"] });
+            Assert.Equal(new object[] { "Y30_YF0011", Host.EasBillsSent().Single().Number, 0 }, new[] { record["SourceNo"], record["SCBillNo"], record["TransStatus"] });
             Assert.Equal(3000.0m, HostData.Entities[2274494].Rows.Single()["Amount"]);
             Assert.Contains("where a.CheckID>0 and a.isTrans=0 and a.ID in (11)", Host.Statements());
             Assert.Contains("update jzPrePay set isTrans=1 where id=11", Host.Statements());
@@ -176,7 +176,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             Assert.Equal("Zhao Min", (string)sent["审批记录"].Single()["审批人"]);
 
             var record = Added(2274486).Single();
-            Assert.Equal(Host.Eas.Bills.Single().Number, record["SCBillNo"]);
+            Assert.Equal(Host.EasBillsSent().Single().Number, record["SCBillNo"]);
             Assert.Equal(new object[] { record["ID"], 21 }, Added(2274487).Select(r => new[] { r["zsAPBillID"], r["BillID"] }).Single());
             Assert.Contains("update jzContractAP set isTrans=1 where id=21", Host.Statements());
         }
@@ -213,18 +213,13 @@ namespace Jallevex.ExtendPort.Data.Tests
         [Fact]
         public void ACancelledPaymentIsWithdrawnAndItsRefundFreed()
         {
-            var platform = Load();
-            platform.Call(Pay, "TransPaybill", new[] { "30", "544", "1" });
-            var record = Added(2274454).Single();
-            record["StatusID"] = 27;
+            var result = Load().Call(UnDo, "TransPayUnDoBill", new[] { "[1]" });
 
-            var result = platform.Call(UnDo, "TransPayUnDoBill", new[] { "[" + record["ID"] + "]" });
-
-            Assert.Equal("工单撤回成功:[P21_TK0001]", ((string)result).Trim());
+            Assert.Equal("工单撤回成功:[P21_TK0009]", ((string)result).Trim());
             Assert.Equal("300", (string)Sent("withdrawBill")["单据类型"]);
-            Assert.Empty(Host.Eas.Bills);
-            Assert.Null(Row(2274454, (int)record["ID"]));
-            Assert.Equal(false, Row(544, 1)["isTrans"]);
+            Assert.DoesNotContain(Host.Eas.Bills, b => b.SourceNo == "P21_TK0009");
+            Assert.Null(Row(2274454, 1));
+            Assert.Equal(false, Row(544, 9)["isTrans"]);
         }
 
         [Fact]
@@ -246,32 +241,24 @@ namespace Jallevex.ExtendPort.Data.Tests
         [Fact]
         public void ASentAdvanceRequestIsWithdrawnAndItsBillFreed()
         {
-            var platform = Load();
-            platform.Call(PrePay, "TransPrePaybill", new[] { "30", "[11]" });
-            int record = (int)Added(2274493).Single()["ID"];
+            var result = Load().Call(UnDo, "TransPrePayUnDoBill", new[] { "[1]" });
 
-            var result = platform.Call(UnDo, "TransPrePayUnDoBill", new[] { "[" + record + "]" });
-
-            Assert.Equal("工单撤回成功:[Y30_YF0011]", ((string)result).Trim());
-            Assert.Empty(Host.Eas.Bills);
-            Assert.Null(Row(2274493, record));
-            Assert.Contains("update jzPrePay set isTrans=0 where id=11", Host.Statements());
+            Assert.Equal("工单撤回成功:[Y30_YF0019]", ((string)result).Trim());
+            Assert.DoesNotContain(Host.Eas.Bills, b => b.SourceNo == "Y30_YF0019");
+            Assert.Null(Row(2274493, 1));
+            Assert.Contains("update jzPrePay set isTrans=0 where id=19", Host.Statements());
         }
 
         [Fact]
         public void ASentPayableIsWithdrawnAndItsBillFreed()
         {
-            var platform = Load();
-            platform.Call(AP, "TransAPBill", new[] { "30", "2274448", "[21]" });
-            int record = (int)Added(2274486).Single()["ID"];
+            var result = Load().Call(UnDo, "TransAPUnDoBill", new[] { "[1]" });
 
-            var result = platform.Call(UnDo, "TransAPUnDoBill", new[] { "[" + record + "]" });
-
-            Assert.Equal("工单撤回成功:[A42_HTYF0021]", ((string)result).Trim());
+            Assert.Equal("工单撤回成功:[A42_HTYF0029]", ((string)result).Trim());
             Assert.Equal("100", (string)Sent("withdrawBill")["单据类型"]);
-            Assert.Empty(Host.Eas.Bills);
-            Assert.Null(Row(2274486, record));
-            Assert.Contains("update jzContractAP set isTrans=0 where id=21", Host.Statements());
+            Assert.DoesNotContain(Host.Eas.Bills, b => b.SourceNo == "A42_HTYF0029");
+            Assert.Null(Row(2274486, 1));
+            Assert.Contains("update jzContractAP set isTrans=0 where id=29", Host.Statements());
         }
 
         [Fact]
@@ -289,13 +276,15 @@ namespace Jallevex.ExtendPort.Data.Tests
         public void AWithdrawalTheCentreRefusesKeepsTheRecordButAPaymentIsUndoneHere()
         {
             var platform = Load();
+            Row(2274493, 1)["SourceNo"] = "Y30_YF0018";
+            Row(2274454, 1)["SourceNo"] = "P21_TK0008";
 
             var request = platform.Call(UnDo, "TransPrePayUnDoBill", new[] { "[1]" });
             var payment = (string)platform.Call(UnDo, "TransPayUnDoBill", new[] { "[1]" });
 
-            Assert.Equal("工单[Y30_YF0019]撤回异常:原单编码Y30_YF0019的单据在EAS中不存在，不能撤回", ((string)request).Trim());
+            Assert.Equal("工单[Y30_YF0018]撤回异常:原单编码Y30_YF0018的单据在EAS中不存在，不能撤回", ((string)request).Trim());
             Assert.NotNull(Row(2274493, 1));
-            Assert.StartsWith("废弃及撤回付款单[P21_TK0009]支持本地撤销;从共享中心撤回反馈:原单编码P21_TK0009的单据在EAS中不存在", payment);
+            Assert.StartsWith("废弃及撤回付款单[P21_TK0008]支持本地撤销;从共享中心撤回反馈:原单编码P21_TK0008的单据在EAS中不存在", payment);
             Assert.Null(Row(2274454, 1));
             Assert.Equal(false, Row(544, 9)["isTrans"]);
         }

@@ -24,7 +24,7 @@ namespace Jallevex.ExtendPort.Data.Tests
 
         static string[] HeldReceipts()
         {
-            return Host.Eas.Bills.Where(b => b.Method == "setCollectTheBill").Select(b => b.SourceNo).ToArray();
+            return Host.EasBillsSent().Where(b => b.Method == "setCollectTheBill").Select(b => b.SourceNo).ToArray();
         }
 
         /// <summary>The receipt records written by the run (the data holds record 1).</summary>
@@ -52,9 +52,9 @@ namespace Jallevex.ExtendPort.Data.Tests
             var result = (string)Load().Call(Rec, "TransRecBill", new[] { "21" });
 
             Assert.Equal(new[] { "R01_SK2101_YS2101", "R01_SK2102_YS2102", "R01_SK2102_YS2102_Poundage", "R01_SK2102_YS2103" }, HeldReceipts());
-            JObject fee = Host.Eas.Bills.Single(b => b.SourceNo == "R01_SK2102_YS2102_Poundage").Data;
+            JObject fee = Host.EasBillsSent().Single(b => b.SourceNo == "R01_SK2102_YS2102_Poundage").Data;
             Assert.Equal(new[] { "0", "-1.50", "手续费", "P21" }, new[] { (string)fee["收款金额"], (string)fee["手续费"], (string)fee["费用类型"], (string)fee["单位编码"] });
-            Assert.Equal(Host.Eas.Bills.Select(b => b.Number), NewRecords().Select(r => (string)r["SCBillNo"]));
+            Assert.Equal(Host.EasBillsSent().Select(b => b.Number), NewRecords().Select(r => (string)r["SCBillNo"]));
             Assert.Equal(new object[] { 13 }, HostData.Entities[2274447].Rows.Where(d => d["zsReceBillID"].Equals(Record("R01_SK2102_YS2103")["ID"])).Select(d => d["DetailID"]));
             Assert.Contains("update jzCashJnl set isTrans=1 where id=1 update jzzsReceBill", Host.Statements());
             Assert.Contains("单据SK2103工单传送失败：未填写银行交易号;", result);
@@ -132,7 +132,7 @@ namespace Jallevex.ExtendPort.Data.Tests
 
             Assert.Equal(true, result["Status"]);
             Assert.Equal(false, result["NeedReTrans"]);
-            Assert.Equal(Host.Eas.Bills.Single().Number, result["SCBillNo"]);
+            Assert.Equal(Host.EasBillsSent().Single().Number, result["SCBillNo"]);
         }
 
         [Fact]
@@ -143,7 +143,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             Assert.Equal(false, result["Status"]);
             Assert.Equal(false, result["NeedReTrans"]);
             Assert.Equal("原单编码R01_SK2101_YS2101的收款金额或手续费不是数字", result["Message"]);
-            Assert.Empty(Host.Eas.Bills);
+            Assert.Empty(Host.EasBillsSent());
         }
 
         [Fact]
@@ -152,9 +152,9 @@ namespace Jallevex.ExtendPort.Data.Tests
             var result = (string)Load().Call(AR, "TransARBill", new[] { "21", "2270132", "null" });
 
             Assert.Equal("工单传送成功:[R06_HS2101_YSD2101]", result.Trim());
-            JObject sent = Host.Eas.Bills.Single().Data;
+            JObject sent = Host.EasBillsSent().Single().Data;
             Assert.Equal(new[] { "530.00", "30.00", "合同应收款", "应收" }, new[] { (string)sent["收款金额"], (string)sent["税额"], (string)sent["费用类型"], (string)sent["收款性质"] });
-            Assert.Equal(Host.Eas.Bills.Single().Number, Record("R06_HS2101_YSD2101")["SCBillNo"]);
+            Assert.Equal(Host.EasBillsSent().Single().Number, Record("R06_HS2101_YSD2101")["SCBillNo"]);
             Assert.Contains("update jzReceive set isTrans=1 where id=1", Host.Statements());
         }
 
@@ -165,10 +165,10 @@ namespace Jallevex.ExtendPort.Data.Tests
 
             Assert.Equal("1", result["Status"]);
             Assert.Equal(new[] { "R01_BZJ2101_F1", "R10_BZJ2101" }, HeldReceipts());
-            JObject fee = Host.Eas.Bills[0].Data;
+            JObject fee = Host.EasBillsSent()[0].Data;
             Assert.Equal(new[] { "50.00", "0.06", "2.83" }, new[] { (string)fee["收款金额"], (string)fee["税率"], (string)fee["税额"] });
             Assert.StartsWith("保证金结算单包含退款数据", (string)fee["备注"]);
-            var refund = Host.Eas.Bills.Single(b => b.Method == "setCasPaymentBill");
+            var refund = Host.EasBillsSent().Single(b => b.Method == "setCasPaymentBill");
             Assert.Equal(refund.Number, HostData.Entities[2274454].Rows.Single(r => (string)r["SourceNo"] == "P23_BZJ2101")["SCBillNo"]);
             Assert.Equal(true, HostData.Entities[2274393].Rows[0]["isTrans"]);
             Assert.Equal(true, HostData.Entities[965].Rows[0]["isTrans"]);
@@ -184,7 +184,7 @@ namespace Jallevex.ExtendPort.Data.Tests
 
             Assert.Equal("0", result["Status"]);
             Assert.Contains("撤销批次号工单:2274393_BZJ2101", (string)result["Data"]);
-            Assert.Empty(Host.Eas.Bills);
+            Assert.Empty(Host.EasBillsSent());
             Assert.Equal(new[] { "setCollectTheBill", "setCollectTheBill", "withdrawBill" }, Host.Eas.Calls.Select(c => c.Method));
             Assert.Equal(false, HostData.Entities[2274393].Rows[0]["isTrans"]);
         }
@@ -205,31 +205,29 @@ namespace Jallevex.ExtendPort.Data.Tests
         [Fact]
         public void ASentReceiptIsWithdrawnAndItsBillFreedAgain()
         {
-            Load().Call(Rec, "TransRecbill", new[] { "21", "424", "null" });
-            var sent = Record("R01_SK2101_YS2101");
+            var result = (string)Load().Call(UnDo, "TransRecUnDoBill", new[] { "[1]" });
 
-            var result = (string)new Platform().Call(UnDo, "TransRecUnDoBill", new[] { "[" + sent["ID"] + "]" });
-
-            Assert.Equal("工单撤回成功:[R01_SK2101_YS2101]", result.Trim());
-            Assert.Equal("300", (string)JObject.Parse(Host.Eas.Calls.Last().Data)["单据类型"]);
-            Assert.DoesNotContain("R01_SK2101_YS2101", HeldReceipts());
-            Assert.Null(Record("R01_SK2101_YS2101"));
-            Assert.DoesNotContain(HostData.Entities[2274447].Rows, d => d["zsReceBillID"].Equals(sent["ID"]));
-            Assert.Contains("424/1 changed: isTrans=False", HostData.Changes);
+            Assert.Equal("工单撤回成功:[R01_SK2100_YS2100]", result.Trim());
+            Assert.Equal("300", (string)JObject.Parse(Host.Eas.Calls.Single().Data)["单据类型"]);
+            Assert.Empty(Host.Eas.Bills);
+            Assert.Null(Record("R01_SK2100_YS2100"));
+            Assert.Empty(HostData.Entities[2274447].Rows);
+            Assert.Contains("424/9 changed: isTrans=False", HostData.Changes);
         }
 
         [Fact]
         public void OnlyReceiptsSentAndHeldByEasAreWithdrawn()
         {
             var platform = Load();
+            HostData.Entities[2274446].Rows[0]["SourceNo"] = "R01_SK2199_YS2199";
             var result = (string)platform.Call(UnDo, "TransRecUnDoBill", new[] { "[1]" });
 
-            Assert.Equal("工单[R01_SK2100_YS2100]撤回异常:原单编码R01_SK2100_YS2100的单据在EAS中不存在，不能撤回", result.Trim());
-            Assert.NotNull(Record("R01_SK2100_YS2100"));
+            Assert.Equal("工单[R01_SK2199_YS2199]撤回异常:原单编码R01_SK2199_YS2199的单据在EAS中不存在，不能撤回", result.Trim());
+            Assert.NotNull(Record("R01_SK2199_YS2199"));
 
             HostData.Entities[2274446].Rows[0]["TransDate"] = new System.DateTime(1799, 1, 2);
             result = (string)platform.Call(UnDo, "TransRecUnDoBill", new[] { "[1]" });
-            Assert.Equal("没有可撤销的工单.单据号[1_R01_SK2100_YS2100]为未传送状态，不可撤回;", result);
+            Assert.Equal("没有可撤销的工单.单据号[1_R01_SK2199_YS2199]为未传送状态，不可撤回;", result);
             Assert.Single(Host.Eas.Calls);
         }
     }

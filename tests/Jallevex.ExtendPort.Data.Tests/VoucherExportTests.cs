@@ -42,6 +42,12 @@ namespace Jallevex.ExtendPort.Data.Tests
             return HostData.Entity(entityID).Rows.Where(r => (int)r["ID"] > 2);
         }
 
+        /// <summary>The vouchers the run imported into the ledger, after the one the data file gives it (记-0007).</summary>
+        static List<ServiceStandIns.LedgerVoucher> Imported()
+        {
+            return Host.EasGl.Vouchers.Skip(1).ToList();
+        }
+
         static string Field(XElement row, string name)
         {
             return row.Elements().First(e => e.Name.LocalName == name).Value;
@@ -60,12 +66,12 @@ namespace Jallevex.ExtendPort.Data.Tests
             var result = Call(Load(), Eas, "TransVoucher", "1", "41");
 
             Assert.Equal("OK", result["Status"]);
-            Assert.Equal(new[] { "E41", "E41" }, Host.EasGl.Vouchers.Select(v => v.Company).ToArray());
-            Assert.Equal(Host.EasGl.Vouchers.Select(v => v.Number).ToArray(), Added(2274356).Select(r => r["VoucherNum"]).ToArray());
+            Assert.Equal(new[] { "E41", "E41" }, Imported().Select(v => v.Company).ToArray());
+            Assert.Equal(Imported().Select(v => v.Number).ToArray(), Added(2274356).Select(r => r["VoucherNum"]).ToArray());
             Assert.Equal(new object[] { 1, 2 }, Added(2274357).Select(r => r["BillID"]).ToArray());
             Assert.Contains("update jzForegift set IsTrans=1 where id in (1);\nupdate jzForegift set IsTrans=1 where id in (2);", Host.Statements());
             // The template's debit entry (DC 0) reaches the ledger on the debit side.
-            XElement bank = Host.EasGl.Vouchers[0].Rows.Single(r => Field(r, "accountNumber") == "1002.01");
+            XElement bank = Imported()[0].Rows.Single(r => Field(r, "accountNumber") == "1002.01");
             Assert.Equal(new[] { "1", "500", "0" }, new[] { Field(bank, "entryDC"), Field(bank, "debitAmount"), Field(bank, "creditAmount") });
         }
 
@@ -121,22 +127,16 @@ namespace Jallevex.ExtendPort.Data.Tests
         public void AWithdrawalDeletesWhatTheLedgerHoldsAndRefusesWhatItDoesNot()
         {
             var platform = Load();
+            var withdrawn = Call(platform, Eas, "CancelVoucher", "[1]");
+
+            Assert.Equal("OK", withdrawn["Status"]);
+            Assert.Empty(Host.EasGl.Vouchers);
+            Assert.Contains("update a set IsTrans=0 from jzExTransBillls t left join jzForegift a on t.EntityID=468 and t.BillID=a.ID where t.EXVoucherID=1", Host.Statements());
+
             var notHeld = Call(platform, Eas, "CancelVoucher", "[1]");
             Assert.Equal("Failed", notHeld["Status"]);
             Assert.Equal(":10005未找到此凭证或凭证已被删除", Errors(notHeld).Single().Value);
-            Assert.DoesNotContain("delete from jzExVoucher", Host.Statements());
-
-            Call(platform, Eas, "TransVoucher", "1", "41");
-            var sent = Added(2274356).First();
-            Answer("FROM jzExVoucher WHERE ID IN (3)", new Dictionary<string, object>(sent));
-            Answer("select EntityID from jzExTransBillls where EXVoucherID=3", new Dictionary<string, object> { { "EntityID", 468 } });
-            var withdrawn = Call(platform, Eas, "CancelVoucher", "[3]");
-
-            Assert.Equal("OK", withdrawn["Status"]);
-            Assert.DoesNotContain(Host.EasGl.Vouchers, v => v.Number == (string)sent["VoucherNum"]);
-            Assert.Single(Host.EasGl.Vouchers);
-            Assert.Contains("update a set IsTrans=0 from jzExTransBillls t left join jzForegift a on t.EntityID=468 and t.BillID=a.ID where t.EXVoucherID=3", Host.Statements());
-            Assert.Contains("delete from jzExVoucher where ID=3", Host.Statements());
+            Assert.Single(HostData.Statements, s => s.Text.Contains("delete from jzExVoucher where ID=1"));
         }
 
         [Fact]
@@ -183,7 +183,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         {
             LoadWithAccountSet().Timer(Timer, new List<int> { 1 });
 
-            Assert.Equal(new[] { "E41", "E41" }, Host.EasGl.Vouchers.Select(v => v.Company).ToArray());
+            Assert.Equal(new[] { "E41", "E41" }, Imported().Select(v => v.Company).ToArray());
             Assert.Equal("E42", Host.Esb.Vouchers.Single().Company);
             Assert.Equal(new object[] { 41, 41, 42 }, Added(2274356).Select(r => r["OrganizationID"]).ToArray());
         }

@@ -40,7 +40,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             Assert.Equal(318m, entries.Sum(x => (decimal)x["贷方金额"]));
 
             var record = Added(2274356).Single();
-            Assert.Equal(Host.Eas.Vouchers.Single().Number, record["VoucherNum"]);
+            Assert.Equal(Host.Eas.Vouchers.Single(v => v.SourceNo == (string)voucher["参考信息"]).Number, record["VoucherNum"]);
             Assert.Equal(new object[] { 11, 12 }, Added(2274357).Select(r => r["BillID"]).ToArray());
             Assert.Contains("UPDATE jzGeneralToll SET IsTrans=1 WHERE ID=11 UPDATE jzGeneralToll SET IsTrans=1 WHERE ID=12", Host.Statements());
         }
@@ -103,18 +103,12 @@ namespace Jallevex.ExtendPort.Data.Tests
         [Fact]
         public void ASentVoucherIsWithdrawnAndItsBillsAreFreedAgain()
         {
-            var platform = Host.LoadSample();
-            platform.Call(Rbl, "TransVoucher", new[] { "1" });
-            var sent = Added(2274356).Single();
-            HostData.Queries.Single(q => q.Match == "FROM jzExVoucher WHERE ID IN").Rows[0]["ID"] = sent["ID"];
-            HostData.Queries.Single(q => q.Match == "FROM jzExVoucher WHERE ID IN").Rows[0]["VoucherNum"] = sent["VoucherNum"];
-
-            var result = (Dictionary<string, object>)new JallevexHost.Platform().Call(Rbl, "CancelTransVoucher", new[] { "[" + sent["ID"] + "]" });
+            var result = (Dictionary<string, object>)Host.LoadSample().Call(Rbl, "CancelTransVoucher", new[] { "[1]" });
 
             Assert.Equal("OK", result["Status"]);
-            Assert.DoesNotContain(Host.Eas.Vouchers, v => v.Number == (string)sent["VoucherNum"]);
-            Assert.DoesNotContain(HostData.Entities[2274356].Rows, r => r["ID"].Equals(sent["ID"]));
-            Assert.Contains("UPDATE jzGeneralToll SET IsTrans=0 WHERE ID in(11,12)", Host.Statements());
+            Assert.Empty(Host.Eas.Vouchers);
+            Assert.DoesNotContain(HostData.Entities[2274356].Rows, r => r["ID"].Equals(1));
+            Assert.Contains("UPDATE jzGeneralToll SET IsTrans=0 WHERE ID in(10)", Host.Statements());
         }
 
         [Fact]
