@@ -27,7 +27,7 @@ namespace JallevexHost
             host.Add("arap", new ArApExchangeService());
             host.Add("hlife", HLifeService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HLifeAccount.xml")));
             host.Add("scan", ScanAttachmentService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ScanConfig.xml")));
-            host.Add("eseal", ESeal());
+            host.Add("eseal", new ESealService(ESealApp).Load(Jallevex.Host.HostData.OutsideData("eseal")));
             host.Add("bank", new BankStatementService());
             host.Add("kft", new PayPlatformService());
             host.Add("mall", new MallService());
@@ -44,14 +44,14 @@ namespace JallevexHost
             host.Add("nccust", new NcCustomerService());
             host.Add("oa", OaService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TransLeaseContractConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("oa")));
             host.Add("teltetor", ScanStandardService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TELTETORConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("teltetor")));
-            host.Add("britelin", BriteLinService.FromConfig(Config("gdBriteLinConfig.xml")));
-            host.Add("tyc", TycPowerService.FromConfig(Config("TYCPowerConfig.xml")));
+            host.Add("britelin", BriteLinService.FromConfig(Config("gdBriteLinConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("britelin")));
+            host.Add("tyc", TycPowerService.FromConfig(Config("TYCPowerConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("tyc")));
             host.Add("gdeas", GdShareEasService.FromConfig(Config("gdShareWebServiceConfig.xml")));
             host.Add("zt", ZtInvoiceService.FromConfig(Config("ZTInvoiceConfig.xml")));
-            host.Add("sso", GdSignInService.FromConfig(Config("LoginConfig.xml")));
-            host.Add("account", GdAccountService.FromConfig(Config("LoginConfig.xml")));
+            host.Add("sso", GdSignInService.FromConfig(Config("LoginConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("sso")));
+            host.Add("account", GdAccountService.FromConfig(Config("LoginConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("account")));
             host.Add("salary", new SalaryService());
-            host.Add("tqmeter", new TqMeterService());
+            host.Add("tqmeter", new TqMeterService().Load(Jallevex.Host.HostData.OutsideData("tqmeter")));
             return host;
         }
 
@@ -59,13 +59,8 @@ namespace JallevexHost
         public const string NcUser = "jzuser";
         public const string NcPassword = "Nc#2024";
 
-        /// <summary>The e-seal service for the app of the approval's e-seal setting, with the seal account of the sample company.</summary>
-        public static ESealService ESeal()
-        {
-            var eseal = new ESealService("JZAPP01");
-            eseal.Accounts["91440300MA5D8X2K1Q"] = new System.Collections.Generic.List<string> { "公章", "财务专用章" };
-            return eseal;
-        }
+        /// <summary>The app the e-seal service serves: the app of the approval's e-seal setting.</summary>
+        public const string ESealApp = "JZAPP01";
 
         /// <summary>The statement FTP server (BankFileFtpConfig.xml), which records its file commands among the host's requests.</summary>
         public static FtpService Ftp { get; private set; }

@@ -8,7 +8,9 @@
 // room's account (and, for electricity, the kWh left at the unit price); it refuses an unknown
 // system number or token ("无效的TOKEN"), an unknown room, an amount that is not above zero, a
 // trace number it already took and an electricity top-up of a room whose supply is cut off (拉闸,
-// as after a month's settlement, until it is switched on again).
+// as after a month's settlement, until it is switched on again). The rooms come from the data file
+// ("outside" section "britelin": rooms with roomTag, elecResidue, elecUnitPrice, elecAccount,
+// switchedOn (true unless given), waterRead, waterAccount, waterUnitPrice and readTime).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -41,7 +43,7 @@ namespace ServiceStandIns
         /// <summary>The system number a token is given for (gdBriteLinConfig.xml systemNum).</summary>
         public string SystemNum { get; private set; }
         public HashSet<string> Tokens { get; } = new HashSet<string>();
-        /// <summary>The meters by room tag: two rooms to begin with (R101 with plenty left, R102 running low).</summary>
+        /// <summary>The meters by room tag.</summary>
         public Dictionary<string, BriteLinRoom> Rooms { get; } = new Dictionary<string, BriteLinRoom>();
         /// <summary>The top-ups taken, as sent, with the path they came by.</summary>
         public List<JObject> Recharges { get; } = new List<JObject>();
@@ -49,7 +51,6 @@ namespace ServiceStandIns
         public BriteLinService(string systemNum)
         {
             SystemNum = systemNum;
-            Reset();
         }
 
         public static BriteLinService FromConfig(string file)
@@ -57,16 +58,22 @@ namespace ServiceStandIns
             return new BriteLinService(IntegrateSettings.Read(file)["systemNum"]);
         }
 
-        /// <summary>Back to the two rooms and no top-ups; the tokens given stay valid, as the platform's sessions do.</summary>
-        public void Reset()
+        /// <summary>Holds the rooms of the data file's part for it (null: none) and no top-ups; the tokens given stay valid, as the platform's sessions do.</summary>
+        public BriteLinService Load(JToken data)
         {
             lock (gate)
             {
                 Recharges.Clear();
                 Rooms.Clear();
-                Rooms["R101"] = new BriteLinRoom { ElecResidue = 120.5m, ElecUnitPrice = 0.65m, WaterRead = 35.2m, WaterAccount = 40m, WaterUnitPrice = 3.2m, ReadTime = new DateTime(2024, 5, 20, 8, 0, 0) };
-                Rooms["R102"] = new BriteLinRoom { ElecResidue = 8m, ElecUnitPrice = 0.65m, ElecAccount = 5.2m, SwitchedOn = false, WaterRead = 12m, WaterAccount = 3.5m, WaterUnitPrice = 3.2m, ReadTime = new DateTime(2024, 5, 20, 8, 30, 0) };
+                foreach (JObject r in (data?["rooms"] as JArray ?? new JArray()).OfType<JObject>())
+                    Rooms[(string)r["roomTag"]] = new BriteLinRoom
+                    {
+                        ElecResidue = (decimal?)r["elecResidue"] ?? 0m, ElecUnitPrice = (decimal?)r["elecUnitPrice"] ?? 0m, ElecAccount = (decimal?)r["elecAccount"] ?? 0m,
+                        SwitchedOn = (bool?)r["switchedOn"] ?? true, WaterRead = (decimal?)r["waterRead"] ?? 0m, WaterAccount = (decimal?)r["waterAccount"] ?? 0m,
+                        WaterUnitPrice = (decimal?)r["waterUnitPrice"] ?? 0m, ReadTime = OutsideRecords.Time(r["readTime"]),
+                    };
             }
+            return this;
         }
 
         public void Answer(ServiceRequest request)

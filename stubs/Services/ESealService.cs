@@ -6,7 +6,8 @@
 // the PDF where its keyword stands and answers the sealed file ({"statusCode":"200","fileBase64":..,
 // "documentIds":docId}). It keeps what it sealed; it answers 401 for another app, 404 for a
 // company without an account, and 400 for another sign type, a seal the company lacks, a file that
-// is not a PDF or a PDF without the keyword.
+// is not a PDF or a PDF without the keyword. The seal accounts come from the data file ("outside"
+// section "eseal": accounts with unCreditCode and seals, the names of its seal types).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,6 +45,19 @@ namespace ServiceStandIns
         public ESealService(string appID)
         {
             this.appID = appID;
+        }
+
+        /// <summary>Holds the seal accounts of the data file's part for it (null: none) and no sealed files.</summary>
+        public ESealService Load(JToken data)
+        {
+            lock (gate)
+            {
+                Accounts.Clear();
+                Sealed.Clear();
+                foreach (JObject a in (data?["accounts"] as JArray ?? new JArray()).OfType<JObject>())
+                    Accounts[(string)a["unCreditCode"]] = (a["seals"] as JArray ?? new JArray()).Select(t => (string)t).ToList();
+            }
+            return this;
         }
 
         public void Answer(ServiceRequest request)

@@ -6,12 +6,14 @@
 // updateRequestLogAccountModel(List)(arg0 accounts, arg1 key) confirms that the system took them,
 // so later queries leave them out; commitRequestAccount(arg0) adds or changes an account, to be
 // pulled again. It refuses another system or key, an unknown account and an account without
-// operator ID or name (RetCode 1 with RetMsg).
+// operator ID or name (RetCode 1 with RetMsg). The accounts come from the data file ("outside"
+// section "account": accounts with oprId, emplId, name, deptName; confirmed when already pulled).
 using System.Collections.Generic;
 using System.Linq;
 using System.Security;
 using System.Text;
 using System.Xml;
+using Newtonsoft.Json.Linq;
 
 namespace ServiceStandIns
 {
@@ -36,14 +38,13 @@ namespace ServiceStandIns
         public string Name { get { return "account"; } }
         public string AppCode { get; private set; }
         public string Key { get; private set; }
-        /// <summary>The accounts: GD0001 and GD0002, not yet pulled, to begin with.</summary>
+        /// <summary>The accounts, in the order they were added.</summary>
         public List<DirectoryAccount> Accounts { get; } = new List<DirectoryAccount>();
 
         public GdAccountService(string appCode, string key)
         {
             AppCode = appCode;
             Key = key;
-            Reset();
         }
 
         /// <summary>The directory for the gd node of the plug-in's LoginConfig.xml (SysCode, Key).</summary>
@@ -53,16 +54,17 @@ namespace ServiceStandIns
             return new GdAccountService(gd["SysCode"], gd["Key"]);
         }
 
-        /// <summary>Back to the two accounts, neither pulled.</summary>
-        public void Reset()
+        /// <summary>Holds the accounts of the data file's part for it (null: none), numbering their request logs from 1.</summary>
+        public GdAccountService Load(JToken data)
         {
             lock (gate)
             {
                 Accounts.Clear();
                 lastLog = 0;
-                Add(new DirectoryAccount { OprId = "GD0001", EmplId = "E0001", Name = "赵敏", DeptName = "物业一部" });
-                Add(new DirectoryAccount { OprId = "GD0002", EmplId = "E0002", Name = "钱进", DeptName = "物业二部" });
+                foreach (JObject a in (data?["accounts"] as JArray ?? new JArray()).OfType<JObject>())
+                    Add(new DirectoryAccount { OprId = (string)a["oprId"], EmplId = (string)a["emplId"], Name = (string)a["name"], DeptName = (string)a["deptName"], Confirmed = (bool?)a["confirmed"] ?? false });
             }
+            return this;
         }
 
         void Add(DirectoryAccount account)

@@ -5,11 +5,14 @@
 // the right password of an active user; otherwise result false with the reason in message: the
 // app's credentials ("app info error"), the call type ("无调用接口权限"), the key ("校验失败"),
 // an unknown, disabled or locked user, or a wrong password (counted; the fifth in a row locks the
-// user).
+// user). The users come from the data file ("outside" section "sso": users with name, password,
+// and disabled or locked when so).
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Linq;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace ServiceStandIns
 {
@@ -31,7 +34,7 @@ namespace ServiceStandIns
         public string AppID { get; private set; }
         public string AppSecret { get; private set; }
         public string Key { get; private set; }
-        /// <summary>The users by name: zhangsan (active), lisi (disabled) and wangwu (locked) to begin with.</summary>
+        /// <summary>The users by name.</summary>
         public Dictionary<string, SignInUser> Users { get; } = new Dictionary<string, SignInUser>();
         /// <summary>The tickets given, by user.</summary>
         public List<string> Tickets { get; } = new List<string>();
@@ -41,7 +44,6 @@ namespace ServiceStandIns
             AppID = appID;
             AppSecret = appSecret;
             Key = key;
-            Reset();
         }
 
         /// <summary>The service for the gd node of the plug-in's LoginConfig.xml (AppID, AppKey, Key).</summary>
@@ -51,17 +53,17 @@ namespace ServiceStandIns
             return new GdSignInService(gd["AppID"], gd["AppKey"], gd["Key"]);
         }
 
-        /// <summary>Back to the three users, no failures and no tickets.</summary>
-        public void Reset()
+        /// <summary>Holds the users of the data file's part for it (null: none), without failures, and no tickets.</summary>
+        public GdSignInService Load(JToken data)
         {
             lock (gate)
             {
                 Users.Clear();
                 Tickets.Clear();
-                Users["zhangsan"] = new SignInUser { Password = "Zs#2024" };
-                Users["lisi"] = new SignInUser { Password = "Ls#2024", Disabled = true };
-                Users["wangwu"] = new SignInUser { Password = "Ww#2024", Locked = true };
+                foreach (JObject u in (data?["users"] as JArray ?? new JArray()).OfType<JObject>())
+                    Users[(string)u["name"]] = new SignInUser { Password = (string)u["password"], Disabled = (bool?)u["disabled"] ?? false, Locked = (bool?)u["locked"] ?? false };
             }
+            return this;
         }
 
         public void Answer(ServiceRequest request)

@@ -9,7 +9,9 @@
 // signed (sign: MD5 of the values in key order and the nonce) and answer, signed the same way,
 // {"status":"SUCCESS","response_content":[{opr_id, status SUCCESS|FAIL, error_msg,
 // resolve_time}],"timestamp"}. It holds its meters' balances by collector (cid) and meter number:
-// a recharge adds the money, a reset clears the balance, opening an account sets it. It serves
+// a recharge adds the money, a reset clears the balance, opening an account sets it. The meters
+// come from the data file ("outside" section "tqmeter": meters with cid, address, kind water|ele,
+// use and balance), and each reports that use and balance every midnight. It serves
 // one client (auth code tq-auth-0001, nonce tqnonce01) and refuses another auth code or a bad
 // sign (status FAIL); per command, an unknown meter, a meter of the other kind, an operation ID it
 // already took and a money that is not above zero (recharge) or below zero (opening).
@@ -39,29 +41,25 @@ namespace ServiceStandIns
         readonly object gate = new object();
 
         public string Name { get { return "tqmeter"; } }
-        /// <summary>The meters by "cid/address": water meter C100/W001 and electricity meter C100/E001 to begin with.</summary>
+        /// <summary>The meters by "cid/address".</summary>
         public Dictionary<string, TqMeter> Meters { get; } = new Dictionary<string, TqMeter>();
         /// <summary>The commands carried out, as sent, with the path they came by.</summary>
         public List<JObject> Commands { get; } = new List<JObject>();
         /// <summary>The reading queries, as their query strings came.</summary>
         public List<string> HistoryQueries { get; } = new List<string>();
 
-        public TqMeterService()
-        {
-            Reset();
-        }
-
-        /// <summary>Back to the two meters and no commands or queries.</summary>
-        public void Reset()
+        /// <summary>Holds the meters of the data file's part for it (null: none), and no commands or queries.</summary>
+        public TqMeterService Load(JToken data)
         {
             lock (gate)
             {
                 Commands.Clear();
                 HistoryQueries.Clear();
                 Meters.Clear();
-                Meters["C100/W001"] = new TqMeter { Kind = "water", Balance = 87.5m, Use = 12.5m };
-                Meters["C100/E001"] = new TqMeter { Kind = "ele", Balance = 35.2m, Use = 240m };
+                foreach (JObject m in (data?["meters"] as JArray ?? new JArray()).OfType<JObject>())
+                    Meters[m["cid"] + "/" + m["address"]] = new TqMeter { Kind = (string)m["kind"], Balance = (decimal?)m["balance"] ?? 0m, Use = (decimal?)m["use"] ?? 0m };
             }
+            return this;
         }
 
         public void Answer(ServiceRequest request)

@@ -3,13 +3,16 @@
 // answers {"code","msg","data":{"Code","Time","Value"}}, code "0" with the meter's reading at that
 // time. It holds its meters' readings, each meter counting up from its start reading at its daily
 // use, and refuses the wrong account, an unknown meter, and a time that is not a time or comes
-// before the meter was fitted.
+// before the meter was fitted. The meters come from the data file ("outside" section "tyc": meters
+// with code, start (the day it was fitted), startValue and dailyUse).
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Globalization;
+using System.Linq;
 using System.Xml;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace ServiceStandIns
 {
@@ -27,18 +30,23 @@ namespace ServiceStandIns
         public string User { get; private set; }
         public string Pass { get; private set; }
         public string ApiID { get; private set; }
-        /// <summary>The meters by number: 1001 (electricity) and 2001 (water) to begin with.</summary>
-        public Dictionary<string, TycMeter> Meters { get; } = new Dictionary<string, TycMeter>
-        {
-            { "1001", new TycMeter { Start = new DateTime(2024, 1, 1), StartValue = 1000m, DailyUse = 12.5m } },
-            { "2001", new TycMeter { Start = new DateTime(2024, 1, 1), StartValue = 200m, DailyUse = 0.8m } },
-        };
+        /// <summary>The meters by number.</summary>
+        public Dictionary<string, TycMeter> Meters { get; } = new Dictionary<string, TycMeter>();
 
         public TycPowerService(string user, string pass, string apiID)
         {
             User = user;
             Pass = pass;
             ApiID = apiID;
+        }
+
+        /// <summary>Holds the meters of the data file's part for it (null: none).</summary>
+        public TycPowerService Load(JToken data)
+        {
+            Meters.Clear();
+            foreach (JObject m in (data?["meters"] as JArray ?? new JArray()).OfType<JObject>())
+                Meters[(string)m["code"]] = new TycMeter { Start = OutsideRecords.Time(m["start"]), StartValue = (decimal?)m["startValue"] ?? 0m, DailyUse = (decimal?)m["dailyUse"] ?? 0m };
+            return this;
         }
 
         public static TycPowerService FromConfig(string file)

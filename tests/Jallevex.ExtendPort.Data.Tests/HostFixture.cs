@@ -107,7 +107,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             arap.Bills.Clear();
             hlife.Receipts.Clear(); hlife.Refunds.Clear();
             scan.Annexes.Clear();
-            eseal.Sealed.Clear();
+            eseal.Load(HostData.OutsideData("eseal"));
             // The bank, payment, mall, gateway and settlement stand-ins start again from their own books, the FTP server from its files.
             services.Add("bank", Bank = new ServiceStandIns.BankStatementService());
             services.Add("kft", Kft = new ServiceStandIns.PayPlatformService());
@@ -125,13 +125,14 @@ namespace Jallevex.ExtendPort.Data.Tests
             ncCustomer.Customers.Clear(); ncCustomer.Calls.Clear();
             oa.Load(HostData.OutsideData("oa"));
             scanStandard.Load(HostData.OutsideData("teltetor"));
-            briteLin.Reset();
+            briteLin.Load(HostData.OutsideData("britelin"));
+            tyc.Load(HostData.OutsideData("tyc"));
             gdEas.Reset();
             zt.Invoices.Clear(); zt.Notices.Clear();
-            signIn.Reset();
-            accounts.Reset();
+            signIn.Load(HostData.OutsideData("sso"));
+            accounts.Load(HostData.OutsideData("account"));
             salary.Entries.Clear();
-            tqMeter.Reset();
+            tqMeter.Load(HostData.OutsideData("tqmeter"));
             lock (services.Requests) services.Requests.Clear();
             return new Platform();
         }
@@ -159,7 +160,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("arap", arap = new ServiceStandIns.ArApExchangeService());
             services.Add("hlife", hlife = ServiceStandIns.HLifeService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HLifeAccount.xml")));
             services.Add("scan", scan = ServiceStandIns.ScanAttachmentService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ScanConfig.xml")));
-            services.Add("eseal", eseal = OutsideSystems.ESeal());
+            services.Add("eseal", eseal = new ServiceStandIns.ESealService(OutsideSystems.ESealApp));
             ftp = ServiceStandIns.FtpService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BankFileFtpConfig.xml"), services);
             services.Add("servicedesk", serviceDesk = new ServiceStandIns.ServiceDeskService());
             services.Add("yzy", yzy = ServiceStandIns.YzyWorkflowService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "YZYCallConfig.xml")));
