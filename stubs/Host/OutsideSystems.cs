@@ -14,7 +14,7 @@ namespace JallevexHost
         {
             var host = new ServiceHost(port);
             host.Add("eas", new EasShareCenterService(EasSetting("AESKey"), EasSetting("UserName"), EasSetting("Password")));
-            host.Add("image", new ImageService(EasSetting("ak"), EasSetting("sk")));
+            host.Add("image", new ImageService(EasSetting("ak"), EasSetting("sk")).Load(Jallevex.Host.HostData.OutsideData("image")));
             host.Add("einvoice", new InvoicePdfService());
             host.Add("park", new ParkingService());
             host.Add("ncc", NccService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NCCUFConfig.xml")));
@@ -26,7 +26,7 @@ namespace JallevexHost
             host.Add("ncbill", new NcBillService(NcUser, NcPassword));
             host.Add("arap", new ArApExchangeService());
             host.Add("hlife", HLifeService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HLifeAccount.xml")));
-            host.Add("scan", ScanAttachmentService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ScanConfig.xml")));
+            host.Add("scan", ScanAttachmentService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ScanConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("scan")));
             host.Add("eseal", ESeal());
             host.Add("bank", new BankStatementService());
             host.Add("kft", new PayPlatformService());

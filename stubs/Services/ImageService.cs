@@ -3,7 +3,9 @@
 // JSON interface (POST {base}/scan, /view, /delete, /scanStatus, /forbidUpload, replying
 // {"code","message","body"}; DELETE {base}/attach/{attachid}), and its archive uploads (a signed
 // multipart POST {base}/attach of one PDF, and POST .../uploadAttachBatchSort of download
-// addresses). It keeps the images by image number, the attachments by attachid, and every call.
+// addresses). It keeps the images by image number, the attachments by attachid, and every call;
+// the images and attachments it holds at the start come from the data file ("outside" section
+// "image": images with imageNo, status, forbidden and files; attachments with attachid and file).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -62,6 +64,25 @@ namespace ServiceStandIns
         /// <summary>Attachments by attachid (file name as value): what DELETE {base}/attach/{attachid} removes.</summary>
         public Dictionary<string, string> Attachments { get; } = new Dictionary<string, string>();
         public List<ImageCall> Calls { get; } = new List<ImageCall>();
+
+        /// <summary>Holds the images and attachments of the data file's part for it (null: none), and forgets its calls.</summary>
+        public ImageService Load(JToken data)
+        {
+            lock (gate)
+            {
+                Images.Clear(); Attachments.Clear(); Calls.Clear();
+                lastAttach = 0;
+                foreach (JObject i in (data?["images"] as JArray ?? new JArray()).OfType<JObject>())
+                {
+                    ImageRecord image = Image(Text(i, "imageNo"), Text(i, "status"));
+                    image.Forbidden = (bool?)i["forbidden"] ?? false;
+                    image.Files.AddRange((i["files"] as JArray ?? new JArray()).Select(f => (string)f));
+                }
+                foreach (JObject a in (data?["attachments"] as JArray ?? new JArray()).OfType<JObject>())
+                    Attachments[Text(a, "attachid")] = Text(a, "file");
+            }
+            return this;
+        }
 
         public void Answer(ServiceRequest request)
         {
@@ -299,7 +320,8 @@ namespace ServiceStandIns
 
         JObject NewAttachment(string barcode, string baseUrl)
         {
-            string id = "A" + (++lastAttach);
+            string id;
+            do id = "A" + (++lastAttach); while (Attachments.ContainsKey(id));
             Attachments[id] = barcode + ".pdf";
             Image(barcode, "STORED").Files.Add(id);
             return new JObject { ["attachid"] = id, ["url"] = baseUrl + "/attach/" + id };

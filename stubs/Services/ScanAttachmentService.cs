@@ -4,7 +4,9 @@
 // "errorMsg":..,"annexId":..}; /annex/preview (annexId in the query or the body) answered with the
 // annex's name, extension and data; /annex/delete (annexId) and /annex/findAnnexTypes
 // (systemCode). It numbers the annexes it keeps; it answers errorCode 400 for a missing field,
-// another system code or data that is not Base64, and 404 for an annex it does not hold.
+// another system code or data that is not Base64, and 404 for an annex it does not hold. The annexes
+// it holds at the start come from the data file ("outside" section "scan": annexes with annexId and
+// the upload's fields).
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -37,6 +39,19 @@ namespace ServiceStandIns
         public ScanAttachmentService(string systemCode)
         {
             this.systemCode = systemCode;
+        }
+
+        /// <summary>Holds the annexes of the data file's part for it (null: none).</summary>
+        public ScanAttachmentService Load(JToken data)
+        {
+            lock (gate)
+            {
+                Annexes.Clear();
+                lastID = 0;
+                foreach (JObject a in (data?["annexes"] as JArray ?? new JArray()).OfType<JObject>())
+                    Annexes.Add(new ScanAnnex { AnnexID = (string)a["annexId"], Fields = UploadFields.ToDictionary(f => f, f => (string)a[f]) });
+            }
+            return this;
         }
 
         /// <summary>The stand-in for the system code of the plug-in's ScanConfig.xml (file).</summary>
@@ -78,7 +93,9 @@ namespace ServiceStandIns
             if (form["systemCode"] != systemCode) return Reply("400", "系统编码[" + form["systemCode"] + "]不存在");
             try { Convert.FromBase64String(form["fileBaseData"]); }
             catch (FormatException) { return Reply("400", "文件内容不是Base64"); }
-            var annex = new ScanAnnex { AnnexID = "AX" + (++lastID).ToString("000000"), Fields = UploadFields.ToDictionary(f => f, f => form[f]) };
+            string id;
+            do id = "AX" + (++lastID).ToString("000000"); while (Annexes.Any(a => a.AnnexID == id));
+            var annex = new ScanAnnex { AnnexID = id, Fields = UploadFields.ToDictionary(f => f, f => form[f]) };
             Annexes.Add(annex);
             JObject reply = JObject.Parse(Reply("200", "上传成功：" + annex.Fields["annexName"] + "." + annex.Fields["fileExtension"]));
             reply["annexId"] = annex.AnnexID;

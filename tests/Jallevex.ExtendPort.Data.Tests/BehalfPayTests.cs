@@ -60,7 +60,6 @@ namespace Jallevex.ExtendPort.Data.Tests
         public void DeletingAPaymentClosesItsImageToUploads()
         {
             var platform = Host.LoadData("recpaybill.json");
-            Host.Image.Images["URP61-2275176-DF0001"] = new ServiceStandIns.ImageRecord { ImageNo = "URP61-2275176-DF0001", Status = "SCAN" };
 
             Assert.Equal("passed", platform.Validate(Behalf, "delete", 2275176, 1));
             Assert.True(Host.Image.Images["URP61-2275176-DF0001"].Forbidden);

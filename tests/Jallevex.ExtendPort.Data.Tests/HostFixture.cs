@@ -92,9 +92,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             eas.Bills.Clear();
             eas.Calls.Clear();
             eas.Suppliers.Clear();
-            image.Images.Clear();
-            image.Attachments.Clear();
-            image.Calls.Clear();
+            image.Load(HostData.OutsideData("image"));
             park.Refunds.Clear();
             ncc.Documents.Clear();
             ncc.Providers.Clear();
@@ -106,7 +104,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             ncBill.Bills.Clear();
             arap.Bills.Clear();
             hlife.Receipts.Clear(); hlife.Refunds.Clear();
-            scan.Annexes.Clear();
+            scan.Load(HostData.OutsideData("scan"));
             eseal.Sealed.Clear();
             // The bank, payment, mall, gateway and settlement stand-ins start again from their own books, the FTP server from its files.
             services.Add("bank", Bank = new ServiceStandIns.BankStatementService());

@@ -41,19 +41,19 @@ namespace Jallevex.ExtendPort.Data.Tests
         [Fact]
         public void ABillScannedBeforeKeepsItsStoredImageNumber()
         {
-            Host.Image.Images["JALLEVEXOLD9-2274448-FY003"] = new ServiceStandIns.ImageRecord { ImageNo = "JALLEVEXOLD9-2274448-FY003", Status = "SCAN" };
             Assert.EndsWith("/view/JALLEVEXOLD9-2274448-FY003", (string)Call("ImageView", "2274448", "\"FY003\""));
+
+            // A void reaches the same image and forgets the stored number.
+            Assert.Equal(true, Call("DestoryImage", "2274448", "\"FY003\""));
+            Assert.DoesNotContain("JALLEVEXOLD9-2274448-FY003", Host.Image.Images.Keys);
+            Assert.Empty(HostData.Entities[2274514].Rows);
         }
 
         [Fact]
-        public void AForbiddenImageTakesNoScanAndAVoidRemovesIt()
+        public void AForbiddenImageTakesNoScan()
         {
-            Call("GetImageHomeUrl", "2274448", "5", "7", "\"张三\"");
-            Assert.Equal(true, Call("FobidImageUpload", "2274448", "\"FY001\""));
-            Assert.StartsWith("影像扫描失败", Refusal("GetImageHomeUrl", "2274448", "5", "7", "\"张三\""));
-
-            Assert.Equal(true, Call("DestoryImage", "2274448", "\"FY001\""));
-            Assert.Empty(Host.Image.Images);
+            Assert.Equal(true, Call("FobidImageUpload", "2274448", "\"FY004\""));
+            Assert.StartsWith("影像扫描失败", Refusal("GetImageHomeUrl", "2274448", "9", "7", "\"张三\""));
         }
 
         [Fact]
@@ -78,11 +78,11 @@ namespace Jallevex.ExtendPort.Data.Tests
         [Fact]
         public void AnArchivedPdfIsDeletedOrItsDeletionQueued()
         {
-            Host.Image.Attachments["A100"] = "JLX-044031900111-00000001.pdf";
             Assert.Equal("Y", Call("DetelePDFFile", "\"2274448\"", "\"5\""));
             Assert.Empty(HostData.Entities[2275314].Rows);
 
             platform = Host.LoadData("images.json");
+            Host.Image.Attachments.Remove("A100");
             Assert.StartsWith("返回信息附件A100不存在", (string)Call("DetelePDFFile", "\"2274448\"", "\"5\""));
             var queued = HostData.Entities[2275324].Rows.Last();
             Assert.Equal("DELETE", queued["RequestMethod"]);

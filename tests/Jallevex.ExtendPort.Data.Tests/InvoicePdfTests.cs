@@ -36,6 +36,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             Host.LoadData("images.json");
             Host.UseActset();
             HostData.Queries.Add(new QueryAnswer { Match = "from jzUserRole", Rows = { new Dictionary<string, object> { { "SysUserID", 1 } } } });
+            Host.Image.Attachments.Remove("A100");
 
             new JallevexHost.Platform().Timer("Jallevex.ExtendPort.Data.ShareCenter.NORMEDORDataTimer", new List<int> { 1 });
 
@@ -52,7 +53,6 @@ namespace Jallevex.ExtendPort.Data.Tests
             Host.LoadData("images.json");
             Host.UseActset();
             HostData.Queries.Add(new QueryAnswer { Match = "from jzUserRole", Rows = { new Dictionary<string, object> { { "SysUserID", 1 } } } });
-            Host.Image.Attachments["A100"] = "JLX-044031900111-00000001.pdf";
 
             new JallevexHost.Platform().Timer("Jallevex.ExtendPort.Data.ShareCenter.NORMEDORDataTimer", new List<int> { 1 });
 

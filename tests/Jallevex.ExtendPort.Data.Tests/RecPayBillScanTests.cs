@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Jallevex.ExtendPort.Data.Tests
 {
-    /// <summary>Attachments of work orders kept by the scan-attachment service (ScanConfig.xml).</summary>
+    /// <summary>Attachments of work orders kept by the scan-attachment service (ScanConfig.xml), which holds AX000001 from recpaybill.json.</summary>
     [Collection("host")]
     public class RecPayBillScanTests
     {
@@ -23,7 +23,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             Host.LoadData("recpaybill.json");
             var result = Call("UploadFile", Upload);
 
-            var annex = Host.Scan.Annexes.Single();
+            var annex = Host.Scan.Annexes.Last();
             Assert.Equal(new KeyValuePair<bool, string>(true, annex.AnnexID), result);
             Assert.Equal(new[] { "PMS", "RecPayBill", "收付款工单", "收款回单" }, new[] { "systemCode", "businessType", "businessName", "annexName" }.Select(f => annex.Fields[f]).ToArray());
         }
@@ -32,32 +32,31 @@ namespace Jallevex.ExtendPort.Data.Tests
         public void AnUploadWithAFieldMissingIsRefusedBeforeItIsSent()
         {
             Host.LoadData("recpaybill.json");
+            int held = Host.Scan.Annexes.Count;
             Assert.Equal(new KeyValuePair<bool, string>(false, "上传失败,请确认参数项是否正确!"), Call("UploadFile", "{ 'businessCode': 'SK0001' }"));
             Assert.Equal(new KeyValuePair<bool, string>(false, "上传失败,文档名称为必填项!"), Call("UploadFile", Upload.Replace("收款回单", "")));
-            Assert.Empty(Host.Scan.Annexes);
+            Assert.Equal(held, Host.Scan.Annexes.Count);
         }
 
         [Fact]
-        public void AnUploadedFileIsPreviewed()
+        public void AHeldFileIsPreviewed()
         {
             Host.LoadData("recpaybill.json");
-            string annex = Call("UploadFile", Upload).Value;
 
-            var result = Call("PreviewFile", "'" + annex + "'");
+            var result = Call("PreviewFile", "'AX000001'");
 
             Assert.True(result.Key);
             Assert.Equal("收款回单", (string)JObject.Parse(result.Value)["annexName"]);
         }
 
         [Fact]
-        public void AnUploadedFileIsDeletedOnceAndThenIsUnknown()
+        public void AHeldFileIsDeletedOnceAndThenIsUnknown()
         {
             Host.LoadData("recpaybill.json");
-            string annex = Call("UploadFile", Upload).Value;
 
-            Assert.Equal(new KeyValuePair<bool, string>(true, "附件[" + annex + "]已删除"), Call("DeleteFile", "'" + annex + "'"));
-            Assert.Empty(Host.Scan.Annexes);
-            Assert.Equal(new KeyValuePair<bool, string>(false, "附件[" + annex + "]不存在"), Call("DeleteFile", "'" + annex + "'"));
+            Assert.Equal(new KeyValuePair<bool, string>(true, "附件[AX000001]已删除"), Call("DeleteFile", "'AX000001'"));
+            Assert.DoesNotContain(Host.Scan.Annexes, a => a.AnnexID == "AX000001");
+            Assert.Equal(new KeyValuePair<bool, string>(false, "附件[AX000001]不存在"), Call("DeleteFile", "'AX000001'"));
         }
     }
 }
