@@ -89,9 +89,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             HostData.Load(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, fileName));
             Start();
             eas.Load(HostData.OutsideData("eas"));
-            image.Images.Clear();
-            image.Attachments.Clear();
-            image.Calls.Clear();
+            image.Load(HostData.OutsideData("image"));
             park.Refunds.Clear();
             ncc.Documents.Clear();
             ncc.Providers.Clear();
@@ -103,7 +101,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             ncBill.Bills.Clear();
             arap.Bills.Clear();
             hlife.Receipts.Clear(); hlife.Refunds.Clear();
-            scan.Annexes.Clear();
+            scan.Load(HostData.OutsideData("scan"));
             eseal.Load(HostData.OutsideData("eseal"));
             // The bank, payment, mall, gateway and settlement stand-ins start again from their own books, the FTP server from its files.
             services.Add("bank", Bank = new ServiceStandIns.BankStatementService());
