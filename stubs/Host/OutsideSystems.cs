@@ -28,13 +28,13 @@ namespace JallevexHost
             host.Add("hlife", HLifeService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HLifeAccount.xml")));
             host.Add("scan", ScanAttachmentService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ScanConfig.xml")));
             host.Add("eseal", ESeal());
-            host.Add("bank", new BankStatementService());
-            host.Add("kft", new PayPlatformService());
-            host.Add("mall", new MallService());
-            host.Add("gdrc", new GdrcGatewayService());
-            host.Add("settle", new SettlementFileService());
-            host.Add("paybill", new PayBillService());
-            Ftp = FtpService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BankFileFtpConfig.xml"), host);
+            host.Add("bank", new BankStatementService().Load(Jallevex.Host.HostData.OutsideData("bank")));
+            host.Add("kft", new PayPlatformService().Load(Jallevex.Host.HostData.OutsideData("kft")));
+            host.Add("mall", new MallService().Load(Jallevex.Host.HostData.OutsideData("mall")));
+            host.Add("gdrc", new GdrcGatewayService().Load(Jallevex.Host.HostData.OutsideData("gdrc")));
+            host.Add("settle", new SettlementFileService().Load(Jallevex.Host.HostData.OutsideData("settle")));
+            host.Add("paybill", new PayBillService().Load(Jallevex.Host.HostData.OutsideData("paybill")));
+            Ftp = FtpService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BankFileFtpConfig.xml"), host).Load(Jallevex.Host.HostData.OutsideData("ftp"));
             host.Add("servicedesk", new ServiceDeskService());
             host.Add("yzy", YzyWorkflowService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "YZYCallConfig.xml")));
             host.Add("mdm", MasterDataEsbService.FromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MasterDataConfig.xml")).Load(Jallevex.Host.HostData.OutsideData("mdm")));
@@ -67,7 +67,7 @@ namespace JallevexHost
             return eseal;
         }
 
-        /// <summary>The statement FTP server (BankFileFtpConfig.xml), which records its file commands among the host's requests.</summary>
+        /// <summary>The statement FTP server (BankFileFtpConfig.xml), which records its file commands among the host's requests; its files are the data file's outside section "ftp".</summary>
         public static FtpService Ftp { get; private set; }
 
 

@@ -10,7 +10,9 @@
 //  - WebUrl itself: the QryAccDtl form post (message=&lt;trade&gt; XML with head organCode/sysCode
 //    and body accountCode, beginDate, endDate), answering &lt;trade&gt;&lt;record&gt;&lt;entity&gt;...
 // Only the systems it knows (sysId and secret) are answered; a bad sign, an unknown account or
-// an unreadable request is refused.
+// an unreadable request is refused. The systems and the book come from the data file's "outside"
+// section "bank" (systems: secret by sysId; lines: the transactions, a day relative to the run as
+// "{today-1} 10:00").
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -32,7 +34,7 @@ namespace ServiceStandIns
         {
             public string Account;
             public string AccountName;
-            public string BankName = "招商银行深圳分行";
+            public string BankName;
             public DateTime Time;
             public string FlowNo;
             public decimal Amount;
@@ -62,12 +64,16 @@ namespace ServiceStandIns
         /// <summary>The queries answered, as their interface ("json", "soap", "form") and request text.</summary>
         public List<KeyValuePair<string, string>> Calls { get; } = new List<KeyValuePair<string, string>>();
 
-        public BankStatementService()
+        /// <summary>
+        /// Knows the systems and holds the lines of the data file's part for it (null: none): "systems" the secrets by
+        /// sysId, "lines" the transactions (BankLine's fields by name), and holds no calls.
+        /// </summary>
+        public BankStatementService Load(JToken data)
         {
-            Systems["SYS01"] = "BTK3y2024";
-            // The account of the data's settlement account 1, with a transfer in yesterday and one today.
-            Lines.Add(new BankLine { Account = "755900000110101", AccountName = "甲物业管理处", Time = DateTime.Today.AddDays(-1).AddHours(10), FlowNo = "BK" + DateTime.Today.AddDays(-1).ToString("yyyyMMdd") + "001", Amount = 300m, PayAccount = "6222000011112222", PayName = "李雷", PayBank = "工商银行", ModeCode = "01", ModeName = "转账", Abstract = "物业费", Balance = 10300m });
-            Lines.Add(new BankLine { Account = "755900000110101", AccountName = "甲物业管理处", Time = DateTime.Today.AddHours(9), FlowNo = "BK" + DateTime.Today.ToString("yyyyMMdd") + "001", Amount = 120m, PayAccount = "6222000033334444", PayName = "韩梅", PayBank = "建设银行", ModeCode = "01", ModeName = "转账", Abstract = "停车费", Balance = 10420m });
+            OutsideRecords.Replace(Systems, data?["systems"]);
+            OutsideRecords.Replace(Lines, data?["lines"]);
+            lock (Calls) Calls.Clear();
+            return this;
         }
 
         public void Answer(ServiceRequest request)

@@ -2,7 +2,9 @@
 // statement files (BankFileFtpConfig.xml, BankFileConfig and CMPayFileConfig): a small FTP server
 // on 127.0.0.1 with one user, passive transfers, Windows-style (IIS) directory listings, file
 // times (MDTM), downloads and uploads. It keeps the files it holds by path, and records each file
-// command with its reply among the outside systems' requests.
+// command with its reply among the outside systems' requests. The files it holds at the start come
+// from the data file's "outside" section "ftp" (files: path and rows, an .xlsx path as a workbook,
+// any other as CSV).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -13,6 +15,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Xml;
+using Newtonsoft.Json.Linq;
 
 namespace ServiceStandIns
 {
@@ -44,33 +47,27 @@ namespace ServiceStandIns
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            Reset();
             new Thread(Accept) { IsBackground = true }.Start();
         }
 
         /// <summary>
-        /// Back to the files the channels left: yesterday's bank statement workbook in bank/ (the
-        /// data's bank receipt FT0001 and an unknown FT0002) and the mobile payment channel's
-        /// statement in cmpay/ (the data's other receipt CM0001 and an unknown CM0002).
+        /// Holds the files of the data file's part for it (null: none): "files", each a path and its rows of cells,
+        /// written as the one sheet of a workbook for a path ending .xlsx, else as CSV lines (cells joined by ",",
+        /// each line ended by CRLF) in UTF-8; a path or cell may name a day relative to the run ("{today-1:yyyyMMdd}").
         /// </summary>
-        public void Reset()
+        public FtpService Load(JToken data)
         {
-            DateTime day = DateTime.Today.AddDays(-1);
             lock (Files)
             {
                 Files.Clear();
-                Put("bank/BANK" + day.ToString("yyyyMMdd") + ".xlsx", Xlsx.Sheet(new[]
+                foreach (JObject file in (data?["files"] as JArray ?? new JArray()).OfType<JObject>())
                 {
-                    new[] { "交易流水号", "交易金额", "交易日期", "商户号" },
-                    new[] { "FT0001", "150.00", day.ToString("yyyy-MM-dd"), "755900000110101" },
-                    new[] { "FT0002", "99.00", day.ToString("yyyy-MM-dd"), "755900000110101" },
-                }), DateTime.Now);
-                var csv = new StringBuilder("中国移动和包对账单\r\n商户名称,甲物业管理处\r\n商户账号,CMP001\r\n对账日期," + day.ToString("yyyyMMdd") + "\r\n");
-                for (int i = 5; i <= 15; i++) csv.Append(i == 15 ? "交易日期,商户订单号,支付订单号,交易流水号,订单类型,支付方式,子商户号,子商户名称,终端号,APPID,APP名称,终端,渠道,交易状态,订单名称,收款账号,收款户名,订单金额,手续费,结算金额,代理手续费,代理分润,原订单号,备注\r\n" : "#\r\n");
-                csv.Append(day.ToString("yyyyMMdd") + "101500,MO0001,CM0001,TR0001,支付,和包,S01,甲物业,T01,AP01,物业,APP,和包,成功,物业费,CMP001,甲物业管理处,60.00,0.18,59.82,0,0,0,物业费\r\n");
-                csv.Append(day.ToString("yyyyMMdd") + "111500,MO0002,CM0002,TR0002,支付,和包,S01,甲物业,T01,AP01,物业,APP,和包,成功,停车费,CMP001,甲物业管理处,30.00,0.09,29.91,0,0,0,停车费\r\n");
-                Put("cmpay/CMPAY" + day.ToString("yyyyMMdd") + ".csv", Encoding.UTF8.GetBytes(csv.ToString()), DateTime.Now);
+                    string path = OutsideRecords.Text(file["path"]);
+                    List<string[]> rows = (file["rows"] as JArray ?? new JArray()).Select(r => r.Select(OutsideRecords.Text).ToArray()).ToList();
+                    Put(path, path.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase) ? Xlsx.Sheet(rows) : Encoding.UTF8.GetBytes(string.Concat(rows.Select(r => string.Join(",", r) + "\r\n"))), DateTime.Now);
+                }
             }
+            return this;
         }
 
         /// <summary>The server of BankFileFtpConfig.xml's BankFileConfig: its port, user and password.</summary>

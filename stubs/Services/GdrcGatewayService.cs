@@ -7,7 +7,8 @@
 // {date} a file ID for the merchant's (cstId's) statement of that day, downloadFile {fileId} the
 // statement's CSV (fileContent: a count line, then per trade time, merchant, terminal, order,
 // channel number, original order, type 01 pay / 02 refund, pay method, status S / RS, amount, ...,
-// fee at field 15, remark).
+// fee at field 15, remark). The apps and trades come from the data file's "outside" section "gdrc"
+// (apps: public key by appId; trades).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -51,13 +52,17 @@ namespace ServiceStandIns
 
         readonly Dictionary<string, Token> tokens = new Dictionary<string, Token>();
 
-        public GdrcGatewayService()
+        /// <summary>
+        /// Knows the apps and holds the trades of the data file's part for it (null: none): "apps" the public keys by
+        /// appId, "trades" GdrcTrade's fields by name; it holds no tokens or files.
+        /// </summary>
+        public GdrcGatewayService Load(JToken data)
         {
-            Apps["GD100"] = "<RSAKeyValue><Modulus>m73hD3uKzuDR1AM9RS3j9ng+bCwqR69Sq/teNRNGo9ZmU6oOrzaInkJmRIuFFXHb5NvmghWdT1NGYRaYOwdfGNE6MKpV4aivBpHoXGvsYoDYK7lO9oZXWyEr4wBBaM+KbNEshvqRcIFb2F3ae7hWhzYER+e2J9w2w7+p272tVWM=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
-            var day = new DateTime(2024, 5, 30);
-            Trades.Add(new GdrcTrade { Merchant = "GDC01", Time = day.AddHours(9), OrderNo = "GO0001", ChannelNo = "GCH0001", Amount = 88m, Fee = 0.44m, Remark = "物业费" });
-            Trades.Add(new GdrcTrade { Merchant = "GDC01", Time = day.AddHours(10), OrderNo = "GO0002", ChannelNo = "GCH0002", PayMethod = "ALIPAY_BCTP", Amount = 20m, Fee = 0.1m, Remark = "停车费" });
-            Trades.Add(new GdrcTrade { Merchant = "GDC01", Time = day.AddHours(17), OrderNo = "GR0001", ChannelNo = "GCH0003", OriginalOrderNo = "GO0001", Type = "02", Status = "RS", Amount = 88m, Fee = 0m, Remark = "退款" });
+            lock (tokens) tokens.Clear();
+            OutsideRecords.Replace(Apps, data?["apps"]);
+            OutsideRecords.Replace(Trades, data?["trades"]);
+            lock (Files) Files.Clear();
+            return this;
         }
 
         public void Answer(ServiceRequest request)

@@ -3,6 +3,7 @@
 // operation, DownloadMallTradeRecord(param), whose param is the JSON {SecMerchantId, BeginDate,
 // EndDate} and whose result is the JSON {IsSuccess, ErrorMessage, Items[]} of the mall orders it
 // holds in [BeginDate, EndDate). An unknown merchant or unreadable param is answered IsSuccess false.
+// The trades come from the data file's "outside" section "mall" (trades).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -34,10 +35,12 @@ namespace ServiceStandIns
         /// <summary>The param of each DownloadMallTradeRecord call.</summary>
         public List<string> Calls { get; } = new List<string>();
 
-        public MallService()
+        /// <summary>Holds the trades of the data file's part for it (null: none; "trades", MallTrade's fields by name), and no calls.</summary>
+        public MallService Load(JToken data)
         {
-            Trades.Add(new MallTrade { Merchant = "M001", OrderNo = "PO0001", ChannelNo = "CH0001", PayTime = new DateTime(2024, 5, 30, 9, 0, 0), Amount = 120m, ProCustId = 5 });
-            Trades.Add(new MallTrade { Merchant = "M001", OrderNo = "MO0009", ChannelNo = "CH0009", PayTime = new DateTime(2024, 5, 30, 11, 30, 0), Amount = 45.5m, ProCustId = 6 });
+            OutsideRecords.Replace(Trades, data?["trades"]);
+            lock (Calls) Calls.Clear();
+            return this;
         }
 
         public void Answer(ServiceRequest request)

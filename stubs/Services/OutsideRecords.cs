@@ -1,8 +1,11 @@
 // How the stand-ins read the records that the data file's "outside" section gives them: a text may
 // name a day relative to the run, for the jobs that ask for yesterday's or today's records.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text.RegularExpressions;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace ServiceStandIns
@@ -23,6 +26,50 @@ namespace ServiceStandIns
         public static DateTime Time(JToken value)
         {
             return DateTime.Parse(Text(value), CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// The data's list of records as objects of T, each field taken from the property of its name (in any case), its
+        /// texts as Text and its dates as Time read them; none when the data has no list.
+        /// </summary>
+        public static List<T> List<T>(JToken records)
+        {
+            var serializer = JsonSerializer.Create(new JsonSerializerSettings { Converters = { new RunDays() } });
+            return (records as JArray ?? new JArray()).Select(r => r.ToObject<T>(serializer)).ToList();
+        }
+
+        /// <summary>Holds, instead of what the list held, the data's records (as List reads them); the list is locked meanwhile.</summary>
+        public static void Replace<T>(List<T> held, JToken records)
+        {
+            lock (held)
+            {
+                held.Clear();
+                held.AddRange(List<T>(records));
+            }
+        }
+
+        /// <summary>Holds, instead of what the dictionary held, the data's object of names and texts (a system's secrets by its ID).</summary>
+        public static void Replace(Dictionary<string, string> held, JToken pairs)
+        {
+            lock (held)
+            {
+                held.Clear();
+                foreach (var p in (pairs as JObject ?? new JObject()).Properties()) held[p.Name] = Text(p.Value);
+            }
+        }
+
+        /// <summary>Reads a record's texts as Text and its dates and times as Time read them.</summary>
+        class RunDays : JsonConverter
+        {
+            public override bool CanConvert(Type type) { return type == typeof(string) || type == typeof(DateTime); }
+
+            public override object ReadJson(JsonReader reader, Type type, object existing, JsonSerializer serializer)
+            {
+                JToken value = JToken.Load(reader);
+                return type == typeof(string) ? (object)Text(value) : Time(value);
+            }
+
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) { throw new NotSupportedException(); }
         }
     }
 }

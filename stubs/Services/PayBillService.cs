@@ -4,13 +4,16 @@
 // "&key=KEY"} is answered with the merchant's statement of that day as CSV lines joined by CRLF:
 // a header, one line per trade with each value after a backtick (",`" between values), and a
 // summary header and line. A bad sign, an unknown merchant or service, or a day without trades is
-// answered with one JSON line {result, message}.
+// answered with one JSON line {result, message}. The merchants and trades come from the data file's
+// "outside" section "paybill" (merchants: key by mch_id; trades, a day relative to the run as
+// "{today-1} 10:00").
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Xml;
+using Newtonsoft.Json.Linq;
 
 namespace ServiceStandIns
 {
@@ -37,13 +40,16 @@ namespace ServiceStandIns
         /// <summary>The statements asked for, as "mch_id bill_date".</summary>
         public List<string> Calls { get; } = new List<string>();
 
-        public PayBillService()
+        /// <summary>
+        /// Knows the merchants and holds the trades of the data file's part for it (null: none): "merchants" the keys by
+        /// mch_id, "trades" PayBillTrade's fields by name; and no calls.
+        /// </summary>
+        public PayBillService Load(JToken data)
         {
-            Merchants["755437000006"] = "PBK2024";
-            // Yesterday's trades: the data's cash receipt WFT0001 and advance receipt WFT0002.
-            DateTime yesterday = DateTime.Today.AddDays(-1);
-            Trades.Add(new PayBillTrade { Merchant = "755437000006", Time = yesterday.AddHours(10), PlatformOrderNo = "WFT0001", MerchantOrderNo = "SO0001", Amount = 120.36m, Fee = 0.36m });
-            Trades.Add(new PayBillTrade { Merchant = "755437000006", Time = yesterday.AddHours(11), PlatformOrderNo = "WFT0002", MerchantOrderNo = "SO0002", Amount = 85.26m, Fee = 0.26m });
+            OutsideRecords.Replace(Merchants, data?["merchants"]);
+            OutsideRecords.Replace(Trades, data?["trades"]);
+            lock (Calls) Calls.Clear();
+            return this;
         }
 
         public void Answer(ServiceRequest request)

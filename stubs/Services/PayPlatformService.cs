@@ -12,7 +12,7 @@
 //  - api/Pay/QueryRefundOrderStatus {orderNo | channelNo}: the refund's state; a refund in process
 //    has finished when it is asked about.
 // Windows are [startTime, endTime). An unknown merchant or account, or a request without one, is
-// refused.
+// refused. The orders come from the data file's "outside" section "kft" (orders).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -55,13 +55,13 @@ namespace ServiceStandIns
         /// <summary>The calls answered, as their path and JSON body.</summary>
         public List<KeyValuePair<string, string>> Calls { get; } = new List<KeyValuePair<string, string>>();
 
-        public PayPlatformService()
+        /// <summary>Holds the orders of the data file's part for it (null: none; "orders", Order's fields by name), and no devices or calls.</summary>
+        public PayPlatformService Load(JToken data)
         {
-            var day = new DateTime(2024, 5, 30);
-            Orders.Add(new Order { Merchant = "M001", AccountId = "A001", OrderNo = "PO0001", ChannelNo = "CH0001", Amount = 12000, Fee = 60, Time = day.AddHours(9), Remark = "物业费" });
-            Orders.Add(new Order { Merchant = "M001", AccountId = "A001", OrderNo = "PO0002", ChannelNo = "CH0002", Amount = 5050, Fee = 25, Time = day.AddHours(15), Source = 1, Remark = "停车费" });
-            Orders.Add(new Order { Merchant = "M001", AccountId = "A001", OrderNo = "PO0003", ChannelNo = "CH0003", Amount = 8000, Fee = 40, Time = day.AddHours(16), Remark = "水费", RefundStatus = 1, RefundOrderNo = "RPO0003", RefundChannelNo = "RF0001", RefundTime = day.AddHours(18) });
-            Orders.Add(new Order { Merchant = "M001", AccountId = "A001", OrderNo = "PO0004", ChannelNo = "CH0004", Amount = 3000, Fee = 15, Time = day.AddDays(1).AddHours(8), Remark = "电费", DelayedRefund = true, RefundStatus = 8, RefundOrderNo = "RPO0004", RefundChannelNo = "RF0002", RefundTime = day.AddDays(1).AddHours(10) });
+            OutsideRecords.Replace(Orders, data?["orders"]);
+            lock (Devices) Devices.Clear();
+            lock (Calls) Calls.Clear();
+            return this;
         }
 
         public void Answer(ServiceRequest request)

@@ -5,7 +5,8 @@
 // 14, settle amount 14, trade code 4, pay way 4, bank order 32, trade number 30, auth code 6,
 // instalments 4, batch 6, reference 12, card 28), a dashed rule and a count. The sign is the upper
 // MD5 of "merchantNo=..&tranDate=..&merKey=KEY" with the merchant's key; a bad sign or an unknown
-// merchant is answered with one error line.
+// merchant is answered with one error line. The merchants and settlements come from the data file's
+// "outside" section "settle" (merchants: key by merchant number; settlements).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -46,12 +47,16 @@ namespace ServiceStandIns
         /// <summary>The requests answered (merchant number and date).</summary>
         public List<string> Calls { get; } = new List<string>();
 
-        public SettlementFileService()
+        /// <summary>
+        /// Knows the merchants and holds the settlements of the data file's part for it (null: none): "merchants" the
+        /// keys by merchant number, "settlements" Settlement's fields by name; and no calls.
+        /// </summary>
+        public SettlementFileService Load(JToken data)
         {
-            Merchants["ZY0000000000001"] = "MK2024ZY";
-            var day = new DateTime(2024, 5, 30);
-            Settlements.Add(new Settlement { Merchant = "ZY0000000000001", Time = day.AddHours(9).AddMinutes(30).AddSeconds(15), MerchantOrderNo = "ZO0001", Amount = 100m, Fee = 0.3m, PayWay = "weix", BankOrderNo = "BO0001", TradeNo = "WX0001", Reference = "R00000000001" });
-            Settlements.Add(new Settlement { Merchant = "ZY0000000000001", Time = day.AddHours(14), MerchantOrderNo = "ZO0002", Amount = 55m, Fee = 0.28m, PayWay = "card", BankOrderNo = "BO0002", Reference = "R00000000002", Card = "622200******1234" });
+            OutsideRecords.Replace(Merchants, data?["merchants"]);
+            OutsideRecords.Replace(Settlements, data?["settlements"]);
+            lock (Calls) Calls.Clear();
+            return this;
         }
 
         public void Answer(ServiceRequest request)

@@ -1,10 +1,8 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Jallevex.ExtendPort.Data.BankTransfer;
 using Jallevex.Host;
 using Newtonsoft.Json.Linq;
-using ServiceStandIns;
 using Xunit;
 
 namespace Jallevex.ExtendPort.Data.Tests
@@ -16,20 +14,28 @@ namespace Jallevex.ExtendPort.Data.Tests
         const string Compare = "Jallevex.ExtendPort.Data.BankTransfer.BankTransferCompareData";
         const string Account = "755900000110101";
 
-        /// <summary>The data, with the bank-statement settings read again (they are kept for the process) and the bank holding two lines on 2024-05-31.</summary>
-        static JallevexHost.Platform Load()
+        /// <summary>
+        /// The data, with the bank-statement settings read again (they are kept for the process) and the bank holding, instead
+        /// of the data's lines, two lines on 2024-05-31 and the lines given.
+        /// </summary>
+        static JallevexHost.Platform Load(params string[] lines)
         {
             var platform = Host.LoadData("banktransfer.json");
             BankTransferConfig.Configs.Clear();
-            Host.Bank.Lines.Clear();
-            Host.Bank.Lines.Add(Line("BK20240531001", 300m, new DateTime(2024, 5, 31, 10, 0, 0), "01", "转账"));
-            Host.Bank.Lines.Add(Line("BK20240531002", 75m, new DateTime(2024, 5, 31, 15, 0, 0), "02", "现金存入"));
+            var bank = (JObject)HostData.OutsideData("bank").DeepClone();
+            bank["lines"] = JArray.Parse("[" + string.Join(",", new[] { Line("BK20240531001", 300, "2024-05-31 10:00", "01", "转账"), Line("BK20240531002", 75, "2024-05-31 15:00", "02", "现金存入") }.Concat(lines)) + "]");
+            Host.Bank.Load(bank);
             return platform;
         }
 
-        static BankStatementService.BankLine Line(string flow, decimal amount, DateTime time, string modeCode, string modeName)
+        /// <summary>A bank line of the account, as the data file's outside section "bank" gives it.</summary>
+        static string Line(string flow, decimal amount, string time, string modeCode, string modeName)
         {
-            return new BankStatementService.BankLine { Account = Account, AccountName = "甲物业管理处", Time = time, FlowNo = flow, Amount = amount, PayAccount = "6222000011112222", PayName = "李雷", PayBank = "工商银行", ModeCode = modeCode, ModeName = modeName, Abstract = "物业费", Postscript = "", Balance = 1000m };
+            return new JObject
+            {
+                ["account"] = Account, ["accountName"] = "甲物业管理处", ["bankName"] = "招商银行深圳分行", ["time"] = time, ["flowNo"] = flow, ["amount"] = amount, ["payAccount"] = "6222000011112222",
+                ["payName"] = "李雷", ["payBank"] = "工商银行", ["modeCode"] = modeCode, ["modeName"] = modeName, ["abstract"] = "物业费", ["balance"] = 1000m
+            }.ToString();
         }
 
         static List<Dictionary<string, object>> NewLines() { return HostData.Entities[2279502].Rows.Where(r => (int)r["ID"] > 4).ToList(); }
@@ -150,11 +156,8 @@ namespace Jallevex.ExtendPort.Data.Tests
         [Fact]
         public void TheSyncTimerDownloadsTheLastFourDaysOfEachBankAccount()
         {
-            var platform = Load();
+            var platform = Load(Line("BK-TODAY", 20m, "{today} 08:00", "01", "转账"), Line("BK-3DAYS", 30m, "{today-3} 08:00", "01", "转账"), Line("BK-4DAYS", 40m, "{today-4} 08:00", "01", "转账"));
             UseTestActset();
-            Host.Bank.Lines.Add(Line("BK-TODAY", 20m, DateTime.Today.AddHours(8), "01", "转账"));
-            Host.Bank.Lines.Add(Line("BK-3DAYS", 30m, DateTime.Today.AddDays(-3).AddHours(8), "01", "转账"));
-            Host.Bank.Lines.Add(Line("BK-4DAYS", 40m, DateTime.Today.AddDays(-4).AddHours(8), "01", "转账"));
 
             platform.Timer("Jallevex.ExtendPort.Data.BankTransfer.BankTransferSyncTimer", new List<int> { 1 });
 
@@ -167,10 +170,9 @@ namespace Jallevex.ExtendPort.Data.Tests
         [InlineData("6", "form")]
         public void TheSyncTimerDownloadsThroughTheLinkThatProfile783Names(string source, string interfaceUsed)
         {
-            var platform = Load();
+            var platform = Load(Line("BK-TODAY", 20m, "{today} 08:00", "01", "转账"));
             UseTestActset();
             HostData.Profiles["783"] = source;
-            Host.Bank.Lines.Add(Line("BK-TODAY", 20m, DateTime.Today.AddHours(8), "01", "转账"));
 
             platform.Timer("Jallevex.ExtendPort.Data.BankTransfer.BankTransferSyncTimer", new List<int> { 1 });
 

@@ -55,6 +55,12 @@ namespace Jallevex.ExtendPort.Data.Tests
         static ServiceStandIns.HLifeService hlife;
         static ServiceStandIns.ScanAttachmentService scan;
         static ServiceStandIns.ESealService eseal;
+        static ServiceStandIns.BankStatementService bank;
+        static ServiceStandIns.PayPlatformService kft;
+        static ServiceStandIns.MallService mall;
+        static ServiceStandIns.GdrcGatewayService gdrc;
+        static ServiceStandIns.SettlementFileService settle;
+        static ServiceStandIns.PayBillService payBill;
         static ServiceStandIns.FtpService ftp;
         static ServiceStandIns.ServiceDeskService serviceDesk;
         static ServiceStandIns.YzyWorkflowService yzy;
@@ -108,14 +114,13 @@ namespace Jallevex.ExtendPort.Data.Tests
             hlife.Receipts.Clear(); hlife.Refunds.Clear();
             scan.Annexes.Clear();
             eseal.Sealed.Clear();
-            // The bank, payment, mall, gateway and settlement stand-ins start again from their own books, the FTP server from its files.
-            services.Add("bank", Bank = new ServiceStandIns.BankStatementService());
-            services.Add("kft", Kft = new ServiceStandIns.PayPlatformService());
-            services.Add("mall", Mall = new ServiceStandIns.MallService());
-            services.Add("gdrc", Gdrc = new ServiceStandIns.GdrcGatewayService());
-            services.Add("settle", Settle = new ServiceStandIns.SettlementFileService());
-            services.Add("paybill", PayBill = new ServiceStandIns.PayBillService());
-            ftp.Reset();
+            bank.Load(HostData.OutsideData("bank"));
+            kft.Load(HostData.OutsideData("kft"));
+            mall.Load(HostData.OutsideData("mall"));
+            gdrc.Load(HostData.OutsideData("gdrc"));
+            settle.Load(HostData.OutsideData("settle"));
+            payBill.Load(HostData.OutsideData("paybill"));
+            ftp.Load(HostData.OutsideData("ftp"));
             serviceDesk.Tickets.Clear(); serviceDesk.Calls.Clear();
             yzy.Tickets.Clear(); yzy.Calls.Clear();
             mdm.Load(HostData.OutsideData("mdm"));
@@ -160,6 +165,12 @@ namespace Jallevex.ExtendPort.Data.Tests
             services.Add("hlife", hlife = ServiceStandIns.HLifeService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HLifeAccount.xml")));
             services.Add("scan", scan = ServiceStandIns.ScanAttachmentService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ScanConfig.xml")));
             services.Add("eseal", eseal = OutsideSystems.ESeal());
+            services.Add("bank", bank = new ServiceStandIns.BankStatementService());
+            services.Add("kft", kft = new ServiceStandIns.PayPlatformService());
+            services.Add("mall", mall = new ServiceStandIns.MallService());
+            services.Add("gdrc", gdrc = new ServiceStandIns.GdrcGatewayService());
+            services.Add("settle", settle = new ServiceStandIns.SettlementFileService());
+            services.Add("paybill", payBill = new ServiceStandIns.PayBillService());
             ftp = ServiceStandIns.FtpService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BankFileFtpConfig.xml"), services);
             services.Add("servicedesk", serviceDesk = new ServiceStandIns.ServiceDeskService());
             services.Add("yzy", yzy = ServiceStandIns.YzyWorkflowService.FromConfig(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "YZYCallConfig.xml")));
@@ -194,12 +205,12 @@ namespace Jallevex.ExtendPort.Data.Tests
         public static ServiceStandIns.HLifeService HLife { get { Start(); return hlife; } }
         public static ServiceStandIns.ScanAttachmentService Scan { get { Start(); return scan; } }
         public static ServiceStandIns.ESealService ESeal { get { Start(); return eseal; } }
-        public static ServiceStandIns.BankStatementService Bank { get; private set; }
-        public static ServiceStandIns.PayPlatformService Kft { get; private set; }
-        public static ServiceStandIns.MallService Mall { get; private set; }
-        public static ServiceStandIns.GdrcGatewayService Gdrc { get; private set; }
-        public static ServiceStandIns.SettlementFileService Settle { get; private set; }
-        public static ServiceStandIns.PayBillService PayBill { get; private set; }
+        public static ServiceStandIns.BankStatementService Bank { get { Start(); return bank; } }
+        public static ServiceStandIns.PayPlatformService Kft { get { Start(); return kft; } }
+        public static ServiceStandIns.MallService Mall { get { Start(); return mall; } }
+        public static ServiceStandIns.GdrcGatewayService Gdrc { get { Start(); return gdrc; } }
+        public static ServiceStandIns.SettlementFileService Settle { get { Start(); return settle; } }
+        public static ServiceStandIns.PayBillService PayBill { get { Start(); return payBill; } }
         public static ServiceStandIns.FtpService Ftp { get { Start(); return ftp; } }
         /// <summary>Every request the outside systems got since the data was loaded.</summary>
         public static System.Collections.Generic.List<ServiceStandIns.ServiceRequest> Requests { get { Start(); lock (services.Requests) return services.Requests.ToList(); } }
