@@ -34,7 +34,8 @@ namespace JallevexHost
             // proxy references System.XML.dll), so the private bin path holds it under that name.
             string bin = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin");
             Directory.CreateDirectory(bin);
-            File.Copy(typeof(System.Xml.XmlDocument).Assembly.Location, Path.Combine(bin, "System.XML.dll"), true);
+            string named = Path.Combine(bin, "System.XML.dll");
+            if (!File.Exists(named)) File.Copy(typeof(System.Xml.XmlDocument).Assembly.Location, named);
             AppDomain.CurrentDomain.AppendPrivatePath(bin);
         }
 

@@ -66,12 +66,7 @@ namespace ServiceStandIns
                 Recharges.Clear();
                 Rooms.Clear();
                 foreach (JObject r in (data?["rooms"] as JArray ?? new JArray()).OfType<JObject>())
-                    Rooms[(string)r["roomTag"]] = new BriteLinRoom
-                    {
-                        ElecResidue = (decimal?)r["elecResidue"] ?? 0m, ElecUnitPrice = (decimal?)r["elecUnitPrice"] ?? 0m, ElecAccount = (decimal?)r["elecAccount"] ?? 0m,
-                        SwitchedOn = (bool?)r["switchedOn"] ?? true, WaterRead = (decimal?)r["waterRead"] ?? 0m, WaterAccount = (decimal?)r["waterAccount"] ?? 0m,
-                        WaterUnitPrice = (decimal?)r["waterUnitPrice"] ?? 0m, ReadTime = OutsideRecords.Time(r["readTime"]),
-                    };
+                    Rooms[(string)r["roomTag"]] = OutsideRecords.Record<BriteLinRoom>(r);
             }
             return this;
         }

@@ -70,9 +70,8 @@ namespace ServiceStandIns
                 lastSession = 0;
                 foreach (JObject user in (data?["users"] as JArray ?? new JArray()).OfType<JObject>())
                     Users[(string)user["userName"]] = (string)user["password"];
-                foreach (JObject voucher in (data?["vouchers"] as JArray ?? new JArray()).OfType<JObject>())
+                foreach (LedgerVoucher held in OutsideRecords.List<LedgerVoucher>(data?["vouchers"]))
                 {
-                    LedgerVoucher held = voucher.ToObject<LedgerVoucher>();
                     held.Rows = held.Rows ?? new List<XElement>();
                     Vouchers.Add(held);
                 }

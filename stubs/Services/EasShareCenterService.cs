@@ -87,17 +87,12 @@ namespace ServiceStandIns
             lock (gate)
             {
                 Vouchers.Clear(); Bills.Clear(); Suppliers.Clear(); Banks.Clear(); Calls.Clear(); counters.Clear();
-                Vouchers.AddRange(Records<EasRecord>(data, "vouchers"));
-                Bills.AddRange(Records<EasRecord>(data, "bills"));
-                Suppliers.AddRange(Records<JObject>(data, "suppliers"));
-                Banks.AddRange(Records<EasBank>(data, "banks"));
+                Vouchers.AddRange(OutsideRecords.List<EasRecord>(data?["vouchers"]));
+                Bills.AddRange(OutsideRecords.List<EasRecord>(data?["bills"]));
+                Suppliers.AddRange(OutsideRecords.List<JObject>(data?["suppliers"]));
+                Banks.AddRange(OutsideRecords.List<EasBank>(data?["banks"]));
             }
             return this;
-        }
-
-        static IEnumerable<T> Records<T>(JToken data, string kind)
-        {
-            return (data?[kind] as JArray ?? new JArray()).Select(r => r.DeepClone().ToObject<T>());
         }
 
         public void Answer(ServiceRequest request)

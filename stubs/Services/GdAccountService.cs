@@ -61,8 +61,8 @@ namespace ServiceStandIns
             {
                 Accounts.Clear();
                 lastLog = 0;
-                foreach (JObject a in (data?["accounts"] as JArray ?? new JArray()).OfType<JObject>())
-                    Add(new DirectoryAccount { OprId = (string)a["oprId"], EmplId = (string)a["emplId"], Name = (string)a["name"], DeptName = (string)a["deptName"], Confirmed = (bool?)a["confirmed"] ?? false });
+                foreach (DirectoryAccount account in OutsideRecords.List<DirectoryAccount>(data?["accounts"]))
+                    Add(account);
             }
             return this;
         }

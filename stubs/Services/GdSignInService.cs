@@ -61,7 +61,7 @@ namespace ServiceStandIns
                 Users.Clear();
                 Tickets.Clear();
                 foreach (JObject u in (data?["users"] as JArray ?? new JArray()).OfType<JObject>())
-                    Users[(string)u["name"]] = new SignInUser { Password = (string)u["password"], Disabled = (bool?)u["disabled"] ?? false, Locked = (bool?)u["locked"] ?? false };
+                    Users[(string)u["name"]] = OutsideRecords.Record<SignInUser>(u);
             }
             return this;
         }

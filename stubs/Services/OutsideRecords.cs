@@ -13,6 +13,7 @@ namespace ServiceStandIns
     public static class OutsideRecords
     {
         static readonly Regex Day = new Regex(@"\{today(?<shift>[+-]\d+)?(:(?<format>[^}]+))?\}");
+        static readonly JsonSerializer Reader = JsonSerializer.Create(new JsonSerializerSettings { Converters = { new RunDays() } });
 
         /// <summary>The record's text, where "{today}", "{today-1}" or "{today+1:yyyyMMdd}" stand for that day of the run (yyyy-MM-dd unless a format is given).</summary>
         public static string Text(JToken value)
@@ -29,13 +30,18 @@ namespace ServiceStandIns
         }
 
         /// <summary>
-        /// The data's list of records as objects of T, each field taken from the property of its name (in any case), its
-        /// texts as Text and its dates as Time read them; none when the data has no list.
+        /// The record as an object of T, each field taken from the property of its name (in any case), its texts as
+        /// Text and its dates as Time read them.
         /// </summary>
+        public static T Record<T>(JToken record)
+        {
+            return record.ToObject<T>(Reader);
+        }
+
+        /// <summary>The data's list of records as objects of T (as Record reads each); none when the data has no list.</summary>
         public static List<T> List<T>(JToken records)
         {
-            var serializer = JsonSerializer.Create(new JsonSerializerSettings { Converters = { new RunDays() } });
-            return (records as JArray ?? new JArray()).Select(r => r.ToObject<T>(serializer)).ToList();
+            return (records as JArray ?? new JArray()).Select(Record<T>).ToList();
         }
 
         /// <summary>Holds, instead of what the list held, the data's records (as List reads them); the list is locked meanwhile.</summary>

@@ -57,7 +57,7 @@ namespace ServiceStandIns
                 HistoryQueries.Clear();
                 Meters.Clear();
                 foreach (JObject m in (data?["meters"] as JArray ?? new JArray()).OfType<JObject>())
-                    Meters[m["cid"] + "/" + m["address"]] = new TqMeter { Kind = (string)m["kind"], Balance = (decimal?)m["balance"] ?? 0m, Use = (decimal?)m["use"] ?? 0m };
+                    Meters[m["cid"] + "/" + m["address"]] = OutsideRecords.Record<TqMeter>(m);
             }
             return this;
         }

@@ -45,7 +45,7 @@ namespace ServiceStandIns
         {
             Meters.Clear();
             foreach (JObject m in (data?["meters"] as JArray ?? new JArray()).OfType<JObject>())
-                Meters[(string)m["code"]] = new TycMeter { Start = OutsideRecords.Time(m["start"]), StartValue = (decimal?)m["startValue"] ?? 0m, DailyUse = (decimal?)m["dailyUse"] ?? 0m };
+                Meters[(string)m["code"]] = OutsideRecords.Record<TycMeter>(m);
             return this;
         }
 
