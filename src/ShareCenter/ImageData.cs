@@ -124,7 +124,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                 string serviceUrl = getImageServiceBaseUrl();
                 if (string.IsNullOrEmpty(serviceUrl))
                     throw new Exception("影像禁止上传失败，未配置影像服务接口地址");
-                string imageNo = getNewImageNo(base.Context, orgId, EntityID, BillNo);
+                string imageNo = getNewImageNo(base.Context, orgId, EntityID, BillNo, Convert.ToInt32(eo.PrimaryKeyValue));
                 NewImageServiceResult result = ShareCenterImageServcie.FobidImageUpload(serviceUrl, imageNo);
                 BaseFunc.WriteLog(string.Format("调用影像禁止上传接口信息，影像编号{0}，接口返回{1}", imageNo, JsonConvert.SerializeObject(result)));
                 if (result.code == "Y")
@@ -134,7 +134,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                 else
                 {
                     #region 补充兼容逻辑，如果该单据是在之前单位扫描，则影像中心的join前缀缀则不一致，因而判断
-                    result = ShareCenterImageServcie.FobidImageUpload(serviceUrl, imageNo);
+                    result = ShareCenterImageServcie.FobidImageUpload(serviceUrl, getNewImageNo(EntityID, BillNo));
                     BaseFunc.WriteLog(string.Format("调用影像禁止上传接口信息，影像编号{0}，接口返回{1}", imageNo, JsonConvert.SerializeObject(result)));
                     if (result.code == "Y")
                         flag = true;

@@ -42,6 +42,8 @@ namespace Jallevex.ExtendPort.Data.Tests
         public void ABillScannedBeforeKeepsItsStoredImageNumber()
         {
             Assert.EndsWith("/view/JALLEVEXOLD9-2274448-FY003", (string)Call("ImageView", "2274448", "\"FY003\""));
+            Assert.Equal(true, Call("FobidImageUpload", "2274448", "\"FY003\""));
+            Assert.True(Host.Image.Images["JALLEVEXOLD9-2274448-FY003"].Forbidden);
 
             // A void reaches the same image and forgets the stored number.
             Assert.Equal(true, Call("DestoryImage", "2274448", "\"FY003\""));
