@@ -197,7 +197,7 @@ namespace Jallevex.ExtendPort.Data.AccountCheck
                 }
 
                 //获取方法 
-                System.Reflection.MethodInfo mi = t.GetMethod(methodName);
+                System.Reflection.MethodInfo mi = ServiceDictionary[url].GetType().GetMethod(methodName);
                 MethodDictionary.Add(url + methodName, mi);
             }
 
