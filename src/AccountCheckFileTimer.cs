@@ -122,8 +122,10 @@ namespace Jallevex.ExtendPort.Data
                 }
                 catch (Exception ex)
                 {
-                    // One file's failure is logged and the loop goes on with the next file.
+                    // One file's failure is logged, its unsaved records are dropped, and the loop
+                    // goes on with the next file.
                     AccountCheckLog.Write(string.Format("文件[{0}]导入失败:{1}", fileName, ex.Message));
+                    objContext.RejectChanges();
                 }
             }
             AccountCheckLog.Write(string.Format("本次成功导入文件数：{0}", i));
@@ -184,6 +186,7 @@ namespace Jallevex.ExtendPort.Data
                         DataSet ds = GetDataSetFromFile(fullFileName);
                         EntityObjectFactory Trans=EntityObjectFactory.GetInstance(objContext, 2274458);
                         ArrayList TransNoArr = GetTransNo(ds, 0);
+                        BillData = new Dictionary<int, object>();
                         FetchSpecification fs = new FetchSpecification(Trans.EntityMap);
                         fs.Qualifier = new InValuesQualifier("TransNo", TransNoArr);
                         EntityObjectList list = aef.Find(fs);
@@ -652,6 +655,7 @@ namespace Jallevex.ExtendPort.Data
             }            
             if (message != "")
             {
+                if (PortConfig == null) return new Dictionary<string, string> { { "Message", message } };
                 PortConfig.Add("Message", message);
             }            
             return PortConfig;
