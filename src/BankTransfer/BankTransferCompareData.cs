@@ -32,6 +32,7 @@ namespace Jallevex.ExtendPort.Data.BankTransfer
         /// 是否下载预收和保证金的银行流水账单
         /// </summary>
         bool AddForegift = false;
+        private bool foregiftWriteOffFailed = false;
         private void initAddForegift()
         {
             object obj = SystemProfile.GetSystemProfileValueByID(this.Context, 945);
@@ -222,8 +223,8 @@ namespace Jallevex.ExtendPort.Data.BankTransfer
                 {
                     int intHad = 0;
 
-                    string NCNumber = Convert.ToString(settlementAccount.GetProperty("NCNumber"));
-                    string ExtendNumber = Convert.ToString(settlementAccount.GetProperty("ExtendNumber"));
+                    string NCNumber = settlementAccount == null ? "" : Convert.ToString(settlementAccount.GetProperty("NCNumber"));
+                    string ExtendNumber = settlementAccount == null ? "" : Convert.ToString(settlementAccount.GetProperty("ExtendNumber"));
                     Hashtable ncOrg = new Hashtable();
 
                     if (!string.IsNullOrEmpty(NCNumber) && NCNumber.IndexOf("-") > -1)
@@ -259,7 +260,7 @@ namespace Jallevex.ExtendPort.Data.BankTransfer
                         eoTrans.SetProperty("CompareStatus", 0);
                         eoTrans.SetProperty("TransTime", transtime);//交易时间
                         eoTrans.SetProperty("SettleTypeID", config.NotSettleTypeID);
-                        eoTrans.SetProperty("SettleAccountID", Convert.ToString(settlementAccount.GetProperty("ID")));
+                        eoTrans.SetProperty("SettleAccountID", settlementAccount == null ? "0" : Convert.ToString(settlementAccount.GetProperty("ID")));
 
                         Context.SaveChanges();
 
@@ -730,11 +731,11 @@ c.OrganizationID,a.HouseID,a.BillNo,a.CheckID
   update a set a.Amount=a.Amount-L.HadRec from
 #tempToll a left join 
   (
-  select sum(k.RecAmount) as HadRec,t.TollID from #tempToll t 
+  select sum(k.RecAmount) as HadRec,t.TollID,t.EntityID from (select distinct EntityID,TollID from #tempToll) t 
   inner join jzBankTransferTollList k 
-  on k.GeneralTollID=t.TollID or k.MeterTollID=t.TollID or k.TempTollID=t.TollID
+  on (t.EntityID=601 and k.GeneralTollID=t.TollID) or (t.EntityID=602 and k.MeterTollID=t.TollID) or (t.EntityID=604 and k.TempTollID=t.TollID)
   inner join jzBankTransferList b on b.Id=k.BankTransferListID and (CompareStatus=0 or CompareStatus=1)
-  group by t.TollID) as L on a.TollID=L.TollID where L.TollID>0
+  group by t.TollID,t.EntityID) as L on a.TollID=L.TollID and a.EntityID=L.EntityID where L.TollID>0
 ");
 
             if (AddForegift)
@@ -743,7 +744,7 @@ c.OrganizationID,a.HouseID,a.BillNo,a.CheckID
             --将之前的金额也算上   保证金
   update #tempToll set #tempToll.Amount=#tempToll.Amount-L.HadRec from
   (
-  select sum(k.Amount) as HadRec,t.TollID,t.TollDetailId from #tempToll t 
+  select sum(k.Amount) as HadRec,t.TollID,t.TollDetailId from (select distinct TollID,TollDetailId from #tempToll where EntityID=468) t 
   inner join jzBankTransferForegift k 
   on k.ForegiftID=t.TollID and k.ForgiftDetailID>0 and k.ForgiftDetailID=t.TollDetailId
   inner join jzBankTransferList b on b.Id=k.BankTransferListID and (CompareStatus=0 or CompareStatus=1)
@@ -937,7 +938,7 @@ select t.* from (
                         int TollID = Convert.ToInt32(row["TollID"]);
                         decimal OldTollAmount = Convert.ToDecimal(row["Amount"]);
                         decimal HadTakeAmount = 0;
-                        string tollIDKey = string.Format("{0}_{1}", entityID, TollID);
+                        string tollIDKey = string.Format("{0}_{1}_{2}", entityID, TollID, row["TollDetailId"]);
                         if (dicHad.ContainsKey(tollIDKey))
                         {
                             HadTakeAmount = dicHad[tollIDKey];
@@ -946,7 +947,7 @@ select t.* from (
                         }
                         else
                         {
-                            dicHad.Add(string.Format("{0}_{1}", entityID, TollID), 0);
+                            dicHad.Add(tollIDKey, 0);
                         }
 
 
@@ -1177,6 +1178,7 @@ update jzBankTransferList  SET CompareStatus=1,BankTransferConfigID={1} where ID
             foreach (EntityObject eo in eoList)
             {
                 bSave = true;
+                foregiftWriteOffFailed = false;
 
                 if (Convert.ToInt32(eo.GetProperty("CompareStatus")) == 0)
                 {
@@ -1262,7 +1264,7 @@ update jzBankTransferList  SET CompareStatus=1,BankTransferConfigID={1} where ID
                             break;
                     }
 
-                    if (bSave)
+                    if (bSave && !foregiftWriteOffFailed)
                     {
                         eo.SetProperty("CompareStatus", (int)BankTransferStatus.销账完成);
                     }
@@ -1998,7 +2000,7 @@ update jzBankTransferList  SET CompareStatus=1,BankTransferConfigID={1} where ID
 
                 foreach (EntityObject eoToll in eoItemList)
                 {
-                    string key = string.Format("{0}_{1}_{2}", eoToll.GetProperty("CustomerID"), eoToll.GetProperty("HouseID"), Convert.ToInt32(eoToll.GetProperty("TollItemID")) == 0 ? 0 : 1);
+                    string key = string.Format("{0}_{1}_{2}", eoToll.GetProperty("CustomerID"), eoToll.GetProperty("HouseID"), Convert.ToInt32(eoToll.GetProperty("TollItemID")) == 0 ? "0_" + eoToll.PrimaryKeyValue : "1");
 
                     if (dicTolls.ContainsKey(key))
                     {
@@ -2306,6 +2308,7 @@ update jzBankTransferList  SET CompareStatus=1,BankTransferConfigID={1} where ID
                     if(Convert.ToInt32(eoForgift.GetProperty("CheckId"))>0 || Convert.ToBoolean(eoForgift.GetProperty("isTrans")))
                     {
                         sb.Append(string.Format("账单记录{0},付款方{1},金额{2} 保证金单：{3}已审核或传送，销账失败 ", eoList.GetProperty("TransNo"), eoList.GetProperty("PayCustomerName"), eoList.GetProperty("Amount"),eoForgift.ToString()));
+                        foregiftWriteOffFailed = true;
                         break;
                     }
 
