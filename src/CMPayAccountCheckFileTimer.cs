@@ -23,6 +23,7 @@ namespace Jallevex.ExtendPort.Data
         #region 属性
         FtpHelper ftp = new FtpHelper("CMPayFileConfig");
         ObjectContext objContext;
+        string actSetKey;
 
         static Dictionary<string, string> PortConfig;
 
@@ -48,7 +49,8 @@ namespace Jallevex.ExtendPort.Data
                 if (actsetList.Count > 0)
                 {
                     int vActSetID = actsetList[0];
-                    objContext = BaseFunc.ObjContext(vActSetID.ToString());
+                    actSetKey = vActSetID.ToString();
+                    objContext = BaseFunc.ObjContext(actSetKey);
                 }
                 if (objContext == null)
                     return;
@@ -108,6 +110,9 @@ namespace Jallevex.ExtendPort.Data
                     catch (Exception ex)
                     {
                         AccountCheckLog.Write(string.Format("文件[{0}]导入失败:{1}", fileName, ex.Message), true);
+                        // Start from a fresh context so that unsaved records of this file are dropped.
+                        objContext = BaseFunc.ObjContext(actSetKey);
+                        objBandAccountCheckFactory = EntityObjectFactory.GetInstance(objContext, BankAccountCheckFileEntityID);
                     }
                 }
                 AccountCheckLog.Write(string.Format("本次成功导入文件数：{0}", i), true);
