@@ -116,6 +116,7 @@ INTO #cashTemp
                                     AND s.OrganizationID=@OrgID  
                        
 Delete from jzRecRpt{3} where OrganizationID=@OrgID and Year=@Year and Period=@month
+Delete from jzRecLastRpt{3} where OrganizationID=@OrgID and Year=@Year and Period=@month
 
       insert into jzRecRpt{3}(JnlType,Year,Period,OrganizationID,CustomerID,HouseID,SettleTypeID,TollItemID,TollGetTypeID,CurrencyID
 ,ExchangeRate,TaxRate,CurAmount,CurTaxAmount,CurFeeAmount,CurFeeTaxAmount
@@ -176,7 +177,7 @@ Delete from jzRecRpt{3} where OrganizationID=@OrgID and Year=@Year and Period=@m
   DROP TABLE #cashGeneral
   DROP TABLE #cashMeter                                           
 
-", new DateTime(Year,Period,1).ToString("yyyy-MM-dd"),new DateTime(Year,Period,1).AddMonths(1).ToString("yyyy-MM-dd"),
+", new DateTime(Year,Period,1).ToString("yyyyMMdd"),new DateTime(Year,Period,1).AddMonths(1).ToString("yyyyMMdd"),
 OrgID,Year,Period));
             // Bank receipts, written with JnlType 2. Here {0} is Year, so these rows go to the
             // same yearly tables the cash section cleared. This section deletes nothing, so it

@@ -21,7 +21,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             Assert.Contains("Create Table  jzTollRpt2024", texts[0]);
             Assert.Contains("Create Table  jzRecRpt2024", texts[1]);
             Assert.Contains("delete from jzTollRpt2024 where OrganizationID=1 and Year=2024 and Period=5", texts[2]);
-            Assert.Contains("SELECT @CurBeginDate='2024-05-01'", texts[3]);
+            Assert.Contains("SELECT @CurBeginDate='20240501'", texts[3]);
         }
 
         [Fact]
