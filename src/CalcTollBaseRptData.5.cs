@@ -23,7 +23,7 @@ namespace Jallevex.ExtendPort.Data
             StringBuilder sqlbuilder = new StringBuilder();
             // @CurEndDate is the first day of the next month, so the upper bound is "<" and takes
             // in the whole last day. For Period=12, AddMonths moves into January of the next year.
-            // The dates are formatted as yyyy-MM-dd so that SQL Server reads them the same way
+            // The dates are formatted as yyyyMMdd so that SQL Server reads them the same way
             // under any language setting.
             sqlbuilder.AppendLine(string.Format(@"
 DECLARE @CurBeginDate DATETIME
@@ -36,7 +36,7 @@ SELECT @CurBeginDate='{0}'
 SELECT @OrgID={2}
 SELECT @year={3}
 SELECT @month={4}
-",new DateTime(Year, Period, 1).ToString("yyyy-MM-dd") ,new DateTime(Year, Period, 1).AddMonths(1).ToString("yyyy-MM-dd") ,OrgID,Year,Period ));
+",new DateTime(Year, Period, 1).ToString("yyyyMMdd") ,new DateTime(Year, Period, 1).AddMonths(1).ToString("yyyyMMdd") ,OrgID,Year,Period ));
             // Collects the month's charges from the three charge tables (general, meter,
             // temporary) into one set keyed by house, customer, item, collection type and
             // currency. Temporary charges have no collection type, so they use 0 and share that
@@ -66,7 +66,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.Toll
 
  FROM dbo.jzGeneralToll  a LEFT JOIN jzCustomer c ON a.CustomerID=c.ID
                                    LEFT JOIN jzhouse h ON a.HouseID=h.ID
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
 
 UNION ALL
 
@@ -79,7 +79,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.Toll
 
 FROM dbo.jzMeterToll  a LEFT JOIN jzCustomer c ON a.CustomerID=c.ID
                                    LEFT JOIN jzhouse h ON a.HouseID=h.ID
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
 
 
 UNION ALL
@@ -94,7 +94,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,0 AS T
 
 FROM dbo.jzTempToll  a LEFT JOIN jzCustomer c ON a.CustomerID=c.ID
                                    LEFT JOIN jzhouse h ON a.HouseID=h.ID
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                    ) t
                                    GROUP BY t.TimeType,t.OrganizationID,t.CustomerID,t.HouseID,t.TollGetTypeID,t.CurrencyID,t.TollItemID
                                     
@@ -127,7 +127,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.Toll
                                    LEFT JOIN (SELECT TollID,SUM(After-Before) AS AdjustAmount  FROM dbo.jzGeneralTollAdjust WHERE IsAmount=1 AND IncomeDate>=@CurEndDate GROUP BY TollID )
                                    v ON a.id=v.TollID
                                    
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                    AND v.TollID>0
                                    
 UNION ALL
@@ -145,7 +145,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.Toll
                                    LEFT JOIN (SELECT TollID,SUM(After-Before) AS AdjustAmount  FROM dbo.jzMeterTollAdjust WHERE IsAmount=1 AND IncomeDate>=@CurEndDate GROUP BY TollID )
                                    v ON a.id=v.TollID
                                    
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                    AND v.TollID>0
                                    
                                    
@@ -164,7 +164,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,0 AS T
                                    LEFT JOIN (SELECT TollID,SUM(After-Before) AS AdjustAmount  FROM dbo.jzTempTollAdjust WHERE IsAmount=1 AND IncomeDate>=@CurEndDate GROUP BY TollID )
                                    v ON a.id=v.TollID
                                    
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                    AND v.TollID>0
                                    ) t
                                    GROUP BY t.TimeType,t.OrganizationID,t.CustomerID,t.HouseID,t.TollGetTypeID,t.CurrencyID,t.TollItemID
@@ -195,7 +195,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.Toll
                                    LEFT JOIN (SELECT TollID,SUM(After-Before) AS AdjustAmount  FROM dbo.jzGeneralTollAdjust WHERE IsAmount=0 AND IncomeDate<@CurEndDate GROUP BY TollID )
                                    v ON a.id=v.TollID
                                    
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                    AND v.TollID>0 AND a.TakeLateFee=1
                                    
 UNION ALL
@@ -212,7 +212,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.Toll
                                    LEFT JOIN (SELECT TollID,SUM(After-Before) AS AdjustAmount  FROM dbo.jzMeterTollAdjust WHERE IsAmount=0 AND IncomeDate<@CurEndDate GROUP BY TollID )
                                    v ON a.id=v.TollID
                                    
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                    AND v.TollID>0 AND a.TakeLateFee=1
                                    
                                    
@@ -229,7 +229,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,0 AS T
                                    LEFT JOIN (SELECT TollID,SUM(After-Before) AS AdjustAmount  FROM dbo.jzTempTollAdjust WHERE IsAmount=0 AND Date<@CurEndDate GROUP BY TollID )
                                    v ON a.id=v.TollID
                                    
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                    AND v.TollID>0 AND a.TakeLateFee=1
                                    ) t
  GROUP BY t.TimeType,t.OrganizationID,t.CustomerID,t.HouseID,t.TollGetTypeID,t.CurrencyID,t.TollItemID
@@ -259,14 +259,14 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.Toll
                                    LEFT JOIN (SELECT GeneralTollID,MAX(Amount) AS LateFee  FROM dbo.jzGeneralTollLateFee WHERE  [Year]=@Year AND [Month]=@month GROUP BY GeneralTollID )
                                    v ON a.id=v.GeneralTollID
                                    
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                    AND v.GeneralTollID>0 AND a.TakeLateFee=1
                                    
 UNION ALL
 
 
                                    
-SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.TollGetTypeID,a.CurrencyID,a.ExchangeRate,a.LateFee,a.TaxRate,ROUND(v.LateFee*(a.TaxRate/100.00)/((100+a.TaxRate)/100.00),2) AS LateFeeTaxAmount
+SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.TollGetTypeID,a.CurrencyID,a.ExchangeRate,v.LateFee,a.TaxRate,ROUND(v.LateFee*(a.TaxRate/100.00)/((100+a.TaxRate)/100.00),2) AS LateFeeTaxAmount
 ,CASE WHEN a.IsStopFee =1 THEN v.LateFee ELSE 0 END AS StopLateFee
 ,CASE WHEN a.IsStopFee =1 THEN ROUND(v.LateFee*(a.TaxRate/100.00)/((100+a.TaxRate)/100.00),2) ELSE 0 END AS StopLateFeeTax
  
@@ -276,7 +276,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.Toll
                                    LEFT JOIN (SELECT MetertollID,MAX(amount) AS LateFee  FROM dbo.jzMeterTollLateFee WHERE  [Year]=@Year AND [Month]=@month GROUP BY MeterTollID )
                                    v ON a.id=v.MeterTollID
                                    
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                    AND v.MeterTollID>0 AND a.TakeLateFee=1
                                    
                                    
@@ -295,7 +295,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,0 AS T
                                    LEFT JOIN (SELECT TempTollID,MAX(Amount) AS LateFee  FROM dbo.jzTempTollLateFee  WHERE  [Year]=@Year AND [Month]=@month GROUP BY TempTollID )
                                    v ON a.id=v.TempTollID
                                    
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                    AND v.TempTollID>0 AND a.TakeLateFee=1
                                    ) t
  GROUP BY t.TimeType,t.OrganizationID,t.CustomerID,t.HouseID,t.TollGetTypeID,t.CurrencyID,t.TollItemID
@@ -326,9 +326,9 @@ SELECT a.TimeType,a.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.TollGet
 ,ISNULL(d.StopLateFeeTax,0)-ISNULL(c.StopAdjustTaxAmount,0) AS StopLateFeeTaxAmount
 
 INTO #Current
- FROM #tempShouldToll a LEFT JOIN #tempAdjust b ON a.TimeType=b.TimeType AND a.OrganizationID=b.OrganizationID AND a.HouseID=b.HouseID AND a.CurrencyID=b.CurrencyID  AND a.TollGetTypeID=b.TollGetTypeID AND a.TollItemID =b.TollItemID
-                        LEFT JOIN #tempLateAdjust c ON a.TimeType=c.TimeType AND a.OrganizationID=c.OrganizationID AND a.HouseID=c.HouseID AND a.CurrencyID=c.CurrencyID  AND a.TollGetTypeID=c.TollGetTypeID AND a.TollItemID =c.TollItemID
-                        LEFT JOIN #tempLateFee d  ON a.TimeType=d.TimeType AND a.OrganizationID=d.OrganizationID AND a.HouseID=d.HouseID AND a.CurrencyID=d.CurrencyID  AND a.TollGetTypeID=d.TollGetTypeID AND a.TollItemID =d.TollItemID
+ FROM #tempShouldToll a LEFT JOIN #tempAdjust b ON a.TimeType=b.TimeType AND a.OrganizationID=b.OrganizationID AND a.CustomerID=b.CustomerID AND a.HouseID=b.HouseID AND a.CurrencyID=b.CurrencyID  AND a.TollGetTypeID=b.TollGetTypeID AND a.TollItemID =b.TollItemID
+                        LEFT JOIN #tempLateAdjust c ON a.TimeType=c.TimeType AND a.OrganizationID=c.OrganizationID AND a.CustomerID=c.CustomerID AND a.HouseID=c.HouseID AND a.CurrencyID=c.CurrencyID  AND a.TollGetTypeID=c.TollGetTypeID AND a.TollItemID =c.TollItemID
+                        LEFT JOIN #tempLateFee d  ON a.TimeType=d.TimeType AND a.OrganizationID=d.OrganizationID AND a.CustomerID=d.CustomerID AND a.HouseID=d.HouseID AND a.CurrencyID=d.CurrencyID  AND a.TollGetTypeID=d.TollGetTypeID AND a.TollItemID =d.TollItemID
                        
 "));
             // Selects older temporary charges (due before this month) that are still relevant at
