@@ -39,7 +39,7 @@ SELECT @CurBeginDate='{0}'
 SELECT @OrgID={2}
 SELECT @year={3}
 SELECT @month={4}
-", new DateTime(Year,Period,1).ToString("yyyy-MM-dd"), new DateTime(Year, Period, 1).AddMonths(1).ToString("yyyy-MM-dd"), OrgID, Year, Period));
+", new DateTime(Year,Period,1).ToString("yyyyMMdd"), new DateTime(Year, Period, 1).AddMonths(1).ToString("yyyyMMdd"), OrgID, Year, Period));
 
             // This step totals bills due in the current month, across general, meter and temporary
             // bills, that are not yet posted (isTrans=0). Rows are grouped per customer, house,
@@ -72,7 +72,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.Toll
 
  FROM dbo.jzGeneralToll  a LEFT JOIN jzCustomer c ON a.CustomerID=c.ID
                                    LEFT JOIN jzhouse h ON a.HouseID=h.ID
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                          and a.isTrans=0
 
 UNION ALL
@@ -86,7 +86,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.Toll
 
 FROM dbo.jzMeterToll  a LEFT JOIN jzCustomer c ON a.CustomerID=c.ID
                                    LEFT JOIN jzhouse h ON a.HouseID=h.ID
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                          and a.isTrans=0
 
 
@@ -102,7 +102,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,0 AS T
 
 FROM dbo.jzTempToll  a LEFT JOIN jzCustomer c ON a.CustomerID=c.ID
                                    LEFT JOIN jzhouse h ON a.HouseID=h.ID
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
   and a.isTrans=0
                                    ) t
                                    GROUP BY t.TimeType,t.OrganizationID,t.CustomerID,t.HouseID,t.TollGetTypeID,t.CurrencyID,t.TollItemID
@@ -138,7 +138,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.Toll
                                    LEFT JOIN (SELECT TollID,SUM(After-Before) AS AdjustAmount  FROM dbo.jzGeneralTollAdjust WHERE IsAmount=1 AND IncomeDate>=@CurEndDate GROUP BY TollID )
                                    v ON a.id=v.TollID
                                    
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                    AND v.TollID>0   and a.isTrans=0
                                    
 UNION ALL
@@ -156,7 +156,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.Toll
                                    LEFT JOIN (SELECT TollID,SUM(After-Before) AS AdjustAmount  FROM dbo.jzMeterTollAdjust WHERE IsAmount=1 AND IncomeDate>=@CurEndDate GROUP BY TollID )
                                    v ON a.id=v.TollID
                                    
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                    AND v.TollID>0   and a.isTrans=0                                   
                                    
 UNION ALL
@@ -174,7 +174,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,0 AS T
                                    LEFT JOIN (SELECT TollID,SUM(After-Before) AS AdjustAmount  FROM dbo.jzTempTollAdjust WHERE IsAmount=1 AND IncomeDate>=@CurEndDate GROUP BY TollID )
                                    v ON a.id=v.TollID
                                    
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                    AND v.TollID>0   and a.isTrans=0
                                    ) t
                                    GROUP BY t.TimeType,t.OrganizationID,t.CustomerID,t.HouseID,t.TollGetTypeID,t.CurrencyID,t.TollItemID
@@ -206,7 +206,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.Toll
                                    LEFT JOIN (SELECT TollID,SUM(After-Before) AS AdjustAmount  FROM dbo.jzGeneralTollAdjust WHERE IsAmount=0 AND IncomeDate<@CurEndDate GROUP BY TollID )
                                    v ON a.id=v.TollID
                                    
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                    AND v.TollID>0 AND a.TakeLateFee=1   and a.isTrans=0
                                    
 UNION ALL
@@ -223,7 +223,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.Toll
                                    LEFT JOIN (SELECT TollID,SUM(After-Before) AS AdjustAmount  FROM dbo.jzMeterTollAdjust WHERE IsAmount=0 AND IncomeDate<@CurEndDate GROUP BY TollID )
                                    v ON a.id=v.TollID
                                    
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                    AND v.TollID>0 AND a.TakeLateFee=1   and a.isTrans=0
                                    
                                    
@@ -240,7 +240,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,0 AS T
                                    LEFT JOIN (SELECT TollID,SUM(After-Before) AS AdjustAmount  FROM dbo.jzTempTollAdjust WHERE IsAmount=0 AND Date<@CurEndDate GROUP BY TollID )
                                    v ON a.id=v.TollID
                                    
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                    AND v.TollID>0 AND a.TakeLateFee=1   and a.isTrans=0
                                    ) t
  GROUP BY t.TimeType,t.OrganizationID,t.CustomerID,t.HouseID,t.TollGetTypeID,t.CurrencyID,t.TollItemID
@@ -271,14 +271,14 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.Toll
                                    LEFT JOIN (SELECT GeneralTollID,MAX(Amount) AS LateFee  FROM dbo.jzGeneralTollLateFee WHERE  [Year]=@Year AND [Month]=@month GROUP BY GeneralTollID )
                                    v ON a.id=v.GeneralTollID
                                    
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                    AND v.GeneralTollID>0 AND a.TakeLateFee=1   and a.isTrans=0
                                    
 UNION ALL
 
 
                                    
-SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.TollGetTypeID,a.CurrencyID,a.ExchangeRate,a.LateFee,a.TaxRate,ROUND(v.LateFee*(a.TaxRate/100.00)/((100+a.TaxRate)/100.00),2) AS LateFeeTaxAmount
+SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.TollGetTypeID,a.CurrencyID,a.ExchangeRate,v.LateFee,a.TaxRate,ROUND(v.LateFee*(a.TaxRate/100.00)/((100+a.TaxRate)/100.00),2) AS LateFeeTaxAmount
 ,CASE WHEN a.IsStopFee =1 THEN v.LateFee ELSE 0 END AS StopLateFee
 ,CASE WHEN a.IsStopFee =1 THEN ROUND(v.LateFee*(a.TaxRate/100.00)/((100+a.TaxRate)/100.00),2) ELSE 0 END AS StopLateFeeTax
  
@@ -288,7 +288,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.Toll
                                    LEFT JOIN (SELECT MetertollID,MAX(amount) AS LateFee  FROM dbo.jzMeterTollLateFee WHERE  [Year]=@Year AND [Month]=@month GROUP BY MeterTollID )
                                    v ON a.id=v.MeterTollID
                                    
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                    AND v.MeterTollID>0 AND a.TakeLateFee=1   and a.isTrans=0
                                    
                                    
@@ -307,7 +307,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,0 AS T
                                    LEFT JOIN (SELECT TempTollID,MAX(Amount) AS LateFee  FROM dbo.jzTempTollLateFee  WHERE  [Year]=@Year AND [Month]=@month GROUP BY TempTollID )
                                    v ON a.id=v.TempTollID
                                    
-                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>@CurBeginDate AND a.ShouldTollDate<@CurEndDate
+                                   WHERE h.OrganizationID=@OrgID AND a.ShouldTollDate>=@CurBeginDate AND a.ShouldTollDate<@CurEndDate
                                    AND v.TempTollID>0 AND a.TakeLateFee=1   and a.isTrans=0
                                    ) t
  GROUP BY t.TimeType,t.OrganizationID,t.CustomerID,t.HouseID,t.TollGetTypeID,t.CurrencyID,t.TollItemID
@@ -320,7 +320,7 @@ SELECT 0 AS TimeType,h.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,0 AS T
             // late-fee row into 0, so a bill with no such rows keeps its plain amount. For
             // example, 1000 billed including a late fee of 50, with no adjustments and a current
             // late fee of 30, gives 1000-50-0+30-0=980, of which the late fee is 30. The join to
-            // the adjustment and late-fee sets does not use CustomerID.
+            // the adjustment and late-fee sets also matches on CustomerID.
             sb.AppendLine(string.Format(@"
 
 SELECT a.TimeType,a.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.TollGetTypeID,a.CurrencyID
@@ -336,9 +336,9 @@ SELECT a.TimeType,a.OrganizationID,a.CustomerID,a.HouseID,a.TollItemID,a.TollGet
 ,ISNULL(d.StopLateFeeTax,0)-ISNULL(c.StopAdjustTaxAmount,0) AS StopLateFeeTaxAmount
 
 INTO #Current
- FROM #tempShouldToll a LEFT JOIN #tempAdjust b ON a.TimeType=b.TimeType AND a.OrganizationID=b.OrganizationID AND a.HouseID=b.HouseID AND a.CurrencyID=b.CurrencyID  AND a.TollGetTypeID=b.TollGetTypeID AND a.TollItemID =b.TollItemID
-                        LEFT JOIN #tempLateAdjust c ON a.TimeType=c.TimeType AND a.OrganizationID=c.OrganizationID AND a.HouseID=c.HouseID AND a.CurrencyID=c.CurrencyID  AND a.TollGetTypeID=c.TollGetTypeID AND a.TollItemID =c.TollItemID
-                        LEFT JOIN #tempLateFee d  ON a.TimeType=d.TimeType AND a.OrganizationID=d.OrganizationID AND a.HouseID=d.HouseID AND a.CurrencyID=d.CurrencyID  AND a.TollGetTypeID=d.TollGetTypeID AND a.TollItemID =d.TollItemID
+ FROM #tempShouldToll a LEFT JOIN #tempAdjust b ON a.TimeType=b.TimeType AND a.OrganizationID=b.OrganizationID AND a.CustomerID=b.CustomerID AND a.HouseID=b.HouseID AND a.CurrencyID=b.CurrencyID  AND a.TollGetTypeID=b.TollGetTypeID AND a.TollItemID =b.TollItemID
+                        LEFT JOIN #tempLateAdjust c ON a.TimeType=c.TimeType AND a.OrganizationID=c.OrganizationID AND a.CustomerID=c.CustomerID AND a.HouseID=c.HouseID AND a.CurrencyID=c.CurrencyID  AND a.TollGetTypeID=c.TollGetTypeID AND a.TollItemID =c.TollItemID
+                        LEFT JOIN #tempLateFee d  ON a.TimeType=d.TimeType AND a.OrganizationID=d.OrganizationID AND a.CustomerID=d.CustomerID AND a.HouseID=d.HouseID AND a.CurrencyID=d.CurrencyID  AND a.TollGetTypeID=d.TollGetTypeID AND a.TollItemID =d.TollItemID
                        
 "));
             sb.AppendLine(string.Format(@"
