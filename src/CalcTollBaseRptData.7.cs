@@ -100,7 +100,8 @@ INTO #cashTemp
                               WHERE t.id>0  AND b.inComeDate>=@CurBeginDate AND b.inComeDate<@CurEndDate
                                     AND s.OrganizationID=@OrgID  and a.isTrans=0
                        
-Delete from jzRecRpt{3} where OrganizationID=@OrgID and Year=@Year and Period=@month
+Delete from jzNoTransRecRpt{3} where OrganizationID=@OrgID and Year=@Year and Period=@month
+Delete from jzNOTransRecLastRpt{3} where OrganizationID=@OrgID and Year=@Year and Period=@month
 
       insert into jzNoTransRecRpt{3}(JnlType,Year,Period,OrganizationID,CustomerID,HouseID,SettleTypeID,TollItemID,TollGetTypeID,CurrencyID
 ,ExchangeRate,TaxRate,CurAmount,CurTaxAmount,CurFeeAmount,CurFeeTaxAmount
@@ -161,7 +162,7 @@ Delete from jzRecRpt{3} where OrganizationID=@OrgID and Year=@Year and Period=@m
   DROP TABLE #cashGeneral
   DROP TABLE #cashMeter                                           
 
-", (object)new DateTime(Year, Period, 1).ToString("yyyy-MM-dd"), (object)new DateTime(Year, Period, 1).AddMonths(1).ToString("yyyy-MM-dd"), (object)OrgID, (object)Year, (object)Period));
+", (object)new DateTime(Year, Period, 1).ToString("yyyyMMdd"), (object)new DateTime(Year, Period, 1).AddMonths(1).ToString("yyyyMMdd"), (object)OrgID, (object)Year, (object)Period));
 		// Bank journal block, tagged JnlType 2. It reuses the date, organisation and period
 		// variables declared in the first block, so it must follow that block in the same batch.
 		// {0} here is the Year, used as the table-name suffix. Unlike the cash block, it also

@@ -41,6 +41,10 @@ namespace Jallevex.ExtendPort.Data.Tests
 
             Assert.Equal(8, HostData.Statements.Count);
             Assert.Contains("jzNOTransTollRpt2024", HostData.Statements[4].Text);
+            // The off-book receipts clear their own table and keep the month's receipts; a rerun replaces the last-period rows.
+            Assert.DoesNotContain("Delete from jzRecRpt2024", HostData.Statements[7].Text);
+            Assert.Contains("Delete from jzNoTransRecRpt2024 where", HostData.Statements[7].Text);
+            Assert.Contains("Delete from jzRecLastRpt2024 where", HostData.Statements[3].Text);
         }
 
         [Fact]
