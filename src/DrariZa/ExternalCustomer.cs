@@ -213,10 +213,8 @@ namespace Jallevex.ExtendPort.Data.DrariZa
                     }
 
                     customer = SetCustomerInfor(customer, custInfor);
-                    // MoveInTypeID is dereferenced without a null check here, although the
-                    // migrate-in branch below checks it for null; a record without it throws into
-                    // the catch.
-                    customer.custType = eo.GetRelatedObject("MoveInTypeID").GetProperty("Name").ToString() == "租户" ? 2000 : 1000;//1000业主 2000租客 3家庭成员
+                    // A record without MoveInTypeID is sent with the owner type.
+                    customer.custType = eo.GetRelatedObject("MoveInTypeID") != null && eo.GetRelatedObject("MoveInTypeID").GetProperty("Name").ToString() == "租户" ? 2000 : 1000;//1000业主 2000租客 3家庭成员
 
                     if (customer.organId == 0)
                     {
@@ -266,9 +264,7 @@ namespace Jallevex.ExtendPort.Data.DrariZa
                         }
                         else
                         {
-                            // This branch is reached only when MoveInTypeID is null, which the
-                            // custType line above already dereferenced, so in practice it is not
-                            // reached.
+                            // This branch is reached only when MoveInTypeID is null.
                             if (CmdType == 1)
                             {
                                 return "";
@@ -290,9 +286,9 @@ namespace Jallevex.ExtendPort.Data.DrariZa
                     }
                     else if ((int)eo.GetProperty("CustomerMigrateTypeID") == 2) //迁出
                     {
-                        // Migrate out is sent on create (1) with status 1003 and both dates; edit
-                        // (5) sends nothing specific and falls through with portType unset.
-                        if (CmdType == 1)
+                        // Migrate out is sent on create (1) and edit (5) with status 1003 and
+                        // both dates.
+                        if (CmdType == 1 || CmdType == 5)
                         {
                             customer.portType = string.IsNullOrEmpty(custId) ? 1 : 2;
                             customer.custStatus = "1003";
@@ -417,10 +413,14 @@ namespace Jallevex.ExtendPort.Data.DrariZa
 
                         case (int)ExternalCmdType.EDIT:
 
-                            // Edit always sends portType 1 without custId, even for a customer
-                            // that already has a master ID; the mapping step below then skips
-                            // writing a duplicate only when the returned ID equals the stored one.
-                            customer.portType = 1;
+                            // Edit sends portType 1 for a customer without a master ID, and
+                            // portType 2 with its custId for a customer that has one.
+                            custId = GetMasterId(this.Context, eo);
+                            customer.portType = string.IsNullOrEmpty(custId) ? 1 : 2;
+                            if (!string.IsNullOrEmpty(custId))
+                            {
+                                customer.custId = custId;
+                            }
                             customer.custStatus = "1000";
 
                             customer = SetCustomerInfor(customer, eo);
@@ -566,11 +566,10 @@ namespace Jallevex.ExtendPort.Data.DrariZa
                                         if (!string.IsNullOrEmpty(msg))
                                         {
                                             houseInfo.Message = "同步房间时异常,原因：" + msg;
-                                            // A failed house push ends this loop; that entry's
-                                            // message is set but the entry is not added, and the
-                                            // remaining owner houses are skipped. The resident and
-                                            // lessee loops still run.
-                                            break;
+                                            // A failed house push records that entry's message and
+                                            // moves on to the next owner house.
+                                            myreturn.HouseReturn.Add(houseInfo);
+                                            continue;
                                         }
                                         customer.houseId = CommonFun.GetMasterId(this.Context, 244, int.Parse(lease.GetProperty("HouseID").ToString()));
                                     }
@@ -642,7 +641,8 @@ namespace Jallevex.ExtendPort.Data.DrariZa
                                         if (!string.IsNullOrEmpty(msg))
                                         {
                                             houseInfo.Message = "同步房间时异常,原因：" + msg;
-                                            break;
+                                            myreturn.HouseReturn.Add(houseInfo);
+                                            continue;
                                         }
                                         customer.houseId = CommonFun.GetMasterId(this.Context, 244, int.Parse(lease.GetProperty("HouseID").ToString()));
                                     }
@@ -706,7 +706,8 @@ namespace Jallevex.ExtendPort.Data.DrariZa
                                         if (!string.IsNullOrEmpty(msg))
                                         {
                                             houseInfo.Message = "同步房间时异常,原因：" + msg;
-                                            break;
+                                            myreturn.HouseReturn.Add(houseInfo);
+                                            continue;
                                         }
                                         customer.houseId = CommonFun.GetMasterId(this.Context, 244, int.Parse(lease.GetProperty("HouseID").ToString()));
                                     }
@@ -844,7 +845,8 @@ namespace Jallevex.ExtendPort.Data.DrariZa
                                         if (!string.IsNullOrEmpty(msg))
                                         {
                                             houseInfo.Message = "同步房间时异常,原因：" + msg;
-                                            break;
+                                            myreturn1.HouseReturn.Add(houseInfo);
+                                            continue;
                                         }
                                         customer.houseId = CommonFun.GetMasterId(this.Context, 244, int.Parse(lease.GetProperty("HouseID").ToString()));
                                     }
@@ -905,7 +907,8 @@ namespace Jallevex.ExtendPort.Data.DrariZa
                                         if (!string.IsNullOrEmpty(msg))
                                         {
                                             houseInfo.Message = "同步房间时异常,原因：" + msg;
-                                            break;
+                                            myreturn1.HouseReturn.Add(houseInfo);
+                                            continue;
                                         }
                                         customer.houseId = CommonFun.GetMasterId(this.Context, 244, int.Parse(lease.GetProperty("HouseID").ToString()));
                                     }
@@ -968,7 +971,8 @@ namespace Jallevex.ExtendPort.Data.DrariZa
                                         if (!string.IsNullOrEmpty(msg))
                                         {
                                             houseInfo.Message = "同步房间时异常,原因：" + msg;
-                                            break;
+                                            myreturn1.HouseReturn.Add(houseInfo);
+                                            continue;
                                         }
                                         customer.houseId = CommonFun.GetMasterId(this.Context, 244, int.Parse(lease.GetProperty("HouseID").ToString()));
                                     }
@@ -1008,9 +1012,9 @@ namespace Jallevex.ExtendPort.Data.DrariZa
                                     myreturn1.HouseReturn.Add(houseInfo);
                                 }
                                 BaseFunc.WriteLog("CustomerDRAVARELSyncSigeLog", "启用操作同步客户房间信息---汇总：" + JsonConvert.SerializeObject(myreturn1));
-                                // Enable reports success even if the customer push or some house
-                                // pushes failed; details are only in the summary log.
-                                return "";
+                                // Enable returns the customer-level message; house push failures
+                                // are only in the summary log.
+                                return myreturn1.Message;
                             }
 
                     }
