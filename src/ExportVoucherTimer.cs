@@ -211,9 +211,8 @@ order by o.Level desc,isnull(s.IsDefault,0) desc";
                 exportMsg.AppendLine(string.Format("保证金执行出错：{0}", ex.Message));
             }
             #endregion
-            // A log entry is written only when at least one section was due. Errors from sections
-            // that produced no result entry are logged only alongside some result.
-            if (msg.Count > 0)
+            // A log entry is written when at least one section was due or failed.
+            if (msg.Count > 0 || exportMsg.Length > 0)
             {
                 ExportVoucherLog.Write(string.Format("执行方案：{0}\r\n{1}", eo.ToString(),"执行结果:"));
                 // Error lines are written without a date, directly under the scheme header.
@@ -342,7 +341,7 @@ order by o.Level desc,isnull(s.IsDefault,0) desc";
                 // subject set. The finance setting comes from the detail row, or from the set when
                 // the detail row has none.
                 sqlWhere.AppendLine(@"{2} {3} and h.ID=w.HouseID and a.TollItemID=w.TollItemID");
-                sqlWhere.AppendLine(@"union all");
+                sqlWhere.AppendLine(@"union");
                 sqlWhere.AppendLine(sql.ToString());
                 // Second branch: records whose house and item are not claimed by any other subject
                 // set's detail rows. They fall back to this set's own finance setting.
@@ -541,7 +540,7 @@ order by o.Level desc,isnull(s.IsDefault,0) desc";
                     // {4} names the alias that carries TollItemID: v for aggregated journals, a
                     // for 993 records.
                     sqlWhere.AppendLine(@"{2} {3} and h.ID=w.HouseID and {4}.TollItemID=w.TollItemID");
-                    sqlWhere.AppendLine(@"union all");
+                    sqlWhere.AppendLine(@"union");
                     sqlWhere.AppendLine(sql.ToString());
                     sqlWhere.AppendLine(@"left join {6} w on  y.ID<>w.AccountSubjectSetID and h.ID=w.HouseID and {4}.TollItemID=w.TollItemID");
                     sqlWhere.AppendLine(@"left join jzFinInvokeSet x on isnull(w.FinInvokeSetID,y.FinInvokeSetID)=x.id");
@@ -623,7 +622,7 @@ order by o.Level desc,isnull(s.IsDefault,0) desc";
                 sqlWhere.AppendLine(@"left join {7} w on  y.ID=w.AccountSubjectSetID");
                 sqlWhere.AppendLine(@"left join jzFinInvokeSet x on isnull(w.FinInvokeSetID,y.FinInvokeSetID)=x.id");
                 sqlWhere.AppendLine(@"{2} {3} and h.ID=w.HouseID and v.TollItemID=w.TollItemID");
-                sqlWhere.AppendLine(@"union all");
+                sqlWhere.AppendLine(@"union");
                 sqlWhere.AppendLine(sql.ToString());
                 sqlWhere.AppendLine(@"left join {7} w on  y.ID<>w.AccountSubjectSetID and h.ID=w.HouseID and v.TollItemID=w.TollItemID");
                 sqlWhere.AppendLine(@"left join jzFinInvokeSet x on isnull(w.FinInvokeSetID,y.FinInvokeSetID)=x.id");
@@ -708,7 +707,7 @@ order by o.Level desc,isnull(s.IsDefault,0) desc";
                 sqlWhere.AppendLine(@"left join {5} w on  y.ID=w.AccountSubjectSetID");
                 sqlWhere.AppendLine(@"left join jzFinInvokeSet x on isnull(w.FinInvokeSetID,y.FinInvokeSetID)=x.id");
                 sqlWhere.AppendLine(@"{2} {3} and h.ID=w.HouseID and v.TollItemID=w.TollItemID"); 
-                sqlWhere.AppendLine(@"union all");
+                sqlWhere.AppendLine(@"union");
                 sqlWhere.AppendLine(sql.ToString());
                 sqlWhere.AppendLine(@"left join {5} w on  y.ID<>w.AccountSubjectSetID and h.ID=w.HouseID and v.TollItemID=w.TollItemID");
                 sqlWhere.AppendLine(@"left join jzFinInvokeSet x on isnull(w.FinInvokeSetID,y.FinInvokeSetID)=x.id");
@@ -807,7 +806,7 @@ order by o.Level desc,isnull(s.IsDefault,0) desc";
                 sqlWhere.AppendLine(@"left join {5} w on  y.ID=w.AccountSubjectSetID");
                 sqlWhere.AppendLine(@"left join jzFinInvokeSet x on isnull(w.FinInvokeSetID,y.FinInvokeSetID)=x.id");
                 sqlWhere.AppendLine(@"{2} {3} and h.ID=w.HouseID and v.ForegiftItemID=w.ForegiftItemID");
-                sqlWhere.AppendLine(@"union all");
+                sqlWhere.AppendLine(@"union");
                 sqlWhere.AppendLine(sql.ToString());
                 sqlWhere.AppendLine(@"left join {5} w on  y.ID<>w.AccountSubjectSetID and h.ID=w.HouseID and v.ForegiftItemID=w.ForegiftItemID");
                 sqlWhere.AppendLine(@"left join jzFinInvokeSet x on isnull(w.FinInvokeSetID,y.FinInvokeSetID)=x.id");
