@@ -33,12 +33,12 @@ namespace Jallevex.ExtendPort.Data
                 request.Method = "Post";
                 request.ContentType = "application/x-www-form-urlencoded";
                 StringBuilder sbdata = new StringBuilder();
-                sbdata.Append(string.Format("authId={0}", username));
-                sbdata.Append(string.Format("&authSecret={0}", password));
-                sbdata.Append(string.Format("&appId={0}", BaseFunc.config.AppID));
-                sbdata.Append(string.Format("&appSecret={0}", BaseFunc.config.AppKey));
+                sbdata.Append(string.Format("authId={0}", Uri.EscapeDataString(username ?? "")));
+                sbdata.Append(string.Format("&authSecret={0}", Uri.EscapeDataString(password ?? "")));
+                sbdata.Append(string.Format("&appId={0}", Uri.EscapeDataString(BaseFunc.config.AppID ?? "")));
+                sbdata.Append(string.Format("&appSecret={0}", Uri.EscapeDataString(BaseFunc.config.AppKey ?? "")));
                 sbdata.Append(string.Format("&callType={0}", 1));
-                sbdata.Append(string.Format("&key={0}", BaseFunc.config.Key));
+                sbdata.Append(string.Format("&key={0}", Uri.EscapeDataString(BaseFunc.config.Key ?? "")));
                 byte[] data = Encoding.UTF8.GetBytes(sbdata.ToString());
                 request.ContentLength = data.Length;
                 Stream postData = request.GetRequestStream();
