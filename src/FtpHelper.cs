@@ -11,11 +11,11 @@ namespace Jallevex.ExtendPort.Data
     {
         private string _configNode;
         /// <summary>
-        /// Static and shared by all instances: the first instance to call GetConfig loads it with
-        /// its own node name, and later instances with a different node still reuse that
-        /// configuration.
+        /// Static and shared by all instances: GetConfig loads it with the calling instance's
+        /// node name, and reloads it when an instance with a different node calls GetConfig.
         /// </summary>
         public static FtpCallRecordConfig _config;
+        private static string _configNodeLoaded;
         public FtpHelper(string strNode)
         {
             _configNode = strNode;
@@ -26,10 +26,11 @@ namespace Jallevex.ExtendPort.Data
         /// </summary>
         protected virtual void GetConfig()
         {
-            if (_config == null)
+            if (_config == null || _configNodeLoaded != _configNode)
             {
-                // Loaded once per process; if the loader returns null, the next call tries again.
+                // Loaded again whenever the node differs from the last one loaded; if the loader returns null, the next call tries again.
                 _config = BaseFunc.LoadFtpConfig(_configNode);
+                _configNodeLoaded = _configNode;
             }
         }
 
@@ -66,8 +67,9 @@ namespace Jallevex.ExtendPort.Data
                 // KeepAlive false closes the control connection after each request.
                 reqFTP.KeepAlive = false;
 
-                FtpWebResponse response = (FtpWebResponse)reqFTP.GetResponse();
-                Stream responseStream = response.GetResponseStream();
+                using (FtpWebResponse response = (FtpWebResponse)reqFTP.GetResponse())
+                using (Stream responseStream = response.GetResponseStream())
+                {
                 int bufferSize = 2048;
                 int readCount;
                 byte[] buffer = new byte[bufferSize];
@@ -88,6 +90,7 @@ namespace Jallevex.ExtendPort.Data
                 responseStream.Close();
                 response.Close();
                 return bytes;
+                }
                 
             }
             catch (Exception ex)
@@ -171,14 +174,16 @@ namespace Jallevex.ExtendPort.Data
                 reqFTP.Credentials = new NetworkCredential(_config.FtpUserName, _config.FtpPassWord);
                 reqFTP.UsePassive = true;
                 reqFTP.KeepAlive = false;
-                FtpWebResponse response = (FtpWebResponse)reqFTP.GetResponse();
-                Stream ftpStream = response.GetResponseStream();
+                using (FtpWebResponse response = (FtpWebResponse)reqFTP.GetResponse())
+                using (Stream ftpStream = response.GetResponseStream())
+                {
                 long cl = response.ContentLength;
                 int bufferSize = 2048;
                 int readCount;
                 byte[] buffer = new byte[bufferSize];
                 readCount = ftpStream.Read(buffer, 0, bufferSize);
-                FileStream outputStream = new FileStream(outputFile, FileMode.Create);
+                using (FileStream outputStream = new FileStream(outputFile, FileMode.Create))
+                {
                 while (readCount > 0)
                 {
                     outputStream.Write(buffer, 0, readCount);
@@ -187,6 +192,8 @@ namespace Jallevex.ExtendPort.Data
                 ftpStream.Close();
                 outputStream.Close();
                 response.Close();
+                }
+                }
                 errorinfo = "";
                 return true;
             }
@@ -251,8 +258,9 @@ namespace Jallevex.ExtendPort.Data
                 FtpWebRequest ftp = (FtpWebRequest)FtpWebRequest.Create(new Uri(GetFileFullPath(_config.Dir, "")));
                 ftp.Credentials = new NetworkCredential(_config.FtpUserName, _config.FtpPassWord);
                 ftp.Method = WebRequestMethods.Ftp.ListDirectoryDetails;
-                WebResponse wr = ftp.GetResponse();
-                StreamReader sr = new StreamReader(wr.GetResponseStream());
+                using (WebResponse wr = ftp.GetResponse())
+                using (StreamReader sr = new StreamReader(wr.GetResponseStream()))
+                {
                 string line = sr.ReadLine();
                 while (line != null)
                 {
@@ -271,6 +279,7 @@ namespace Jallevex.ExtendPort.Data
                 wr.Close();
 
                 return lstFiles;
+                }
             }
             catch (Exception ex)
             {

@@ -23,7 +23,7 @@ namespace Jallevex.ExtendPort.Data.Tests
         const string CmPayTimer = "Jallevex.ExtendPort.Data.CMPayAccountCheckFileTimer";
         static readonly string Yesterday = DateTime.Today.AddDays(-1).ToString("yyyyMMdd");
 
-        /// <summary>The data with the test's account set; the FTP settings, kept for the process by the first timer to read them, are read again.</summary>
+        /// <summary>The data with the test's account set; the FTP settings the timers keep for the process are read again.</summary>
         static JallevexHost.Platform Load()
         {
             var platform = Host.LoadData("accountcheck.json");
@@ -140,6 +140,16 @@ namespace Jallevex.ExtendPort.Data.Tests
         }
 
         [Fact]
+        public void TheMobilePayTimerReadsItsOwnFolderAfterTheBankTimer()
+        {
+            var platform = Load();
+            platform.Timer(FileTimer, new List<int> { 1 });
+            platform.Timer(CmPayTimer, new List<int> { 1 });
+
+            Assert.Contains("CMPAY" + Yesterday + ".csv", Files().Select(r => r["FileName"]));
+        }
+
+        [Fact]
         public void AMobilePayLineHeldAlreadyIsOnlyLogged()
         {
             var platform = Load();
@@ -152,9 +162,14 @@ namespace Jallevex.ExtendPort.Data.Tests
         public void TheFtpServerRefusingTheLoginStopsTheImport()
         {
             var platform = Load();
-            FtpHelper._config = BaseFunc.LoadFtpConfig("CMPayFileConfig");
-            FtpHelper._config.FtpPassWord = "wrong";
-            platform.Timer(CmPayTimer, new List<int> { 1 });
+            string settings = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BankFileFtpConfig.xml");
+            byte[] kept = File.ReadAllBytes(settings);
+            var doc = new System.Xml.XmlDocument();
+            doc.Load(settings);
+            doc.SelectSingleNode("//CMPayFileConfig/FtpPassWord").InnerText = "wrong";
+            doc.Save(settings);
+            try { platform.Timer(CmPayTimer, new List<int> { 1 }); }
+            finally { File.WriteAllBytes(settings, kept); }
             Assert.Empty(Files());
             Assert.Contains(Host.Requests, r => r.System == "ftp" && r.Status == 530);
         }
