@@ -324,9 +324,22 @@ namespace Jallevex.ExtendPort.Data.GDEAS
             catch (Exception ex)
             {
                 // An exception here stops all remaining bills. Results already stored stay in the
-                // table, but the entity changes and update statements of the current batch are not
-                // committed.
+                // table, and the entity changes and update statements of the current batch are
+                // still committed so that bills already sent keep their records.
                 htRst[0] = String.Format("传输异常:{0}", ex.Message);
+                if (TransCount > 0)
+                {
+                    try
+                    {
+                        Context.SaveChanges();
+                        if (sb.Length > 0)
+                            Jallevex.ExtendPort.Data.ShareCenter.Common.ExecData(Context, sb.ToString());
+                    }
+                    catch (Exception exSave)
+                    {
+                        htRst[0] = String.Format("{0};{1}", htRst[0], exSave.Message);
+                    }
+                }
             }
         }
 
@@ -357,7 +370,7 @@ namespace Jallevex.ExtendPort.Data.GDEAS
                 outBill.recBillType = _config.RecBillTypeLateFee;
                 outBill.actRecAmt = Sourcebill.LateFee;
             }
-            var tmpList = Sourcebill.entryItems.ToList();
+            var tmpList = Sourcebill.entryItems == null ? new List<ReceivingBillMidEntryVO>() : Sourcebill.entryItems.ToList();
             // The loop walks backwards so RemoveAt does not shift the lines still to be checked.
             // Afterwards only lines whose isLateFee matches the requested half remain, and the
             // result may be empty.
