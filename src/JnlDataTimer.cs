@@ -277,7 +277,7 @@ namespace Jallevex.ExtendPort.Data
                                                                   SELECT    424 AS EntityID ,
                                                                             b.[ID] ,
                                                                             b.CustomerID ,
-                                                                            cu.TAXName AS CustomerName ,
+                                                                            ISNULL(CASE LTRIM(RTRIM(b.Fwldw))  WHEN '' THEN NULL ELSE b.Fwldw end, cu.TAXName) AS CustomerName ,
                                                                             SUM(a.Amount - a.LateFee) AS Amount ,
                                                                             cu.TaxBankName ,
                                                                             cu.RegBankAccount AS TaxBank ,
@@ -364,7 +364,7 @@ namespace Jallevex.ExtendPort.Data
                                                                   SELECT    424 AS EntityID ,
                                                                             b.[ID] ,
                                                                             b.CustomerID ,
-                                                                            cu.TAXName AS CustomerName ,
+                                                                            ISNULL(CASE LTRIM(RTRIM(b.Fwldw))  WHEN '' THEN NULL ELSE b.Fwldw end, cu.TAXName) AS CustomerName ,
                                                                             SUM(a.Amount - a.LateFee) AS Amount ,
                                                                             cu.TaxBankName ,
                                                                             cu.RegBankAccount AS TaxBank ,
@@ -702,6 +702,8 @@ namespace Jallevex.ExtendPort.Data
                     
                     foreach (EntityObject eo in eoList)
                     {
+                        try
+                        {
                         ztList = new List<InvoiceZT.ZTInvoice>();
                         sbMsg = new StringBuilder();
 
@@ -833,6 +835,11 @@ namespace Jallevex.ExtendPort.Data
                             eo.SetProperty("Description", msg);
                             objContext.SaveChanges();
                             ZTLogHelper.Write("ZTTimerLog",msg);
+                        }
+                        }
+                        catch (Exception ex)
+                        {
+                            ZTLogHelper.Write("ZTTimerLog", string.Format("中天发票异常{0}:{1}", sbMsg, ex));
                         }
                     }
                 }
