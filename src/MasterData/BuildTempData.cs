@@ -44,11 +44,20 @@ namespace Jallevex.ExtendPort.Data.MasterData
                         int.TryParse(eolResult.ESB.DATA.SPLITPAGE.TOTALPAGES, out totalPage);
                         if (totalPage > 1)
                         {
+                            string pageError = string.Empty;
                             for (int i = 2; i <= totalPage; i++)
                             {
-                                GetData(i, begin, end);
+                                ESBRequest pageResult = GetData(i, begin, end);
+                                if (pageResult.ESB == null || pageResult.ESB.RESULT == null || pageResult.ESB.RESULT.ToUpper() != "S")
+                                {
+                                    this.Context.RejectChanges();
+                                    pageError += string.Format("第{0}页:{1};", i, pageResult.ESB == null ? "" : pageResult.ESB.DESC);
+                                    continue;
+                                }
                                 this.Context.SaveChanges();
                             }
+                            if (!string.IsNullOrEmpty(pageError))
+                                return string.Format("获取数据失败:{0}", pageError);
                         }
                         string msg = string.Format("成功查询到{0}条数据，查询截止时间为{1}{2}", eolResult.ESB.DATA.SPLITPAGE.TOTALNUMBER
                             , Convert.ToDateTime(end) < DateTime.Now ? end : DateTime.Now.ToString("yyy-MM-dd HH:mm:ss")
@@ -58,7 +67,7 @@ namespace Jallevex.ExtendPort.Data.MasterData
                     }
                     else
                     {
-                        if (Convert.ToDateTime(end) <= DateTime.Now)
+                        if (eo != null && Convert.ToDateTime(end) <= DateTime.Now)
                         {
                             eo.SetProperty("EndDate", end);
                             this.Context.SaveChanges();
@@ -172,6 +181,11 @@ namespace Jallevex.ExtendPort.Data.MasterData
             {
                 string msg = "获取数据失败：" + ex.Message + ex.StackTrace;
                 LogHelper.Write("MasterData_Log", "build", msg);
+                if (requestResult == null)
+                    requestResult = new ESBRequest();
+                if (requestResult.ESB == null)
+                    requestResult.ESB = new DATARequest();
+                requestResult.ESB.RESULT = "E";
                 requestResult.ESB.DESC = msg;
             }
 
@@ -277,20 +291,17 @@ namespace Jallevex.ExtendPort.Data.MasterData
             foreach (EntityObject eo in eolTemp)
             {
                 EntityObject eoNew = eofBuild.FindFirst("ExternalCode={0}", eo.GetProperty("MasterCode").ToString());
-                if ((int)eo.GetProperty("Status") == (int)Enumerations.Enum_CommitStatus.commit_new)
-                    eoNew = eofBuild.CreateObject();
-                if (eoNew == null)
+                bool isNew = (int)eo.GetProperty("Status") == (int)Enumerations.Enum_CommitStatus.commit_new;
+                if (eoNew == null && !isNew)
                 {
-                    return string.Format("未找到扩展编码为{0}的楼宇信息", eo.GetProperty("MasterCode").ToString());
+                    Msg += string.Format("未找到扩展编码为{0}的楼宇信息", eo.GetProperty("MasterCode").ToString()) + ",";
+                    continue;
                 }
                 EntityObject eoProj = eofProj.FindFirst("ExternalCode={0}", eo.GetProperty("MasterParentCode"));
-                if (eoProj != null)
+                if (eoProj == null)
                 {
-                    eoNew.SetProperty("CommunityID", eoProj.PrimaryKeyValue);
-                }
-                else
-                {
-                    return string.Format("未找到扩展编码为{0}的管理区信息", eo.GetProperty("MasterParentCode").ToString());
+                    Msg += string.Format("未找到扩展编码为{0}的管理区信息", eo.GetProperty("MasterParentCode").ToString()) + ",";
+                    continue;
                 }
                 int orgID = (int)eo.GetProperty("OrganizationID");
                 if (orgID == 0)
@@ -298,10 +309,15 @@ namespace Jallevex.ExtendPort.Data.MasterData
                     EntityObject eoOrg = eofOrg.FindFirst("ExternalCode={0}", eo.GetProperty("MasterParentCode"));
                     if (eoOrg == null)
                     {
-                        return string.Format("未找到扩展编码为{0}的组织机构信息", eo.GetProperty("MasterParentCode").ToString());
+                        Msg += string.Format("未找到扩展编码为{0}的组织机构信息", eo.GetProperty("MasterParentCode").ToString()) + ",";
+                        continue;
                     }
                     orgID = (int)eoOrg.PrimaryKeyValue;
                 }
+                // A new building is created only once its checks pass, so a refused record leaves no blank row.
+                if (isNew)
+                    eoNew = eofBuild.CreateObject();
+                eoNew.SetProperty("CommunityID", eoProj.PrimaryKeyValue);
 
                 eoNew.SetProperty("Name", eo.GetProperty("Name").ToString());
                 eoNew.SetProperty("Number", eo.GetProperty("Number").ToString());
