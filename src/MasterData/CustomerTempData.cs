@@ -75,14 +75,30 @@ namespace Jallevex.ExtendPort.Data.MasterData
                         Int32.TryParse(entity.ESB.DATA.SPLITPAGE.TOTALPAGES, out total);
                         if (total > 1)
                         {
+                            string pageError = string.Empty;
                             for (int i = 2; i <= total; i++)
                             {
-                                GetData(i, beginDate, endDate);
+                                MasterDataModel.ESBRequest pageResult = GetData(i, beginDate, endDate);
+                                if (pageResult.ESB == null || pageResult.ESB.RESULT == null || pageResult.ESB.RESULT.ToUpper() != "S")
+                                {
+                                    Context.RejectChanges();
+                                    pageError += string.Format("第{0}页:{1};", i, pageResult.ESB == null ? "" : pageResult.ESB.DESC);
+                                    continue;
+                                }
                                 Context.SaveChanges();
                                 // Clearing after each page keeps the tracked set small. Objects
                                 // from earlier pages must not be used after this point.
                                 Context.Clear();
                             }
+                            if (!string.IsNullOrEmpty(pageError))
+                                return string.Format("获取数据失败:{0}", pageError);
+                        }
+                        int number;
+                        if (Int32.TryParse(Convert.ToString(entity.ESB.DATA.SPLITPAGE.TOTALNUMBER), out number) && number == 0
+                            && eoTemp != null && Convert.ToDateTime(endDate) <= DateTime.Now)
+                        {
+                            eoTemp.SetProperty("EndDate", endDate);
+                            Context.SaveChanges();
                         }
                         // The reported cut-off is endDate when it is before now, otherwise the
                         // current time. The extra note says that more data can still be fetched
@@ -334,6 +350,8 @@ namespace Jallevex.ExtendPort.Data.MasterData
                 // also copied into result.ESB.DESC for the caller.
                 string errorMsg = "获取数据失败：" + ex.Message + ex.StackTrace;
                 LogHelper.Write("MasterData_Log", "build", errorMsg);
+                if (result == null) result = new MasterDataModel.ESBRequest();
+                if (result.ESB == null) result.ESB = new MasterDataModel.DATARequest();
                 result.ESB.DESC = errorMsg;
             }
             return result;
@@ -572,21 +590,27 @@ namespace Jallevex.ExtendPort.Data.MasterData
                 {
                     EntityObject eoOrgPar = EOFBuild.FindFirst("ExternalCode={0}", eoTemp.GetProperty("MasterParentCode"));
                     if (eoOrgPar == null)
-                        return string.Format("未找到扩展编码为{0}的组织机构信息", eoTemp.GetProperty("MasterParentCode").ToString());
+                    {
+                        name = name + string.Format("未找到扩展编码为{0}的组织机构信息", eoTemp.GetProperty("MasterParentCode").ToString()) + ",";
+                        continue;
+                    }
                     organizationID = (int)eoOrgPar.PrimaryKeyValue;
                     eoTemp.SetProperty("OrganizationID", organizationID);
                 }
                 //,数据状态[1-新增|2-更改|0-实质删除|3-当日新增|4-当日修改|5-当日删除]
                 EntityObject eo = EOFCustomerInfo.FindFirst("OrganizationID={0} and ExternalCode={1}", organizationID, eoTemp.GetProperty("MasterCode").ToString());
-                // Status 1 always creates a new customer, even if a match was found above. Status
+                // Status 1 creates a new customer only when no match was found above. Status
                 // 2 reuses the match and fails when none exists.
-                if ((int)eoTemp.GetProperty("Status") == 1)//新增
+                if (eo == null && (int)eoTemp.GetProperty("Status") == 1)//新增
                 {
                     eo = EOFCustomerInfo.CreateObject();
                     eo.SetProperty("CustomerTypeID", GetCustomerTypeID(eoTemp.GetChildEntityObjects(MasterDataCustomerMoveTempEntity)));
                 }
                 if (eo == null)
-                    return string.Format("未找到扩展编码为{0}的客户信息", eoTemp.GetProperty("MasterCode").ToString());
+                {
+                    name = name + string.Format("未找到扩展编码为{0}的客户信息", eoTemp.GetProperty("MasterCode").ToString()) + ",";
+                    continue;
+                }
                 name = name + eoTemp.GetProperty("Name").ToString() + ",";
                 eo.SetProperty("OrganizationID", organizationID);
                 eo.SetProperty("Name", eoTemp.GetProperty("Name"));
