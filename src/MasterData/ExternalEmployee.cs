@@ -58,8 +58,8 @@ namespace Jallevex.ExtendPort.Data.MasterData
 
         /// <summary>
         /// ids is a comma-separated list of task IDs, for example "12,15". Each token is passed as
-        /// a string to the IN qualifier, and a task whose EmployeeID resolves to null still adds a
-        /// null to the list it pushes.
+        /// a string to the IN qualifier, and a task whose EmployeeID resolves to null is left out
+        /// of the list it pushes.
         /// </summary>
         public string ReSendEmployeeData(string ids)
         {
@@ -70,7 +70,11 @@ namespace Jallevex.ExtendPort.Data.MasterData
             EntityObjectList eoEployees = new EntityObjectList();
             foreach (EntityObject eo in eolsTask)
             {
-                eoEployees.Add(eo.GetRelatedObject("EmployeeID"));
+                EntityObject eoRelatedEmployee = eo.GetRelatedObject("EmployeeID");
+                if (eoRelatedEmployee != null)
+                {
+                    eoEployees.Add(eoRelatedEmployee);
+                }
                
             }
             // The task list is passed along with the staff list, so each outcome can be written
@@ -134,13 +138,12 @@ namespace Jallevex.ExtendPort.Data.MasterData
                 dbd.DESC60 = Convert.ToDateTime(eoEmployee.GetProperty("RetireDate")).ToString("yyyy-MM-dd").Contains("1799") ? "" :Convert.ToDateTime(eoEmployee.GetProperty("RetireDate")).ToString("yyyy-MM-dd");
                 // The dimission date goes out one day later, so 2020-03-31 is sent as 2020-04-01.
                 dbd.DESC61 = Convert.ToDateTime(eoEmployee.GetProperty("DimissionDate")).ToString("yyyy-MM-dd").Contains("1799") ? "" : Convert.ToDateTime(eoEmployee.GetProperty("DimissionDate")).AddDays(1).ToString("yyyy-MM-dd");
-                // These plain properties call ToString with no null check, so a null value throws
-                // here and aborts the whole batch before anything is saved.
-                dbd.DESC62 = eoEmployee.GetProperty("WorkTime").ToString();
-                dbd.DESC63 = eoEmployee.GetProperty("WorkDepartMent").ToString();
+                // These plain properties are sent as "" when they are null.
+                dbd.DESC62 = Convert.ToString(eoEmployee.GetProperty("WorkTime"));
+                dbd.DESC63 = Convert.ToString(eoEmployee.GetProperty("WorkDepartMent"));
                 dbd.DESC64 = eoEmployee.GetRelatedObject("EmployeeTypeID") != null ? eoEmployee.GetRelatedObject("EmployeeTypeID").GetProperty("Name").ToString() : "";
                 dbd.DESC65 = eoEmployee.GetRelatedObject("CompanyEmployeeLevelID") != null ? eoEmployee.GetRelatedObject("CompanyEmployeeLevelID").GetProperty("Name").ToString() : "";
-                dbd.DESC66 = eoEmployee.GetProperty("Gangwei").ToString();
+                dbd.DESC66 = Convert.ToString(eoEmployee.GetProperty("Gangwei"));
                 dbd.DESC67 = eoEmployee.GetRelatedObject("PostTypeID") != null ? eoEmployee.GetRelatedObject("PostTypeID").GetProperty("Name").ToString() : "";
                 dbd.DESC68 = eoEmployee.GetRelatedObject("EmpolyeeTypeID") != null ? eoEmployee.GetRelatedObject("EmpolyeeTypeID").GetProperty("Name").ToString() : "";
                 if (eoEmployee.GetRelatedObject("OrganizationID") != null)
@@ -214,10 +217,13 @@ namespace Jallevex.ExtendPort.Data.MasterData
                     foreach (var item in dataResult.ESB.DATA.DATAINFOS.DATAINFO)
                     {
                         string s = "ExtendCode={0}";
-                        // Response entries are matched back to staff by ExtendCode only. A record
-                        // whose code came from Fjtrsda may find no match, so its task is left
-                        // untouched even though it was sent.
+                        // Response entries are matched back to staff by ExtendCode first, then by
+                        // Fjtrsda for a record whose code came from there.
                         EntityObject eoemployee = eoEployees.FindFirst(s, item.CODE);
+                        if (eoemployee == null)
+                        {
+                            eoemployee = eoEployees.FindFirst("Fjtrsda={0}", item.CODE);
+                        }
 
                         EntityObject eotaskItem=null;
                         if (eoemployee != null)

@@ -60,9 +60,9 @@ namespace Jallevex.ExtendPort.Data.Tests
             Assert.Equal(2, Task(2)["Statu"]);
             Assert.Equal("人事档案PS编号未维护", Task(2)["FailMsg"]);
             Assert.Equal(1, Task(2)["TransCount"]);
-            // The ESB refused staff 3, whose code came from Fjtrsda: the answer is matched on ExtendCode, so its task keeps its state.
+            // The ESB refused staff 3, whose code came from Fjtrsda: the answer is matched back on Fjtrsda, so its task gets the refusal.
             Assert.Equal(2, Task(3)["Statu"]);
-            Assert.Equal("超时", Task(3)["FailMsg"]);
+            Assert.Equal("离职日期早于入职日期", Task(3)["FailMsg"]);
             Assert.Contains("\"CODE\":\"10000003\"", (string)Task(3)["RequestStr"]);
         }
 
