@@ -135,7 +135,7 @@ namespace Jallevex.ExtendPort.Data.MasterData
             {
 
             }
-            string url = config["baseUrl"] ?? "";
+            string url = config.ContainsKey("baseUrl") ? (config["baseUrl"] ?? "") : "";
             if (string.IsNullOrEmpty(url))
             {
                 LogHelper.Write("MasterData_Log", type, "没有找到数据同步参数配置文件MasterDataConfig.xml");
