@@ -47,6 +47,7 @@ namespace Jallevex.ExtendPort.Data.MasterData
                 int totalPageProject = 0;
                 int sumOrg = 0;
                 int sumProject = 0;
+                string pageError = string.Empty;
                 if (esbRequest.ESB.DATA != null && esbRequest.ESB.DATA.SPLITPAGE != null)
                 {
 
@@ -55,11 +56,17 @@ namespace Jallevex.ExtendPort.Data.MasterData
                     if (totalPage > 1)
                     {
                         // Page 1 was already fetched and processed above, so the loop starts at 2.
-                        // The results of these calls are used only for their side effects, and the
-                        // page count is never re-read.
+                        // A failed page is rolled back and reported, and the page count is never
+                        // re-read.
                         for (int i = 2; i <= totalPage; i++)
                         {
-                            GetOrgData(i, begin, end);
+                            MasterDataModel.ESBRequest pageResult = GetOrgData(i, begin, end);
+                            if (pageResult.ESB == null || pageResult.ESB.RESULT == null || pageResult.ESB.RESULT.ToUpper() != "S")
+                            {
+                                this.Context.RejectChanges();
+                                pageError += string.Format("第{0}页:{1};", i, pageResult.ESB == null ? "" : pageResult.ESB.DESC);
+                                continue;
+                            }
                             //再次保存组织机构
                             this.Context.SaveChanges();
                             this.Context.Clear();
@@ -73,7 +80,7 @@ namespace Jallevex.ExtendPort.Data.MasterData
                     // Project data is only requested after all organisation pages are saved, so
                     // parent units that arrived in the same window can already be found by
                     // ExternalCode.
-                    if (esbRequests.ESB != null && esbRequests.ESB.RESULT.ToUpper() == "S" && esbRequests.ESB.DATA != null && esbRequests.ESB.DATA.SPLITPAGE != null)
+                    if (esbRequests.ESB != null && esbRequests.ESB.RESULT != null && esbRequests.ESB.RESULT.ToUpper() == "S" && esbRequests.ESB.DATA != null && esbRequests.ESB.DATA.SPLITPAGE != null)
                     {
                         int.TryParse(esbRequests.ESB.DATA.SPLITPAGE.TOTALPAGES, out totalPageProject);
                         int.TryParse(esbRequests.ESB.DATA.SPLITPAGE.TOTALNUMBER, out sumProject);
@@ -81,7 +88,13 @@ namespace Jallevex.ExtendPort.Data.MasterData
                         {
                             for (int i = 2; i <= totalPageProject; i++)
                             {
-                                GetProjectData(i, begin, end);
+                                MasterDataModel.ESBRequest pageResult = GetProjectData(i, begin, end);
+                                if (pageResult.ESB == null || pageResult.ESB.RESULT == null || pageResult.ESB.RESULT.ToUpper() != "S")
+                                {
+                                    this.Context.RejectChanges();
+                                    pageError += string.Format("第{0}页:{1};", i, pageResult.ESB == null ? "" : pageResult.ESB.DESC);
+                                    continue;
+                                }
                                 this.Context.SaveChanges();
                                 this.Context.Clear();
                             }
@@ -90,6 +103,8 @@ namespace Jallevex.ExtendPort.Data.MasterData
 
                     this.Context.SaveChanges();
                     this.Context.Clear();
+                    if (!string.IsNullOrEmpty(pageError))
+                        return string.Format("获取数据失败:{0}", pageError);
                     // The reported cut-off is whichever is earlier, the window end or now. When
                     // the window end is earlier, the message adds that more data can still be
                     // fetched.
@@ -258,6 +273,8 @@ namespace Jallevex.ExtendPort.Data.MasterData
             MasterDataModel.ESBRequest esbRequest = new MasterDataModel.ESBRequest();
             //获取调整人事组织的数据保存到本地数据
             EntityObjectFactory factoryOrgAdj = EntityObjectFactory.GetInstance(this.Context, 2275508);
+            try
+            {
             // Same renaming trick as for organisations, so that "DATAINFO" items bind to
             // OrgProject_DATAINFO. The order of the two Replace calls matters here too.
             esbRequest = JsonConvert.DeserializeObject<MasterDataModel.ESBRequest>(HttpUtil.Invoke("project", JsonConvert.SerializeObject(para)).Replace("DATAINFO", "OrgProject_DATAINFO").Replace("OrgProject_DATAINFOS", "DATAINFOS"));
@@ -323,6 +340,17 @@ namespace Jallevex.ExtendPort.Data.MasterData
             else
             {
                 LogHelper.Write("MasterData_Log", "org", "获取项目信息数据失败：" + esbRequest.ESB.DESC);
+            }
+            }
+            catch (Exception er)
+            {
+                string ex = "获取项目信息数据失败：" + er.Message + er.StackTrace;
+                LogHelper.Write("MasterData_Log", "org", ex);
+                if (esbRequest == null)
+                    esbRequest = new MasterDataModel.ESBRequest();
+                if (esbRequest.ESB == null)
+                    esbRequest.ESB = new MasterDataModel.DATARequest();
+                esbRequest.ESB.DESC = ex;
             }
             return esbRequest;
         }
@@ -454,26 +482,37 @@ namespace Jallevex.ExtendPort.Data.MasterData
             {
                 EntityObject eoOrg = factory.FindFirst("ExternalCode={0}", item.GetProperty("MasterCode").ToString());//如果master_code 存在则修改对应数据或者新增
                 int status = (int)item.GetProperty("Status");//1表示新增数据
-                if (eoOrg == null && status == 1)
+                if (eoOrg == null && status != 1)
                 {
-                    eoOrg = factory.CreateObject();
-                    eoOrg.SetProperty("Number", item.GetProperty("Number").ToString());
-                }
-                if (eoOrg == null)
-                {
-                    return string.Format("未找到扩展编码为{0}的组织机构信息", item.GetProperty("MasterCode").ToString());
+                    pan += string.Format("未找到扩展编码为{0}的组织机构信息", item.GetProperty("MasterCode").ToString()) + ",";
+                    continue;
                 }
                 string oType = item.GetProperty("OrgType").ToString();
                 string number = GetOrgTypeNumber(oType);
                 EntityObject otype = factoryType.FindFirst("Number={0}", number);
-                if (otype != null)
+                if (otype == null)
                 {
-                    eoOrg.SetProperty("OrganiseTypeID", otype.PrimaryKeyValue);
+                    pan += string.Format("未找到组织机构类别代码为：{0}的数据，请维护相关组织机构类别信息", number) + ",";
+                    continue;
                 }
-                else
+                EntityObject pro = null;
+                if (oType == "project")
                 {
-                    return string.Format("未找到组织机构类别代码为：{0}的数据，请维护相关组织机构类别信息", number);
+                    //处理项目数据
+                    pro = factoryProject.FindFirst("ExternalCode={0}", item.GetProperty("MasterCode").ToString());//如果master_code 存在则修改对应数据或者新增
+                    if (pro == null && status != 1)
+                    {
+                        pan += string.Format("未找到扩展编码为{0}的管理区信息", item.GetProperty("MasterCode").ToString()) + ",";
+                        continue;
+                    }
                 }
+                // A new unit is created only once its checks pass, so a refused record leaves no blank row.
+                if (eoOrg == null)
+                {
+                    eoOrg = factory.CreateObject();
+                    eoOrg.SetProperty("Number", item.GetProperty("Number").ToString());
+                }
+                eoOrg.SetProperty("OrganiseTypeID", otype.PrimaryKeyValue);
                 pan += item.GetProperty("Name").ToString() + ",";
                 eoOrg.SetProperty("Name", item.GetProperty("Name").ToString());
                 eoOrg.SetProperty("Description", item.GetProperty("Description").ToString());
@@ -481,15 +520,9 @@ namespace Jallevex.ExtendPort.Data.MasterData
                 eoOrg.SetProperty("ExternalCode", item.GetProperty("MasterCode"));
                 if (oType == "project")
                 {
-                    //处理项目数据
-                    EntityObject pro = factoryProject.FindFirst("ExternalCode={0}", item.GetProperty("MasterCode").ToString());//如果master_code 存在则修改对应数据或者新增
-                    if (pro == null && status == 1)
-                    {
-                        pro = factoryProject.CreateObject();
-                    }
                     if (pro == null)
                     {
-                        return string.Format("未找到扩展编码为{0}的管理区信息", item.GetProperty("MasterCode").ToString());
+                        pro = factoryProject.CreateObject();
                     }
                     pro.SetProperty("Name", item.GetProperty("Name").ToString());
                     pro.SetProperty("Number", item.GetProperty("Number").ToString());
