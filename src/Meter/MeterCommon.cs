@@ -692,8 +692,8 @@ namespace Jallevex.ExtendPort.Data.Meter
 
                             //生成收费单
                             CreateTollBill(1, eoHouseMeter, money, customerID, settleType, desc, JsonConvert.SerializeObject(result), operationID, transNo);
-                            // CreateTollBill catches its own save failure and calls RejectChanges,
-                            // so isSaved becomes true even when nothing was stored.
+                            // CreateTollBill rethrows its save failure after RejectChanges, so
+                            // isSaved is set only when the records were stored.
                             isSaved = true;
                             returnMessage = "充值成功";
                             return returnMessage;
@@ -876,10 +876,10 @@ namespace Jallevex.ExtendPort.Data.Meter
 
                     if (meterType == 1)
                     {
-                        // operationID is unique per call. A water recharge that returns null, or
-                        // has no returndata, still falls through to "退款成功".
+                        // operationID is unique per call. A successful water recharge that has
+                        // no returndata still falls through to "退款成功".
                         var rechargeReuslt = Recharge(meterType, address, no, GetAmount(eoHouseMeter, money), operationID);
-                        if (rechargeReuslt != null)
+                        if (rechargeReuslt != null && rechargeReuslt.status == "SUCCESS")
                         {
                             rechargeReuslt.returndata = JsonConvert.DeserializeObject<List<TollDataItem>>(rechargeReuslt.response_content);
                             if (rechargeReuslt.returndata != null && rechargeReuslt.returndata.Count > 0)
@@ -892,6 +892,10 @@ namespace Jallevex.ExtendPort.Data.Meter
                                     return $"退款失败:{result}";
                                 }
                             }
+                        }
+                        else
+                        {
+                            return $"退款失败:{JsonConvert.SerializeObject(rechargeReuslt)}";
                         }
                     }
 
@@ -1141,6 +1145,7 @@ namespace Jallevex.ExtendPort.Data.Meter
             {
                 LogHelper.Write("MeterLog", "生成相关费用单失败:" + exp.Message + exp.StackTrace);
                 Context.RejectChanges();
+                throw;
             }
             return msg;
         }
