@@ -38,7 +38,7 @@ namespace Jallevex.ExtendPort.Data.NC
                 decimal amount = Convert.ToDecimal(tbRow["Amount"]);
                 // The refund cash-flow code is looked up per toll item only, with no
                 // settlement-type variant, and goes on the debit side; the credit side gets none.
-                FCashFlow = htset.ContainsKey("F_RefundFlow" + tbRow["TollItemID"]) ? htset["F_RefundFlow" + tbRow["TollItemID"]].ToString() : "";//F_RefundFlow 现金流量
+                FCashFlow = htset.ContainsKey("F_RefundFlow" + tbRow["TollItemID"]) ? Convert.ToString(htset["F_RefundFlow" + tbRow["TollItemID"]]) : "";//F_RefundFlow 现金流量
                 // Debit and credit both take the full Amount with no tax or late-fee split, so
                 // each deposit refund row adds the same sum to both sides.
                 GetJnlEntry(objContext, vs, hEntry, tbRow, htset, NCEntryType.Debit, "F_RefundNCNumber", Convert.ToInt32(tbRow["TollItemID"]), "F_RfDebitItemID", 1, htItemRow, amount, FCashFlow);
@@ -159,7 +159,7 @@ namespace Jallevex.ExtendPort.Data.NC
                 if (isTax && !Convert.ToBoolean(tbRow["isPreTax"]) && Convert.ToDecimal(tbRow["TaxAmount"]) != 0 && taxField.Trim() != "")
                 {
                     amount = GetTaxAmount(Convert.ToDecimal(tbRow["Amount"]), Convert.ToDecimal(tbRow["LateFee"]), Convert.ToDecimal(tbRow["TaxRate"]), isLateFee);
-                    GetJnlEntry(objContext, vs, hEntry, tbRow, htset, NCEntryType.Credit, "TaxAmountSubject", Convert.ToInt32(tbRow["TollItemID"]), "TaxItemID", 0, htItemRow, amount, "");
+                    GetJnlEntry(objContext, vs, hEntry, tbRow, htset, NCEntryType.Tax, "TaxAmountSubject", Convert.ToInt32(tbRow["TollItemID"]), "TaxItemID", 0, htItemRow, amount, "");
                 }
 
 
@@ -254,7 +254,7 @@ namespace Jallevex.ExtendPort.Data.NC
                 decimal amount = Convert.ToDecimal(tbRow["Amount"]);
                 // The deposit receipt cash-flow code goes on the credit line, not the debit line
                 // as in the refund path.
-                FCashFlow = htset.ContainsKey("F_RecFlow" + tbRow["TollItemID"]) ? htset["F_RecFlow" + tbRow["TollItemID"]].ToString() : "";//O_Cashflow 现金流量
+                FCashFlow = htset.ContainsKey("F_RecFlow" + tbRow["TollItemID"]) ? Convert.ToString(htset["F_RecFlow" + tbRow["TollItemID"]]) : "";//O_Cashflow 现金流量
                 // Deposit receipts post the full Amount on both sides, with no tax or late-fee
                 // lines.
                 GetJnlEntry(objContext, vs, hEntry, tbRow, htset, NCEntryType.Debit, "F_NCNumber", Convert.ToInt32(tbRow["TollItemID"]), "F_RecDebitItemID", 1, htItemRow, amount, "");
@@ -325,7 +325,7 @@ namespace Jallevex.ExtendPort.Data.NC
             {
                 decimal amount = Convert.ToDecimal(tbRow["Amount"]);
                 // For other payments the cash-flow code sits on the debit side.
-                FCashFlow = htset.ContainsKey("O_PayFlow" + tbRow["TollItemID"]) ? htset["O_PayFlow" + tbRow["TollItemID"]].ToString() : "";//O_Cashflow 现金流量
+                FCashFlow = htset.ContainsKey("O_PayFlow" + tbRow["TollItemID"]) ? Convert.ToString(htset["O_PayFlow" + tbRow["TollItemID"]]) : "";//O_Cashflow 现金流量
                 GetJnlEntry(objContext, vs, hEntry, tbRow, htset, NCEntryType.Debit, "O_PayDebit", Convert.ToInt32(tbRow["TollItemID"]), "O_PayDebitItemID", 1, htItemRow, amount, FCashFlow);
                 amount = Convert.ToDecimal(tbRow["Amount"]);
                 GetJnlEntry(objContext, vs, hEntry, tbRow, htset, NCEntryType.Credit, "O_PayCredit", Convert.ToInt32(tbRow["TollItemID"]), "O_PayCreditItemID", 0, htItemRow, amount, "");
@@ -395,7 +395,7 @@ namespace Jallevex.ExtendPort.Data.NC
                 decimal amount = Convert.ToDecimal(tbRow["Amount"]);
                 // The per-settlement-type cash-flow key takes priority over the per-item key. If
                 // neither is set, the flow is blank.
-                FCashFlow = htset.ContainsKey("PreJnlFlow" + tbRow["TollItemID"] + "_" + tbRow["SettleTypeID"]) ? htset["PreJnlFlow" + tbRow["TollItemID"] + "_" + tbRow["SettleTypeID"]].ToString() : htset.ContainsKey("PreJnlFlow" + tbRow["TollItemID"]) ? htset["PreJnlFlow" + tbRow["TollItemID"]].ToString() : "";//O_Cashflow 现金流量
+                FCashFlow = htset.ContainsKey("PreJnlFlow" + tbRow["TollItemID"] + "_" + tbRow["SettleTypeID"]) ? Convert.ToString(htset["PreJnlFlow" + tbRow["TollItemID"] + "_" + tbRow["SettleTypeID"]]) : htset.ContainsKey("PreJnlFlow" + tbRow["TollItemID"]) ? Convert.ToString(htset["PreJnlFlow" + tbRow["TollItemID"]]) : "";//O_Cashflow 现金流量
                 #region 净额
                 // The debit carries the gross Amount. The credit and tax lines below must add up
                 // to it for the voucher to balance.
@@ -631,8 +631,8 @@ namespace Jallevex.ExtendPort.Data.NC
                     // and a late-fee debit of 10.
                     amount = Convert.ToDecimal(tbRow["Amount"]) - Convert.ToDecimal(tbRow["LateFee"]);//计算金额包含滞纳金                    
                 }
-                FCashFlow = htset.ContainsKey("CashRefundFlow" + tbRow["TollItemID"] + "_" + tbRow["SettleTypeID"]) ? htset["CashRefundFlow" + tbRow["TollItemID"] + "_" + tbRow["SettleTypeID"]].ToString() :
-                            htset.ContainsKey("CashRefundFlow" + tbRow["TollItemID"]) ? htset["CashRefundFlow" + tbRow["TollItemID"]].ToString() : "";//O_Cashflow 现金流量
+                FCashFlow = htset.ContainsKey("CashRefundFlow" + tbRow["TollItemID"] + "_" + tbRow["SettleTypeID"]) ? Convert.ToString(htset["CashRefundFlow" + tbRow["TollItemID"] + "_" + tbRow["SettleTypeID"]]) :
+                            htset.ContainsKey("CashRefundFlow" + tbRow["TollItemID"]) ? Convert.ToString(htset["CashRefundFlow" + tbRow["TollItemID"]]) : "";//O_Cashflow 现金流量
                 GetJnlEntry(objContext, vs, hEntry, tbRow, htset, NCEntryType.Debit, actKey, Convert.ToInt32(tbRow["TollItemID"]), itemKey, 1, htItemRow, amount, FCashFlow);
                 string taxField = "";
                 if (htset.ContainsKey("TaxAmountSubject" + Convert.ToInt32(tbRow["TollItemID"]) + "_" + Convert.ToInt32(tbRow["SettleTypeID"])))
@@ -644,9 +644,9 @@ namespace Jallevex.ExtendPort.Data.NC
                     taxField = htset["TaxAmountSubject" + Convert.ToInt32(tbRow["TollItemID"])].ToString();
                 }
 
-                // Unlike the cancel path, isPreTax is not checked here, and a zero TaxAmount still
-                // reduces the credit whenever a tax subject exists.
-                amount = GetCreditAmount(Convert.ToDecimal(tbRow["Amount"]), Convert.ToDecimal(tbRow["LateFee"]), Convert.ToDecimal(tbRow["TaxRate"]), isLateFee, isTax && taxField.Trim() != "");
+                // Unlike the cancel path, isPreTax is not checked here; the credit is reduced only
+                // when the tax line below is written.
+                amount = GetCreditAmount(Convert.ToDecimal(tbRow["Amount"]), Convert.ToDecimal(tbRow["LateFee"]), Convert.ToDecimal(tbRow["TaxRate"]), isLateFee, isTax && Convert.ToDecimal(tbRow["TaxAmount"]) != 0 && taxField.Trim() != "");
                 actKey = "RefundAccSubject";
                 // The credit reuses the debit's auxiliary-item key, so both sides get the same
                 // items.
@@ -670,11 +670,11 @@ namespace Jallevex.ExtendPort.Data.NC
                     amount = Convert.ToDecimal(tbRow["LateFee"]);
                     // Late-fee lines take their own cash-flow code and fall back the same way:
                     // settlement type first, then toll item, then blank.
-                    FCashFlow = htset.ContainsKey("LateFeeFlow" + tbRow["TollItemID"] + "_" + tbRow["SettleTypeID"]) ? htset["LateFeeFlow" + tbRow["TollItemID"] + "_" + tbRow["SettleTypeID"]].ToString() :
-                            htset.ContainsKey("LateFeeFlow" + tbRow["TollItemID"]) ? htset["LateFeeFlow" + tbRow["TollItemID"]].ToString() : "";//O_Cashflow 现金流量
+                    FCashFlow = htset.ContainsKey("LateFeeFlow" + tbRow["TollItemID"] + "_" + tbRow["SettleTypeID"]) ? Convert.ToString(htset["LateFeeFlow" + tbRow["TollItemID"] + "_" + tbRow["SettleTypeID"]]) :
+                            htset.ContainsKey("LateFeeFlow" + tbRow["TollItemID"]) ? Convert.ToString(htset["LateFeeFlow" + tbRow["TollItemID"]]) : "";//O_Cashflow 现金流量
                     GetJnlEntry(objContext, vs, hEntry, tbRow, htset, NCEntryType.LateFeeDebit, "LateFeeSubject", Convert.ToInt32(tbRow["TollItemID"]), "LateFeeItemID", 1, htItemRow, amount, FCashFlow);
                     #region 税金
-                    if (isTax && taxField.Trim() != "")
+                    if (isTax && Convert.ToDecimal(tbRow["TaxAmount"]) != 0 && taxField.Trim() != "")
                     {
                         // The late fee is split as its own gross amount. Without tax, the late-fee
                         // credit keeps the full late fee set above.
@@ -724,6 +724,8 @@ namespace Jallevex.ExtendPort.Data.NC
             // These toll IDs are counted as outstanding even when marked received, through the
             // a.ID in (...) clause.
             string strLongTolls = string.Join(",", LstToll.Where(s => { long n; return long.TryParse(s, out n); }).ToArray());
+            if (strCustomerIDs == "") strCustomerIDs = "NULL";
+            if (strLongTolls == "") strLongTolls = "NULL";
             // Single quotes are doubled because the value is placed inside SQL string literals.
             string strLongArrear = (LongArrearNumber(objContext) ?? "").Replace("'", "''");
             NativeQueryCommand nqCmd = new NativeQueryCommand();
