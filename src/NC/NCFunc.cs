@@ -28,7 +28,7 @@ namespace Jallevex.ExtendPort.Data.NC
         public static int LongArrear(ObjectContext obj)
         {
             object stateIDObj = Jallevex.BusinessObject.SystemProfile.GetSystemProfileValueByID(obj, 740);
-            if (stateIDObj == null || stateIDObj.ToString() == "0") { return 0; }
+            if (stateIDObj == null || stateIDObj.ToString().Trim() == "" || stateIDObj.ToString() == "0") { return 0; }
 
             return Convert.ToInt32(stateIDObj);
         }
@@ -246,7 +246,7 @@ namespace Jallevex.ExtendPort.Data.NC
         {
             if (eo.EntityMap.EntityID == 2273348)//定金
             {
-                AddItem(eo, "RfCreditItemID", ref arrItems);
+                AddItem(eo, "RfDebitItemID", ref arrItems);
                 AddItem(eo, "RfCreditItemID", ref arrItems);
                 AddItem(eo, "RecDebitItemID", ref arrItems);
                 AddItem(eo, "RecCreditItemID", ref arrItems);
@@ -431,7 +431,7 @@ namespace Jallevex.ExtendPort.Data.NC
                 // Unlike the tax subject, the cash-flow item prefers the settlement-specific key
                 // and only falls back to the item-only key. A missing key or a null stored value
                 // gives an empty flow.
-                flow = htset.ContainsKey(string.Format("PreRefundFlow{0}_{1}", row["TollItemID"], row["SettleTypeID"])) ? htset[string.Format("PreRefundFlow{0}_{1}", row["TollItemID"], row["SettleTypeID"])].ToString() : (htset.ContainsKey(string.Format("PreRefundFlow{0}", row["TollItemID"])) && htset[string.Format("PreRefundFlow{0}", row["TollItemID"])] != null ? htset[string.Format("PreRefundFlow{0}", row["TollItemID"])].ToString() : "");
+                flow = htset.ContainsKey(string.Format("PreRefundFlow{0}_{1}", row["TollItemID"], row["SettleTypeID"])) ? Convert.ToString(htset[string.Format("PreRefundFlow{0}_{1}", row["TollItemID"], row["SettleTypeID"])]) : (htset.ContainsKey(string.Format("PreRefundFlow{0}", row["TollItemID"])) && htset[string.Format("PreRefundFlow{0}", row["TollItemID"])] != null ? htset[string.Format("PreRefundFlow{0}", row["TollItemID"])].ToString() : "");
                 //预存退款帐单科目 等于 预存单科目 取欠款科目
                 GetJnlEntry(objContext, vouchre, htKeys, row, htset, NCEntryType.Debit, "PreRefundSubject", Convert.ToInt32(row["TollItemID"]), "RefundDebitItemID", 1, htitems, amount, flow);
                 //Credit
