@@ -275,7 +275,7 @@ namespace Jallevex.ExtendPort.Data.NC
 					<pk_unit>{12}</pk_unit>					 
 					<pk_unit_v>{13}</pk_unit_v>					 
 					<ass>", this.Detailindex,
-                this.Explanation,
+                System.Security.SecurityElement.Escape(this.Explanation),
                 this.Verifydate,
                 this.Price,
                 this.Excrate2,
@@ -298,7 +298,7 @@ namespace Jallevex.ExtendPort.Data.NC
 							<pk_Checktype>{0}</pk_Checktype>
 						 
 							<pk_Checkvalue>{1}</pk_Checkvalue>
-						</item>", item.Pk_Checktype, item.Pk_Checkvalue));
+						</item>", item.Pk_Checktype, System.Security.SecurityElement.Escape(item.Pk_Checkvalue)));
                 }
 
                 sb.AppendLine(string.Format(@"</ass>"));
@@ -370,7 +370,7 @@ namespace Jallevex.ExtendPort.Data.NC
 			
 					<pk_unit_v>{13}</pk_unit_v>
 					<ass>", this.Detailindex,
-                this.Explanation,
+                System.Security.SecurityElement.Escape(this.Explanation),
                 this.Verifydate,
                 this.Price,
                 this.Excrate2,
@@ -391,7 +391,7 @@ namespace Jallevex.ExtendPort.Data.NC
 							<pk_Checktype>{0}</pk_Checktype>
 							 
 							<pk_Checkvalue>{1}</pk_Checkvalue>
-						</item>", item.Pk_Checktype, item.Pk_Checkvalue));
+						</item>", item.Pk_Checktype, System.Security.SecurityElement.Escape(item.Pk_Checkvalue)));
                 }
 
                 sb.AppendLine(string.Format(@"</ass>"));
@@ -709,7 +709,7 @@ namespace Jallevex.ExtendPort.Data.NC
 					<pk_currtype>{8}</pk_currtype>					 
 					<pk_accasoa>{9}</pk_accasoa>					 
 					<ass>", item.Detailindex,
-                    item.Explanation,
+                    System.Security.SecurityElement.Escape(item.Explanation),
                     item.Verifydate,
                     item.Price,
                     item.Excrate2,
@@ -719,7 +719,7 @@ namespace Jallevex.ExtendPort.Data.NC
                     item.Pk_currtype,
                     item.Pk_accasoa));
 
-                    foreach (var item2 in item.Items)
+                    foreach (var item2 in item.Items.Select(c => new NCVoucherItem { Pk_Checktype = c.Pk_Checktype, Pk_Checkvalue = System.Security.SecurityElement.Escape(c.Pk_Checkvalue) }))
                     {
                         // For SysTypeID "3", a check of type "0004" carries its value in <def1>
                         // and leaves <pk_Checkvalue> empty. Every other type, and every other
@@ -777,7 +777,7 @@ namespace Jallevex.ExtendPort.Data.NC
 					<pk_currtype>{8}</pk_currtype>
 					<pk_accasoa>{9}</pk_accasoa>
 					<ass>", item.Detailindex,
-                    item.Explanation,
+                    System.Security.SecurityElement.Escape(item.Explanation),
                     item.Verifydate,
                     item.Price,
                     item.Excrate2,
@@ -787,7 +787,7 @@ namespace Jallevex.ExtendPort.Data.NC
                     item.Pk_currtype,
                     item.Pk_accasoa));
 
-                    foreach (var item2 in item.Items)
+                    foreach (var item2 in item.Items.Select(c => new NCVoucherItem { Pk_Checktype = c.Pk_Checktype, Pk_Checkvalue = System.Security.SecurityElement.Escape(c.Pk_Checkvalue) }))
                     {
                         // This uses the same "3" and "0004" rule as the debit branch. Any change
                         // has to be made in both places.

@@ -87,10 +87,13 @@ namespace Jallevex.ExtendPort.Data.Tests
         [Fact]
         public void TheSchemeGivesExplanationsAuxiliaryItemsAndCashFlows()
         {
-            Trans(Host.LoadData("nc.json"), 424);
+            var platform = Host.LoadData("nc.json");
+            // A name with an ampersand goes to NC as text in the voucher XML.
+            foreach (var row in Rows(424).Where(r => (string)r["Customer"] == "张三")) row["Customer"] = "张&三";
+            Trans(platform, 424);
 
             List<XElement> lines = Host.Nc.Vouchers[0].Lines;
-            Assert.Equal("SK001收张三物业费", (string)lines[0].Element("explanation"));
+            Assert.Equal("SK001收张&三物业费", (string)lines[0].Element("explanation"));
             Assert.Equal("A-101物业费2024年5月", (string)lines[1].Element("explanation"));
             // Account item 1: the customer's number (entity 228) and a fixed department.
             Assert.Equal(new[] { "0004=C005", "0001=D01" }, lines[1].Element("ass").Elements("item").Select(i => (string)i.Element("pk_Checktype") + "=" + (string)i.Element("pk_Checkvalue")));
