@@ -56,6 +56,8 @@ namespace Jallevex.ExtendPort.Data.NC
             int voucherNum = 0;
             if (list != null)
             {
+                try
+                {
                 foreach (NCVoucher item in list)
                 {
                     if (isTrans)
@@ -106,15 +108,18 @@ namespace Jallevex.ExtendPort.Data.NC
                         linqkey.Add(item.Pk_voucher);
                     }
                 }
-                // All IsTrans updates run as one batch, and only after every voucher has been
-                // posted. If the service call throws partway through the loop, no bill in this run
-                // is marked, including those already accepted.
+                }
+                finally
+                {
+                // All IsTrans updates run as one batch, once the loop ends. If the service call
+                // throws partway through the loop, bills already accepted are still marked.
                 if (isTrans && sb.Length > 0)
                 {
                     SqlNativeQuery sqnq = new SqlNativeQuery();
                     NativeQueryCommand nqc = new NativeQueryCommand();
                     nqc.CommandText = sb.ToString();
                     sqnq.ExecuteNonQuery(Context.ConnectionString, nqc);
+                }
                 }
             }
             // The keys are always present in the result, even when no voucher was built.
