@@ -254,6 +254,10 @@ namespace Jallevex.ExtendPort.Data
                                 Dictionary<string, string> dic = new Dictionary<string, string>();
                                 foreach (XmlNode node in paramNode)
                                 {
+                                    if (node.Attributes == null)
+                                    {
+                                        continue;
+                                    }
                                     string key = node.Attributes["key"] != null ? Convert.ToString(node.Attributes["key"].Value) : string.Empty;
                                     string value = node.Attributes["value"] != null ? Convert.ToString(node.Attributes["value"].Value) : string.Empty;
                                     // The first entry with a given key wins; later duplicates and
