@@ -144,7 +144,8 @@ namespace Jallevex.ExtendPort.Data.QuariTro
                     }
                 }
                 //保存提示信息到该表
-                CommonWeb.SaveNoteLog(this.Context, false, lstMsg, out result);
+                if (!CommonWeb.SaveNoteLog(this.Context, false, lstMsg, out result))
+                    return result;
                 // Forced sending overrides the scheduled-sending setting; otherwise messages go
                 // out now only when the scheme does not limit them to scheduled sending.
                 if (IsForceSend || (!IsSms))
