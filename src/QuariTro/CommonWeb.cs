@@ -47,8 +47,8 @@ namespace Jallevex.ExtendPort.Data.QuariTro
             EntityObjectFactory eofHouse = EntityObjectFactory.GetInstance(objContext, (int)EnumEntity.House);
             eofHouse.IsGetNoDataAccess = true;
             EntityObject eoHouse = eofHouse.FindObject(HouseID);
-            // Throws if FitmentDescription is null.
-            if (eoHouse != null) return eoHouse.GetProperty("FitmentDescription").ToString();
+            // Returns an empty string if FitmentDescription is null.
+            if (eoHouse != null) return Convert.ToString(eoHouse.GetProperty("FitmentDescription"));
             return "";
         }
 
