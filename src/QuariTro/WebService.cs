@@ -480,10 +480,9 @@ namespace Jallevex.ExtendPort.Data.QuariTro
                     if (xeRoot != null)
                     {
                         XmlNode xeInterface = xeRoot.SelectSingleNode("webservice");
-                        // The enabled attribute is read with Convert.ToBoolean, so "1" as in the
-                        // sample throws, and the exception is logged as a config read error and
-                        // null is returned.
-                        if (xeInterface != null && xeInterface.Attributes["enabled"] != null && Convert.ToBoolean(xeInterface.Attributes["enabled"].Value))
+                        // The enabled attribute accepts "1" as in the sample, or "true" in any
+                        // letter case.
+                        if (xeInterface != null && xeInterface.Attributes["enabled"] != null && (xeInterface.Attributes["enabled"].Value.Trim() == "1" || xeInterface.Attributes["enabled"].Value.Trim().Equals("true", StringComparison.OrdinalIgnoreCase)))
                         {
                             XmlNode xeSetup = xeInterface.SelectSingleNode("parameters");
                             if (xeSetup != null)
