@@ -136,15 +136,16 @@ namespace Jallevex.ExtendPort.Data
             Dictionary<string, string> InitConfig = InitPortConfig();
             LogHelper.Write("NClog", string.Format("获取配置信息,账号：{0},地址:{1}", InitConfig["Username"].ToString(),
                                                                                  InitConfig["Weburl"].ToString()));
-            // The JSON is XML-escaped because it is placed as text inside the jsondata element.
-            string jsondata = string.Format(GetRequestSOAPRequestContext(), InitConfig["Username"],
-                                                                        InitConfig["Password"],
+            // The account, password and JSON are XML-escaped because they are placed as text
+            // inside XML elements.
+            string jsondata = string.Format(GetRequestSOAPRequestContext(), System.Security.SecurityElement.Escape(InitConfig["Username"]),
+                                                                        System.Security.SecurityElement.Escape(InitConfig["Password"]),
                                                                         "CUSTOMER",
                                                                         "WRITE",
                                                                         System.Security.SecurityElement.Escape(GetRequestJosn(eo)));
-            // Masks the password text before logging; an empty password would make Replace fail,
-            // hence the check.
-            string requestLog = string.IsNullOrEmpty(InitConfig["Password"]) ? jsondata : jsondata.Replace(InitConfig["Password"], "******");
+            // Masks the escaped password text before logging; an empty password would make
+            // Replace fail, hence the check.
+            string requestLog = string.IsNullOrEmpty(InitConfig["Password"]) ? jsondata : jsondata.Replace(System.Security.SecurityElement.Escape(InitConfig["Password"]), "******");
             LogHelper.Write("NClog", "请求报文：" + requestLog);
             RespResult resApiResult = SendRequest(InitConfig["Weburl"], jsondata);
             msg = resApiResult.message;
@@ -292,10 +293,11 @@ namespace Jallevex.ExtendPort.Data
                 using (Stream stream = httpWebRequest.GetRequestStream())
                 {
                     xmlDoc.Save(stream);
+                    stream.Close();
                     IAsyncResult asyncResult = httpWebRequest.BeginGetResponse(null, null);
-                    // Blocks the calling thread until the response arrives, making the call
-                    // effectively synchronous.
-                    asyncResult.AsyncWaitHandle.WaitOne();//阻塞，等待Response返回
+                    // Blocks the calling thread until the response arrives or the request's
+                    // timeout passes, making the call effectively synchronous.
+                    if (!asyncResult.AsyncWaitHandle.WaitOne(httpWebRequest.Timeout)) httpWebRequest.Abort();//阻塞，等待Response返回
                     using (WebResponse webResponse = httpWebRequest.EndGetResponse(asyncResult))
                     {
                         using (StreamReader sr = new StreamReader(webResponse.GetResponseStream()))
@@ -324,9 +326,20 @@ namespace Jallevex.ExtendPort.Data
                                 }
 
                                 // With no "return" element the input is empty and
-                                // DeserializeObject yields null, which the caller then
-                                // dereferences.
+                                // DeserializeObject yields null, which is reported as a
+                                // failure.
                                 result = JsonConvert.DeserializeObject<RespResult>(jsondatas);
+                                if (result == null)
+                                {
+                                    result = new RespResult();
+                                    result.status = "F";
+                                    result.message = "返回值为空";
+                                }
+                                else if (result.status == null)
+                                {
+                                    result.status = "F";
+                                    if (string.IsNullOrEmpty(result.message)) result.message = "返回状态为空";
+                                }
                                 return result;
                             }
                             else
