@@ -151,16 +151,17 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                 DataTable banktable = BaseFunc.GetData(objContext, sql2);
                 if (banktable.Rows.Count > 0)
                 {
-                    if (Convert.ToDateTime(banktable.Rows[0]["UpdDate"].ToString()) >= Convert.ToDateTime(lastUpdateTime))
+                    DateTime localLatest = Convert.ToDateTime(banktable.Rows[0]["UpdDate"]);
+                    if (localLatest >= Convert.ToDateTime(lastUpdateTime))
                     {
-                        lastUpdateTime = banktable.Rows[0]["UpdDate"].ToString();
+                        lastUpdateTime = localLatest.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                     }
                 }
                 string OracleConnStr = GetOracleConnectionString(RCBConfig);
                 // Only rows created strictly after lastUpdateTime are selected, ordered by
-                // pk_bankdoc, and the result is capped at 1000 rows. Any rows beyond that wait for
+                // bankdoc_creationtime, and the result is capped at 1000 rows. Any rows beyond that wait for
                 // later runs.
-                string OracleSql = "select * from( Select docid,pk_bankdoc,bankdoc_name,bankdoc_combinenum,bankdoc_TS,bankdoc_creationtime,banktype_name,banktype_code from blncc.bankdoc_view where 1=1 and bankdoc_creationtime>:lastUpdateTime order by pk_bankdoc ) where rownum<=1000 order by rownum asc";
+                string OracleSql = "select * from( Select docid,pk_bankdoc,bankdoc_name,bankdoc_combinenum,bankdoc_TS,bankdoc_creationtime,banktype_name,banktype_code from blncc.bankdoc_view where 1=1 and bankdoc_creationtime>:lastUpdateTime order by bankdoc_creationtime, pk_bankdoc ) where rownum<=1000 order by rownum asc";
                 LogHelper.Write("查询SQL：" + OracleSql);
                 using (OracleConnection conn = new OracleConnection(OracleConnStr))
                 {
