@@ -353,10 +353,17 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
 
 
 
-                    // Order matters because these are substring matches. Any name containing "支付宝"
-                    // or "微信" matches the first two branches, so names with the "pos" prefix
-                    // containing those words never reach codes 13 or 14.
-                    if (payType.GetProperty("Name").ToString().Contains("支付宝"))
+                    // Order matters because these are substring matches. Names with the "pos"
+                    // prefix are checked before the plain "支付宝" and "微信" branches.
+                    if (payType.GetProperty("Name").ToString().Contains("pos微信"))
+                    {
+                        pfees.paymentId = 13;//pos微信
+                    }
+                    else if (payType.GetProperty("Name").ToString().Contains("pos支付宝"))
+                    {
+                        pfees.paymentId = 14;//pos支付宝
+                    }
+                    else if (payType.GetProperty("Name").ToString().Contains("支付宝"))
                     {
                         pfees.paymentId = 12;//支付宝
                     }
@@ -368,19 +375,8 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                     {
                         pfees.paymentId = 11;//优惠券
                     }
-
-                    else if (payType.GetProperty("Name").ToString().Contains("pos微信"))
+                    else if (payType.GetProperty("Name").ToString().Contains("pos银行卡"))
                     {
-                        pfees.paymentId = 13;//pos微信
-                    }
-                    else if (payType.GetProperty("Name").ToString().Contains("pos支付宝"))
-                    {
-                        pfees.paymentId = 14;//pos支付宝
-                    }
-                    else if (payType.GetProperty("Name").ToString().Contains("pos银行卡 "))
-                    {
-                        // The pattern includes a trailing space, so it matches only names that
-                        // contain that space.
                         pfees.paymentId = 15;//pos银行卡 
                     }
                     else if (payType.GetProperty("Name").ToString().Contains("pos现金"))
@@ -429,12 +425,17 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                     // empty token.
                     Hashtable result = JsonConvert.DeserializeObject<Hashtable>(RestfulLogout(webLoginUrl.Value + "/oauth/token?grant_type=client_credentials&client_id=" + client_id.Value + "&client_secret=" + client_secret.Value));
 
-                    // The response is only logged. A rejection from the platform still returns an
-                    // empty string to the caller.
+                    // The response is logged, and a code-"0" reply is returned to the caller as a
+                    // failure.
                     string result1 = RestfulLogin(webUrl.Value + "/invoke/jallevexPropertyFees/batch?access_token=" + result["access_token"], jsonParm);
 
 
                     log.Write(string.Format("接口返回：{0}", result1));
+                    Hashtable replyJO = JsonConvert.DeserializeObject<Hashtable>(result1);
+                    if (replyJO == null || Convert.ToString(replyJO["code"]) == "0")
+                    {
+                        return string.Format("[{0}]发票数据推送失败：{1} ", eo, result1);
+                    }
 
 
 
