@@ -83,9 +83,14 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                             string result1 = RestfulLogin(webUrl.Value + "/invoke/jallevexPropertyFees/refundBatch?access_token=" + resultJO["access_token"], jsonParm);
 
 
-                            // The platform's reply is only logged and is never checked or
-                            // returned.
+                            // The platform's reply is logged, and a code-"0" reply is returned
+                            // as a failure.
                             log.Write(string.Format("接口返回：{0}", result1));
+                            Hashtable replyJO = JsonConvert.DeserializeObject<Hashtable>(result1);
+                            if (replyJO == null || Convert.ToString(replyJO["code"]) == "0")
+                            {
+                                result = string.Format("推送退款单到合生活上失败:{0}", result1);
+                            }
                         }
                     }
 

@@ -54,5 +54,15 @@ namespace Jallevex.ExtendPort.Data.Tests
             Assert.Equal("YS0001", (string)refund["jallevexPaySn"]);
             Assert.Equal(200m, (decimal)refund["payBackAmount"]);
         }
+
+        [Fact]
+        public void ARefundThePlatformRefusesIsReportedAsFailed()
+        {
+            var platform = Load("recpaybill.json");
+            Row(552, 1)["Amount"] = 0.0;
+
+            Assert.StartsWith("推送退款单到合生活上失败", platform.Cmd(Refund, 544, 1, 2, ""));
+            Assert.Empty(Host.HLife.Refunds);
+        }
     }
 }
