@@ -311,15 +311,14 @@
                       tblBody.Columns.Add("index", typeof(int));
 
                   }
-                  // The counter restarts for each header row and only increases for matching rows.
-                  // So the values written to "index" are reused across bills, and a non-matching
-                  // row gets the same number as the next matching row. The per-rule Select below
+                  // The counter restarts for each header row and increases for every detail row,
+                  // so each row holds a distinct value during this pass. The per-rule Select below
                   // depends on these values.
                   int index = 0;
                   foreach (DataRow rowbody in tblBody.Rows)
                   {
                    
-                      rowbody["index"] = index;
+                      rowbody["index"] = index++;
                       RecPayBillBody billbody = new RecPayBillBody();
                       Dictionary<string, BillDataEntity> bodyData = new Dictionary<string, BillDataEntity>();
                       // A detail row belongs to this bill when its ParentBillID equals the
@@ -388,7 +387,6 @@
                           billbody.BodyData = bodyData;
                           lstBody.Add(billbody);
                           lstOrgBllBody.Add(eoBodyData);
-                          index++;
                       }
                   }
                   // This only clears the local reference. The "index" column stays in
