@@ -300,6 +300,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                     // added alongside the original one.
                     if (dcHeader.ColumnName.ToLower() == "billno" || dcHeader.ColumnName.ToLower() == "id" || dcHeader.ColumnName.ToLower() == "organizationid")
                     {
+                        headerData = new BillDataEntity();
                         headerData.Key = dcHeader.ColumnName.ToLower();
                         headerData.FieldName = dcHeader.ColumnName.ToLower();
                         headerData.Value = drHeader[dcHeader.ColumnName];
@@ -348,8 +349,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
 
                 #region 记录表体行号，用Index字段表示，从0开始
                 // The index column is added to the shared body table only once, on the first
-                // header. For each later header the numbering restarts at 0 and overwrites the
-                // previous values.
+                // header. Each later header writes the same row-position values again.
                 if (dtBody.Columns.IndexOf("index") < 0)
                 {
                     dtBody.Columns.Add("index", typeof(int));
@@ -358,11 +358,9 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
 
                 foreach (DataRow drBody in dtBody.Rows)
                 {
-                    // The index is written on every body row, but rowIndex only advances on rows
-                    // that belong to the current header. Other bills' rows can therefore share an
-                    // index number, and the Select below may match a row of another bill that
-                    // carries the same index.
-                    drBody["index"] = rowIndex;
+                    // The index is the row's position in the whole body table, so it is unique
+                    // across bills and the Select below matches only this row.
+                    drBody["index"] = dtBody.Rows.IndexOf(drBody);
 
                     RecPayBillBody recBillDetailInfo = new RecPayBillBody();
                     Dictionary<string, BillDataEntity> dicMapedBodyData = new Dictionary<string, BillDataEntity>();
