@@ -94,7 +94,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                                 isTrans = false;
                             }
                             
-                            msg =remsg;
+                            msg =remsg ?? "";
                         }
                     }
                     catch(Exception ex)
@@ -240,7 +240,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
             string pk_currtype = bill.HeaderData.ContainsKey("pk_currtype") ? bill.HeaderData["pk_currtype"].Value.ToString() : "";
             string syscode = bill.HeaderData.ContainsKey("syscode") ? bill.HeaderData["syscode"].Value.ToString() : "";
             string pk_billtype = bill.HeaderData.ContainsKey("pk_billtype") ? bill.HeaderData["pk_billtype"].Value.ToString() : "";
-            string pk_org = bill.HeaderData.ContainsKey("pk_group") ? bill.HeaderData["pk_group"].Value.ToString() : "";
+            string pk_org = bill.HeaderData.ContainsKey("pk_org") ? bill.HeaderData["pk_org"].Value.ToString() : "";
             string pk_tradetype = bill.HeaderData.ContainsKey("pk_tradetype") ? bill.HeaderData["pk_tradetype"].Value.ToString() : "";
             string billmaker = bill.HeaderData.ContainsKey("billmaker") ? bill.HeaderData["billmaker"].Value.ToString() : "";
             string billstatus = bill.HeaderData.ContainsKey("billstatus") ? bill.HeaderData["billstatus"].Value.ToString() : "";
