@@ -204,7 +204,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                                                 // returns a non-"0000" code. Rejected documents stay
                                                 // untransferred and the scheduled job can pick them
                                                 // up again.
-                                                if (success || ERROR)
+                                                if ((success || ERROR) && Convert.ToString(item.GetProperty("BillNo")) == RecPayBill.HeaderData["billno"].Value.ToString())
                                                 {
                                                     ChargeBills = ChargeBills + "[" + item.GetProperty("BillNo") + "]";
                                                     item.SetProperty("isTrans", 1);
@@ -385,7 +385,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                                         {
                                             foreach (EntityObject item in ChargeCol)
                                             {
-                                                if (success || ERROR)
+                                                if ((success || ERROR) && Convert.ToString(item.GetProperty("BillNo")) == RecPayBill.HeaderData["billno"].Value.ToString())
                                                 {
                                                     ChargeBills = ChargeBills + "[" + item.GetProperty("BillNo") + "]";
                                                     item.SetProperty("isTrans", 1);
@@ -862,8 +862,9 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                 }
                 if (strRecPayBillTypes != "")
                 {
-                    // The organization IDs go into a list declared outside the scheme loop and
-                    // never cleared. IDs from earlier schemes stay in the filter of later ones.
+                    // The organization IDs go into a list declared outside the scheme loop, which
+                    // is cleared for each scheme so only its own organizations are filtered.
+                    lstChargeBillTypeIDs.Clear();
                     EntityObjectList List = schemeSendTypeCol.Find(" RecPayBillSchemeID={0} ", Scheme);
                     if (List != null)
                     {
