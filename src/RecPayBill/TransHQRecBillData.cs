@@ -279,6 +279,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                         sent = GetTransJson(type.Type, Bills, trans);
 
                         url = dictConfig["Weburl"] + dictConfig["PayUrl"];
+                        s_IgnoreWeb = "";
                         bool sendSuccess = false;
                         bool isException = false;
                         string s_res = "";
@@ -562,7 +563,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                 HQ_Head.F_SKHM = bill.HeaderData.ContainsKey("F_SKHM") ? bill.HeaderData["F_SKHM"].Value.ToString() : "";
                 HQ_Head.F_KHYH = bill.HeaderData.ContainsKey("F_KHYH") ? bill.HeaderData["F_KHYH"].Value.ToString() : "";
                 HQ_Head.F_LHH = bill.HeaderData.ContainsKey("F_LHH") ? bill.HeaderData["F_LHH"].Value.ToString() : "";
-                HQ_Head.F_YWSX = bill.HeaderData.ContainsKey("F_YWSX") ? bill.LstBodyData[0].BodyData["F_YWSX"].Value.ToString() : "";
+                HQ_Head.F_YWSX = bill.HeaderData.ContainsKey("F_YWSX") && bill.LstBodyData.Count > 0 ? bill.LstBodyData[0].BodyData["F_YWSX"].Value.ToString() : "";
                 HQ_Head.F_ZFFS = bill.HeaderData.ContainsKey("F_ZFFS") ? bill.HeaderData["F_ZFFS"].Value.ToString() : "";
                 HQ_Head.F_ZFSJ = bill.HeaderData.ContainsKey("F_ZFSJ") ? bill.HeaderData["F_ZFSJ"].Value.ToString() : "";
                 HQ_Head.F_CURR = bill.HeaderData.ContainsKey("F_CURR") ? bill.HeaderData["F_CURR"].Value.ToString() : "";
