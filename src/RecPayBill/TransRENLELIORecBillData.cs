@@ -114,7 +114,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                         exc = true;
                         // If SendRequest threw before assigning, response is still the empty
                         // RespResult created above, and its ToString is what gets appended.
-                        apiRes = ex.Message+";response:"+ response.ToString(); ;
+                        apiRes = ex.Message+";response:"+ Convert.ToString(response); ;
                     }
                     finally
                     {
@@ -308,7 +308,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
 
                     return new List<RecPayBill>();
                 }
-                // When the first bill is already transferred, the pre-write-off scheme (bill type
+                // When every bill is already transferred, the pre-write-off scheme (bill type
                 // number RENLELIO-NC-YSHX) replaces the passed scheme, so its header and detail
                 // SQL are used instead.
                 if (hastag)
@@ -361,8 +361,8 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
 
         /// <summary>
         /// Filters the entity 746 bills in place and reports whether they are treated as
-        /// pre-write-off. The mode is decided from the first loaded row only and then applied to
-        /// every row.
+        /// pre-write-off. The mode is pre-write-off only when every loaded row is already
+        /// transferred, and is then applied to every row.
         /// </summary>
         private bool CheckHasPreCancel(ref List<Int32> lstBills)
         {
@@ -375,7 +375,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
             EntityObjectList eol = eoFactory.Find(fetchSpecification);
             // isTrans is read as text and converted to a boolean, so the stored value must convert
             // to a boolean.
-            var isCancel = Convert.ToBoolean(eol[0].GetProperty("isTrans").ToString());
+            var isCancel = eol.Cast<EntityObject>().All(e => Convert.ToBoolean(e.GetProperty("isTrans").ToString()));
             Jallevex.Common.Log.LogHelper.Write("NClog", string.Format("判断是否预收核销:{0}", (isCancel ? "是" : "否")));
             foreach (EntityObject eo in eol)
             {
@@ -583,7 +583,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                     {
                         // index lets the multi-mapping Select below match exactly the current body
                         // row.
-                        dr2["index"] = rowIndex;
+                        dr2["index"] = dr1.Rows.IndexOf(dr2);
                         var tmpBody = new RecPayBillBody();
                         var hsBody = new Dictionary<string, BillDataEntity>();
                         // Body rows are matched to their header through ParentBillID. Entity
@@ -748,7 +748,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
             // Only the template is a format string, so braces inside the JSON text are safe. The
             // template has no literal braces of its own. A missing Username or Password key throws
             // here.
-            return String.Format(GetRequestSOAPRequestContext(), config["Username"], config["Password"], jylxcode, json_res);
+            return String.Format(GetRequestSOAPRequestContext(), System.Security.SecurityElement.Escape(config["Username"]), System.Security.SecurityElement.Escape(config["Password"]), System.Security.SecurityElement.Escape(jylxcode), System.Security.SecurityElement.Escape(json_res));
 
         }
 
@@ -1131,17 +1131,18 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
             webRequest.Method = "POST";
             webRequest.ContentType = "text/xml;charset=utf-8";
             // The value is in milliseconds: 60000000 ms is about 16.7 hours. The wait below uses
-            // BeginGetResponse, which this property does not limit, so the wait has no bound of
-            // its own.
+            // BeginGetResponse, which this property does not limit, so the wait is bounded by
+            // this value and the request is aborted when it passes.
             webRequest.Timeout = 60000000;
             try
             {
                 using (Stream rs = webRequest.GetRequestStream())
                 {
                     soapXml.Save(rs);
+                    rs.Close();
                  
                     IAsyncResult asyncResult = webRequest.BeginGetResponse(null, null);
-                    asyncResult.AsyncWaitHandle.WaitOne();
+                    if (!asyncResult.AsyncWaitHandle.WaitOne(webRequest.Timeout)) webRequest.Abort();
                    
                     using (WebResponse webResponse = webRequest.EndGetResponse(asyncResult))
                     using (StreamReader sr = new StreamReader(webResponse.GetResponseStream()))
