@@ -34,6 +34,8 @@ namespace Jallevex.ExtendPort.Data
                     if (objContext != null && !isUpdating)
                     {
                         isUpdating = true;
+                        try
+                        {
                         //更新凭证号
 
                         EntityObjectList list = EntityObjectFactory.GetInstance(objContext, 2274229).Find("AccountExportSchemeID>0 and FMsg!={0}", "已提交");
@@ -98,7 +100,11 @@ namespace Jallevex.ExtendPort.Data
                             }
                         }
                         objContext.SaveChanges();
-                        isUpdating = false;
+                        }
+                        finally
+                        {
+                            isUpdating = false;
+                        }
                     }
                 }
 
