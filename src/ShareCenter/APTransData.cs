@@ -342,14 +342,14 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                     Invoice.BillDate = Convert.ToDateTime(dr1["TaxDate"]).ToString("yyyy-MM-dd");
                     Invoice.IsVATInvoice = BaseFunc.isNull(dr1["IsVATInvoice"], "").ToString();
                     Invoice.IsOffset = BaseFunc.isNull(dr1["IsOffset"], "").ToString();
-                    Invoice.OffsetAmount = ((decimal)BaseFunc.isEmpty(dr1["OffsetAmount"], 0)).ToString("0.########");
-                    Invoice.NoTaxAmount = ((decimal)BaseFunc.isEmpty(dr1["NoTaxAmount"], 0)).ToString("0.########");
+                    Invoice.OffsetAmount = ((decimal)BaseFunc.isEmpty(dr1["OffsetAmount"], 0m)).ToString("0.########");
+                    Invoice.NoTaxAmount = ((decimal)BaseFunc.isEmpty(dr1["NoTaxAmount"], 0m)).ToString("0.########");
                     Invoice.TaxRate = BaseFunc.isEmpty(dr1["TaxRate"], "").ToString();
-                    Invoice.TaxAmount = ((decimal)BaseFunc.isEmpty(dr1["TaxAmount"], 0)).ToString("0.########");
-                    Invoice.Amount = ((decimal)BaseFunc.isEmpty(dr1["InvoiceAmount"], 0)).ToString("0.########");
-                    Invoice.PayTaxAmount = ((decimal)BaseFunc.isEmpty(dr1["PayTaxAmount"], 0)).ToString("0.########");
-                    Invoice.OffsetTaxAmount = ((decimal)BaseFunc.isEmpty(dr1["OffsetTaxAmount"], 0)).ToString("0.########");
-                    Invoice.TransferTaxAmount = ((decimal)BaseFunc.isEmpty(dr1["TransferOutTax"], 0)).ToString("0.########");
+                    Invoice.TaxAmount = ((decimal)BaseFunc.isEmpty(dr1["TaxAmount"], 0m)).ToString("0.########");
+                    Invoice.Amount = ((decimal)BaseFunc.isEmpty(dr1["InvoiceAmount"], 0m)).ToString("0.########");
+                    Invoice.PayTaxAmount = ((decimal)BaseFunc.isEmpty(dr1["PayTaxAmount"], 0m)).ToString("0.########");
+                    Invoice.OffsetTaxAmount = ((decimal)BaseFunc.isEmpty(dr1["OffsetTaxAmount"], 0m)).ToString("0.########");
+                    Invoice.TransferTaxAmount = ((decimal)BaseFunc.isEmpty(dr1["TransferOutTax"], 0m)).ToString("0.########");
                     Invoice.TransferOutDescription = BaseFunc.isEmpty(dr1["TransferOutDescription"], "").ToString();
                     // A verify status of 6 is sent as 1; every other value passes through
                     // unchanged, with empty becoming 0.
@@ -400,7 +400,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                     // Cost lines without a bearing department or company stop the batch.
                     if (paydetail.DepartItem == "")
                         throw new Exception("应付工单明细的承担部门不能为空");
-                    if (paydetail.OrgCode == "")
+                    if (string.IsNullOrEmpty(paydetail.OrgCode))
                         throw new Exception("应付工单明细的承担公司不能为空");                  
                     paydetail.Unit = "";
                     paydetail.Qty =  BaseFunc.isNull(dr2["CurQty"], "").ToString();
@@ -532,15 +532,15 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
             {
                 return "没有符合条件的工单信息";
             }
+            StringBuilder sbCmd = new StringBuilder();
+            int n = 0;
+            Hashtable ApBillNos = new Hashtable();
             try
             {
 
                 string strMessage = "";
                 StringBuilder strMessgeSB = new StringBuilder();
-                StringBuilder sbCmd = new StringBuilder();
-                int n = 0;
                 string SCBillNo = "";
-                Hashtable ApBillNos = new Hashtable();
                 foreach (APBill obj in apBill)
                 {
                     
@@ -588,7 +588,26 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
             catch (Exception e)
             {
                 Common.WriteLog(Context, OrgID, 4, String.Format("工单传送异常:{0}", e.Message));
-                return String.Format("工单传送异常:{0}", e.Message);
+                string strRet = String.Format("工单传送异常:{0}", e.Message);
+                // Bills already transferred since the last flush are still saved and flagged.
+                if (n > 0)
+                {
+                    try
+                    {
+                        Context.SaveChanges();
+                        writeTransLog(ApBillNos, sbCmd);
+                        if (sbCmd.Length > 0)
+                        {
+                            Common.ExecData(Context, sbCmd.ToString());
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Common.WriteLog(Context, OrgID, 4, String.Format("工单传送异常:{0}", ex.Message));
+                        strRet += Environment.NewLine + String.Format("工单传送异常:{0}", ex.Message);
+                    }
+                }
+                return strRet;
             }
         }
         
