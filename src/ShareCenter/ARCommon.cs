@@ -45,8 +45,8 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
             if (EntityID == 0 || EntityID == (int)Jallevex.ExtendPort.Data.EntityID.ContractRec)
             {
                 sb.AppendLine(String.Format(@"select {0} as EntityID,a.ID,t.DetailEntityID,t.DetailID,t.DetailBill,a.billno,a.OrganizationID,o.Name as Organization,a.Date,
-Month(a.date) as Period,a.date as ReceDate,b.name as Customer,t.Amount,a.Poundage,a.TaxAmount
-,isNull(a.SettleAccountID,0) as SettleAccountID,isNull(t.ArApCostItemID,0) as TollItemID,a.CurrencyID,a.SettleTypeID,0 as isPending,isnull(b.name,'')+'-'+isnull(t.DetailBill,'') as Description,i.Name as TollItem,a.PreparerID,'无' as PosMacID,0 as PosMac,t.SEntityID,t.RefID
+Month(a.date) as Period,a.date as ReceDate,b.name as Customer,t.Amount,a.Poundage,0 as TaxRate,a.TaxAmount
+,isNull(a.SettleAccountID,0) as SettleAccountID,isNull(t.ArApCostItemID,0) as TollItemID,a.CurrencyID,a.SettleTypeID,0 as isPending,isnull(b.name,'')+'-'+isnull(t.DetailBill,'') as Description,i.Name as TollItem,a.PreparerID,'无' as PosMacID,0 as PosMac,t.SEntityID,t.RefID,'' as AccountNumber
 {2}{3} 
 from jzReceive a left join jzRelatedOrg b on a.RelatedOrgID=b.id
     left join jzSupplierType as c on b.SupplierTypeID=c.id
@@ -67,11 +67,13 @@ from jzReceive a left join jzRelatedOrg b on a.RelatedOrgID=b.id
                     GetARRecBaseDataSelect(config, (int)Jallevex.ExtendPort.Data.EntityID.ContractRec),
                     strBillNo ));
             }
+            if (EntityID == 0)
+                sb.AppendLine("union all");
             if (EntityID == 0 || EntityID == (int)Jallevex.ExtendPort.Data.EntityID.PreRec)
             {
                 sb.AppendLine(String.Format(@"select {0} as EntityID,a.ID,'' as DetailEntityID,'' as DetailID,'' as DetailBill,a.billno,a.OrganizationID,o.Name as Organization,a.Date,
 Month(a.date) as Period,a.date as ReceDate,b.name as Customer,a.Amount,a.Poundage,isNull(ac.TaxRate,0) as TaxRate,case when isNull(ac.TaxRate,0)>0 then Cast((a.amount)-Round((a.Amount)*100.0/(100.0+ac.TaxRate),2) as decimal(16,2)) else 0 end as TaxAmount
-,isNull(a.SettleAccountID,0) as SettleAccountID,0 as TollItemID,a.CurrencyID,a.SettleTypeID,0 as isPending,isnull(b.name,'')+'-'+isnull(a.billNo,'') as Description,'预收款' as TollItem,a.PreparerID,'无' as PosMacID,0 as PosMac
+,isNull(a.SettleAccountID,0) as SettleAccountID,0 as TollItemID,a.CurrencyID,a.SettleTypeID,0 as isPending,isnull(b.name,'')+'-'+isnull(a.billNo,'') as Description,'预收款' as TollItem,a.PreparerID,'无' as PosMacID,0 as PosMac,0 as SEntityID,0 as RefID
 ,isnull(vs.AccountNumber,'') as AccountNumber
 {2}{3}
 from jzPreReceive a left join jzRelatedOrg b on a.RelatedOrgID=b.id
