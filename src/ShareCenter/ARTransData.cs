@@ -220,10 +220,10 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
             bill.RecProperty = Common.GetRecProperty(dr);
             bill.TollItem = GetTollItem(dr);
             bill.TollDate = BaseFunc.isNull(dr["Period"], "").ToString();
-            // Preparer falls back to the current user's mapping, then to "user". Later, an empty
-            // result is replaced by config.DefUser and then by "user".
+            // Preparer falls back to the current user's mapping. Later, an empty result is
+            // replaced by config.DefUser and then by "user".
             bill.Preparer = BaseFunc.isNull(config.htUser[Convert.ToInt32(dr["PreParerID"])],
-                BaseFunc.isNull(config.htUser[this.Context.UserID], "user").ToString()).ToString();
+                BaseFunc.isNull(config.htUser[this.Context.UserID], "").ToString()).ToString();
             if (dr.Table.Columns.Contains("SEntityID"))
             {
                 bill.TaxRate = GetTaxRate(dr);
@@ -344,6 +344,8 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
             List<string> lstLotNo = new List<string>();
             Hashtable htLotNo = new Hashtable();
             string strTempSCBillNo = "";
+            try
+            {
             foreach (ReceBill bill in arBills)
             {
                 // Once any order in a group fails, the group is put in lstLotNo, and every later
@@ -396,6 +398,12 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                     strBuilder.AppendLine(String.Format("组别号[{0}已失败，取消单[{1}]传送", bill.GroupID, bill.easRecBill.SourceNo));
                 }
 
+            }
+            }
+            catch (Exception e)
+            {
+                Common.WriteLog(this.Context, OrgID, (int)OffPort.WorkFlow, e.Message);
+                strBuilder.AppendLine(e.Message);
             }
             // Successes after the last 51-item flush are saved here. With zero successes nothing
             // is saved or executed.
