@@ -65,6 +65,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
         public string TransForegiftSettle(int bill)
         {
             string strDesc = "";
+            bHasTransBill = false;
             // A missing settlement returns at once with a failure status; no later step runs.
             eoFS = Core.EntityObjectFactory.GetInstance(Context, 2274393).FindObject(bill);
             if (eoFS == null)
@@ -136,6 +137,8 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                 {
                     // This builder checks the receipt-transfer setting, so a "do not send
                     // receipts" organization stops here too with a "9" result.
+                    try
+                    {
                     List<PayBill> lstPayBill = GetPayForegiftSettleTransData(eoFS, ref strDesc, out IsAllowPort);
                     if (!IsAllowPort)
                     {
@@ -154,6 +157,13 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                         // was false. The text searched also holds the receipt messages.
                         bHasFailed = strDesc.IndexOf("传送异常") < 0 ? false:true;
                         bHasTransBill = true;
+                    }
+                    }
+                    catch
+                    {
+                        // Receipts already sent in this call are withdrawn before the error goes on.
+                        if (lstReceBill != null) CallBackRecBill(lstReceBill);
+                        throw;
                     }
                 } 
             }
@@ -523,6 +533,8 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
             Hashtable htLotNo = new Hashtable();
             string SCBillNo = "";
             
+            try
+            {
             foreach (ReceBill st in recBill)
             {
                 // Earlier receipts of a group may have gone out before the failure; only those are
@@ -564,6 +576,11 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
 
                 }
 
+            }
+            }
+            catch (Exception e)
+            {
+                sb.AppendLine(string.Format("工单传送异常:{0}", e.Message));
             }
             if (count > 0)
             {
@@ -870,9 +887,9 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                 subDetail.RecAgent = "否";
 
                 // The collection item list is fetched again for each detail row; the check uses
-                // the header row's TollItemID, so all details of one bill get the same flag.
+                // each detail row's own TollItemID.
                 List<int> list = Common.GetCollectionPaymentTollItems(Context, OrgID);
-                if (dr.Table.Columns.Contains("TollItemID") && list.Contains(Convert.ToInt32(dr["TollItemID"])))
+                if (row.Table.Columns.Contains("TollItemID") && list.Contains(Convert.ToInt32(row["TollItemID"])))
                 {
                     subDetail.RecAgent = "是";
                 }
