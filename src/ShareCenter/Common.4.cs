@@ -155,7 +155,7 @@ left join (select BillID from jzzsReceBillMap a left join jzzsReceBill b on a.zs
                 {
                     if (num > 0)
                     { sb.AppendLine(" union all "); }
-                    sb.AppendLine(string.Format($@"select {993} as EntityID,a.BillNo,a.ID,{993} as DetailEntityID,a.ID as DetailID,'' as DetailBill,isNull(b.ID,0) as CustomerID,a.Date,case WHEN LTRIM(a.CheckNO)='' then 0 else 1 end as isInvoice,a.CheckNO as InvoiceNumber,a.TaxRate,0 as isAfterAmount
+                    sb.AppendLine(string.Format($@"select {993} as EntityID,a.ID,{993} as DetailEntityID,a.ID as DetailID,'' as DetailBill,a.BillNo,isNull(b.ID,0) as CustomerID,a.Date,case WHEN LTRIM(a.CheckNO)='' then 0 else 1 end as isInvoice,a.CheckNO as InvoiceNumber,a.TaxRate,0 as isAfterAmount
 ,Month(a.Date) as Period,a.ReceDate as ReceDate,a.OrganizationID as OrganizationID,a.Customer as Customer,a.Amount,a.TaxAmount,case when s.nopoundage=1 then 0 else a.Poundage end as Poundage
 ,a.TransNo,isNull(a.SettleAccountID,0) as SettleAccountID,isNull(h.id,0) as HouseID,isNull(h.Number,'') as HouseNumber,isNull(l.id,0) as BuildID,isNull(y.id,0) as CommunityID
 ,isNull(p.id,0) as HouseTypeID
