@@ -153,16 +153,15 @@ left join (select BillID,DetailEntityID,DetailID,b.SourceNo from jzzsReceBillMap
                 // In other-cash receipts the customer is matched through organization and customer
                 // number, not by ID. Every SELECT in the union must list the same columns in the
                 // same order, because UNION ALL lines them up by position and the outer query
-                // reads them by the names the first block gives. Here BillNo is selected in the
-                // second position and ID in the sixth, and the other blocks have those two the
-                // other way round.
+                // reads them by the names the first block gives. Here ID is selected in the
+                // second position and BillNo in the sixth, as in the other blocks.
                 if (EntityID == 0 || EntityID == 993)
                 {
                     if (idx > 0)
                     {
                         sb.AppendLine(" union all ");
                     }
-                    sb.AppendLine(string.Format(@"select {0} as EntityID,a.BillNo,a.ID,{0} as DetailEntityID,a.ID as DetailID,'' as DetailBill,b.ID as CustomerID,a.Date,case WHEN LTRIM(a.CheckNO)='' then 0 else 1 end as isInvoice,a.CheckNO as InvoiceNumber,a.TaxRate,0 as isAfterAmount
+                    sb.AppendLine(string.Format(@"select {0} as EntityID,a.ID,{0} as DetailEntityID,a.ID as DetailID,'' as DetailBill,a.BillNo,b.ID as CustomerID,a.Date,case WHEN LTRIM(a.CheckNO)='' then 0 else 1 end as isInvoice,a.CheckNO as InvoiceNumber,a.TaxRate,0 as isAfterAmount
 ,Month(a.Date) as Period,a.ReceDate as ReceDate,isNull(b.OrganizationID,0) as OrganizationID,b.Name as Customer,a.Amount,a.TaxAmount,case when s.nopoundage=1 then 0 else a.Poundage end as Poundage
 ,a.TransNo,isNull(a.SettleAccountID,0) as SettleAccountID,isNull(h.id,0) as HouseID,isNull(h.Number,'') as HouseNumber,isNull(l.id,0) as BuildID,isNull(y.id,0) as CommunityID
 ,isNull(p.id,0) as HouseTypeID
@@ -336,7 +335,7 @@ union all
                         jzTollConverterSource t 
                         left join jzPreJnlGeneralTollItem a  on a.ID=t.DetailID
                          left join jzGeneralToll b on a.GeneralTollID=b.ID
-                         left join jzPreJnl c on t.EntityID=c.id 
+                         left join jzPreJnl c on c.ID=t.BillID 
                          where t.DetailEntityID=747  and t.TollItemID>0
                         ) t on a.ID=t.TollConverterID
                 left join jzHouse h on t.HouseID=h.ID
@@ -459,7 +458,7 @@ left join jzCommunity y on l.CommunityID=y.ID
 left join jzHouseUseTypeDetail p on h.HOuseUseTypeDetailID=p.ID
 left join jzForegiftItem i on t.ForegiftItemID=i.ID
 left join jzUnionPayConfig w on w.id=a.PosMacID
-left join (select BillID,DetailEntityID,DetailID,b.SourceNo from jzzsReceBillMap a left join jzzsReceBill b on a.zsReceBillID=b.id where a.EntityID={0} and b.TransState>0 and b.TransState<3 and b.StatusID<>99) q on a.ID=q.BillID 
+left join (select BillID,DetailEntityID,DetailID,b.SourceNo from jzzsReceBillMap a left join jzzsReceBill b on a.zsReceBillID=b.id where a.EntityID={0} and b.TransState>0 and b.TransState<3 and b.StatusID<>99) q on a.ID=q.BillID and t.DetailEntityID=q.DetailEntityID and t.DetailID=q.DetailID
 
                 where  a.isTrans=0   {1}  
 ", 468, cashjnlWhere.Replace("a.Date", "a.ReceivedDate"), GetRecBaseDataSelect(config, 468, 0)));
