@@ -111,9 +111,9 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                 return null;
             }
             // Rows are copied into a fresh table before grouping. The key is each group column's
-            // text joined with no separator, so different column values can form the same key.
+            // text joined with a separator, so values split across columns stay distinct.
             var query3 = from r in query2.AsEnumerable().CopyToDataTable().AsEnumerable()
-                          group r by string.Concat(lsGroupName.Select(c => r[c].ToString()))
+                          group r by string.Join("\u0001", lsGroupName.Select(c => r[c].ToString()))
                           into g
                           select g;
             BaseFunc.WriteLog("RecTimeLog", " group");
@@ -245,10 +245,9 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                             if (dt.Columns.Contains("TaxRate"))
                             {
                                 // The TaxRate column holds a percentage, so 6 becomes "0.06". Here
-                                // TaxAmount comes from the first row only, not from the group
-                                // total.
+                                // TaxAmount is the group total.
                                 bill.easRecBill.TaxRate = Math.Round(Convert.ToDecimal(BaseFunc.isNull(firstrow["TaxRate"], 0)) / 100.00M, 2).ToString();
-                                bill.easRecBill.TaxAmount = Convert.ToDecimal(BaseFunc.isNull(firstrow["TaxAmount"], 0)).ToString();
+                                bill.easRecBill.TaxAmount = taxAmount.ToString();
                             }
                             else
                             {
@@ -486,10 +485,9 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
             bill.RecProperty = GetRecProperty( dr);
             bill.TollItem =BaseFunc.isNull(dr["TollItem"], "").ToString()==""? "物业预收收费":dr["TollItem"].ToString();
             bill.TollDate = BaseFunc.isNull(dr["Period"], "").ToString();
-            // The preparer is looked up in this order: the row's preparer, then the current user,
-            // then "user". If the lookup gives an empty string, DefUser and then "user" are used
-            // instead.
-            bill.Preparer = BaseFunc.isNull(config.htUser[Convert.ToInt32(dr["PreParerID"])], BaseFunc.isNull(config.htUser[objContext.UserID],"user").ToString()).ToString();
+            // The preparer is looked up in this order: the row's preparer, then the current user.
+            // If the lookup gives an empty string, DefUser and then "user" are used instead.
+            bill.Preparer = BaseFunc.isNull(config.htUser[Convert.ToInt32(dr["PreParerID"])], BaseFunc.isNull(config.htUser[objContext.UserID],"").ToString()).ToString();
             if (bill.Preparer == "" && config.DefUser != "")
             {
                 bill.Preparer = config.DefUser;
@@ -557,7 +555,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                 {
                     newlotno = TransBillXML.getBillLotNo(objContext, TransBillXML.easPortType.RecLotNo, "");
                     matchlot = factory.CreateObject();
-                    matchlot.SetProperty("BillDate", Toolkit.GetServerTime(objContext));
+                    matchlot.SetProperty("BillDate", Toolkit.GetServerTime(objContext).Date);
                     matchlot.SetProperty("OrganizationID", clsBillLot.Organization);
                     matchlot.SetProperty("SettleTypeID", clsBillLot.SettleType);
                     matchlot.SetProperty("PosMacID", clsBillLot.PosMacID);
