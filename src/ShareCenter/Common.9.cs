@@ -140,6 +140,7 @@ where aa.EntityID={0}
                                            where bb.EntityID={0})b on b.BillID=a.ID
                         left join jzSysUser c on b.SysUserID=c.ID
                         left join jzEmployee d on d.SysUserID=c.ID
+                        left join jzOrganization o on a.organizationid=o.id
                    where  a.isTrans=0 {1} ", 2274425, sqlFilter));
 
 
@@ -292,6 +293,7 @@ union all
                         inner join jzContractAPOtherInvoice c on c.ContractAPID=a.id
                         left join jzzsTransferOut d on c.zsTransferOutID=d.id
                         left join jzzsIsOffset z on z.id=c.zsIsOffsetID
+                        left join jzOrganization o on a.organizationid=o.id
                     where  a.isTrans=0 and c.InvoiceType in (1,2,4) {1} ",2274448, sqlFilter, GetAPBaseDataSelect(config, 2, 2274448)));
 
                 sb3.AppendLine(string.Format(@"select {0} as EntityID,a.ID,isnull(c.Name,d.name) as CheckBy,b.Point,b.AproveOpinion,b.AproveDate,b.Approve
@@ -309,6 +311,7 @@ where aa.EntityID={0}
                                            where bb.EntityID={0})b on b.BillID=a.ID
                         left join jzSysUser c on b.SysUserID=c.ID
                         left join jzEmployee d on d.SysUserID=c.ID
+                        left join jzOrganization o on a.organizationid=o.id
                    where  a.isTrans=0 {1} ",2274448, sqlFilter));
 
 
