@@ -376,7 +376,7 @@ where ExVoucherID={0}
                     {
                         Context.SaveNoCheck = true;
                         Context.SaveChanges();
-                        SetTrans(Context, lstBill);
+                        if (!SetTrans(Context, lstBill)) throw new Exception("设置收款单传送状态失败");
                         foreach (KeyValuePair<string, EntityObject> a in dicRecBillObj)
                         {
                             BaseFunc.WriteLog(RecStackLog, string.Format("{0}-{1}", a.Key, a.Value.PrimaryKeyValue));
@@ -389,7 +389,7 @@ where ExVoucherID={0}
                 // Saves the final partial batch. When the list is empty this still saves and calls
                 // SetTrans with no bills, which executes nothing.
                 Context.SaveChanges();
-                SetTrans(Context, lstBill);
+                if (!SetTrans(Context, lstBill)) throw new Exception("设置收款单传送状态失败");
                 foreach (KeyValuePair<string, EntityObject> a in dicRecBillObj)
                 {
                     BaseFunc.WriteLog(RecStackLog, string.Format("{0}-{1}", a.Key, a.Value.PrimaryKeyValue));
@@ -493,8 +493,9 @@ where ExVoucherID={0}
         /// <param name="Context"></param>
         /// <param name="ListRecbill"></param>
         /// <param name="TransFlag"></param>
-        public static void SetTrans(ObjectContext Context, List<ReceBill> ListRecbill, int TransFlag = 1)
+        public static bool SetTrans(ObjectContext Context, List<ReceBill> ListRecbill, int TransFlag = 1)
         {
+            bool bAllSet = true;
             bool isShareCenterPort = BaseFunc.isShareCenterPort(Context, 0);
             List<string> lstKey = new List<string>();
             string comKey = string.Empty;
@@ -558,8 +559,8 @@ where ExVoucherID={0}
                                     }
                                     sbExecCount++;
                                     // Statements are sent in batches of 50 bills. A failed batch
-                                    // is only logged and its buffers are kept, so it is sent again
-                                    // with the next batch.
+                                    // is logged and its buffers are cleared, so later batches
+                                    // are sent on their own.
                                     if (sbExecCount >= 50)
                                     {
                                         try
@@ -573,6 +574,10 @@ where ExVoucherID={0}
                                         catch (Exception er)
                                         {
                                             BaseFunc.WriteLog("Recstack", "失败：" + er.Message + ":" + TransFlag.ToString() + " :" + sbLog.ToString());
+                                            sbExecCount = 0;
+                                            sbExec.Clear();
+                                            sbLog.Clear();
+                                            bAllSet = false;
                                         }
                                     }
                                 }
@@ -581,8 +586,8 @@ where ExVoucherID={0}
                     }
                 }
             }
-            // Sends the remaining statements. Failures are logged and not rethrown, so callers
-            // cannot tell whether the flags were set.
+            // Sends the remaining statements. Failures are logged, and the result tells callers
+            // whether every flag was set.
             if (sbExec.Length > 0)
             {
                 try
@@ -598,8 +603,10 @@ where ExVoucherID={0}
                     BaseFunc.WriteLog("Recstack", "设置收款单状态失败：" + TransFlag.ToString() + " :" + sbLog.ToString());
                     BaseFunc.WriteLog("Recstack", "更新单据传送状态失败：" + er.Message + ":" + Newtonsoft.Json.JsonConvert.SerializeObject(lstSource));
                     BaseFunc.WriteLog("Recstack", "更新单据传送状态明细失败：" + er.Message + ":" + Newtonsoft.Json.JsonConvert.SerializeObject(lstKey));
+                    bAllSet = false;
                 }
             }
+            return bAllSet;
         }
 
         /// <summary>
