@@ -152,7 +152,12 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
 
                 List<easVoucher> vouchers = new List<easVoucher>();
 
-                vt.GetVoucher(data, set, vouchers, volconfig.GetProperty("VoucherPre").ToString(), orgcode, VoucherTrans.userConfig[(int)volconfig.PrimaryKeyValue], (bool)volconfig.GetProperty("isTax"));
+                Dictionary<int, string> voucherUsers;
+                if (!VoucherTrans.userConfig.TryGetValue(Convert.ToInt32(volconfig.PrimaryKeyValue), out voucherUsers))
+                {
+                    voucherUsers = new Dictionary<int, string>();
+                }
+                vt.GetVoucher(data, set, vouchers, volconfig.GetProperty("VoucherPre").ToString(), orgcode, voucherUsers, (bool)volconfig.GetProperty("isTax"));
 
                 if (vouchers.Count == 0)
                 {
@@ -672,7 +677,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
             byte[] result = System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(textToEncrypt));
             foreach (byte t in result)
             {
-                if ((t & 0xFF).ToString().Length == 1)
+                if ((t & 0xFF).ToString("x").Length == 1)
                 {
                     strmd5 = strmd5 + "0" + (t & 0xFF).ToString("x");
                 }
