@@ -118,6 +118,20 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                 // SourceNo, whichever bill raised it.
                 Common.WriteLog(this.Context, OrgID, (int)ShareCenterConfig.ShareLogTypeEnum.SLTOnLine, string.Format("固定资产[{0}]传送异常:{1}", CardBill[0].easfacurcardbill.SourceNo, e.Message));
                 sb.AppendLine("传送发生异常："+ e.Message);
+                // Bills already transferred in the current batch are still saved and flagged.
+                if (sbsql.Length > 0)
+                {
+                    try
+                    {
+                        Context.SaveChanges();
+                        Common.ExecData(Context, sbsql.ToString());
+                    }
+                    catch (Exception ex)
+                    {
+                        Common.WriteLog(this.Context, OrgID, (int)ShareCenterConfig.ShareLogTypeEnum.SLTOnLine, string.Format("固定资产[{0}]传送异常:{1}", CardBill[0].easfacurcardbill.SourceNo, ex.Message));
+                        sb.AppendLine("传送发生异常："+ ex.Message);
+                    }
+                }
             }
             return sb.ToString();
         }
@@ -427,7 +441,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
             
             // The employee code from the base-data mapping is used when present; otherwise the
             // employee number is used.
-            bill.Reimbursement = BaseFunc.isNull(dr["EmpCode"], dr["empNumber"]).ToString(); //报账人
+            bill.Reimbursement = BaseFunc.isEmpty(dr["EmpCode"], BaseFunc.isNull(dr["empNumber"], "").ToString()).ToString(); //报账人
             bill.RequestDate = Convert.ToDateTime(dr["Date"]).ToString("yyyy-MM-dd"); //申请日期
             bill.DeptName = BaseFunc.isNull(dr["Department"], "").ToString();//申请人部门
             bill.Telephone = BaseFunc.isNull(dr["Tel"], "").ToString();//电话
@@ -446,7 +460,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                 detial.Remark = BaseFunc.isNull(dr1["FaDescription"], "").ToString();
                 detial.Quantity = BaseFunc.isNull(dr1["CurQty"], "").ToString();//数量
                 detial.UnitCode = BaseFunc.isNull(dr1["Unit"], "").ToString();//计量单位
-                detial.HappendDate = Convert.ToDateTime(dr1["FaDate"]).ToString("yyyy-MM-dd");//发生日期
+                detial.HappendDate = Convert.ToDateTime(BaseFunc.isNull(dr1["FaDate"], dr1["Date"])).ToString("yyyy-MM-dd");//发生日期
                 detial.WareHouseName = BaseFunc.isNull(dr1["stgPlace"], "").ToString();//存放地点
                 detial.Model = BaseFunc.isNull(dr1["Model"], "").ToString();//规格型号
                 // Every detail line takes the managing department from the header row, not from
