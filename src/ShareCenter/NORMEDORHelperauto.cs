@@ -80,19 +80,19 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                 var requestUrl1 = "";
                 if (pdfobj != null)
                 {
-                    string downUrl = pdfobj.GetProperty("DownLoadUrl").ToString();
-                    var str = System.IO.Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory).FullName;
-                    if (str.ToLower().EndsWith("bin"))
-                    {
-                        str = System.IO.Directory.GetParent(str).FullName;
-                    }
-                    var path = str + "\\CMHKPDFDownLoad";
-                    if (!Directory.Exists(path))
-                    {
-                        Directory.CreateDirectory(path);
-                    }
+                    string downUrl = Convert.ToString(pdfobj.GetProperty("DownLoadUrl"));
                     try
                     {
+                        var str = System.IO.Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory).FullName;
+                        if (str.ToLower().EndsWith("bin"))
+                        {
+                            str = System.IO.Directory.GetParent(str).FullName;
+                        }
+                        var path = str + "\\CMHKPDFDownLoad";
+                        if (!Directory.Exists(path))
+                        {
+                            Directory.CreateDirectory(path);
+                        }
                         //log
                         var barcode = _dict["ImageCodePrefix"] + "-" + pdfobj.GetProperty("TaxNumber").ToString() + "-" + pdfobj.GetProperty("TaxNo").ToString();
                         barcode1 = barcode;
@@ -160,13 +160,16 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                         //把文件内容写进去
 
 
-                        FileStream fileinfo = new FileStream(pdfPath, FileMode.Open, FileAccess.Read);
-                        byte[] buffer = new byte[1024];
-                        int bytesRead = 0;
-                        while ((bytesRead = fileinfo.Read(buffer, 0, buffer.Length)) != 0)
+                        using (FileStream fileinfo = new FileStream(pdfPath, FileMode.Open, FileAccess.Read))
                         {
-                            postStream.Write(buffer, 0, bytesRead);
+                            byte[] buffer = new byte[1024];
+                            int bytesRead = 0;
+                            while ((bytesRead = fileinfo.Read(buffer, 0, buffer.Length)) != 0)
+                            {
+                                postStream.Write(buffer, 0, bytesRead);
+                            }
                         }
+                        File.Delete(pdfPath);
                         //其它的参数内容也放入
                         byte[] barcodeByte = Encoding.UTF8.GetBytes(string.Format(dataTemplate, "barcode", barcode));
                         postStream.Write(barcodeByte, 0, barcodeByte.Length);
@@ -248,6 +251,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                         // barcode1 and requestUrl1 hold whatever was reached before the failure,
                         // possibly empty strings.
                         LogHelper.Write("VALNONEXlog", string.Format("电子会计档案{1}传送影像异常：{0}", ex.ToString(), barcode1));
+                        newContext = this.Context.Clone();
                         var factory1 = EntityObjectFactory.GetInstance(newContext, 2275324);
                         Content pc = new Content
                         {
@@ -263,7 +267,14 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                         SmsSendObj.SetProperty("BillID", pdfobj.PrimaryKeyValue);
                         SmsSendObj.SetProperty("VATInvoiceID", item);
                         SmsSendObj.SetProperty("TransDate", DateTime.Now);
-                        newContext.SaveChanges();
+                        try
+                        {
+                            newContext.SaveChanges();
+                        }
+                        catch (Exception saveEx)
+                        {
+                            LogHelper.Write("VALNONEXlog", string.Format("电子会计档案{1}传送影像异常：{0}", saveEx.ToString(), barcode1));
+                        }
                     }
 
                 }
