@@ -71,16 +71,18 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                     StringBuilder MessageError = new StringBuilder();
                     foreach (EntityObject refundObj in refundList)
                     {
-                        // A refund without its top-up or refund bill is skipped without touching
-                        // SyncDate, so it keeps its place at the front of the queue.
+                        // A refund without its top-up or refund bill is skipped with SyncDate
+                        // stamped, so it moves behind refunds not yet tried.
                         if (refundObj.GetRelatedObject("zsParkDataID") == null)
                         {
                             MessageError.AppendLine(string.Format("退款单{0}同步失败：{1} ", refundObj.GetProperty("SourceBillNo").ToString(), "充值记录无效"));
+                            refundObj.SetProperty("SyncDate", DateTime.Now);
                             continue;
                         }
                         if (refundObj.GetRelatedObject("RefundmentID") == null)
                         {
                             MessageError.AppendLine(string.Format("退款单{0}同步失败：{1} ", refundObj.GetProperty("SourceBillNo").ToString(), "退款单无效"));
+                            refundObj.SetProperty("SyncDate", DateTime.Now);
                             continue;
                         }
                         ParkRefund parkRefund = new ParkRefund();
@@ -127,6 +129,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                             {
                                 refundObj.SetProperty("isNeedSync", false);
                                 refundObj.SetProperty("SyncBillNo", BaseFunc.isNull(easSyncResult.billNo, ""));
+                                this.Context.SaveChanges();
                             }
                             else
                             {
@@ -143,8 +146,8 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                     }
 
                     LogHelper.Write("ParkRefundLog", MessageError.ToString());
-                    // Saving only after the loop means an exception before this line loses all
-                    // flag and SyncDate changes from the batch.
+                    // Accepted refunds are saved as they succeed; an exception before this line
+                    // loses only the remaining SyncDate changes from the batch.
                     this.Context.SaveChanges();
                 }
                 catch (Exception ex)

@@ -30,8 +30,8 @@ namespace Jallevex.ExtendPort.Data.Tests
             // The operator refused refund 2 (above its top-up): it stays pending, behind the others next time.
             Assert.Equal(true, Refund(2)["isNeedSync"]);
             Assert.NotNull(Refund(2)["SyncDate"]);
-            // Refund 5 has no top-up: skipped without a try, so it keeps its place.
-            Assert.Null(Refund(5)["SyncDate"]);
+            // Refund 5 has no top-up: skipped, but stamped so it moves behind refunds not yet tried.
+            Assert.NotNull(Refund(5)["SyncDate"]);
         }
 
         [Fact]
