@@ -287,12 +287,11 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                     }
 
                     DataRow[] rows = dt.Select(string.Format("ID={0}", Convert.ToInt32(dr["ID"])));
-                    // One overpaid bill stops the whole collection. Setting the local lstPayBill
-                    // to null does not reach the caller, so the caller still gets the bills added
-                    // before this one, and strMessage holds the overpayment text.
+                    // One overpaid bill stops the whole collection. The caller's list is emptied,
+                    // so no bills are sent, and strMessage holds the overpayment text.
                     if (CheckPayAmount(dr, ref strMessage) == false)
                     {
-                        lstPayBill = null;
+                        lstPayBill.Clear();
                         return;
                     }
                     GetPayBill(bill.easpaybill, config, OrgID, dr, rows);
@@ -749,12 +748,12 @@ select a.ID,sum(c.Amount) as PayAmount
         /// <param name="paybill"></param>
         public string TransPayBill(int OrgID, List<PayBill> paybill, bool isUpdateTrans)
         {
+            StringBuilder status = new StringBuilder();
+            int Count = 0;
             try
             {
                 string strMessage = "";
                 StringBuilder sb = new StringBuilder();
-                StringBuilder status = new StringBuilder();
-                int Count = 0;
                 string SCBillNo = "";
                 // SCBillNo and strMessage are shared across iterations. On failure strMessage
                 // carries the center's status for that bill. On success it is not reset, but it is
@@ -811,7 +810,28 @@ select a.ID,sum(c.Amount) as PayAmount
                 // list never reaches here, because the foreach runs no iterations and nothing
                 // throws.
                 Common.WriteLog(Context, OrgID, 3, string.Format("付款工单{1}等传送异常:{0}", e.Message, paybill[0].easpaybill.SourceNo));
-                return string.Format("付款工单传送异常:{0}", e.Message);
+                string strRet = string.Format("付款工单传送异常:{0}", e.Message);
+                // Records of bills handled since the last flush are still saved, and the sent ones
+                // flagged.
+                if (Count > 0)
+                {
+                    try
+                    {
+                        this.Context.SaveChanges();
+                        if (status.Length > 0 & isUpdateTrans)
+                        {
+                            NativeQueryCommand command = new NativeQueryCommand();
+                            command.CommandText = status.ToString();
+                            new SqlNativeQuery().ExecuteNonQuery(this.Context.ConnectionString, command);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Common.WriteLog(Context, OrgID, 3, string.Format("付款工单{1}等传送异常:{0}", ex.Message, paybill[0].easpaybill.SourceNo));
+                        strRet += Environment.NewLine + string.Format("付款工单传送异常:{0}", ex.Message);
+                    }
+                }
+                return strRet;
             }
         }
 
