@@ -26,6 +26,8 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
             EntityObjectFactory objOrgFactory = EntityObjectFactory.GetInstance(objContent_TG, 422);
             EntityObject objOrg = objOrgFactory.FindObject(1);
             store.DbStore.BeginTransaction();
+            try
+            {
             EntityObjectFactory objFactory = EntityObjectFactory.GetInstance(objContent_TG, 2274546);
             if (objFactory == null)
             {
@@ -119,6 +121,12 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
             objContent_TG.SaveChanges();
             store.DbStore.Commit();
             return sLotNo;
+            }
+            catch
+            {
+                store.DbStore.Rollback();
+                throw;
+            }
         }
 
         public enum easPortType
