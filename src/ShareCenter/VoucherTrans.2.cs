@@ -53,8 +53,8 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
             }
 
             EntityObjectFactory eoFac_item = EntityObjectFactory.GetInstance(Context, 2275516); //订单租金调整税金明细表
-            // Any exception while building entry rows is swallowed. Entries created before the
-            // failure stay in the context, and the rest of the voucher is still processed.
+            // Any exception while building entry rows is rethrown, so the caller rejects the
+            // changes instead of keeping a voucher with incomplete entries.
             if (voucher.Details.Count > 0)
             {
                 try
@@ -92,7 +92,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                 }
                 catch (Exception)
                 {
-
+                    throw;
                 }
             }
             // n counts bill links created since the last flush. It is shared by both branches
@@ -399,6 +399,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                     foreach (var item in lsVouchers)
                     {
                         bool err = false;
+                        int strStart = str.Length;
                         // Each voucher is sent on its own. Only the status "ok" counts as success,
                         // and any other value is reported as a failure with that status text.
                         easResult easRet = easCommonFun.SetVoucher(item);
@@ -558,9 +559,9 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                             if (item.dicPreJnlTaxAdjust != null && item.dicPreJnlTaxAdjust.Count > 0)
                             {
                                 SavePreJnlTaxAdjust(item, eov);
-                                // Clears every statement collected so far in this call, including
-                                // those of earlier vouchers in the list.
-                                str.Clear();
+                                // Drops only the statements collected for this voucher; those of
+                                // earlier vouchers in the list are kept.
+                                str.Length = strStart;
                             }
                         }
                         else
@@ -585,8 +586,8 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                     try
                     {
                         // The bill-flag SQL runs before SaveChanges. If SaveChanges then fails,
-                        // the bills stay flagged while the transfer records are lost. Both
-                        // failures are only logged.
+                        // the bills stay flagged while the transfer records are lost. Either
+                        // failure is logged and marks the run as failed.
                         if (str.Length > 0)
                         {
                             NativeQueryCommand cmd = new NativeQueryCommand();
@@ -603,6 +604,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                     {
                         Common.WriteLog(Context, Convert.ToInt32(lsVouchers[0].OrgID), 1, "保存凭证数据失败：" + ex.Message);
                         BaseFunc.WriteLog("保存凭证数据失败：" + ex.Message);
+                        result["Status"] = "Failed";
                     }
                 }
             }
