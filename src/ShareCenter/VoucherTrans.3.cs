@@ -71,11 +71,11 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
             // be read as a date throws here, before any mapping is loaded.
             setData["TaxDate"] = Convert.ToDateTime(schems.GetProperty("TaxDate"));
 
-            // The factory's map is checked for a DefUser column before the schems is read. Without
+            // The schems map is checked for a DefUser column before the schems is read. Without
             // a column, DefUser is the empty string, not a missing key.
-            if (eof.EntityMap.GetDataEntityCol("DefUser") != null)
+            if (schems.EntityMap.GetDataEntityCol("DefUser") != null)
             {
-                setData["DefUser"] = schems.GetProperty("DefUser").ToString();
+                setData["DefUser"] = Convert.ToString(schems.GetProperty("DefUser"));
             }
             else
             {
@@ -383,6 +383,10 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                 if (dzOrg != null)
                 {
                     strOrgCode = ((object)dzOrg.GetProperty("OrgCode")).ToString();
+                }
+                if (!userConfig.ContainsKey(Convert.ToInt32(etSchems.PrimaryKeyValue)))
+                {
+                    userConfig.Add(Convert.ToInt32(etSchems.PrimaryKeyValue), new Dictionary<int, string>());
                 }
 
                 // The source rows are handled, and dicRefKey is filled from them, before they are
