@@ -120,6 +120,10 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                 {
                     orgCode = ((object)orgInvoice.GetProperty("OrgCode")).ToString();
                 }
+                if (!userConfig.ContainsKey(Convert.ToInt32(entity.PrimaryKeyValue)))
+                {
+                    userConfig.Add(Convert.ToInt32(entity.PrimaryKeyValue), new Dictionary<int, string>());
+                }
                 //付出
                 if (dt.AsEnumerable().Count(r => Convert.ToInt32(r["BillType"]) == (int)VocherBillIDEnum.kkd || Convert.ToInt32(r["BillType"]) == (int)VocherBillIDEnum.kkdtk
                     || Convert.ToInt32(r["BillType"]) == (int)VocherBillIDEnum.yk || Convert.ToInt32(r["BillType"]) == (int)VocherBillIDEnum.yq
@@ -172,9 +176,8 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                         HandlerSourceData(dtAP, exportRuleAP, ref dicRefKey);
                         dtUse = dtAP;
                     }
-                    // userConfig is indexed without a ContainsKey check. It throws
-                    // KeyNotFoundException unless the scheme has at least one user mapping row,
-                    // now or from an earlier call.
+                    // userConfig always holds an entry for the scheme here. The entry is empty
+                    // when the scheme has no user mapping rows, now or from an earlier call.
                     GetVoucher(dtUse, htset, lsVoucher, ((object)entity.GetProperty("VoucherAP")).ToString(), orgCode,
                         userConfig[(int)entity.PrimaryKeyValue], (bool)entity.GetProperty("isTax"));
                     // Records every AP row as handled, even if GetVoucher produced no voucher line
@@ -517,6 +520,10 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                 if (orgInvoice != null)
                 {
                     orgCode = ((object)orgInvoice.GetProperty("OrgCode")).ToString();
+                }
+                if (!userConfig.ContainsKey(Convert.ToInt32(entity.PrimaryKeyValue)))
+                {
+                    userConfig.Add(Convert.ToInt32(entity.PrimaryKeyValue), new Dictionary<int, string>());
                 }
                 //付
                 if (dt.AsEnumerable().Count(r => Convert.ToInt32(r["BillType"]) == (int)VocherBillIDEnum.kkd || Convert.ToInt32(r["BillType"]) == (int)VocherBillIDEnum.kkdtk||Convert.ToInt32(r["BillType"]) == (int)VocherBillIDEnum.yk) > 0)
