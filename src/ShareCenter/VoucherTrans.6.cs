@@ -64,7 +64,7 @@ from
 (
 select PreJnlID,TollItemID,Sum(taxAmount) as TaxAmount from (
 select b.TaxAmount,a.ID as PreJnlID,b.TollItemID from jzPreJnl  a left join jzPrjJnlTollItem b on a.ID=b.PreJnlID where a.isAfterAmount=1 and a.Settled=1 {0}  {4} {5}
-union 
+union all
 select ROUND(a.Amount * 0.06 / 1.06,2) as TaxAmount,a.ID as PreJnlID,0 as TollItemID  from jzPreJnl  a where a.isAfterAmount=0 and a.Settled=1 {0}
 ) t group by preJnlID,TollItemID
 
@@ -573,6 +573,7 @@ Common.GetNotTransItemFilter(Context, OrgID).Replace("A.TollItemID", "d.TollItem
                     
                     recventry.DC = "-1";//贷方为-1
                     recventry.CreditAmount = recventry.AmountFor; //借方取借方字段,贷方取贷方字段
+                    recventry.SubLedgers[0].Amount = recventry.AmountFor;
                     recventry.DebitAmount = "0";
 
                     #endregion
@@ -585,6 +586,7 @@ Common.GetNotTransItemFilter(Context, OrgID).Replace("A.TollItemID", "d.TollItem
                         taxentry.AmountFor = Convert.ToString(dr["TaxAmount"]);
                         taxentry.DC = "-1";//贷方为-1
                         taxentry.CreditAmount = taxentry.AmountFor; //借方取借方字段,贷方取贷方字段
+                        taxentry.SubLedgers[0].Amount = taxentry.AmountFor;
                         taxentry.DebitAmount = "0";
                     }
                     #endregion
@@ -616,8 +618,8 @@ Common.GetNotTransItemFilter(Context, OrgID).Replace("A.TollItemID", "d.TollItem
             subLedger.SettleNumber = "";
             subLedger.SettleType = row["SettleTypeName"].ToString();
             subLedger.SubType = "0";
-            // The subledger amount is the full row Amount even on credit and tax lines, whose
-            // AmountFor is smaller.
+            // The subledger amount starts as the full row Amount. Callers set it to the entry
+            // amount on credit and tax lines, whose AmountFor is smaller.
             subLedger.Amount = row["Amount"].ToString();
             
             string account = "";
