@@ -524,6 +524,7 @@ jzShareCenterSuccessList a WHERE id IN({0})   and a.PortType={1}", string.Join("
             }
             catch (Exception e)
             {
+                throw;
             }
             // Each detail line is linked to the header through the header's primary key. The
             // header therefore has to be created first.
@@ -561,6 +562,7 @@ jzShareCenterSuccessList a WHERE id IN({0})   and a.PortType={1}", string.Join("
                 }
                 catch (Exception e)
                 {
+                    throw;
                 }
             }
             // SourceID is a comma-separated list of "EntityID_BillID" pairs, for example
