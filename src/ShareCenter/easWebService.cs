@@ -401,9 +401,10 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                     IAsyncResult asyncResult = webRequest.BeginGetResponse(null, null);
 
                     // The request is started asynchronously but this thread blocks until it
-                    // completes, so the call is still synchronous. The Timeout set above governs
-                    // only synchronous GetResponse, so it does not bound this wait.
-                    asyncResult.AsyncWaitHandle.WaitOne();
+                    // completes, so the call is still synchronous. The wait is bounded by the
+                    // Timeout set above; on expiry the request is aborted.
+                    if (!asyncResult.AsyncWaitHandle.WaitOne(webRequest.Timeout))
+                        webRequest.Abort();
                     using (WebResponse webResponse = webRequest.EndGetResponse(asyncResult))
                     {
                         using (StreamReader streamReader = new StreamReader(webResponse.GetResponseStream()))
@@ -428,14 +429,16 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                     {
                         // The error body is expected to be a SOAP fault. If it is not XML, LoadXml
                         // throws and the outer catch returns that exception's message.
-                        StreamReader streamReader = new StreamReader(ex.Response.GetResponseStream());
-
-                        string result = streamReader.ReadToEnd();
-                        // Failures are turned into the same JSON shape as a normal reply, with
-                        // status and data, so callers deserialize one way. A fault message
-                        // containing quotes would produce invalid JSON, which the caller's catch
-                        // then reports.
-                        return "{\"status\":\"" + GetErrorMessage(result) + "\",\"data\":\"\"}";
+                        using (WebResponse errorResponse = ex.Response)
+                        using (StreamReader streamReader = new StreamReader(errorResponse.GetResponseStream()))
+                        {
+                            string result = streamReader.ReadToEnd();
+                            // Failures are turned into the same JSON shape as a normal reply, with
+                            // status and data, so callers deserialize one way. A fault message
+                            // containing quotes would produce invalid JSON, which the caller's catch
+                            // then reports.
+                            return "{\"status\":\"" + GetErrorMessage(result) + "\",\"data\":\"\"}";
+                        }
                     }
                     else
                     {
