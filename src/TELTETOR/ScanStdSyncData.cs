@@ -39,8 +39,7 @@ namespace Jallevex.ExtendPort.Data.TELTETOR
         public ScanStdSyncData()
         {
             // The configuration is static and is loaded only while tokenUrl is still empty.
-            // Because of this, sign keeps the date of the first load for the whole life of the
-            // process.
+            // The sign itself is recomputed for the current date each time a token is requested.
             if (string.IsNullOrEmpty(tokenUrl))
             {
                 GetConfig();
@@ -144,6 +143,10 @@ namespace Jallevex.ExtendPort.Data.TELTETOR
         {
             // Without a username or sign no request is sent, and an empty DTO is returned, whose
             // null Result makes the caller report a token failure.
+            if (!string.IsNullOrEmpty(sign))
+            {
+                sign = Meter.MeterCommon.getMD5(signPrefix + DateTime.Today.ToString("yyyyMMdd"));
+            }
             if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(sign))
             {
                 return new TokenDto();
