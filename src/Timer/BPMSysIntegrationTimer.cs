@@ -451,6 +451,7 @@ where O.Forbidden=0 and B.CheckID>0 and B.InOrOutID IN (1,2)  AND B.WareHouseID 
                 catch (Exception ex)
                 {
                     WriteLog("处理第"+rowNo+"行出异常："+ex.Message);
+                    throw;
                 }
 
             }
