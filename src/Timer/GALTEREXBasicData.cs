@@ -328,6 +328,7 @@ namespace Jallevex.ExtendPort.Data.Timer
                             continue;
                         }
                         ExternalCodeList.Add(data["id"]?.ToString());
+                        House.SetProperty("Forbidden", false);
                         House.SetProperty("Number", data["assetCode"]?.ToString());
                         House.SetProperty("Name", data["assetName"]?.ToString());
                         House.SetProperty("StoreyNumber", data["floorName"]?.ToString());
