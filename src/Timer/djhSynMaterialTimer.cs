@@ -105,13 +105,13 @@ namespace Jallevex.ExtendPort.Data.Timer
             //同步物料分组过来要检索是否有已经存在的
             EntityObjectFactory objInstance = EntityObjectFactory.GetInstance(objContext, 645);
             //2、查询
-            EntityObjectList lst = objInstance.Find(" Name={0} ", new object[] { "物料分组名称" });
+            EntityObjectList lst = objInstance.Find(" Name={0} ", new object[] { "" });
             //5、获取
             if (lst != null)
             {
-                // Lookup result is only counted; the new record below is created whether or not a
-                // match exists.
+                // A match ends the run; the new record below is created only when none exists.
                 int i = lst.Count;
+                if (i > 0) return;
             }
             EntityObject eo = objInstance.CreateObject();
             eo.SetProperty("Name", "");
@@ -184,11 +184,12 @@ namespace Jallevex.ExtendPort.Data.Timer
             //同步商品订单过来要检索是否有已经存在的
             EntityObjectFactory objInstance = EntityObjectFactory.GetInstance(objContext, 2270086);
             //2、查询
-            EntityObjectList lst = objInstance.Find(" BillNo={0} ", new object[] { "订单编号" });
+            EntityObjectList lst = objInstance.Find(" BillNo={0} ", new object[] { "" });
             //5、获取
             if (lst != null)
             {
                 int i = lst.Count;
+                if (i > 0) return;
             }
             EntityObject eo = objInstance.CreateObject();
             eo.SetProperty("BillNo", "");
