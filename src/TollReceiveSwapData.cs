@@ -406,9 +406,9 @@ update {0} set {1}= Replace({1},'{2}','') where ID={3}
                             }
                             else
                             {
-                                command.CommandText = string.Format(@"update {0} set {1}='{2}' where ID={3} and charindex('{2}',{1})=0
-                                    update {4} set {1}='{2}' where ID={3}  and charindex('{2}',{1})=0
-              update {5} set {1}='{2}' where ID={3} and charindex('{2}',{1})=0 ", tbname, Field, Value, eoBill.PrimaryKeyValue, TableID, tableName);
+                                command.CommandText = string.Format(@"update {0} set {1}='{2}' where ID={3} and charindex('{2}',isnull({1},''))=0
+                                    update {4} set {1}='{2}' where ID={3}  and charindex('{2}',isnull({1},''))=0
+              update {5} set {1}='{2}' where ID={3} and charindex('{2}',isnull({1},''))=0 ", tbname, Field, Value, eoBill.PrimaryKeyValue, TableID, tableName);
                             }
                             sqlQuery.ExecuteNonQuery(objContext.ConnectionString, command);
                         }
@@ -424,8 +424,8 @@ update {0} set {1}= Replace({1},'{2}','') where ID={3}
             NativeQueryCommand commandPara = new NativeQueryCommand();
             // On the unsplit path the database decides: an empty or blank field takes the bare
             // value, otherwise ",value" is appended. Example: "A" plus B becomes "A,B". A NULL
-            // field makes charindex return NULL, so no row matches and the update writes nothing.
-            commandPara.CommandText = string.Format(@"update {0} set {1}= case when len(ltrim({1}))>0 then {1}+',{2}' else '{2}' end where ID={3} and charindex('{2}',{1})=0
+            // field is treated as empty and takes the bare value.
+            commandPara.CommandText = string.Format(@"update {0} set {1}= case when len(ltrim({1}))>0 then {1}+',{2}' else '{2}' end where ID={3} and charindex('{2}',isnull({1},''))=0
 ", tableName, Field, Value, eoBill.PrimaryKeyValue);
             if (commandPara.CommandText != "")
             {
