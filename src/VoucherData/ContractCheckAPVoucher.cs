@@ -28,8 +28,8 @@ namespace Jallevex.ExtendPort.Data.VoucherData
             System.Text.StringBuilder strSql = new StringBuilder();
             // One row per from-item. The offset comes from the prepaid item of the same contract
             // (0 when there is none), and ActualAmount = InvoiceAmount - offset, so 500 with 120
-            // offset gives 380. Cycles and cycle checks are joined by contract only, so each
-            // combination gives its own row. Under share-center, {4} compares c.isNotEstimate
+            // offset gives 380. Cycles and cycle checks add at most one row each per contract
+            // (earliest due date, lowest check bill). Under share-center, {4} compares c.isNotEstimate
             // without isnull, so rows with no cost type or a null flag are excluded.
             strSql.AppendLine(string.Format(@"select a.BillNO,ac.BillNO as SourceBill,ac.CName as ContractName,year(a.Date)*100+MOnth(a.Date) as YearPeriod, a.Date as Date,ck.CheckDate,o.Name as OrgName,r.Name as RelatedOrgName
 ,d.Name as DeptName,ac.ArApContractTypeID,o.ID as OrganizationID,a.RelatedOrgID,ac.DepartmentID,ac.ContractFormsID
@@ -45,8 +45,8 @@ left join jzSettleType s on a.SettleTypeID=s.ID
 left join jzOrganization o on a.OrganizationID=o.ID
 left join jzRelatedOrg r on a.RelatedOrgID=r.ID
 left join jzArApContract ac on ac.ID=af.ArApContractID
-left join jzContractCycle cc on cc.ArApContractID = ac.ID
-left join jzArapContractCycleCheck acc on acc.ArApContractID = ac.ID
+outer apply (select top 1 CycleName, DueDate from jzContractCycle where ArApContractID = ac.ID order by DueDate) cc
+outer apply (select top 1 BillNO from jzArapContractCycleCheck where ArApContractID = ac.ID order by BillNO) acc
 left join jzProjectCostType c on isnull(a.ProjectCostTypeID,ac.ProjectCostTypeID)=c.ID
 left join jzDepartment d on ac.DepartmentID=d.ID
 left join jzContractForms f on ac.ContractFormsID=f.ID
