@@ -110,9 +110,10 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                     exist_B = true;
                 }
                 sb_total.Append(string.Format("{0}_{1}", sub_eo.PrimaryKeyValue, dr[sub_eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()]));
-                // Values are quoted as text in the filter expression, so a value containing a
-                // single quote would break the expression.
-                strSelect = strSelect + string.Format(" and {0}='{1}'", sub_eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName"), dr[sub_eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()]);
+                // Values are quoted as text in the filter expression with single quotes doubled;
+                // null values are matched with "is null".
+                object colValue = dr[sub_eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()];
+                strSelect = strSelect + (colValue == DBNull.Value ? string.Format(" and {0} is null", sub_eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName")) : string.Format(" and {0}='{1}'", sub_eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName"), colValue.ToString().Replace("'", "''")));
             }
 
             if (!exist_O)
