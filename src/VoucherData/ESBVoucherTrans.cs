@@ -209,10 +209,11 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                         {
                             // Documents that no longer exist are skipped quietly and get no
                             // message. The voucher header is still deleted.
-                            eoBill.SetProperty("isTrans", false);
+                            eoBill.SetProperty(BaseFunc.GetTransCol(iEntityID), false);
                             lsMsg.Add(new KeyValuePair<string, string>(string.Format("{0}_{1}", iEntityID, iBillID), string.Format("撤销成功:单据号:{0}", eoBill.ToString())));
                         }
                     }
+                    exVoucherDefine.DeleteChildEntityObjects();
                     exVoucherDefine.Delete();
                 }
             }
@@ -433,12 +434,11 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                                     if (entry.HelpItems != null && entry.HelpItems.Count > 0)
                                     {
                                         // Item columns on the entry row come from the first help
-                                        // item only, and only when it has 1 to 3 items. With 4 or
-                                        // more, the entry row gets no item columns at all, though
+                                        // item only, and hold at most its first 3 items, though
                                         // help-item rows allow up to 4.
-                                        if (entry.HelpItems[0].VoucherItems != null && entry.HelpItems[0].VoucherItems.Count > 0 && entry.HelpItems[0].VoucherItems.Count < 4)
+                                        if (entry.HelpItems[0].VoucherItems != null && entry.HelpItems[0].VoucherItems.Count > 0)
                                         {
-                                            for (int y = 1; y <= entry.HelpItems[0].VoucherItems.Count; y++)
+                                            for (int y = 1; y <= entry.HelpItems[0].VoucherItems.Count && y <= 3; y++)
                                             {
                                                 exVoucherBody.SetProperty("ItemType" + y.ToString(), entry.HelpItems[0].VoucherItems[y - 1].ClassName);
                                                 exVoucherBody.SetProperty("ItemNumber" + y.ToString(), entry.HelpItems[0].VoucherItems[y - 1].ItemNumber);
@@ -506,6 +506,7 @@ namespace Jallevex.ExtendPort.Data.VoucherData
             catch (Exception ex)
             {
                 BaseFunc.WriteLog("凭证保存失败:" + ex.Message);
+                throw;
             }
 
         }
