@@ -84,7 +84,7 @@ namespace Jallevex.ExtendPort.Data.VoucherData
 
         public FEXCHANGERATETYPE FEXCHANGERATETYPE { get; set; }
 
-        public int FEXCHANGERATE { get; set; }
+        public decimal FEXCHANGERATE { get; set; }
 
         public Funitid FUnitId { get; set; }
 
@@ -92,11 +92,11 @@ namespace Jallevex.ExtendPort.Data.VoucherData
 
         public int FQty { get; set; }
 
-        public int FAMOUNTFOR { get; set; }
+        public decimal FAMOUNTFOR { get; set; }
 
-        public int FDEBIT { get; set; }
+        public decimal FDEBIT { get; set; }
 
-        public int FCREDIT { get; set; }
+        public decimal FCREDIT { get; set; }
 
         public Fsettletypeid FSettleTypeID { get; set; }
 
