@@ -66,10 +66,12 @@ namespace Jallevex.ExtendPort.Data.VoucherData
             }
             else if (lsBills != null && lsBills.Count > 0)
             {
-                // The dictionary must contain this.EntityID, or the indexer throws
-                // KeyNotFoundException. An empty list under that key yields "in ()", which the
-                // database rejects.
-                strFilter = string.Format(" and a.ID in ({0})", string.Join(",", lsBills[this.EntityID].ToArray()));
+                // A missing EntityID key or an empty list selects no bills.
+                List<int> lsIDs;
+                if (lsBills.TryGetValue(this.EntityID, out lsIDs) && lsIDs != null && lsIDs.Count > 0)
+                    strFilter = string.Format(" and a.ID in ({0})", string.Join(",", lsIDs.ToArray()));
+                else
+                    strFilter = " and 1=0";
             }
             else
             {
@@ -159,7 +161,7 @@ namespace Jallevex.ExtendPort.Data.VoucherData
 select a.BillNO,c.BillNO as SourceBill,year(a.Date)*100+MOnth(a.Date) as YearPeriod,a.Date as Date,ck.CheckDate,o.Name as OrgName,e.Name as EmpName,r.Name as RelatedOrgName
 ,d.Name as DeptName,s.Name as SettleTypeName,a.SettleTypeID,t1.ProjectCostTypeID as ProjectCostTypeID,t1.InvoiceTypeID as InvoiceTypeID
 ,iv.Name as InvoiceTypeName,it.Name as CostTypeName
-, a.OrganizationID as OrganizationID,a.RelatedOrgID,e.DepartmentID,a.EmployeeID as EmployeeID
+, a.OrganizationID as OrganizationID,a.RelatedOrgID,a.DepartmentID,a.EmployeeID as EmployeeID
 ,a.Description ,b.Amount as Amount,Round(b.Amount/((100+t3.TaxRate)/100.00),2)  as NoTaxAmount,b.Amount-Round(b.Amount/((100+t3.TaxRate)/100.00),2) as TaxAmount
 ,a.ID as BillID
 ,1 as FeeSource
@@ -193,7 +195,7 @@ union all
 select a.BillNO,c.BillNO as SourceBill,year(a.Date)*100+MOnth(a.Date) as YearPeriod,a.Date as Date,ck.CheckDate,o.Name as OrgName,e.Name as EmpName,r.Name as RelatedOrgName
 ,d.Name as DeptName,s.Name as SettleTypeName,a.SettleTypeID,y.ProjectCostTypeID as ProjectCostTypeID,y.InvoiceTypeID as InvoiceTypeID,iv.Name as InvoiceTypeName
 ,it.Name as CostTypeName
-, a.OrganizationID as OrganizationID,a.RelatedOrgID,e.DepartmentID,a.EmployeeID as EmployeeID
+, a.OrganizationID as OrganizationID,a.RelatedOrgID,a.DepartmentID,a.EmployeeID as EmployeeID
 ,a.Description ,b.Amount as Amount,Round(b.Amount/((100+y.TaxRate)/100.00),2)  as NoTaxAmount,b.Amount-Round(b.Amount/((100+y.TaxRate)/100.00),2) as TaxAmount
 ,a.ID as BillID
 ,1 as FeeSource
@@ -224,7 +226,7 @@ union all
 select a.BillNO,c.BillNO as SourceBill,year(a.Date)*100+MOnth(a.Date) as YearPeriod,a.Date as Date,ck.CheckDate,o.Name as OrgName,e.Name as EmpName,r.Name as RelatedOrgName
 ,d.Name as DeptName,s.Name as SettleTypeName,a.SettleTypeID,c.ProjectCostTypeID as ProjectCostTypeID,pd.InvoiceTypeID as InvoiceTypeID,iv.Name as InvoiceTypeName
 ,it.Name as CostTypeName
-, a.OrganizationID as OrganizationID,a.RelatedOrgID,e.DepartmentID,a.EmployeeID as EmployeeID
+, a.OrganizationID as OrganizationID,a.RelatedOrgID,a.DepartmentID,a.EmployeeID as EmployeeID
 ,a.Description ,b.Amount as Amount,Round(b.Amount/((100+c.TaxRate)/100.00),2)  as NoTaxAmount,b.Amount-Round(b.Amount/((100+c.TaxRate)/100.00),2) as TaxAmount
 ,a.ID as BillID
 ,2 as FeeSource
@@ -255,7 +257,7 @@ union all
 select a.BillNO,c.BillNO as SourceBill,year(a.Date)*100+MOnth(a.Date) as YearPeriod,a.Date as Date,ck.CheckDate,o.Name as OrgName,e.Name as EmpName,r.Name as RelatedOrgName
 ,d.Name as DeptName,s.Name as SettleTypeName,a.SettleTypeID,c.ProjectCostTypeID as ProjectCostTypeID,y.InvoiceTypeID as InvoiceTypeID,iv.Name as InvoiceTypeName
 ,it.Name as CostTypeName
-, a.OrganizationID as OrganizationID,a.RelatedOrgID,e.DepartmentID,a.EmployeeID as EmployeeID
+, a.OrganizationID as OrganizationID,a.RelatedOrgID,a.DepartmentID,a.EmployeeID as EmployeeID
 ,a.Description ,b.Amount as Amount,Round(b.Amount/((100+c.TaxRate)/100.00),2)  as NoTaxAmount,b.Amount-Round(b.Amount/((100+c.TaxRate)/100.00),2) as TaxAmount
 ,a.ID as BillID
 ,3 as FeeSource
@@ -277,8 +279,8 @@ left join jzRelatedOrg r on a.RelatedOrgID=r.ID
 left join jzCheck ck on ck.ID=a.CheckID
 left join jzProjectCostType it on c.ProjectCostTypeID=it.ID
 left join jzInvoiceType iv on y.InvoiceTypeID=iv.id
-where 1=1 and a.IsTrans=0    and at.isArContract=0
- and y.ID is null and t1.ID is null
+where 1=1 and a.IsTrans=0    and isnull(at.isArContract,0)=0
+ and x.ID is not null and y.ID is null and t1.ID is null
 and a.OrganizationID={0} {1}
 
 
