@@ -50,9 +50,12 @@ namespace Jallevex.ExtendPort.Data.VoucherData
            }
            else if (lsBills != null && lsBills.Count > 0)
            {
-               // A missing EntityID key throws KeyNotFoundException, and an empty list produces
-               // "in ()".
-               strFilter = string.Format(" and a.ID in ({0})", string.Join(",", lsBills[this.EntityID].ToArray()));
+               // A missing EntityID key or an empty list selects no bills.
+               List<int> lsIDs;
+               if (lsBills.TryGetValue(this.EntityID, out lsIDs) && lsIDs != null && lsIDs.Count > 0)
+                   strFilter = string.Format(" and a.ID in ({0})", string.Join(",", lsIDs.ToArray()));
+               else
+                   strFilter = " and 1=0";
            }
            else
            {
@@ -121,7 +124,7 @@ namespace Jallevex.ExtendPort.Data.VoucherData
 select a.BillNO,year(a.Date)*100+MOnth(a.Date) as YearPeriod,a.Date as Date,ck.CheckDate,o.Name as OrgName,e.Name as EmpName,r.Name as RelatedOrgName
 ,d.Name as DeptName,s.Name as SettleTypeName,a.SettleTypeID
 
-, a.OrganizationID as OrganizationID,a.RelatedOrgID,e.DepartmentID,a.EmployeeID as EmployeeID
+, a.OrganizationID as OrganizationID,a.RelatedOrgID,a.DepartmentID,a.EmployeeID as EmployeeID
 ,a.Description ,a.Amount as Amount,a.Amount-ROUND(a.Amount * (isNull(X.TaxRate,0)/100.00) / (1+(isNull(X.TaxRate,0)/100.00)),2) as NoTaxAmount, 
 ROUND(a.Amount * (isNull(X.TaxRate,0)/100.00) / (1+(isNull(X.TaxRate,0)/100.00)),2)  as TaxAmount
 ,a.ID as BillID
