@@ -32,7 +32,11 @@ namespace Jallevex.ExtendPort.Data.VoucherData
             {
                 // Only the IDs listed under the current EntityID are used; IDs kept under other
                 // keys of lsBills are ignored here.
-                strWhere=string.Format(" and a.ID in ({0})", string.Join(",", lsBills[EntityID].ToArray()));
+                List<int> lsIDs;
+                if (lsBills.TryGetValue(EntityID, out lsIDs) && lsIDs != null && lsIDs.Count > 0)
+                    strWhere=string.Format(" and a.ID in ({0})", string.Join(",", lsIDs.ToArray()));
+                else
+                    strWhere=" and 1=0";
             }
             else
             {
@@ -124,7 +128,7 @@ namespace Jallevex.ExtendPort.Data.VoucherData
 ,a.CancelAmount-ROUND(a.CancelAmount * (isNull(X.TaxRate,0)/100.00) / (1+(isNull(X.TaxRate,0)/100.00)),2) as VAmount
 
 ,-1*ROUND(a.CancelAmount * (isNull(X.TaxRate,0)/100.00) / (1+(isNull(X.TaxRate,0)/100.00)),2)  as SubTaxAmount
-,-1*a.CancelAmount-ROUND(a.CancelAmount * (isNull(X.TaxRate,0)/100.00) / (1+(isNull(X.TaxRate,0)/100.00)),2) as SubVAmount
+,-1*a.CancelAmount+ROUND(a.CancelAmount * (isNull(X.TaxRate,0)/100.00) / (1+(isNull(X.TaxRate,0)/100.00)),2) as SubVAmount
 
 ,'预收单:' + b.BillNO as SourceBillNO,'应收单:'+t.BillNO as TargetBillNO,t.Date as BillDate
 {2} {3}
@@ -216,7 +220,7 @@ union
 ,ROUND(a.CancelAmount * (isNull(X.TaxRate,0)/100.00) / (1+(isNull(X.TaxRate,0)/100.00)),2)  as TaxAmount
 ,a.CancelAmount-ROUND(a.CancelAmount * (isNull(X.TaxRate,0)/100.00) / (1+(isNull(X.TaxRate,0)/100.00)),2) as VAmount
 ,-1*ROUND(a.CancelAmount * (isNull(X.TaxRate,0)/100.00) / (1+(isNull(X.TaxRate,0)/100.00)),2)  as SubTaxAmount
-,-1*a.CancelAmount-ROUND(a.CancelAmount * (isNull(X.TaxRate,0)/100.00) / (1+(isNull(X.TaxRate,0)/100.00)),2) as SubVAmount
+,-1*a.CancelAmount+ROUND(a.CancelAmount * (isNull(X.TaxRate,0)/100.00) / (1+(isNull(X.TaxRate,0)/100.00)),2) as SubVAmount
 
 ,'预付单:' + b.BillNO as SourceBillNO,'预收单:'+t.BillNO as TargetBillNO,t.Date as BillDate
 {2} {3}
@@ -250,7 +254,7 @@ left join jzarapContract x on t.RefEntityID=2270403 and x.ID=t.RefBillID
 ,ROUND(a.CancelAmount * (isNull(X.TaxRate,0)/100.00) / (1+(isNull(X.TaxRate,0)/100.00)),2)  as TaxAmount
 ,a.CancelAmount- ROUND(a.CancelAmount * (isNull(X.TaxRate,0)/100.00) / (1+(isNull(X.TaxRate,0)/100.00)),2)  as VAmount
 ,-1*ROUND(a.CancelAmount * (isNull(X.TaxRate,0)/100.00) / (1+(isNull(X.TaxRate,0)/100.00)),2)  as SubTaxAmount
-,-1*a.CancelAmount-ROUND(a.CancelAmount * (isNull(X.TaxRate,0)/100.00) / (1+(isNull(X.TaxRate,0)/100.00)),2) as SubVAmount
+,-1*a.CancelAmount+ROUND(a.CancelAmount * (isNull(X.TaxRate,0)/100.00) / (1+(isNull(X.TaxRate,0)/100.00)),2) as SubVAmount
 ,'预收单:' + b.BillNO as SourceBillNO,'预收单:'+t.BillNO as TargetBillNO,t.Date as BillDate
 {2} {3}
                             from 
