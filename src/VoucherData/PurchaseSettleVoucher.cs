@@ -49,10 +49,13 @@ namespace Jallevex.ExtendPort.Data.VoucherData
             }
             else if (lsBills != null && lsBills.Count > 0)
             {
-                // Only the ID list stored under this voucher's EntityID is used. That key must
-                // exist, and its list must not be empty, or the lookup throws or the IN list comes
-                // out empty.
-                Filter = string.Format(" and a.ID in ({0})", string.Join<int>(",", lsBills[EntityID].ToArray()));
+                // Only the ID list stored under this voucher's EntityID is used. A missing key or
+                // an empty list selects no bills.
+                List<int> lsIDs;
+                if (lsBills.TryGetValue(EntityID, out lsIDs) && lsIDs != null && lsIDs.Count > 0)
+                    Filter = string.Format(" and a.ID in ({0})", string.Join<int>(",", lsIDs.ToArray()));
+                else
+                    Filter = " and 1=0";
             }
             else
             {
@@ -176,10 +179,10 @@ left join jzPIDetail b on b.PurchaseInvoiceID=a.ID
 left join jzWHBillDetail wd on b.RefID=wd.ID and b.EntityID=989
 left join jzWareHouseBill w on w.ID=wd.WareHouseBillID and w.InOutTypeID=2
 left join jzWareHouse wh on w.WareHouseID=wh.ID
-left join jzDepartment d on w.DepartmentID=d.ID
+left join jzEmployee e on a.EmployeeID=e.ID
+left join jzDepartment d on e.DepartmentID=d.ID
 left join jzOrganization o on  a.OrganizationID=o.ID
 left join jzSettleType s on a.SettleTypeID=s.ID
-left join jzEmployee e on a.EmployeeID=e.ID
 left join jzRelatedOrg r on a.RelatedOrgID=r.ID
 left join jzMaterial m on b.MaterialID=m.id
 left join jzMaterialGroup mg on m.MaterialGroupID=mg.id
