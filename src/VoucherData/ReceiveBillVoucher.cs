@@ -46,9 +46,12 @@ namespace Jallevex.ExtendPort.Data.VoucherData
             }
             else if (lsBills != null && lsBills.Count > 0)
             {
-                // The lookup throws if the dictionary has no entry for this EntityID, and an empty
-                // list would produce an empty IN clause.
-                Filter = string.Format(" and a.ID in ({0})", string.Join<int>(",", lsBills[EntityID].ToArray()));
+                // A missing EntityID key or an empty list selects no bills.
+                List<int> lsIDs;
+                if (lsBills.TryGetValue(EntityID, out lsIDs) && lsIDs != null && lsIDs.Count > 0)
+                    Filter = string.Format(" and a.ID in ({0})", string.Join<int>(",", lsIDs.ToArray()));
+                else
+                    Filter = " and 1=0";
             }
             else
             {
@@ -136,7 +139,7 @@ namespace Jallevex.ExtendPort.Data.VoucherData
             return string.Format(@"
 select a.BillNO,c.BillNO as SourceBill,year(a.Date)*100+MOnth(a.Date) as YearPeriod,a.Date as Date,ck.CheckDate,o.Name as OrgName,e.Name as EmpName,r.Name as RelatedOrgName
 ,d.Name as DeptName,s.Name as SettleTypeName,a.SettleTypeID,0 as IncomeTypeID,0 as InvoiceTypeID,' ' as InvoiceTypeName,' ' as IncomeTypeName
-, a.OrganizationID as OrganizationID,a.RelatedOrgID,e.DepartmentID,a.EmployeeID as EmployeeID
+, a.OrganizationID as OrganizationID,a.RelatedOrgID,a.DepartmentID,a.EmployeeID as EmployeeID
 ,a.Description ,b.Amount as Amount,b.Amount as NoTaxAmount,0 as TaxAmount
 ,a.ID as BillID  {2} {3}
 from jzReceive a 
@@ -158,7 +161,7 @@ union all
 
 select a.BillNO,c.BillNO as SourceBill,year(a.Date)*100+MOnth(a.Date) as YearPeriod,a.Date as Date,ck.CheckDate,o.Name as OrgName,e.Name as EmpName,r.Name as RelatedOrgName
 ,d.Name as DeptName,s.Name as SettleTypeName,a.SettleTypeID,cy.IncomeTypeID,cy.InvoiceTypeID,iv.Name as InvoiceTypeName,it.Name as IncomeTypeName
-, a.OrganizationID as OrganizationID,a.RelatedOrgID,e.DepartmentID,a.EmployeeID as EmployeeID
+, a.OrganizationID as OrganizationID,a.RelatedOrgID,a.DepartmentID,a.EmployeeID as EmployeeID
 ,a.Description ,b.Amount as Amount,b.Amount-Round((b.Amount)*(cy.TaxRate/100.00)/((100.00+cy.TaxRate)/100.00),2) as NoTaxAmount ,Round((b.Amount)*(cy.TaxRate/100.00)/((100.00+cy.TaxRate)/100.00),2) as TaxAmount
 ,a.ID as BillID  {2} {3}
 from jzReceive a 
@@ -184,7 +187,7 @@ union all
 
 select a.BillNO,c.BillNO as SourceBill,year(a.Date)*100+MOnth(a.Date) as YearPeriod,a.Date as Date,ck.CheckDate,o.Name as OrgName,e.Name as EmpName,r.Name as RelatedOrgName
 ,d.Name as DeptName,s.Name as SettleTypeName,a.SettleTypeID,cy.IncomeTypeID,cy.InvoiceTypeID,iv.Name as InvoiceTypeName,it.Name as IncomeTypeName
-, a.OrganizationID as OrganizationID,a.RelatedOrgID,e.DepartmentID,a.EmployeeID as EmployeeID
+, a.OrganizationID as OrganizationID,a.RelatedOrgID,a.DepartmentID,a.EmployeeID as EmployeeID
 ,a.Description ,b.Amount as Amount,b.Amount-Round((b.Amount)*(cy.TaxRate/100.00)/((100.00+cy.TaxRate)/100.00),2) as NoTaxAmount ,Round((b.Amount)*(cy.TaxRate/100.00)/((100.00+cy.TaxRate)/100.00),2) as TaxAmount
 ,a.ID as BillID  {2} {3}
 from jzReceive a 
@@ -210,8 +213,8 @@ union all
 
 select a.BillNO,c.BillNO as SourceBill,year(a.Date)*100+MOnth(a.Date) as YearPeriod,a.Date as Date,ck.CheckDate,o.Name as OrgName,e.Name as EmpName,r.Name as RelatedOrgName
 ,d.Name as DeptName,s.Name as SettleTypeName,a.SettleTypeID,cy.IncomeTypeID,cy.InvoiceTypeID,iv.Name as InvoiceTypeName,it.Name as IncomeTypeName
-, a.OrganizationID as OrganizationID,a.RelatedOrgID,e.DepartmentID,a.EmployeeID as EmployeeID
-,a.Description ,b.Amount as Amount,b.Amount-Round((b.Amount)*(cy.TaxRate/100.00)/((100.00+cy.TaxRate)/100.00),2) as NoTaxAmount ,Round((b.Amount)*(cy.TaxRate/100.00)/((100.00+cy.TaxRate)/100.00),2) as TaxAmount
+, a.OrganizationID as OrganizationID,a.RelatedOrgID,a.DepartmentID,a.EmployeeID as EmployeeID
+,a.Description ,b.Amount as Amount,b.Amount as NoTaxAmount,0 as TaxAmount
 ,a.ID as BillID  {2} {3}
 from jzReceive a 
 left join jzReceiveDetail b on b.ReceiveID=a.ID
@@ -231,7 +234,7 @@ left join jzRelatedOrg r on a.RelatedOrgID=r.ID
 left join jzCheck ck on ck.ID=a.CheckID
 left join jzIncomeType it on cy.IncomeTypeID=it.ID
 left join jzInvoiceType iv on cy.InvoiceTypeID=iv.ID
-where 1=1 and a.IsTrans=0   and cy.id is null and  cy1.ID is null   and a.OrganizationID={0} {1} and ct.isArContract=1
+where 1=1 and a.IsTrans=0   and cy.id is null and  cy1.ID is null   and a.OrganizationID={0} {1} and x.ID is not null
 
 ", OrgID, GetFilter(), GetAccountSelect(), GetItemSelect());
         }
