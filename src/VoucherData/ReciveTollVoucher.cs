@@ -463,7 +463,7 @@ select 32 as BizTypeID, a.BillNO,year(a.Date)*100+MOnth(a.Date) as YearPeriod, a
                ,Round((isnull(d.Amount,a.Amount))*(isnull(d.TaxRate,a.TaxRate)/100.00)/((100.00+isnull(d.TaxRate,a.TaxRate))/100.00),6) as TaxAmount6
                ,(isnull(d.Amount,a.Amount)) -Round((isnull(d.Amount,a.Amount))*(isnull(d.TaxRate,a.TaxRate)/100.00)/((100.00+isnull(d.TaxRate,a.TaxRate))/100.00),6) as NoTaxAmount6
                   ,Round((isnull(d.Amount,a.Amount))*(isnull(d.TaxRate,a.TaxRate)/100.00)/((100.00+isnull(d.TaxRate,a.TaxRate))/100.00),6) as BaseTaxAmount6
-               ,(isnull(d.Amount,a.Amount)) -Round((isnull(d.Amount,a.Amount))*(d.TaxRate/100.00)/((100.00+d.TaxRate)/100.00),6) as BaseNoTaxAmount6
+               ,(isnull(d.Amount,a.Amount)) -Round((isnull(d.Amount,a.Amount))*(isnull(d.TaxRate,a.TaxRate)/100.00)/((100.00+isnull(d.TaxRate,a.TaxRate))/100.00),6) as BaseNoTaxAmount6
               ,0.00as LateFeeTax6,0.00 as NoTaxLatefee6 
 
 
@@ -624,12 +624,12 @@ select 33 as BizTypeID, a.BillNO,year(a.Date)*100+MOnth(a.Date) as YearPeriod, a
                 ,isNull(i.ID,0) as TollItemID,a.Amount as Amount,a.TaxRate,a.TaxAmount,a.Amount-a.TaxAmount as NoTaxAmount
                 ,a.Poundage as Fee
                 ,a.Amount-a.Poundage as ActualAmount,0.00 as LateFee,a.Amount as BaseAmount
-         ,0.00 as BaseTaxAmount
-                ,isnull(a.Amount,0) as BaseNoTaxAmount
-   ,0.00 as TaxAmount6
-               ,isnull(a.Amount,0)  as NoTaxAmount6
-                  ,0.00 as BaseTaxAmount6
-               ,isnull(a.Amount,0) as BaseNoTaxAmount6
+         ,a.TaxAmount as BaseTaxAmount
+                ,a.Amount-a.TaxAmount as BaseNoTaxAmount
+   ,Round(isnull(a.Amount,0)*(isnull(a.TaxRate,0)/100.00)/((100.00+isnull(a.TaxRate,0))/100.00),6) as TaxAmount6
+               ,isnull(a.Amount,0) -Round(isnull(a.Amount,0)*(isnull(a.TaxRate,0)/100.00)/((100.00+isnull(a.TaxRate,0))/100.00),6) as NoTaxAmount6
+                  ,Round(isnull(a.Amount,0)*(isnull(a.TaxRate,0)/100.00)/((100.00+isnull(a.TaxRate,0))/100.00),6) as BaseTaxAmount6
+               ,isnull(a.Amount,0) -Round(isnull(a.Amount,0)*(isnull(a.TaxRate,0)/100.00)/((100.00+isnull(a.TaxRate,0))/100.00),6) as BaseNoTaxAmount6
               ,0.00 as LateFeeTax6,0.00 as NoTaxLatefee6 
   ,a.Amount+a.Poundage as AmountAddPoudage,0.00 as LateFeeTax,0.00 as NoTaxLatefee 
                 ,a.SettleTypeID as SettleTypeID,p.Name as SettleType,isNull(a.SettleAccountID,0) as SettleAccountID ,isNull(n.Name,'') as SettleAccount
