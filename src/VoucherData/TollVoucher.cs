@@ -218,7 +218,7 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                             {
                                 strFilter += String.Format(" and d.amount>0");
                             }
-                            else
+                            else if (!dictFilter[kv.Key].Contains(1))
                             {
                                 strFilter += String.Format(" and d.amount<0");
                             }
@@ -230,7 +230,7 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                                 //红冲判断收付 有法可依 
                                 strFilter += String.Format(" and a.amount>0");
                             }
-                            else
+                            else if (!dictFilter[kv.Key].Contains(1))
                             {
                                 strFilter += String.Format(" and a.amount<0");
                             }
@@ -287,25 +287,32 @@ namespace Jallevex.ExtendPort.Data.VoucherData
         protected override string GetAbstract(EntityObject eoEntry, DataRow dr)
         {
             string result = eoEntry.GetProperty("VoucherAbstract").ToString();
-            // Each pass takes the first "<...>" block. If neither condition key matches, the text
-            // does not change and the loop never ends. Every "<...>" in a template must therefore
-            // contain [收费项目] or [结算方式] after its first character.
-            while (result.IndexOf("<") >= 0 && result.IndexOf(">") > 0)
+            // Each pass takes the next "<...>" block. If neither condition key matches, the block
+            // is left as it is and the search moves past it.
+            int searchPos = 0;
+            while (result.IndexOf("<", searchPos) >= 0 && result.IndexOf(">", result.IndexOf("<", searchPos)) > 0)
             {
-                int startPos = result.IndexOf("<");
-                int endPos = result.IndexOf(">");
+                int startPos = result.IndexOf("<", searchPos);
+                int endPos = result.IndexOf(">", startPos);
                 string condition = result.Substring(startPos, endPos - startPos + 1);
                 string strT = "";
+                bool replaced = false;
                 // Both keys are tried. After the first replacement the second lookup searches a
                 // stale condition and finds nothing to replace, which is harmless.
                 if (GetConditionValue(condition, dr, "TollItem", "[收费项目]", ref strT))
                 {
                     result = result.Replace(condition, strT);
+                    replaced = true;
                 }
                 strT = "";
                 if (GetConditionValue(condition, dr, "SettleType", "[结算方式]", ref strT))
                 {
                     result = result.Replace(condition, strT);
+                    replaced = true;
+                }
+                if (!replaced)
+                {
+                    searchPos = startPos + 1;
                 }
             }
             result = GetAbstractValue(dr, result);
@@ -320,20 +327,28 @@ namespace Jallevex.ExtendPort.Data.VoucherData
             string result = eoEntry.EntityMap.GetDataEntityCol("VoucherHeaderAbstract") == null ? "" : eoEntry.GetProperty("VoucherHeaderAbstract")?.ToString();
             //先对[]中内容替换，
             //实现条件代入摘要 <如果收费项目(物业费)则[物业]> 
-            while (result.IndexOf("<") >= 0 && result.IndexOf(">") > 0)
+            int searchPos = 0;
+            while (result.IndexOf("<", searchPos) >= 0 && result.IndexOf(">", result.IndexOf("<", searchPos)) > 0)
             {
-                int startPos = result.IndexOf("<");
-                int endPos = result.IndexOf(">");
+                int startPos = result.IndexOf("<", searchPos);
+                int endPos = result.IndexOf(">", startPos);
                 string condition = result.Substring(startPos, endPos - startPos + 1);
                 string strT = "";
+                bool replaced = false;
                 if (GetConditionValue(condition, dr, "TollItem", "[收费项目]", ref strT))
                 {
                     result = result.Replace(condition, strT);
+                    replaced = true;
                 }
                 strT = "";
                 if (GetConditionValue(condition, dr, "SettleType", "[结算方式]", ref strT))
                 {
                     result = result.Replace(condition, strT);
+                    replaced = true;
+                }
+                if (!replaced)
+                {
+                    searchPos = startPos + 1;
                 }
             }
             result = GetAbstractValue(dr, result);
@@ -722,6 +737,7 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                              left join jzCommunity m on b.CommunityID=m.ID
    left join jzMeterTollOffset x on a.ID=x.TargetTollID
                              left join jzMeterToll xt on x.SourceTollID=xt.ID
+                             left join jzOwnerProperty u on u.ID=h.OwnerPropertyID
 
             left join (select TollID,Sum(Amount) as Amount,Sum(TaxAmount) as TaxAmount from (
                                                      select a.MeterTollID as tollID,a.Amount,a.TaxAmount from jzCashJnlMeterTollItem a left join jzMeterToll b on a.MeterTollID=b.ID
@@ -776,6 +792,7 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                              left join jzCommunity m on b.CommunityID=m.ID
   left join jzTempTollOffset x on a.ID=x.TargetTollID
                              left join jzTempToll xt on x.SourceTollID=xt.ID
+                             left join jzOwnerProperty u on u.ID=h.OwnerPropertyID
 
      left join (select TollID,Sum(Amount) as Amount,Sum(TaxAmount) as TaxAmount from (
                                                      select a.TempTollID as tollID,a.Amount,a.TaxAmount from jzCashJnlTempTollItem a left join jzTempToll b on a.TempTollID=b.ID

@@ -58,6 +58,17 @@ namespace Jallevex.ExtendPort.Data.Tests
         }
 
         [Fact]
+        public void AnAbstractWithComparisonSignsIsKeptAsWritten()
+        {
+            var platform = Load();
+            HostData.Entities[2274489].Rows.Single(r => (int)r["ID"] == 11)["VoucherAbstract"] = "[期间]应收>0<1万";
+
+            VoucherBill voucher = Build(platform, 1, "{\"601\":[11,12]}").Single();
+
+            Assert.Equal("202405应收>0<1万", voucher.Entrys[0].Abstract);
+        }
+
+        [Fact]
         public void ABillWithAZeroAmountGivesNoEntryButIsStillAmongTheVouchersBills()
         {
             var platform = Load();
