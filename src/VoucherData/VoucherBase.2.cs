@@ -135,21 +135,22 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                 voucherCancelHandler.GetCancelBills();
              
                 voucherCancelHandler.IsNeedCheck = IsNeedCheck;
-                  // The caller's check flag goes only to the cancel handler. The main handler
-                  // built below keeps its own default.
+                  // The caller's check flag goes to the cancel handler here and to the main
+                  // handler built below.
                   lsTempBill = voucherCancelHandler.GetVoucher();
 
                 
 
                 VoucherBase voucherHandler = GetVoucherHandler(Context, OrgID, eoTemplate, arrSubBills);
+                voucherHandler.IsNeedCheck = IsNeedCheck;
                 
                 List<VoucherBill> lsBill = voucherHandler.GetVoucher();
 
                 #region 合并分录
 
-                // Entries are merged only if the cancel template produced something. lsBill must
-                // then hold at least one voucher, because index 0 receives all the entries.
-                if (lsTempBill != null && lsTempBill.Count > 0)
+                // Entries are merged only if both templates produced something, because index 0
+                // of lsBill receives all the entries.
+                if (lsTempBill != null && lsTempBill.Count > 0 && lsBill != null && lsBill.Count > 0)
                 {
                     // This references the first voucher's own entry list, so adding to it changes
                     // that voucher in place.
