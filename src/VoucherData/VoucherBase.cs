@@ -451,7 +451,8 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                                 sb.Append(string.Format("{0}_{1}", item.PrimaryKeyValue, dr[item.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()]));
                             }
 
-                            strSelect += string.Format(" and {0}='{1}'", item.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName"), dr[item.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()]);
+                            object colValue = dr[item.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()];
+                            strSelect += (colValue == DBNull.Value ? string.Format(" and {0} is null", item.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName")) : string.Format(" and {0}='{1}'", item.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName"), colValue.ToString().Replace("'", "''")));
 
                         }
                         else
@@ -463,7 +464,8 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                     else
                     {
                         sb.Append(string.Format("{0}_{1}", item.PrimaryKeyValue, dr[item.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()]));
-                        strSelect += string.Format(" and {0}='{1}'", item.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName"), dr[item.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()]);
+                        object colValue = dr[item.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()];
+                        strSelect += (colValue == DBNull.Value ? string.Format(" and {0} is null", item.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName")) : string.Format(" and {0}='{1}'", item.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName"), colValue.ToString().Replace("'", "''")));
                     }
 
 
@@ -586,6 +588,7 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                                 {
                                     if (sst == ss && est == es)
                                     {
+                                        i++;
                                         continue;
                                     }
                                     else
