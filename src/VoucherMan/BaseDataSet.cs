@@ -52,9 +52,9 @@ namespace Jallevex.ExtendPort.Data.VoucherMan
             EntityObjectFactory factory = EntityObjectFactory.GetInstance(this.Context, 2274474);
             EntityObject obj = null;
             obj = factory.FindFirst("OrganizationID={0} and BaseDataAccountMapID={1} and BaseDataActTypeID={2} and BillID={3}", OrgID, MapID, ActTypeID, BillID);
-            // A blank Account removes the existing row here even if VoucherItemRuleID is set; the
-            // child overload deletes only when the rule is also 0.
-            if (obj != null && base.IsNull(htData["Account"], "").ToString() == "")
+            // A blank Account removes the existing row only when VoucherItemRuleID is also 0, as
+            // in the child overload.
+            if (obj != null && base.IsNull(htData["Account"], "").ToString() == "" && Convert.ToInt32(htData["VoucherItemRuleID"]) == 0)
             {
                 obj.Delete();
                 return;

@@ -218,14 +218,15 @@ namespace Jallevex.ExtendPort.Data.Tests
         }
 
         [Fact]
-        public void ABlankAccountRemovesAMappingButAChildMappingOnlyWithoutARule()
+        public void ABlankAccountRemovesAMappingOnlyWithoutARule()
         {
             var platform = Load();
             platform.Call(Mapping, "GenAccountData", new[] { "{'1_19_3_409_7':{'Account':'','VoucherItemRuleID':5},'1_19_3_409_8_2279424_4':{'Account':'','VoucherItemRuleID':1}}".Replace('\'', '"') });
-            Assert.Equal(new object[] { 8 }, Rows(2274474).Select(r => r["BillID"]).ToArray());
+            Assert.Equal(new object[] { 7, 8 }, Rows(2274474).Select(r => r["BillID"]).ToArray());
+            Assert.Equal(5, Convert.ToInt32(Rows(2274474)[0]["VoucherItemRuleID"]));
             Assert.Equal("", Rows(2274474)[0]["Account"]);
 
-            platform.Call(Mapping, "GenAccountData", new[] { "{'1_19_3_409_8_2279424_4':{'Account':'','VoucherItemRuleID':0}}".Replace('\'', '"') });
+            platform.Call(Mapping, "GenAccountData", new[] { "{'1_19_3_409_7':{'Account':'','VoucherItemRuleID':0},'1_19_3_409_8_2279424_4':{'Account':'','VoucherItemRuleID':0}}".Replace('\'', '"') });
             Assert.Empty(Rows(2274474));
         }
 
