@@ -444,10 +444,24 @@ namespace Jallevex.ExtendPort.Data.GDEAS
             }
             catch (Exception ex)
             {
-                // An exception stops the remaining bills. Successes not yet flushed are left
-                // unsaved and their sources unflagged, even though their result entries already
-                // say success.
+                // An exception stops the remaining bills. Successes not yet flushed are still
+                // saved and their sources flagged, so bills already sent keep their records.
                 htRst[0] = string.Format("传输异常:{0}", ex.Message);
+                if (i > 0)
+                {
+                    try
+                    {
+                        Context.SaveChanges();
+                        if (sb.Length > 0)
+                        {
+                            ShareCenter.Common.ExecData(Context, sb.ToString());
+                        }
+                    }
+                    catch (Exception exSave)
+                    {
+                        htRst[0] = string.Format("{0};{1}", htRst[0], exSave.Message);
+                    }
+                }
             }
         }
 
