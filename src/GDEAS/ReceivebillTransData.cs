@@ -229,6 +229,8 @@ namespace Jallevex.ExtendPort.Data.GDEAS
 			int nflag = 0;
 			string SCBillNo = "";
 			System.Collections.Hashtable htRettmp = null;
+			try
+			{
 
 			foreach (var PayBill in PayBills)
 			{
@@ -278,6 +280,28 @@ namespace Jallevex.ExtendPort.Data.GDEAS
 				if (sb.Length > 0)
 				{
 					Jallevex.ExtendPort.Data.ShareCenter.Common.ExecData(this.Context, sb.ToString());
+				}
+			}
+			}
+			catch (Exception ex)
+			{
+				// An exception stops the remaining bills. Successes not yet flushed are still
+				// saved and their sources flagged, so bills already sent keep their records.
+				htRst[0] = string.Format("传输异常:{0}", ex.Message);
+				if (nflag > 0)
+				{
+					try
+					{
+						this.Context.SaveChanges();
+						if (sb.Length > 0)
+						{
+							Jallevex.ExtendPort.Data.ShareCenter.Common.ExecData(this.Context, sb.ToString());
+						}
+					}
+					catch (Exception exSave)
+					{
+						htRst[0] = string.Format("{0};{1}", htRst[0], exSave.Message);
+					}
 				}
 			}
 
