@@ -46,14 +46,23 @@ namespace Jallevex.ExtendPort.Data.MasterData
                         int.TryParse(esbRequest.ESB.DATA.SPLITPAGE.TOTALPAGES, out TotalPages);
                         if (TotalPages > 1)
                         {
+                            string pageError = string.Empty;
                             for (int i = 2; i <= TotalPages; i++)
                             {
-                                GetData(i, begin, end);
+                                var pageResult = GetData(i, begin, end);
+                                if (pageResult.ESB == null || pageResult.ESB.RESULT == null || pageResult.ESB.RESULT.ToUpper() != "S")
+                                {
+                                    this.Context.RejectChanges();
+                                    pageError += string.Format("第{0}页:{1};", i, pageResult.ESB == null ? "" : pageResult.ESB.DESC);
+                                    continue;
+                                }
                                 this.Context.SaveChanges();
                                 // The context is cleared after each page so that tracked objects
                                 // do not build up across pages.
                                 this.Context.Clear();
                             }
+                            if (!string.IsNullOrEmpty(pageError))
+                                return string.Format("获取数据失败:{0}", pageError);
                         }
                         string msg= string.Format("成功查询到{0}条数据，查询截止时间为{1}{2}", esbRequest.ESB.DATA.SPLITPAGE.TOTALNUMBER,
                              Convert.ToDateTime(end)<DateTime.Now?end: DateTime.Now.ToString("yyy-MM-dd HH:mm:ss"), 
@@ -320,10 +329,10 @@ namespace Jallevex.ExtendPort.Data.MasterData
                     EntityObject eo = localFactory.FindFirst("ExternalCode={0}", eoHouse.GetProperty("MasterParentCode"));
                     if (eo == null)
                     {
-                        // It returns at the first failure, so the rest of the batch is skipped
-                        // while earlier rooms in the batch stay changed. The caller adds this
-                        // message to its error log.
-                        return string.Format("未找到扩展编码为{0}的楼宇信息", eoHouse.GetProperty("MasterParentCode").ToString());
+                        // A failure is added to the message and the room is skipped, so the rest of
+                        // the batch is still synced. The caller adds this message to its error log.
+                        ss += string.Format("未找到扩展编码为{0}的楼宇信息", eoHouse.GetProperty("MasterParentCode").ToString()) + ",";
+                        continue;
                     }
                     BuildId = (int)eo.PrimaryKeyValue;
                 }
@@ -334,7 +343,8 @@ namespace Jallevex.ExtendPort.Data.MasterData
                 }
                 if (eoho == null)
                 {
-                    return string.Format("未找到扩展编码为{0}的房间信息", eoHouse.GetProperty("MasterCode").ToString());
+                    ss += string.Format("未找到扩展编码为{0}的房间信息", eoHouse.GetProperty("MasterCode").ToString()) + ",";
+                    continue;
                 }
                
                 ss += eoHouse.GetProperty("Name").ToString() + ",";
