@@ -278,12 +278,14 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                             pdfName = request.barcode + ".pdf";
                             byte[] contentBytes = Encoding.UTF8.GetBytes(string.Format(content, "multipartFile", pdfName));
                             postStream.Write(contentBytes, 0, contentBytes.Length);
-                            var fileinfo = new FileStream(oriPDFUrl, FileMode.Open, FileAccess.Read);
-                            byte[] buffer = new byte[1024];
-                            int bytesRead = 0;
-                            while ((bytesRead = fileinfo.Read(buffer, 0, buffer.Length)) != 0)
+                            using (var fileinfo = new FileStream(oriPDFUrl, FileMode.Open, FileAccess.Read))
                             {
-                                postStream.Write(buffer, 0, bytesRead);
+                                byte[] buffer = new byte[1024];
+                                int bytesRead = 0;
+                                while ((bytesRead = fileinfo.Read(buffer, 0, buffer.Length)) != 0)
+                                {
+                                    postStream.Write(buffer, 0, bytesRead);
+                                }
                             }
 
                             byte[] barcodeByte = Encoding.UTF8.GetBytes(string.Format(dataTemplate, "barcode", request.barcode));
@@ -319,9 +321,6 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                                 resultDesc = sr.ReadToEnd();
                                 LogHelper.Write("VALNONEXlog", string.Format("电子会计档案传送影像返回结果：{0}", resultDesc));
                             }
-                            // The local file is closed only on this path; an exception before here
-                            // leaves the handle open.
-                            fileinfo.Close();
                             resp.Close();
                             var result = JsonConvert.DeserializeObject<YXResult>(resultDesc);
 
