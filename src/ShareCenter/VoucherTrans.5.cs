@@ -515,8 +515,12 @@ where Date>='{d.ToString("yyyy-MM-dd")}' and Date<'{d.AddMonths(1).ToString("yyy
 
                 HandlerSourceData(shareCenterCancelTaxAdjust_dt, VoucherExportRule, ref dicRefKey);
 
-                // userConfig[...] throws KeyNotFoundException if this share centre has no
-                // user-config children.
+                if (!userConfig.ContainsKey(Convert.ToInt32(eoShareCenter.PrimaryKeyValue)))
+                {
+                    userConfig.Add(Convert.ToInt32(eoShareCenter.PrimaryKeyValue), new Dictionary<int, string>());
+                }
+                // userConfig always holds an entry for this share centre here. The entry is empty
+                // when the share centre has no user-config children.
                 GetTaxAjustVoucher(shareCenterCancelTaxAdjust_dt, eVoucherSet, vouchers, eoShareCenter.GetProperty("VoucherAP").ToString(), orgCode, userConfig[(int)eoShareCenter.PrimaryKeyValue], (bool)eoShareCenter.GetProperty("isTax"));
 
                 // Rows are recorded as BillType_ID once handled. If the share centre is not found,
