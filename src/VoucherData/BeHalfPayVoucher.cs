@@ -109,7 +109,8 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                 rtn.Append(string.Format("{0}_{1}", eotype.PrimaryKeyValue, dr[eotype.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()]));
                 // strSelect filters the same column values as the key, so it picks out exactly the
                 // rows that share this key.
-                strSelect += string.Format(" and {0}='{1}'", eotype.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName"), dr[eotype.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()]);
+                object colValue = dr[eotype.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()];
+                strSelect += (colValue == DBNull.Value ? string.Format(" and {0} is null", eotype.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName")) : string.Format(" and {0}='{1}'", eotype.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName"), colValue.ToString().Replace("'", "''")));
             }
             if (!hasOrg)
             {
