@@ -242,6 +242,7 @@ GetLateFeeTax(6),_fieldStr,_join,_casewhen,GetTollBlackJoin("GeneralTollID","x",
                               left join jzCommunity m on b.CommunityID=m.ID
                               left join jzSettleType p on d.SettleTypeID=p.id
                               left join jzSettleAccount n on d.SettleAccountID=n.ID
+                              left join jzOwnerProperty u on u.ID=h.OwnerPropertyID
 {6}
 {8}
                 where 1=1 and a.isTrans=0 {0} {1}
@@ -302,6 +303,7 @@ GetItemSelect(),GetLateFeeTax(6),_fieldStr,_join,_casewhen,GetTollBlackJoin("Met
                               left join jzCommunity m on b.CommunityID=m.ID
                               left join jzSettleType p on d.SettleTypeID=p.id
                               left join jzSettleAccount n on d.SettleAccountID=n.ID
+                              left join jzOwnerProperty u on u.ID=h.OwnerPropertyID
 {6}
 {8}
                 where 1=1 and a.isTrans=0 {0} {1}
