@@ -241,6 +241,7 @@ where Received=0 and h.OrganizationID={0} {1} and Year(ShouldTollDate)*100+Month
                               left join jzCommunity m on b.CommunityID=m.ID
                               left join jzSettleType p on d.SettleTypeID=p.id
                               left join jzSettleAccount n on d.SettleAccountID=n.ID
+                              left join jzOwnerProperty u on u.ID=h.OwnerPropertyID
 							  left join jzCashJNLTollRecord t1 on t1.CashJnlMeterTollItemID=a.Id
 {6}
 {8}
@@ -297,6 +298,7 @@ where Received=0 and h.OrganizationID={0} {1} and Year(ShouldTollDate)*100+Month
                               left join jzCommunity m on b.CommunityID=m.ID
                               left join jzSettleType p on d.SettleTypeID=p.id
                               left join jzSettleAccount n on d.SettleAccountID=n.ID
+                              left join jzOwnerProperty u on u.ID=h.OwnerPropertyID
 							  left join jzCashJNLTollRecord t1 on t1.CashJnlTempTollItemID=a.Id
 {6}
 {8}
