@@ -38,7 +38,11 @@ namespace Jallevex.ExtendPort.Data.VoucherData
             }
             else if (lsBills != null && lsBills.Count > 0)
             {
-                strFilter = string.Format(" and a.ID in ({0})", string.Join(",", lsBills[this.EntityID].ToArray()));
+                List<int> lsIDs;
+                if (lsBills.TryGetValue(this.EntityID, out lsIDs) && lsIDs != null && lsIDs.Count > 0)
+                    strFilter = string.Format(" and a.ID in ({0})", string.Join(",", lsIDs.ToArray()));
+                else
+                    strFilter = " and 1=0";
             }
             else
             {
@@ -124,7 +128,8 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                     bOrgExist = true;
                 }
                 strKey.Append(string.Format("{0}_{1}", eo.PrimaryKeyValue, dr[eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()]));
-                strSelect += string.Format(" and {0}='{1}'", eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName"), dr[eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()]);
+                object colValue = dr[eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()];
+                strSelect += (colValue == DBNull.Value ? string.Format(" and {0} is null", eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName")) : string.Format(" and {0}='{1}'", eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName"), colValue.ToString().Replace("'", "''")));
 
             }
 
