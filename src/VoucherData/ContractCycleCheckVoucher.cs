@@ -242,7 +242,8 @@ where 1=1 and ac.OrganizationID={0} and a.isTrans=0 {1} {8}
                     exist_O = true;
                 }
                 sb_total.Append(string.Format("{0}_{1}", sub_eo.PrimaryKeyValue, dr[sub_eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()]));
-                strSelect = strSelect + string.Format(" and {0}='{1}'", sub_eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName"), dr[sub_eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()]);
+                object colValue = dr[sub_eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()];
+                strSelect = strSelect + (colValue == DBNull.Value ? string.Format(" and {0} is null", sub_eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName")) : string.Format(" and {0}='{1}'", sub_eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName"), colValue.ToString().Replace("'", "''")));
             }
 
             if (!exist_O)
