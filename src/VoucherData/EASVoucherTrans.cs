@@ -621,12 +621,11 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                                         if (vchEntry.HelpItems[0].VoucherItems != null && vchEntry.HelpItems[0].VoucherItems.Count > 0)
                                         {
                                             // Item columns on the entry record are filled from the
-                                            // first help item only, and only when it has fewer
-                                            // than four items. Per-help-item link rows are created
-                                            // only in that case too.
-                                            if (vchEntry.HelpItems[0].VoucherItems.Count < 4)
+                                            // first help item only, and hold at most its first 3
+                                            // items. Per-help-item link rows are created for every
+                                            // help item.
                                             {
-                                                for (int i = 1; i <= vchEntry.HelpItems[0].VoucherItems.Count; i++)
+                                                for (int i = 1; i <= vchEntry.HelpItems[0].VoucherItems.Count && i <= 3; i++)
                                                 {
                                                     body.SetProperty("ItemType" + i.ToString(), vchEntry.HelpItems[0].VoucherItems[i - 1].ClassName);
                                                     body.SetProperty("ItemNumber" + i.ToString(), vchEntry.HelpItems[0].VoucherItems[i - 1].ItemNumber);
