@@ -44,8 +44,12 @@ namespace Jallevex.ExtendPort.Data.VoucherData
             }
             else if (lsBills != null && lsBills.Count > 0)
             {
-                // This throws KeyNotFoundException if lsBills has no entry for EntityID.
-                strRen = string.Format(" and a.ID in ({0})", string.Join(",", lsBills[EntityID].ToArray()));
+                // A missing EntityID key or an empty list selects no bills.
+                List<int> lsIDs;
+                if (lsBills.TryGetValue(EntityID, out lsIDs) && lsIDs != null && lsIDs.Count > 0)
+                    strRen = string.Format(" and a.ID in ({0})", string.Join(",", lsIDs.ToArray()));
+                else
+                    strRen = " and 1=0";
             }
             else
             {
