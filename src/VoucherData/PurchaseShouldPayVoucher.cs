@@ -60,7 +60,11 @@ where a.ID in ({0})
             }
             else if (lsBills != null && lsBills.Count > 0)
             {
-                strFilter = string.Format(" and a.ID in ({0})", string.Join(",", lsBills[this.EntityID].ToArray()));
+                List<int> lsIDs;
+                if (lsBills.TryGetValue(this.EntityID, out lsIDs) && lsIDs != null && lsIDs.Count > 0)
+                    strFilter = string.Format(" and a.ID in ({0})", string.Join(",", lsIDs.ToArray()));
+                else
+                    strFilter = " and 1=0";
             }
             else
             {
@@ -96,7 +100,8 @@ where a.ID in ({0})
                     bOrgExist = true;
                 }
                 strKey.Append(string.Format("{0}_{1}", eo.PrimaryKeyValue, dr[eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()]));
-                strSelect += string.Format(" and {0}='{1}'", eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName"), dr[eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()]);
+                object colValue = dr[eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()];
+                strSelect += (colValue == DBNull.Value ? string.Format(" and {0} is null", eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName")) : string.Format(" and {0}='{1}'", eo.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName"), colValue.ToString().Replace("'", "''")));
 
             }
 
@@ -173,7 +178,7 @@ where a.ID in ({0})
             // keep only bills with IsTrans2 = 0. {2} and {3} append the account and item columns.
             strSql.AppendLine(string.Format(@"select a.BillNO,w.BillNO as SourceBill,year(a.Date)*100+MOnth(a.Date) as YearPeriod,a.Date as Date,ck.CheckDate,o.Name as OrgName,e.Name as EmpName,r.Name as RelatedOrgName
 ,d.Name as DeptName,mg.Name as MaterialGroup,m.Name as Material,mu.Name as Unit,b.CurQty,s.Name as SettleTypeName,a.SettleTypeID
-,isNull(d.OrganizationID, a.OrganizationID) as OrganizationID,a.RelatedOrgID,e.DepartmentID,a.EmployeeID as EmployeeID,b.MaterialID,m.MaterialGroupID
+,isNull(d.OrganizationID, a.OrganizationID) as OrganizationID,a.RelatedOrgID,w.DepartmentID,a.EmployeeID as EmployeeID,b.MaterialID,m.MaterialGroupID
 ,a.Description ,b.EstimatedAmount,b.EstimatedAmount*-1 as MinusAmount,-1* wd.NoTaxAmount as MinusNoTaxAmount
 ,-1* wd.Tax as MinusTaxAmount,wd.Amount*-1 as WHOffAmount
 ,b.InvoiceAmount ,b.TaxRate,b.TaxAmount,b.NoTaxAmount,0 as OffsetAmount,0 as ActualAmount,a.ID as BillID {2} {3}
