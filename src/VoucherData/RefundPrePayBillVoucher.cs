@@ -50,9 +50,12 @@ namespace Jallevex.ExtendPort.Data.VoucherData
            }
            else if (lsBills != null && lsBills.Count > 0)
            {
-               // The dictionary must hold this.EntityID or the indexer throws. An empty list gives
-               // "in ()", which the database rejects.
-               strFilter = string.Format(" and a.ID in ({0})", string.Join(",", lsBills[this.EntityID].ToArray()));
+               // A missing EntityID key or an empty list selects no bills.
+               List<int> lsIDs;
+               if (lsBills.TryGetValue(this.EntityID, out lsIDs) && lsIDs != null && lsIDs.Count > 0)
+                   strFilter = string.Format(" and a.ID in ({0})", string.Join(",", lsIDs.ToArray()));
+               else
+                   strFilter = " and 1=0";
            }
            else
            {
@@ -124,7 +127,7 @@ select a.BillNO,b.BillNo as PrePayBillNo,year(a.Date)*100+MOnth(a.Date) as YearP
 ,ck.CheckDate,o.Name as OrgName,e.Name as EmpName,r.Name as RelatedOrgName
 ,d.Name as DeptName,s.Name as SettleTypeName,a.SettleTypeID,b.ProjectCostTypeID as ProjectCostTypeID
 ,it.Name as CostTypeName
-, a.OrganizationID as OrganizationID,a.RelatedOrgID,e.DepartmentID,a.EmployeeID as EmployeeID
+, a.OrganizationID as OrganizationID,a.RelatedOrgID,a.DepartmentID,a.EmployeeID as EmployeeID
 ,a.Description ,a.Amount as Amount,a.Amount as NoTaxAmount,0 as TaxAmount
 ,a.ID as BillID
 
