@@ -45,9 +45,12 @@ namespace Jallevex.ExtendPort.Data.VoucherData
             }
             else if (lsBills != null && lsBills.Count > 0)
             {
-                // Indexing by EntityID throws KeyNotFoundException when the dictionary holds no
-                // entry for this entity.
-                strRen = string.Format(" and a.ID in ({0})", string.Join(",", lsBills[EntityID].ToArray()));
+                // A missing EntityID key or an empty list selects no bills.
+                List<int> lsIDs;
+                if (lsBills.TryGetValue(EntityID, out lsIDs) && lsIDs != null && lsIDs.Count > 0)
+                    strRen = string.Format(" and a.ID in ({0})", string.Join(",", lsIDs.ToArray()));
+                else
+                    strRen = " and 1=0";
             }
             else
             {
@@ -116,13 +119,13 @@ namespace Jallevex.ExtendPort.Data.VoucherData
 
             // The computed YearPeriod is year*100+month, so month 7 of a year gives year*100+7 and
             // periods sort numerically. The tax-free amount equals Amount and tax is 0 here.
-            // DepartmentID is taken from the employee row (e), not from the refund. IsTrans=0
+            // DepartmentID is taken from the refund (a), as is the department join. IsTrans=0
             // limits the query to records not yet turned into vouchers.
             string strSQL = string.Format(@"
 select a.BillNO,b.BillNO as PreRecBillNO, year(a.Date)*100+MOnth(a.Date) as YearPeriod,a.Date as Date,ck.CheckDate,o.Name as OrgName,e.Name as EmpName,r.Name as RelatedOrgName
 ,d.Name as DeptName,s.Name as SettleTypeName,a.SettleTypeID
 
-, a.OrganizationID as OrganizationID,a.RelatedOrgID,e.DepartmentID,a.EmployeeID as EmployeeID
+, a.OrganizationID as OrganizationID,a.RelatedOrgID,a.DepartmentID,a.EmployeeID as EmployeeID
 ,a.Description ,a.Amount as Amount,a.Amount as NoTaxAmount,0 as TaxAmount
 ,a.ID as BillID
 
