@@ -137,9 +137,13 @@ where a.id in ({0}) --将为传过来的系统核对单ID
              }
              else if (lsBills != null && lsBills.Count > 0)
              {
-                 // Only the IDs stored under this EntityID are used. A dictionary without that key
-                 // throws KeyNotFoundException.
-                 sFilter = string.Format(@" and a.ID in ({0})", string.Join(",", lsBills[EntityID].ToArray()));
+                 // Only the IDs stored under this EntityID are used. A missing key or an empty list
+                 // selects no bills.
+                 List<int> lsIDs;
+                 if (lsBills.TryGetValue(EntityID, out lsIDs) && lsIDs != null && lsIDs.Count > 0)
+                     sFilter = string.Format(@" and a.ID in ({0})", string.Join(",", lsIDs.ToArray()));
+                 else
+                     sFilter = " and 1=0";
              }
              else
              {
