@@ -10,14 +10,14 @@ namespace Jallevex.ExtendPort.Data
         public const int _BankJnl = 425;              // same entity as BankJnl (jzBankJnl); BankTransferCompareData.cs:2776 tests EntityID == 425
         public const int PreJnl = 746;                // jzPreJnl, advance receipt: GDEAS/gsShareTypes.cs:778, ShareCenter/Common.cs:829
         public const int _PreJnl = 746;               // same entity as PreJnl (jzPreJnl); BankTransferCompareData.cs:2791 tests EntityID == 746
-        public const int _PreJnlItem = 922;           // jzPrjJnlTollItem (PreJnlID, TollItemID): ShareCenter/Common.4.cs:331, RecPayBill/HLifeEInvoiceRecBillData.cs:285
-        public const int _GeneralJnltoll = 607;       // jzCashJnlGeneralTollItem: ShareCenter/Common.4.cs:89, HLifeEInvoiceRecBillData.cs:124 (CashJnlID, GeneralTollID)
-        public const int _MeterJnltoll = 608;         // jzCashJnlMeterTollItem: ShareCenter/Common.4.cs:91, HLifeEInvoiceRecBillData.cs:179
-        public const int _TempJnltoll = 610;          // jzCashJnlTempTollItem: ShareCenter/Common.4.cs:93, HLifeEInvoiceRecBillData.cs:230
-        public const int _GeneralBankJnltoll = 611;   // jzBankJnlGeneralTollItem: ShareCenter/Common.4.cs:131, Common.3.cs:108
-        public const int _MeterBankJnltoll = 612;     // jzBankJnlMeterTollItem: ShareCenter/Common.4.cs:133, Common.3.cs:109
-        public const int _TempBankJnltoll = 614;      // jzBankJnlTempTollItem: ShareCenter/Common.4.cs:135, Common.3.cs:110
-        public const int _GeneralPreJnltoll = 747;    // jzPreJnlGeneralTollItem: ShareCenter/VoucherTrans.Data.cs:222, VoucherTrans.8.cs:290
+        public const int _PreJnlItem = 922;           // jzPrjJnlTollItem (PreJnlID, TollItemID): ShareCenter/Common.RecTransSql.cs:331, RecPayBill/HLifeEInvoiceRecBillData.cs:285
+        public const int _GeneralJnltoll = 607;       // jzCashJnlGeneralTollItem: ShareCenter/Common.RecTransSql.cs:89, HLifeEInvoiceRecBillData.cs:124 (CashJnlID, GeneralTollID)
+        public const int _MeterJnltoll = 608;         // jzCashJnlMeterTollItem: ShareCenter/Common.RecTransSql.cs:91, HLifeEInvoiceRecBillData.cs:179
+        public const int _TempJnltoll = 610;          // jzCashJnlTempTollItem: ShareCenter/Common.RecTransSql.cs:93, HLifeEInvoiceRecBillData.cs:230
+        public const int _GeneralBankJnltoll = 611;   // jzBankJnlGeneralTollItem: ShareCenter/Common.RecTransSql.cs:131, Common.PayTransSql.cs:108
+        public const int _MeterBankJnltoll = 612;     // jzBankJnlMeterTollItem: ShareCenter/Common.RecTransSql.cs:133, Common.PayTransSql.cs:109
+        public const int _TempBankJnltoll = 614;      // jzBankJnlTempTollItem: ShareCenter/Common.RecTransSql.cs:135, Common.PayTransSql.cs:110
+        public const int _GeneralPreJnltoll = 747;    // jzPreJnlGeneralTollItem: ShareCenter/VoucherTrans.Data.cs:222, VoucherTrans.LateFeeSql.cs:290
         public const int _MeterPreJnltoll = 748;      // jzPreJnlMeterTollItem: ShareCenter/VoucherTrans.Data.cs:231
         public const int _TempPreJnltoll = 750;       // jzPreJnlTempTollItem: ShareCenter/VoucherTrans.Data.cs:240
 
@@ -28,7 +28,7 @@ namespace Jallevex.ExtendPort.Data
 
         // Deposits
         public const int _Foregift = 468;             // jzForegift: BankTransferCompareData.cs:709 (468 AS EntityID), GDEAS/gsShareTypes.cs:780
-        public const int _ForgiftDetail = 963;        // jzForgiftDetail: ShareCenter/Common.4.cs:407, Common.5.cs:454
+        public const int _ForgiftDetail = 963;        // jzForgiftDetail: ShareCenter/Common.RecTransSql.cs:407, Common.RecTransSqlAll.cs:454
         public const int ForgiftSettle = 2274393;     // jzForegiftSettle: ShareCenter/UnDoBillTransData.cs:47 (ForegiftSettleEntityID), TransRENLELIORecBillData.cs:1082
         public const int _SubTollJnl = 2279508;       // entity with SourcePreJnlID (BankTransferCompareData.cs:1421): no literal in src
 
@@ -44,7 +44,7 @@ namespace Jallevex.ExtendPort.Data
         public const int ReceiptRecordDetail = 2274447; // jzzsReceBillMap (zsReceBillID, EntityID, BillID): ShareCenter/RecBillTransData.cs:583
 
         // Proxy payment
-        public const int BehalfPayment = 2275176;     // jzBehalfPayment: ShareCenter/Common.cs:851, Common.3.cs:224
+        public const int BehalfPayment = 2275176;     // jzBehalfPayment: ShareCenter/Common.cs:851, Common.PayTransSql.cs:224
         public const int BehalfPaymentDetail = 2279509; // jzBehalfPayDetail (CurPayAmount, CurIncomeAmount): no literal in src
 
         // Bank statement matching

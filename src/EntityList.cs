@@ -7,7 +7,7 @@ namespace Jallevex.ExtendPort.Data
     {
         public const int CG_BillCheck = 419;            // approval record (sysUserID, CheckDate, isCheck): MasterData/HouseTempData.cs:267
         public const int CG_CashJournal = 424;          // jzCashJnl, cash receipt: GDEAS/gsShareTypes.cs:772
-        public const int CG_CashJournalLine = 608;      // jzCashJnlMeterTollItem (CashJnlID, MeterTollID): JnlDataTimer.cs (608 AS DetailEntityID), ShareCenter/Common.4.cs:91
+        public const int CG_CashJournalLine = 608;      // jzCashJnlMeterTollItem (CashJnlID, MeterTollID): JnlDataTimer.cs (608 AS DetailEntityID), ShareCenter/Common.RecTransSql.cs:91
         public const int CG_Payment = 2272928;          // payment record (PayNo, TransNo): AccountCheck/PayRefundKFT.cs:279
         public const int R_Customer = 228;              // jzCustomer: ExternalDataExtraction.cs:161
         public const int TOLL_METERTOLL = 602;          // jzMeterToll, meter toll: NC/NCFunc (Jallevex_MeterToll), BankTransferCompareData.cs:676
