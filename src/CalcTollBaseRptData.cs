@@ -1,6 +1,8 @@
 using System;
 using System.Text;
 using Jallevex.Runtime.BusiLogic;
+using Jallevex.BusinessObject;
+using Jallevex.Common;
 using Jallevex.Core;
 using Jallevex.DAL;
 
