@@ -162,7 +162,7 @@ Delete from jzNOTransRecLastRpt{3} where OrganizationID=@OrgID and Year=@Year an
   DROP TABLE #cashGeneral
   DROP TABLE #cashMeter                                           
 
-", (object)new DateTime(Year, Period, 1).ToString("yyyyMMdd"), (object)new DateTime(Year, Period, 1).AddMonths(1).ToString("yyyyMMdd"), (object)OrgID, (object)Year, (object)Period));
+", new DateTime(Year, Period, 1).ToString("yyyyMMdd"), new DateTime(Year, Period, 1).AddMonths(1).ToString("yyyyMMdd"), OrgID, Year, Period));
 		// Bank journal block, tagged JnlType 2. It reuses the date, organisation and period
 		// variables declared in the first block, so it must follow that block in the same batch.
 		// {0} here is the Year, used as the table-name suffix. Unlike the cash block, it also
@@ -298,7 +298,7 @@ INTO #BankTemp
   DROP TABLE #BankTemp
   DROP TABLE #BankGeneral
   DROP TABLE #BankMeter         
-", (object)Year));
+", Year));
 		// Prepayment journal block, tagged JnlType 3, again depending on the variables declared in
 		// the first block and using {0} = Year as the table suffix. Here the isTrans=0 test is
 		// applied to the item row b rather than to the journal header a. The not-yet-posted check
@@ -440,7 +440,7 @@ INTO #PreTemp
   DROP TABLE #PreGeneral
   DROP TABLE #PreMeter         
 
-", (object)Year));
+", Year));
 		// Appends only blank lines. The script's content ends with the prepayment block.
 		sb.AppendLine(string.Format(@"
 

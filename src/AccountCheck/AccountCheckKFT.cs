@@ -880,7 +880,7 @@ where a.CustomerNumber = '{0}' and a.TransTime >= '{1}' and a.TransTime < '{2}'
                 Request.BeginDate = dtDate.ToString("yyyy-MM-dd 00:00:00");
                 Request.EndDate = dtDate.AddDays(1).ToString("yyyy-MM-dd 00:00:00");
 
-                string MallCheckAccountWebURL = ((object)SystemProfile.GetSystemProfileValueByID(this.Context, 455))?.ToString();
+                string MallCheckAccountWebURL = SystemProfile.GetSystemProfileValueByID(this.Context, 455)?.ToString();
                 if(!string.IsNullOrEmpty(MallCheckAccountWebURL))
                 {
                     // The mall call uses its own URL from profile 455. If that profile is empty,
@@ -1130,49 +1130,49 @@ where a.CustomerNumber = '{0}' and a.TransTime >= '{1}' and a.TransTime < '{2}'
             fileClass.sign = "";
             fileClass.timestamp = DateTime.Now.ToString("yyyyMMddHHmmss");
             fileClass.version = "0.0.1";
-            fileClass.cstId = ((object)eoCustomer.GetProperty("AppID"))?.ToString();
+            fileClass.cstId = eoCustomer.GetProperty("AppID")?.ToString();
             // The sequence number is appId, a timestamp in milliseconds, a three-digit random
             // number from 100 to 999, and the suffix 0001.
             fileClass.cstSeqNo = string.Format("{0}{1}{2}0001", fileClass.appId, DateTime.Now.ToString("yyyyMMddHHmmssfff"), new Random().Next(100, 1000).ToString());
-            JObject objs = new CommonFun().GetTokenAndAesKey(((object)eoCustomer.GetProperty("WebUrl")).ToString(), fileClass.appId, fileClass.apiCode, fileClass.version);
+            JObject objs = new CommonFun().GetTokenAndAesKey(eoCustomer.GetProperty("WebUrl").ToString(), fileClass.appId, fileClass.apiCode, fileClass.version);
             if (objs != null)
             {
-                if (((object)objs["accessToken"])?.ToString() != null)
-                    fileClass.authToken = ((object)objs["accessToken"])?.ToString();
+                if (objs["accessToken"]?.ToString() != null)
+                    fileClass.authToken = objs["accessToken"]?.ToString();
             }
-            BaseFunc.WriteLog($"url:{((object)eoCustomer.GetProperty("WebUrl")).ToString() + "getFile"}");
+            BaseFunc.WriteLog($"url:{eoCustomer.GetProperty("WebUrl").ToString() + "getFile"}");
             // The body holds only the date as yyyyMMdd. It is encrypted with the key returned for
             // getFile and then signed with the customer's Sign value.
-            fileClass.bizContent = new CommonFun().GetContent(Newtonsoft.Json.JsonConvert.SerializeObject(new getFileBody() { date = dtDate.ToString("yyyyMMdd") }), ((object)objs["encryptKey"])?.ToString());
-            string sign = new CommonFun().GetSign(fileClass.bizContent, ((object)eoCustomer.GetProperty("Sign")).ToString());
+            fileClass.bizContent = new CommonFun().GetContent(Newtonsoft.Json.JsonConvert.SerializeObject(new getFileBody() { date = dtDate.ToString("yyyyMMdd") }), objs["encryptKey"]?.ToString());
+            string sign = new CommonFun().GetSign(fileClass.bizContent, eoCustomer.GetProperty("Sign").ToString());
             fileClass.sign = sign;
             // The signed, encrypted request goes to WebUrl plus "getFile". Only a biz_code of
             // SUCCESS continues to decryption.
-            JObject resqbak = (JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(new CommonFun().PostRequest<getFileHear>(((object)eoCustomer.GetProperty("WebUrl")).ToString() + "getFile", fileClass.bizContent, fileClass));
+            JObject resqbak = (JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(new CommonFun().PostRequest<getFileHear>(eoCustomer.GetProperty("WebUrl").ToString() + "getFile", fileClass.bizContent, fileClass));
             if (resqbak != null)
             {
-                if (((object)resqbak["biz_code"])?.ToString() == "SUCCESS")
+                if (resqbak["biz_code"]?.ToString() == "SUCCESS")
                 {
-                    var resedatOrg = new CommonFun().Decrypt(((object)resqbak["biz_content"])?.ToString(), ((object)objs["encryptKey"])?.ToString());
+                    var resedatOrg = new CommonFun().Decrypt(resqbak["biz_content"]?.ToString(), objs["encryptKey"]?.ToString());
                     fileClass.apiCode = "pay.downloadFile";
-                    objs = new CommonFun().GetTokenAndAesKey(((object)eoCustomer.GetProperty("WebUrl")).ToString(), fileClass.appId, fileClass.apiCode, fileClass.version);
+                    objs = new CommonFun().GetTokenAndAesKey(eoCustomer.GetProperty("WebUrl").ToString(), fileClass.appId, fileClass.apiCode, fileClass.version);
                     if (objs != null)
                     {
-                        if (((object)objs["accessToken"])?.ToString() != null)
-                            fileClass.authToken = ((object)objs["accessToken"])?.ToString();
+                        if (objs["accessToken"]?.ToString() != null)
+                            fileClass.authToken = objs["accessToken"]?.ToString();
                     }
                     JObject resedat = (JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(resedatOrg);
-                    fileClass.bizContent = new CommonFun().GetContent(Newtonsoft.Json.JsonConvert.SerializeObject(new getDownloadFile() { fileId = ((object)resedat["fileId"])?.ToString() }), ((object)objs["encryptKey"])?.ToString());
-                    fileClass.sign = new CommonFun().GetSign(fileClass.bizContent, ((object)eoCustomer.GetProperty("Sign")).ToString());
-                    string resTtmp = new CommonFun().PostRequest<getFileHear>(((object)eoCustomer.GetProperty("WebUrl")).ToString() + "downloadFile", fileClass.bizContent, fileClass);
+                    fileClass.bizContent = new CommonFun().GetContent(Newtonsoft.Json.JsonConvert.SerializeObject(new getDownloadFile() { fileId = resedat["fileId"]?.ToString() }), objs["encryptKey"]?.ToString());
+                    fileClass.sign = new CommonFun().GetSign(fileClass.bizContent, eoCustomer.GetProperty("Sign").ToString());
+                    string resTtmp = new CommonFun().PostRequest<getFileHear>(eoCustomer.GetProperty("WebUrl").ToString() + "downloadFile", fileClass.bizContent, fileClass);
                     JObject reqynpz = (JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(resTtmp);
                     if (resTtmp != null)
                     {
                         // Only a SUCCESS response is decrypted into the content that holds
                         // fileContent.
-                        if (((object)reqynpz["biz_code"])?.ToString() == "SUCCESS")
+                        if (reqynpz["biz_code"]?.ToString() == "SUCCESS")
                         {
-                            dowenloadurl = new CommonFun().Decrypt(((object)reqynpz["biz_content"])?.ToString(), ((object)objs["encryptKey"])?.ToString());
+                            dowenloadurl = new CommonFun().Decrypt(reqynpz["biz_content"]?.ToString(), objs["encryptKey"]?.ToString());
                         }
                     }
                     if (!string.IsNullOrEmpty(dowenloadurl))
@@ -1180,12 +1180,12 @@ where a.CustomerNumber = '{0}' and a.TransTime >= '{1}' and a.TransTime < '{2}'
                         JObject objrst = (JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(dowenloadurl);
                         if (objrst != null)
                         {
-                            if (!string.IsNullOrEmpty(((object)objrst["fileContent"])?.ToString()))
+                            if (!string.IsNullOrEmpty(objrst["fileContent"]?.ToString()))
                             {
                                 // File content is CSV. The first field of line 0 is the total
                                 // count; an unparsable value throws and is caught by the caller's
                                 // try.
-                                string[] strs = (((object)objrst["fileContent"])?.ToString()).Split(new string[] { "\n" }, StringSplitOptions.None);
+                                string[] strs = (objrst["fileContent"]?.ToString()).Split(new string[] { "\n" }, StringSplitOptions.None);
                                 if (strs.Length > 0)
                                 {
                                     // totalCount comes from the header, not from the parsed line
@@ -1262,12 +1262,12 @@ where a.CustomerNumber = '{0}' and a.TransTime >= '{1}' and a.TransTime < '{2}'
                         return null;
                     }
                     htRst["status"] = 0;
-                    htRst["msg"] = "下载对账数据异常:" + ((object)reqynpz?["biz_msg"])?.ToString();
+                    htRst["msg"] = "下载对账数据异常:" + reqynpz?["biz_msg"]?.ToString();
                     return null;
                 }
             }
             htRst["status"] = 0;
-            htRst["msg"] = "获取对账文件ID异常:" + ((object)resqbak?["biz_msg"])?.ToString();
+            htRst["msg"] = "获取对账文件ID异常:" + resqbak?["biz_msg"]?.ToString();
             return null;
         }
 

@@ -376,13 +376,13 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                 }
 
                 int iOrgId = Convert.ToInt32(etSchems.GetProperty("OrganizationID"));
-                string strOrgCode = ((object)etSchems.GetProperty("OrgCode")).ToString();
+                string strOrgCode = etSchems.GetProperty("OrgCode").ToString();
 
                 ////如果是代账公司则取代账公司的科目
                 EntityObject dzOrg = etSchems.GetChildEntityObjects(2274552).FindFirst("OrganizationID={0}", OrgID);
                 if (dzOrg != null)
                 {
-                    strOrgCode = ((object)dzOrg.GetProperty("OrgCode")).ToString();
+                    strOrgCode = dzOrg.GetProperty("OrgCode").ToString();
                 }
                 if (!userConfig.ContainsKey(Convert.ToInt32(etSchems.PrimaryKeyValue)))
                 {
@@ -396,7 +396,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                 GetVoucher(dtSelect,
                     htbSet,
                     lsVoucher,
-                    ((object)etSchems.GetProperty("VoucherAP")).ToString(),
+                    etSchems.GetProperty("VoucherAP").ToString(),
                     strOrgCode,
                     userConfig[(int)etSchems.PrimaryKeyValue],
                     (bool)etSchems.GetProperty("isTax"),

@@ -112,13 +112,13 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                 int orgId = Convert.ToInt32(entity.GetProperty("OrganizationID"));
                 // This is the scheme-level header company code. A matching row in the org child
                 // collection for the requested OrgID overrides it.
-                string orgCode = ((object)entity.GetProperty("OrgCode")).ToString();//抬头公司编码
+                string orgCode = entity.GetProperty("OrgCode").ToString();//抬头公司编码
                 // The filter uses the OrgID parameter, not the scheme's own OrganizationID read
                 // just above.
                 EntityObject orgInvoice = entity.GetChildEntityObjects((int)EasTransImportEntityIDEnum.org).FindFirst("OrganizationID={0}", OrgID);
                 if (orgInvoice != null)
                 {
-                    orgCode = ((object)orgInvoice.GetProperty("OrgCode")).ToString();
+                    orgCode = orgInvoice.GetProperty("OrgCode").ToString();
                 }
                 if (!userConfig.ContainsKey(Convert.ToInt32(entity.PrimaryKeyValue)))
                 {
@@ -178,7 +178,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                     }
                     // userConfig always holds an entry for the scheme here. The entry is empty
                     // when the scheme has no user mapping rows, now or from an earlier call.
-                    GetVoucher(dtUse, htset, lsVoucher, ((object)entity.GetProperty("VoucherAP")).ToString(), orgCode,
+                    GetVoucher(dtUse, htset, lsVoucher, entity.GetProperty("VoucherAP").ToString(), orgCode,
                         userConfig[(int)entity.PrimaryKeyValue], (bool)entity.GetProperty("isTax"));
                     // Records every AP row as handled, even if GetVoucher produced no voucher line
                     // for it, so such rows never appear in the unmatched error list.
@@ -225,7 +225,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                     }
                     // The extra true argument selects the prepayment voucher layout. Prepayment
                     // rows use VoucherPre and exportRulePR.
-                    GetVoucher(dtUse, htset, lsVoucher, ((object)entity.GetProperty("VoucherPre")).ToString(), orgCode,
+                    GetVoucher(dtUse, htset, lsVoucher, entity.GetProperty("VoucherPre").ToString(), orgCode,
                         userConfig[(int)entity.PrimaryKeyValue], (bool)entity.GetProperty("isTax"), true);
                     successBills = successBills.Concat(drPR.Select(r => Convert.ToString(r["BillType"]) + "_" + Convert.ToString(r["ID"])).ToList()).ToList();
                 }
@@ -240,7 +240,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                         DataTable dtUse = drs.CopyToDataTable();
 
                         HandlerSourceData(dtUse, exportRuleAP, ref dicRefKey);
-                        GetVoucher(dtUse, htset, lsVoucher, ((object)entity.GetProperty("VoucherAP")).ToString(), orgCode,
+                        GetVoucher(dtUse, htset, lsVoucher, entity.GetProperty("VoucherAP").ToString(), orgCode,
                             userConfig[(int)entity.PrimaryKeyValue], (bool)entity.GetProperty("isTax"));
                         successBills = successBills.Concat(drs.Select(r => Convert.ToString(r["BillType"]) + "_" + Convert.ToString(r["ID"])).ToList()).ToList();
                     }
@@ -256,7 +256,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                         HandlerSourceData(dtUse, exportRulePatchUP, ref dicRefKey);
                         // The fourth extra flag marks the over-collection refund path, which uses
                         // the PatchUp voucher type and its own export rule.
-                        GetVoucher(dtUse, htset, lsVoucher, ((object)entity.GetProperty("VoucherPatchUp")).ToString(), orgCode,
+                        GetVoucher(dtUse, htset, lsVoucher, entity.GetProperty("VoucherPatchUp").ToString(), orgCode,
                             userConfig[(int)entity.PrimaryKeyValue], (bool)entity.GetProperty("isTax"), false,true);
                         successBills = successBills.Concat(drs.Select(r => Convert.ToString(r["BillType"]) + "_" + Convert.ToString(r["ID"])).ToList()).ToList();
                     }
@@ -272,7 +272,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                         HandlerSourceData(dtUse, exportRuleAP, ref dicRefKey);
                         // Receipt-prepay rows share the AP voucher type and AP rule, and only the
                         // last flag tells GetVoucher to treat them differently.
-                        GetVoucher(dtUse, htset, lsVoucher, ((object)entity.GetProperty("VoucherAP")).ToString(), orgCode,
+                        GetVoucher(dtUse, htset, lsVoucher, entity.GetProperty("VoucherAP").ToString(), orgCode,
                             userConfig[(int)entity.PrimaryKeyValue], (bool)entity.GetProperty("isTax"),false,false,false,true);
                         successBills = successBills.Concat(drs.Select(r => Convert.ToString(r["BillType"]) + "_" + Convert.ToString(r["ID"])).ToList()).ToList();
                     }
@@ -515,11 +515,11 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                     GetExportRule(land);
                 }
                 int orgId = Convert.ToInt32(entity.GetProperty("OrganizationID"));
-                string orgCode = ((object)entity.GetProperty("OrgCode")).ToString();//抬头公司编码
+                string orgCode = entity.GetProperty("OrgCode").ToString();//抬头公司编码
                 EntityObject orgInvoice = entity.GetChildEntityObjects((int)EasTransImportEntityIDEnum.org).FindFirst("OrganizationID={0}", OrgID);
                 if (orgInvoice != null)
                 {
-                    orgCode = ((object)orgInvoice.GetProperty("OrgCode")).ToString();
+                    orgCode = orgInvoice.GetProperty("OrgCode").ToString();
                 }
                 if (!userConfig.ContainsKey(Convert.ToInt32(entity.PrimaryKeyValue)))
                 {
@@ -562,7 +562,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                         HandlerSourceData(dtAP, exportRuleAP, ref dicRefKey);
                         dtUse = dtAP;
                     }
-                    GetVoucher(dtUse, htset, lsVoucher, ((object)entity.GetProperty("VoucherAP")).ToString(), orgCode,
+                    GetVoucher(dtUse, htset, lsVoucher, entity.GetProperty("VoucherAP").ToString(), orgCode,
                         userConfig[(int)entity.PrimaryKeyValue], (bool)entity.GetProperty("isTax"));
                     successBills = successBills.Concat(drAP.Select(r => Convert.ToString(r["BillType"]) + "_" + Convert.ToString(r["ID"])).ToList()).ToList();
                 }
