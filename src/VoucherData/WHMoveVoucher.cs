@@ -109,43 +109,43 @@ left join (select OrganizationID,Max(OrgCode) as OrgCode,Max(AccountNumber) as A
         {
             Hashtable hashtable = new Hashtable();
             StringBuilder builder = new StringBuilder();
-            foreach (EntityObject obj2 in this.eolItem)
+            foreach (EntityObject eoItem in this.eolItem)
             {
-                if (!hashtable.ContainsKey((int) obj2.PrimaryKeyValue))
+                if (!hashtable.ContainsKey((int) eoItem.PrimaryKeyValue))
                 {
-                    hashtable[(int) obj2.PrimaryKeyValue] = 0;
-                    foreach (EntityObject obj3 in obj2.GetChildEntityObjects(0x22B4B0))
+                    hashtable[(int) eoItem.PrimaryKeyValue] = 0;
+                    foreach (EntityObject eoItemDetail in eoItem.GetChildEntityObjects(2274480))
                     {
-                        builder.AppendLine(string.Format(",'{0}' as ItemClass{1}", obj3.GetProperty("ClassName"), obj3.PrimaryKeyValue));
-                        if (((int) obj3.GetProperty("EntityID")) > 0 && (obj3.GetProperty("NumberCol").ToString() != ""))
+                        builder.AppendLine(string.Format(",'{0}' as ItemClass{1}", eoItemDetail.GetProperty("ClassName"), eoItemDetail.PrimaryKeyValue));
+                        if (((int) eoItemDetail.GetProperty("EntityID")) > 0 && (eoItemDetail.GetProperty("NumberCol").ToString() != ""))
                         {
-                            // For entity 0x188 under business type 14 the in-side organization
+                            // For entity 392 under business type 14 the in-side organization
                             // alias is used, so the item reflects the receiving company.
-                            if (((int) obj3.GetProperty("EntityID")) == 0x188 && (((int) obj2.GetProperty("VoucherBizTypeID")) == 14))
+                            if (((int) eoItemDetail.GetProperty("EntityID")) == 392 && (((int) eoItem.GetProperty("VoucherBizTypeID")) == 14))
                             {
-                                builder.AppendLine(string.Format(",{0} as ItemNumber{1},{2} as ItemName{1}", GetItemEntityCol(obj3, true, true), obj3.PrimaryKeyValue, GetItemEntityCol(obj3, false, true)));
+                                builder.AppendLine(string.Format(",{0} as ItemNumber{1},{2} as ItemName{1}", GetItemEntityCol(eoItemDetail, true, true), eoItemDetail.PrimaryKeyValue, GetItemEntityCol(eoItemDetail, false, true)));
                             }
                             else
                             {
-                                builder.AppendLine(string.Format(",{0} as ItemNumber{1},{2} as ItemName{1}", GetItemEntityCol(obj3, true, false), obj3.PrimaryKeyValue, GetItemEntityCol(obj3, false, false)));
+                                builder.AppendLine(string.Format(",{0} as ItemNumber{1},{2} as ItemName{1}", GetItemEntityCol(eoItemDetail, true, false), eoItemDetail.PrimaryKeyValue, GetItemEntityCol(eoItemDetail, false, false)));
                             }
                         }
-                        else if (!(obj3.GetProperty("NumberCol").ToString() == "<转入公司编码>"))
+                        else if (!(eoItemDetail.GetProperty("NumberCol").ToString() == "<转入公司编码>"))
                         {
-                            if (obj3.GetProperty("NumberCol").ToString() == "<转出公司编码>")
+                            if (eoItemDetail.GetProperty("NumberCol").ToString() == "<转出公司编码>")
                             {
-                                builder.AppendLine(string.Format(",{0} as ItemNumber{1},{2} as ItemName{1}", "v2.AccountNumber", obj3.PrimaryKeyValue, "v2.AccountNumber"));
+                                builder.AppendLine(string.Format(",{0} as ItemNumber{1},{2} as ItemName{1}", "v2.AccountNumber", eoItemDetail.PrimaryKeyValue, "v2.AccountNumber"));
                             }
                             else
                             {
                                 // NumberCol and NameCol are quoted as text here, so a value
                                 // containing a single quote would break the query.
-                                builder.AppendLine(string.Format(",'{0}' as ItemNumber{1},'{2}' as ItemName{1}", obj3.GetProperty("NumberCol"), obj3.PrimaryKeyValue, obj3.GetProperty("NameCol")));
+                                builder.AppendLine(string.Format(",'{0}' as ItemNumber{1},'{2}' as ItemName{1}", eoItemDetail.GetProperty("NumberCol"), eoItemDetail.PrimaryKeyValue, eoItemDetail.GetProperty("NameCol")));
                             }
                         }
                         else
                         {
-                            builder.AppendLine(string.Format(",{0} as ItemNumber{1},{2} as ItemName{1}", "v.AccountNumber", obj3.PrimaryKeyValue, "v.AccountNumber"));
+                            builder.AppendLine(string.Format(",{0} as ItemNumber{1},{2} as ItemName{1}", "v.AccountNumber", eoItemDetail.PrimaryKeyValue, "v.AccountNumber"));
                         }
                     }
                 }
@@ -186,39 +186,39 @@ left join (select OrganizationID,Max(OrgCode) as OrgCode,Max(AccountNumber) as A
         protected override void SetRelatedEntityHeader()
         {
             this.EntityHeader = new Dictionary<int, string>();
-            this.EntityHeader.Add(0x188, "o");
+            this.EntityHeader.Add(392, "o");
             this.EntityHeader.Add(0, "o2");
-            this.EntityHeader.Add(0x3e4, "d");
-            this.EntityHeader.Add(0xdf, "e");
-            this.EntityHeader.Add(0x3dc, "r");
-            this.EntityHeader.Add(0x282, "m");
-            this.EntityHeader.Add(0x285, "mg");
-            this.EntityHeader.Add(0x22A55D, "u");
-            this.EntityHeader.Add(0x284, "w");
+            this.EntityHeader.Add(996, "d");
+            this.EntityHeader.Add(223, "e");
+            this.EntityHeader.Add(988, "r");
+            this.EntityHeader.Add(642, "m");
+            this.EntityHeader.Add(645, "mg");
+            this.EntityHeader.Add(2270557, "u");
+            this.EntityHeader.Add(644, "w");
             // Alias c is not joined in either query shown, so items bound to this entity would
             // reference an unknown alias.
-            this.EntityHeader.Add(0x22A596, "c");
+            this.EntityHeader.Add(2270614, "c");
             this.EntityCol = new Dictionary<int, string>();
-            this.EntityCol.Add(0x188, "OrganizationID");
+            this.EntityCol.Add(392, "OrganizationID");
             this.EntityCol.Add(0, "InOrganizationID");
-            this.EntityCol.Add(0x3e4, "DepartmentID");
-            this.EntityCol.Add(0xdf, "EmployeeID");
-            this.EntityCol.Add(0x3dc, "RelatedOrgID");
-            this.EntityCol.Add(0x282, "MaterialID");
-            this.EntityCol.Add(0x285, "MaterialGroupID");
-            this.EntityCol.Add(0x22A55D, "MaterialUseTypeID");
-            this.EntityCol.Add(0x284, "WarehouseID");
-            this.EntityCol.Add(0x22A596, "ProjectCostTypeID");
+            this.EntityCol.Add(996, "DepartmentID");
+            this.EntityCol.Add(223, "EmployeeID");
+            this.EntityCol.Add(988, "RelatedOrgID");
+            this.EntityCol.Add(642, "MaterialID");
+            this.EntityCol.Add(645, "MaterialGroupID");
+            this.EntityCol.Add(2270557, "MaterialUseTypeID");
+            this.EntityCol.Add(644, "WarehouseID");
+            this.EntityCol.Add(2270614, "ProjectCostTypeID");
             this.EntityTable = new Dictionary<int, string>();
-            this.EntityTable.Add(0x188, "jzOrganization");
-            this.EntityTable.Add(0x3e4, "jzDepartment");
-            this.EntityTable.Add(0xdf, "jzEmployee");
-            this.EntityTable.Add(0x3dc, "jzRelatedOrg");
-            this.EntityTable.Add(0x282, "jzMaterial");
-            this.EntityTable.Add(0x285, "jzMaterialGroup");
-            this.EntityTable.Add(0x22A55D, "jzMaterialUseType");
-            this.EntityTable.Add(0x284, "jzWarehouse");
-            this.EntityTable.Add(0x22A596, "jzProjectCostType");
+            this.EntityTable.Add(392, "jzOrganization");
+            this.EntityTable.Add(996, "jzDepartment");
+            this.EntityTable.Add(223, "jzEmployee");
+            this.EntityTable.Add(988, "jzRelatedOrg");
+            this.EntityTable.Add(642, "jzMaterial");
+            this.EntityTable.Add(645, "jzMaterialGroup");
+            this.EntityTable.Add(2270557, "jzMaterialUseType");
+            this.EntityTable.Add(644, "jzWarehouse");
+            this.EntityTable.Add(2270614, "jzProjectCostType");
         }
 
         /// <summary>
@@ -248,15 +248,13 @@ left join (select OrganizationID,Max(OrgCode) as OrgCode,Max(AccountNumber) as A
         {
             StringBuilder builder = new StringBuilder();
             strSelect = "1=1";
-            foreach (EntityObject obj2 in this.eolTotalType)
+            foreach (EntityObject eoTotalType in this.eolTotalType)
             {
-                builder.Append(string.Format("{0}_{1}", obj2.PrimaryKeyValue, dr[obj2.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()]));
-                object obj3 = strSelect;
-                strSelect = string.Concat(new object[] { obj3, " and ", obj2.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName"), "='", Convert.ToString(dr[obj2.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()]).Replace("'", "''"), "'" });
+                builder.Append(string.Format("{0}_{1}", eoTotalType.PrimaryKeyValue, dr[eoTotalType.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()]));
+                strSelect = string.Concat(new object[] { strSelect, " and ", eoTotalType.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName"), "='", Convert.ToString(dr[eoTotalType.GetRelatedObject("VoucherBizTotalItemID").GetProperty("ColName").ToString().Trim()]).Replace("'", "''"), "'" });
             }
             builder.AppendFormat("_{0}", dr["OrgType"]);
-            object obj4 = strSelect;
-            strSelect = string.Concat(new object[] { obj4, " and OrgType=", dr["OrgType"] });
+            strSelect = string.Concat(new object[] { strSelect, " and OrgType=", dr["OrgType"] });
             return builder.ToString();
         }
 
@@ -282,20 +280,20 @@ left join (select OrganizationID,Max(OrgCode) as OrgCode,Max(AccountNumber) as A
                         DataRow[] drs = dt.Select(strSelect);
                         if (drs.Length != 0)
                         {
-                            foreach (EntityObject obj2 in this.eoBiz.GetChildEntityObjects(0x22B6DE))
+                            foreach (EntityObject eoSubType in this.eoBiz.GetChildEntityObjects(2275038))
                             {
                                 // Same-company groups use only sub-type 1; cross-company groups
                                 // use every sub-type except 1.
-                                if ((Convert.ToInt32(drs[0]["OrgType"]) == 1) && ((int)obj2.PrimaryKeyValue != 1))
+                                if ((Convert.ToInt32(drs[0]["OrgType"]) == 1) && ((int)eoSubType.PrimaryKeyValue != 1))
                                 {
                                     continue;
                                 }
-                                if ((Convert.ToInt32(drs[0]["OrgType"]) == 0) && ((int)obj2.PrimaryKeyValue == 1))
+                                if ((Convert.ToInt32(drs[0]["OrgType"]) == 0) && ((int)eoSubType.PrimaryKeyValue == 1))
                                 {
                                     continue;
                                 }
 
-                                bill = this.GetVoucher(drs, dsAct, dsItem, obj2);
+                                bill = this.GetVoucher(drs, dsAct, dsItem, eoSubType);
                                 if (bill != null)
                                 {
                                     vouBills.Add(bill);
@@ -381,9 +379,9 @@ left join (select OrganizationID,Max(OrgCode) as OrgCode,Max(AccountNumber) as A
                 EntityObjectList eolOrg = new EntityObjectList();
                 // The template-org child list is read only when that entity is defined, so its
                 // absence leaves the template's CompanyNum unchanged.
-                if (new DataEntityFactory(this.objContext).FindObject(0x22B504) != null)
+                if (new DataEntityFactory(this.objContext).FindObject(2274564) != null)
                 {
-                    eolOrg = this.eoTemplate.GetChildEntityObjects(0x22B504);
+                    eolOrg = this.eoTemplate.GetChildEntityObjects(2274564);
                 }
                 if (eolOrg.Count > 0)
                 {
@@ -399,16 +397,16 @@ left join (select OrganizationID,Max(OrgCode) as OrgCode,Max(AccountNumber) as A
                 }
                 // The user settings of the logged-in user are preferred, then the first configured
                 // entry; with none, the names stay empty.
-                EntityObject obj4 = this.eolUser.FindFirst("SysUserID={0}", new object[] { this.objContext.UserID });
-                if ((obj4 == null) && (this.eolUser.Count > 0))
+                EntityObject eoUser = this.eolUser.FindFirst("SysUserID={0}", new object[] { this.objContext.UserID });
+                if ((eoUser == null) && (this.eolUser.Count > 0))
                 {
-                    obj4 = this.eolUser[0];
+                    eoUser = this.eolUser[0];
                 }
-                if (obj4 != null)
+                if (eoUser != null)
                 {
-                    bill.Creater = obj4.GetProperty("Creater").ToString();
-                    bill.Poster = obj4.GetProperty("Poster").ToString();
-                    bill.Checker = obj4.GetProperty("Checker").ToString();
+                    bill.Creater = eoUser.GetProperty("Creater").ToString();
+                    bill.Poster = eoUser.GetProperty("Poster").ToString();
+                    bill.Checker = eoUser.GetProperty("Checker").ToString();
                 }
                 else
                 {
@@ -416,35 +414,35 @@ left join (select OrganizationID,Max(OrgCode) as OrgCode,Max(AccountNumber) as A
                     bill.Poster = "";
                     bill.Checker = "";
                 }
-                int num2 = 0;
+                int bizTypeID = 0;
                 // Reset per voucher so by-bill amounts are counted once per bill, amount type and
                 // debit/credit side within this voucher only.
                 this.lstDistinctBills = new List<string>();
-                foreach (EntityObject obj5 in this.eolVoucherEntry)
+                foreach (EntityObject eoEntry in this.eolVoucherEntry)
                 {
                     // Entry templates with no sub-type (<= 0) apply to every voucher; others only
                     // to their own sub-type.
-                    if ((((int)obj5.GetProperty("VoucherBizMutiTypeID")) <= 0) || (((int)obj5.GetProperty("VoucherBizMutiTypeID")) == ((int)eoType.PrimaryKeyValue)))
+                    if ((((int)eoEntry.GetProperty("VoucherBizMutiTypeID")) <= 0) || (((int)eoEntry.GetProperty("VoucherBizMutiTypeID")) == ((int)eoType.PrimaryKeyValue)))
                     {
                         foreach (DataRow row in drs)
                         {
                             if (row.Table.Columns.Contains("BizTypeID"))
                             {
-                                // num2 keeps its last value when the column is absent, so 0 then
+                                // bizTypeID keeps its last value when the column is absent, so 0 then
                                 // means every business type matches.
-                                num2 = Convert.ToInt32(row["BizTypeID"]);
+                                bizTypeID = Convert.ToInt32(row["BizTypeID"]);
                             }
-                            if ((num2 <= 0) || (((int)obj5.GetProperty("VoucherBizTypeID")) == num2))
+                            if ((bizTypeID <= 0) || (((int)eoEntry.GetProperty("VoucherBizTypeID")) == bizTypeID))
                             {
-                                if ((obj5.GetRelatedObject("VoucherBizTypeAmountID").EntityMap.GetDataEntityCol("isByBill") != null) && ((bool)obj5.GetRelatedObject("VoucherBizTypeAmountID").GetProperty("isByBill")))
+                                if ((eoEntry.GetRelatedObject("VoucherBizTypeAmountID").EntityMap.GetDataEntityCol("isByBill") != null) && ((bool)eoEntry.GetRelatedObject("VoucherBizTypeAmountID").GetProperty("isByBill")))
                                 {
-                                    if (this.lstDistinctBills.Contains(string.Format("{0}_{1}_{2}_{3}", new object[] { row["EntityID"], row["BillID"], obj5.GetProperty("VoucherBizTypeAmountID"), obj5.GetProperty("DC") })))
+                                    if (this.lstDistinctBills.Contains(string.Format("{0}_{1}_{2}_{3}", new object[] { row["EntityID"], row["BillID"], eoEntry.GetProperty("VoucherBizTypeAmountID"), eoEntry.GetProperty("DC") })))
                                     {
                                         continue;
                                     }
-                                    this.lstDistinctBills.Add(string.Format("{0}_{1}_{2}_{3}", new object[] { row["EntityID"], row["BillID"], obj5.GetProperty("VoucherBizTypeAmountID"), obj5.GetProperty("DC") }));
+                                    this.lstDistinctBills.Add(string.Format("{0}_{1}_{2}_{3}", new object[] { row["EntityID"], row["BillID"], eoEntry.GetProperty("VoucherBizTypeAmountID"), eoEntry.GetProperty("DC") }));
                                 }
-                                this.GetEntry(row, dsAct, dsItem, obj5, bill);
+                                this.GetEntry(row, dsAct, dsItem, eoEntry, bill);
 
                                 int billId = Convert.ToInt32(row["BillID"]);
                                 // lsBills grouped by source entity is only filled when this
