@@ -647,11 +647,11 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
             EntityObjectFactory apFac = EntityObjectFactory.GetInstance(Context, 2274486);
             // An earlier transfer record with the same SourceNo is logged and deleted, so each
             // SourceNo keeps exactly one local record.
-            EntityObject obj1 = apFac.FindFirst("SourceNo={0}", apbill.easshouldpaybill.SourceNo);
-            if (obj1 != null)
+            EntityObject eoEarlier = apFac.FindFirst("SourceNo={0}", apbill.easshouldpaybill.SourceNo);
+            if (eoEarlier != null)
             {
-                Common.WriteDelBillLog(obj1);
-                obj1.Delete();
+                Common.WriteDelBillLog(eoEarlier);
+                eoEarlier.Delete();
             }
             EntityObject apEObj = apFac.CreateObject();
             apEObj.SetProperty("OrganizationID", OrgID);

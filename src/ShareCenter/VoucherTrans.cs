@@ -104,9 +104,9 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
             factory.BatchFetchMode = Jallevex.Common.Enum.BatchFetchMode.Customiz;
             // Only a scheme line that is not forbidden and is marked default for the organisation
             // qualifies. Its parent entity is returned, and its key becomes the scheme ID.
-            EntityObject obj2 = factory.FindFirst("zsVoucherSchemsObject.Forbidden ={0} AND zsVoucherSchemsObject.IsDefault ={1} and OrganizationID={2}", new object[] { false, true, OrgID });
-            if (obj2!=null)
-                return obj2.ParentEntityObject;
+            EntityObject eoSchemeOrg = factory.FindFirst("zsVoucherSchemsObject.Forbidden ={0} AND zsVoucherSchemsObject.IsDefault ={1} and OrganizationID={2}", new object[] { false, true, OrgID });
+            if (eoSchemeOrg!=null)
+                return eoSchemeOrg.ParentEntityObject;
             return null;
         }
         public Dictionary<string, object> TransAdjustTaxVoucher(List<int> lsBillIDs = null, int iScId = 0, int OrgID = 0)
