@@ -575,13 +575,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                 // Flushes the last partial batch; if no bill succeeded nothing is saved.
                 if (n > 0)
                 {
-                    Context.SaveChanges();
-                    writeTransLog(ApBillNos, sbCmd);
-                    if (sbCmd.Length > 0)
-                    {
-                        Common.ExecData(Context, sbCmd.ToString());
-                    }
-
+                    SavePendingAPBills(ApBillNos, sbCmd);
                 }
                 return strMessgeSB.ToString();
             }
@@ -594,12 +588,7 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                 {
                     try
                     {
-                        Context.SaveChanges();
-                        writeTransLog(ApBillNos, sbCmd);
-                        if (sbCmd.Length > 0)
-                        {
-                            Common.ExecData(Context, sbCmd.ToString());
-                        }
+                        SavePendingAPBills(ApBillNos, sbCmd);
                     }
                     catch (Exception ex)
                     {
@@ -608,6 +597,20 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                     }
                 }
                 return strRet;
+            }
+        }
+
+        /// <summary>
+        /// Saves the records of the bills sent since the last flush, logs them and runs their
+        /// queued isTrans updates.
+        /// </summary>
+        private void SavePendingAPBills(Hashtable ApBillNos, StringBuilder sbCmd)
+        {
+            Context.SaveChanges();
+            writeTransLog(ApBillNos, sbCmd);
+            if (sbCmd.Length > 0)
+            {
+                Common.ExecData(Context, sbCmd.ToString());
             }
         }
         

@@ -792,15 +792,7 @@ select a.ID,sum(c.Amount) as PayAmount
                 }
                 if (Count > 0)
                 {
-                    this.Context.SaveChanges();
-                    // This uses a non-short-circuit &. Both operands are plain bools, so the
-                    // result is the same as with &&.
-                    if (status.Length > 0 & isUpdateTrans)
-                    {
-                        NativeQueryCommand command = new NativeQueryCommand();
-                        command.CommandText = status.ToString();
-                        new SqlNativeQuery().ExecuteNonQuery(this.Context.ConnectionString, command);
-                    }
+                    SavePendingPayBills(status, isUpdateTrans);
                 }
                 return sb.ToString();
             }
@@ -817,13 +809,7 @@ select a.ID,sum(c.Amount) as PayAmount
                 {
                     try
                     {
-                        this.Context.SaveChanges();
-                        if (status.Length > 0 & isUpdateTrans)
-                        {
-                            NativeQueryCommand command = new NativeQueryCommand();
-                            command.CommandText = status.ToString();
-                            new SqlNativeQuery().ExecuteNonQuery(this.Context.ConnectionString, command);
-                        }
+                        SavePendingPayBills(status, isUpdateTrans);
                     }
                     catch (Exception ex)
                     {
@@ -832,6 +818,23 @@ select a.ID,sum(c.Amount) as PayAmount
                     }
                 }
                 return strRet;
+            }
+        }
+
+        /// <summary>
+        /// Saves the records of the bills handled since the last flush and runs their queued
+        /// isTrans updates.
+        /// </summary>
+        private void SavePendingPayBills(StringBuilder status, bool isUpdateTrans)
+        {
+            this.Context.SaveChanges();
+            // This uses a non-short-circuit &. Both operands are plain bools, so the
+            // result is the same as with &&.
+            if (status.Length > 0 & isUpdateTrans)
+            {
+                NativeQueryCommand command = new NativeQueryCommand();
+                command.CommandText = status.ToString();
+                new SqlNativeQuery().ExecuteNonQuery(this.Context.ConnectionString, command);
             }
         }
 
