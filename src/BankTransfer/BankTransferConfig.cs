@@ -66,22 +66,23 @@ namespace Jallevex.ExtendPort.Data.BankTransfer
         /// <summary>
         /// 静态容器
         /// </summary>
-        public static Dictionary<int, BankTransferConfig> Configs = new Dictionary<int, BankTransferConfig>();
+        public static Dictionary<string, BankTransferConfig> Configs = new Dictionary<string, BankTransferConfig>();
         /// <summary>
         /// 获取配置
         /// </summary>
         public static BankTransferConfig GetConfig(ObjectContext objContext, int ConfigID)
         {
-            // Configs are cached for the process lifetime with no expiry, so edits to the stored
-            // settings are not seen until restart. The shared dictionary is not locked.
-            if (Configs.ContainsKey(ConfigID))
+            // Configs are cached per account set for the process lifetime with no expiry, so edits
+            // to the stored settings are not seen until restart. The shared dictionary is not locked.
+            string key = objContext.DatabaseGUID + "_" + ConfigID;
+            if (Configs.ContainsKey(key))
             {
-                return Configs[ConfigID];
+                return Configs[key];
             }
             var factory = EntityObjectFactory.GetInstance(objContext, (int)EntityClassType.BankTransferConfig);
             factory.BatchFetchMode = BatchFetchMode.OnFirstRetrieve | BatchFetchMode.Query;
             EntityObject obj = null;
-            // ConfigID 0 means "the row flagged isDefault", and the result is cached under key 0,
+            // ConfigID 0 means "the row flagged isDefault", and the result is cached under ID 0,
             // not under its real ID.
             if (ConfigID == 0)
             {
@@ -123,7 +124,7 @@ namespace Jallevex.ExtendPort.Data.BankTransfer
             }
             // A missing config returns null before this point and is never cached, so it is looked
             // up again on every call.
-            Configs[ConfigID] = ob;
+            Configs[key] = ob;
             return ob;
         }
     }

@@ -96,6 +96,17 @@ namespace Jallevex.ExtendPort.Data.Tests
         }
 
         [Fact]
+        public void EachAccountSetKeepsItsOwnSettings()
+        {
+            Load();
+            Assert.Equal("SYS01", BankTransferConfig.GetConfig(new Jallevex.Core.ObjectContext { ConnectionString = "demo" }, 0).SysID);
+
+            HostData.Entities[2279850].Rows[0]["SysID"] = "SYS02";
+            Assert.Equal("SYS02", BankTransferConfig.GetConfig(new Jallevex.Core.ObjectContext { ConnectionString = "demo2" }, 0).SysID);
+            Assert.Equal("SYS01", BankTransferConfig.GetConfig(new Jallevex.Core.ObjectContext { ConnectionString = "demo" }, 0).SysID);
+        }
+
+        [Fact]
         public void TheHqStatementServiceLinesComeWithTheirExtraFields()
         {
             var platform = Load();
