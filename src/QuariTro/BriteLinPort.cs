@@ -297,7 +297,7 @@ namespace Jallevex.ExtendPort.Data.QuariTro
                                 }
                                 else
                                 {
-                                    htReturn["readvalue"] = Convert.ToDecimal(BaseFunc.isEmpty(rra.result.readValue, "").ToString());
+                                    htReturn["readvalue"] = Convert.ToDecimal(BaseFunc.isEmpty(rra.result.readValue, 0));
                                     htReturn["accountvalue"] = Convert.ToDecimal(BaseFunc.isEmpty(rra.result.accountValue, 0));
                                 }
                                 htReturn["unitprice"] = Convert.ToDecimal(BaseFunc.isEmpty(rra.result.unitPrice, 0));
@@ -425,8 +425,15 @@ namespace Jallevex.ExtendPort.Data.QuariTro
                 // The log row is written and committed before the remote top-up is sent, so a
                 // record exists even if the call fails. It is looked up by OrderNo plus TransNo,
                 // so repeating the same order and transaction overwrites one row instead of adding
-                // a second.
+                // a second. A repeat of one that was already topped up is answered from its row and
+                // not sent again.
                 EntityObject eoLog = SaveReChargeLog(type, houseID, customerID, moneyValue, orderNo, TransNo, htCur);
+                if (Convert.ToBoolean(BaseFunc.isNull(eoLog.GetProperty("IsRecharge"), false)))
+                {
+                    htReturn["status"] = 1;
+                    htReturn["msg"] = eoLog.GetProperty("errDesc");
+                    return htReturn;
+                }
                 htReturn = RoomReCharge(type, roomTag, moneyValue, TransNo);
                 // This starts as an empty table, so SaveLogStatus writes after values only when
                 // the success branch below fills it.
@@ -647,6 +654,10 @@ namespace Jallevex.ExtendPort.Data.QuariTro
                 eoLog = eoFactoryConsume.CreateObject();
                 eoLog.SetProperty("OrderNo", orderNo);
                 eoLog.SetProperty("TransNo", TransNo);
+            }
+            else if (Convert.ToBoolean(BaseFunc.isNull(eoLog.GetProperty("IsRecharge"), false)))
+            {
+                return eoLog;
             }
             eoLog.SetProperty("HouseID", houseID);
             eoLog.SetProperty("CustomerID", customerID);

@@ -10,7 +10,8 @@
 // trace number it already took and an electricity top-up of a room whose supply is cut off (拉闸,
 // as after a month's settlement, until it is switched on again). The rooms come from the data file
 // ("outside" section "britelin": rooms with roomTag, elecResidue, elecUnitPrice, elecAccount,
-// switchedOn (true unless given), waterRead, waterAccount, waterUnitPrice and readTime).
+// switchedOn (true unless given), waterRead (an empty reading when not given), waterAccount,
+// waterUnitPrice and readTime).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -27,7 +28,7 @@ namespace ServiceStandIns
         public decimal ElecUnitPrice;
         public decimal ElecAccount;      // money on the electricity account; 0 when the platform keeps only kWh
         public bool SwitchedOn = true;   // supply closed (合闸)
-        public decimal WaterRead;
+        public decimal? WaterRead;
         public decimal WaterAccount;
         public decimal WaterUnitPrice;
         public DateTime ReadTime;
@@ -154,7 +155,7 @@ namespace ServiceStandIns
             string time = room.ReadTime.ToString("yyyy-MM-dd HH:mm:ss");
             if (elec)
                 return new { roomTag = tag, residueValue = Text(room.ElecResidue), readValue = Text(room.ElecResidue), accountValue = Text(room.ElecAccount), unitPrice = Text(room.ElecUnitPrice), onOffState = room.SwitchedOn ? "1" : "0", readTime = time };
-            return new { roomTag = tag, residueValue = Text(room.WaterAccount), readValue = Text(room.WaterRead), accountValue = Text(room.WaterAccount), unitPrice = Text(room.WaterUnitPrice), readTime = time };
+            return new { roomTag = tag, residueValue = Text(room.WaterAccount), readValue = room.WaterRead == null ? "" : Text(room.WaterRead.Value), accountValue = Text(room.WaterAccount), unitPrice = Text(room.WaterUnitPrice), readTime = time };
         }
 
         static string Text(decimal value)

@@ -50,6 +50,11 @@ namespace Jallevex.ExtendPort.Data.Tests
             Assert.Equal("获取电表读数失败:房间[R103],描述:[6]房间[R103]不存在", read["msg"]);
             read = (System.Collections.Hashtable)platform.Call(Port, "ReadElecValue", new[] { "4" });
             Assert.Equal("房间不存在或映射关系不存在", read["msg"]);
+
+            // A water meter that gives no reading reads 0.
+            Host.BriteLin.Rooms["R102"].WaterRead = null;
+            read = (System.Collections.Hashtable)platform.Call(Port, "ReadWaterValue", new[] { "2" });
+            Assert.Equal(new object[] { 1, 0m }, new[] { read["status"], read["readvalue"] });
         }
 
         [Fact]
@@ -76,6 +81,12 @@ namespace Jallevex.ExtendPort.Data.Tests
             var log = HostData.Entities[2274825].Rows.Single();
             // The customer is the house's lessee; after = (78.33 + 100) / 0.65.
             Assert.Equal(new object[] { 11, 1, 120.5m, 78.33m, true, 274.35m, 178.33m }, new[] { log["CustomerID"], log["ReChargeType"], log["BeforeValue"], log["BeforeAccount"], log["IsRecharge"], log["AfterValue"], log["AfterAccount"] });
+
+            // The same order and transaction again, as a repeated payment callback sends it, is answered from its log row.
+            result = (System.Collections.Hashtable)platform.Call(Port, "RoomReChargeElec", new[] { "1", "0", "100", "\"CZ1\"", "\"T1\"" });
+            Assert.Equal(new object[] { 1, "充值成功" }, new[] { result["status"], result["msg"] });
+            Assert.Single(Host.BriteLin.Recharges);
+            Assert.Equal(true, HostData.Entities[2274825].Rows.Single()["IsRecharge"]);
         }
 
         [Fact]
