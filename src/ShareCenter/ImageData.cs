@@ -682,13 +682,15 @@ namespace Jallevex.ExtendPort.Data.ShareCenter
                         }
                     }
                 }
+                // The attachments removed remotely and the error records of the failed ones are
+                // saved either way.
+                base.Context.SaveChanges();
                 if (!string.IsNullOrEmpty(message))
                 {
                     return message;
                 }
                 else
                 {
-                    base.Context.SaveChanges();
                     return "Y";
                 }
             }
