@@ -120,15 +120,12 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                 // The current period is read per voucher's own organisation, under the "PMS"
                 // module.
                 dateCurPeriod = BaseFunc.GetCurPeriodBeginDate(Context, Convert.ToInt32(voucher.OrgID), "PMS");
-                if (dateCurPeriod.Year.ToString() != voucher.Year)
+                if (dateCurPeriod.Year.ToString() != voucher.Year || dateCurPeriod.Month.ToString() != voucher.Month.ToString())
                 {
-                    if (dateCurPeriod.Month.ToString() != voucher.Month.ToString())
-                    {
-                        result["Status"] = "Failed";
-                        result["Exception"] = exceptions;
-                        exceptions.Add(new KeyValuePair<string, string>("0", "凭证不在当期，不能撤回"));
-                        return result;
-                    }
+                    result["Status"] = "Failed";
+                    result["Exception"] = exceptions;
+                    exceptions.Add(new KeyValuePair<string, string>("0", "凭证不在当期，不能撤回"));
+                    return result;
                 }
             }
             EntityObject eoVouc = EntityObjectFactory.GetInstance(Context, 2274356).FindObject(lsVoucher[0]);
@@ -737,6 +734,7 @@ namespace Jallevex.ExtendPort.Data.VoucherData
                                         Jallevex.Core.NativeQueryCommand command = new Jallevex.Core.NativeQueryCommand();
                                         command.CommandText = strSql.ToString();
                                         nExec.ExecuteNonQuery(this.Context.ConnectionString, command);
+                                        lsTrans.Clear();
                                         strSql.Clear();
                                     }
                                 }

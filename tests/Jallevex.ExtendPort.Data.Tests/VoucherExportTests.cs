@@ -76,6 +76,22 @@ namespace Jallevex.ExtendPort.Data.Tests
         }
 
         [Fact]
+        public void AVoucherOfBillsOfTwoKindsMarksEachKindInItsOwnTable()
+        {
+            var platform = Load();
+            HostData.Entity(10).Rows.Add(HostData.ToRow(JObject.Parse("{ 'ID': 424, 'TableName': 'jzCashJnl' }")));
+            var row = HostData.Queries.First(q => q.Match.EndsWith("c.OrganizationID=41")).Rows.Single(r => r["BillID"].ToString() == "2");
+            // The template totals by BillID: deposit 1 and receipt 1 make one voucher.
+            row["EntityID"] = 424;
+            row["BillID"] = 1;
+
+            Assert.Equal("OK", Call(platform, Eas, "TransVoucher", "1", "41")["Status"]);
+            Assert.Single(Imported());
+            Assert.Contains("update jzForegift set IsTrans=1 where id in (1);", Host.Statements());
+            Assert.Contains("update jzCashJnl set IsTrans=1 where id in (1);", Host.Statements());
+        }
+
+        [Fact]
         public void TheEsbExportKeepsTheEsbsNumberAndVoucherID()
         {
             var result = Call(Load(), Esb, "TransVoucher", "2", "42");
@@ -137,6 +153,13 @@ namespace Jallevex.ExtendPort.Data.Tests
             Assert.Equal("Failed", notHeld["Status"]);
             Assert.Equal(":10005未找到此凭证或凭证已被删除", Errors(notHeld).Single().Value);
             Assert.Single(HostData.Statements, s => s.Text.Contains("delete from jzExVoucher where ID=1"));
+
+            // A voucher of an earlier month of the current year is not withdrawn.
+            platform = Load();
+            HostData.Queries.First(q => q.Match == "SELECT * FROM jzExVoucher WHERE ID IN (1)").Rows[0]["Date"] = new System.DateTime(2024, 4, 6);
+            var earlier = Call(platform, Eas, "CancelVoucher", "[1]");
+            Assert.Equal("凭证不在当期，不能撤回", Errors(earlier).Single().Value);
+            Assert.Single(Host.EasGl.Vouchers);
         }
 
         [Fact]
