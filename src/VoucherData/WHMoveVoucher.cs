@@ -134,7 +134,7 @@ left join (select OrganizationID,Max(OrgCode) as OrgCode,Max(AccountNumber) as A
                         {
                             if (eoItemDetail.GetProperty("NumberCol").ToString() == "<转出公司编码>")
                             {
-                                builder.AppendLine(string.Format(",{0} as ItemNumber{1},{2} as ItemName{1}", "v2.AccountNumber", eoItemDetail.PrimaryKeyValue, "v2.AccountNumber"));
+                                builder.AppendLine(string.Format(",{0} as ItemNumber{1},{2} as ItemName{1}", "v.AccountNumber", eoItemDetail.PrimaryKeyValue, "v.AccountNumber"));
                             }
                             else
                             {
@@ -145,7 +145,7 @@ left join (select OrganizationID,Max(OrgCode) as OrgCode,Max(AccountNumber) as A
                         }
                         else
                         {
-                            builder.AppendLine(string.Format(",{0} as ItemNumber{1},{2} as ItemName{1}", "v.AccountNumber", eoItemDetail.PrimaryKeyValue, "v.AccountNumber"));
+                            builder.AppendLine(string.Format(",{0} as ItemNumber{1},{2} as ItemName{1}", "v2.AccountNumber", eoItemDetail.PrimaryKeyValue, "v2.AccountNumber"));
                         }
                     }
                 }

@@ -241,6 +241,13 @@ namespace Jallevex.ExtendPort.Data.Tests
             var voucher = Build(platform, 12, "[61]").Single();
             Assert.Equal(1, voucher.OrgID);
             Assert.Equal(new[] { "0 1403 500.00 A仓调入B仓" }, Entries(voucher));
+
+            // The in-side company placeholder reads the in-side organisation's account number (v2).
+            platform = Load();
+            HostData.Entity(2274480).Rows[1]["EntityID"] = 0;
+            HostData.Entity(2274480).Rows[1]["NumberCol"] = "<转入公司编码>";
+            Build(platform, 12, "[61]");
+            Assert.Contains(",v2.AccountNumber as ItemNumber2,v2.AccountNumber as ItemName2", Host.Statements());
         }
 
         [Fact]
