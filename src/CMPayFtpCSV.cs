@@ -117,8 +117,7 @@ namespace Jallevex.ExtendPort.Data
                     objDetail.SettleAmount = getAmount(aryLine, 19);
                     objDetail.AgentPoundage = getAmount(aryLine, 20);
                     objDetail.AgentShareProfit = getAmount(aryLine, 21);
-                    // Parsed as a number, so a non-numeric source order number is read as 0.
-                    objDetail.SourceNo = getAmount(aryLine, 22);
+                    objDetail.SourceNo = getString(aryLine, 22);
                     objDetail.Description = getString(aryLine, 23);
                     lstData.Add(objDetail);
                 }
@@ -284,7 +283,7 @@ namespace Jallevex.ExtendPort.Data
         /// <summary>
         /// 源订单号
         /// </summary>
-        public decimal SourceNo { get; set; }
+        public string SourceNo { get; set; }
         /// <summary>
         /// 供特殊情况时使用，如下跳状态时，填写核查失败的原因
         /// </summary>
