@@ -163,9 +163,8 @@ namespace Jallevex.ExtendPort.Data
                                 sValue = eo_customer.GetProperty("OrganizationID").ToString();
                                 break;
                             default:
-                                // In the default case the relation name itself is read as the
-                                // property name, and FieldName is ignored.
-                                sValue = eoObj.GetProperty(sColRelation).ToString();
+                                // Any other relation gives the field's own value as text.
+                                sValue = eoObj.GetProperty(sFieldName).ToString();
                                 break;
                         }
                     }
