@@ -119,10 +119,8 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                     EntityObject schemesTypeEntory = EntityObjectFactory.GetInstance(objContext, 2275332).FindFirst(" EntityID={0} and RecPayBillExportTypeID={1} ", recPay.EntityID, SchemeTypeID);
                     if (schemesTypeEntory == null)
                     {
-                        // This returns from the whole method, not just this bill. Bills later in
-                        // the set are not collected, already collected ones are not sent, and the
-                        // automatic transfer does not run.
-                        return;
+                        // A bill without an enabled scheme is left out; the others go on.
+                        continue;
                     }
                     EntityObjectList headMap = EntityObjectFactory.GetInstance(objContext, 2275353).Find(" RecPayBillSchemeID={0} ", schemesTypeEntory.PrimaryKeyValue);
                     RecPayTransData recpayTrans = new RecPayTransData();
@@ -183,7 +181,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
 
                     // The bill is looked up in the source voucher entity by its RecPayBillNo. If
                     // none is found, the "billno", "id" and "organizationid" keys are not added,
-                    // and the log line after sending will throw on the missing "billno".
+                    // and the log line after sending gives an empty bill number.
                     EntityObject voucherEntity = EntityObjectFactory.GetInstance(objContext, recPay.EntityID).FindFirst(" BillNO={0} ", entity.GetProperty("RecPayBillNo"));
                     if (voucherEntity != null)
                     {
@@ -295,7 +293,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
                 MethodInfo method = assembly.GetType(srvPath.GetProperty("ServerClassName").ToString()).GetMethod("RetryTransData");
                 object[] parameters1 = new object[] { objContext, bill };
                 string rel = (string)(method.Invoke(obd, parameters1));
-                BaseFunc.WriteLog("实体EntityID:" + bill.EntityID + "，原单号为" + bill.HeaderData["billno"].Value + "的单据发送结果为：" + rel);
+                BaseFunc.WriteLog("实体EntityID:" + bill.EntityID + "，原单号为" + (bill.HeaderData.ContainsKey("billno") ? bill.HeaderData["billno"].Value : "") + "的单据发送结果为：" + rel);
             }
             // The automatic transfer runs only when the loop above finishes without an early
             // return.

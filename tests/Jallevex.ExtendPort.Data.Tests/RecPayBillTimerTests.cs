@@ -63,16 +63,27 @@ namespace Jallevex.ExtendPort.Data.Tests
         }
 
         [Fact]
-        public void AWorkOrderWithoutAnEnabledSchemeStopsTheWholeRun()
+        public void AWorkOrderThatCannotBeSentIsLeftOutAndTheOthersGoOn()
         {
+            // Work order 3 has no enabled scheme.
             Load("recpaybill.json");
             Row(2275340, 4)["IsEnable"] = false;
 
             new JallevexHost.Platform().Timer(Timer, new List<int> { 1 });
 
-            Assert.Empty(Host.Nfs.Receipts);
-            Assert.Empty(Host.NcBill.Bills);
-            Assert.Equal(1, Row(2275327, 1)["State"]);
+            Assert.Empty(Host.ArAp.Bills);
+            Assert.Equal(1, Row(2275327, 3)["State"]);
+            Assert.Equal(800m, (decimal)Host.NcBill.Bills.Single().Data["data"]["items"][0]["rec_primal"]);
+            Assert.Equal(new[] { "SK0001", "SK0002" }, Host.Nfs.Receipts.Select(r => r.FID).ToArray());
+
+            // Work order 1's receipt is not found by its number.
+            Load("recpaybill.json");
+            Row(2275327, 1)["RecPayBillNo"] = "SK9999";
+
+            new JallevexHost.Platform().Timer(Timer, new List<int> { 1 });
+
+            Assert.Equal("YJ0001", Host.ArAp.Bills.Single().ID);
+            Assert.Single(Host.NcBill.Bills);
         }
 
         [Fact]
