@@ -385,7 +385,7 @@ namespace Jallevex.ExtendPort.Data.RecPayBill
             }
             if (!string.IsNullOrEmpty(req.fileBaseData))
             {
-                data += "fileBaseData=" + req.fileBaseData + "&";
+                data += "fileBaseData=" + HttpUtility.UrlEncode(req.fileBaseData) + "&";
             }
             if (!string.IsNullOrEmpty(req.fileExtension))
             {

@@ -10,7 +10,7 @@ namespace Jallevex.ExtendPort.Data.Tests
     public class RecPayBillScanTests
     {
         const string Scan = "Jallevex.ExtendPort.Data.RecPayBill.HQScanAttachmentKFT";
-        const string Upload = "{ 'businessCode': 'SK0001', 'annexName': '收款回单', 'empNum': 'E001', 'uploadDate': '2024-05-20', 'fileBaseData': 'JVBERi0xLjQKJSVFT0YK', 'fileExtension': 'pdf' }";
+        const string Upload = "{ 'businessCode': 'SK0001', 'annexName': '收款回单', 'empNum': 'E001', 'uploadDate': '2024-05-20', 'fileBaseData': 'JVBERi0xLjQKJSVFT0YK++8=', 'fileExtension': 'pdf' }";
 
         static KeyValuePair<bool, string> Call(string method, string arg)
         {
@@ -26,6 +26,7 @@ namespace Jallevex.ExtendPort.Data.Tests
             var annex = Host.Scan.Annexes.Last();
             Assert.Equal(new KeyValuePair<bool, string>(true, annex.AnnexID), result);
             Assert.Equal(new[] { "PMS", "RecPayBill", "收付款工单", "收款回单" }, new[] { "systemCode", "businessType", "businessName", "annexName" }.Select(f => annex.Fields[f]).ToArray());
+            Assert.Equal("JVBERi0xLjQKJSVFT0YK++8=", annex.Fields["fileBaseData"]);
         }
 
         [Fact]
