@@ -153,6 +153,8 @@ namespace Jallevex.ExtendPort.Data.Timer
                 lst[0].SetProperty("Name", lst[0].GetProperty("Name") + DateTime.Now.ToString("yyyyMMdd"));
                 lst[0].SetProperty("Number", lst[0].GetProperty("Number") + DateTime.Now.ToString("yyyyMMdd"));
             }
+            // As for the groups and orders, the blank record is created only when none exists.
+            if (objInstance.FindFirst(" Number={0} ", "") != null) return;
             EntityObject eo = objInstance.CreateObject();
             eo.SetProperty("Name", "");
             eo.SetProperty("Number", "");

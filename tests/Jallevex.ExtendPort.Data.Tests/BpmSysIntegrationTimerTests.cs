@@ -115,6 +115,11 @@ namespace Jallevex.ExtendPort.Data.Tests
             var order = Rows(2270086).Last();
             Assert.Equal(1m, order["TaxPrice"]);
             Assert.Equal(order["ID"], Rows(2270088).Last()["PurchaseOrderID"]);
+
+            // A second run finds its placeholders and writes none again.
+            var held = new[] { Rows(645).Count, Rows(642).Count, Rows(2270086).Count };
+            new Platform().Timer("Jallevex.ExtendPort.Data.Timer.djhSynMaterialTimer", new List<int> { 1 });
+            Assert.Equal(held, new[] { Rows(645).Count, Rows(642).Count, Rows(2270086).Count });
         }
     }
 }
