@@ -1117,7 +1117,7 @@ update jzBankTransferList  SET CompareStatus=1,BankTransferConfigID={1} where ID
 
                     else if (TollEntityID == 2270135)
                     {
-                        EntityObject eoPreJnl = eoListItemFactory.CreateObject();
+                        EntityObject eoPreJnl = EntityObjectFactory.GetInstance(this.Context, EntityID._BankTransferTakerList).CreateObject();
                         eoPreJnl.SetProperty("BankTransferListID", ListID);
                         eoPreJnl.SetProperty("BillID", Convert.ToInt32(row["BillID"]));
                         eoPreJnl.SetProperty("TollAmount", Convert.ToDecimal(BaseFunc.isNull(row["TollAmount"], 0)));

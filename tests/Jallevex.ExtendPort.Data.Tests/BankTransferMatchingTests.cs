@@ -88,7 +88,8 @@ namespace Jallevex.ExtendPort.Data.Tests
         {
             var platform = Load();
             string result = (string)platform.Call(Compare, "ManualTransfer", new[] { "2", "[{\"EntityID\":601,\"CustomerID\":6,\"BillID\":21,\"TollAmount\":50.0,\"Amount\":50.0,\"TollItemID\":7,\"OrganizationID\":1,\"HouseID\":4},"
-                + "{\"EntityID\":468,\"CustomerID\":6,\"BillID\":82,\"TollDetailID\":821,\"Amount\":30.0,\"TollItemID\":9,\"HouseID\":4}]" });
+                + "{\"EntityID\":468,\"CustomerID\":6,\"BillID\":82,\"TollDetailID\":821,\"Amount\":30.0,\"TollItemID\":9,\"HouseID\":4},"
+                + "{\"EntityID\":2270135,\"BillID\":62,\"TollAmount\":20.0,\"Amount\":20.0}]" });
 
             Assert.Equal("", result);
             var toll = HostData.Entities[2279503].Rows.Single(r => (int)r["ID"] == 3);
@@ -97,6 +98,10 @@ namespace Jallevex.ExtendPort.Data.Tests
             var deposit = HostData.Entities[2279504].Rows.Single(r => (int)r["ID"] == 2);
             Assert.Equal(821, deposit["ForgiftDetailID"]);
             Assert.Equal(30m, deposit["Amount"]);
+            // The receivable is an A/R line of the statement line, not a toll line.
+            var receivable = HostData.Entities[2279506].Rows.Last();
+            Assert.Equal(new object[] { 2, 62, 20m }, new[] { receivable["BankTransferListID"], receivable["BillID"], receivable["Amount"] });
+            Assert.Single(HostData.Entities[2279503].Rows, r => (int)r["BankTransferListID"] == 2);
             Assert.Equal(1, HostData.Entities[2279502].Rows[1]["CompareStatus"]);
         }
 
