@@ -73,9 +73,9 @@ namespace Jallevex.ExtendPort.Data.MasterData
                     else
                     {
                         // With no page data, the window is moved forward on the latest record so
-                        // the next run does not ask for the same empty range. If no staging record
-                        // exists yet, eoTemp is null and this throws.
-                        if (Convert.ToDateTime(end) <= DateTime.Now)
+                        // the next run does not ask for the same empty range. With no staging
+                        // record yet, the next window starts from the time of that run anyway.
+                        if (eoTemp != null && Convert.ToDateTime(end) <= DateTime.Now)
                         {
                             eoTemp.SetProperty("EndDate", end);
                             this.Context.SaveChanges();
@@ -223,8 +223,9 @@ namespace Jallevex.ExtendPort.Data.MasterData
             {
                 string msg = "获取数据失败：" + ex.Message + ex.StackTrace;
                 LogHelper.Write("MasterData_Log", "house", msg);
-                // When the request or parse fails, dataResult.ESB is still null here, so this
-                // assignment throws from inside the catch.
+                // When the request or parse fails, there is no reply yet to carry the message.
+                if (dataResult == null) dataResult = new MasterDataModel.ESBRequest();
+                if (dataResult.ESB == null) dataResult.ESB = new MasterDataModel.DATARequest();
                 dataResult.ESB.DESC = msg;
             }
 

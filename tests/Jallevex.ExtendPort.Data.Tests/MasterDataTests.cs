@@ -110,6 +110,18 @@ namespace Jallevex.ExtendPort.Data.Tests
         }
 
         [Fact]
+        public void AFirstRoomPullWithNothingNewAndAReplyThatCannotBeReadAreAnswered()
+        {
+            var platform = Host.LoadData("masterdata.json");
+            Rows(2275652).Clear();
+            Assert.Equal("成功查询到0条数据", Call(platform, "HouseTempData", "TransData"));
+
+            platform = Host.LoadData("masterdata.json");
+            Host.Mdm.Records["house"][0]["DESC1"] = new JObject { ["text"] = "1号房" };
+            Assert.StartsWith("获取数据失败:获取数据失败：", (string)Call(platform, "HouseTempData", "TransData"));
+        }
+
+        [Fact]
         public void ANewCustomerIsWrittenWithItsMoveIntoItsRoom()
         {
             var platform = Host.LoadData("masterdata.json");
