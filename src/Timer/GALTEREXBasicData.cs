@@ -387,8 +387,8 @@ namespace Jallevex.ExtendPort.Data.Timer
                             index = 0;
                         }
                     }
-                    // Runs for every organization, so a listed id is disabled even if it was
-                    // returned under a different organization's request.
+                    // Runs for every organization, so a listed id is disabled even if a later
+                    // organization returns it; that organization's pass enables it again.
                     if (thirdList != null && thirdList.Count > 0)
                     {
                         foreach (string HouseExternalCode in thirdList)
