@@ -1072,6 +1072,7 @@ where a.CustomerNumber = '{0}' and a.TransTime >= '{1}' and a.TransTime < '{2}'
                                 }
                                 Context.SaveChanges();
                                 strMsg.AppendLine(string.Format("记录{0}条", rst.totalCount));
+                                result = true;
                             }
                             else
                             {

@@ -122,8 +122,9 @@ namespace Jallevex.ExtendPort.Data.Tests
         {
             var platform = Host.LoadData("accountcheck.json");
             Host.Gdrc.Trades.Add(new GdrcGatewayService.GdrcTrade { Merchant = "GDC01", Time = Day.AddHours(12), OrderNo = "GO0003", ChannelNo = "GCH0009", Status = "F", Amount = 10m });
-            platform.Call(Kft, "QueryOrderPaymentAndSave", new[] { "\"GDC01\"", "\"2024-05-30\"", "\"2024-05-31\"" });
+            var result = (Hashtable)platform.Call(Kft, "QueryOrderPaymentAndSave", new[] { "\"GDC01\"", "\"2024-05-30\"", "\"2024-05-31\"" });
 
+            Assert.Equal(1, result["status"]);
             var orders = HostData.Entities[2274821].Rows.Where(r => (string)r["CustomerNumber"] == "GDC01").ToList();
             Assert.Equal(new object[] { "GO0001", "GO0002", "GR0001" }, orders.Select(r => r["OrderNo"]).ToArray());
             Assert.Equal(-88.0, orders[2]["TransAmount"]);
