@@ -548,8 +548,7 @@ namespace Jallevex.ExtendPort.Data.VoucherData
         /// <summary>
         /// Creates the local voucher header, entry and link records for each bill with a ledger
         /// number, then sets IsTrans=1 on the source documents. Exceptions are logged and
-        /// swallowed, so the caller's result still reflects the import outcome even if saving
-        /// fails.
+        /// rethrown, so a failed save is reported as the export's failure, not as its success.
         /// </summary>
         private void SaveVoucher(List<VoucherBill> lsVouchers, int TemplateID, List<KeyValuePair<string, string>> lsMsg)
         {
@@ -762,7 +761,7 @@ namespace Jallevex.ExtendPort.Data.VoucherData
             catch (Exception ex)
             {
                 BaseFunc.WriteLog("凭证保存失败:" + ex.Message);
-
+                throw;
             }
         }
         #endregion 保存凭证

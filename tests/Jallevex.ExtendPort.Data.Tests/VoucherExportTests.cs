@@ -126,6 +126,18 @@ namespace Jallevex.ExtendPort.Data.Tests
         }
 
         [Fact]
+        public void ASaveThatFailsHereAfterTheLedgerTookTheVouchersIsReportedAsAFailure()
+        {
+            var platform = Load();
+            HostData.Queries.Insert(0, new QueryAnswer { Match = "update jzForegift set IsTrans=1", Error = "lock request time out period exceeded" });
+
+            var error = Assert.Throws<System.Exception>(() => Call(platform, Eas, "TransVoucher", "1", "41"));
+
+            Assert.Equal("lock request time out period exceeded", error.Message);
+            Assert.Equal(2, Imported().Count);
+        }
+
+        [Fact]
         public void AFailedLoginStopsTheExportBeforeAnyVoucher()
         {
             var platform = Load();
